@@ -1,0 +1,14 @@
+namespace Needle.Licensing;
+
+/// <summary>How the release's own integrity check turns out.</summary>
+internal enum IntegrityResult
+{
+    /// <summary>
+    /// No manifest was found, distinct from one that is present but fails.
+    /// </summary>
+    NoManifest,
+    Ok,
+    BadSignature,
+    Mismatch,
+    Unreadable,
+}

@@ -1,0 +1,724 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Numerics;
+using Needle.Lyrics;
+
+namespace Needle.Rendering.Lyrics;
+
+public sealed partial class LyricsEngine
+{
+    #region Helpers and the line plan
+
+    // Hebrew and Arabic script, including their presentation forms, read from the right.
+    static bool PosterRightToLeft(string text) =>
+        text.Any(c => (c >= '\u0590' && c <= '\u08FF') || (c >= '\uFB1D' && c <= '\uFDFF') || (c >= '\uFE70' && c <= '\uFEFF'));
+
+    // One or two characters of CJK script: kana, ideographs, full-width forms and CJK punctuation.
+    static bool PosterClose(string text)
+    {
+        int n = text.Length;
+        return n > 0 && n <= 2 && text.All(c => (c >= '\u3000' && c <= '\u30FF') || (c >= '\u3400' && c <= '\u9FFF') || (c >= '\uF900' && c <= '\uFAFF') || (c >= '\uFF00' && c <= '\uFFEF'));
+    }
+
+    // Plans are kept for the last few lines, keyed by the line and the canvas.
+    PosterPlan PosterPlanFor(IReadOnlyList<LyricWord> words, int first, int end,
+        float w, float h, double centre)
+    {
+        // Same line and same canvas as last frame. Nothing changed in the input, so the
+        // finished answer is still the answer and the frame costs nothing to build.
+        foreach (PosterPlan saved in posterPlans)
+        {
+            // The plan is reused only for the very same word list object and exactly equal canvas
+            // and centre values, so any resize or centre change builds a new plan.
+            if (ReferenceEquals(saved.Words, words) && saved.First == first && saved.End == end &&
+                saved.W == w && saved.H == h && saved.Centre == centre) return saved;
+        }
+
+        PosterPlan made = MakePosterPlan(words, first, end, w, h, centre);
+        posterPlans.Add(made);
+        // At most four plans are kept and the oldest is dropped first. A frame can ask for two
+        // lines at once (the leaving one and the current one), so both stay cached.
+        if (posterPlans.Count > 4) posterPlans.RemoveAt(0);
+        return made;
+    }
+
+    // The whole line, planned once and replayed frame by frame while the line is up.
+    PosterPlan MakePosterPlan(IReadOnlyList<LyricWord> words, int first, int end,
+        float w, float h, double centre)
+    {
+        var plan = new PosterPlan { Words = words, First = first, End = end, W = w, H = h, Centre = centre };
+        int line = words[first].Line;
+
+        // One of four shapes, picked per line.
+        (float capShare, float ascent) = PosterVertical();
+        // Consecutive lines step the shape by three modulo four, so neighbours never share a
+        // shape. With a seeded offset of 0, lines 0, 1, 2 and 3 get kinds 0, 3, 2 and 1.
+        int kind = (line * 3 + (int)(Seeded(words.Count, 77) * 4)) % 4;
+        bool fillers = kind != 1;
+        bool pills = kind == 0;
+        bool block = kind == 1;
+        bool sideways = kind == 2;
+        bool hollow = kind == 3;
+        bool tags = kind == 0 || kind == 3;
+        float tilt = kind == 0 ? (Seeded(line, 61) < 0.5f ? -1f : 1f) * (0.045f + 0.03f * Seeded(line, 62)) : 0f;
+
+        // Which quarter the block opens from.
+        int block2 = (int)(Seeded(line, 43) * 4) % 4;
+        // Quarters 1 and 3 open to the right, and quarters 2 and 3 open downward.
+        bool blockRight = block2 is 1 or 3;
+        bool blockDown = block2 >= 2;
+
+        // Little words lean on the next big one. When every word is little, none is treated
+        // as little.
+        int n = end - first;
+        var small = new bool[n];
+        for (int k = 0; k < n; k++) small[k] = PosterSmall(words[first + k].Text);
+        // Without this, a line of only little words would make no unit, and units[^1] below would
+        // throw on the empty list.
+        if (small.All(s => s)) Array.Fill(small, false);
+
+        var units = new List<PosterUnit>();
+        var verses = new List<int>();
+        for (int k = 0; k < n; k++)
+        {
+            if (small[k]) { verses.Add(first + k); continue; }
+            var unit = new PosterUnit { Main = first + k };
+            // Only the last three little words before a big one lean on it. Any earlier ones are
+            // left out here and become their own units in the next loop.
+            unit.Before.AddRange(verses.Count <= 3 ? (IEnumerable<int>)verses : verses.Skip(verses.Count - 3));
+            verses.Clear();
+            units.Add(unit);
+        }
+        // Little words after the last big word lean on that unit, at most the first three of them.
+        if (verses.Count > 0) units[^1].After.AddRange(verses.Take(3));
+
+        // A little word that found no unit to lean on stands as its own.
+        for (int k = 0; k < n; k++)
+        {
+            int index = first + k;
+            // Every little word that is in no Before or After list becomes its own unit. It is
+            // inserted before the first unit with a later word, so the units stay in reading
+            // order.
+            if (!small[k] || units.Any(u => u.Before.Contains(index) || u.After.Contains(index))) continue;
+            small[k] = false;
+            int at = units.FindIndex(u => u.Main > index);
+            var alone = new PosterUnit { Main = index };
+            if (at < 0) units.Add(alone); else units.Insert(at, alone);
+        }
+
+        bool tall = h > w;
+        float maxW = w * (tall ? 0.86f : 0.8f);
+        plan.BoxH = h * (tall ? 0.56f : 0.6f);
+        plan.CapPx = 0.36f * MathF.Min(w, h);
+        float cy = h * (float)centre;
+        // The box is kept between 6% and 94% of the height. For example, with BoxH at 0.6h the
+        // centre can only range from 0.36h to 0.64h.
+        cy = Math.Clamp(cy, h * 0.06f + plan.BoxH / 2, h * 0.94f - plan.BoxH / 2);
+
+        // A long word that would come out too small is split into hyphenated pieces.
+        var shaped = new List<PosterUnit>();
+        foreach (PosterUnit unit in units)
+        {
+            unit.Text = plan.Text(unit.Main);
+            unit.M = PosterMeasureOf(unit.Text, PosterFace.Heavy);
+            unit.BeforeInk = unit.Before.Count == 0 ? 0f : unit.Before.Max(plan.InkOfWord);
+            unit.AfterInk = unit.After.Count == 0 ? 0f : unit.After.Max(plan.InkOfWord);
+            unit.Close = PosterClose(unit.Text);
+            int letters = PosterLetters(unit.Text);
+            // A word is split only when it has 13 letters or more and fitting it to the width
+            // would give it less than half the cap size. For a 1000 by 800 canvas, CapPx is 288,
+            // so the limit is 144. A word with Ink 12 fitted to a maxW of 800 gets 66.7, which is
+            // under the limit, so it is split.
+            if (letters < 13 || maxW / unit.M.Ink >= 0.5f * plan.CapPx) { shaped.Add(unit); continue; }
+
+            // Each piece holds about nine letters, and there are always at least two pieces. A
+            // 20-letter word gives three pieces.
+            int pieces = Math.Max(2, (int)MathF.Ceiling(letters / 9f));
+            int cut = 0;
+            for (int sub = 0; sub < pieces; sub++)
+            {
+                // Cut points are proportional to the text length, and each piece keeps at least
+                // one character.
+                int until = sub == pieces - 1 ? unit.Text.Length
+                    : Math.Max(cut + 1, (int)MathF.Round(unit.Text.Length * (sub + 1f) / pieces));
+                // The cut never falls between the two halves of a surrogate pair.
+                if (until < unit.Text.Length && char.IsLowSurrogate(unit.Text[until])) until++;
+                var piece = new PosterUnit
+                {
+                    Main = unit.Main,
+                    Piece = true,
+                    Text = unit.Text[cut..until] + (until < unit.Text.Length ? "-" : ""),
+                };
+                piece.M = PosterMeasureOf(piece.Text, PosterFace.Heavy);
+                // Little words before the word stay with the first piece, and those after go with
+                // the last piece.
+                if (sub == 0) { piece.Before.AddRange(unit.Before); piece.BeforeInk = unit.BeforeInk; }
+                if (sub == pieces - 1) { piece.After.AddRange(unit.After); piece.AfterInk = unit.AfterInk; }
+                shaped.Add(piece);
+                cut = until;
+                if (cut >= unit.Text.Length) break;
+            }
+        }
+        units = shaped;
+
+        // One bare word of middling length may be set sideways beside the stack.
+        plan.Strip = null;
+        // The sideways word needs at least three units. The search runs from the end, so the last
+        // bare word of three to nine letters is chosen.
+        if (sideways && units.Count >= 3)
+            plan.Strip = units.AsEnumerable().Reverse()
+                .FirstOrDefault(u =>
+                {
+                    if (u.Piece || u.Before.Count != 0 || u.After.Count != 0) return false;
+                    int letters = PosterLetters(u.Text);
+                    return letters >= 3 && letters <= 9;
+                });
+
+        plan.RowUnits = units.Where(u => u != plan.Strip).ToList();
+        plan.M = plan.RowUnits.Count;
+
+        // The head is the widest whole word of four letters or more, with a little seeded slack.
+        plan.Hero = -1;
+        for (int k = 0; k < plan.M; k++)
+        {
+            if (plan.RowUnits[k].Piece || PosterLetters(plan.RowUnits[k].Text) < 4) continue;
+            // A later word takes the head only if it is wider than the current head times a seeded
+            // factor near one.
+            if (plan.Hero < 0 || plan.RowUnits[k].M.Ink > plan.RowUnits[plan.Hero].M.Ink
+                * (0.97f + 0.06f * Seeded(line, 5))) plan.Hero = k;
+        }
+
+        // A single bare word on its own line.
+        plan.Alone = plan.M == 1 && plan.Strip == null && plan.RowUnits[0].Before.Count == 0
+            && plan.RowUnits[0].After.Count == 0 && !plan.RowUnits[0].Piece;
+        // A single bare word with no block gets no head, because it becomes the tag below.
+        // Otherwise the one unit is the head.
+        if (plan.M == 1) plan.Hero = plan.Alone && !block ? -1 : 0;
+
+        // One bare word set as a tag. Not the head and not one stacked with little words.
+        plan.Tag = -1;
+        var sample = PosterLoose(maxW);
+        if (plan.Alone && !block) plan.Tag = 0;
+        else if (tags)
+        {
+            var candidates = new List<int>();
+            foreach ((int r0, int r1) in sample)
+            {
+                // Tags are only drawn from rows that hold two or more units.
+                for (int k = r0; k < r1 && r1 - r0 >= 2; k++)
+                {
+                    if (k == plan.Hero || plan.RowUnits[k].Piece || plan.RowUnits[k].Close) continue;
+                    if (plan.RowUnits[k].Before.Count != 0 || plan.RowUnits[k].After.Count != 0) continue;
+                    int letters = PosterLetters(plan.RowUnits[k].Text);
+                    if (letters >= 2 && letters <= 8) candidates.Add(k);
+                }
+            }
+            // The modulo keeps the index in range even if the seeded value times the count reaches
+            // the count.
+            if (candidates.Count > 0) plan.Tag = candidates[(int)(Seeded(line, 63) * candidates.Count)
+                % candidates.Count];
+        }
+        plan.TagPadX = 0.13f;
+        plan.TagPadY = 0.11f;
+
+        plan.Items = new List<PosterItem>();
+        plan.Plates = new List<PosterPlate>();
+        plan.Bands = new List<(float Top, float Bottom)>();
+        float w0 = maxW;
+        float start = 0, capBand = 0, tagBand = 0, tagGap = 0;
+        bool tagFirst = Seeded(line, 51) < 0.5f;
+        var sampled = sample;
+
+        if (plan.Strip != null)
+        {
+            // The sideways word's size and the stack's width depend on each other, so they are
+            // settled over a few passes.
+            capBand = plan.CapPx * 0.6f;
+            // Three passes settle the mutual dependence. The sideways size is capped at 0.75 of
+            // CapPx whatever the stack asks for.
+            for (int pass = 0; pass < 3; pass++)
+            {
+                tagBand = (capShare + 0.34f) * capBand;
+                tagGap = 0.16f * capBand;
+                w0 = maxW - tagBand - tagGap;
+                sampled = PosterLoose(w0);
+                float ask = MeasureStack(sampled, w0, 0, false);
+                capBand = MathF.Min(plan.CapPx * 0.75f, ask / (plan.Strip.M.Ink + 0.6f));
+            }
+            tagBand = (capShare + 0.34f) * capBand;
+            tagGap = 0.16f * capBand;
+            w0 = maxW - tagBand - tagGap;
+            sampled = PosterLoose(w0);
+            // When the sideways word comes first, the stack starts after its band and the gap.
+            start = tagFirst ? tagBand + tagGap : 0f;
+        }
+
+        float height = MeasureStack(sampled, w0, start, true);
+
+        // Lines with punctuation are mirrored across the stack. Tags mirror their centre. Other
+        // items mirror the ink position without InkShift, then add it back, so the shift keeps its
+        // direction.
+        if (Enumerable.Range(first, n).Any(word =>
+            words[word].Text.Any(c => c is ',' or '.' or '!' or '?' or ';' or ':' or '…' or '，' or '。' or '？' or '！' or '、')))
+        {
+            // Mirrored about the centre of the stack.
+            float flip = 2 * (start + w0 / 2);
+            foreach (PosterItem item in plan.Items)
+                item.Center.X = item.Role == PosterRole.Tag ? flip - item.Center.X
+                    : flip - (item.Center.X - item.InkShift) + item.InkShift;
+            foreach (PosterPlate plate in plan.Plates)
+            {
+                plate.Center.X = flip - plate.Center.X;
+                // Grow values 0 and 1 swap sides when mirrored. Values of 2 or more are left
+                // unchanged.
+                if (plate.Grow < 2) plate.Grow ^= 1;
+            }
+        }
+
+        // The sideways word rides as its own item, turned a quarter.
+        if (plan.Strip != null)
+        {
+            // The sideways word sits in its band on the left or on the right of the stack,
+            // matching the start offset set above.
+            float left = tagFirst ? start - tagGap - tagBand : start + w0 + tagGap;
+            float cx = left + tagBand / 2f;
+            float cyTag = height / 2f;
+            float tagSize = capBand;
+            PosterMeasure measure = plan.Strip.M;
+            float gap = 0.3f * tagSize;
+            float dx = -cyTag + gap - measure.InkLeft * tagSize + measure.Advance * tagSize / 2f;
+            float dy = measure.Height * tagSize / 2f - (measure.Baseline - capShare / 2f) * tagSize;
+            plan.Items.Add(new PosterItem
+            {
+                Word = plan.Strip.Main, Text = plan.Strip.Text, Face = PosterFace.Heavy,
+                Role = PosterRole.Strip, Size = tagSize,
+                Center = new Vector2(cx, height / 2f),
+                Angle = tagFirst ? -MathF.PI / 2 : MathF.PI / 2,
+                PlateHalf = new Vector2(cyTag, tagBand / 2f),
+                GlyphOffset = new Vector2(dx, dy),
+                Corner = 0.04f * tagSize, Travel = measure.Ink * tagSize + gap * 2,
+                PlateWord = first, PlateDelay = 0.08f,
+            });
+        }
+
+        float unitsWide = maxW;
+
+        // Uniform, and never larger than the shape asks for.
+        plan.Fit = MathF.Min(1f, plan.BoxH / MathF.Max(height, 1f));
+        // The stack is centred horizontally across the full maxW and vertically on the clamped
+        // centre.
+        plan.Origin = new Vector2(w / 2f - unitsWide * plan.Fit / 2f, cy - height * plan.Fit / 2f);
+        foreach (PosterItem item in plan.Items)
+        {
+            item.Center = plan.Act(item.Center);
+            item.Size *= plan.Fit;
+            // A hollow word too small to read as hollow is set solid.
+            if (item.Role == PosterRole.Hollow && item.Size < 0.14f * MathF.Min(w, h))
+                item.Role = PosterRole.Hero;
+            item.MaskTop = plan.Origin.Y + item.MaskTop * plan.Fit;
+            item.MaskBottom = plan.Origin.Y + item.MaskBottom * plan.Fit;
+            item.PlateHalf *= plan.Fit;
+            item.GlyphOffset *= plan.Fit;
+            item.Corner *= plan.Fit;
+            item.Travel *= plan.Fit;
+        }
+        foreach (PosterPlate plate in plan.Plates)
+        {
+            plate.Center = plan.Act(plate.Center);
+            plate.Half *= plan.Fit;
+            plate.Corner *= plan.Fit;
+        }
+
+        // One block of colour behind part of the stack, reaching past its edge. Inserted
+        // first so it sits under the rest.
+        if (block)
+        {
+            float left = plan.Origin.X, top = plan.Origin.Y;
+            float right = plan.Origin.X + unitsWide * plan.Fit;
+            float bottom = plan.Origin.Y + height * plan.Fit;
+
+            bool right2 = blockRight, down = blockDown;
+            float cx = left + (right - left) * (right2 ? 0.36f + 0.16f * Seeded(line, 44) : 0.64f - 0.16f * Seeded(line, 44));
+            float cyBlock = top + (bottom - top) * (down ? 0.34f + 0.2f * Seeded(line, 45) : 0.66f - 0.2f * Seeded(line, 45));
+
+            // Boundaries lie midway between one band's bottom and the next band's top, in canvas
+            // coordinates.
+            if (plan.Bands.Count >= 2)
+            {
+                // Snapped to the nearest band boundary. That is what keeps the block off a
+                // word without any per-word measuring.
+                float bestGap = float.MaxValue, snapY = cyBlock;
+                for (int j = 1; j < plan.Bands.Count; j++)
+                {
+                    float gap = plan.Origin.Y + plan.Fit * (plan.Bands[j - 1].Bottom + plan.Bands[j].Top) / 2;
+                    if (MathF.Abs(gap - cyBlock) < bestGap) { bestGap = MathF.Abs(gap - cyBlock); snapY = gap; }
+                }
+                cyBlock = snapY;
+            }
+            else if (plan.Bands.Count == 1)
+            {
+                cyBlock = plan.Origin.Y + plan.Fit
+                    * (plan.Bands[0].Top + plan.Bands[0].Bottom) / 2;
+            }
+
+            // The block extends 6% of the width and 7% of the height past the stack on its open
+            // sides.
+            float extra = w * 0.06f;
+            float extraY = h * 0.07f;
+            float lx = right2 ? cx : left - extra, hx = right2 ? right + extra : cx;
+            float ty = down ? cyBlock : top - extraY, by = down ? bottom + extraY : cyBlock;
+            // The block keeps a least width and height.
+            if (right2) hx = MathF.Max(hx, lx + 0.3f * w);
+            else lx = MathF.Min(lx, hx - 0.3f * w);
+            if (down) by = MathF.Max(by, ty + 0.26f * h);
+            else ty = MathF.Min(ty, by - 0.26f * h);
+
+            plan.Plates.Insert(0, new PosterPlate
+            {
+                Center = new Vector2((lx + hx) / 2, (ty + by) / 2), Half = new Vector2((hx - lx) / 2, (by - ty) / 2),
+                Tint = PosterTint.Pop, Corner = 0f,
+                Grow = right2 ? 1 : 0, Word = first, Delay = 0.08f, In = 0.34f,
+            });
+            plan.Split = 0;
+        }
+
+        return plan;
+    }
+
+    // Relative luminance of a colour, and the WCAG contrast ratio (L1 + .05) / (L2 + .05)
+    // between two colours, the brighter one on top.
+    static float PosterLightness(Vector3 c) => 0.2126f * c.X + 0.7152f * c.Y + 0.0722f * c.Z;
+    static float PosterContrast(Vector3 a, Vector3 b)
+    {
+        // The 0.05 offset keeps the ratio finite for black. The ratio always runs from 1 to 21.
+        float la = PosterLightness(a) + 0.05f, lb = PosterLightness(b) + 0.05f;
+        return MathF.Max(la, lb) / MathF.Min(la, lb);
+    }
+
+    // The inks of a poster line: the text, the pop colour, the plate, the text on the pop
+    // colour, the best plain ink on the pop colour, and the key.
+    static PosterInks PosterInksFor(LyricsScene scene)
+    {
+        float Chroma(Vector3 z) => MathF.Max(z.X, MathF.Max(z.Y, z.Z))
+            - MathF.Min(z.X, MathF.Min(z.Y, z.Z));
+
+        bool light = scene.Backdrop is LyricsBackdrop.Paper;
+        bool fixedBackdrop = scene.Backdrop is LyricsBackdrop.Midnight
+            or LyricsBackdrop.Monochrome or LyricsBackdrop.Syncopate;
+
+        Vector3 now = Rgb(scene.Inks.Now), next = Rgb(scene.Inks.Next);
+        CoverPalette palette = LyricsScene.Palette(scene.Artwork);
+        bool steady = scene.Inks.Now == scene.Inks.Past;
+
+        bool accentAccepted = Chroma(now) > 0.12f;
+        Vector3 text = steady || !accentAccepted ? now : next;
+        Vector3 wall = light ? Vector3.One : new Vector3(0.04f);
+        // If the chosen text ink is under 3:1 against the wall, the next ink is used instead. The
+        // result is not checked again.
+        if (PosterContrast(text, wall) < 3f) text = next;
+
+        // The colour source is the current ink when it has enough chroma. Otherwise it is the
+        // artwork accent, but only if the palette is colourful. Failing both, it is null.
+        Ink? taken = !accentAccepted ? (palette.Colourful ? palette.Accent : null)
+            : scene.Inks.Now;
+
+        // Without a colourful ink of its own, the pop colour comes from the artwork's accent,
+        // darkened on paper and lifted elsewhere.
+        Vector3 pop = now;
+        // Without an accepted ink and without a colourful artwork, pop stays as the current ink.
+        if (!accentAccepted && taken is { } accent)
+        {
+            (double hue, double saturation, _) = accent.Hsv;
+            pop = light
+                ? Rgb(Ink.FromHsv(hue, Math.Clamp(saturation * 1.1, 0.7, 0.95), 0.62).Lowered(0.28))
+                : Rgb(Ink.FromHsv(hue, Math.Clamp(saturation, 0.5, 0.78), 1.0).Lifted(0.5));
+        }
+
+        Vector3 plate = light ? new Vector3(0.85f) : new Vector3(0.22f, 0.22f, 0.24f);
+        // Without a taken colour, the plate stays neutral grey.
+        if (taken is { } chosenPlate)
+        {
+            (double plateHue, double plateSaturation, _) = chosenPlate.Hsv;
+            plate = light
+                ? Rgb(Ink.FromHsv(plateHue, Math.Clamp(plateSaturation * 0.45, 0.2, 0.36), 0.98))
+                : Rgb(Ink.FromHsv(plateHue, Math.Clamp(plateSaturation * 1.15, 0.65, 0.92), 0.62));
+        }
+
+        var dark = new Vector3(0.035f, 0.035f, 0.05f);
+        var white = new Vector3(1f);
+        Vector3 Best(Vector3 on) => PosterContrast(dark, on) >= PosterContrast(white, on) ? dark : white;
+        // The text ink is reused on the pop colour when it reaches 3.2:1 there. Otherwise the
+        // darker or the white ink is used, whichever contrasts more.
+        Vector3 ink2 = PosterContrast(text, pop) >= 3.2f ? text : Best(pop);
+
+        // Fixed backdrops always get 0.86. Otherwise the key is 0 when pop already stands out from
+        // the wall at 3:1, and 1 when it does not.
+        float key = fixedBackdrop ? 0.86f : PosterContrast(wall, pop) >= 3f ? 0f : 1f;
+        bool shadow = PosterContrast(pop, wall) >= 3f && PosterContrast(pop, text) > 1.25f;
+        return new PosterInks(text, pop, plate, ink2, Best(pop), key,
+            WordShadow(scene.Backdrop), shadow);
+    }
+    #endregion
+
+    #region Layout and animation
+
+    List<Draw> LayoutPoster(LyricsScene scene, float w, float h, int samples)
+    {
+        var output = new List<Draw>();
+        IReadOnlyList<LyricWord> words = scene.Words;
+        if (words.Count == 0) return output;
+        var clock = new WordClock(words, scene.Position);
+        // No current word means nothing is drawn.
+        if (clock.Index < 0) return output;
+
+        PosterInks inks = PosterInksFor(scene);
+
+        (int first, int end) = clock.LineOf(clock.Index);
+        double start = words[first].Start;
+
+        // Shortly after a line starts, the previous one is still drawn leaving, unless a long
+        // pause came between them.
+        if (first > 0 && scene.Position - start < 0.16
+            && words[first].Start - words[first - 1].End <= 1.8)
+        {
+            (int previousFirst, int previousEnd) = clock.LineOf(first - 1);
+            DrawPoster(output, PosterPlanFor(words, previousFirst, previousEnd, w, h, scene.Centre), scene,
+                inks, samples, start, 1f);
+        }
+
+        DrawPoster(output, PosterPlanFor(words, first, end, w, h, scene.Centre), scene, inks, samples,
+            null, (float)clock.Shown(clock.Index));
+        return output;
+    }
+    #endregion
+
+    #region Motion
+
+    static float PosterClamp(float x) => x < 0 ? 0 : x > 1 ? 1 : x;
+    static float PosterExpoOut(float t) => t <= 0 ? 0 : t >= 1 ? 1 : 1 - MathF.Pow(2, -10 * t);
+
+    static float PosterBackOut(float t, float s = 1.45f)
+    {
+        t = PosterClamp(t);
+        float u = t - 1;
+        // The curve gives 0 at t=0 and 1 at t=1, and overshoots above 1 in between when s is above
+        // zero.
+        return 1 + (s + 1) * u * u * u + s * u * u;
+    }
+    static float PosterIn(float t) { t = PosterClamp(t); return t * t * t; }
+    static Vector2 PosterRotate(Vector2 v, float angle)
+    {
+        float c = MathF.Cos(angle), s = MathF.Sin(angle);
+        return new Vector2(c * v.X - s * v.Y, s * v.X + c * v.Y);
+    }
+
+    void DrawPoster(List<Draw> output, PosterPlan plan, LyricsScene scene,
+        PosterInks inks, int samples, double? leavingFrom, float shown)
+    {
+        bool leaving = leavingFrom != null;
+        IReadOnlyList<LyricWord> words = scene.Words;
+        double pos = scene.Position;
+        // The weight depends on the sample count. One sample gives a weight of 1. Four samples
+        // give 1 − 0.05^0.25, which is about 0.53.
+        float weight = samples == 1 ? 1f : 1 - MathF.Pow(0.05f, 1f / samples);
+        bool Moving(float t) => t > 0 && t < 1;
+
+        // The plates go in first, so the words land on top of them.
+        foreach (PosterPlate plate in plan.Plates)
+        {
+            // An arriving plate is skipped until its delayed time has started.
+            if (!leaving && ForSet(pos, plate.Delay, 3) <= 0) continue;
+            Reveal(output, samples, Moving(ForSet(pos, plate.Delay, 3)), (p, _) =>
+            {
+                float t = ForSet(p, plate.Delay, 3) / plate.In, u = PosterBackOut(t);
+                if (leaving)
+                {
+                    float f = ForSet(p, -plate.Delay, 3) / plate.Out, e = PosterIn(f);
+                    // Once the leaving plate is fully gone, nothing is drawn.
+                    if (e >= 1) return null;
+                    return new Draw
+                    {
+                        Size = 1, Center = inks.Text, Key = Vector2.One * inks.Key,
+                        Source = plate.Center, Offset = plate.Center + (plate.Center - plate.Source) * e,
+                        Scale = Vector2.One * (1 + (0.55f - 1) * e), Alpha = 1 - e,
+                        Angle = plate.Angle * e, Weight = weight, Fade = 0.015f,
+                        Text = "", Piece = frame => Poster(frame, inks, plate, inks.Key, 0),
+                    };
+                }
+                if (Moving(t))
+                    return new Draw
+                    {
+                        Size = 1, Center = inks.Text, Key = Vector2.One * inks.Key,
+                        Source = plate.Source, Offset = plate.Source + (plate.Center - plate.Source) * u,
+                        Scale = new Vector2(MathF.Max(1e-3f, MathF.Min(1, u)), MathF.Max(1e-3f,
+                            MathF.Min(1, t))),
+                        Alpha = Moving(t) ? MathF.Max(0, MathF.Min(1, t)) : 1,
+                        Angle = plate.Angle * (1 - u), Weight = weight, Fade = MathF.Min(0.35f, 1.4f / samples),
+                        Text = "", Piece = frame => Poster(frame, inks, plate, inks.Key, 0),
+                    };
+                return Poster(output, inks, plate, inks.Key, 1, weight);
+            });
+        }
+
+        foreach (PosterItem it in plan.Items)
+        {
+            double start = words[it.Word].Start;
+            float age = (float)(pos - start);
+            switch (it.Role)
+            {
+                case PosterRole.Strip:
+                case PosterRole.Tag:
+                {
+                    bool isStrip = it.Role == PosterRole.Strip;
+                    // An arriving tag or strip waits for its plate delay, as the plates do.
+                    if (!leaving && ForLine(pos, it.PlateDelay, 3) <= 0) continue;
+                    var glyph = age >= 0 || leaving
+                        ? PosterGlyph(it.Text, it.Face, it.Size, false) : null;
+                    Vector2 glyphHalf = glyph != null ? glyph.Half * it.Size : Vector2.One;
+                    bool moving = leaving || Moving(ForLine(pos, it.PlateDelay, 3)) || (age >= 0 && age < 0.3f);
+                    Reveal(output, samples, moving, (p, _) =>
+                    {
+                        float q = ForLine(p, it.PlateDelay, 3), t = q / 0.16f;
+                        if (leaving)
+                        {
+                            float f = ForLine(p, -it.PlateDelay, 3) / (float)PosterExit;
+                            float e = PosterIn(f);
+                            if (e >= 1) return null;
+                            return new Draw
+                            {
+                                Size = 1, Center = inks.Text, Key = Vector2.One * inks.Key,
+                                Source = it.Center, Offset = it.Center + it.GlyphOffset,
+                                Scale = Vector2.One, Alpha = e,
+                                Angle = it.Angle * (1 - e), Weight = weight,
+                                Text = "", Glyph = glyph,
+                                GlyphCenter = it.Color(inks), GlyphKey = Vector2.One * inks.Key,
+                                GlyphAlpha = 1 - e,
+                                Piece = frame => Poster(frame, inks, new PosterPlate
+                                {
+                                    Center = it.Center + it.GlyphOffset, Half = glyphHalf,
+                                    Tint = PosterTint.Pop, Corner = it.Corner,
+                                }, inks.Key, 0, weight, it.Angle, null, it.Alt != 0 && inks.Backdrop),
+                            };
+                        }
+                        if (moving)
+                        {
+                            float f = ForLine(p, -it.PlateDelay, 3) / (float)PosterExit;
+                            float e = PosterIn(f);
+                            return new Draw
+                            {
+                                Size = 1, Center = inks.Text, Key = Vector2.One * inks.Key,
+                                Source = it.Center, Offset = it.Center + it.GlyphOffset,
+                                Scale = Vector2.One, Alpha = e,
+                                Angle = it.Angle * (1 - e), Weight = weight,
+                                Text = "", Glyph = glyph,
+                                GlyphCenter = it.Color(inks), GlyphKey = Vector2.One * inks.Key,
+                                GlyphAlpha = 1 - e,
+                                Piece = frame => Poster(frame, inks, new PosterPlate
+                                {
+                                    Center = it.Center + it.GlyphOffset, Half = glyphHalf,
+                                    Tint = PosterTint.Pop, Corner = it.Corner,
+                                }, inks.Key, 0, weight, it.Angle, null, it.Alt != 0 && inks.Backdrop),
+                            };
+                        }
+                        // The plate grows to full size over 0.3 s after the word starts, following
+                        // a cubic curve.
+                        float prog = MathF.Min(1, MathF.Max(0, (float)(pos - start) / 0.3f));
+                        // The plate grows back to full size from behind the word.
+                        Vector2 size = glyphHalf * MathF.Min(1, (float)Math.Pow(prog, 3f));
+                        return new Draw
+                        {
+                            Size = 1, Center = inks.Text, Key = Vector2.One * inks.Key,
+                            Source = it.Center, Offset = it.Center + it.GlyphOffset,
+                            Scale = Vector2.One, Alpha = 1,
+                            Angle = it.Angle * (1 - prog * prog * prog), Weight = weight,
+                            Text = "", Glyph = glyph,
+                            GlyphCenter = it.Color(inks), GlyphKey = Vector2.One * inks.Key,
+                            GlyphAlpha = prog,
+                            Piece = frame => Poster(frame, inks, new PosterPlate
+                            {
+                                Center = it.Center + it.GlyphOffset, Half = size,
+                                Tint = PosterTint.Pop, Corner = it.Corner,
+                            }, inks.Key, 0, weight, it.Angle, null, it.Alt != 0 && inks.Backdrop),
+                        };
+                    });
+                    continue;
+                }
+
+                case PosterRole.Hollow:
+                case PosterRole.Hero:
+                {
+                    // Words not yet sung are skipped, unless the line is leaving.
+                    if (!leaving && age < 0) continue;
+                    var glyph = PosterGlyph(it.Text, it.Face, it.Size, it.Role == PosterRole.Hollow);
+                    if (glyph == null) continue;
+                    bool hollowWord = it.Role == PosterRole.Hollow;
+                    Vector3 ink = hollowWord && inks.PopText ? inks.Pop : inks.Text;
+                    float pIn = hollowWord ? 0.34f : 0.3f;
+                    Reveal(output, samples, leaving || Moving(age / 0.24f), (p, _) =>
+                    {
+                        float t = ForSet(p, it.Delay, 3) / pIn, u = PosterBackOut(t);
+                        float leavingAt = ForSet(p, -it.Delay, 3) / (float)PosterExit, l = PosterIn(leavingAt);
+                        if (leaving && l <= 0) return null;
+                        return new Draw
+                        {
+                            Size = 1, Center = ink, Key = Vector2.One * inks.Key,
+                            Source = it.Center, Offset = it.Center,
+                            Scale = Vector2.One * MathF.Max(1e-3f, MathF.Min(1, u)),
+                            Alpha = leaving ? l : Moving(t) ? MathF.Max(0, MathF.Min(1, t)) : 1,
+                            Angle = it.Angle * (leaving ? l : 1 - u), Weight = weight, Fade = MathF.Min(0.45f, 1.8f / samples),
+                            Text = "", Glyph = glyph,
+                            Piece = frame => Poster(frame, inks, new PosterPlate
+                            {
+                                Center = it.Center, Half = glyph.Half * it.Size,
+                                Tint = PosterTint.Pop, Corner = it.Corner,
+                            }, inks.Key, 0, weight, it.Angle, null, it.Alt != 0 && inks.Backdrop),
+                        };
+                    });
+                    continue;
+                }
+
+                default:
+                {
+                    if (!leaving && age < 0) continue;
+                    var glyph = PosterGlyph(it.Text, it.Face, it.Size, false);
+                    if (glyph == null) continue;
+                    Vector3 ink = it.Accent && inks.PopText ? inks.Pop : inks.Text;
+                    bool moving = leaving || Moving(age / 0.26f);
+                    Reveal(output, samples, moving, (p, _) =>
+                    {
+                        float leavingAt = ForSet(p, -it.Delay, 3) / (float)PosterExit, l = PosterIn(leavingAt);
+                        if (leaving && l <= 0) return null;
+                        return new Draw
+                        {
+                            Size = 1, Center = ink, Key = Vector2.One * inks.Key,
+                            Source = it.Center, Offset = it.Center,
+                            Scale = Vector2.One,
+                            Alpha = leaving ? l : moving ? MathF.Max(0, MathF.Min(1, (age - it.Delay) / 0.26f)) : 1,
+                            Angle = it.Angle * ForLine(p, it.Delay, 3) / 0.2f + (leaving ? it.Angle * (1 - l) : 0),
+                            Weight = weight, Fade = MathF.Min(0.45f, 1.8f / samples),
+                            Text = "", Glyph = glyph,
+                            Piece = frame => Poster(frame, inks, new PosterPlate
+                            {
+                                Center = it.Center, Half = glyph.Half * it.Size,
+                                Tint = PosterTint.Pop, Corner = it.Corner,
+                            }, inks.Key, 0, weight, it.Angle, null, it.Alt != 0 && inks.Backdrop),
+                        };
+                    });
+                    continue;
+                }
+            }
+        }
+    }
+
+    (int, int) RevealWindow(IReadOnlyList<LyricWord> words, float size, double pos,
+        int first, int end, int at, float d, float lineAlpha)
+        => StyleBudgetWindow(first, end, at, j =>
+            RevealCountShown(words, size, pos, first, end, j, d, lineAlpha));
+
+    (int, int) RevealFit(IReadOnlyList<LyricWord> words, float size, double pos,
+        int first, int end, float d, float lineAlpha, bool before)
+        => StyleBudgetFit(first, end, before, j =>
+            RevealCountShown(words, size, pos, first, end, j, d, lineAlpha));
+    #endregion
+}
