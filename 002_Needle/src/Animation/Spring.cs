@@ -25,12 +25,12 @@ public readonly record struct Spring(double Response, double DampingFraction)
 
 	/// <summary>Position of a unit spring at <paramref name="t"/> seconds, relative to
 	/// its target: starts at <paramref name="y0"/>, on the way there at
-	/// <paramref name="v0"/>. Returns (value, velocity).
+	/// <paramref name="v0"/>. Returns (position, velocity).
 	///
 	/// The closed-form underdamped solution, which is what makes the result independent
 	/// of how often we sample it: integrating a spring numerically is where "this launcher
 	/// feels different on a 120Hz monitor" comes from, and a spring has an exact answer.</summary>
-	public (double Value, double Velocity) At(double t, double y0, double v0)
+	public (double Position, double Velocity) At(double t, double y0, double v0 = 0)
 	{
 		// Both a local and a property are named Omega; the local holds the computed property
 		// value.
@@ -86,7 +86,7 @@ public readonly record struct Spring(double Response, double DampingFraction)
 	/// finished" without knowing the spring asks here — it's how a caller decides whether
 	/// it still needs to redraw, which matters because this ticks on the compositor clock
 	/// for as long as it runs.</summary>
-	public double SettleTime(double y0, double v0)
+	public double SettleTime(double y0, double v0 = 0)
 	{
 		// Scales with the distance so a long move settles no later than a short one.
 		var tolerance = Math.Max(Math.Abs(y0), 1) * 0.0005; // how far from rest still counts as not there yet
@@ -122,7 +122,7 @@ public sealed class SpringValue(double value)
 	public double Target { get; private set; } = value;
 
 	/// <summary>Where it is at time <paramref name="now"/>, in the same units as the target.</summary>
-	public double Value(double now) => Target + spring.At(Math.Max(0, now - start), y0, v0).Value;
+	public double Value(double now) => Target + spring.At(Math.Max(0, now - start), y0, v0).Position;
 
 	public double Velocity(double now) => spring.At(Math.Max(0, now - start), y0, v0).Velocity;
 

@@ -1,14 +1,6 @@
 using System.Text.Json.Serialization;
 namespace Needle.Audio;
 /// <summary>
-/// One application as the timer found it: its level then, and the level it plays at while the alarm
-/// sounds. Persisted so a restart can put back what it took.
-/// </summary>
-public sealed record DuckedApp(
-	[property: JsonPropertyName("key")] string Key,
-	[property: JsonPropertyName("before")] double Before,
-	[property: JsonPropertyName("ducked")] double Ducked);
-/// <summary>
 /// Pure: what the timer does to your volume while its sound plays. Every playing application drops to
 /// 35%, and holds there a moment after the sound stops, to hide the player's own wind-down.
 /// </summary>
@@ -102,7 +94,3 @@ public static class TimerDuck
 		return (restore, gone);
 	}
 }
-/// <summary>What the timer took, and the moment it took it.</summary>
-internal sealed record SavedDuck(
-	[property: JsonPropertyName("at")] DateTimeOffset At,
-	[property: JsonPropertyName("apps")] List<DuckedApp> Apps);

@@ -46,6 +46,10 @@ public static class AuraLyricsLook
     /// kind is blurred.
     /// </summary>
     public static double Opacity(int distance) => distance == 0 ? 1 : distance > 0 ? 0.45 : 0.28;
+    /// <summary>Where a line stands against the lit one: Seated lines are ahead of it, Sung ones behind.</summary>
+    public enum State { Seated = 1, Sung = -1 }
+    public static double Scale(State state) => Scale((int)state);
+    public static double Opacity(State state) => Opacity((int)state);
     /// <summary>
     /// Blur grows 0.7 per line ahead and stops at three lines, so 2.1 is the most any line gets.
     /// </summary>

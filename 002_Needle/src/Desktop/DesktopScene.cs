@@ -30,11 +30,6 @@ public interface IDesktopWords : IDisposable
     Task<byte[]> RenderAsync(int pixelWidth, int pixelHeight, double scale);
 }
 
-/// <summary>
-/// Live is the scene style backed by LiveSceneKind.
-/// </summary>
-public enum DesktopStyle { Turntable, Sleeve, Aura, Words, Live }
-
 public enum DesktopLayer { Classic, Raised, Bottom }
 
 /// <summary>Where the clock sits on the glass.</summary>

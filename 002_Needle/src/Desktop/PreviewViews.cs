@@ -83,7 +83,7 @@ public static class PreviewViews
         var (width, height) = DesktopPlayerLayout.CardSize(unit);
         // Scales the card around its centre from the chosen size to the largest size of 1.6.
         var scale = 1.6 / Needle.Settings.Looks.Size(size);
-        var w = width * scale, h = height * scale;
+        double w = width * scale, h = height * scale;
         return Grow(new(left + width / 2 - w / 2, top + height / 2 - h / 2, w, h), 0.3);
     }
 

@@ -1,8 +1,5 @@
 namespace Needle.Island;
 
-// The widgets the panel can show.
-public enum BigWidget { Calendar, Weather, Notes, Timer, Todo }
-
 public static class BigWidgets
 {
 	// Its symbol in the menus.

@@ -29,13 +29,13 @@ public sealed class HelperServer : ILicenceServer
 	/// Used for actions that carry only a code and a device; the action name becomes the last part
 	/// of the path.
 	/// </summary>
-	public Task<(int status, byte[]? body)> AskAsync( string action, string code, string device )
+	public Task<(int Status, byte[] Body)> AskAsync( string action, string code, string device )
 	{
 		return Post(action, Body(("code",code),("device",device)));
 	}
 
 
-	public Task<(int status, byte[]? body)> AskTrialAsync( string device, double? start )
+	public Task<(int Status, byte[] Body)> AskTrialAsync( string device, double? start )
 	{
 		return Post("trial", System.Text.Json.JsonSerializer.Serialize(
 		                                                               new TrialAsk(device, start, Platform),
@@ -44,13 +44,13 @@ public sealed class HelperServer : ILicenceServer
 	}
 
 
-	public Task<(int status, byte[]? body)> AskCheckAsync( string code, string device, string nonce )
+	public Task<(int Status, byte[] Body)> AskCheckAsync( string code, string device, string nonce )
 	{
 		return Post("check", Body(("code",code),("device",device),("nonce",nonce)));
 	}
 
 
-	public Task<(int status, byte[]? body)> AskMoveAsync( string code, string from, string to )
+	public Task<(int Status, byte[] Body)> AskMoveAsync( string code, string from, string to )
 	{
 		return Post("move", Body(("code",code),("from",from),("to",to)));
 	}
@@ -73,7 +73,7 @@ public sealed class HelperServer : ILicenceServer
 	/// Any reply with a status, error statuses included, comes back with its body. A network
 	/// failure or the 15 second limit gives status 0 and an empty body instead of throwing.
 	/// </summary>
-	async Task<(int status, byte[]? body)> Post( string action, string body )
+	async Task<(int Status, byte[] Body)> Post( string action, string body )
 	{
 		// Past this, say nothing, rather than holding up the app.
 		using CancellationTokenSource cts = new(TimeSpan.FromSeconds(15));

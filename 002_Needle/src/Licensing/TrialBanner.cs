@@ -11,14 +11,14 @@ public static class TrialBanner
     private static readonly TimeSpan Hair = TimeSpan.FromMilliseconds(15);
 
     /// <summary>
-    /// A "trial" status whose end has passed shows Ending until the status itself turns to
+    /// A "trial" status whose end has passed shows Over before the status itself turns to
     /// "trialOver".
     /// </summary>
     public static TrialBannerKind Which(Needle.Ipc.LicenceState? licence, DateTimeOffset now) =>
         licence?.Status switch
         {
             "trial" => licence.TrialEndsMs is { } ms && now.ToUnixTimeMilliseconds() >= ms
-                ? TrialBannerKind.Ending : TrialBannerKind.Trial,
+                ? TrialBannerKind.Over : TrialBannerKind.Trial,
             "trialOver" => TrialBannerKind.Over,
             _ => TrialBannerKind.None,
         };

@@ -25,14 +25,3 @@ internal static class Ed25519Check
         catch (ArgumentException) { return false; }
     }
 }
-
-/// <summary>
-/// The outcome of an integrity check, and the file it concerns.
-/// </summary>
-internal sealed record IntegrityVerdict(IntegrityResult Result, string? File = null)
-{
-    /// <summary>
-    /// Only a hash mismatch or a missing signature counts as tampering; other results do not.
-    /// </summary>
-    internal bool Tampered => Result is IntegrityResult.FileHashMismatch or IntegrityResult.NoSignature;
-}

@@ -7,14 +7,14 @@ namespace Needle.Licensing;
 /// are answered with nothing, never with a grant; <see cref="HasValidGrant"/> and
 /// <see cref="IsSignedGrant"/> share the one verification path.
 /// </summary>
-internal static partial class GrantGate
+public static partial class GrantGate
 {
     /// <summary>
     /// True when <paramref name="vaultBlob"/> is a signed grant naming this device — or, but
     /// only for a grant issued before <paramref name="oldDeviceUntil"/>, naming the previous
     /// device.
     /// </summary>
-    internal static bool HasValidGrant(
+    public static bool HasValidGrant(
         byte[]? vaultBlob, byte[]? helperPublicKey,
         string? device, string? oldDevice, DateTimeOffset oldDeviceUntil)
     {
@@ -37,7 +37,7 @@ internal static partial class GrantGate
     /// names is not this check's to say — that needs the device present, and is
     /// <see cref="HasValidGrant"/>'s.
     /// </summary>
-    internal static bool IsSignedGrant(byte[]? blob, byte[]? helperPublicKey)
+    public static bool IsSignedGrant(byte[]? blob, byte[]? helperPublicKey)
         => Grant(blob, helperPublicKey) is not null;
 }
 

@@ -6,11 +6,11 @@ namespace Needle.Licensing;
 /// The outcome of checking a release against its manifest, with the first file that
 /// caused it when there is one.
 /// </summary>
-internal sealed record IntegrityVerdict(IntegrityResult Result, string? File = null)
+public sealed record IntegrityVerdict(IntegrityResult Result, string? File = null)
 {
     /// <c>True</c> when this build did not come out of its own release folder, intact. An
     /// unreadable file counts: an instrument that cannot say, must not be taken at its word.
-    internal bool Tampered => Result is IntegrityResult.Mismatch or IntegrityResult.Unreadable;
+    public bool Tampered => Result is IntegrityResult.Mismatch or IntegrityResult.Unreadable;
 }
 
 /// <summary>
@@ -18,7 +18,7 @@ internal sealed record IntegrityVerdict(IntegrityResult Result, string? File = n
 /// every file the manifest names hashes to what it promises, and the manifest is signed with
 /// the release key. Nothing here touches the network or the licence.
 /// </summary>
-internal static class IntegrityVerifier
+public static class IntegrityVerifier
 {
     /// <summary>
     /// Checks what <paramref name="read"/> returns for each file the manifest names against
@@ -31,7 +31,7 @@ internal static class IntegrityVerifier
     /// not be read.
     /// </para>
     /// </summary>
-    internal static IntegrityVerdict Verify(
+    public static IntegrityVerdict Verify(
         byte[]? manifestFile, byte[] releasePublicKey, Func<string, byte[]?> read)
     {
         // A null or zero-length manifest is its own verdict, kept apart from a manifest that is

@@ -1,7 +1,7 @@
 namespace Needle.Licensing;
 
 /// <summary>How the release's own integrity check turns out.</summary>
-internal enum IntegrityResult
+public enum IntegrityResult
 {
     /// <summary>
     /// No manifest was found, distinct from one that is present but fails.
