@@ -3,10 +3,6 @@ namespace Needle.Lock;
 // Clicks on the lock screen: a single click switches once the double-click window has run
 // out, unless a second click on the same target arrives first or the click already acted.
 // All times are milliseconds on one clock.
-public enum LockTapKind { Card, Vinyl, Cover, Objects }
-
-public enum LockGestureResult { Wait, Switch, Leave }
-
 public sealed class LockGesture
 {
   public LockGesture(long doubleClickTime, int width = 4, int height = 4)
@@ -32,9 +28,9 @@ public sealed class LockGesture
     if (waiting is { } pending)
     {
       waiting = null;
-      // Card taps count as near wherever they land. The other targets must repeat within the
+      // Space taps count as near wherever they land. Clicks must repeat within the
       // half-width and half-height.
-      var near = kind == LockTapKind.Card
+      var near = kind == LockTapKind.Space
         || (Math.Abs(x - pending.x) <= halfWidth && Math.Abs(y - pending.y) <= halfHeight);
       // A double click returns Leave and clears the first tap without ever reporting Switch for
       // it.

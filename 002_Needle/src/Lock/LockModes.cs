@@ -46,7 +46,7 @@ public static class LockModes
     /// </summary>
     public static bool HasWords(LockLyricsStatus status, int lines)
         => status == LockLyricsStatus.Loading
-           || status is LockLyricsStatus.Timed or LockLyricsStatus.Plain && lines > 0;
+           || status is LockLyricsStatus.Synced or LockLyricsStatus.Plain && lines > 0;
 
     /// <summary>
     /// The one-time hint to show for this mode, if not seen yet: the normal

@@ -383,12 +383,12 @@ public sealed class CoverFinder
     {
         var words = CoverMatch.Words(artist, title);
         var store = CoverSources.Store(Store);
-        var urls = new List<string> { CoverSources.AppleUrl(words, store, song: false) };
+        var urls = new List<string> { CoverSources.AppleUrl(words, store, albums: false) };
         // Another storefront is asked in the "us" one too.
-        if (store != "us") urls.Add(CoverSources.AppleUrl(words, "us", song: false));
+        if (store != "us") urls.Add(CoverSources.AppleUrl(words, "us", albums: false));
         // …and the album's name with the main artist, when there is an album.
         var bare = CoverMatch.Bare(album);
-        if (bare is { Length: > 0 }) urls.Add(CoverSources.AppleUrl($"{CoverMatch.MainArtist(artist)} {bare}".Trim(), store, song: true));
+        if (bare is { Length: > 0 }) urls.Add(CoverSources.AppleUrl($"{CoverMatch.MainArtist(artist)} {bare}".Trim(), store, albums: true));
         // Turns are taken in order; what gets none isn't sent, and the answer then counts as incomplete.
         var go = new List<string>();
         foreach (var u in urls)

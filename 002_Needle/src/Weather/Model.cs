@@ -215,18 +215,3 @@ public sealed class WeatherModel
         Changed?.Invoke();
     }
 }
-
-/// <summary>
-/// How requests identify themselves: met.no requires an identification with a contact.
-/// </summary>
-public static class NeedleIdentity
-{
-    public const string Contact = "contact@app.example";
-
-    /// <summary>
-    /// The contact is part of the user agent, as met.no asks requests to identify themselves with
-    /// one.
-    /// </summary>
-    public static string UserAgent => $"Needle/{Version} (Windows; {Contact})";
-    public static string Version { get; set; } = "1.0.0";
-}
