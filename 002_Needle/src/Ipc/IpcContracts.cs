@@ -21,8 +21,8 @@ public sealed record UpdateState(
 public sealed record LicenceState(
     string Status,
     int DaysLeft,
-    string Code,
-    string Problem,
+    string Code = null,
+    string Problem = null,
     bool Working = false,
     long? TrialEndsMs = null,
     string Grant = null);

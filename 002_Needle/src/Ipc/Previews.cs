@@ -35,7 +35,7 @@ public static class Previews
     /// <summary>
     /// Whether the kind and part drawn include the clock; Player and WallpaperFx never do.
     /// </summary>
-    public static bool ShowsClock(string kind, string? part) => kind switch
+    public static bool ShowsClock(string kind, string? part = null) => kind switch
     {
         Lock => part is null or Background or Clock,
         Desktop => part is null or Clock,
