@@ -43,6 +43,12 @@ public class UiPipeTests
 		client.Dispose();
 		Assert.Same(serverLost.Task, await Task.WhenAny(serverLost.Task, Task.Delay(5000)));
 		Assert.False(server.Connected);
+
+		// The next Interface finds the pipe served again.
+		using var next = await UiPipe.ConnectAsync(a => a(), UiPipe.Named(int.Parse(UiPipe.OwnName)), 5000, _ => { });
+		next.Send(new UiMessage { Type = "hello", Text = "again" });
+		Assert.True(atServer.TryTake(out var again, 5000));
+		Assert.Equal("again", again.Text);
 	}
 
 	[Fact]
