@@ -22,4 +22,10 @@ public enum HideOutcome
 
     /// <summary>A taskbar is expected but not there yet.</summary>
     NotYet,
+
+    /// <summary>Auto-hide was turned off in Windows since we switched it on; the record is dropped.</summary>
+    TurnedOff,
+
+    /// <summary>The auto-hide calls could not be reached at all.</summary>
+    ApisMissing,
 }
