@@ -9,7 +9,7 @@ using Needle.Audio;
 using Needle.EmbyKit;
 using Needle.Ipc;
 using Needle.Navigation;
-using Needle.Platform.Native;
+using static Needle.Platform.Native;
 using Needle.Rendering;
 using Needle.Settings;
 using Needle.Taskbar;

@@ -203,9 +203,9 @@ public sealed partial class AppleMusicScrubber : IDisposable
             switch (Needle.Media.AppleMusicSeek.Check(target, movedAt, reading.Position, reading.Updated,
                         reading.Playing, DateTimeOffset.Now))
             {
-                case Needle.Media.SeekCheck.Landed:
+                case Needle.Media.SeekCheck.Arrived:
                     return;
-                case Needle.Media.SeekCheck.Waiting:
+                case Needle.Media.SeekCheck.Wait:
                     continue;
             }
             // sent counts writes, the first included, so a seek is made at most three times.

@@ -50,14 +50,16 @@ public static class Monitors
     /// The monitor under the cursor: where the "cursor" setting puts the interface.
     public static MonitorInfo UnderCursor()
     {
-        Native.GetCursorPos(out var p);
+        Native.POINT p = default;
+        Native.GetCursorPos(ref p);
         return Describe(Native.MonitorFromPoint(p, Native.MONITOR_DEFAULTTONEAREST));
     }
 
     /// The monitor under the cursor — its name and bounds, for placing a fresh window on it.
     public static unsafe (string name, Native.RECT bounds) PlaceUnderCursor()
     {
-        Native.GetCursorPos(out var p);
+        Native.POINT p = default;
+        Native.GetCursorPos(ref p);
         // cbSize must be set to the extended struct's size for the call to fill the device name.
         var info = new Native.MONITORINFOEX { cbSize = sizeof(Native.MONITORINFOEX) };
         var monitor = Native.MonitorFromPoint(p, Native.MONITOR_DEFAULTTONEAREST);

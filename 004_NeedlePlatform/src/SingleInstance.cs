@@ -64,7 +64,8 @@ public sealed class SingleInstance : IDisposable
 	/// <summary>Lets the other copy's process take the foreground, so its window can come to the front.</summary>
 	private static void HandForegroundTo(nint other)
 	{
-		Native.GetWindowThreadProcessId(other, out var pid);
+		var pid = 0;
+		Native.GetWindowThreadProcessId(other, ref pid);
 		if (pid != 0) Native.AllowSetForegroundWindow(pid);
 		// And any process, in case the activation comes from elsewhere.
 		Native.AllowSetForegroundWindow(-1);

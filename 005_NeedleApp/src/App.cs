@@ -19,7 +19,7 @@ using Needle.Platform;
 using Needle.Platform.Display;
 using Needle.Platform.Input;
 using Needle.Platform.M9;
-using Needle.Platform.Native;
+using static Needle.Platform.Native;
 using Needle.Rendering.M9;
 using Needle.ScreenSaver;
 using Needle.Settings;

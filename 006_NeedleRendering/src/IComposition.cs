@@ -1,4 +1,4 @@
-using Needle.Platform.Native;
+using static Needle.Platform.Native;
 using System.Runtime.InteropServices;
 using Windows.Graphics;
 

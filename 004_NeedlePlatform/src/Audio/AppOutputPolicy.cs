@@ -86,6 +86,67 @@ internal sealed class AppOutputPolicy : IDisposable {
         return id;
     }
 
+    /// <summary>Routes a process's output to an endpoint, for the console and multimedia roles; an empty id puts it back on the default.</summary>
+    public unsafe void Set(uint pid, string outputId) {
+        if (!Works) {
+            return;
+        }
+
+        nint id = 0;
+        try {
+            // The class takes the endpoint as a device interface path; no string (a null HSTRING) clears the choice.
+            if (outputId.Length > 0) {
+                var packed = MmDevApiToken + outputId + RenderInterface;
+                fixed (char* p = packed) {
+                    var made = AudioNative.WindowsCreateString(p, (uint)packed.Length, out id);
+                    if (made != 0) {
+                        Fail("set", made);
+                        return;
+                    }
+                }
+            }
+
+            var set = (delegate* unmanaged[Stdcall]<nint, uint, EDataFlow, ERole, nint, int>)(*(nint**)factory)[SlotSet];
+            foreach (var role in new[] { ERole.eConsole, ERole.eMultimedia }) {
+                var hr = set(factory, pid, EDataFlow.eRender, role, id);
+                if (hr != 0) {
+                    Fail("set", hr);
+                    return;
+                }
+            }
+        } finally {
+            if (id != 0) {
+                AudioNative.WindowsDeleteString(id);
+            }
+        }
+    }
+
+    /// <summary>The endpoint a process is routed to, as a bare endpoint id; null when it follows the default.</summary>
+    public unsafe string? Get(uint pid) {
+        if (!Works) {
+            return null;
+        }
+
+        nint id = 0;
+        var get = (delegate* unmanaged[Stdcall]<nint, uint, EDataFlow, ERole, nint*, int>)(*(nint**)factory)[SlotGet];
+        var hr = get(factory, pid, EDataFlow.eRender, ERole.eMultimedia, &id);
+        if (hr != 0) {
+            Fail("get", hr);
+            return null;
+        }
+
+        if (id == 0) {
+            return null;
+        }
+
+        try {
+            var raw = AudioNative.WindowsGetStringRawBuffer(id, out var length);
+            return length == 0 ? null : Unpack(new string(raw, 0, (int)length));
+        } finally {
+            AudioNative.WindowsDeleteString(id);
+        }
+    }
+
     private void Fail(string what, int hr) {
         // These answers are expected and do not mean the class is unusable.
         var expected = hr == unchecked((int)0x80070005) || // E_ACCESSDENIED

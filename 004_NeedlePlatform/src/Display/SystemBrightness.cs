@@ -8,7 +8,7 @@ using System.Management;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
-using Audio;
+using Needle.Audio;
 using Diagnostics;
 
 /// <summary>
@@ -407,6 +407,18 @@ public sealed partial class SystemBrightness : IBrightness, IDisposable
                 nint registration = DisplayNative.RegisterPowerSettingNotification(Handle, in setting, 0u);
                 if (registration != 0) registrations.Add(registration);
             }
+        }
+
+        protected override unsafe nint? OnMessage(uint msg, nint wParam, nint lParam)
+        {
+            // WM_POWERBROADCAST: any power event starts the quiet spell; a setting change says
+            // which setting, and adaptive brightness's value is kept.
+            if (msg != 0x0218) return null;
+            LastEvent = DateTime.UtcNow;
+            // PBT_POWERSETTINGCHANGE carries a POWERBROADCAST_SETTING: the GUID, the data's length, then the data.
+            if (wParam == 0x8013 && lParam != 0 && *(Guid*)lParam == AdaptiveBrightness && *(uint*)(lParam + 16) >= 4)
+                AdaptiveOn = *(uint*)(lParam + 20) != 0;
+            return 1;
         }
 
         public override void Dispose()

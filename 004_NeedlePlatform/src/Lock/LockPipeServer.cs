@@ -92,6 +92,26 @@ public sealed partial class LockPipeServer : IDisposable
         }
     }
 
+    /// <summary>Reads the tile's lines until it goes; then the client is dropped.</summary>
+    private async Task Read(NamedPipeServerStream pipe)
+    {
+        try { await ReadLines(pipe, command => Command?.Invoke(command), stop.Token); }
+        catch (Exception e) when (e is IOException or ObjectDisposedException or OperationCanceledException) { }
+        finally
+        {
+            lock (clients) clients.Remove(pipe);
+            pipe.Dispose();
+        }
+    }
+
+    /// <summary>Hands on the command of every <c>K</c> line until the stream ends; other lines carry none.</summary>
+    internal static async Task ReadLines(Stream stream, Action<string> command, CancellationToken cancel)
+    {
+        using var reader = new StreamReader(stream, System.Text.Encoding.UTF8, false, 256, leaveOpen: true);
+        while (await reader.ReadLineAsync(cancel) is { } line)
+            if (LockPipe.Command(line) is { } what) command(what);
+    }
+
     private static async Task Write(NamedPipeServerStream pipe, string line)
     {
         // One gate per pipe, held weakly, so a disposed pipe does not keep its semaphore alive.

@@ -5,7 +5,7 @@ using Windows.UI.Composition;
 using Needle.Desktop;
 using Needle.Media;
 using Needle.Platform;
-using Needle.Platform.Native;
+using static Needle.Platform.Native;
 using Needle.Rendering;
 using Needle.Rendering.Desktop;
 using Needle.Settings;

@@ -3,7 +3,7 @@ using System.Numerics;
 using Windows.System;
 using Needle.Desktop;
 using Needle.Platform;
-using Needle.Platform.Native;
+using static Needle.Platform.Native;
 using Needle.Rendering;
 using Needle.Rendering.Desktop;
 using Vortice.Direct2D1;

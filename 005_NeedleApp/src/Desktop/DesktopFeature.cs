@@ -8,7 +8,7 @@ using Needle.Diagnostics;
 using Needle.Live;
 using Needle.Media;
 using Needle.Platform;
-using Needle.Platform.Native;
+using static Needle.Platform.Native;
 using Needle.Rendering;
 using Needle.Settings;
 using Needle.Weather;

@@ -9,7 +9,7 @@ using Needle.Lyrics;
 using Needle.Media;
 using Needle.Platform;
 using Needle.Platform.Desktop;
-using Needle.Platform.Native;
+using static Needle.Platform.Native;
 using Needle.Rendering;
 using Needle.Rendering.Desktop;
 using Needle.Island;

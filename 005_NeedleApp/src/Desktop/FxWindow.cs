@@ -1,5 +1,5 @@
 using Needle.Platform;
-using static Needle.Platform.Win32;
+using static Needle.Platform.Native;
 
 namespace Needle.App.Desktop;
 

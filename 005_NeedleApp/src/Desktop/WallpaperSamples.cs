@@ -1,6 +1,6 @@
 using Needle.Desktop;
 using Needle.Platform;
-using Needle.Platform.Native;
+using static Needle.Platform.Native;
 using Needle.Rendering.WallpaperFx;
 using Needle.Wallpapers;
 

@@ -5,7 +5,7 @@ using Vortice.Direct2D1;
 using Vortice.DXGI;
 using Vortice.Mathematics;
 using WinRT;
-using Needle.Platform.Native;
+using static Needle.Platform.Native;
 
 namespace Needle.Rendering.M9;
 

@@ -1,0 +1,65 @@
+using System.Text;
+using Needle.Platform;
+using Needle.Platform.Lock;
+using Needle.ScreenSaver;
+
+namespace Needle.Tests.Platform;
+
+public class LockPipeReadTests
+{
+	[Fact]
+	public async Task TheTilesKeyLinesBecomeCommands()
+	{
+		var lines = "K\tnext\nS\t1\tSong\tArtist\nK\tplaypause\r\nK\tshuffle\nK\tprevious";
+		var heard = new List<string>();
+		await LockPipeServer.ReadLines(new MemoryStream(Encoding.UTF8.GetBytes(lines)), heard.Add, CancellationToken.None);
+		Assert.Equal(["next", "playpause", "previous"], heard);
+	}
+}
+
+public class LockHoldTests
+{
+	[Fact]
+	public void TheGracePeriodAsTheRegistryHoldsItPlusASecond()
+	{
+		Assert.Equal(TimeSpan.FromSeconds(11), ScreenSaverProtocol.LockHold(10));
+		Assert.Equal(TimeSpan.FromSeconds(4), ScreenSaverProtocol.LockHold(" 3 "));
+	}
+
+	[Fact]
+	public void AMissingOrUnreadableValueHoldsFiveAndTheRangeIsKept()
+	{
+		Assert.Equal(TimeSpan.FromSeconds(6), ScreenSaverProtocol.LockHold(null));
+		Assert.Equal(TimeSpan.FromSeconds(6), ScreenSaverProtocol.LockHold("soon"));
+		Assert.Equal(TimeSpan.FromSeconds(1), ScreenSaverProtocol.LockHold(-7));
+		Assert.Equal(TimeSpan.FromSeconds(601), ScreenSaverProtocol.LockHold(86400));
+	}
+}
+
+public class MessageNameTests
+{
+	[Fact]
+	public void NamesSystemAndAppMessages()
+	{
+		Assert.Equal("WM_POWERBROADCAST", NativeWindow.MessageName(0x0218));
+		Assert.Equal("WM_APP+5", NativeWindow.MessageName(0x8005));
+		Assert.Equal("a registered message 0xC123", NativeWindow.MessageName(0xC123));
+		Assert.Equal("0x0099", NativeWindow.MessageName(0x0099));
+	}
+}
+
+public class SpotifyCoverCutTests
+{
+	[Fact]
+	public void CutsTheArtBetweenEvenDarkMargins()
+	{
+		Assert.Equal((30u, 240u), SpotifyThumbnail.Cut(300, (x, _) => x < 30 || x >= 270));
+	}
+
+	[Fact]
+	public void UnevenOrMissingMarginsFallBackToTheFixedSquare()
+	{
+		Assert.Equal((33u, 234u), SpotifyThumbnail.Cut(300, (x, _) => x < 20 || x >= 270));
+		Assert.Equal((33u, 234u), SpotifyThumbnail.Cut(300, (_, _) => true));
+	}
+}
