@@ -78,7 +78,7 @@ public sealed class NotificationListener : IDisposable
 		catch (Exception e) { Log.Info("notifications: its app didn't open (" + e.Message + ")"); }
 	}
 
-	public static Access Probe(out bool bannersOnly)
+	public static Access Probe(ref bool bannersOnly)
 	{
 		bannersOnly = false;
 		try
