@@ -63,3 +63,29 @@ public class SpotifyCoverCutTests
 		Assert.Equal((33u, 234u), SpotifyThumbnail.Cut(300, (_, _) => true));
 	}
 }
+
+public class ScreenSaverHostArgsTests
+{
+	[Fact]
+	public void NeedleExeReadsTheScrPidAfterTheHostArgument()
+	{
+		Assert.Equal(4321, ScreenSaverProtocol.HostPid(["--screen-saver-host", "4321"]));
+		Assert.Null(ScreenSaverProtocol.HostPid(["--screen-saver-settings"]));
+	}
+
+	[Fact]
+	public void AMissingOrSignedPidIsZero()
+	{
+		Assert.Equal(0, ScreenSaverProtocol.HostPid(["--screen-saver-host"]));
+		Assert.Equal(0, ScreenSaverProtocol.HostPid(["--screen-saver-host", "-1"]));
+	}
+
+	[Fact]
+	public void TheSaverDesktopIsNamedWithinItsStation()
+	{
+		Assert.Equal(@"WinSta0\Screen-saver", ScreenSaverProtocol.DesktopPath("WinSta0", "Screen-saver"));
+		Assert.Null(ScreenSaverProtocol.DesktopPath("WinSta0", @"a\b"));
+		Assert.True(ScreenSaverProtocol.IsScreenSaverDesktop("screen-saver"));
+		Assert.False(ScreenSaverProtocol.IsScreenSaverDesktop("Default"));
+	}
+}
