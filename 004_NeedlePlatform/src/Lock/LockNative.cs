@@ -46,8 +46,9 @@ public static partial class LockNative
             return null;
         try
         {
-            // WTSINFOEXW: Level (4 bytes), then WTSINFOEX_LEVEL1_W: SessionId, SessionState, SessionFlags.
-            int flags = Marshal.ReadInt32(buffer, 4 + 4 + 4);
+            // WTSINFOEXW: Level, then WTSINFOEX_LEVEL1_W at 8 (it holds LARGE_INTEGERs, so it is 8-aligned):
+            // SessionId, SessionState, SessionFlags.
+            int flags = Marshal.ReadInt32(buffer, 8 + 4 + 4);
             return flags switch
             {
                 WTS_SESSIONSTATE_LOCK => true,
