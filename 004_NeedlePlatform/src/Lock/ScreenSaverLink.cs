@@ -43,9 +43,6 @@ public static partial class ScreenSaverLink
     [DllImport("user32.dll")]
     static extern nint GetThreadDesktop(uint threadId);
 
-    [DllImport("kernel32.dll")]
-    static extern uint GetCurrentThreadId();
-
     [DllImport("user32.dll", EntryPoint = "GetUserObjectInformationW", CharSet = CharSet.Unicode)]
     static extern bool GetUserObjectInformation(nint handle, int index, [Out] char[] info, int length, out int needed);
 
@@ -69,7 +66,7 @@ public static partial class ScreenSaverLink
     public static string? ThisDesktop()
     {
         var buffer = new char[256];
-        var desktop = GetThreadDesktop(GetCurrentThreadId());
+        var desktop = GetThreadDesktop(Native.GetCurrentThreadId());
         if (desktop == 0 || !GetUserObjectInformation(desktop, UoiName, buffer, buffer.Length * 2, out _))
             return null;
         var end = Array.IndexOf(buffer, '\0');
