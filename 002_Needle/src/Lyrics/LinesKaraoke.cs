@@ -44,6 +44,20 @@ public sealed class LinesKaraoke
     static int keptNext;
     static readonly LinesKaraoke[] kept = new LinesKaraoke[3];
 
+    /// <summary>The karaoke for a word list; the last three lists asked for are kept, so each frame reuses its own.</summary>
+    public static LinesKaraoke Of(IReadOnlyList<LyricWord> words)
+    {
+        lock (kept)
+        {
+            foreach (var k in kept)
+                if (k is not null && ReferenceEquals(k.Words, words)) return k;
+            var made = new LinesKaraoke(words);
+            kept[keptNext] = made;
+            keptNext = (keptNext + 1) % kept.Length;
+            return made;
+        }
+    }
+
     /// <summary>The line a word belongs to; 0 for a word out of range.</summary>
     public int LineOf(int word) =>
         word < 0 || word >= lineOfWord.Length ? 0 : lineOfWord[word];
