@@ -337,3 +337,41 @@ public static partial class Native
     [LibraryImport("Windows.UI.Xaml.dll", StringMarshalling = StringMarshalling.Utf16)]
     public static partial int InitializeXamlDiagnosticsEx(string endpoint, uint pid, string? wszDllXamlDiagnostics, string tapDll, in Guid tapClsid, string? initializationData);
 }
+
+public static partial class Native
+{
+    // --- key sounds (waveOut)
+    public struct WAVEFORMATEX
+    {
+        public ushort wFormatTag, nChannels;
+        public int nSamplesPerSec, nAvgBytesPerSec;
+        public ushort nBlockAlign, wBitsPerSample, cbSize;
+    }
+
+    public struct WAVEHDR
+    {
+        public nint lpData;
+        public uint dwBufferLength, dwBytesRecorded;
+        public nint dwUser;
+        public uint dwFlags, dwLoops;
+        public nint lpNext, reserved;
+    }
+
+    [LibraryImport("winmm.dll")]
+    public static partial int waveOutOpen(out nint device, int id, in WAVEFORMATEX format, nint callback, nint instance, uint flags);
+
+    [LibraryImport("winmm.dll")]
+    public static partial int waveOutPrepareHeader(nint device, nint header, int size);
+
+    [LibraryImport("winmm.dll")]
+    public static partial int waveOutUnprepareHeader(nint device, nint header, int size);
+
+    [LibraryImport("winmm.dll")]
+    public static partial int waveOutWrite(nint device, nint header, int size);
+
+    [LibraryImport("winmm.dll")]
+    public static partial int waveOutReset(nint device);
+
+    [LibraryImport("winmm.dll")]
+    public static partial int waveOutClose(nint device);
+}
