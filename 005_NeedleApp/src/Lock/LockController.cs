@@ -216,7 +216,7 @@ internal sealed class LockController : IDisposable
     private LockBackdrop BackdropFor(NeedleSettings s, MonitorInfo m, bool quiet)
     {
         string? proLabel = Licence();
-        string desktop = spanBox is null ? Needle.Platform.Lock.DesktopWallpaper.Path(m.Bounds) : spanWallpaper!;
+        string desktop = spanBox is null ? Needle.Platform.DesktopWallpaper.Path(m.Bounds) : spanWallpaper!;
         wallpaperOn[m.Device] = desktop;
         string chosen = s.LockWallpaper;
         LockBackgroundKind kind = Looks.Background(s);
@@ -471,7 +471,7 @@ internal sealed class LockController : IDisposable
         // A spanned wallpaper is decoded over the whole box of all displays, so its side is sized
         // from the box with the smallest divisor any display needed.
         if (spanBox is { } span) side = Math.Max(side, LockBackdrops.PictureSide(minDivisor, (int)Math.Max(span.Width, span.Height)));
-        spanWallpaper = spanBox is null ? null : Needle.Platform.Lock.DesktopWallpaper.Path(Monitors.Primary().Bounds);
+        spanWallpaper = spanBox is null ? null : Needle.Platform.DesktopWallpaper.Path(Monitors.Primary().Bounds);
         pictureSide = side;
     }
 
@@ -569,7 +569,7 @@ internal sealed class LockController : IDisposable
     {
         if (!windowsWallpaperRead)
         {
-            windowsWallpaper = Needle.Platform.Lock.DesktopWallpaper.Path(Monitors.Primary().Bounds);
+            windowsWallpaper = Needle.Platform.DesktopWallpaper.Path(Monitors.Primary().Bounds);
             windowsWallpaperRead = true;
         }
         return windowsWallpaper;
@@ -616,7 +616,7 @@ internal sealed class LockController : IDisposable
         // This falls back to the desktop wallpaper when the live still or the chosen picture can't
         // be had, so Windows still gets a picture for the pick.
         art ??= await Read(want.Picture, Math.Max(pw, ph))
-            ?? await Read(Needle.Platform.Lock.DesktopWallpaper.Path(Monitors.Primary().Bounds), Math.Max(pw, ph));
+            ?? await Read(Needle.Platform.DesktopWallpaper.Path(Monitors.Primary().Bounds), Math.Max(pw, ph));
         if (backgroundKey != key) return;
         if (art is null)
         {
