@@ -45,6 +45,14 @@ public static partial class Native
     public static partial bool AppendMenu(nint menu, uint flags, nuint id, string? text);
 
     [LibraryImport("user32.dll")]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    public static partial bool CheckMenuRadioItem(nint menu, uint first, uint last, uint check, uint flags);
+
+    [LibraryImport("user32.dll")]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    public static partial bool SetMenuDefaultItem(nint menu, uint item, uint byPosition);
+
+    [LibraryImport("user32.dll")]
     public static partial int TrackPopupMenuEx(nint menu, uint flags, int x, int y, nint hwnd, nint tpm);
 
     [LibraryImport("user32.dll")]

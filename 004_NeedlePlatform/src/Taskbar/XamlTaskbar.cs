@@ -8,6 +8,8 @@ namespace Needle.Platform.Taskbar;
 /// Explorer as a XAML diagnostics tap (InitializeXamlDiagnosticsEx), from a fresh copy so a loaded
 /// one never blocks an update. The looks go to it, and its answers come back, through the shared
 /// section "Local\Needle.TaskbarXaml": the part's status and found count, the line and theme, the row count, then one row per bar.
+/// The part itself is not among the sources: its class id and this section's layout are this side's half
+/// of its contract, standing in until the part is built against them.
 /// </summary>
 public sealed class XamlTaskbar : ITaskbarEngine
 {
