@@ -26,13 +26,16 @@ public sealed class KeyboardHook : IDisposable
 	/// <summary>Listens under <paramref name="name"/>; null stops that listener. The hook goes once nobody listens.</summary>
 	public void Listen(string name, Action<KeyStroke>? listener)
 	{
+		bool stop;
 		lock (listeners)
 		{
 			if (listener is null) listeners.Remove(name);
 			else listeners[name] = listener;
 			if (listeners.Count > 0 && thread is null) Start();
-			else if (listeners.Count == 0 && thread is not null) Stop();
+			stop = listeners.Count == 0 && thread is not null;
 		}
+		// Stopped outside the lock: a key on the hook's thread may be waiting for it.
+		if (stop) Stop();
 	}
 
 	void Start()
@@ -81,10 +84,7 @@ public sealed class KeyboardHook : IDisposable
 
 	public void Dispose()
 	{
-		lock (listeners)
-		{
-			listeners.Clear();
-			if (thread is not null) Stop();
-		}
+		lock (listeners) listeners.Clear();
+		if (thread is not null) Stop();
 	}
 }
