@@ -245,10 +245,10 @@ public sealed class IslandState
         {
             return false;
         }
-        // Dragging, editing notes, and the big widget's Degrees tab all refuse a level of any
+        // Dragging, editing notes, and the big widget's shelf (Ley) tab all refuse a level of any
         // kind.
         return !dragging && !NotesEditing
-            && (under != IslandMode.Big || BigTab != BigTab.Degrees);
+            && (under != IslandMode.Big || BigTab != BigTab.Ley);
     }
 
     /// <summary>
