@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.IO;
 using Vortice;
 using Vortice.DirectWrite;
-using static Vortice.DirectWrite.DirectWrite;
 
 namespace Needle.Rendering;
 
@@ -57,7 +56,7 @@ public sealed class Fonts : System.IDisposable
     /// normal stretch.
     /// </summary>
     public IDWriteTextFormat Format(float size, Weight weight = Weight.Regular, FontDesign design = FontDesign.Default, bool italic = false) =>
-        factory.CreateTextFormat(Family(design), Collection, weight,
+        factory.CreateTextFormat(Family(design), Collection, (FontWeight)weight,
             italic ? FontStyle.Italic : FontStyle.Normal,
             design == FontDesign.CompressedAlt ? FontStretch.Condensed : FontStretch.Normal, size, "en-us");
 
@@ -65,7 +64,7 @@ public sealed class Fonts : System.IDisposable
     /// The family name must match one loaded into Collection.
     /// </summary>
     public IDWriteTextFormat Format(string family, float size, Weight weight) =>
-        factory.CreateTextFormat(family, Collection, weight, FontStyle.Normal, FontStretch.Normal, size, "en-us");
+        factory.CreateTextFormat(family, Collection, (FontWeight)weight, FontStyle.Normal, FontStretch.Normal, size, "en-us");
 
     public IDWriteTextLayout Layout(string text, IDWriteTextFormat format, float maxWidth = 4000, float maxHeight = 1000)
     {

@@ -47,6 +47,16 @@ public static class GpuBlock
    }
 
    /// <summary>
+   /// Asks again on a new hardware device: true while Windows still hands out the software adapter. Throws
+   /// when no device can be made to ask with.
+   /// </summary>
+   public static bool StillSoftware()
+   {
+      D3D11.D3D11CreateDevice(null, DriverType.Hardware, DeviceCreationFlags.BgraSupport, null, out var device).CheckError();
+      using (device) return Software(device!, out _);
+   }
+
+   /// <summary>
    /// Lets the warning fire again after the next software device.
    /// </summary>
    public static void Clear() => Volatile.Write(ref told, 0);

@@ -3,6 +3,7 @@ using System.Numerics;
 using Windows.UI;
 using Windows.UI.Composition;
 using Needle.Island;
+using Needle.Animation;
 
 namespace Needle.Rendering;
 

@@ -14,6 +14,7 @@ using DWTextAlignment = Vortice.DirectWrite.TextAlignment;
 using DParagraphAlignment = Vortice.DirectWrite.ParagraphAlignment;
 using WordWrapping = Vortice.DirectWrite.WordWrapping;
 using TextAntialiasMode = Vortice.Direct2D1.TextAntialiasMode;
+using RectF = System.Drawing.RectangleF;
 
 namespace Needle.Rendering;
 
@@ -121,7 +122,7 @@ public sealed class Painter
         // Runs are laid end to end, so each range begins at the total length of the runs before
         // it.
         uint at = 0;
-        foreach (var run in runs) { layout.SetFontWeight(run.weight, new TextRange(at, (uint)run.text.Length)); at += (uint)run.text.Length; }
+        foreach (var run in runs) { layout.SetFontWeight((FontWeight)run.weight, new TextRange(at, (uint)run.text.Length)); at += (uint)run.text.Length; }
         var metrics = layout.Metrics;
         var size2 = new Vector2(MathF.Min(maxWidth, MathF.Ceiling(metrics.WidthIncludingTrailingWhitespace + 1f)), MathF.Ceiling(metrics.Height));
         layout.MaxWidth = size2.X;
@@ -146,7 +147,7 @@ public sealed class Painter
         format.WordWrapping = WordWrapping.NoWrap;
         using var layout = fonts.Layout(text, format, 2000f, size * 3);
         uint at = 0;
-        foreach (var run in runs) { layout.SetFontWeight(run.weight, new TextRange(at, (uint)run.text.Length)); at += (uint)run.text.Length; }
+        foreach (var run in runs) { layout.SetFontWeight((FontWeight)run.weight, new TextRange(at, (uint)run.text.Length)); at += (uint)run.text.Length; }
         // This has the same width rule as Runs but no maxWidth cap, and the layout width is fixed
         // at 2000.
         return MathF.Ceiling(layout.Metrics.WidthIncludingTrailingWhitespace + 1f);

@@ -135,7 +135,7 @@ public static partial class VisualCapture
         var context = g.D3D.ImmediateContext;
         context.CopyResource(staging, source);
 
-        var map = context.Map(staging, 0, MapMode.Read, MapFlags.None);
+        var map = context.Map(staging, 0, MapMode.Read, Vortice.Direct3D11.MapFlags.None);
         try
         {
             // The frame has to hold the visual and the marker frame around it.
@@ -166,7 +166,7 @@ public static partial class VisualCapture
             // SetPixelData expects.
             var bytes = new byte[width * height * 4];
             for (var y = 0; y < height; y++)            // the frame's interior
-                Marshal.Copy(map.DataPointer + ((y + Border) * (long)map.RowPitch) + (Border * 4), bytes, y * width * 4, width * 4);
+                Marshal.Copy(map.DataPointer + ((y + Border) * (nint)map.RowPitch) + (Border * 4), bytes, y * width * 4, width * 4);
             return bytes;
         }
         finally { context.Unmap(staging, 0); }

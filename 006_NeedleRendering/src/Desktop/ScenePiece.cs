@@ -41,4 +41,4 @@ public sealed record ScenePiece(string Name, double Width, double Height, Vector
 /// A piece's current orientation on the scene: where its anchor point is, how it
 /// is turned, how it is scaled and how opaque it is.
 /// </summary>
-public readonly record struct PiecePose(Vector2 Position, double Rotation, double Scale, double Opacity);
+public record struct PiecePose(Vector2 Position, double Rotation, double Scale, double Opacity);

@@ -89,7 +89,7 @@ public static class ScenePieces
                 break;
             }
 
-            case DesktopStyle.DiscWall:
+            case DesktopStyle.Sleeve:
             {
                 pieces.Add(new ScenePiece(
                     "backdrop", w, h, Vector2.Zero,
@@ -133,7 +133,7 @@ public static class ScenePieces
                 break;
             }
 
-            case DesktopStyle.Aurora:
+            case DesktopStyle.Aura:
             {
                 pieces.Add(new ScenePiece(
                     "aura-base", s.Width, s.Height, Vector2.Zero,
@@ -365,7 +365,7 @@ public static class ScenePieces
                 }
                 break;
 
-            case DesktopStyle.DiscWall:
+            case DesktopStyle.Sleeve:
                 switch (piece.Name)
                 {
                     case "disc":
@@ -400,7 +400,7 @@ public static class ScenePieces
                 }
                 break;
 
-            case DesktopStyle.Aurora:
+            case DesktopStyle.Aura:
                 switch (piece.Name)
                 {
                     case "cover":
@@ -433,7 +433,7 @@ public static class ScenePieces
                 }
                 break;
 
-            case DesktopStyle.Karaoke:
+            case DesktopStyle.Words:
                 if (piece.Name == "lyrics")
                 {
                     return Un(new Vector2((float)(w / 2), (float)(h / 2)));

@@ -24,7 +24,7 @@ public static class SceneStill
 		var pw = (int)Math.Round(width * scale);
 		var ph = (int)Math.Round(height * scale);
 		using var ctx = g.D2D.CreateDeviceContext(DeviceContextOptions.None);
-		var format = new PixelFormat(Format.B8G8R8A8_UNorm, AlphaMode.Premultiplied);
+		var format = new PixelFormat(Format.B8G8R8A8_UNorm, Vortice.DCommon.AlphaMode.Premultiplied);
 		// Matching the DPI to the scale lets the drawing code work in unscaled units while the
 		// pixels come out scaled.
 		var dpi = (float)(96 * scale);

@@ -28,7 +28,7 @@ public sealed class GlowSurface : IDisposable
 
 	ID3D11RenderTargetView? view;
 	int width, height;
-	readonly Lock gate = new();
+	readonly System.Threading.Lock gate = new();
 
 	/// <summary>
 	/// <c>WaitForSingleObjectEx</c> on the chain's frame-latency waitable, reached directly;

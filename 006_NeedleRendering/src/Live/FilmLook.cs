@@ -10,7 +10,7 @@ namespace Needle.Rendering.Live;
 ///
 /// Film grain is added after the tone curve because that is where film puts it.
 /// </summary>
-public readonly record struct FilmLook(
+public record struct FilmLook(
     float Glow        = 1.0f,   // light spilled off whatever is brighter than white
     float Focus       = 0.56f,  // where the picture is sharp — top = 0, bottom = 1 (set to nudge it)
     float Softness    = 1.0f,   // how much it blurs away from that band

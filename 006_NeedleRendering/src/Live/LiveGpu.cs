@@ -126,6 +126,10 @@ public sealed partial class LiveGpu : IDisposable
 		nint defines, nint include, string entry, string target, uint flags, uint flagsTwo,
 		out nint code, out nint errors);
 
+	// ID3DBlob's GetBufferPointer and GetBufferSize, slots 3 and 4 after IUnknown's.
+	private static unsafe nint BlobPointer(nint blob) => ((delegate* unmanaged[Stdcall]<nint, nint>)(*(void***)blob)[3])(blob);
+	private static unsafe nuint BlobSize(nint blob) => ((delegate* unmanaged[Stdcall]<nint, nuint>)(*(void***)blob)[4])(blob);
+
 	/// <summary>Stopwatch ticks spent compiling HLSL and making shader objects.</summary>
 	public long ShaderTicks { get; private set; }
 	

@@ -42,7 +42,7 @@ public sealed partial class LiveStage : IDisposable
 				return null;
 			// The surface is made under the gate so Release, which sets gone under the same gate,
 			// can't free the swap chain partway through. The brush is built outside the gate.
-			compositor.As<ICompositorInterop>().CreateCompositionSurfaceForSwapChain(swapChain!.NativePointer, out surface);
+			WinRT.CastExtensions.As<ICompositorInterop>(compositor).CreateCompositionSurfaceForSwapChain(swapChain!.NativePointer, out surface);
 		}
 		try
 		{
@@ -52,6 +52,10 @@ public sealed partial class LiveStage : IDisposable
 		}
 		finally { Marshal.Release(surface); }
 	}
+
+	/// A brush over a composition surface given as its raw pointer; the caller keeps its own reference.
+	private static CompositionSurfaceBrush SurfaceBrush(Compositor compositor, nint surface) =>
+		compositor.CreateSurfaceBrush(MarshalInterface<ICompositionSurface>.FromAbi(surface));
 
 	/// Letting go of a brush, swallowing the already gone.
 	public static void Drop(CompositionSurfaceBrush? brush)

@@ -4,7 +4,6 @@ using System.Numerics;
 using System.Threading.Tasks;
 using Windows.UI.Composition;
 using Needle.Diagnostics;
-using Needle.Rendering.Render;
 using Vortice.Direct2D1;
 
 namespace Needle.Rendering.M9;

@@ -50,7 +50,7 @@ public static class BuddyPainter
         BuddyMood mood = m.Mood;
         // Only solved and flying count as lit; that gates the halo, the top-face glow and the
         // face's coloured shadow.
-        bool lit = mood is BuddyMood.Solved or BuddyMood.Flying;
+        bool lit = mood is BuddyMood.Celebrating or BuddyMood.Record;
 
         // A lifted buddy is scaled up a touch about its middle (lower when the label is shown);
         // then the whole picture rises by the frame's jump.
@@ -76,13 +76,13 @@ public static class BuddyPainter
         {
             // Flying pulses between 0.34 and 0.90 opacity, about 0.64 times a second (sin of 4t);
             // solved holds a steady 0.8.
-            float opacity = mood == BuddyMood.Flying ? (float)(0.62 + 0.28 * Math.Sin(t * 4)) : 0.8f;
+            float opacity = mood == BuddyMood.Record ? (float)(0.62 + 0.28 * Math.Sin(t * 4)) : 0.8f;
             RectangleF halo = Sketch.R(g.X - 27, g.Y - 27, 54, 54);
-            ctx.Blurred(18, false, d => Sketch.FillRound(d, halo, 14, Sketch.Hex(c.Light, opacity)));
+            Desktop.Draw.Blurred(ctx, 18, false, d => Sketch.FillRound(d, halo, 14, Sketch.Hex(c.Light, opacity)));
         }
 
         // Speed lines stream behind a flying or fast-moving buddy.
-        if (mood is BuddyMood.Flying or BuddyMood.Momentum && layers.HasFlag(Layers.Lines))
+        if (mood is BuddyMood.Record or BuddyMood.Typing && layers.HasFlag(Layers.Lines))
         {
             // The lines start 35 left of the cap centre, just off its left side, and move further
             // left as they cycle.
@@ -97,7 +97,7 @@ public static class BuddyPainter
 
             // Music sways only the calm and sped-up moods, yet the headphones below show in every
             // mood but still.
-            if (m is { Music: true, Mood: BuddyMood.SpedUp or BuddyMood.Calm })
+            if (m is { Music: true, Mood: BuddyMood.Fast or BuddyMood.Resting })
             {
                 // With music the keycap sways ~3° about its feet at 0.9Hz, lifting a little on
                 // each swing.
@@ -112,7 +112,7 @@ public static class BuddyPainter
             Keycap(ctx, s, m, mood, lit, frame, g);
 
             // The headphones sit over the keycap whenever music plays, except while still.
-            if (m.Music && mood != BuddyMood.Still)
+            if (m.Music && mood != BuddyMood.Sleepy)
             {
                 Headphones(ctx, c, g);
             }
@@ -123,12 +123,12 @@ public static class BuddyPainter
         // The crown when solved, the zzz when still, and confetti after a new best.
         if (layers.HasFlag(Layers.Extras))
         {
-            if (mood == BuddyMood.Solved)
+            if (mood == BuddyMood.Celebrating)
             {
                 Crown(ctx, s, g + new Vector2(-9, -31));
             }
 
-            if (mood == BuddyMood.Still)
+            if (mood == BuddyMood.Sleepy)
             {
                 Snooze(ctx, s, c, g + new Vector2(24, -24), t);
             }
@@ -168,8 +168,8 @@ public static class BuddyPainter
         float y = m.Lifted ? 8 : 3;
         KeycapColor c = m.Color;
 
-        ctx.WithShadow(new Color4(0, 0, 0, m.Lifted ? 0.35f : 0.22f), y * 2, 0,
-            dy: m.Lifted ? 4 : 1.5f, draw: d => Sketch.FillRound(d, side, 12, Sketch.Hex(c.Side, 1f)));
+        Desktop.Draw.WithShadow(ctx, new Color4(0, 0, 0, m.Lifted ? 0.35f : 0.22f), y * 2, 0,
+            m.Lifted ? 4 : 1.5f, d => Sketch.FillRound(d, side, 12, Sketch.Hex(c.Side, 1f)));
         Sketch.StrokeRound(ctx, side, 12, new Color4(0, 0, 0, 0.22f), 0.5f);
 
         // A dip lowers the top face by 1.6 (the -3.4 raise shrinks to -1.8), showing the key
@@ -212,8 +212,8 @@ public static class BuddyPainter
         // it is scaled to 115% into the middle of the top face.
         Vector2 look = mood switch
         {
-            BuddyMood.Flying or BuddyMood.Momentum or BuddyMood.SpedUp => new(0, 1.1f),
-            BuddyMood.Calm => new((float)m.Look.Item1, (float)m.Look.Item2),
+            BuddyMood.Record or BuddyMood.Typing or BuddyMood.Fast => new(0, 1.1f),
+            BuddyMood.Resting => new((float)m.Look.Item1, (float)m.Look.Item2),
             _ => Vector2.Zero,
         };
         Vector2 eye = new(centre.X, label.Y + label.Height / 2);
@@ -230,7 +230,7 @@ public static class BuddyPainter
         {
             // Dividing by 1.15 cancels the face's scale, so the glow spreads 5 on screen like the
             // unscaled drawings.
-            ctx.WithShadow(Sketch.Hex(c.Light, 0.9f), 5 / 1.15, draw: d => Face(d, mood, Sketch.Hex(c.Legend, 1f), frame.Blink));
+            Desktop.Draw.WithShadow(ctx, Sketch.Hex(c.Light, 0.9f), 5 / 1.15, 0, 0, d => Face(d, mood, Sketch.Hex(c.Legend, 1f), frame.Blink));
         }
         else
         {
@@ -249,7 +249,7 @@ public static class BuddyPainter
         using var brush = ctx.CreateSolidColorBrush(ink);
 
         // A faint salmon cheek under each eye on the happy moods.
-        if (cheeks && mood is BuddyMood.Solved or BuddyMood.SpedUp)
+        if (cheeks && mood is BuddyMood.Celebrating or BuddyMood.Fast)
         {
             using var blush = ctx.CreateSolidColorBrush(new(1, 0.42f, 0.5f, 0.38f));
 
@@ -265,24 +265,24 @@ public static class BuddyPainter
             switch (mood)
             {
                 // CALM: tall capsule eyes, flattened on a blink.
-                case BuddyMood.Calm: Capsule(ctx, spot, 3.6f, blink ? 0.8f : 5.4f, brush); break;
+                case BuddyMood.Resting: Capsule(ctx, spot, 3.6f, blink ? 0.8f : 5.4f, brush); break;
                 // SPED UP: the same capsules, shorter.
-                case BuddyMood.SpedUp: Capsule(ctx, spot, 3.6f, blink ? 0.8f : 4.4f, brush); break;
+                case BuddyMood.Fast: Capsule(ctx, spot, 3.6f, blink ? 0.8f : 4.4f, brush); break;
                 // MOMENTUM: small round dots.
-                case BuddyMood.Momentum: ctx.FillEllipse(new(spot, 1.9f, 1.9f), brush); break;
+                case BuddyMood.Typing: ctx.FillEllipse(new(spot, 1.9f, 1.9f), brush); break;
                 // FLYING: stars with rounded points.
-                case BuddyMood.Flying: Star(ctx, spot, 3.75f, 1.75f, brush, 0.8f); break;
+                case BuddyMood.Record: Star(ctx, spot, 3.75f, 1.75f, brush, 0.8f); break;
                 // SOLVED: closed happy arches.
-                case BuddyMood.Solved: Line(ctx, spot, d, brush, 1.5f, (-2.4f, 1.1f), (0, -1.3f), (2.4f, 1.1f)); break;
+                case BuddyMood.Celebrating: Line(ctx, spot, d, brush, 1.5f, (-2.4f, 1.1f), (0, -1.3f), (2.4f, 1.1f)); break;
                 // STILL: sleepy downward curves.
-                case BuddyMood.Still: Quad(ctx, spot, d, brush, 1.3f, (-2.4f, -0.4f), (0, 1.8f), (2.4f, -0.4f)); break;
+                case BuddyMood.Sleepy: Quad(ctx, spot, d, brush, 1.3f, (-2.4f, -0.4f), (0, 1.8f), (2.4f, -0.4f)); break;
                 // RESUMING: wide round dots.
-                case BuddyMood.Resuming: ctx.FillEllipse(new(spot, 2.4f, 2.4f), brush); break;
+                case BuddyMood.Lifted: ctx.FillEllipse(new(spot, 2.4f, 2.4f), brush); break;
             }
         }
 
         // Momentum adds two slanted brows 4.8 above the eyes, tilted inward toward the middle.
-        if (mood is BuddyMood.Momentum)
+        if (mood is BuddyMood.Typing)
         {
             Line(ctx, new(-6.5f, -7.4f), d, brush, 1.2f, (-2.2f, -0.8f), (2, 0.6f));
             Line(ctx, new(6.5f, -7.4f), d, brush, 1.2f, (-2, 0.6f), (2.2f, -0.8f));
@@ -294,18 +294,18 @@ public static class BuddyPainter
         switch (mood)
         {
             // CALM: a closed smile.
-            case BuddyMood.Calm:
+            case BuddyMood.Resting:
                 Quad(ctx, Mouth, d, brush, 1.3f, (-2.8f, -0.6f), (0, 2), (2.8f, -0.6f));
                 break;
 
-            case BuddyMood.SpedUp: OpenSmile(ctx, Mouth, 2.8f, 4.8f, brush); break;
-            case BuddyMood.Momentum: Quad(ctx, Mouth, d, brush, 1.4f, (-3.4f, 0), (0, 1.6f), (3.4f, 0)); break;
+            case BuddyMood.Fast: OpenSmile(ctx, Mouth, 2.8f, 4.8f, brush); break;
+            case BuddyMood.Typing: Quad(ctx, Mouth, d, brush, 1.4f, (-3.4f, 0), (0, 1.6f), (3.4f, 0)); break;
 
-            case BuddyMood.Still: ctx.DrawEllipse(new(Mouth, 1.3f, 1.3f), brush, 1.1f); break;
-            case BuddyMood.Resuming: ctx.DrawEllipse(new(Mouth, 1.7f, 2), brush, 1.3f); break;
+            case BuddyMood.Sleepy: ctx.DrawEllipse(new(Mouth, 1.3f, 1.3f), brush, 1.1f); break;
+            case BuddyMood.Lifted: ctx.DrawEllipse(new(Mouth, 1.7f, 2), brush, 1.3f); break;
 
             // Solved and flying both get the wide open smile.
-            case BuddyMood.Solved or BuddyMood.Flying: OpenSmile(ctx, Mouth, 3.8f, 6.6f, brush); break;
+            case BuddyMood.Celebrating or BuddyMood.Record: OpenSmile(ctx, Mouth, 3.8f, 6.6f, brush); break;
         }
     }
 
@@ -642,7 +642,7 @@ public static class BuddyPainter
         BuddyMood mood = m.Mood;
 
         // These moods claim the whole 112 × 118 box, so no finer footprint is worked out.
-        if (mood is BuddyMood.Resuming or BuddyMood.Solved)
+        if (mood is BuddyMood.Lifted or BuddyMood.Celebrating)
         {
             return [(0, 0, Size.X, Size.Y)];
         }
@@ -652,19 +652,19 @@ public static class BuddyPainter
             (22, 12, 90, 86), (Centre.X - labelWidth / 2 - 5, 76, Centre.X + labelWidth / 2 + 5, 102),
         };
 
-        if (mood is BuddyMood.Flying or BuddyMood.Momentum)
+        if (mood is BuddyMood.Record or BuddyMood.Typing)
         {
             parts.Add((4, 36, 32, 62));
         }
 
-        if (mood == BuddyMood.Flying)
+        if (mood == BuddyMood.Record)
         {
             // Flying reaches almost the whole box, covering the halo's blur and the sway of its
             // lines.
             parts.Add((2, 0, 110, 102));
         }
 
-        if (mood == BuddyMood.Still)
+        if (mood == BuddyMood.Sleepy)
         {
             parts.Add((70, 0, 102, 34));
         }
@@ -692,9 +692,9 @@ public static class BuddyPainter
         }
 
         var box = Sketch.R(x, top, total, h);
-        ctx.WithShadow(m.NewBest ? Sketch.Hex(c.Light, 0.8f) : new(0, 0, 0, 0.18f),
-            (m.NewBest ? 5 : 1.5f) * 2, 0, dy: m.NewBest ? 0 : 1,
-            draw: d => Sketch.FillRound(d, box, h / 2, Sketch.Hex(c.Side, 0.95f)));
+        Desktop.Draw.WithShadow(ctx, m.NewBest ? Sketch.Hex(c.Light, 0.8f) : new(0, 0, 0, 0.18f),
+            (m.NewBest ? 5 : 1.5f) * 2, 0, m.NewBest ? 0 : 1,
+            d => Sketch.FillRound(d, box, h / 2, Sketch.Hex(c.Side, 0.95f)));
         Sketch.StrokeRound(ctx, box, h / 2, m.NewBest ? Sketch.Hex(c.Light, 1) : new Color4(0, 0, 0, 0.18f), m.NewBest ? 1 : 0.5f);
 
         float px = x + 7, mid = top + h / 2;

@@ -4,7 +4,6 @@ using System.Numerics;
 using Vortice.Direct2D1;
 using Vortice.Mathematics;
 using Needle.Rendering;
-using Needle.Rendering.Render;
 
 namespace Needle.Rendering.M9;
 

@@ -43,7 +43,7 @@ public static class WallpaperPicture
                     bool turned = decoder.OrientedPixelWidth != decoder.PixelWidth;
                     transform.ScaledWidth = (uint)(turned ? h : w);
                     transform.ScaledHeight = (uint)(turned ? w : h);
-                    transform.InterpolationMode = BitmapInterpolationMode.Fant;
+                    transform.InterpolationMode = Windows.Graphics.Imaging.BitmapInterpolationMode.Fant;
                 }
                 var pixels = await decoder.GetPixelDataAsync(
                     BitmapPixelFormat.Bgra8, BitmapAlphaMode.Premultiplied, transform,

@@ -29,7 +29,7 @@ public sealed class BlackHole : LivePainting
             o.uv = float2(p.x, 1.0 - p.y);
             return o;
         }
-        """ + LiveShaders.Film + LiveShaders.Painting + """
+        """ + LiveShaders.VoxelNoise + LivePainting.Shared + """
         cbuffer HoleU : register(b0) {
             float4 view, music, hole, spin, sway, rippleAge, rippleSize;
         };

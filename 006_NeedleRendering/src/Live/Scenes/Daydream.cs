@@ -717,7 +717,7 @@ public sealed class Daydream : LiveScene {
         // The field order must match DreamU in the shader: eye, forward, right, up, then a to d,
         // then the echoes.
         Gpu.Set(uniforms, new Uniforms {
-            Eye = LiveMath.V4(eye, 1), Forward = LiveMath.V4(forward, 0), Right = LiveMath.V4(right), Up = LiveMath.V4(up, tanH),
+            Eye = LiveMath.V4(eye, 1), Forward = LiveMath.V4(forward, 0), Right = LiveMath.V4(right, 0), Up = LiveMath.V4(up, tanH),
             A = new Vector4(d.Aspect, Time, (float)swirl, (float)drift),
             B = new Vector4(flare, middle, top, Reaction),
             // the liquid's travel, the bust's lift, its turn, a pixel's angle

@@ -3,7 +3,7 @@ namespace Needle.Rendering.Live.Scenes;
 using System.Text.Json;
 using Needle.Live;
 using Vortice.Direct3D11;
-using static Vortice.Direct3D11.Usage;
+using static Vortice.Direct3D11.ResourceUsage;
 
 /// <summary>The desert at night: low ridges under the star band, its stars twinkling and now and then a meteor,
 /// and the windward slope of the nearest dune with sand drifting up it; the sand in the air is blown off the
@@ -333,6 +333,34 @@ public sealed class DesertNight : LivePainting {
   /// The value goes past 1 once the meteor is spent; the shader's life factor is zero from 1 on.
   /// </summary>
   float tc(int k) => meteorAge[k] / meteorLife[k]; // how far through itself each meteor is: 0 to 1
+
+  public override unsafe void Draw(in LiveDraw d) {
+    // The field order must match the shader's DesertU cbuffer: view, music, air, screen, the two meteors, their
+    // times, then the air's history.
+    var u = new Uniforms {
+      View = new System.Numerics.Vector4(d.Aspect, PictureAspect, Time, Reaction),
+      Music = new System.Numerics.Vector4(flare, bass, middle, top),
+      Air = new System.Numerics.Vector4((float)wind, air, (float)ground, windRate / 60f),
+      Screen = new System.Numerics.Vector4(d.Width, d.Height, (float)Grains / Drawn, 0),
+      MeteorA = meteorPath[0], MeteorB = meteorPath[1],
+      MeteorT = new System.Numerics.Vector4(tc(0), meteorBright[0], tc(1), meteorBright[1]) };
+    for (int i = 0; i < Slots; i++) u.History[i] = history[i];
+    Gpu.Set(uniforms, in u);
+    // The picture goes first and opaque; the sand is laid over it.
+    DrawPicture(d, uniforms);
+    var ctx = d.Context;
+    ctx.OMSetBlendState(over);
+    ctx.IASetPrimitiveTopology(Vortice.Direct3D.PrimitiveTopology.TriangleStrip);
+    ctx.VSSetShader(grainVertex);
+    ctx.VSSetConstantBuffer(0, uniforms);
+    ctx.VSSetShaderResource(1, grainView);
+    ctx.PSSetShader(grainPixel);
+    ctx.PSSetConstantBuffer(0, uniforms);
+    // Each grain is a four-vertex strip.
+    ctx.DrawInstanced(4, (uint)Drawn, 0, 0);
+    ctx.IASetPrimitiveTopology(Vortice.Direct3D.PrimitiveTopology.TriangleList);
+    ctx.OMSetBlendState(Gpu.Opaque);
+  }
 
   public override void Dispose() {
     // The scene's own resources are released before the base class releases its share.

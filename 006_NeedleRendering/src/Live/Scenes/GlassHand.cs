@@ -126,7 +126,7 @@ public sealed class GlassHand : LivePainting
         base.Dispose();
     }
 
-    private const string Source = Film.Header + PaintingShared.Source + /* language=hlsl */ """
+    private const string Source = LiveShaders.Fullscreen + LiveShaders.VoxelNoise + LivePainting.Shared + /* language=hlsl */ """
         cbuffer HandU : register(b0) {
             float4 view, music, hand, waveAge, waveSize;
         };

@@ -327,8 +327,8 @@ float4 lane_trail_fragment(TrailOut i) : SV_Target {
         ship = gpu.Model("LiveShip.glb");
     }
 
-    public override FilmLook Look => new(exposure: 1, warmth: 0.62f, split: 0.55f, vignette: 0.8f, shake: 0.014f,
-        glow: 1, daylight: 1, strip: 0);
+    public override FilmLook Look => new(1, 0.62f, 0.55f, 0.8f, 0.014f,
+        1, 1, 0);
     public override bool UsesDepth => true;
 
     /// <summary>
@@ -499,7 +499,7 @@ float4 lane_trail_fragment(TrailOut i) : SV_Target {
             context.VSSetShader(shipVertex);
             context.PSSetShader(shipPixel);
             context.PSSetSampler(0, Gpu.Mip);
-            ship.Draw(Gpu, vertices: 1, texcoords: 2);
+            ship.Draw(Gpu, 1, 2);
         }
 
         context.RSSetState(Gpu.CullNone);

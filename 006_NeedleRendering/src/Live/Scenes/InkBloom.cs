@@ -900,6 +900,35 @@ public sealed partial class InkBloom : LiveScene
     /// All is rebuilt on every call, so it always lists the current objects, and Dispose frees each
     /// texture once.
     /// </summary>
+    /// <summary>
+    /// The constants for one pass over <paramref name="water"/>: a step of <paramref name="dt"/> seconds (0 for
+    /// the passes that only read), the screen's aspect, the current, the inks and the newest blooms.
+    /// </summary>
+    unsafe Uniforms Block(Water water, float dt, float screenAspect)
+    {
+        var u = new Uniforms
+        {
+            Grid = new Vector4(1f / water.GridWidth, 1f / GridHeight, screenAspect, dt),
+            Dye = new Vector4(1f / water.DyeWidth, 1f / water.DyeHeight, water.DyeWidth, water.DyeHeight),
+            Flow = new Vector4((float)flowClock, 0.35f, 0.25f, 0.02f),
+            Keep = new Vector4(MathF.Exp(-dt / (InkLife * 8)), MathF.Exp(-dt / FreshLife), MathF.Min(1, 0.05f * dt), 0.8f),
+            Music = new Vector4(flare, bass, middle, top),
+            InkA = new Vector4(inkColourA, 1), InkB = new Vector4(inkColourB, 1), InkC = new Vector4(inkColourC, 1),
+            More = new Vector4(Reaction, 1.5f, 0.5f, 1),
+        };
+        // the newest blooms; a slot without one is skipped by its negative age
+        int first = Math.Max(0, bloomCount - Slots);
+        for (int k = 0; k < Slots; k++)
+        {
+            bool has = first + k < bloomCount;
+            var b = has ? blooms[first + k] : default;
+            u.BloomA[k * 4] = b.At.X; u.BloomA[k * 4 + 1] = b.At.Y; u.BloomA[k * 4 + 2] = has ? b.Age : -1; u.BloomA[k * 4 + 3] = b.Travel;
+            u.BloomB[k * 4] = b.Way.X; u.BloomB[k * 4 + 1] = b.Way.Y; u.BloomB[k * 4 + 2] = b.Radius; u.BloomB[k * 4 + 3] = b.Push;
+            u.BloomC[k * 4] = b.Hue; u.BloomC[k * 4 + 1] = b.Amount; u.BloomC[k * 4 + 2] = b.Seed; u.BloomC[k * 4 + 3] = b.Petals;
+        }
+        return u;
+    }
+
     sealed class Water(ID3D11Device device, int gridWidth, int dyeWidth, int dyeHeight) : IDisposable
     {
         public Field VelocityA = new(device, Format.R16G16_Float, gridWidth, GridHeight, false);

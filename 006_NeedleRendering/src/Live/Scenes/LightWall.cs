@@ -313,8 +313,8 @@ float4 wall_fragment(FilmOut i) : SV_Target {
         }
     }
 
-    public override FilmLook Look => new(exposure: 1.25f, light: 0.42f, pulse: 0.4f, shadow: 0.8f,
-        vignette: 0.026f, contrast: 1f, warmth: 1f);
+    public override FilmLook Look => new(1.25f, 0.42f, 0.4f, 0.8f,
+        0.026f, 1f, 1f);
     public override bool UsesMultisampling => false;
 
     public override void SetPalette(LivePalette palette) => target = palette;

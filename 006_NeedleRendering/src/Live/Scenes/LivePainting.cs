@@ -109,8 +109,8 @@ float3 painting_stars(float3 c, float2 at, float clock, float where, float livel
     }
 
     // the picture is drawn over a little of itself: a touch of mist, and grain
-    public override FilmLook Look => new(exposure: 0.45f, light: 0.5f, pulse: 0f, shadow: 0.12f, vignette: 0.008f,
-        contrast: 1, warmth: 1, grain: 0.6f);
+    public override FilmLook Look => new(0.45f, 0.5f, 0f, 0.12f, 0.008f,
+        1, 1, 0.6f);
     public override bool UsesMultisampling => false;
 
     /// <summary>

@@ -40,8 +40,8 @@ public sealed class OrbScene : LiveScene
     }
 
     public override FilmLook Look => new(
-        Bulge: 1.1f, Chroma: 0.5f, Dither: 0.25f, Grid: 0.9f, Border: 0.02f,
-        Rim: 1f, Sides: 1f, Scale: 0f, Subpixel: 1f);
+        1.1f, 0.5f, 0.25f, 0.9f, 0.02f,
+        1f, 1f, 0f, 1f);
 
     public override void Step(LiveLevels levels, float dt)
     {

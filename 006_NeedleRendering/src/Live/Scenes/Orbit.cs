@@ -250,6 +250,28 @@ public sealed class Orbit : LivePainting
         return disc > 0 && b > 0 ? d * (b - MathF.Sqrt(disc)) + new Vector3(0, Depth, 0) : null;
     }
 
+    public override unsafe void Draw(in LiveDraw draw)
+    {
+        var uniform = new Uniforms
+        {
+            View = new Vector4(draw.Aspect, PictureAspect, Time, Reaction),
+            Music = new Vector4(flare, bass, middle, top),
+            Turn = new Vector4((float)(Swing * Math.Sin(swing / SwingPeriod * 2 * Math.PI)), (float)clouds, (float)airglow, 0),
+            Sun = new Vector4(swell, breath, bass, 0)
+        };
+        for (var k = 0; k < Slots; k++)
+        {
+            var f = flashes[k];
+            var (power, stroke) = Brightness(f);
+            var at = f.Where + f.Crawl * stroke;
+            uniform.Flashes[k * 8] = at.X; uniform.Flashes[k * 8 + 1] = at.Y; uniform.Flashes[k * 8 + 2] = at.Z;
+            uniform.Flashes[k * 8 + 3] = f.Radius;
+            uniform.Flashes[k * 8 + 4] = power;
+        }
+        Gpu.Set(uniforms, in uniform);
+        DrawPicture(in draw, uniforms);
+    }
+
     public override void Dispose()
     {
         uniforms.Dispose();
@@ -289,7 +311,7 @@ public sealed class Orbit : LivePainting
 
     // ---- shader ----
 
-    private const string Source = Shader.Film + Shader.Picture + """
+    private const string Source = LiveShaders.Fullscreen + LiveShaders.VoxelNoise + LivePainting.Shared + """
         cbuffer OrbitU : register(b0) {
             float4 view, music, turn, sun;
             float4 flashes[16];

@@ -24,7 +24,7 @@ public sealed class RainOnGlass : LivePainting
             o.uv = float2(p.x, 1.0 - p.y);
             return o;
         }
-        """ + LiveCommon.Noise + LiveCommon.Painting + """
+        """ + LiveShaders.VoxelNoise + LivePainting.Shared + """
         cbuffer RainU : register(b0) {
             float4 view, music, rain;
             float4 drops[32];
@@ -482,5 +482,22 @@ public sealed class RainOnGlass : LivePainting
     /// <summary>
     /// The scene's own constant buffer is released before the base tears down the rest.
     /// </summary>
+    public override unsafe void Draw(in LiveDraw draw)
+    {
+        var uniform = new Uniforms
+        {
+            View = new Vector4(draw.Aspect, PictureAspect, Time, Reaction),
+            Music = new Vector4(flare, glow, middle, top),
+            Rain = new Vector4((float)rain, surge, 0, 0)
+        };
+        for (int i = 0; i < Slots; i++)
+        {
+            uniform.Drops[i * 4] = drops[i].X; uniform.Drops[i * 4 + 1] = drops[i].Y;
+            uniform.Drops[i * 4 + 2] = drops[i].Z; uniform.Drops[i * 4 + 3] = drops[i].W;
+        }
+        Gpu.Set(uniforms, in uniform);
+        DrawPicture(in draw, uniforms);
+    }
+
     public override void Dispose() { uniforms.Dispose(); base.Dispose(); }
 }

@@ -9,8 +9,8 @@ using Vortice.DXGI;
 /// <summary>A shoal of seven hundred silver fish flocking through sunlit water, a ripple of flashes running through it when the bass hits.</summary>
 public sealed class Shoal : LiveScene
 {
-    public override FilmLook Look => new(gain: 0.9f, vignette: 0.45f, outerBlur: 0.35f, saturation: 0.75f,
-                                 warmth: 0.02f, shoulder: 1.0f, shadow: 1.0f, fade: 0.0f, grain: 0.8f);
+    public override FilmLook Look => new(0.9f, 0.45f, 0.35f, 0.75f,
+                                 0.02f, 1.0f, 1.0f, 0.0f, 0.8f);
 
     public override bool UsesDepth => true;
 

@@ -143,7 +143,7 @@ public sealed class SnowNight : LivePainting
 
         // the picture's soft map: the snow a gust can lift, the sky where the stars may twinkle, and the band
         // where the powder may blow
-        map = gpu.Device.CreateTexture2D(new Texture2DDescription { Format = Format.R8G8B8A8_UNorm, Width = MapWidth, Height = MapHeight, MipLevels = 6, ArraySize = 1, BindFlags = BindFlags.RenderTarget | BindFlags.ShaderResource, Usage = ResourceUsage.Default, CpuAccessFlags = CpuAccessFlags.None, SampleDescription = new SampleDescription(1, 0), OptionFlags = ResourceOptionFlags.GenerateMips });
+        map = gpu.Device.CreateTexture2D(new Texture2DDescription { Format = Format.R8G8B8A8_UNorm, Width = MapWidth, Height = MapHeight, MipLevels = 6, ArraySize = 1, BindFlags = BindFlags.RenderTarget | BindFlags.ShaderResource, Usage = ResourceUsage.Default, CPUAccessFlags = CpuAccessFlags.None, SampleDescription = new SampleDescription(1, 0), MiscFlags = ResourceOptionFlags.GenerateMips });
         mapTarget = gpu.Device.CreateRenderTargetView(map);
         mapView = gpu.Device.CreateShaderResourceView(map);
         {
@@ -172,7 +172,7 @@ public sealed class SnowNight : LivePainting
 
             // 852 flakes · 2 float4s · 16 bytes = 27264 bytes. The stride of 16 makes each element
             // one float4.
-            now = gpu.Device.CreateBuffer(new BufferDescription { ByteWidth = Flakes * 32, BindFlags = BindFlags.ShaderResource, Usage = ResourceUsage.Dynamic, CpuAccessFlags = CpuAccessFlags.Write, MiscFlags = ResourceOptionFlags.BufferStructured, StructureByteStride = 16 });
+            now = gpu.Device.CreateBuffer(new BufferDescription { ByteWidth = Flakes * 32, BindFlags = BindFlags.ShaderResource, Usage = ResourceUsage.Dynamic, CPUAccessFlags = CpuAccessFlags.Write, MiscFlags = ResourceOptionFlags.BufferStructured, StructureByteStride = 16 });
             // The element count is 2·Flakes float4s, matching flakeNow in the shader.
             nowView = gpu.Device.CreateShaderResourceView(now, new ShaderResourceViewDescription(now, Format.Unknown, 0, 2 * Flakes, BufferExtendedShaderResourceViewFlags.None));
 
@@ -578,7 +578,7 @@ public sealed class SnowNight : LivePainting
         DrawPicture(in d, uniforms);
 
         // the near flakes as they are now, back to near
-        var mapped_ = (Vector4*)ctx.Map(now, MapMode.WriteDiscard, MapFlags.None).DataPointer;
+        var mapped_ = (Vector4*)ctx.Map(now, MapMode.WriteDiscard, Vortice.Direct3D11.MapFlags.None).DataPointer;
         for (int i = 0; i < Flakes; i++)
         {
             var j = order[i];

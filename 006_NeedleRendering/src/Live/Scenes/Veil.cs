@@ -429,6 +429,70 @@ float4 veil_blur(FilmOut i) : SV_Target {
 
         // The picture the cloth reads: the skull's front made its height, and that height made soft at two
         // sigmas (a horizontal way and then a vertical one, so three render targets, none of them reused).
+        public override unsafe void Draw(in LiveDraw d) {
+            // The camera stands over the near edge of the cloth and looks down along it.
+            var eye = new Vector3(0f, 7f, 7f);
+            var view = Float4x4.LookAt(eye, new Vector3(0f, 0f, -3.5f), Vector3.UnitY);
+            var projection = Float4x4.Perspective(40f * MathF.PI / 180f, d.Aspect, 0.1f, 60f);
+            var u = new Uniforms {
+                ViewProjection = projection * view,
+                Eye = LiveMath.V4(eye, 1),
+                Area = Area,
+                A = new Vector4(Time, (float)roll, press, flare),
+                B = new Vector4(middle, top, Reaction, 0),
+                Ripple = ripple,
+            };
+            for (int i = 0; i < Slots; i++) {
+                var k = skulls[i];
+                float up = k.Phase switch {
+                    Phase.Rising => MathF.Min(1f, k.T / popTime),
+                    Phase.Up => 1f,
+                    Phase.Sinking => MathF.Max(0f, 1f - k.T / dropTime),
+                    _ => 0f,
+                };
+                u.Skulls[i * 4] = k.At.X; u.Skulls[i * 4 + 1] = k.At.Y; u.Skulls[i * 4 + 2] = k.Size; u.Skulls[i * 4 + 3] = up;
+                u.Turns[i * 4] = MathF.Cos(k.Turn); u.Turns[i * 4 + 1] = MathF.Sin(k.Turn);
+            }
+            var gpu = Gpu;
+            gpu.Set(uniforms, u);
+            var context = d.Context;
+            // the cloth's height, with the skulls pressing up under it, and its mips for the slopes
+            context.OMSetRenderTargets(heightTarget);
+            context.RSSetViewport(new Vortice.Mathematics.Viewport(0f, 0f, HeightWidth, HeightHeight));
+            context.RSSetState(gpu.CullNone);
+            context.OMSetBlendState(gpu.Opaque);
+            context.OMSetDepthStencilState(gpu.DepthOff);
+            context.IASetPrimitiveTopology(PrimitiveTopology.TriangleList);
+            context.VSSetShader(fullscreen);
+            context.PSSetShader(heightPixel);
+            context.PSSetConstantBuffer(0, uniforms);
+            context.PSSetShaderResource(0, faceView ?? gpu.White);
+            context.PSSetSampler(0, gpu.Linear);
+            context.PSSetSampler(1, gpu.Mip);
+            context.Draw(3, 0);
+            context.GenerateMips(heightView);
+            // the cloth: a strip of grid points for each row, lit and tested against depth
+            d.Bind();
+            context.OMSetDepthStencilState(gpu.DepthLess);
+            context.IASetPrimitiveTopology(PrimitiveTopology.TriangleStrip);
+            context.VSSetShader(clothVertex);
+            context.VSSetConstantBuffer(0, uniforms);
+            context.VSSetShaderResource(1, heightView);
+            context.VSSetSampler(0, gpu.Linear);
+            context.PSSetShader(clothPixel);
+            context.PSSetConstantBuffer(0, uniforms);
+            context.PSSetShaderResource(0, faceView ?? gpu.White);
+            context.PSSetShaderResource(1, heightView);
+            context.PSSetSampler(0, gpu.Linear);
+            context.PSSetSampler(1, gpu.Mip);
+            context.DrawInstanced((Columns + 1) * 2, Rows, 0, 0);
+            // The height is a target again next frame, so it is unbound from both stages.
+            context.VSSetShaderResource(1, null);
+            context.PSSetShaderResource(1, null);
+            context.IASetPrimitiveTopology(PrimitiveTopology.TriangleList);
+            context.OMSetDepthStencilState(gpu.DepthOff);
+        }
+
         private static (Vortice.Direct3D11.ID3D11Texture2D, Vortice.Direct3D11.ID3D11ShaderResourceView) BakeFace(LiveGpu gpu, LiveModel model) {
             var device = gpu.Device;
             var context = gpu.Context;
@@ -495,7 +559,7 @@ float4 veil_blur(FilmOut i) : SV_Target {
                 // The source is unbound after each draw because the picture written in the first
                 // way is read in the second. Direct3D 11 will not keep one resource bound as both
                 // a target and a shader input.
-                context.PSSetShaderResource(2);
+                context.PSSetShaderResource(2, null);
             }
             // The bake leaves the context with no bindings, and the flush sends its work before
             // the temporary pictures are released.
