@@ -370,19 +370,19 @@ public sealed partial class LyricsEngine : IDisposable
                 });
         }
     }
-    void DrawBack(CoverTexture cover, float alpha, ref BackScope a)
+    void DrawCover(CoverTexture cover, float alpha, LyricsScene scene, float w, float h, int backMode, bool plainBack)
     {
         // With no cover, mode 4 becomes 5, a plain background keeps its mode and anything else
         // falls back to mode 2; with a cover the mode is used as is.
-        int mode = cover == null ? a.mode == 4 ? 5 : a.plainBack ? a.mode : 2 : a.mode;
+        int mode = cover == null ? backMode == 4 ? 5 : plainBack ? backMode : 2 : backMode;
         var uniforms = new BackUniforms
         {
-            Aspect = a.w / a.h,
-            Time = (float)a.scene.Time,
+            Aspect = w / h,
+            Time = (float)scene.Time,
             Mode = mode,
             Alpha = alpha,
-            Width = a.w,
-            Height = a.h,
+            Width = w,
+            Height = h,
         };
         Set(backBuffer, in uniforms);
         context.PSSetShaderResource(0, cover?.Picture ?? blank);

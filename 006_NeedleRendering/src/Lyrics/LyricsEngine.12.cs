@@ -145,9 +145,6 @@ public sealed partial class LyricsEngine : IDisposable
 		return (lines[0].Baseline + layout.OverhangMetrics.Top) / 100f;
 	}
 
-	internal static int BoxWidth(float sigma) =>
-		Math.Max(1, (int)MathF.Round(MathF.Sqrt(12f * sigma * sigma / 3f + 1f))) | 1;
-
 	private static int FirstOf(PosterUnit unit) => unit.Before.Count > 0 ? unit.Before[0] : unit.Main;
 
 	/// <summary>

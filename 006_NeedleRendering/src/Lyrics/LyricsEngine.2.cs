@@ -2,8 +2,6 @@ using System.Buffers;
 using System.Diagnostics;
 using System.Numerics;
 using Needle.Lyrics;
-using Needle.Platform.Rendering.Direct2D;
-using Needle.Rendering.Textures;
 using Vortice.Direct2D1;
 using Vortice.Direct3D11;
 using Vortice.DirectWrite;
@@ -386,13 +384,13 @@ public sealed partial class LyricsEngine : IDisposable
 
     static float WordShadow(LyricsBackdrop backdrop) => backdrop switch
     {
-        LyricsBackdrop.None or LyricsBackdrop.Solid => 0f,
+        LyricsBackdrop.Black or LyricsBackdrop.White => 0f,
         _ => 0.5f,
     };
 
     static bool PlainBackdrop(LyricsBackdrop backdrop) => backdrop switch
     {
-        LyricsBackdrop.None or LyricsBackdrop.Solid => true,
+        LyricsBackdrop.Black or LyricsBackdrop.White => true,
         _ => false,
     };
 

@@ -162,7 +162,7 @@ public sealed partial class LyricsEngine : IDisposable
         Vector3 past = Rgb(scene.Inks.Past);
         Vector3 next = Rgb(scene.Inks.Next);
         float shadow = WordShadow(scene.Backdrop);
-        bool bars = scene.Style == LyricsStyle.Bars;
+        bool bars = scene.Style == LyricsStyle.Lens;
         float fontSize = height * (bars ? 0.18f : 0.26f);
         float maxWidth = width * (bars ? TunnelIcon : 0.86f);
         float since = (float)Math.Max(clock.SinceStart, 0d);
@@ -224,7 +224,7 @@ public sealed partial class LyricsEngine : IDisposable
             float bar = MathF.Max(rising, opening);
             bool quietBar = opening > rising || !colourful;
             Vector3 ink = offset < 0f ? Mix(now, past, distance) : Mix(now, bars ? now : next, distance);
-            bool solid = scene.Backdrop == LyricsBackdrop.Solid;
+            bool solid = scene.Backdrop == LyricsBackdrop.White;
             Vector3 barInk = quietBar ? new Vector3(solid ? SpiralAhead : 0.13f) : now;
             bool bright = now.X * 0.2126f + now.Y * 0.7152f + now.Z * 0.0722f > 0.5f;
             Vector3 barText = quietBar ? ink : bright ? new Vector3(0.05f, 0.05f, 0.09f) : new Vector3(1f);
@@ -363,7 +363,7 @@ public sealed partial class LyricsEngine : IDisposable
 
         string key = scene.Status switch
         {
-            LyricsStatus.NotTimed => "Lyrics.NotTimed",
+            LyricsStatus.Plain => "Lyrics.NotTimed",
             LyricsStatus.Instrumental => "Lyrics.Instrumental",
             LyricsStatus.Unavailable => "Lyrics.Unavailable",
             _ => "Lyrics.NoLyrics",
@@ -380,7 +380,7 @@ public sealed partial class LyricsEngine : IDisposable
 
     public void Render(LyricsScene scene, LyricsViewState state, ID3D11RenderTargetView target, int width, int height, float step)
     {
-        bool lines = scene.LinesColumn && scene.Style == LyricsStyle.Karaoke;
+        bool lines = scene.LinesColumn && scene.Style == LyricsStyle.Lines;
         bool live = !lines && scene.Backdrop == LyricsBackdrop.Live;
 
         if (state.Layer is null || state.Width != width || state.Height != height)
@@ -433,9 +433,9 @@ public sealed partial class LyricsEngine : IDisposable
 
         bool moving = live
             ? state.LiveFading
-            : !lines && (state.Previous != null || scene.Backdrop == LyricsBackdrop.Animated ||
-                         scene.Backdrop == LyricsBackdrop.Cover && scene.Style != LyricsStyle.Karaoke);
-        bool ambient = scene.Status == LyricsStatus.Ok && LyricsLook.Ambient(scene.Style);
+            : !lines && (state.Previous != null || scene.Backdrop == LyricsBackdrop.Aura ||
+                         scene.Backdrop == LyricsBackdrop.Cover && scene.Style != LyricsStyle.Lines);
+        bool ambient = scene.Status == LyricsStatus.Synced && LyricsLook.Ambient(scene.Style);
         state.AmbientMoving = false;
         if (!moving && (state.SkipSame || ambient))
         {
@@ -531,10 +531,10 @@ public sealed partial class LyricsEngine : IDisposable
         bool plainBack = PlainBackdrop(scene.Backdrop);
         int mode = live ? 6 : scene.Backdrop switch
         {
-            LyricsBackdrop.Cover => scene.Style == LyricsStyle.Karaoke ? 4 : 0,
-            LyricsBackdrop.Animated => 1,
-            LyricsBackdrop.Gradient => 2,
-            LyricsBackdrop.Solid => 3,
+            LyricsBackdrop.Cover => scene.Style == LyricsStyle.Lines ? 4 : 0,
+            LyricsBackdrop.Aura => 1,
+            LyricsBackdrop.Black => 2,
+            LyricsBackdrop.White => 3,
             LyricsBackdrop.Live => 6,
             _ => 2,
         };
@@ -585,7 +585,7 @@ public sealed partial class LyricsEngine : IDisposable
         context.PSSetConstantBuffer(0, frontBuffer);
 
         float lens = -1f;
-        if (scene.Style == LyricsStyle.Bars && scene.Status == LyricsStatus.Ok)
+        if (scene.Style == LyricsStyle.Lens && scene.Status == LyricsStatus.Synced)
         {
             bool lineStart = clock.Index >= 0 &&
                              (clock.Index == 0 || scene.Words[clock.Index].Line != scene.Words[clock.Index - 1].Line);

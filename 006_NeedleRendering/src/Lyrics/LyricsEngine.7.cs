@@ -33,7 +33,7 @@ public sealed partial class LyricsEngine : IDisposable
         }
 
         if (placed.Count == 0) return;
-        bool onWhite = scene.Backdrop == LyricsBackdrop.Light;
+        bool onWhite = scene.Backdrop == LyricsBackdrop.White;
         float al = 0;
         // The pass takes the strongest placed alpha, reaching full at 0.6, so one bright line is
         // enough to show the spiral.
@@ -324,7 +324,7 @@ public sealed partial class LyricsEngine : IDisposable
         k = clock.Index;
         cap = SplitCap();
         bool tall = h > w;
-        onWhite = scene.Backdrop == LyricsBackdrop.Light;
+        onWhite = scene.Backdrop == LyricsBackdrop.White;
         Vector3 now = Rgb(scene.Inks.Now), past = Rgb(scene.Inks.Past), next = Rgb(scene.Inks.Next);
         hotInk = onWhite ? now : Mix(now, Vector3.One, 0.6f);
         shadow = WordShadow(scene.Backdrop);

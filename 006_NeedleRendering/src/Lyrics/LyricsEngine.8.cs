@@ -18,7 +18,6 @@ namespace Needle.Rendering.Lyrics;
 
 using Needle.Lyrics;
 using Needle.Platform;
-using Needle.Platform.Canvas;
 
 /// <summary>Draws the timed words of a sung line centred on a surface.</summary>
 public sealed unsafe partial class LyricsEngine : IDisposable

@@ -407,7 +407,7 @@ public sealed partial class LyricsEngine : IDisposable
         frame.Font = frame.Plan.Font;
         frame.Pitch = frame.Plan.Pitch;
         LyricsBackdrop backdrop = scene.Backdrop;
-        bool light = backdrop == LyricsBackdrop.Light;
+        bool light = backdrop == LyricsBackdrop.White;
         Vector3 now = Rgb(scene.Inks.Now);
         frame.Past = Rgb(scene.Inks.Past);
         frame.Next = Rgb(scene.Inks.Next);
@@ -418,8 +418,8 @@ public sealed partial class LyricsEngine : IDisposable
         float shadow = WordShadow(backdrop);
         float liftShadow = backdrop switch
         {
-            LyricsBackdrop.Dark => 0.85f,
-            LyricsBackdrop.Light => 0.2f,
+            LyricsBackdrop.Black => 0.85f,
+            LyricsBackdrop.White => 0.2f,
             _ => 0.6f,
         };
 

@@ -1,68 +1,10 @@
 using System.Collections.Concurrent;
 using System.Numerics;
-using Needle.Engines.Audio;
 using Needle.Lyrics;
 using Vortice.Direct2D1;
 namespace Needle.Rendering.Lyrics;
 public sealed partial class LyricsEngine
 {
-    private readonly partial struct CollageVoice : System.IEquatable<CollageVoice>
-    {
-        /// <summary>
-        /// Fields are folded in the same order Equals compares them, so any two voices that compare
-        /// equal always hash alike; adding a field means adding it to both.
-        /// </summary>
-        public override int GetHashCode()
-        {
-            // EqualityComparer defaults keep float fields consistent with Equals: NaN hashes and
-            // compares equal to itself, unlike the == operator.
-            int hash = EqualityComparer<FontDesign>.Default.GetHashCode(aaa);
-            // The multiplier spreads each field before the next is added; overflow just wraps,
-            // since the project default is unchecked arithmetic.
-            hash = hash * -1521134295 + EqualityComparer<Weight>.Default.GetHashCode(aab);
-            hash = hash * -1521134295 + EqualityComparer<bool>.Default.GetHashCode(aac);
-            hash = hash * -1521134295 + EqualityComparer<CollageCase>.Default.GetHashCode(aad);
-            hash = hash * -1521134295 + EqualityComparer<float>.Default.GetHashCode(aae);
-            hash = hash * -1521134295 + EqualityComparer<int>.Default.GetHashCode(aaf);
-            hash = hash * -1521134295 + EqualityComparer<bool>.Default.GetHashCode(aag);
-            hash = hash * -1521134295 + EqualityComparer<float>.Default.GetHashCode(aah);
-            return hash;
-        }
-
-        /// <summary>
-        /// Boxed comparisons route to the typed Equals, so a voice of another type or null is never
-        /// equal.
-        /// </summary>
-        public override bool Equals(object? obj) => obj is CollageVoice other && Equals(other);
-
-        public bool Equals(CollageVoice other)
-            => EqualityComparer<FontDesign>.Default.Equals(aaa, other.aaa)
-            && EqualityComparer<Weight>.Default.Equals(aab, other.aab)
-            && EqualityComparer<bool>.Default.Equals(aac, other.aac)
-            && EqualityComparer<CollageCase>.Default.Equals(aad, other.aad)
-            && EqualityComparer<float>.Default.Equals(aae, other.aae)
-            && EqualityComparer<int>.Default.Equals(aaf, other.aaf)
-            && EqualityComparer<bool>.Default.Equals(aag, other.aag)
-            && EqualityComparer<float>.Default.Equals(aah, other.aah);
-
-        /// <summary>
-        /// Deconstruct reads the named properties rather than the hashed fields, so positional
-        /// patterns see the same eight values in the same order.
-        /// </summary>
-        public void Deconstruct(out FontDesign Design, out Weight Weight, out bool Italic, out CollageCase Case,
-            out float Tracking, out int MaxLetters, out bool Big, out float Scale)
-        {
-            Design = this.Design;
-            Weight = this.Weight;
-            Italic = this.Italic;
-            Case = this.Case;
-            Tracking = this.Tracking;
-            MaxLetters = this.MaxLetters;
-            Big = this.Big;
-            Scale = this.Scale;
-        }
-    }
-
     /// <summary>
     /// Advance and ink bounds are kept apart so a piece can be cut to its visible ink while spacing
     /// still follows the font advance.

@@ -1,6 +1,5 @@
 using System.Numerics;
 using Needle.Lyrics;
-using Needle.Text;
 using Vortice.Direct2D1;
 namespace Needle.Rendering.Lyrics;
 public sealed partial class LyricsEngine
@@ -87,7 +86,7 @@ public sealed partial class LyricsEngine
     /// <summary>
     /// Where the line is sitting, and how far the frame is leaning against it.
     /// </summary>
-    private readonly partial struct GlowPose : System.IEquatable<GlowPose>
+    private readonly partial record struct GlowPose
     {
         /// <summary>
         /// Rows defaults to 1, so a pose built without it describes a single line.

@@ -115,7 +115,7 @@ public sealed partial class LyricsEngine
         var (mass, cool, warm) = GlowPalette(scene);
         var picture = !PlainBackdrop(scene.Backdrop);
         return new(mass, cool, warm, Phase(41), Phase(59), Phase(4.5),
-            WordShadow(scene.Backdrop), scene.Backdrop == LyricsBackdrop.Photo,
+            WordShadow(scene.Backdrop), scene.Backdrop == LyricsBackdrop.Cover,
             picture ? .5f : .38f, picture ? .9f : RevealPastAlphaOverPicture);
     }
 
@@ -138,8 +138,8 @@ public sealed partial class LyricsEngine
     // the wheel.
     private (Vector3 Mass, Vector3 Cool, Vector3 Warm) GlowPaletteOf(LyricsScene scene)
     {
-        var tunnel = scene.Backdrop == LyricsBackdrop.Photo;
-        var pale = scene.Backdrop is LyricsBackdrop.White or LyricsBackdrop.Vinyl or LyricsBackdrop.Jedi;
+        var tunnel = scene.Backdrop == LyricsBackdrop.Cover;
+        var pale = scene.Backdrop is LyricsBackdrop.White;
         var now = GlowOkLab(scene.Inks.Now);
         var chroma = MathF.Sqrt(now.Y * now.Y + now.Z * now.Z);
         var hue = float.Atan2(now.Z, now.Y);

@@ -18,7 +18,7 @@ public sealed partial class LyricsEngine
 		var t = scene.Time;
 		var clock = new WordClock(words, pos);
 		int cur = clock.Index;
-		var dark = scene.Backdrop == LyricsBackdrop.TransparentDark;
+		var dark = scene.Backdrop == LyricsBackdrop.Black;
 		var Now = HoloInk(scene.Inks.Now, dark);
 		float shadow = WordShadow(scene.Backdrop) * 0.8f;
 

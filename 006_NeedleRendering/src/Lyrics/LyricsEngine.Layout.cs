@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Numerics;
-using Needle.Core;
 using Needle.Lyrics;
 using Vortice.Direct3D11;
 
@@ -12,10 +11,10 @@ public sealed partial class LyricsEngine : IDisposable
 {
     private List<Draw> Layout(LyricsScene scene, float w, float h, int samples)
     {
-        if (scene.Status != LyricsStatus.Lyrics) return Message(scene, w, h);
+        if (scene.Status != LyricsStatus.Synced) return Message(scene, w, h);
         var styled = StyleLayout(scene, w, h, samples);
         if (styled != null) return styled;
-        if (scene.Style == LyricsStyle.Constellation) return Constellation(scene, w, h);
+        if (scene.Style == LyricsStyle.Stars) return Constellation(scene, w, h);
         if (scene.Style == LyricsStyle.Terminal) return Terminal(scene, w, h);
         if (scene.Style == LyricsStyle.Lines) return Lines(scene, w, h);
         var list = new List<Draw>();
@@ -28,11 +27,33 @@ public sealed partial class LyricsEngine : IDisposable
         return list;
     }
 
+    /// <summary>
+    /// The layout of a style that lays itself out; null for the styles Layout draws itself (Stars,
+    /// Terminal, Lines) and for the moving words (BigWords, Lens), which go through Draws.
+    /// </summary>
+    private List<Draw>? StyleLayout(LyricsScene scene, float w, float h, int samples) => scene.Style switch
+    {
+        LyricsStyle.Breath => LayoutBreath(scene, w, h, samples),
+        LyricsStyle.Chrome => LayoutChrome(scene, w, h, samples),
+        LyricsStyle.Collage => LayoutCollage(scene, w, h, samples),
+        LyricsStyle.Glow => LayoutGlow(scene, w, h, samples),
+        LyricsStyle.Hologram => LayoutHologram(scene, w, h, samples),
+        LyricsStyle.Particles => LayoutParticles(scene, w, h, samples),
+        LyricsStyle.Poster => LayoutPoster(scene, w, h, samples),
+        LyricsStyle.Slot => LayoutSlot(scene, w, h, samples),
+        LyricsStyle.Split => LayoutSplit(scene, w, h, samples),
+        LyricsStyle.Tunnel => LayoutTunnel(scene, w, h, samples),
+        LyricsStyle.Wall => LayoutWall(scene, w, h, samples),
+        LyricsStyle.Waveform => LayoutWaveform(scene, w, h, samples),
+        LyricsStyle.Zoom => LayoutZoom(scene, w, h, samples),
+        _ => null,
+    };
+
     // Lays out the moments around the next words so their glyphs are made before they are needed, until the deadline.
     public bool Prepare(LyricsScene scene, WordClock clock, int width, int height, long until, bool force, bool dearestFirst = false)
     {
         HeldWord = -1;
-        if (scene.Status != LyricsStatus.Lyrics || scene.Words.Count == 0) return false;
+        if (scene.Status != LyricsStatus.Synced || scene.Words.Count == 0) return false;
         var key = new PrepareKey(scene.Words, clock.Index, scene.Style, scene.Backdrop, scene.Pictures, width, height);
         if (key != prepareFor)
         {
@@ -196,7 +217,7 @@ public sealed partial class LyricsEngine : IDisposable
         var pastInk = Rgb(scene.Inks.Past);
         var nextInk = Rgb(scene.Inks.Next);
         float centre = h * (float)scene.Centre;
-        float waiting = scene.Backdrop is LyricsBackdrop.Cover or LyricsBackdrop.Blur ? WallGive : 0.30f;
+        float waiting = scene.Backdrop is LyricsBackdrop.Cover ? WallGive : 0.30f;
         int shown = clock.Index;
         BreathPlan plan = null, before = null, after = null;
         if (shown >= 0)

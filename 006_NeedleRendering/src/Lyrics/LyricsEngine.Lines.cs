@@ -51,7 +51,7 @@ public sealed partial class LyricsEngine
 		Vector3 Now = column ? Vector3.One : Rgb( scene.Inks.Now );
 		Vector3 Past = column ? Vector3.One : Rgb( scene.Inks.Past );
 		Vector3 Next = column ? Vector3.One : Rgb( scene.Inks.Next );
-		bool dark = scene.Backdrop == LyricsBackdrop.TransparentDark;
+		bool dark = scene.Backdrop == LyricsBackdrop.Black;
 		float shadow = column ? 0f : WordShadow( scene.Backdrop ) * 0.8f;
 		float glow = dark ? 0f : LinesGlow;
 		float bucket = Bucket( LinesBuckets, sizePx );

@@ -272,7 +272,7 @@ public sealed partial class LyricsEngine
     }
 
     static (Vector3 Now, Vector3 Past, Vector3 Next, bool Light) ParticleInks(LyricsScene scene) =>
-        (Rgb(scene.Inks.Now), Rgb(scene.Inks.Past), Rgb(scene.Inks.Next), scene.Backdrop == LyricsBackdrop.Light);
+        (Rgb(scene.Inks.Now), Rgb(scene.Inks.Past), Rgb(scene.Inks.Next), scene.Backdrop == LyricsBackdrop.White);
 
     static float ParticleNowness(IReadOnlyList<LyricWord> words, int j, int index, double position)
     {

@@ -403,7 +403,7 @@ public sealed partial class LyricsEngine
         float Chroma(Vector3 z) => MathF.Max(z.X, MathF.Max(z.Y, z.Z))
             - MathF.Min(z.X, MathF.Min(z.Y, z.Z));
 
-        bool light = scene.Backdrop is LyricsBackdrop.Paper;
+        bool light = scene.Backdrop is LyricsBackdrop.White;
         bool fixedBackdrop = scene.Backdrop is LyricsBackdrop.Midnight
             or LyricsBackdrop.Monochrome or LyricsBackdrop.Syncopate;
 

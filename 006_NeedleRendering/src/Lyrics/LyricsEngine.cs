@@ -378,8 +378,8 @@ public sealed partial class LyricsEngine : IDisposable
 
     ID3D11PixelShader FrontShader(LyricsStyle style)
     {
-        // Stone is the only style with its own front shader; every other style uses variant 0.
-        int variant = style == LyricsStyle.Stone ? 1 : 0;
+        // Glass is the only style with its own front shader; every other style uses variant 0.
+        int variant = style == LyricsStyle.Glass ? 1 : 0;
         return frontF[variant] ??= device.CreatePixelShader(LyricsShaders.Bytecode("front_f", "ps_5_0", variant));
     }
 

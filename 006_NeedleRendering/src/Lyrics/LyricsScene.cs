@@ -10,7 +10,7 @@ namespace Needle.Rendering.Lyrics {
         double Time, float Scatter, float Tilt, float Bulge, bool CoverInWords) {
 
         /// <summary>Playback state of the page.</summary>
-        public LyricsStatus Status { get; init; } = LyricsStatus.Still;
+        public LyricsStatus Status { get; init; } = LyricsStatus.None;
 
         /// <summary>Image share for one width.</summary>
         public float LiveFilm { get; init; } = 0.32f;
@@ -21,7 +21,7 @@ namespace Needle.Rendering.Lyrics {
 
         /// <summary>One scene for the settings and the playback state.</summary>
         public static LyricsScene From(NeedleSettings s, IReadOnlyList<LyricWord>? words, double position,
-            Artwork? art, double time, double centre = 0.5, LyricsStyle? style = null, LyricsStatus status = LyricsStatus.Still) {
+            Artwork? art, double time, double centre = 0.5, LyricsStyle? style = null, LyricsStatus status = LyricsStatus.None) {
             // An explicit style overrides the one chosen in settings, and the backdrop is then
             // resolved against whichever style wins.
             LyricsStyle look = style ?? LyricsLook.Style(s.LyricsStyle);

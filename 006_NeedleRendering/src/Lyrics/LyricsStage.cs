@@ -479,36 +479,36 @@ public sealed partial class LyricsStage : IDisposable
             return budget.LyricsFrameSeconds(level);
         }
 
-        motion = LyricsMotion.SlowDrawn;
+        motion = LyricsMotion.Standing;
         bool fading = state.Previous is not null || state.LiveFading;
         if (!running)
         {
             if (fading)
             {
-                return Rate(LyricsMotion.Transition, out motion);
+                return Rate(LyricsMotion.Words, out motion);
             }
             // When paused, only untimed lyrics keep a slow rate. Everything else sleeps until a
             // poke.
-            return scene.Status is LyricsStatus.Untimed ? Rate(LyricsMotion.SlowDrawn, out motion) : -1;
+            return scene.Status is LyricsStatus.Plain ? Rate(LyricsMotion.Standing, out motion) : -1;
         }
         if (fading)
         {
-            return Rate(LyricsMotion.Transition, out motion);
+            return Rate(LyricsMotion.Words, out motion);
         }
         // the backdrops that never stop
         bool backdropMoving = scene.Backdrop switch
         {
             LyricsBackdrop.Motion => scene.Style is not LyricsStyle.Mood,
-            LyricsBackdrop.Aurora => scene.Style is not LyricsStyle.Mood || !scene.LinesColumn,
+            LyricsBackdrop.Aura => scene.Style is not LyricsStyle.Mood || !scene.LinesColumn,
             _ => false,
         };
-        if (scene.Status is not LyricsStatus.Timed)
+        if (scene.Status is not LyricsStatus.Synced)
         {
             if (backdropMoving)
             {
-                return Rate(LyricsMotion.Active, out motion);
+                return Rate(LyricsMotion.Backdrop, out motion);
             }
-            return scene.Status is LyricsStatus.Untimed ? Rate(LyricsMotion.SlowDrawn, out motion) : -1;
+            return scene.Status is LyricsStatus.Plain ? Rate(LyricsMotion.Standing, out motion) : -1;
         }
         // Words count as moving in two cases: in the last second before the first word is sung, or
         // within WordsWindow (0.4 s) after the live word started. Either way the transition rate
@@ -516,13 +516,13 @@ public sealed partial class LyricsStage : IDisposable
         if (clock.Index < 0 && scene.Words.Count > 0 && scene.Words[0].Start - scene.Position < 1
             || clock.Index >= 0 && clock.SinceStart < WordsWindow)
         {
-            return Rate(LyricsMotion.Transition, out motion);
+            return Rate(LyricsMotion.Words, out motion);
         }
         if (engine.StillMoving(scene, clock, width, height))
         {
-            return Rate(LyricsMotion.Transition, out motion);
+            return Rate(LyricsMotion.Words, out motion);
         }
-        return Rate(backdropMoving || state.AmbientMoving ? LyricsMotion.Active : LyricsMotion.SlowDrawn, out motion);
+        return Rate(backdropMoving || state.AmbientMoving ? LyricsMotion.Backdrop : LyricsMotion.Standing, out motion);
     }
 
     /// <summary>
@@ -711,8 +711,8 @@ public sealed partial class LyricsStage : IDisposable
                 // of a refresh in. With no refresh rate known it aims half a millisecond early.
                 // For example, at 60 Hz with frames = 2, it is one period after shown plus about
                 // 2.1 ms.
-                var transition = level == LyricsMotion.Transition;
-                var idleEvery = (long)(budget.LyricsFrameSeconds(LyricsMotion.SlowDrawn) * frequency);
+                var transition = level == LyricsMotion.Words;
+                var idleEvery = (long)(budget.LyricsFrameSeconds(LyricsMotion.Standing) * frequency);
                 var most = Math.Max(1, (int)Math.Round((double)idleEvery / frame));
                 long Due(int taken) => refresh is null
                     ? start + taken * frame - frequency / 2000    // frequency / 2000 is the half millisecond kept before the due time
