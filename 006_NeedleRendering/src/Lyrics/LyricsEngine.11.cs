@@ -594,4 +594,98 @@ public sealed partial class LyricsEngine : IDisposable
         // The vertical offset is flattened by 0.7 relative to the horizontal SlotPitch scale.
         return d.home + new Vector2(MathF.Cos(angle) * distance * SlotPitch, MathF.Sin(angle) * distance * 0.7f) * scale;
     }
+
+    // What the map, caption, wave, lines, metro and poster helpers above read of their layout.
+    struct NodeScope { public int i; }
+
+    struct MetroMapScope
+    {
+        public LyricsScene scene;
+        public StarMap map;
+        public List<Draw> output;
+        public float width, height, areaW, areaH, unit, fading;
+    }
+
+    struct LinkScope
+    {
+        public Vector3 ink;
+        public float bright, reach;
+    }
+
+    struct CaptionScope
+    {
+        public List<Draw> output;
+        public float shadow;
+    }
+
+    struct CaptionWordScope
+    {
+        public LyricWord word;
+        public Vector3 ink, barInk, barText;
+        public float size, textX, y, bar, alpha, tilt, swing;
+    }
+
+    struct WaveScope
+    {
+        public IReadOnlyList<LyricWord> words;
+        public double pos;
+        public Vector2 camera;
+        public List<((int, int) Line, float Slot, float Presence, int Start, int End)> lines;
+    }
+
+    struct LinesScope
+    {
+        public LinesKaraoke song;
+        public float room, font, bucket;
+        public bool column;
+    }
+
+    struct MetroRouteScope
+    {
+        public MetroRoute route;
+        public List<MetroTry> tries;
+        public Vector2 start;
+        public float before, tangent45;
+        public int line, n, prevSide;
+    }
+
+    struct BoundsScope { public Vector2 min, max; }
+
+    struct FitScope { public float fw, fh; }
+
+    struct MetroViewScope
+    {
+        public IReadOnlyList<LyricWord> words;
+        public MetroPlan plan;
+        public List<Draw> output;
+        public Vector2 cam, middle, flip;
+        public float w, h, unit, shadow;
+        public int count;
+    }
+
+    struct MetroStopScope
+    {
+        public int i;
+        public float named;
+    }
+
+    struct MetroNameScope
+    {
+        public MetroRoute route;
+        public Vector3 ink;
+        public Vector2 slide;
+        public float px, alpha;
+    }
+
+    struct PosterScope
+    {
+        public ParticleClock time;
+        public float spread;
+    }
+
+    struct PosterWordScope { public LyricWord word; }
+
+    struct PosterGlyphScope { public int i; }
+
+    struct PosterHomeScope { public Vector2 home; }
 }

@@ -521,4 +521,61 @@ public sealed partial class LyricsEngine : IDisposable
 	private readonly partial record struct CollageVoice(
 		FontDesign Design, Weight Weight, bool Italic, CollageCase Case, float Tracking,
 		int MaxLetters = 0, bool Big = false, float Scale = 1f);
+
+	// What the golden words, columns, spiral, focus and wall helpers above read of their layout.
+	private struct PrimitiveArgs
+	{
+		public float spread, swirl, appear, dissolving, left, lineWidth, size;
+		public double dissolveAt;
+	}
+
+	private struct WordArgs
+	{
+		public LyricWord word;
+		public float since;
+	}
+
+	private struct GoldenArgs { public int i; }
+
+	private struct CloudArgs
+	{
+		public int across;
+		public Vector2 home;
+		public bool inCloud;
+	}
+
+	private struct ColumnArgs
+	{
+		public IReadOnlyList<LyricWord> words;
+		public int n;
+		public float column, font, spacePx, slashPx;
+		public float[] unit;
+		public bool[] unspaced;
+	}
+
+	private struct ColumnSpan { public int start, m; }
+
+	private struct FocusArgs
+	{
+		public IReadOnlyList<LyricWord> words;
+		public WordClock clock;
+		public int a0, cur, sung, sungLine;
+		public float scroll;
+	}
+
+	private struct SpiralArgs
+	{
+		public IReadOnlyList<LyricWord> words;
+		public float heart, room;
+	}
+
+	private struct WallArgs
+	{
+		public IReadOnlyList<LyricWord> words;
+		public WallPlan plan;
+		public int n;
+		public double pos;
+		public float ahead, boxPx, coming, font, lit, pitch, scroll, sung, yTop;
+		public Vector3 next, past;
+	}
 }
