@@ -584,7 +584,7 @@ public sealed partial class LyricsEngine : IDisposable
             }
         }
     }
-    static Vector2 PosterSpot(ref PosterScope a, ref PosterWordScope b, ref PosterGlyphScope c, ref PosterHomeScope d)
+    static Vector2 CloudSpot(ref PrimitiveArgs a, ref WordArgs b, ref GoldenArgs c, ref CloudArgs d)
     {
         // Distance lies between 0.2 and 1.2 spreads, pushed toward the rim by PosterRim; half the
         // glyphs turn one way and half the other.
@@ -676,16 +676,4 @@ public sealed partial class LyricsEngine : IDisposable
         public Vector2 slide;
         public float px, alpha;
     }
-
-    struct PosterScope
-    {
-        public ParticleClock time;
-        public float spread;
-    }
-
-    struct PosterWordScope { public LyricWord word; }
-
-    struct PosterGlyphScope { public int i; }
-
-    struct PosterHomeScope { public Vector2 home; }
 }

@@ -525,6 +525,7 @@ public sealed partial class LyricsEngine : IDisposable
 	// What the golden words, columns, spiral, focus and wall helpers above read of their layout.
 	private struct PrimitiveArgs
 	{
+		public ParticleClock time;
 		public float spread, swirl, appear, dissolving, left, lineWidth, size;
 		public double dissolveAt;
 	}
@@ -535,11 +536,47 @@ public sealed partial class LyricsEngine : IDisposable
 		public float since;
 	}
 
+	/// <summary>
+	/// One fragment of a particle word back seconds before now: where it is, how far it has formed,
+	/// its opacity, its heat (the flash on settling), its scale and whether it rests in the cloud.
+	/// </summary>
+	private static (Vector2 at, float form, float alpha, float heat, float scale, bool cloud) ParticleFragment(
+		float back, ParticleClock time, float size, double dissolveAt, float dissolving, float appear, float spread,
+		float swirl, float left, float lineWidth, LyricWord word, float since, int i, Vector2 home, float across, bool inCloud)
+	{
+		var p = new PrimitiveArgs
+		{
+			time = time, spread = spread, swirl = swirl, appear = appear, dissolving = dissolving,
+			left = left, lineWidth = lineWidth, size = size, dissolveAt = dissolveAt,
+		};
+		var w = new WordArgs { word = word, since = since };
+		var g = new GoldenArgs { i = i };
+		var k = new CloudArgs { across = across, home = home, inCloud = inCloud };
+		return VoiceAtBack(back, ref p, ref w, ref g, ref k);
+	}
+
+	/// <summary>A stable pseudo-random number in [0, 1) for a word, one of its glyphs and a salt.</summary>
+	private static float PtRandom(int id, int glyph, int salt) => Seeded(id, glyph * 97 + salt);
+
+	/// <summary>Smoothstep: 0 up to a, 1 from b, the cubic 3u² - 2u³ between.</summary>
+	private static float PtSmooth(float a, float b, float x)
+	{
+		float u = float.Clamp((x - a) / (b - a), 0f, 1f);
+		return u * u * (3f - 2f * u);
+	}
+
+	/// <summary>v turned by angle radians.</summary>
+	private static Vector2 PtRotate(Vector2 v, float angle)
+	{
+		float cos = MathF.Cos(angle), sin = MathF.Sin(angle);
+		return new Vector2(cos * v.X - sin * v.Y, sin * v.X + cos * v.Y);
+	}
+
 	private struct GoldenArgs { public int i; }
 
 	private struct CloudArgs
 	{
-		public int across;
+		public float across;
 		public Vector2 home;
 		public bool inCloud;
 	}

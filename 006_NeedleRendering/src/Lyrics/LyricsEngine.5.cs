@@ -488,7 +488,7 @@ public sealed partial class LyricsEngine : IDisposable
             pose = GlowPose.Lerp(new GlowPose(centre + previous.Height / 2f + gap + set.Height * 0.5f / 2f, 0.5f, look.Hint, 0.3f, 0f), rest, risen);
             var above = new GlowPose(centre - set.Height / 2f - gap - previous.Height * 0.62f / 2f, 0.62f, 0f, 1f, 1f);
             previousPose = GlowPose.Lerp(rest, above, risen);
-            previousPose.Alpha = MathF.Pow(1f - risen, 1.7f);
+            previousPose = previousPose with { Alpha = MathF.Pow(1f - risen, 1.7f) };
             rise = risen;
         }
         if (!closes)
@@ -496,17 +496,12 @@ public sealed partial class LyricsEngine : IDisposable
             var (nextStart, nextEnd) = clock.LineOf(end);
             following = GlowSetOf(scene, nextStart, nextEnd, w, h);
             var waiting = new GlowPose(centre + set.Height / 2f + gap + following.Height * 0.5f / 2f, 0.5f, look.Hint, 0.3f, 0f);
-            var hidden = waiting;
-            hidden.Y = waiting.Y + h * 0.04f;
-            hidden.Scale = 0.46f;
-            hidden.Alpha = 0f;
-            hidden.Defocus = 1f;
+            var hidden = waiting with { Y = waiting.Y + h * 0.04f, Scale = 0.46f, Alpha = 0f, Defocus = 1f };
             // The following line appears with the square of the rise, so it lags the current
             // line's arrival.
             followingPose = GlowPose.Lerp(hidden, waiting, rise * rise);
         }
-        pose.Alpha *= fade;
-        pose.Defocus = MathF.Max(pose.Defocus, 1f - fade);
+        pose = pose with { Alpha = pose.Alpha * fade, Defocus = MathF.Max(pose.Defocus, 1f - fade) };
 
         StyleBudgetStart();
         var showPrevious = previous != null && previousPose.Alpha > 0.002f;

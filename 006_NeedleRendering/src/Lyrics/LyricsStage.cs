@@ -243,7 +243,7 @@ public sealed partial class LyricsStage : IDisposable
     {
         // The composition surface holds its own reference. The one returned here is released after
         // it is wrapped.
-        compositor.As<ICompositorInterop>().CreateCompositionSurfaceForSwapChain(swapChain.NativePointer, out nint abi);
+        WinRT.CastExtensions.As<ICompositorInterop>(compositor).CreateCompositionSurfaceForSwapChain(swapChain.NativePointer, out nint abi);
         ICompositionSurface surface = MarshalInterface<ICompositionSurface>.FromAbi(abi);
         Marshal.Release(abi);
         CompositionSurfaceBrush brush = compositor.CreateSurfaceBrush(surface);
@@ -829,7 +829,7 @@ public sealed partial class LyricsStage : IDisposable
         var reason = engine.Device.DeviceRemovedReason;
         // The removed reason is checked as well as the result, because a failure on a removed
         // device need not report DeviceRemoved itself.
-        if (hr != ResultCode.DeviceRemoved && hr != ResultCode.DeviceReset && !reason.Failure)
+        if (hr != Vortice.DXGI.ResultCode.DeviceRemoved && hr != Vortice.DXGI.ResultCode.DeviceReset && !reason.Failure)
         {
             return false;
         }
