@@ -62,7 +62,7 @@ public sealed partial class LyricsEngine : IDisposable
 		// cloud has appeared.
 		float faint = k.inCloud ? 0.2f * p.appear : 0f;
 		// Faint words never drop below the cloud's own faintness while they arrive.
-		return (offset, PtSmooth(0.9f, 1f, t), faint + (1f - faint) * PtSmooth(0f, 0.4f, t), PtSmooth(0.55f, 1f, t));
+		return (offset, WaveSmooth(0.9f, 1f, t), faint + (1f - faint) * WaveSmooth(0f, 0.4f, t), WaveSmooth(0.55f, 1f, t));
 	}
 
 	/// <summary>
@@ -115,7 +115,7 @@ public sealed partial class LyricsEngine : IDisposable
 			slide += new Vector2(MathF.Sin(since * 2.3f + turned) - MathF.Sin(turned),
 								 MathF.Cos(since * 1.9f + sway) - MathF.Cos(sway)) * p.size * 0.22f;
 			// Opacity is gone 0.16 s into the exit, long before u reaches 1.
-			return (origin + slide, opacity * (1f - PtSmooth(0f, 0.16f, since)),
+			return (origin + slide, opacity * (1f - WaveSmooth(0f, 0.16f, since)),
 					blur * MathF.Pow(1f - u, 2.2f), MathF.Exp(-since / 0.1f) * 0.8f,
 					1f - 0.5f * u, false);
 		}
@@ -126,7 +126,7 @@ public sealed partial class LyricsEngine : IDisposable
 			// Not yet reached: still asleep in the cloud.
 			var e = k.inCloud
 				? (at: CloudSpot(ref p, ref w, ref g, ref k), shown: 0f,
-				   faded: 0.2f * p.appear * (0.35f + 0.65f * PtSmooth(-1.2f, 0f, age)),
+				   faded: 0.2f * p.appear * (0.35f + 0.65f * WaveSmooth(-1.2f, 0f, age)),
 				   trail: 0f, ribbon: 0.8f, clears: true)
 				: default;
 			return (e.at, e.shown, e.faded, e.trail, e.ribbon, e.clears);
@@ -288,45 +288,45 @@ public sealed partial class LyricsEngine : IDisposable
 	}
 
 	/// <summary>How word j of a wall line looks now: its colour and light.</summary>
-	private WallLook WallLookOf(int j, bool line, ref WallArgs a)
+	private WallLook WallLookFor(int j, bool line, ref WallFrame a)
 	{
-		int next = a.plan.LineNext[j];
-		int before = a.plan.LinePrev[j];
-		double first = a.words[a.plan.LineFirst[j]].Start;
+		int next = a.Plan.LineNext[j];
+		int before = a.Plan.LinePrev[j];
+		double first = a.Words[a.Plan.LineFirst[j]].Start;
 		// The last line has no next line, so its reading time is infinite.
-		double reading = next < a.n ? a.words[next].Start : double.PositiveInfinity;
+		double reading = next < a.Count ? a.Words[next].Start : double.PositiveInfinity;
 
 		// Whether the next line has already started.
-		float ahead = WallEase(a.pos - reading, 0.35f);
-		Vector3 back = Mix(a.next, a.past, ahead);
-		float lit = a.coming + (a.sung - a.coming) * ahead;
+		float ahead = WallEase(a.Pos - reading, 0.35f);
+		Vector3 back = Mix(a.Next, a.Past, ahead);
+		float lit = a.Coming + (a.Sung - a.Coming) * ahead;
 		if (!line)
 			return new WallLook(back, lit, 0);
 
 		// From the line starting until the next one starts, the line is lit while the
 		// voice is singing it.
-		float singing = WallEase(a.pos - first, 0.22f);
-		float leaving = before >= 0 ? WallEase(a.pos - a.words[before].Start, 0.3f) : 1f;
-		lit += (a.ahead - lit) * leaving * (1f - singing);
+		float singing = WallEase(a.Pos - first, 0.22f);
+		float leaving = before >= 0 ? WallEase(a.Pos - a.Words[before].Start, 0.3f) : 1f;
+		lit += (a.Ahead - lit) * leaving * (1f - singing);
 		float arriving = singing * (1f - ahead);
 		// Words already reached take the past colour and the rest take the next colour.
-		Vector3 colour = a.pos >= a.words[j].Start ? a.past : a.next;
-		return new WallLook(Mix(back, colour, arriving), lit + (a.lit - lit) * arriving, 0f);
+		Vector3 colour = a.Pos >= a.Words[j].Start ? a.Past : a.Next;
+		return new WallLook(Mix(back, colour, arriving), lit + (a.Lit - lit) * arriving, 0f);
 	}
 
 	/// <summary>Top of the flow row, moved by the breathing slots of the lifted words.</summary>
-	private float FlowRowTop(int k, ref WallArgs a)
+	private float WallRowY(int k, ref WallFrame a)
 	{
-		float top = a.yTop + a.boxPx / 2f + k * a.pitch - a.scroll;
+		float top = a.YTop + a.BoxPx / 2f + k * a.Pitch - a.Scroll;
 		foreach ((int word, float amount) in wallLifted)
 		{
-			int row = a.plan.RowOf[word];
+			int row = a.Plan.RowOf[word];
 			// Rows above a lifted word's row move up by its open slot and rows below move down.
 			// The word's own row stays put.
 			if (k < row)
-				top -= a.plan.Open[word] * amount;
+				top -= a.Plan.Open[word] * amount;
 			else if (k > row)
-				top += a.plan.Open[word] * amount;
+				top += a.Plan.Open[word] * amount;
 		}
 
 		return top;
@@ -336,14 +336,14 @@ public sealed partial class LyricsEngine : IDisposable
 	/// How the flow row looks now: the shift of each part, and the fit to divide the gains by.
 	/// Null while the row is untouched.
 	/// </summary>
-	private float[]? FlowRowShift(int flowRow, out float fit, ref WallArgs a)
+	private float[]? WallOffsets(int flowRow, out float fit, ref WallFrame a)
 	{
 		fit = 1f;
-		WallRow row = a.plan.Rows[flowRow];
+		WallRow row = a.Plan.Rows[flowRow];
 		int parts = row.PartX0.Length;
 		bool touched = false;
 		foreach ((int word, float u) in wallLifted)
-			touched |= a.plan.RowOf[word] == flowRow;
+			touched |= a.Plan.RowOf[word] == flowRow;
 		if (!touched)
 			return null;
 		// The buffers are shared and grow only. Only the first parts entries are cleared and used.
@@ -360,14 +360,14 @@ public sealed partial class LyricsEngine : IDisposable
 		float wanted = 0f;
 		foreach ((int word, float u) in wallLifted)
 		{
-			if (a.plan.RowOf[word] != flowRow)
+			if (a.Plan.RowOf[word] != flowRow)
 				continue;
-			int unit = a.plan.ItemOf[word];
+			int unit = a.Plan.ItemOf[word];
 			int p = row.ItemPart[unit];
 			// Growth is (Lift - 1) times the lift progress. Negative progress counts as none.
-			float grow = (a.plan.Lift[word] - 1f) * Math.Max(u, 0f);
+			float grow = (a.Plan.Lift[word] - 1f) * Math.Max(u, 0f);
 			float half = (row.PartX1[p] - row.PartX0[p]) / 2f;
-			float spacing = 0.3f * a.font;
+			float spacing = 0.3f * a.Font;
 			// The inter-part spacing is added only on sides that face another part.
 			left[p] += grow * (half + (p > 0 ? spacing : 0f));
 			right[p] += grow * (half + (p < parts - 1 ? spacing : 0f));
@@ -388,7 +388,7 @@ public sealed partial class LyricsEngine : IDisposable
 		fit = wanted > 0f ? (spent + given) / wanted : 1f;
 		// Right-to-left rows start further left by the free room spent, so the growth extends
 		// leftward.
-		float x = row.PartX0[0] - (a.plan.Rtl ? spent : 0f);
+		float x = row.PartX0[0] - (a.Plan.Rtl ? spent : 0f);
 		// Each part moves by the growth to its left; the gaps shrink in proportion to their width.
 		var shift = wallDx;
 		for (int p = 0; p < parts; p++)
@@ -408,7 +408,7 @@ public sealed partial class LyricsEngine : IDisposable
 	}
 
 	/// <summary>How far a breathing slot is open: 0 at rest, 1 once the word is lifted.</summary>
-	private float SlotOpen(int j, ref WallArgs a)
+	private float WallLiftFade(int j, ref WallFrame a)
 	{
 		foreach ((int word, float u) in wallLifted)
 			if (word == j)
@@ -558,13 +558,6 @@ public sealed partial class LyricsEngine : IDisposable
 	/// <summary>A stable pseudo-random number in [0, 1) for a word, one of its glyphs and a salt.</summary>
 	private static float PtRandom(int id, int glyph, int salt) => Seeded(id, glyph * 97 + salt);
 
-	/// <summary>Smoothstep: 0 up to a, 1 from b, the cubic 3u² - 2u³ between.</summary>
-	private static float PtSmooth(float a, float b, float x)
-	{
-		float u = float.Clamp((x - a) / (b - a), 0f, 1f);
-		return u * u * (3f - 2f * u);
-	}
-
 	/// <summary>v turned by angle radians.</summary>
 	private static Vector2 PtRotate(Vector2 v, float angle)
 	{
@@ -604,15 +597,5 @@ public sealed partial class LyricsEngine : IDisposable
 	{
 		public IReadOnlyList<LyricWord> words;
 		public float heart, room;
-	}
-
-	private struct WallArgs
-	{
-		public IReadOnlyList<LyricWord> words;
-		public WallPlan plan;
-		public int n;
-		public double pos;
-		public float ahead, boxPx, coming, font, lit, pitch, scroll, sung, yTop;
-		public Vector3 next, past;
 	}
 }

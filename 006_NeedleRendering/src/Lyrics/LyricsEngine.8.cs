@@ -482,6 +482,8 @@ public sealed unsafe partial class LyricsEngine : IDisposable
 		// The whole wall runs right to left only when more than half the words hold a
 		// right-to-left character.
 		bool rtl=rightToLeft*2>n;
+		// What the line breaking reads; the sizes are set once the font is chosen.
+		ColumnArgs breaking=new ColumnArgs { words=words, n=n, unit=unit, unspaced=unspaced, column=column };
 
 		float space=WallUnit(" ");
 		float slash=WallUnit("/");
@@ -502,6 +504,9 @@ public sealed unsafe partial class LyricsEngine : IDisposable
 		float pitch=MathF.Max(MathF.Round(font*1.2f), 1f);
 		float spacePx=space*font;
 		float slashPx=slash*font;
+		breaking.font=font;
+		breaking.spacePx=spacePx;
+		breaking.slashPx=slashPx;
 
 		int visibleRows=(int)MathF.Ceiling(h/pitch);
 		List<(int From, int To, int End)> once=WallRows(0, 1);
@@ -684,6 +689,12 @@ public sealed unsafe partial class LyricsEngine : IDisposable
 			Rows=built, Real=real, Rtl=rtl, RowOf=rowOf, ItemOf=itemOf, Target=target, Lift=lift, Open=open,
 			LineFirst=lineFirst, LineNext=lineNext, LinePrev=linePrev, SlabKeys=slabKeys, SlabHaloKeys=haloKeys
 		};
+
+		// A line's last word is followed by a slash; neighbours without spaces are drawn joined; the
+		// rows break the song's copies where the column fills most evenly.
+		bool WallSlashAfter(int k)=>LineEnds(k, ref breaking);
+		bool WallJoined(int k)=>Joined(k, ref breaking);
+		List<(int From, int To, int End)> WallRows(int first, int count)=>BreakColumn(first, count, ref breaking);
 	}
 
 	/// <summary>The glyph of slab <paramref name="slab"/> of <paramref name="plan"/>, or of its

@@ -31,6 +31,36 @@ public sealed partial class LyricsEngine : IDisposable
         public float YTop;
     }
 
+    /// <summary>The song set out as wall rows at one font size, with where each word sits.</summary>
+    private sealed class WallPlan
+    {
+        public required IReadOnlyList<LyricWord> Words;
+        public required float W, H, Font, Pitch, Box, Left, Column, Slash;
+        public required WallRow[] Rows;
+        public required int Real;
+        public required bool Rtl;
+        public required int[] RowOf, ItemOf, LineFirst, LineNext, LinePrev;
+        public required float[] Target, Lift, Open;
+        public required string[] SlabKeys, SlabHaloKeys;
+
+        /// <summary>Rows before the wall repeats: every copy of the song with its end rows.</summary>
+        public int Period => Rows.Length;
+    }
+
+    /// <summary>One wall row: its words (item m is word Word[m] of copy Copy[m]) and the parts along it.</summary>
+    private sealed class WallRow
+    {
+        public required string Key;
+        public required float Width, Free;
+        public required int[] Word, Copy, PartItem, ItemPart;
+        public required string[] Text;
+        public required float[] X0, X1, Sep, PartX0, PartX1;
+        public required bool[] PartSlash;
+    }
+
+    /// <summary>How a wall word looks now: its colour, its light and its sideways shift.</summary>
+    private record struct WallLook(Vector3 Ink, float Alpha, float Dx);
+
     /// <summary>One slab's glyph: up to three rows of the plan drawn into a single texture.</summary>
     private Glyph? WallSlabMake(WallPlan plan, int slab, bool halo, string key)
     {
@@ -841,6 +871,54 @@ public sealed partial class LyricsEngine : IDisposable
         float enter = (float)Math.Clamp((t - (first.Start - ZoomGlide)) / SplitQuick, 0d, 1d);
         float leave = 1 - (float)Math.Clamp((t - Math.Max(last.End, last.Start + 0.05) - TunnelStep) / 0.35, 0d, 1d);
         return enter * leave;
+    }
+
+    /// <summary>
+    /// The song as the waveform reads it: its words, their natural widths (NaN until measured) and
+    /// the run each word belongs to, a run being the words between pauses of more than 1.8 s.
+    /// </summary>
+    private sealed class WaveSong
+    {
+        public readonly IReadOnlyList<LyricWord> Words;
+        public readonly float[] Natural;
+        public readonly int[] RunFirst, RunLast;
+
+        public WaveSong(IReadOnlyList<LyricWord> words)
+        {
+            Words = words;
+            int n = words.Count;
+            Natural = new float[n];
+            Array.Fill(Natural, float.NaN);
+            RunFirst = new int[n];
+            RunLast = new int[n];
+            for (int start = 0; start < n;)
+            {
+                int end = start + 1;
+                while (end < n && !(words[end].Start - words[end - 1].End > 1.8)) end++;
+                for (int j = start; j < end; j++) { RunFirst[j] = start; RunLast[j] = end - 1; }
+                start = end;
+            }
+        }
+    }
+
+    /// <summary>
+    /// The bright wave the words ride, the curve the waveform shader draws (wform_offset with
+    /// WFORM_MAIN): three sines across the width under an envelope that is tallest in the middle.
+    /// </summary>
+    private readonly struct WaveCurve(float w, float unit, float rest, Vector3 amp, Vector3 phase)
+    {
+        public readonly float W = w, Unit = unit, Rest = rest;
+        public readonly Vector3 Amp = amp, Phase = phase;
+
+        public float Offset(float x)
+        {
+            float sx = (x - W * 0.5f) / Unit;
+            float envelope = 0.22f + 0.78f * MathF.Exp(-7f * sx * sx);
+            Vector3 a = MathF.Tau * sx * WaveK + Phase;
+            return envelope * Vector3.Dot(new Vector3(1f, 1f, 0.35f) * Amp, new Vector3(MathF.Sin(a.X), MathF.Sin(a.Y), MathF.Sin(a.Z)));
+        }
+
+        public float Y(float x) => Rest + Offset(x);
     }
 
     private static float WaveSmooth(float a, float b, float x)

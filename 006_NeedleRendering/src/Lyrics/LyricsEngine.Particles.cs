@@ -282,7 +282,7 @@ public sealed partial class LyricsEngine
             return 0f;
         // A just-passed word fades from now to past ink over the 0.3 s after the following word
         // starts.
-        return 1f - PtSmooth(0f, 0.3f, (float)(position - words[j + 1].Start));
+        return 1f - WaveSmooth(0f, 0.3f, (float)(position - words[j + 1].Start));
     }
 
     void ParticleLine(LyricsScene scene, WordClock clock, int start, int end, float w, float h, ParticleClock time)
@@ -296,7 +296,7 @@ public sealed partial class LyricsEngine
         float dissolving = (float)(position - dissolveAt);
         var (nowInk, pastInk, nextInk, light) = ParticleInks(scene);
         float shadow = WordShadow(scene.Backdrop);
-        float appear = (float)clock.Shown(start) * PtSmooth(-0.45f, 0.45f, (float)(position - words[start].Start));
+        float appear = (float)clock.Shown(start) * WaveSmooth(-0.45f, 0.45f, (float)(position - words[start].Start));
         float spread = (0.55f + 1.3f * scene.Scatter) * size;
         float swirl = 0.5f + 3f * scene.Tilt;
         float left = laid.Left;
@@ -324,7 +324,7 @@ public sealed partial class LyricsEngine
                     continue;
                 var grid = ParticleCells(word.Text, cells);
                 float nowness = ParticleNowness(words, j, clock.Index, position);
-                float lit = PtSmooth(PtSettled, 1.1400001f, since) * PtSmooth(0f, 0.15f, -dissolving);
+                float lit = WaveSmooth(PtSettled, 1.1400001f, since) * WaveSmooth(0f, 0.15f, -dissolving);
                 Vector3 ink = Mix(pastInk, nowInk, nowness);
                 particleDraws.Add(new Draw
                 {
@@ -415,7 +415,7 @@ public sealed partial class LyricsEngine
         var (nowInk, pastInk, _, light) = ParticleInks(scene);
         Vector3 ink = Mix(nowInk, pastInk, 0.5f);
         Vector3 barText = light ? ink : Mix(ink, Vector3.One, 0.5f);
-        float shown = PtSmooth(-0.3f, 0.6f, (float)(scene.Position - words[0].Start));
+        float shown = WaveSmooth(-0.3f, 0.6f, (float)(scene.Position - words[0].Start));
         if (!(shown > 0.002f))
             return;
 
@@ -452,7 +452,7 @@ public sealed partial class LyricsEngine
             float x = w * (-0.04f + 1.08f * along);
             float y = h * ((float)scene.Centre + (PtRandom(seed, 0, 5) - 0.5f) * 0.62f)
                 + MathF.Sin(time.Breath * (1 + (int)(PtRandom(seed, 0, 6) * 2f)) + PtRandom(seed, 0, 7) * MathF.Tau) * h * 0.025f;
-            float edge = PtSmooth(0f, 0.08f, along) * PtSmooth(1f, 0.92f, along);
+            float edge = WaveSmooth(0f, 0.08f, along) * WaveSmooth(1f, 0.92f, along);
             float alpha = (0.12f + 0.36f * PtRandom(seed, 0, 8)) * edge * shown;
             if (alpha > 0.004f)
             {
