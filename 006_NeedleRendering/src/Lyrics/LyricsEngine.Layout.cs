@@ -49,6 +49,24 @@ public sealed partial class LyricsEngine : IDisposable
         _ => null,
     };
 
+    /// <summary>
+    /// Whether the style's words are still on the move after the live word has landed, so the
+    /// stage keeps the words' frame rate.
+    /// </summary>
+    internal bool StillMoving(LyricsScene scene, WordClock clock, int width, int height) => scene.Style switch
+    {
+        LyricsStyle.Lines => LinesMoving(scene),
+        LyricsStyle.Globe => GlobeMoving(clock),
+        LyricsStyle.Tunnel => TunnelMoving(clock),
+        LyricsStyle.Wall => WallMoving(clock),
+        LyricsStyle.Waveform => WaveformMoving(clock),
+        LyricsStyle.Zoom => ZoomMoving(clock),
+        _ => false,
+    };
+
+    /// <summary>The styles that glide slowly between words: a one-refresh step of theirs may be held.</summary>
+    internal static bool MovesSlowly(LyricsStyle style) => style is LyricsStyle.Lines or LyricsStyle.Wall or LyricsStyle.Globe;
+
     // Lays out the moments around the next words so their glyphs are made before they are needed, until the deadline.
     public bool Prepare(LyricsScene scene, WordClock clock, int width, int height, long until, bool force, bool dearestFirst = false)
     {

@@ -469,6 +469,24 @@ public sealed partial class LyricsStage : IDisposable
     }
 
     /// <summary>
+    /// The paint thread's last step: nothing wakes it after this, and it lets go of the swap chain,
+    /// the frame-latency signal, the view, the timer and the engine with its device, in that order.
+    /// </summary>
+    private void LetGo()
+    {
+        lock (gate)
+        {
+            gone = true;
+        }
+        Quietly(swapChain.Dispose);
+        Quietly(CloseFrameReady);
+        Quietly(state.Dispose);
+        Quietly(timer.Dispose);
+        Quietly(engine.Dispose);
+        Quietly(poke.Dispose);
+    }
+
+    /// <summary>
     /// The seconds until the next frame by what is moving, or -1 when no frame is wanted until a poke.
     /// </summary>
     private double FrameSeconds(LyricsScene scene, WordClock clock, bool running, PerformanceBudget budget, out LyricsMotion motion)
