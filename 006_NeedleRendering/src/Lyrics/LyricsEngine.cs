@@ -356,6 +356,73 @@ public sealed partial class LyricsEngine : IDisposable
     /// </summary>
     public static bool HasPicture(string sfSymbol) => sfSymbol == "sparkle" || WordPictureGlyphs.Map.ContainsKey(sfSymbol);
 
+    /// <summary>
+    /// Makes the engine's own Direct3D 11 device with Direct2D and DirectWrite on it, the shaders every
+    /// page draws with, the blend, raster and sampler states, the constant buffers, the blank texture
+    /// and the line glyph. Without fonts it makes and owns its own.
+    /// </summary>
+    public LyricsEngine(Fonts? fonts)
+    {
+        D3D11.D3D11CreateDevice(nint.Zero, DriverType.Hardware, DeviceCreationFlags.BgraSupport,
+            [FeatureLevel.Level_11_1, FeatureLevel.Level_11_0], out device, out context).CheckError();
+        d2dFactory = D2D1.D2D1CreateFactory<ID2D1Factory1>();
+        using (var dxgi = device.QueryInterface<IDXGIDevice>()) d2d = d2dFactory.CreateDevice(dxgi);
+        dc = d2d.CreateDeviceContext(DeviceContextOptions.None);
+        dwrite = DWrite.DWriteCreateFactory<IDWriteFactory>();
+        ownFonts = fonts == null;
+        this.fonts = fonts ?? new Fonts(dwrite);
+
+        fullscreen = device.CreateVertexShader(LyricsShaders.Bytecode("fullscreen", "vs_5_0"));
+        wordV = device.CreateVertexShader(LyricsShaders.Bytecode("word_v", "vs_5_0"));
+        backF = device.CreatePixelShader(LyricsShaders.Bytecode("back_f", "ps_5_0"));
+        // One word shader per style id 0 to 21 and two front shaders, made on first use.
+        wordF = new ID3D11PixelShader[22];
+        frontF = new ID3D11PixelShader[2];
+
+        // The backdrop is drawn with straight alpha; the words and the front pass are premultiplied.
+        backBlend = device.CreateBlendState(Over(Blend.SourceAlpha));
+        wordBlend = device.CreateBlendState(Over(Blend.One));
+        frontBlend = device.CreateBlendState(Over(Blend.One));
+        raster = device.CreateRasterizerState(RasterizerDescription.CullNone);
+        sampler = device.CreateSamplerState(new SamplerDescription(Filter.MinMagMipLinear,
+            TextureAddressMode.Clamp, TextureAddressMode.Clamp, TextureAddressMode.Clamp));
+        wordBuffer = Constants<WordUniforms>();
+        backBuffer = Constants<BackUniforms>();
+        frontBuffer = Constants<FrontUniforms>();
+
+        // Transparent black where no cover is bound; the line glyph is one white pixel the shapes stretch.
+        blankTexture = device.CreateTexture2D<byte>(new byte[4], Format.B8G8R8A8_UNorm, 1, 1, 1, 1, BindFlags.ShaderResource);
+        blank = device.CreateShaderResourceView(blankTexture);
+        var white = device.CreateTexture2D<byte>([255, 255, 255, 255], Format.B8G8R8A8_UNorm, 1, 1, 1, 1, BindFlags.ShaderResource);
+        lineGlyph = new Glyph(white, device.CreateShaderResourceView(white), new Vector2(0.5f), new Vector4(0f, 0f, 1f, 1f));
+
+        glyphs = []; glyphOrder = []; widths = []; needsMips = []; covers = [];
+        breathPlans = []; chromeTops = new(); collageMeasures = []; collageCap = []; collageX = []; collagePlans = [];
+        flySpots = []; flySizes = []; flyPlaced = []; glassWidths = [];
+        globePlaced = []; globeNear = []; globeOutline = new Vector2[21];
+        glowSets = []; styleBudgetSpent = []; styleBudgetTrying = []; holoSets = []; linesSet = [];
+        metroPlans = []; metroNames = []; particleGrids = []; particleDraws = [];
+        particleLines = [new ParticleLaidOut(), new ParticleLaidOut()];
+        posterMeasures = []; posterPlans = []; revealLines = []; revealSet = []; shardCuts = [];
+        slotSets = []; slotGlyphs = []; slotLines = []; spiralSets = []; spiralPlaced = []; spiralPieces = []; spiralGlyphs = [];
+        splitBig = []; splitRows = []; tunnelPlaced = []; wallUnits = []; wallPlans = []; wallParts = []; wallLifted = [];
+        waveNow = []; waveThen = []; waveScratch = []; waveCopies = [];
+        zoomChain = new(); zoomBetas = []; zoomShapes = []; zoomShapeOrder = []; zoomHoles = [];
+
+        static BlendDescription Over(Blend source)
+        {
+            var blend = new BlendDescription();
+            blend.RenderTarget[0] = new()
+            {
+                BlendEnable = true,
+                SourceBlend = source, DestinationBlend = Blend.InverseSourceAlpha, BlendOperation = BlendOperation.Add,
+                SourceBlendAlpha = Blend.One, DestinationBlendAlpha = Blend.InverseSourceAlpha, BlendOperationAlpha = BlendOperation.Add,
+                RenderTargetWriteMask = ColorWriteEnable.All,
+            };
+            return blend;
+        }
+    }
+
     // null when the lyrics renderer isn't compatible with this GPU (the engine is best effort)
     public static LyricsEngine? TryCreate(Fonts? fonts = null)
     {
