@@ -302,26 +302,26 @@ public sealed partial class LyricsEngine : IDisposable
     static readonly float[] WallBuckets = { 24, 32, 48, 64, 96, 128, 192, 256, 384 };
     static readonly Vector3 WaveK = new(1.31f, 2.63f, 6.10f);
 
-    static Vector2 MakeLyricsNodeCoordinate((int, int) c, int salt, ref NodeScope a)
+    static Vector2 CellPoint((int, int) c, int salt, int i)
     {
         // The same node index and salt always give the same jitter, so the map layout is
         // repeatable between frames.
-        Vector2 d = new(Seeded(a.i, salt), Seeded(a.i, salt + 1));
+        Vector2 d = new(Seeded(i, salt), Seeded(i, salt + 1));
         Vector2 off = d - new Vector2(0.5f);
         // Cell (c1, c2) maps to its centre on an 8 by 3 grid, jittered by up to ±0.31 cell, then
         // normalised to 0..1; cell (3, 1) with no jitter gives (0.4375, 0.5).
         return (new Vector2(c.Item1, c.Item2) + new Vector2(0.5f) + off * 0.62f) / new Vector2(8f, 3f);
     }
     /// <summary>Node distance on the 8×3 map, a row counting 1.4 times a column.</summary>
-    internal static float MetroPerceptualDistance((int, int) a, (int, int) b)
+    internal static float CellDistance((int, int) a, (int, int) b)
     {
         Vector2 d = new((float)(a.Item1 - b.Item1), (a.Item2 - b.Item2) * 1.4f);
         return MathF.Sqrt(d.X * d.X + d.Y * d.Y);
     }
-    Vector2 NodeOnScreen(int i, ref MetroMapScope a)
-        => new(a.width / 2f + (a.map.Point[i].X - 0.5f) * a.areaW,
-            a.height * (float)a.scene.Centre + (a.map.Point[i].Y - 0.5f) * a.areaH);
-    void AddLine(Vector2 from, Vector2 to, Vector3 ink, float alpha, float half, float glow, bool taper, ref MetroMapScope a)
+    static Vector2 StarAt(StarMap map, int i, float width, float height, float areaW, float areaH)
+        => new(width / 2f + (map.Point[i].X - 0.5f) * areaW,
+            height / 2f + (map.Point[i].Y - 0.5f) * areaH);
+    void Segment(List<Draw> output, Vector2 from, Vector2 to, Vector3 ink, float alpha, float half, float glow, bool taper)
     {
         Vector2 d = to - from;
         float length = d.Length();
@@ -329,7 +329,7 @@ public sealed partial class LyricsEngine : IDisposable
         // zero-length segment would be meaningless.
         if (length > 0.5f && alpha > 0.003f)
         {
-            a.output.Add(new Draw
+            output.Add(new Draw
             {
                 Glyph = lineGlyph,
                 Center = (from + to) / 2f,
@@ -347,26 +347,27 @@ public sealed partial class LyricsEngine : IDisposable
             });
         }
     }
-    void AddLink(Vector2 from, Vector2 to, ref MetroMapScope a, ref LinkScope b)
-        => AddLine(from, from + (to - from) * b.reach, b.ink, b.bright * a.fading, a.unit, a.unit * WallGape, false, ref a);
-    void AddWord(bool italicFace, float amount, ref CaptionScope a, ref CaptionWordScope b)
+    void Link(List<Draw> output, Vector2 from, Vector2 to, float reach, float bright, Vector3 ink, float unit, float fading)
+        => Segment(output, from, from + (to - from) * reach, ink, bright * fading, unit, unit * WallGape, false);
+    void AddWord(List<Draw> output, LyricWord word, float textX, float y, float size, float tilt, float swing, float bar,
+        Vector3 ink, Vector3 barInk, Vector3 barText, float alpha, float shadow, bool italicFace, float amount)
     {
         if (amount > 0.002f)
         {
-            Glyph g = TextGlyph(b.word.Text, italicFace ? Face.Italic : Face.Regular, b.size);
+            Glyph g = TextGlyph(word.Text, italicFace ? Face.Italic : Face.Regular, size);
             if (g != null)
-                a.output.Add(new Draw
+                output.Add(new Draw
                 {
                     Glyph = g,
-                    Center = new Vector2(b.textX, b.y),
-                    Size = b.size,
-                    Ink = b.ink,
-                    BarInk = b.barInk,
-                    BarText = b.barText,
-                    Bar = b.bar,
-                    Shadow = a.shadow,
-                    Alpha = b.alpha * amount,
-                    Angle = b.tilt + b.swing,
+                    Center = new Vector2(textX, y),
+                    Size = size,
+                    Ink = ink,
+                    BarInk = barInk,
+                    BarText = barText,
+                    Bar = bar,
+                    Shadow = shadow,
+                    Alpha = alpha * amount,
+                    Angle = tilt + swing,
                 });
         }
     }
@@ -596,35 +597,6 @@ public sealed partial class LyricsEngine : IDisposable
     }
 
     // What the map, caption, wave, lines, metro and poster helpers above read of their layout.
-    struct NodeScope { public int i; }
-
-    struct MetroMapScope
-    {
-        public LyricsScene scene;
-        public StarMap map;
-        public List<Draw> output;
-        public float width, height, areaW, areaH, unit, fading;
-    }
-
-    struct LinkScope
-    {
-        public Vector3 ink;
-        public float bright, reach;
-    }
-
-    struct CaptionScope
-    {
-        public List<Draw> output;
-        public float shadow;
-    }
-
-    struct CaptionWordScope
-    {
-        public LyricWord word;
-        public Vector3 ink, barInk, barText;
-        public float size, textX, y, bar, alpha, tilt, swing;
-    }
-
     struct WaveScope
     {
         public IReadOnlyList<LyricWord> words;

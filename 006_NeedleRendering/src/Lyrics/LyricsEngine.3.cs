@@ -315,7 +315,7 @@ public sealed partial class LyricsEngine : IDisposable
                     Vector3 colour = kind switch
                     {
                         CodeLine.Kind.Keyword => cursor,
-                        CodeLine.Kind.Text => textInk,
+                        CodeLine.Kind.Plain => textInk,
                         _ => past,
                     };
                     Run(text, colour, alpha * (kind == CodeLine.Kind.Comment ? 0.55f : 1f));
@@ -331,6 +331,13 @@ public sealed partial class LyricsEngine : IDisposable
         }
 
         return output;
+    }
+
+    /// Whether any draw of the list can be seen.
+    static bool Shows(List<Draw> draws)
+    {
+        foreach (Draw draw in draws) if (draw.Alpha > 0.002f) return true;
+        return false;
     }
 
     private List<Draw> Message(LyricsScene scene, float width, float height)

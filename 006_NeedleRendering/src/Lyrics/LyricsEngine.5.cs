@@ -35,6 +35,15 @@ public sealed partial class LyricsEngine : IDisposable
         }
     }
 
+    /// The glass style's text: the word face, tracked open by GlassTracking of its size.
+    IDWriteTextLayout GlassText(string text, float size)
+    {
+        var layout = Layout(text, size, Face.Word);
+        using var spaced = layout.QueryInterface<IDWriteTextLayout1>();
+        spaced.SetCharacterSpacing(0, size * GlassTracking, 0, new TextRange(0, (uint)text.Length));
+        return layout;
+    }
+
     Glyph GlassGlyph(string text, float pixels)
     {
         // Rounding the size to a bucket lets nearby sizes share one cached texture; the key holds

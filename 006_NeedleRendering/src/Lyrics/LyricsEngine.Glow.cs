@@ -149,8 +149,8 @@ public sealed partial class LyricsEngine
         {
             (var cool, var warm) = covers.Length switch
             {
-                0 => (In(250), In(75)),
-                1 => (covers[0], covers[0] + In(45)),
+                0 => (Radians(250), Radians(75)),
+                1 => (covers[0], covers[0] + Radians(45)),
                 _ => (covers[0], covers[1]),
             };
             return tunnel
@@ -177,9 +177,9 @@ public sealed partial class LyricsEngine
         var others = one ? [] : covers.Where(c => MathF.Abs(MathF.IEEERemainder(c - hue, 2 * MathF.PI)) > .34f).Take(2).ToArray();
         var most2 = one ? 22 : GlobeMostWords;
         var mass = others.Length > 0 ? Fit(l + .05f, b, others[0])
-            : Fit(l + .07f, b * .9f, hue + In(most2));
+            : Fit(l + .07f, b * .9f, hue + Radians(most2));
         var warmth = others.Length > 1 ? Fit(l - .03f, b, others[1])
-            : Fit(l - .05f, b, hue - In(most2 + 2));
+            : Fit(l - .05f, b, hue - Radians(most2 + 2));
         return (chosen, mass, warmth);
     }
 

@@ -534,8 +534,8 @@ public sealed partial class LyricsEngine
         // collapse or spread.
         if (posterCap > 0f)
             return (posterCap, posterAscent);
-        posterCap = Math.Clamp(InkHeight("H", PosterFace.Heavy), 0.6f, 0.8f);
-        posterAscent = Math.Clamp(InkHeight("dl", PosterFace.Serif), 0.55f, 0.85f);
+        posterCap = Math.Clamp(PosterCapHeight("H", PosterFace.Heavy), 0.6f, 0.8f);
+        posterAscent = Math.Clamp(PosterCapHeight("dl", PosterFace.Serif), 0.55f, 0.85f);
         return (posterCap, posterAscent);
     }
 
