@@ -145,6 +145,12 @@ public sealed partial class LyricsEngine : IDisposable
 		return (lines[0].Baseline + layout.OverhangMetrics.Top) / 100f;
 	}
 
+	/// <summary>A revealed line as laid out: its height and its type size.</summary>
+	private sealed class RevealLine
+	{
+		public float Height, Size;
+	}
+
 	private static int FirstOf(PosterUnit unit) => unit.Before.Count > 0 ? unit.Before[0] : unit.Main;
 
 	/// <summary>
@@ -169,12 +175,12 @@ public sealed partial class LyricsEngine : IDisposable
 			// Several lines can sing at once: the least of them decides.
 			float lifted = 1f;
 			for (int k = a.sung + 1; k <= l; k++)
-				lifted = MathF.Min(lifted, (float)a.clock.Shown(revealLines[k].Row));
+				lifted = MathF.Min(lifted, (float)a.clock.Shown(revealLines[k].first));
 			return lifted;
 		}
 
 		// Before the sung line: settled while the singing stays close, gone in a long silence.
-		int row = revealLines[a.sung].Row;
+		int row = revealLines[a.sung].first;
 		// The sung line is counted as following a long silence when more than 1.8 s separates its
 		// first word from the word before.
 		return row > 0 && a.words[row].Start - a.words[row - 1].End > 1.8 ? 0f : 1f;

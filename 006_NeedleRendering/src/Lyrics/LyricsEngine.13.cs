@@ -250,6 +250,9 @@ public sealed partial class LyricsEngine : IDisposable
 
     sealed partial class PosterUnit
     {
+        public string Text = "";
+        // The small words gathered before and after the main word.
+        public readonly List<int> Before = [], After = [];
         public int Main;
         public bool Piece, Close;
         public PosterMeasure M;

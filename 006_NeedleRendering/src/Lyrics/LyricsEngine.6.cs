@@ -362,6 +362,14 @@ public sealed partial class LyricsEngine : IDisposable
 		if (pick == index) pick = first + (pick - first + 1 + Math.Min((int)(Seeded(words[index].Id * 131 + turn, 62) * (count - 1)), count - 2)) % count;
 		return pick;
 	}
+	/// <summary>One line of reels: the size, each word's centre and half width, and its natural width at size 1.</summary>
+	private sealed class SlotSet
+	{
+		public float Size;
+		public Vector2[] At = [];
+		public float[] HalfWidth = [], Natural = [];
+	}
+
 	private SlotSet SlotSetOf(LyricsScene scene, int first, int end, float w, float h)
 	{
 		// The cache is valid only for the same word list instance and the same surface size. Any
