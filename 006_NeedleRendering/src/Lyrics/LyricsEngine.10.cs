@@ -254,6 +254,50 @@ public sealed partial class LyricsEngine : IDisposable
     }
 
     // ── Zoom ──────────────────────────────────────────────────────
+
+    /// <summary>
+    /// The five words around the live one as nested frames: slot i holds word First + i, its rest
+    /// size, ink point and beta, its frame's scale A (and log LnA) and place P, the centre of its ink
+    /// and the log of the camera that shows it.
+    /// </summary>
+    sealed class ZoomChain
+    {
+        public int First;
+        public readonly float[] Rest = new float[5], Beta = new float[5];
+        public readonly Complex[] Ink = new Complex[5], LnA = new Complex[5], A = new Complex[5], P = new Complex[5],
+            Centre = new Complex[5], Ln = new Complex[5];
+    }
+
+    /// <summary>The camera: its scale and turn as one complex number, and the point it looks at.</summary>
+    readonly record struct ZoomCam(Complex Scale, Complex Centre);
+
+    /// <summary>Where a child word sits in its parent's hole, the scale it fits at and the hole's size.</summary>
+    readonly record struct ZoomHoleFit(Complex At, float Fit, float Across, float Down);
+
+    /// <summary>
+    /// A word's shape at size 1 about its centre: the ink box, and a grid of cells (from X0, Y0 by
+    /// Step) with each cell's room across and down, its kind of hole and a summed-area table of ink.
+    /// </summary>
+    sealed class ZoomShape
+    {
+        public float Left, Right, Top, Bottom, HalfWidth;
+        public int Columns, Rows;
+        public float X0, Y0, Step;
+        public float[] Across = [], Down = [];
+        public byte[] Kind = [];
+        public int[] Inked = [];
+
+        /// <summary>The middle of the ink, where a child word with no hole rests.</summary>
+        public Complex Ink => new((Left + Right) / 2f, (Top + Bottom) / 2f);
+
+        /// <summary>Whether cells x0 to x1 and y0 to y1 (ends excluded) lie in the grid and hold no ink.</summary>
+        public bool Clear(int x0, int y0, int x1, int y1)
+        {
+            if (x0 < 0 || y0 < 0 || x1 > Columns || y1 > Rows) return false;
+            int w = Columns + 1;
+            return Inked[y1 * w + x1] - Inked[y0 * w + x1] - Inked[y1 * w + x0] + Inked[y0 * w + x0] == 0;
+        }
+    }
     List<Draw> LayoutZoom(LyricsScene scene, float w, float h, int samples)
     {
         var output = new List<Draw>();

@@ -354,7 +354,7 @@ public sealed partial class LyricsEngine : IDisposable
     {
         if (amount > 0.002f)
         {
-            Glyph g = TextGlyph(word.Text, italicFace ? Face.Italic : Face.Regular, size);
+            Glyph g = TextGlyph(word.Text, italicFace ? Face.WordItalic : Face.Word, size);
             if (g != null)
                 output.Add(new Draw
                 {
