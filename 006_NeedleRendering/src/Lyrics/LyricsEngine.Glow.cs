@@ -403,7 +403,7 @@ public sealed partial class LyricsEngine
     }
 
     // The span of words that share word i's line.
-    private static (int First, int End) HoloLine(IReadOnlyList<LyricWord> words, int i)
+    private static (int Start, int End) HoloLine(IReadOnlyList<LyricWord> words, int i)
     {
         var first = i;
         while (first > 0 && words[first - 1].Line == words[i].Line) first--;

@@ -31,9 +31,16 @@ public sealed partial class LyricsEngine
 		// still arrive during its lead-in.
 		if ( next < words.Count && pos >= words[ next ].Start - HoloLead )
 			frontLine = HoloLine( words, next );
+		var scope = new WaveScope { words = words, pos = pos };
+		double Start( int j ) => WaveStart( j, ref scope );
+		float Space( int start ) => WaveRise( start, ref scope );
+		float SpaceAfter( int end ) => WaveFall( end, ref scope );
+		void AtNudged( ( int, int ) line, float slot, float presence ) => AddWaveLine( line, slot, presence, ref scope );
+		Vector2 PlatesAt( float depth ) => WaveCamera( depth, ref scope );
 		float blend = frontLine.HasValue
 			? HoloSmooth( HoloClamp( (float)( ( pos - ( Start( frontLine.Value.Start ) - HoloLead ) ) / 0.62 ) ) ) : 0f;
 		var lines = new List<(( int Start, int End ) Line, float Slot, float Vis, int Plan0, int Plan1)>();
+		scope.lines = lines;
 		if ( frontLine.HasValue )
 		{
 			var front = frontLine.Value;
@@ -139,6 +146,7 @@ public sealed partial class LyricsEngine
 		var target = h * (float)scene.Centre;
 		var span = 0.6f + 0.8f * scene.Scatter;
 		var camera = new Vector2( w * 0.008f * HoloWave( t, 27, 0f ), h * 0.006f * HoloWave( t, 35, 0.2f ) ) * span;
+		scope.camera = camera;
 		var flicker = HoloFlicker( t );
 		var shimmer = HoloPhase( t, 2.6 );
 		var impact = ( HoloPhase( t, 7.5 ) * 1.5f - 0.25f ) * h;
@@ -239,11 +247,11 @@ public sealed partial class LyricsEngine
 				// slot: graphics AND verse both follow.
 				var aura = uniform ? 0.2f : 0.34f;
 				float shiftPx = 0f, tearY = 0f, tearSize = 0f;
-				if ( uniform && tear.Size != 0 )
+				if ( uniform && tear.Band != 0 )
 				{
-					shiftPx = tear.Size * set.Size;
+					shiftPx = tear.Band * set.Size;
 					tearY = block + age.Y + ( tear.At - 0.5f ) * set.HalfHeight * 2 * reach;
-					tearSize = tear.Band * set.Size;
+					tearSize = tear.Reach * set.Size;
 				}
 
 				// The live word, during its reveal, flickers on quantized
