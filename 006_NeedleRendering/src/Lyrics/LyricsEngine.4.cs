@@ -2,6 +2,8 @@
 
 using System.Numerics;
 using Needle.Lyrics;
+using Vortice.Direct2D1;
+using Vortice.DirectWrite;
 
 namespace Needle.Rendering.Lyrics;
 
@@ -33,8 +35,8 @@ public sealed partial class LyricsEngine : IDisposable
 		// The anchor: the longest full word of four letters or more.
 		var anchor = -1;
 		for (var k = 0; k < n; k++)
-			if (!small[k] && CollageLetters(words[first + k].Text) >= 4
-				&& (anchor < 0 || CollageLetters(words[first + k].Text) > CollageLetters(words[first + anchor].Text)))
+			if (!small[k] && PosterLetters(words[first + k].Text) >= 4
+				&& (anchor < 0 || PosterLetters(words[first + k].Text) > PosterLetters(words[first + anchor].Text)))
 				anchor = k;
 		if (n == 1) anchor = small[0] ? -1 : 0; // a one-word line still has to dominate
 
@@ -44,7 +46,7 @@ public sealed partial class LyricsEngine : IDisposable
 		var antepenultimate = -1;
 		for (var k = 0; k < n; k++)
 		{
-			var letters = CollageLetters(words[first + k].Text);
+			var letters = PosterLetters(words[first + k].Text);
 
 			// The deck is a queue: the voice picked moves to its back. Later rounds relax the rules.
 			var pick = -1;
@@ -74,7 +76,7 @@ public sealed partial class LyricsEngine : IDisposable
 			{
 				Word = first + k,
 				Voice = pick,
-				Text = CollageText(words[first + k].Text, voice.Case),
+				Text = PosterText(words[first + k].Text, voice.Case == CollageCase.Upper),
 				Cut = Seeded(words[first + k].Id, 13),
 			});
 		}
@@ -87,7 +89,7 @@ public sealed partial class LyricsEngine : IDisposable
 		var dos = 0;
 		for (var k = 0; k < n; k++)
 		{
-			var eligible = !small[k] && CollageLetters(pieces[k].Text) >= 2;
+			var eligible = !small[k] && PosterLetters(pieces[k].Text) >= 2;
 			if (eligible) dos++;
 			var take = k == anchor ? 0.6f : pieces[k].Voice == 4 ? 0.85f : 0.48f;
 			var take_word = pieces[k].Voice == 5 || (eligible && Seeded(words[first + k].Id, 17) < take);
@@ -275,6 +277,110 @@ public sealed partial class LyricsEngine : IDisposable
 			for (var k = start; k < stop; k++) tallest = MathF.Max(tallest, turned[k].Y);
 			return tallest;
 		}
+	}
+
+	/// <summary>A voice's text on one line: its family, weight, slant and tracking.</summary>
+	private IDWriteTextLayout CollageTextLayout(string text, float size, int voice)
+	{
+		var v = CollageVoices[voice];
+		using var format = fonts.Format(size, v.Weight, v.Design, v.Italic);
+		format.WordWrapping = WordWrapping.NoWrap;
+		var layout = fonts.Layout(text, format, 10000f, size * 4f);
+		if (v.Tracking != 0f)
+		{
+			using var spaced = layout.QueryInterface<IDWriteTextLayout1>();
+			spaced.SetCharacterSpacing(0f, size * v.Tracking, 0f, new TextRange(0u, (uint)text.Length));
+		}
+		return layout;
+	}
+
+	/// <summary>The advance, ink box and baseline of a word in a voice at size 1, measured once at 100.</summary>
+	private CollageMeasure CollageMeasureOf(string text, int voice)
+	{
+		var key = $"{voice}|{text}";
+		if (collageMeasures.TryGetValue(key, out var cached)) return cached;
+		if (collageMeasures.Count > 400) collageMeasures.Clear();
+		using var layout = CollageTextLayout(text, 100f, voice);
+		var metrics = layout.Metrics;
+		var overhang = layout.OverhangMetrics;
+		var lines = new LineMetrics[4];
+		layout.GetLineMetrics(lines, out _);
+		var measure = new CollageMeasure(metrics.WidthIncludingTrailingWhitespace / 100f,
+			-overhang.Left / 100f, (layout.MaxWidth + overhang.Right) / 100f,
+			-overhang.Top / 100f, (layout.MaxHeight + overhang.Bottom) / 100f, lines[0].Baseline / 100f);
+		collageMeasures[key] = measure;
+		return measure;
+	}
+
+	/// <summary>A voice's cap height and x-height above the baseline at size 1, measured once.</summary>
+	private (float, float) CollageVertical(int voice)
+	{
+		if (collageCap[voice] <= 0f)
+		{
+			var cap = CollageMeasureOf("H", voice);
+			var x = CollageMeasureOf("x", voice);
+			collageCap[voice] = cap.Baseline - cap.InkTop;
+			collageX[voice] = x.Baseline - x.InkTop;
+		}
+		return (collageCap[voice], collageX[voice]);
+	}
+
+	/// <summary>The height of a voice's letters in its own case: the cap height, or the x-height for lower case.</summary>
+	private float CollageBody(int voice) =>
+		CollageVoices[voice].Case == CollageCase.Upper ? CollageVertical(voice).Item1 : CollageVertical(voice).Item2;
+
+	/// <summary>A word drawn in its voice.</summary>
+	private Glyph CollageGlyph(string text, int voice, float pixels)
+	{
+		var bucket = Bucket(TextBuckets, pixels);
+		return Cached($"c{voice}|{bucket}|{text}", () =>
+		{
+			using var layout = CollageTextLayout(text, bucket, voice);
+			return MakeGlyph(Measure(layout), bucket, (ctx, at, brush) => ctx.DrawTextLayout(at, layout, brush, DrawTextOptions.None));
+		});
+	}
+
+	/// <summary>The seed of the page starting at word <paramref name="first"/>.</summary>
+	private static int CollageKey(IReadOnlyList<LyricWord> words, int first) => words[first].Id;
+
+	/// <summary>The voices in the page's own shuffled order.</summary>
+	private static List<int> CollageDeck(int key)
+	{
+		var deck = Enumerable.Range(0, CollageVoices.Length).ToList();
+		for (var s = deck.Count - 1; s > 0; s--)
+		{
+			var t = (int)(Seeded(key, 40 + s) * (s + 1));
+			(deck[s], deck[t]) = (deck[t], deck[s]);
+		}
+		return deck;
+	}
+
+	/// <summary>The page holding word <paramref name="i"/>: its line, cut into pages of at most CollagePage words.</summary>
+	private static (int, int) CollagePageOf(WordClock clock, int i)
+	{
+		var (start, end) = clock.LineOf(i);
+		var first = start + (i - start) / CollagePage * CollagePage;
+		return (first, Math.Min(first + CollagePage, end));
+	}
+
+	/// <summary>A small word: one of CollageSmallWords, once trimmed of punctuation and lower-cased.</summary>
+	private static bool CollageSmall(string text)
+	{
+		var word = text.Trim(',', '.', '!', '?', ';', ':', '"', '…', '(', ')').ToLowerInvariant();
+		return word.Length > 0 && CollageSmallWords.Contains(word);
+	}
+
+	/// <summary>The plan of a page, made once for the words, the page, the size and the look; the last two are kept.</summary>
+	private CollagePlan CollagePlanFor(LyricsScene scene, int first, int end, float w, float h)
+	{
+		foreach (var known in collagePlans)
+			if (ReferenceEquals(known.Words, scene.Words) && known.First == first && known.End == end && known.W == w && known.H == h
+				&& known.Centre == scene.Centre && known.Scatter == scene.Scatter && known.Tilt == scene.Tilt)
+				return known;
+		var plan = MakeCollagePlan(scene.Words, first, end, w, h, scene.Centre, scene.Scatter, scene.Tilt);
+		collagePlans.Add(plan);
+		if (collagePlans.Count > 2) collagePlans.RemoveAt(0);
+		return plan;
 	}
 
 	private static float CollageLightness(Vector3 c) => 0.2126f * c.X + 0.7152f * c.Y + 0.0722f * c.Z;

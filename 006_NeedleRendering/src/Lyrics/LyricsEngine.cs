@@ -397,7 +397,7 @@ public sealed partial class LyricsEngine : IDisposable
         lineGlyph = new Glyph(white, device.CreateShaderResourceView(white), new Vector2(0.5f), new Vector4(0f, 0f, 1f, 1f));
 
         glyphs = []; glyphOrder = []; widths = []; needsMips = []; covers = [];
-        breathPlans = []; chromeTops = new(); collageMeasures = []; collageCap = []; collageX = []; collagePlans = [];
+        breathPlans = []; chromeTops = new(); collageMeasures = []; collageCap = new float[CollageVoices.Length]; collageX = new float[CollageVoices.Length]; collagePlans = [];
         flySpots = []; flySizes = []; flyPlaced = []; glassWidths = [];
         globePlaced = []; globeNear = []; globeOutline = new Vector2[21];
         glowSets = []; styleBudgetSpent = []; styleBudgetTrying = []; holoSets = []; linesSet = [];
