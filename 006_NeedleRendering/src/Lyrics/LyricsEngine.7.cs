@@ -219,6 +219,14 @@ public sealed partial class LyricsEngine : IDisposable
         return s * s;
     }
 
+    /// <summary>A stanza on the rail: the type size, the row pitch, and each word's centre across and row.</summary>
+    sealed class SplitRows
+    {
+        public float Size, RowHeight;
+        public float[] X = [];
+        public int[] Row = [];
+    }
+
     /// <summary>The rail's placement for a stanza, held per line start.</summary>
     SplitRows SplitRowsOf(IReadOnlyList<LyricWord> words, int start, int end, float w, float h)
     {
@@ -316,30 +324,30 @@ public sealed partial class LyricsEngine : IDisposable
     }
     List<Draw> LayoutSplit(LyricsScene scene, float w, float h, int samples)
     {
-        output = new List<Draw>();
-        words = scene.Words;
+        var output = new List<Draw>();
+        var words = scene.Words;
         if (words.Count == 0) return output;
-        pos = scene.Position;
+        double pos = scene.Position;
         var clock = new WordClock(words, pos);
-        k = clock.Index;
-        cap = SplitCap();
+        int k = clock.Index;
+        float cap = SplitCap();
         bool tall = h > w;
-        onWhite = scene.Backdrop == LyricsBackdrop.White;
+        bool onWhite = scene.Backdrop == LyricsBackdrop.White;
         Vector3 now = Rgb(scene.Inks.Now), past = Rgb(scene.Inks.Past), next = Rgb(scene.Inks.Next);
-        hotInk = onWhite ? now : Mix(now, Vector3.One, 0.6f);
-        shadow = WordShadow(scene.Backdrop);
-        big = tall ? MathF.Min(h * 0.2f, w * 0.2f) : MathF.Min(h * 0.2f, w * 0.14f);
-        room = w * (tall ? 0.84f : RevealPastAlpha);
+        Vector3 hotInk = onWhite ? now : Mix(now, Vector3.One, 0.6f);
+        float shadow = WordShadow(scene.Backdrop);
+        float big = tall ? MathF.Min(h * 0.2f, w * 0.2f) : MathF.Min(h * 0.2f, w * 0.14f);
+        float room = w * (tall ? 0.84f : RevealPastAlpha);
         float step = big * 0.42f;
-        side = big * 0.2f; mv = big * 0.14f; fe = big * 0.1f;
+        float side = big * 0.2f, mv = big * 0.14f, fe = big * 0.1f;
         float eyelid = MathF.Max(big * 0.03f, 2f);
-        unitLine = MathF.Max(h * 0.0007f, 0.6f);
-        band = cap * big / 2f + mv + fe;
-        rowGap = h * 0.034f;
-        cx = w / 2f; cy = Math.Clamp(h * (float)scene.Centre, band + h * 0.16f, h - band - h * 0.16f);
+        float unitLine = MathF.Max(h * 0.0007f, 0.6f);
+        float band = cap * big / 2f + mv + fe;
+        float rowGap = h * 0.034f;
+        float cx = w / 2f, cy = Math.Clamp(h * (float)scene.Centre, band + h * 0.16f, h - band - h * 0.16f);
 
         // The earliest card still moving.
-        oldest = k + 1;
+        int oldest = k + 1;
         // Walk back at most CollagePage words and stop at the first card that has settled; with
         // none moving, oldest stays at k + 1.
         for (int j = k; j >= 0 && j > k - CollagePage; j--) { if (pos - words[j].Start >= SplitSettle) break; oldest = j; }
@@ -362,10 +370,10 @@ public sealed partial class LyricsEngine : IDisposable
         // The punch swells the eyelid's height.
         float eh = eyelid * (1 + 1.6f * ht);
         float eyeTop = cy - eh / 2f, eyeBot = cy + eh / 2f;
-        reach = h1 / 2f + step;
+        float reach = h1 / 2f + step;
         float upTop = cy - h2 / 2f - mv - fe, downBot = cy + h2 / 2f + mv + fe;
-        lineStart = k >= 0 ? clock.LineOf(k).Start : 0;
-        lineEnd = k >= 0 ? clock.LineOf(k).End : 0;
+        int lineStart = k >= 0 ? clock.LineOf(k).Start : 0;
+        int lineEnd = k >= 0 ? clock.LineOf(k).End : 0;
         float cur = k >= 0 ? (float)clock.Shown(k) : 0f;
         // The line's last word: the next line is shown below it already.
         bool heldLast = lineEnd < words.Count && (k < 0 || k == lineEnd - 1);
@@ -375,7 +383,7 @@ public sealed partial class LyricsEngine : IDisposable
         int first = Math.Max(Math.Min(oldest, k) - 1, 0);
         for (int j = first; j <= k; j++) StyleBudgetCount(SplitBigWord(words, j).Text, Face.W800, SplitWordSize(j));
         StyleBudgetTake(int.MaxValue);
-        rows = null;
+        SplitRows? rows = null;
         SplitRows? otherRows = null;
         int liveFrom = lineStart, liveTo = lineStart, otherFrom = 0, otherTo = 0;
         if (k >= 0)

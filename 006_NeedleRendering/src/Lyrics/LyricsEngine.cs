@@ -280,7 +280,7 @@ public sealed partial class LyricsEngine : IDisposable
     States splitBigFor;
     const double SplitQuick = .3, SplitFastest = 2.2;
     readonly Dictionary<int, SplitRows> splitRows;
-    (States words, float, float) splitRowsFor;
+    (States Words, float W, float H) splitRowsFor;
     #endregion
     #region tunnel map
     const double TunnelStep = .7, TunnelLineGap = .6,
