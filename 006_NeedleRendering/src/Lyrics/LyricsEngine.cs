@@ -280,7 +280,7 @@ public sealed partial class LyricsEngine : IDisposable
     States splitBigFor;
     const double SplitQuick = .3, SplitFastest = 2.2;
     readonly Dictionary<int, SplitRows> splitRows;
-    (States words, float, float) splitRowsFor;
+    (States Words, float W, float H) splitRowsFor;
     #endregion
     #region tunnel map
     const double TunnelStep = .7, TunnelLineGap = .6,
@@ -397,7 +397,7 @@ public sealed partial class LyricsEngine : IDisposable
         lineGlyph = new Glyph(white, device.CreateShaderResourceView(white), new Vector2(0.5f), new Vector4(0f, 0f, 1f, 1f));
 
         glyphs = []; glyphOrder = []; widths = []; needsMips = []; covers = [];
-        breathPlans = []; chromeTops = new(); collageMeasures = []; collageCap = []; collageX = []; collagePlans = [];
+        breathPlans = []; chromeTops = new(); collageMeasures = []; collageCap = new float[CollageVoices.Length]; collageX = new float[CollageVoices.Length]; collagePlans = [];
         flySpots = []; flySizes = []; flyPlaced = []; glassWidths = [];
         globePlaced = []; globeNear = []; globeOutline = new Vector2[21];
         glowSets = []; styleBudgetSpent = []; styleBudgetTrying = []; holoSets = []; linesSet = [];
