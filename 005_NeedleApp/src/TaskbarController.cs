@@ -344,7 +344,7 @@ public sealed class TaskbarController : IDisposable
         cover = to;
         // The ease only runs while a look in use takes the album colour; otherwise the new colour
         // applies at once (easeStart -1).
-        easeStart = cover != null && UsesMode(TaskbarMode.AlbumColor) ? Environment.TickCount64 : -1;
+        easeStart = cover != null && UsesMode(TaskbarMode.Album) ? Environment.TickCount64 : -1;
         // The timer is still running while one ease is, so leaving it running for the next ease is right.
         if (easeStart >= 0 && !frames.IsRunning) frames.Start();
         Apply();
