@@ -42,7 +42,7 @@ internal static class WallpaperSamples
             {
                 return null;
             }
-            var frame = Parallax.Frame(layout.Span, monitor, FxRect.Around(layout.Monitors.Select(m => Rect(m.Bounds))));
+            var frame = Parallax.Frame(layout.Span, monitor, FxRect.Around(layout.Monitors.Select(m => Rect(m.Monitor))));
             // The write time is part of the key, so a file replaced under the same path is decoded
             // again.
             var key = $"{path}|{File.GetLastWriteTimeUtc(path).Ticks}|{frame}|{monitor}";

@@ -227,7 +227,7 @@ internal sealed class BeatGlowController : IDisposable, ILockBeatGlow
     {
         // The listener also runs for other BeatSignal users even when the glow does not need
         // beats, but only while something is playing.
-        bool want = playing && ((active && settings.BeatGlow && GlowStyles.ParseMotion(settings.GlowMotion) == GlowMotion.Beat) || BeatSignal.Wanted);
+        bool want = playing && ((active && settings.BeatGlow && GlowStyles.ParseMotion(settings.GlowMotion) == GlowMotion.Music) || BeatSignal.Wanted);
         if (want == listening) return;
         listening = want;
         if (want) listener.Start(aumid, app); else listener.Stop();
@@ -554,7 +554,7 @@ internal sealed class BeatGlowController : IDisposable, ILockBeatGlow
                     }
                     GlowStyle style = GlowStyles.Drawn(GlowStyles.Parse(s.BeatGlowStyle), licenceStatus);
                     // hidden, or dark while it only moves on beats: sleep until woken, unless beats wait while it shows
-                    bool sleeping = !shown || dynamics.Dark(style) && GlowStyles.ParseMotion(s.GlowMotion) == GlowMotion.Beat;
+                    bool sleeping = !shown || dynamics.Dark(style) && GlowStyles.ParseMotion(s.GlowMotion) == GlowMotion.Music;
                     // Waiting beats keep a shown glow awake even when it is dark, so a beat is
                     // never lost to the sleep; hidden, it sleeps whatever is queued.
                     lock (gate) if (beats.Count > 0) sleeping = !shown;
@@ -599,7 +599,7 @@ internal sealed class BeatGlowController : IDisposable, ILockBeatGlow
                                                             onScreenSettled, ref frame, settled);
                     switch (moved ? GlowFrameStep.Present : step)
                     {
-                        case GlowFrameStep.Skip:
+                        case GlowFrameStep.LeaveOut:
                             continue;
                         case GlowFrameStep.Sleep:
                             // Waking to a removed device goes the same way as a loss found while
@@ -621,7 +621,7 @@ internal sealed class BeatGlowController : IDisposable, ILockBeatGlow
                                 GlowFrame f = frame;
                                 // Each screen dips the shared rim with its own notch; the copy
                                 // keeps one screen's notch off the next.
-                                f.Rim = frame.Rim.Dipping(ref sc.Notch);
+                                f = f with { Rim = frame.Rim.Dipping(in sc.Notch) };
                                 surface.Present(f, sc.Scale);
                                 // Records the notch this screen now shows, so Notches can tell a
                                 // later move.
