@@ -372,8 +372,8 @@ public sealed partial class LyricsEngine : IDisposable
         float eyeTop = cy - eh / 2f, eyeBot = cy + eh / 2f;
         float reach = h1 / 2f + step;
         float upTop = cy - h2 / 2f - mv - fe, downBot = cy + h2 / 2f + mv + fe;
-        int lineStart = k >= 0 ? clock.LineOf(k).Start : 0;
-        int lineEnd = k >= 0 ? clock.LineOf(k).End : 0;
+        int lineStart = k >= 0 ? clock.LineOf(k).Item1 : 0;
+        int lineEnd = k >= 0 ? clock.LineOf(k).Item2 : 0;
         float cur = k >= 0 ? (float)clock.Shown(k) : 0f;
         // The line's last word: the next line is shown below it already.
         bool heldLast = lineEnd < words.Count && (k < 0 || k == lineEnd - 1);
