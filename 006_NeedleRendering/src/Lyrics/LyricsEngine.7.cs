@@ -547,6 +547,12 @@ public sealed partial class LyricsEngine : IDisposable
             else SplitStreak(cx + dir * reach * (1f - 2f * amp), strength, length);
         }
         return output;
+
+        // Seconds since word j started.
+        float SplitAge(int j) => (float)(pos - words[j].Start);
+        // A rule across the rail at the eyelid's height.
+        void SplitRule(float x0, float x1, Vector3 ink, float alpha, float half, float glow, bool taper)
+            => Segment(output, new Vector2(x0, cy), new Vector2(x1, cy), ink, alpha, half, glow, taper);
     }
     /// <summary>
     /// Word j's settled scroll depth: each step a share of the tunnel step by its gap,
