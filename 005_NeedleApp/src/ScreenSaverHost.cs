@@ -66,7 +66,7 @@ internal sealed partial class ScreenSaverHost
             else
             {
                 using var signals = new ScreenSaverSignals();
-                signals.Gone(); ScreenSaverLink.Tell(ScreenSaverMessage.Abnormal);
+                signals.Gone(); ScreenSaverLink.Tell(ScreenSaverProtocol.HostFailed, Environment.ProcessId, "screen saver host");
             }
         }
         finally { host?.TearDown(); }
@@ -130,7 +130,7 @@ internal sealed partial class ScreenSaverHost
         var compositor = new Compositor();
         graphics = new Graphics(compositor);
         fonts = new Needle.Rendering.Fonts(graphics.DWrite);
-        if (NeedleRun.Has(parts, NeedleParts.Audio)) outputs = new CoreAudioOutputs();
+        if (NeedleRun.Has(parts, NeedleParts.Outputs)) outputs = new CoreAudioOutputs();
         needleLock = new LockController(graphics, fonts, queue, () => settings, parts)
         {
             Position = () => model.PositionAt(DateTimeOffset.Now),
@@ -154,7 +154,7 @@ internal sealed partial class ScreenSaverHost
         lockLyrics.Changed += needleLock.LyricsChanged;
         needleLock.Lyrics = lockLyrics;
         needleLock.WordFrame = lockLyrics.Frame;
-        if (NeedleRun.Has(parts, NeedleParts.Glow))
+        if (NeedleRun.Has(parts, NeedleParts.BeatGlow))
         {
             // Gives the glow no window, no names and no key lookup.
             glow = new BeatGlowController(compositor, queue, hwnd => 0, () => Array.Empty<string>(), key => null);
@@ -234,7 +234,7 @@ internal sealed partial class ScreenSaverHost
         LockController.SaverStart result = needleLock.ShowAsScreenSaver();
         Log.Info($"screen saver host: Needle Lock — {result}");
         // Needle.scr hears of the Lock only once it's actually up; any other result ends the host.
-        if (result == LockController.SaverStart.Up) { signals.Shown(); ScreenSaverLink.Tell(ScreenSaverMessage.NeedleLockUp); }
+        if (result == LockController.SaverStart.Shown) { signals.Shown(); ScreenSaverLink.Tell(ScreenSaverProtocol.HostShown, Environment.ProcessId, "screen saver host"); }
         else End(failed: result == LockController.SaverStart.Failed, why: $"Needle Lock didn't come ({result})");
     }
 
@@ -245,7 +245,7 @@ internal sealed partial class ScreenSaverHost
         if (ended) return;
         ended = true;
         signals.Gone();
-        ScreenSaverLink.Tell(failed ? ScreenSaverMessage.Abnormal : ScreenSaverMessage.Gone);
+        ScreenSaverLink.Tell(failed ? ScreenSaverProtocol.HostFailed : ScreenSaverProtocol.HostGone, Environment.ProcessId, "screen saver host");
         Quitting.Now($"screen saver host: {why}");
     }
 
@@ -287,7 +287,7 @@ internal sealed partial class ScreenSaverHost
     {
         // Only an Active licence needs the grant check; every other status is left to
         // licence.Allowed.
-        if (licence.Status != LicenceStatus.Active) { hostEntitled = true; return; }
+        if (licence.Status != LicenceStatus.Activated) { hostEntitled = true; return; }
         try
         {
             string? b64 = licenceVault.Load();
@@ -308,8 +308,8 @@ internal sealed partial class ScreenSaverHost
     private string LicenceStatusNow() => licence.Status switch
     {
         LicenceStatus.Trial => "trial",
-        LicenceStatus.Active => hostEntitled ? "activated" : "trialOver",
-        LicenceStatus.Expired => "trialOver",
+        LicenceStatus.Activated => hostEntitled ? "activated" : "trialOver",
+        LicenceStatus.TrialOver => "trialOver",
         _ => "free",
     };
 
@@ -415,6 +415,18 @@ internal sealed partial class ScreenSaverHost
     {
         try { a(); }
         catch (Exception e) { Log.Error($"screen saver host: letting go ({what})", e); }
+    }
+
+    /// <summary>Lets go of everything the host built, each step even when another fails, before the process ends.</summary>
+    private void TearDown()
+    {
+        LetGo("Needle.scr watch", DetachWatcher);
+        LetGo("long pause", pauseEnd.Stop);
+        LetGo("Needle Lock", needleLock.Dispose);
+        if (glow != null) LetGo("glow", glow.Dispose);
+        LetGo("display watch", displays.Dispose);
+        if (outputs != null) LetGo("outputs", outputs.Dispose);
+        LetGo("signals", Close);
     }
 
     private void DetachWatcher()

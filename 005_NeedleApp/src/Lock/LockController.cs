@@ -115,7 +115,7 @@ internal sealed class LockController : IDisposable
     private string tileCoverKey = "";
 
     public LockController(Needle.Rendering.Graphics graphics, Needle.Rendering.Fonts fonts, DispatcherQueue queue,
-        Func<NeedleSettings> settings, NeedleParts parts = NeedleParts.All)
+        Func<NeedleSettings> settings, NeedleParts parts = NeedleRun.App)
     {
         this.parts = parts;
         this.graphics = graphics;
@@ -663,7 +663,7 @@ internal sealed class LockController : IDisposable
         NeedleSettings s = settings();
         try
         {
-            if (Has(NeedleParts.Hotkey))
+            if (Has(NeedleParts.Hotkeys))
             {
                 hotkey ??= new Hotkey
                 {
@@ -678,7 +678,7 @@ internal sealed class LockController : IDisposable
         ScheduleIdle();
         // The tile pipe is made once and only if installed. A failure is logged and the pipe is
         // tried again on the next Apply.
-        if (pipe is null && Has(NeedleParts.LockTile) && LockPipeServer.Installed())
+        if (pipe is null && Has(NeedleParts.SignInTile) && LockPipeServer.Installed())
         {
             try
             {
@@ -905,10 +905,10 @@ internal sealed class LockController : IDisposable
             window.Attach(graphics.Compositor, scene.Root);
             // Restoring the last mode happens only with music. A quiet lock always opens on the
             // clock.
-            if (!quiet && lastMode != LockMode.Clock) scene.Go(lastMode, false);
+            if (!quiet && lastMode != LockMode.Normal) scene.Go(lastMode, false);
             // Lyrics open automatically only on a fresh show. A rebuild after a display change
             // keeps whatever view the owner had.
-            bool openLyrics = !quiet && !rebuilt && Lyrics is { OpenOnLock: true, Status: LockLyricsStatus.Ready };
+            bool openLyrics = !quiet && !rebuilt && Lyrics is { OpenOnLock: true, Status: LockLyricsStatus.Synced };
             if (openLyrics && scene.Mode != LockMode.Lyrics) scene.Go(LockMode.Lyrics, false);
             // The remembered desktop view is skipped when lyrics were opened automatically, so the
             // two never compete for the main window.
@@ -951,14 +951,14 @@ internal sealed class LockController : IDisposable
     {
         if (!Up) return;
         LockGestureResult result = taps.Tap(kind, at, x, y, acted);
-        if (result == LockGestureResult.Double)
+        if (result == LockGestureResult.Leave)
         {
             Log.Info("needle lock: double (" + (kind == LockTapKind.Space ? "Space" : "a click") + ")");
             tapTimer.Stop();
             Leave(true);
             return;
         }
-        if (result == LockGestureResult.Single)
+        if (result == LockGestureResult.Switch)
         {
             SwitchView();
             // SwitchView can take the lock down when there is nothing to switch to, so the tap
@@ -983,13 +983,13 @@ internal sealed class LockController : IDisposable
         if (!Up) return;
         // A single tap is acted on only once the double-tap window has passed without a second
         // tap, so a double never switches the view first.
-        if (taps.Elapsed(Environment.TickCount64) == LockGestureResult.Single) SwitchView();
+        if (taps.Elapsed(Environment.TickCount64) == LockGestureResult.Switch) SwitchView();
         if (Up) WaitForTap();
     }
 
     private void SwitchView()
     {
-        LockView now = scene is not null ? new LockView(scene.Mode, scene.SceneView) : new LockView(LockMode.Clock, null);
+        LockView now = scene is not null ? new LockView(scene.Mode, scene.SceneView) : new LockView(LockMode.Normal, null);
         LockView? next = scene is { Quiet: false }
             ? LockViews.Next(now, DesktopStyles.Parse(settings().DesktopStyle), art is not null,
                 LockModes.HasWords(Lyrics?.Status ?? LockLyricsStatus.None, Lyrics?.Lines.Count ?? 0), WordStage)
@@ -1012,7 +1012,7 @@ internal sealed class LockController : IDisposable
         Keep();
     }
 
-    private bool WordStage => WordFrame is not null && Lyrics is { WordStyle: true, Status: LockLyricsStatus.Ready };
+    private bool WordStage => WordFrame is not null && Lyrics is { WordStyle: true, Status: LockLyricsStatus.Synced };
 
     private void ShowDesktopView(DesktopStyle style, bool animated = true)
     {
@@ -1204,7 +1204,7 @@ internal sealed class LockController : IDisposable
                     return;
                 case LockHit.Vinyl:
                     if (CoverTap(at, screenX, screenY)) return;
-                    scene.Go(LockMode.Clock, true);
+                    scene.Go(LockMode.Normal, true);
                     Keep();
                     return;
                 case LockHit.PlayPause:
@@ -1340,12 +1340,12 @@ internal sealed class LockController : IDisposable
     /// <summary>Keeps the screen on while lyrics show to a playing song, where the lyrics ask for it.</summary>
     private void Keep()
         => keeper.Set(scene is { LyricsShowing: true } or { SceneView: DesktopStyle.Aura }
-            && track?.Playing == true && Lyrics is { KeepScreenOn: true, Status: LockLyricsStatus.Ready or LockLyricsStatus.Waiting });
+            && track?.Playing == true && Lyrics is { KeepScreenOn: true, Status: LockLyricsStatus.Synced or LockLyricsStatus.Loading });
 
     private void ScheduleIdle()
     {
         idleTimer.Stop();
-        if (!Has(NeedleParts.AutoLock)) return;
+        if (!Has(NeedleParts.IdleLock)) return;
         NeedleSettings s = settings();
         session.Register();
         if (sessionLocked && LockNative.SessionIsLocked() is false) sessionLocked = false;

@@ -9,7 +9,7 @@ internal static partial class LockRender
         /// <summary>
         /// A fixed set of lyrics for previewing the lock screen layout without a track.
         /// </summary>
-        public LockLyricsStatus Status => LockLyricsStatus.Ready;
+        public LockLyricsStatus Status => LockLyricsStatus.Synced;
 
         public bool WordStyle => false;
 
