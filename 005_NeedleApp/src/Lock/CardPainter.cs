@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Needle.Audio;
-using Needle.Core;
 using Needle.Lock;
 using Needle.Rendering;
 using Vortice.Direct2D1;

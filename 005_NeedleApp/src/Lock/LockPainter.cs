@@ -11,7 +11,6 @@ using Vortice.DXGI;
 using Vortice.Mathematics;
 using Windows.UI.Composition;
 using FontDesign = Needle.Rendering.FontDesign;
-using Colors = Windows.UI.Colors;
 using AlphaMode = Vortice.DCommon.AlphaMode;
 using Matrix3x2 = System.Numerics.Matrix3x2;
 using PixelFormat = Vortice.DCommon.PixelFormat;
