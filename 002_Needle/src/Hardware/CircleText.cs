@@ -47,8 +47,8 @@ public static class CircleText
     public static string Accessible(CircleFace face, HardwareReadout shown, HardwareSnapshot? s,
         CultureInfo? culture = null, MirrorLook mirror = MirrorLook.Off)
     {
-        // The back face shows the mirror, so it announces the mirror state instead of a reading.
-        if (face == CircleFace.Back)
+        // The mirror face shows the mirror, so it announces the mirror state instead of a reading.
+        if (face == CircleFace.Mirror)
             return Strings.Get(mirror == MirrorLook.NoAccess ? "M9.Big.NoAccess" : "M9.Big.Mirror");
         // Network reads both rates in one sentence; the others join the big figure and the sub
         // line with a comma.
@@ -66,7 +66,7 @@ public static class CircleText
     {
         // Names the cause only on the back face with no access; all other cases fall back to the
         // flip hint.
-        var flip = face == CircleFace.Back && mirror == MirrorLook.NoAccess
+        var flip = face == CircleFace.Mirror && mirror == MirrorLook.NoAccess
             ? trouble switch
             {
                 MirrorTrouble.Denied => Strings.Get("M9.Big.MirrorDenied"),
