@@ -66,7 +66,7 @@ internal sealed partial class ScreenSaverHost
             else
             {
                 using var signals = new ScreenSaverSignals();
-                signals.Gone(); ScreenSaverLink.Tell(ScreenSaverProtocol.HostFailed, Environment.ProcessId, "screen saver host");
+                signals.Gone(); ScreenSaverLink.Tell(ScreenSaverMessage.Abnormal);
             }
         }
         finally { host?.TearDown(); }
@@ -234,7 +234,7 @@ internal sealed partial class ScreenSaverHost
         LockController.SaverStart result = needleLock.ShowAsScreenSaver();
         Log.Info($"screen saver host: Needle Lock — {result}");
         // Needle.scr hears of the Lock only once it's actually up; any other result ends the host.
-        if (result == LockController.SaverStart.Shown) { signals.Shown(); ScreenSaverLink.Tell(ScreenSaverProtocol.HostShown, Environment.ProcessId, "screen saver host"); }
+        if (result == LockController.SaverStart.Shown) { signals.Shown(); ScreenSaverLink.Tell(ScreenSaverMessage.NeedleLockUp); }
         else End(failed: result == LockController.SaverStart.Failed, why: $"Needle Lock didn't come ({result})");
     }
 
@@ -245,7 +245,7 @@ internal sealed partial class ScreenSaverHost
         if (ended) return;
         ended = true;
         signals.Gone();
-        ScreenSaverLink.Tell(failed ? ScreenSaverProtocol.HostFailed : ScreenSaverProtocol.HostGone, Environment.ProcessId, "screen saver host");
+        ScreenSaverLink.Tell(failed ? ScreenSaverMessage.Abnormal : ScreenSaverMessage.Gone);
         Quitting.Now($"screen saver host: {why}");
     }
 

@@ -1,6 +1,6 @@
-using System.Runtime.InteropServices;
 using Needle.Diagnostics;
 using Needle.Platform;
+using Needle.Platform.Lock;
 
 namespace Needle.App.Lock;
 
@@ -14,12 +14,7 @@ internal sealed class SessionWatch : NativeWindow
     private const uint WM_ENDSESSION = 0x0016;
     private const int WTS_SESSION_LOCK = 0x7;
     private const int WTS_SESSION_UNLOCK = 0x8;
-    private const int NOTIFY_FOR_THIS_SESSION = 0;
-
-    [DllImport("wtsapi32.dll", SetLastError = true)]
-    private static extern bool WTSRegisterSessionNotification(nint window, int flags);
-    [DllImport("wtsapi32.dll")]
-    private static extern bool WTSUnRegisterSessionNotification(nint window);
+    private const uint NOTIFY_FOR_THIS_SESSION = 0;
 
     private bool registered;
 
@@ -32,8 +27,8 @@ internal sealed class SessionWatch : NativeWindow
     {
         if (registered) return;
         if (Handle == 0) Create("Needle.SessionWatch", 0, 0, 0, 0, 0, 0, "Needle session");
-        registered = WTSRegisterSessionNotification(Handle, NOTIFY_FOR_THIS_SESSION);
-        if (!registered) Log.Warn($"session watch: not registered ({Marshal.GetLastPInvokeError()})");
+        registered = LockNative.WTSRegisterSessionNotification(Handle, NOTIFY_FOR_THIS_SESSION);
+        if (!registered) Log.Warn("session watch: not registered — Windows' lock and unlock go unheard");
     }
 
     protected override nint? OnMessage(uint msg, nint wParam, nint lParam)
@@ -55,7 +50,7 @@ internal sealed class SessionWatch : NativeWindow
 
     public override void Dispose()
     {
-        if (registered && Handle != 0) WTSUnRegisterSessionNotification(Handle);
+        if (registered && Handle != 0) LockNative.WTSUnRegisterSessionNotification(Handle);
         registered = false;
         base.Dispose();
     }
