@@ -202,11 +202,11 @@ internal sealed class CardPainter(LockPainter p)
 
     private static string OutputSymbol(OutputDevice d, bool portable) => d.Kind switch
     {
-        OutputKind.Speaker => portable ? "laptopcomputer" : "hifispeaker",
+        OutputKind.Speakers => portable ? "laptopcomputer" : "hifispeaker",
         OutputKind.Headphones => "headphones",
-        OutputKind.Wireless => d.Name.Contains("speaker", StringComparison.OrdinalIgnoreCase)
+        OutputKind.Bluetooth => d.Name.Contains("speaker", StringComparison.OrdinalIgnoreCase)
             ? "hifispeaker" : "headphones",
-        OutputKind.HDMI or OutputKind.DisplayPort => "display",
+        OutputKind.Hdmi or OutputKind.DisplayPort => "display",
         _ => "hifispeaker",
     };
     private static string CurrentSymbol(CardContent c)

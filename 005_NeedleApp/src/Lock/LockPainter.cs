@@ -358,7 +358,7 @@ sealed class LockPainter : IDisposable
         using var shape = Needle.App.Desktop.ClockPieces.Shape(ctx.Factory, day, new System.Numerics.Vector2(
             (width - (float)(Needle.App.Desktop.ClockPieces.Letters.Width(day, Needle.App.Desktop.ClockPieces.OtherWidth) * cap)) / 2,
             (float)place.DayBaseline + yOffset - cap), cap);
-        using var dateLine = SmallLine(Needle.Desktop.ClockText.Date(now), place.DateCap, Weight.SemiBold, 0.08);
+        using var dateLine = SmallLine(Needle.Desktop.ClockText.Date(now), place.DateCap, Weight.Semibold, 0.08);
         using var timeLine = SmallLine(Needle.Desktop.ClockText.TimeLine(now, System.Globalization.CultureInfo.CurrentCulture), place.TimeCap, Weight.Medium, 0.12);
 
         var dateAt = new Vector2((width - Width(dateLine)) / 2, (float)place.DateBaseline + yOffset - Baseline(dateLine));

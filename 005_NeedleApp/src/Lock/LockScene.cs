@@ -1,0 +1,496 @@
+using System.Numerics;
+using Needle.Audio;
+using Needle.Desktop;
+using Needle.Lock;
+using Needle.Media;
+using Needle.Rendering;
+using Needle.Rendering.Lyrics;
+using Vortice.Direct2D1;
+using Windows.UI.Composition;
+using RectangleF = System.Drawing.RectangleF;
+
+namespace Needle.App.Lock;
+
+/// <summary>
+/// The lock screen's composition scene on the main display: the backdrop, the live and desktop
+/// layers, the clock, the lyrics, and the player (card, vinyl and cover) placed for the current
+/// mode by <see cref="LockLayout.Place"/>. The root is in lock units; <see cref="RootScale"/>
+/// turns them into the display's pixels.
+/// </summary>
+internal sealed class LockScene : IDisposable
+{
+    /// <summary>The desktop's weather, made to fall over a layer of the lock of the given size; set by the desktop feature.</summary>
+    public static Func<ContainerVisual, Vector2, IDisposable>? WeatherHook { get; set; }
+
+    private readonly LockPainter painter;
+    private readonly CardPainter cards;
+    private readonly Compositor compositor;
+    private readonly float width, height, unit, playerLeft, playerTop;
+    private readonly SpriteVisual backdrop, clock, lyricsView, card, vinyl, cover;
+    private readonly CardContent content = new CardContent();
+    private LockClockFont font;
+    private bool clockGlass, record, coverHintSeen, lyricsHintSeen, fontsOpen;
+    private ILockLyrics? lyrics;
+    private Artwork? art;
+    private double? scrubHeld;
+    private LockHit pressed, hovered;
+    private IDisposable? weather;
+
+    public LockScene(LockPainter painter, float width, float height, float scale, bool preview, double playerSize,
+        double playerOpacity, double clockSize)
+    {
+        this.painter = painter;
+        cards = new CardPainter(painter);
+        compositor = painter.Compositor;
+        Zoom = (float)LockLayout.Zoom(width, height);
+        RootScale = scale * Zoom;
+        this.width = width / Zoom;
+        this.height = height / Zoom;
+        PlayerSize = playerSize;
+        ClockSize = clockSize;
+        content.Opacity = playerOpacity;
+        var (fit, top) = LockPlayerFit.Sized(this.width, this.height, playerSize, clockSize);
+        unit = (float)fit;
+        playerLeft = (this.width - (float)LockLayout.Window.Width * unit) / 2;
+        playerTop = (float)top;
+        Root = compositor.CreateContainerVisual();
+        Root.Size = new Vector2(this.width, this.height);
+        backdrop = Sprite(new Vector2(this.width, this.height));
+        LiveLayer = Layer();
+        SceneLayer = Layer();
+        clock = Sprite(new Vector2(this.width, playerTop));
+        WordLiveLayer = Layer();
+        lyricsView = Sprite(Vector2.Zero);
+        card = Sprite(Vector2.Zero);
+        vinyl = Sprite(Vector2.Zero);
+        cover = Sprite(Vector2.Zero);
+        if (!preview) weather = WeatherHook?.Invoke(Layer(), Root.Size);
+    }
+
+    public ContainerVisual Root { get; }
+    public float RootScale { get; }
+    /// <summary>Display dips per lock unit.</summary>
+    public float Zoom { get; }
+    public ContainerVisual SceneLayer { get; }
+    public ContainerVisual LiveLayer { get; }
+    public ContainerVisual WordLiveLayer { get; }
+    public double ClockSize { get; }
+    public double PlayerSize { get; }
+    public LockMode Mode { get; private set; }
+    /// <summary>The desktop scene shown in place of the player, if any.</summary>
+    public DesktopStyle? SceneView { get; private set; }
+    /// <summary>Nothing plays: the clock alone over the wallpaper.</summary>
+    public bool Quiet { get; private set; } = true;
+    /// <summary>Whether the backdrop is hidden under something opaque (the big cover, the lyrics, a scene).</summary>
+    public bool BackgroundCovered { get; private set; }
+    public Action? BackgroundCoveredChanged { get; set; }
+    /// <summary>Told (cover hint seen, lyrics hint seen) once a hint has been shown.</summary>
+    public Action<bool, bool>? HintsSeen { get; set; }
+    public Func<double> Position { get; set; } = () => 0;
+    public Func<double, bool, Artwork?, LyricsFrame?>? WordFrame { get; set; }
+
+    public bool LyricsShowing => !Quiet && SceneView is null && Mode == LockMode.Lyrics;
+    public bool ScrubHeld => scrubHeld is not null;
+    public bool VolumeHeld => content.VolumeHeld;
+
+    private ContainerVisual Layer()
+    {
+        var layer = compositor.CreateContainerVisual();
+        layer.Size = Root.Size;
+        Root.Children.InsertAtTop(layer);
+        return layer;
+    }
+
+    private SpriteVisual Sprite(Vector2 size)
+    {
+        var sprite = compositor.CreateSpriteVisual();
+        sprite.Size = size;
+        Root.Children.InsertAtTop(sprite);
+        return sprite;
+    }
+
+    // --- content ---
+
+    public void Set(Track? track, Artwork? artwork, LockClockFont clockFont, bool glass, bool withRecord, string cardGlass,
+        bool coverHint, bool lyricsHint, ILockLyrics? words, Artwork? quietCover)
+    {
+        font = clockFont;
+        clockGlass = glass;
+        record = withRecord;
+        content.Glass = cardGlass;
+        coverHintSeen = coverHint;
+        lyricsHintSeen = lyricsHint;
+        lyrics = words;
+        art = track is null ? quietCover : artwork;
+        Quiet = track is null;
+        content.Track = track;
+        DrawClock();
+        Place(false);
+    }
+
+    public void SetTrack(Track track)
+    {
+        content.Track = track;
+        DrawCard();
+    }
+
+    public void SetArtwork(Artwork? picture)
+    {
+        art = picture;
+        DrawCover();
+        DrawVinyl();
+    }
+
+    public void SetOutputs(IReadOnlyList<OutputDevice> list, string? current, double level, bool portable)
+    {
+        content.Outputs = list;
+        content.CurrentOutput = current;
+        content.Volume = level;
+        content.Portable = portable;
+        DrawCard();
+    }
+
+    public void SetClock(LockClockFont clockFont, bool glass)
+    {
+        font = clockFont;
+        clockGlass = glass;
+        DrawClock();
+    }
+
+    public void SetCardOpacity(double opacity)
+    {
+        content.Opacity = opacity;
+        DrawCard();
+        DrawCover();
+    }
+
+    /// <summary>Music came or went: the player with <paramref name="track"/>, or the clock alone.</summary>
+    public void SetQuiet(bool quiet, Track? track, Artwork? quietCover)
+    {
+        Quiet = quiet;
+        content.Track = quiet ? null : track;
+        if (quiet) { art = quietCover; Mode = LockMode.Normal; SceneView = null; }
+        Place(true);
+    }
+
+    /// <summary>Paints the backdrop: the picture (or the cover) blurred and darkened; draw false only records the pick.</summary>
+    public void SetBackdrop(LockBackdropKind kind, Artwork? picture, double blur, bool darken, bool draw)
+    {
+        if (!draw) return;
+        Artwork? under = kind == LockBackdropKind.Cover ? art : picture;
+        if (under is null) { backdrop.Brush = compositor.CreateColorBrush(Windows.UI.Color.FromArgb(255, 0, 0, 0)); return; }
+        using var blurred = painter.Backdrop(under, width, height, RootScale, LockBackdrops.BlurRadius(blur));
+        backdrop.Brush = painter.Brush(backdrop.Size, RootScale,
+            ctx => LockPainter.DrawBackdrop(ctx, blurred, width, height, LockBackdrops.Darken(darken)));
+    }
+
+    /// <summary>A desktop scene in place of the player, or none.</summary>
+    public void ShowScene(DesktopStyle? style, bool animated)
+    {
+        SceneView = style;
+        Place(animated);
+    }
+
+    // --- modes ---
+
+    public void Go(LockMode mode, bool animated)
+    {
+        Mode = mode;
+        SceneView = null;
+        Place(animated);
+        if (!coverHintSeen && mode == LockMode.Enlarged || !lyricsHintSeen && mode == LockMode.Lyrics)
+        {
+            coverHintSeen |= mode == LockMode.Enlarged;
+            lyricsHintSeen |= mode == LockMode.Lyrics;
+            HintsSeen?.Invoke(coverHintSeen, lyricsHintSeen);
+        }
+    }
+
+    private LockPlacement Placement => LockLayout.Place(Mode, record && !Quiet, false, content.ShowDevices);
+
+    private CardShape Shape => Placement.Bare ? CardShape.Bare : CardShape.Normal;
+
+    private float CardUnit => (float)(unit * Shape.Zoom * Placement.CardScale);
+
+    private Vector2 CardAt
+    {
+        get
+        {
+            var p = Placement;
+            float cw = (float)Shape.Base.Width * CardUnit;
+            return new Vector2(playerLeft + (float)p.CardCenterX * unit - cw / 2, playerTop + (float)p.CardTop * unit);
+        }
+    }
+
+    /// <summary>Moves every piece to where the mode puts it, eased over the layout's time when animated.</summary>
+    private void Place(bool animated)
+    {
+        var p = Placement;
+        bool player = !Quiet && SceneView is null;
+        float pad = 24 * CardUnit;
+        Move(card, new Vector3(CardAt - new Vector2(pad, pad), 0), player ? (float)p.CardOpacity : 0, animated);
+        float v = (float)p.VinylSize * unit;
+        Move(vinyl, new Vector3(playerLeft + (float)p.VinylCenter.X * unit - v / 2, playerTop + (float)p.VinylCenter.Y * unit - v / 2, 0),
+            player && record ? (float)p.VinylOpacity : 0, animated);
+        float c = (float)p.CoverSize * unit;
+        Move(cover, new Vector3(playerLeft + (float)p.CoverCenter.X * unit - c / 2, playerTop + (float)p.CoverCenter.Y * unit - c / 2, 0),
+            player ? (float)p.CoverOpacity : 0, animated);
+        Move(lyricsView, new Vector3(playerLeft + (float)(LockLayout.LyricsCenter.X - LockLayout.LyricsSize.Width / 2) * unit,
+            playerTop + (float)LockLayout.LyricsTop * unit, 0), LyricsShowing ? (float)p.LyricsOpacity : 0, animated);
+        Move(clock, Vector3.Zero, SceneView is null ? 1 : 0, animated);
+        DrawCard();
+        DrawVinyl();
+        DrawCover();
+        DrawLyrics();
+        bool covered = !Quiet && (SceneView is not null || Mode != LockMode.Normal);
+        if (covered != BackgroundCovered)
+        {
+            BackgroundCovered = covered;
+            BackgroundCoveredChanged?.Invoke();
+        }
+    }
+
+    private void Move(Visual visual, Vector3 to, float opacity, bool animated)
+    {
+        if (!animated)
+        {
+            visual.Offset = to;
+            visual.Opacity = opacity;
+            return;
+        }
+        var (x1, y1, x2, y2) = LockLayout.Ease;
+        var ease = compositor.CreateCubicBezierEasingFunction(new Vector2((float)x1, (float)y1), new Vector2((float)x2, (float)y2));
+        var duration = TimeSpan.FromSeconds(LockLayout.EaseSeconds);
+        var offset = compositor.CreateVector3KeyFrameAnimation();
+        offset.InsertKeyFrame(1, to, ease);
+        offset.Duration = duration;
+        visual.StartAnimation("Offset", offset);
+        var fade = compositor.CreateScalarKeyFrameAnimation();
+        fade.InsertKeyFrame(1, opacity, ease);
+        fade.Duration = duration;
+        visual.StartAnimation("Opacity", fade);
+    }
+
+    // --- drawing ---
+
+    private void DrawClock()
+        => clock.Brush = painter.Brush(clock.Size, RootScale,
+            ctx => painter.LockFace(ctx, width, DateTime.Now, font, clockGlass, false, 0, ClockSize));
+
+    private void DrawCard()
+    {
+        if (Quiet) return;
+        var shape = Shape;
+        float cu = CardUnit, pad = 24 * cu;
+        card.Size = new Vector2((float)shape.Base.Width * cu + 2 * pad, (float)shape.Base.Height * cu + 2 * pad
+            + (content.ShowDevices ? (float)shape.ListHeight * cu : 0));
+        double duration = Math.Max(content.Track?.Duration ?? 0, 1);
+        double shown = scrubHeld is { } f ? f * duration : Math.Clamp(Position(), 0, duration);
+        card.Brush = painter.Brush(card.Size, RootScale, ctx =>
+        {
+            var at = ctx.Transform;
+            cards.Body(ctx, pad, cu, shape, content);
+            var (sx, sy, sw, sh) = CardPainter.ScrubBox(shape, cu);
+            float room = CardPainter.ScrubRoom(cu, content.Opacity);
+            ctx.Transform = Matrix3x2.CreateTranslation(pad + sx - room, pad + sy - room) * at;
+            cards.Scrub(ctx, sw, sh, room, cu, shape, shown, duration, scrubHeld is not null, content.Opacity);
+            ctx.Transform = at;
+        });
+    }
+
+    private void DrawVinyl()
+    {
+        if (Quiet || !record) return;
+        float d = (float)Placement.VinylSize * unit;
+        vinyl.Size = new Vector2(d, d);
+        vinyl.Brush = painter.Brush(vinyl.Size, RootScale, ctx =>
+        {
+            Painter.DrawVinylDisc(ctx, art, d);
+            Painter.DrawVinylSheen(ctx, d);
+        });
+    }
+
+    private void DrawCover()
+    {
+        if (Quiet) return;
+        var p = Placement;
+        float side = (float)p.CoverSize * unit, corner = (float)p.CoverRadius * unit;
+        cover.Size = new Vector2(side, side);
+        cover.Brush = painter.Brush(cover.Size, RootScale, ctx =>
+        {
+            var rect = new RectangleF(0, 0, side, side);
+            using var rounded = painter.Rounded(rect, corner);
+            if (art is null)
+            {
+                using var placard = ctx.CreateSolidColorBrush(LockPainter.Gray(0.3));
+                ctx.FillGeometry(rounded, placard);
+                return;
+            }
+            LockPainter.DrawFill(ctx, LockPainter.ArtBitmap(ctx, art), art.Width, art.Height, rect, rounded);
+        });
+    }
+
+    /// <summary>The lines around the one sung now, the current one bright.</summary>
+    private void DrawLyrics()
+    {
+        if (!LyricsShowing || lyrics is null) return;
+        float w = (float)LockLayout.LyricsSize.Width * unit, h = (float)LockLayout.LyricsSize.Height * unit;
+        lyricsView.Size = new Vector2(w, h);
+        var lines = lyrics.Lines;
+        int now = CurrentLine(lines, Position());
+        lyricsView.Brush = painter.Brush(lyricsView.Size, RootScale, ctx =>
+        {
+            float y = 0, size = 20 * unit;
+            for (int i = Math.Max(0, now); i < lines.Count && y < h; i++)
+            {
+                using var layout = painter.Layout(lines[i].Text, size, Weight.Bold, maxWidth: w);
+                painter.Text(ctx, layout, new Vector2(0, y), LockPainter.White(i == now ? 1 : 0.45));
+                y += LockPainter.Height(layout) + size * 0.5f;
+            }
+        });
+    }
+
+    private static int CurrentLine(IReadOnlyList<LockLyricLine> lines, double at)
+    {
+        int now = -1;
+        for (int i = 0; i < lines.Count && lines[i].Time <= at; i++) now = i;
+        return now;
+    }
+
+    public void LyricsChanged() => DrawLyrics();
+
+    public void UpdateLyrics(bool redraw, bool animated)
+    {
+        if (redraw) DrawLyrics();
+    }
+
+    public void RedrawWords() => DrawLyrics();
+
+    /// <summary>The wait until the next line starts, or null when none follows.</summary>
+    public TimeSpan? UntilNextLine()
+    {
+        if (lyrics is null) return null;
+        double at = Position();
+        foreach (var line in lyrics.Lines)
+            if (line.Time > at) return TimeSpan.FromSeconds(line.Time - at);
+        return null;
+    }
+
+    public void Minute() => DrawClock();
+
+    public void UpdateScrub() => DrawCard();
+
+    // --- input ---
+
+    /// <summary>What a point in lock units hits; scrub and volume carry their fraction in thousandths.</summary>
+    public (LockHit Hit, int Index) HitTest(double x, double y)
+    {
+        if (Quiet || SceneView is not null) return (LockHit.None, 0);
+        if (Inside(cover, x, y)) return (LockHit.Cover, 0);
+        if (record && Inside(vinyl, x, y)) return (LockHit.Vinyl, 0);
+        var at = CardAt;
+        float cu = CardUnit;
+        var (hit, ordinal) = Shape.HitTest((x - at.X) / cu, (y - at.Y) / cu, content.State(Shape));
+        return hit switch
+        {
+            CardHit.Previous => (LockHit.Previous, 0),
+            CardHit.PlayPause => (LockHit.PlayPause, 0),
+            CardHit.Next => (LockHit.Next, 0),
+            CardHit.Shuffle => (LockHit.Shuffle, 0),
+            CardHit.Output => (LockHit.Output, 0),
+            CardHit.Device => (LockHit.Device, ordinal),
+            CardHit.Scrub => (LockHit.Scrub, (int)Math.Round(ScrubFractionAt(x, y) * 1000)),
+            CardHit.Volume => (LockHit.Volume, (int)Math.Round(VolumeFractionAt(x, y) * 1000)),
+            _ => Inside(card, x, y) ? (LockHit.Inert, 0) : (LockHit.None, 0),
+        };
+    }
+
+    private static bool Inside(Visual v, double x, double y)
+        => v.Opacity > 0 && x >= v.Offset.X && y >= v.Offset.Y && x < v.Offset.X + v.Size.X && y < v.Offset.Y + v.Size.Y;
+
+    public void Press(LockHit hit, double x, double y)
+    {
+        pressed = hit;
+        DrawCard();
+    }
+
+    public void Unpress()
+    {
+        pressed = LockHit.None;
+        DrawCard();
+    }
+
+    public void Hover(double? x, double? y)
+    {
+        LockHit now = x is { } px && y is { } py ? HitTest(px, py).Hit : LockHit.None;
+        if (now == hovered) return;
+        hovered = now;
+        DrawCard();
+    }
+
+    /// <summary>The wheel over the device list scrolls it.</summary>
+    public void Wheel(double x, double y, int delta)
+    {
+        if (!content.ShowDevices || HitTest(x, y).Hit != LockHit.Device) return;
+        int rows = (int)(Shape.ListHeight / CardShape.Row);
+        content.DeviceTop = Math.Clamp(content.DeviceTop - Math.Sign(delta), 0, Math.Max(0, content.Outputs.Count - rows));
+        DrawCard();
+    }
+
+    public void HoldScrub(double fraction)
+    {
+        scrubHeld = Math.Clamp(fraction, 0, 1);
+        DrawCard();
+    }
+
+    /// <summary>Lets go of the scrub, handing back where it was dropped.</summary>
+    public double? ReleaseScrub()
+    {
+        double? dropped = scrubHeld;
+        scrubHeld = null;
+        if (dropped is not null) DrawCard();
+        return dropped;
+    }
+
+    public double ScrubFractionAt(double x, double y)
+    {
+        var (left, right) = Shape.ScrubEnds(content.Track?.Duration ?? 0);
+        double kx = (x - CardAt.X) / CardUnit;
+        return Math.Clamp((kx - left) / Math.Max(1, right - left), 0, 1);
+    }
+
+    public void HoldVolume(bool held)
+    {
+        if (content.VolumeHeld == held) return;
+        content.VolumeHeld = held;
+        DrawCard();
+    }
+
+    public double VolumeFractionAt(double x, double y)
+    {
+        var shape = Shape;
+        double kx = (x - CardAt.X) / CardUnit;
+        return Math.Clamp((kx - shape.Pad.Leading) / Math.Max(1, shape.Inner - 20), 0, 1);
+    }
+
+    /// <summary>Opens or closes the output list; null flips it.</summary>
+    public void ToggleDevices(bool? open)
+    {
+        content.ShowDevices = open ?? !content.ShowDevices;
+        Place(true);
+    }
+
+    /// <summary>Opens or closes the clock's font picker; null flips it.</summary>
+    public void ToggleFonts(bool? open)
+    {
+        fontsOpen = open ?? !fontsOpen;
+        DrawClock();
+    }
+
+    public void Dispose()
+    {
+        weather?.Dispose();
+        Root.Children.RemoveAll();
+        Root.Dispose();
+    }
+}
