@@ -7,6 +7,7 @@ using Needle.Rendering;
 using Needle.Rendering.Lyrics;
 using Vortice.Direct2D1;
 using Windows.UI.Composition;
+using Matrix3x2 = System.Numerics.Matrix3x2;
 using RectangleF = System.Drawing.RectangleF;
 
 namespace Needle.App.Lock;
@@ -26,7 +27,7 @@ internal sealed class LockScene : IDisposable
     private readonly CardPainter cards;
     private readonly Compositor compositor;
     private readonly float width, height, unit, playerLeft, playerTop;
-    private readonly SpriteVisual backdrop, clock, lyricsView, card, vinyl, cover;
+    private readonly SpriteVisual backdrop, clock, lyricsView, card, vinyl, cover, fontCorner;
     private readonly CardContent content = new CardContent();
     private LockClockFont font;
     private bool clockGlass, record, coverHintSeen, lyricsHintSeen, fontsOpen;
@@ -64,6 +65,7 @@ internal sealed class LockScene : IDisposable
         card = Sprite(Vector2.Zero);
         vinyl = Sprite(Vector2.Zero);
         cover = Sprite(Vector2.Zero);
+        fontCorner = Sprite(Vector2.Zero);
         if (!preview) weather = WeatherHook?.Invoke(Layer(), Root.Size);
     }
 
@@ -274,8 +276,61 @@ internal sealed class LockScene : IDisposable
     // --- drawing ---
 
     private void DrawClock()
-        => clock.Brush = painter.Brush(clock.Size, RootScale,
+    {
+        clock.Brush = painter.Brush(clock.Size, RootScale,
             ctx => painter.LockFace(ctx, width, DateTime.Now, font, clockGlass, false, 0, ClockSize));
+        DrawFontCorner();
+    }
+
+    /// <summary>The clock's font picker in the bottom-right corner: a button, and over it the tiles while open.</summary>
+    private void DrawFontCorner()
+    {
+        var size = fontsOpen ? ClockFontCorner.Expanded : ClockFontCorner.Collapsed;
+        fontCorner.Size = new Vector2((float)size.Width, (float)size.Height);
+        fontCorner.Offset = new Vector3(width - fontCorner.Size.X, height - fontCorner.Size.Y, 0);
+        fontCorner.Brush = painter.Brush(fontCorner.Size, RootScale, ctx =>
+        {
+            float m = (float)ClockFontCorner.Margin, b = (float)ClockFontCorner.Button;
+            var centre = fontCorner.Size - new Vector2(m + b / 2, m + b / 2);
+            using (var disc = ctx.CreateSolidColorBrush(LockPainter.White(fontsOpen ? 0.3 : 0.16)))
+                ctx.FillEllipse(new Ellipse(centre, b / 2, b / 2), disc);
+            painter.Glyph(ctx, "textformat", b * 0.45f, centre, LockPainter.White(0.9));
+            if (!fontsOpen) return;
+            var at = ctx.Transform;
+            ctx.Transform = Matrix3x2.CreateTranslation(m, m) * at;
+            var card = new RectangleF(0, 0, (float)ClockFontCorner.Card.Width, (float)ClockFontCorner.Card.Height);
+            painter.CardGlass(ctx, card, 19, 1, content.Glass);
+            for (int i = 0; i < LockClockFonts.All.Length; i++)
+            {
+                var t = ClockFontCorner.Tile(i);
+                var tile = new RectangleF((float)t.X, (float)t.Y, (float)t.Width, (float)t.Height);
+                using (var shape = painter.Rounded(tile, 12))
+                using (var fill = ctx.CreateSolidColorBrush(LockPainter.White(LockClockFonts.All[i] == font ? 0.35 : 0.12)))
+                    ctx.FillGeometry(shape, fill);
+                var (design, weight, px) = LockPainter.Face(LockClockFonts.Face(LockClockFonts.All[i]), 30);
+                using var sample = painter.Layout(LockClockFonts.Title(LockClockFonts.All[i]), px, weight, design, tile.Width - 8, trim: true);
+                painter.Text(ctx, sample, new Vector2(tile.X + (tile.Width - LockPainter.Width(sample)) / 2,
+                    tile.Y + (tile.Height - LockPainter.Height(sample)) / 2), LockPainter.White(0.95));
+            }
+            var g = ClockFontCorner.GlassRow;
+            using var glass = painter.Layout((clockGlass ? "✓ " : "") + Needle.Localization.Strings.Get("Lock.ClockGlass"), 15, Weight.Semibold);
+            painter.Text(ctx, glass, new Vector2((float)g.X, (float)(g.Y + (g.Height - LockPainter.Height(glass)) / 2)), LockPainter.White(0.9));
+            ctx.Transform = at;
+        });
+    }
+
+    /// <summary>What a point hits in the font corner, or null outside it.</summary>
+    private (LockHit Hit, int Index)? FontCornerHit(double x, double y)
+    {
+        double cx = x - fontCorner.Offset.X, cy = y - fontCorner.Offset.Y;
+        if (cx < 0 || cy < 0 || cx >= fontCorner.Size.X || cy >= fontCorner.Size.Y) return null;
+        double m = ClockFontCorner.Margin, b = ClockFontCorner.Button;
+        if (cx >= fontCorner.Size.X - m - b && cy >= fontCorner.Size.Y - m - b) return (LockHit.FontButton, 0);
+        if (!fontsOpen) return null;
+        if (ClockFontCorner.TileAt(cx - m, cy - m) is { } tile) return (LockHit.FontTile, tile);
+        if (ClockFontCorner.GlassRow.Contains(cx - m, cy - m)) return (LockHit.ClockGlass, 0);
+        return (LockHit.Inert, 0);
+    }
 
     private void DrawCard()
     {
@@ -385,6 +440,7 @@ internal sealed class LockScene : IDisposable
     /// <summary>What a point in lock units hits; scrub and volume carry their fraction in thousandths.</summary>
     public (LockHit Hit, int Index) HitTest(double x, double y)
     {
+        if (FontCornerHit(x, y) is { } corner) return corner;
         if (Quiet || SceneView is not null) return (LockHit.None, 0);
         if (Inside(cover, x, y)) return (LockHit.Cover, 0);
         if (record && Inside(vinyl, x, y)) return (LockHit.Vinyl, 0);
