@@ -27,7 +27,7 @@ internal sealed class LockScene : IDisposable
     private readonly CardPainter cards;
     private readonly Compositor compositor;
     private readonly float width, height, unit, playerLeft, playerTop;
-    private readonly SpriteVisual backdrop, clock, lyricsView, card, vinyl, cover, fontCorner;
+    private readonly SpriteVisual backdrop, clock, lyricsView, card, vinyl, cover, hint, fontCorner;
     private readonly CardContent content = new CardContent();
     private LockClockFont font;
     private bool clockGlass, record, coverHintSeen, lyricsHintSeen, fontsOpen;
@@ -65,6 +65,7 @@ internal sealed class LockScene : IDisposable
         card = Sprite(Vector2.Zero);
         vinyl = Sprite(Vector2.Zero);
         cover = Sprite(Vector2.Zero);
+        hint = Sprite(Vector2.Zero);
         fontCorner = Sprite(Vector2.Zero);
         if (!preview) weather = WeatherHook?.Invoke(Layer(), Root.Size);
     }
@@ -244,6 +245,7 @@ internal sealed class LockScene : IDisposable
         DrawVinyl();
         DrawCover();
         DrawLyrics();
+        DrawHint(p, player);
         bool covered = !Quiet && (SceneView is not null || Mode != LockMode.Normal);
         if (covered != BackgroundCovered)
         {
@@ -382,6 +384,22 @@ internal sealed class LockScene : IDisposable
                 return;
             }
             LockPainter.DrawFill(ctx, LockPainter.ArtBitmap(ctx, art), art.Width, art.Height, rect, rounded);
+        });
+    }
+
+    /// <summary>The one-time hint under the card for this mode, until it has been followed.</summary>
+    private void DrawHint(LockPlacement p, bool player)
+    {
+        string? key = player ? LockModes.Hint(Mode, coverHintSeen, lyricsHintSeen) : null;
+        hint.Opacity = key is null ? 0 : 1;
+        if (key is null) return;
+        using var probe = painter.Layout(Needle.Localization.Strings.Get(key), 13 * unit, Weight.Medium);
+        hint.Size = new Vector2(LockPainter.Width(probe) + 2, LockPainter.Height(probe) + 2);
+        hint.Offset = new Vector3(playerLeft + (float)LockLayout.Cx * unit - hint.Size.X / 2, playerTop + (float)LockLayout.HintY(Mode, p) * unit, 0);
+        hint.Brush = painter.Brush(hint.Size, RootScale, ctx =>
+        {
+            using var text = painter.Layout(Needle.Localization.Strings.Get(key), 13 * unit, Weight.Medium);
+            painter.Text(ctx, text, Vector2.One, LockPainter.White(0.6));
         });
     }
 
