@@ -372,8 +372,8 @@ public sealed partial class LyricsEngine : IDisposable
         float eyeTop = cy - eh / 2f, eyeBot = cy + eh / 2f;
         float reach = h1 / 2f + step;
         float upTop = cy - h2 / 2f - mv - fe, downBot = cy + h2 / 2f + mv + fe;
-        int lineStart = k >= 0 ? clock.LineOf(k).Start : 0;
-        int lineEnd = k >= 0 ? clock.LineOf(k).End : 0;
+        int lineStart = k >= 0 ? clock.LineOf(k).Item1 : 0;
+        int lineEnd = k >= 0 ? clock.LineOf(k).Item2 : 0;
         float cur = k >= 0 ? (float)clock.Shown(k) : 0f;
         // The line's last word: the next line is shown below it already.
         bool heldLast = lineEnd < words.Count && (k < 0 || k == lineEnd - 1);
@@ -547,6 +547,12 @@ public sealed partial class LyricsEngine : IDisposable
             else SplitStreak(cx + dir * reach * (1f - 2f * amp), strength, length);
         }
         return output;
+
+        // Seconds since word j started.
+        float SplitAge(int j) => (float)(pos - words[j].Start);
+        // A rule across the rail at the eyelid's height.
+        void SplitRule(float x0, float x1, Vector3 ink, float alpha, float half, float glow, bool taper)
+            => Segment(output, new Vector2(x0, cy), new Vector2(x1, cy), ink, alpha, half, glow, taper);
     }
     /// <summary>
     /// Word j's settled scroll depth: each step a share of the tunnel step by its gap,
