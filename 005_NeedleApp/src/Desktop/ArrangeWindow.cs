@@ -19,6 +19,7 @@ internal sealed partial class ArrangeWindow : NativeWindow
     private const uint WM_CAPTURECHANGED = 0x0215;
     private const uint WM_CLOSE = 0x0010;
     private const uint WM_DPICHANGED = 0x02E0;
+    private const int HTCLIENT = 1;
 
     /// <summary>
     /// A popup with no redirection bitmap draws nothing itself; the composition content shows

@@ -102,7 +102,7 @@ internal sealed partial class AuraLyricsColumn : IDisposable
         if (!ReferenceEquals(now, lyrics))
         {
             lyrics = now;
-            bool active = now.Status is SceneLyricsStatus.Synced or SceneLyricsStatus.Unsynced
+            bool active = now.Status is SceneLyricsStatus.Synced or SceneLyricsStatus.Plain
                 && now.Lines.Count > 0;
 
             // Different lines retire the old column; the same lines only take the new snapshot.
@@ -413,7 +413,7 @@ internal sealed partial class AuraLyricsColumn : IDisposable
         private bool preparing;
         public ContainerVisual ColumnVisual => column;
 
-        private AuraLyricsMotion.Kind kind = AuraLyricsMotion.Kind.PassedThrough;
+        private AuraLyricsMotion.Kind kind = AuraLyricsMotion.Kind.None;
 
         public void SettleIn()
         {
@@ -422,7 +422,7 @@ internal sealed partial class AuraLyricsColumn : IDisposable
             float pre = (float)(24 * o.k);
             lift.StartAnimation("Offset", o.Settle(new Vector3(0, pre, 0), Vector3.Zero, AuraLyricsMotion.SettleDelay));
             Box.StartAnimation("Opacity", o.SettleOpacity(0, 1, AuraLyricsMotion.SettleDelay));
-            kind = AuraLyricsMotion.Kind.Engaged;
+            kind = AuraLyricsMotion.Kind.Glide;
             // The settle's start time is recorded as a Stopwatch timestamp.
             started = Stopwatch.GetTimestamp();
         }

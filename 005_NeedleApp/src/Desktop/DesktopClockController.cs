@@ -1,5 +1,6 @@
 using System; using System.Collections.Generic; using System.Globalization; using System.Linq; using System.Numerics; using System.Runtime.InteropServices; using System.Threading; using System.Threading.Tasks; using Needle.Animation; using Needle.App.Lock; using Needle.Desktop; using Needle.Diagnostics; using Needle.Platform; using Needle.Platform.Desktop; using Needle.Platform.Taskbar; using Needle.Rendering; using Vortice.Direct2D1; using Vortice.Mathematics;
 using NativeRect = Needle.Platform.Native.RECT;
+using DesktopLayer = Needle.Platform.Desktop.DesktopLayer;
 using Windows.UI.Composition; using Windows.UI.Composition.Desktop; using Windows.System;
 
 namespace Needle.App.Desktop;

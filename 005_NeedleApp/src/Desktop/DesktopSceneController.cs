@@ -9,6 +9,7 @@ using Needle.Lyrics;
 using Needle.Media;
 using Needle.Platform;
 using Needle.Platform.Desktop;
+using DesktopLayer = Needle.Platform.Desktop.DesktopLayer;
 using static Needle.Platform.Native;
 using Needle.Rendering;
 using Needle.Rendering.Desktop;
@@ -19,6 +20,7 @@ using Vortice.Mathematics;
 using Windows.System;
 using Windows.UI.Composition;
 using Color = Windows.UI.Color;
+using Size = Vortice.Mathematics.Size;
 using Windows.UI.Composition.Desktop;
 using Needle.Taskbar;
 
@@ -93,7 +95,7 @@ internal sealed class DesktopSceneController : IDisposable
         get
         {
             if (!shown) return null;
-            if (state.Style == DesktopStyle.VisualStudio && LivePicture is { } kind)
+            if (state.Style == DesktopStyle.Words && LivePicture is { } kind)
                 return LiveCatalog.BottomLuma(kind) * (1 - LiveCatalog.LyricsFilmBottom(kind));
             return TaskbarBackdrop.Scene(state.Style, live?.Drawing);
         }
@@ -176,18 +178,18 @@ internal sealed class DesktopSceneController : IDisposable
     private void ApplyLive()
     {
         if (live is null || settingsNow is not { } s) return;
-        var key = state.Style == DesktopStyle.VisualStudio ? s.LyricsLiveScene : HostLiveScene ?? s.LiveScene;
+        var key = state.Style == DesktopStyle.Words ? s.LyricsLiveScene : HostLiveScene ?? s.LiveScene;
         var asked = LiveCatalog.Parse(key);
         var drawn = LiveCatalog.Drawn(asked, licenceStatus);
         live.Apply(drawn,
             LiveCatalog.Reaction(s.LiveReaction), LiveCatalog.Speed(s.LiveSpeed));
         if (liveSupport is not null) live.SetPalette(liveSupport.PaletteOf(state.Art));
-        live.SetCover(state.Art, keep: false);
+        live.SetCover(state.Art, sameSong: false);
         TellWordsLive();
     }
 
     public bool HoldsLive => host is null && liveSupport is not null
-        && state.Style == DesktopStyle.LivingFilms && (onLayer || reattach.IsRunning);
+        && state.Style == DesktopStyle.Live && (onLayer || reattach.IsRunning);
 
     public bool LiveDrawn => HoldsLive && onLayer && shown && live?.Drawing is not null;
 
@@ -366,7 +368,7 @@ internal sealed class DesktopSceneController : IDisposable
         ApplyLive();
     }
 
-    private bool WordsOverLive => state.Style == DesktopStyle.VisualStudio && liveSupport is { CanMake: true }
+    private bool WordsOverLive => state.Style == DesktopStyle.Words && liveSupport is { CanMake: true }
                                   && settingsNow is { } s
                                   && LyricsSeams.LiveBehind(s, DesktopLyricsWords.DesktopStyle(LyricsSeams.Drawn(s, licenceStatus)));
 
@@ -387,7 +389,7 @@ internal sealed class DesktopSceneController : IDisposable
     private void TellWordsLive()
     {
         if (words is DesktopLyricsWords w)
-            w.LiveUnder = state.Style == DesktopStyle.VisualStudio ? LivePicture : null;
+            w.LiveUnder = state.Style == DesktopStyle.Words ? LivePicture : null;
     }
 
     private void MakeLive()
@@ -730,7 +732,7 @@ internal sealed class DesktopSceneController : IDisposable
             live.Dispose();
             live = null;
         }
-        if (state.Style == DesktopStyle.VisualStudio && DesktopWords.Factory is { } factory)
+        if (state.Style == DesktopStyle.Words && DesktopWords.Factory is { } factory)
         {
             if (WordsOverLive) MakeLive();
             words = factory(g);
@@ -740,12 +742,12 @@ internal sealed class DesktopSceneController : IDisposable
             if (words.Root is Visual v) styleLayer.Children.InsertAtTop(v);
             TellWordsLive();
         }
-        else if (state.Style == DesktopStyle.LivingFilms && liveSupport is not null
+        else if (state.Style == DesktopStyle.Live && liveSupport is not null
                  && (host is null || HostedLive))
         {
             MakeLive();
         }
-        else if (state.Style != DesktopStyle.LivingFilms)
+        else if (state.Style != DesktopStyle.Live)
             Layout();
 
         WatchCovered();
@@ -788,7 +790,7 @@ internal sealed class DesktopSceneController : IDisposable
     private void Layout(Spring? spring = null)
     {
         // The words and the Living Films style draw themselves, so nothing is laid here for them.
-        if (styleLayer is null || monitor is null || words is not null || state.Style == DesktopStyle.LivingFilms) return;
+        if (styleLayer is null || monitor is null || words is not null || state.Style == DesktopStyle.Live) return;
         state.Position = positionAt(DateTimeOffset.Now);
 
         // A change laid while the lock was up is laid without a crossfade.
@@ -1003,7 +1005,7 @@ internal sealed class DesktopSceneController : IDisposable
     {
         nextLine.Stop();
         if (!shown || underLock || state.Style != DesktopStyle.Aura || !state.LyricsShown
-            || !state.Playing || state.Lyrics.Status != SceneLyricsStatus.Lines) return;
+            || !state.Playing || state.Lyrics.Status != SceneLyricsStatus.Synced) return;
         var at = positionAt(DateTimeOffset.Now);
         var current = state.Lyrics.Current(at, state.Track?.Duration ?? 0);
         // At the last line there is no next one to plan for.
@@ -1493,7 +1495,7 @@ internal sealed class DesktopSceneController : IDisposable
     private void Ticking()
     {
         var should = shown && state.Playing && words is null
-            && state.Style != DesktopStyle.LivingFilms && !underLock;
+            && state.Style != DesktopStyle.Live && !underLock;
         if (should && !tick.IsRunning) tick.Start();
         else if (!should && tick.IsRunning) tick.Stop();
     }

@@ -282,8 +282,8 @@ internal sealed class DesktopLive : IDisposable
 
       switch (why)
       {
-         case LiveStageEnd.Refused: support.Unsupported(); break;
-         case LiveStageEnd.DeviceChanged:
+         case LiveStageEnd.Unsupported: support.Unsupported(); break;
+         case LiveStageEnd.AdaptersChanged:
             // Immediate, not delayed
             Log.Info("live wallpaper: the graphics adapters changed; made again");
             MakeStage();
@@ -344,8 +344,8 @@ internal sealed class DesktopLive : IDisposable
       if (root.ImplicitAnimations == null)
       {
          var ease = c.CreateCubicBezierEasingFunction(
-            new(Parallax.Curve.X1, Parallax.Curve.Y1),
-            new(Parallax.Curve.X2, Parallax.Curve.Y2));
+            new(Parallax.Curve.X, Parallax.Curve.Y),
+            new(Parallax.Curve.Bx, Parallax.Curve.By));
 
          var anims = c.CreateImplicitAnimationCollection();
 

@@ -3,6 +3,7 @@ using Needle.Desktop;
 using Needle.Diagnostics;
 using Needle.Platform;
 using Needle.Platform.Desktop;
+using DesktopLayer = Needle.Platform.Desktop.DesktopLayer;
 using Needle.Platform.Input;
 using Needle.Platform.Taskbar;
 using Needle.Rendering;
