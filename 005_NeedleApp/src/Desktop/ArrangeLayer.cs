@@ -228,9 +228,9 @@ internal sealed partial class ArrangeLayer : IDisposable
 
         var c = ArrangeRules.Held(view.Width, view.Height, view.Work, view.BlockWidth, view.BlockHeight,
             view.X + (dx * ArrangeRules.Nudge(Shift)), view.Y + (dy * ArrangeRules.Nudge(Shift)));
-        // Moved is false here, unlike a drag's snap result, which tells the view this came from a
-        // keypress and not the pointer.
-        view.MoveTo(new(c.x, c.y, Moved: false, null));
+        // A nudge shows no guide line (Vertical false, no Horizontal), unlike a drag's snap result,
+        // since it came from a keypress and not the pointer.
+        view.MoveTo(new(c.X, c.Y, Vertical: false, null));
     }
 
     /// <summary>

@@ -224,8 +224,8 @@ internal sealed class ArrangeView : IDisposable
 
     private void DrawBar(string hintText, string keysText, string doneText, string cancelText)
     {
-        using var title = p.Layout(hintText, 15, Weight.Demi, FontDesign.Standard, 4000, false, false);
-        using var keys = p.Layout(keysText, 12.5f, Weight.Normal, FontDesign.Standard, 4000, false, false);
+        using var title = p.Layout(hintText, 15, Weight.Semibold, FontDesign.Default, 4000, false, false);
+        using var keys = p.Layout(keysText, 12.5f, Weight.Regular, FontDesign.Default, 4000, false, false);
         var tw = LockPainter.Width(title);
         var th = LockPainter.Height(title);
         var kw = LockPainter.Width(keys);
@@ -267,7 +267,7 @@ internal sealed class ArrangeView : IDisposable
     /// <summary>A worded pill whose side fits its own string.</summary>
     private Vector2 Pill(SpriteVisual pill, string text, bool primary)
     {
-        using var words = p.Layout(text, 13.5f, Weight.Demi, FontDesign.Standard, 4000, false, false);
+        using var words = p.Layout(text, 13.5f, Weight.Semibold, FontDesign.Default, 4000, false, false);
         var w = LockPainter.Width(words);
         const float h = 34;
         // Pills are at least 92 dips wide, with 22 dips of padding each side of the text.

@@ -157,7 +157,7 @@ sealed class DesktopClockController : IDisposable
 	int wallpaperAsk;
 	void WantWallpaper()
 	{
-		if (state.Look.Ink != ClockInk.ColourAroundTheText || !shown || monitor is null || host is not null) return;
+		if (state.Look.Ink != ClockInk.Wallpaper || !shown || monitor is null || host is not null) return;
 		// Each request takes a new number, and an answer older than the latest is dropped so slow
 		// reads cannot overwrite newer ones.
 		var mine = ++wallpaperAsk;
@@ -167,7 +167,7 @@ sealed class DesktopClockController : IDisposable
 			if (mine != wallpaperAsk) return; var sample = t.IsCompletedSuccessfully ? t.Result : null;
 			if (ReferenceEquals(sample, state.Wallpaper)) return;
 			state.Wallpaper = sample;
-			if (shown && state.Look.Ink == ClockInk.ColourAroundTheText) OnItsOwn(() => Refresh(null));
+			if (shown && state.Look.Ink == ClockInk.Wallpaper) OnItsOwn(() => Refresh(null));
 		})), TaskScheduler.Default);
 	}
 
@@ -175,7 +175,7 @@ sealed class DesktopClockController : IDisposable
 	public void SetArtwork(Artwork? art) => Safely("artwork", () =>
 	{
 		if (ReferenceEquals(art, state.Art)) return;
-		state.Art = art; if (shown && state.Look.Ink == ClockInk.FromArtwork) Refresh(null);
+		state.Art = art; if (shown && state.Look.Ink == ClockInk.Cover) Refresh(null);
 	});
 	/// The system clock or time zone moved.
 	public void TimeChanged() => Safely("time changed", () =>

@@ -30,7 +30,7 @@ static class ClockPieces
     // given cap is set at the cap divided by this.
     public const double QuicksandCap = 0.7;
 
-    public const Weight DateWeight = Weight.SemiBold;
+    public const Weight DateWeight = Weight.Semibold;
     public const Weight TimeWeight = Weight.Medium;
 
     // How far apart to set the letters of the two lines under the day.
@@ -79,7 +79,7 @@ static class ClockPieces
 
         // What the ink is drawn over: the wallpaper under the column, when the ink
         // is to blend with it.
-        WallpaperSample? wallpaper = look.Ink == ClockInk.Blend ? s.Wallpaper : null;
+        WallpaperSample? wallpaper = look.Ink == ClockInk.Wallpaper ? s.Wallpaper : null;
         // The column's corners are passed as fractions of the screen. An x of 960 on a width of
         // 1920 gives 0.5.
         Rgb? under = wallpaper is null ? null : WallpaperInk.Pick(
@@ -237,7 +237,7 @@ static class ClockPieces
                 // disposed when Line returns.
                 using var drawn = TextLayout(p, text, size, weight, spacing);
                 Lit(ctx, p, look, (float)cap, new RectangleF(0, 0, (float)(width + 2 * pad), (float)(height + 2 * pad)),
-                    ink, (c, colour) => drawn is null ? default : p.Text(c, drawn, at, colour));
+                    ink, (c, colour) => { if (drawn is not null) p.Text(c, drawn, at, colour); });
             });
     }
 
