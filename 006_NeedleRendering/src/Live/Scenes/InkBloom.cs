@@ -911,10 +911,11 @@ public sealed partial class InkBloom : LiveScene
             Grid = new Vector4(1f / water.GridWidth, 1f / GridHeight, screenAspect, dt),
             Dye = new Vector4(1f / water.DyeWidth, 1f / water.DyeHeight, water.DyeWidth, water.DyeHeight),
             Flow = new Vector4((float)flowClock, 0.35f, 0.25f, 0.02f),
-            Keep = new Vector4(MathF.Exp(-dt / (InkLife * 8)), MathF.Exp(-dt / FreshLife), MathF.Min(1, 0.05f * dt), 0.8f),
+            // the ink's colour fades over about a minute and its freshness over a second and a half
+            Keep = new Vector4(MathF.Exp(-dt / 60f), MathF.Exp(-dt / 1.5f), MathF.Min(1, 0.05f * dt), 0.8f),
             Music = new Vector4(flare, bass, middle, top),
             InkA = new Vector4(inkColourA, 1), InkB = new Vector4(inkColourB, 1), InkC = new Vector4(inkColourC, 1),
-            More = new Vector4(Reaction, 1.5f, 0.5f, 1),
+            More = new Vector4(1, 1.5f, 0.5f, 1),
         };
         // the newest blooms; a slot without one is skipped by its negative age
         int first = Math.Max(0, bloomCount - Slots);
