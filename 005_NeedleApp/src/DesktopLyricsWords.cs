@@ -1,7 +1,6 @@
 using Windows.UI.Composition;
 using Windows.System;
 using Needle.App;
-using Needle.Core;
 using Needle.Desktop;
 using Needle.Diagnostics;
 using Needle.Live;
@@ -165,7 +164,7 @@ internal sealed class DesktopLyricsWords : IDesktopWords, IDisposable {
         var set = settings();
         return LyricsSeams.Backed(
             LyricsScene.From(set, snap.Words, position, art,
-                wobble: 0, softness: 0.5, style: DesktopStyle(LyricsSeams.Drawn(set, licence())), status: status),
+                time: 0, centre: 0.5, style: DesktopStyle(LyricsSeams.Drawn(set, licence())), status: status),
             set, LiveUnder);
     }
 

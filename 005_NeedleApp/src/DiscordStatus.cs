@@ -121,7 +121,7 @@ internal sealed class DiscordStatus
         string? url = null;
         try
         {
-            foreach (var source in new[] { CoverSource.TheRealMe, CoverSource.AppleMusicCover })
+            foreach (var source in new[] { CoverSource.Deezer, CoverSource.Apple })
             {
                 var candidate = (await finder.NominateAsync(source, artist, title, album,
                         CancellationToken.None)

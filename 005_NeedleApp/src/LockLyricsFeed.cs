@@ -1,5 +1,4 @@
 using Windows.System;
-using Needle.Core;
 using Needle.Diagnostics;
 using Needle.Live;
 using Needle.Lock;
@@ -60,11 +59,11 @@ internal sealed class LockLyricsFeed : ILockLyrics {
     private LyricsStyle Style => LyricsSeams.Drawn(settings(), licence());
     public void Retell() => Changed?.Invoke();
 
-    public bool WordStyle => Style != LyricsStyle.Off;
+    public bool WordStyle => Style != LyricsStyle.Lines;
 
     public bool WhiteBackdrop =>
         LyricsLook.Effective(Style, LyricsLook.Backdrop(settings().LyricsBackdrop))
-        == LyricsBackdrop.Card;
+        == LyricsBackdrop.White;
 
     public bool OpenOnLock => settings().LyricsOpenOnLock;
 
@@ -80,7 +79,7 @@ internal sealed class LockLyricsFeed : ILockLyrics {
         // The 0.15 s lead places the words slightly ahead of the reported position; the desktop
         // adds the same lead.
         LyricsScene scene = LyricsScene.From(settings(), snap.Words, position + 0.15,
-            art, wobble: 0, softness: 0.5, style: Style, status: snap.Status);
+            art, time: 0, centre: 0.5, style: Style, status: snap.Status);
         return new(listening.With(scene, playing), playing);
     }
 

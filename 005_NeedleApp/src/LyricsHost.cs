@@ -96,7 +96,7 @@ sealed class LyricsHost
 	/// <summary>
 	/// Volatile because the feed's handler replaces it while other threads may read Current.
 	/// </summary>
-	private volatile Snapshot current = new([], [], LyricsStatus.NotSearched);
+	private volatile Snapshot current = new([], [], LyricsStatus.None);
 
 	public LyricsHost(DispatcherQueue queue, Func<NeedleSettings> settings, bool demo)
 		{
@@ -137,7 +137,7 @@ sealed class LyricsHost
 			{
 			current = new(feed.Lines, feed.Words, feed.Status, feed.Key);
 			// Searching states are not logged, so each lookup logs once, when it ends.
-			if (feed.Status is not LyricsStatus.Searching)
+			if (feed.Status is not LyricsStatus.Loading)
 				{
 				Log.Info($"lyrics: {feed.Status}, {feed.Lines.Count} lines"
 				         + (feed.Step.Length > 0 ? $" ({feed.Step})" : ""));
@@ -162,6 +162,6 @@ sealed class LyricsHost
 		for (double start = 0; start + 14 <= Math.Max(duration, 14); start += 14)
 			foreach (var l in WordDemo.Lines)
 				lines.Add(new(lines.Count, start + l.Time, l.Text));
-		return Task.FromResult(new LyricsLookup.Result(lines, LyricsStatus.Found, "demo"));
+		return Task.FromResult(new LyricsLookup.Result(lines, LyricsStatus.Synced, "demo"));
 		}
 	}

@@ -14,7 +14,7 @@ sealed class LyricsListening
 	private static int made;
 	private readonly string key;
 	private readonly LyricsLevelsFollower follower;
-	private readonly Lock gate;
+	private readonly System.Threading.Lock gate;
 	private long last;
 	private bool wanting;
 	private bool shown;
@@ -33,7 +33,7 @@ sealed class LyricsListening
 	/// heard.
 	public LyricsScene With(LyricsScene scene, bool playing)
 		{
-		var showing = scene.Style is LyricsStyle.TimelineLevels && scene.Status is LyricsStatus.Found;
+		var showing = scene.Style is LyricsStyle.Waveform && scene.Status is LyricsStatus.Synced;
 		using (gate.EnterScope())
 			{
 			// Listened to only while found level lyrics are playing and

@@ -1,6 +1,5 @@
 using Windows.System;
 using Needle.App;
-using Needle.Core;
 using Needle.Desktop;
 using Needle.Diagnostics;
 using Needle.Live;
@@ -40,7 +39,7 @@ internal static class LyricsSeams {
         Lyrics.LyricsStyle? style = null)
         => LyricsLook.Effective(style ?? LyricsLook.Style(s.LyricsStyle),
                LyricsLook.Backdrop(s.LyricsBackdrop))
-           == LyricsBackdrop.Frosted;
+           == LyricsBackdrop.Live;
 
     public static Lyrics.LyricsStyle Drawn(NeedleSettings s, string licence)
         => LyricsLook.Drawn(LyricsLook.Style(s.LyricsStyle), licence);
@@ -51,14 +50,14 @@ internal static class LyricsSeams {
         LiveSceneKind? under) {
         // Only Frosted depends on what lies beneath; every other backdrop passes through
         // unchanged.
-        if (scene.Backdrop != LyricsBackdrop.Frosted) return scene;
+        if (scene.Backdrop != LyricsBackdrop.Live) return scene;
         // With no live scene the inks are recomputed for Off too, since inks chosen for frosted
         // glass would sit on the bare wallpaper.
         if (under is not { } k)
             return scene with {
-                Backdrop = LyricsBackdrop.Off, CoverInWords = false,
+                Backdrop = LyricsBackdrop.Black, CoverInWords = false,
                 Inks = WordInks.Current(LyricsScene.Palette(scene.Artwork),
-                    s.LyricsInk, LyricsBackdrop.Off)
+                    s.LyricsInk, LyricsBackdrop.Black)
             };
         return scene with { LiveFilm = (float)LiveCatalog.LyricsFilm(k) };
     }

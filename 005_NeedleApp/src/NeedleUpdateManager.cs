@@ -49,13 +49,13 @@ namespace Needle.App
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
           // Whatever couldn't be deleted now is tried again on a later clean.
-          Log.Warn($"update: couldn't delete {name} ({UpdateDownloader.Say(e)})");
+          Needle.Diagnostics.Log.Warn($"update: couldn't delete {name} ({UpdateDownloader.Say(e)})");
         }
       }
 
       if (!had)
       {
-        Log.Info("update: kept " + (UpdatePackages.Base(present, keep) ??
+        Needle.Diagnostics.Log.Info("update: kept " + (UpdatePackages.Base(present, keep) ??
                                     "no base package") + " and the part downloaded for the next try");
       }
     }

@@ -86,7 +86,7 @@ internal static class TrayGlyphs
         ctx.Clear(new Vortice.Mathematics.Color4(0, 0, 0, 0));
         // Grayscale antialiasing keeps colour fringes out of the alpha that Crispness scores.
         ctx.TextAntialiasMode = Vortice.Direct2D1.TextAntialiasMode.Grayscale;
-        using (var format = fonts.IconFormat(size))
+        using (var format = fonts.IconFormat(size, false))
         {
             format.TextAlignment = TextAlignment.Center;
             format.ParagraphAlignment = ParagraphAlignment.Center;

@@ -80,7 +80,7 @@ internal sealed class Updater
 		{
 			timer.Stop();
 			// The first tick counts as launch, and every later one as the user returning.
-			var moment = started ? OfferMoment.Returned : OfferMoment.Launch;
+			var moment = started ? OfferMoment.Tick : OfferMoment.Start;
 			started    = true;
 			// The next look is scheduled whatever happens below.
 			var next = UpdateOffer.Every;
@@ -421,7 +421,7 @@ internal sealed class Updater
 					Set(State with { Phase = "failed", Problem = room });
 					// A retry made by itself fails quietly; the window is only shown when the user
 					// pressed Install.
-					if (!byItself) Offer?.Invoke(OfferMoment.Failed);
+					if (!byItself) Offer?.Invoke(OfferMoment.Asked);
 					return;
 				}
 				Log.Info($"update: downloading {State.Release.Version} ({UpdateDownloader.Mb(size)} in full; {info!.DeltasToTarget.Length} delta package(s) from {info.BaseRelease?.Version.ToString() ?? "no base"})");
@@ -483,7 +483,7 @@ internal sealed class Updater
 				Log.Error($"update: {(unreachable ? "updates.example not reached" : "download failed")} after {UpdateDownloader.Mb(downloader.Received)} received of {UpdateDownloader.Mb(expected)}: {UpdateDownloader.Say(ex)} ({Log.Where(ex)}); tried again by itself at the next check that gets through", null);
 				retryInstall = true;
 				Set(State with { Phase = "failed", Problem = Strings.Get(unreachable ? "Update.Unreachable" : "Update.DownloadStopped") });
-				if (!byItself) Offer?.Invoke(OfferMoment.Failed);
+				if (!byItself) Offer?.Invoke(OfferMoment.Asked);
 			}
 			finally { if (download == cts) download = null; }
 		}
@@ -509,7 +509,7 @@ internal sealed class Updater
 		{
 			Log.Error($"update: {release.Version} couldn't be put in place: {UpdateDownloader.Say(ex)} ({Log.Where(ex)})", null);
 			Set(State with { Phase = "failed", Problem = Strings.Get("Update.Failed") });
-			Offer?.Invoke(OfferMoment.Failed);
+			Offer?.Invoke(OfferMoment.Asked);
 		}
 	}
 
