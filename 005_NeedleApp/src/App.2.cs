@@ -67,7 +67,7 @@ sealed partial class App
         }
         // TripScreenSaver applies again with the setting off, which can't be rejected again, so
         // this doesn't loop.
-        if (outcome is ScreenSaverOutcome.Rejected or ScreenSaverOutcome.Decline) TripScreenSaver(saver.Problem ?? "register");
+        if (outcome is ScreenSaverOutcome.Tripped or ScreenSaverOutcome.ChangedOutside) TripScreenSaver(saver.Problem ?? "register");
         else if (before != saver.Registered) needleLock.Apply();
     }
 
@@ -216,11 +216,23 @@ sealed partial class App
     /// </summary>
     void StopScreenSaver()
     {
-        // Stopped means Windows now has another saver, so Needle's setting goes off instead of
+        // Replaced means Windows now has another saver, so Needle's setting goes off instead of
         // taking it back next run.
-        try { if (saver?.Restore(force: true) == ScreenSaverRestore.Stopped) MarkScreenSaverOff("changed"); }
+        try { if (saver?.Restore(broadcast: true) == ScreenSaverRestore.Replaced) MarkScreenSaverOff("changed"); }
         catch (Exception e) { Log.Error("screen saver: Windows' own not put back at quit", e); }
         ForgetHost();
+    }
+
+    /// <summary>
+    /// The session ends, and this run may not get to quit: unless Needle starts again at login,
+    /// Windows' own screen saver is put back as at quit.
+    /// </summary>
+    void SessionEnds()
+    {
+        bool login = false;
+        try { login = LoginItem.IsOn(); }
+        catch (Exception e) { Log.Warn("screen saver: Open at Login not read (" + e.Message + ")"); }
+        if (!login) StopScreenSaver();
     }
 
     /// <summary>
@@ -234,7 +246,7 @@ sealed partial class App
             // The settings are read only, so uninstall leaves the file as it is, and KeptMemory
             // gives the keeper the saver that was there before.
             NeedleSettings s = new SettingsStore(SettingsStore.DefaultPath, readOnly: true).Load();
-            ScreenSaverRestore outcome = new ScreenSaverKeeper(new ScreenSaverSystem(), new KeptMemory(s)).Restore(force: true);
+            ScreenSaverRestore outcome = new ScreenSaverKeeper(new ScreenSaverSystem(), new KeptMemory(s)).Restore(broadcast: true);
             Log.Info($"uninstall: the screen saver — {outcome}");
         }
         catch (Exception e) { Log.Error("uninstall: the screen saver", e); }

@@ -55,8 +55,8 @@ internal sealed partial class App
       var outcome = new TaskbarHideKeeper(new TaskbarAutoHide(), new KeptTaskbarHide(kept)).Apply(false);
       Log.Info($"uninstall: the taskbar's auto-hide — {outcome}");
       // The record is dropped only when the taskbar's state now matches it: Restored, or
-      // NothingToRestore. Any other outcome keeps it so a later run can still restore.
-      if (outcome is HideOutcome.Restored or HideOutcome.NothingToRestore
+      // Nothing. Any other outcome keeps it so a later run can still restore.
+      if (outcome is HideOutcome.Restored or HideOutcome.Nothing
           && SettingsStore.RemoveKey(SettingsStore.DefaultPath, "taskbarHideBefore"))
         Log.Info("uninstall: the taskbar's auto-hide record is gone from settings.json");
     }
@@ -70,7 +70,7 @@ internal sealed partial class App
     tray.MixerGlyph = (size, light) => TrayGlyphs.MusicNote(graphics, fonts, size, light);
     tray.MixerTip = Strings.Get("Tray.MixerTip");
     tray.MixerClick = OpenMixer;
-    tray.MixerHover = () => ui.Prestart();
+    tray.MixerHover = () => ui.Prestart(false);
     tray.BuildMixerMenu = () =>
     [
       new MenuItem(Strings.Get("Mixer.SoundSettings"), OpenSoundSettings),
@@ -198,10 +198,10 @@ internal sealed partial class App
     {
       // With the island off, only the ended notice has a place to go, namely the code sheet.
       if (settings.Island) CheckTrialNotice();
-      else if (TrialOwnDue() == TrialNoticeKind.Ended)
+      else if (TrialOwnDue() == TrialNoticeKind.Over)
       {
         // Marking it done first keeps the ended notice from showing again on the island later.
-        trialNotices.Done(TrialNoticeKind.Ended);
+        trialNotices.Done(TrialNoticeKind.Over);
         ui?.Show("code", island.SheetAnchor());
       }
     });
@@ -214,7 +214,7 @@ internal sealed partial class App
   TrialNoticeKind TrialOwnShows()
   {
     var due = TrialOwnDue();
-    // The offer gives way to a running sale. Ended or None pass through unchanged.
+    // The offer gives way to a running sale. Over or None pass through unchanged.
     return due == TrialNoticeKind.Offer && SaleRuns() ? TrialNoticeKind.None : due;
   }
 
@@ -242,7 +242,7 @@ internal sealed partial class App
     if (!trialNoticesReady) return;
     // Any of these conditions keeps every notice off the island for now.
     var takenToo = needleLock.Up || island.HiddenByFullScreen || state.TimerNotice is not null
-      || state.Lock != LockIndicator.Hidden || state.ScreenLocked || !desktop.ScreenSeen || islandHiddenBySheet;
+      || state.Lock != LockIndicator.None || state.ScreenLocked || !desktop.ScreenSeen || islandHiddenBySheet;
     var kind = settings.Island ? TrialNoticeDue() : TrialNoticeKind.None;
     // Only a due sale keeps the full-screen watch running.
     WatchFullScreenForSale(kind == TrialNoticeKind.Sale);
@@ -272,10 +272,10 @@ internal sealed partial class App
     state.TrialNoticeLeft = licence.TrialEnds is { } end ? end - DateTimeOffset.UtcNow : null;
     state.TrialNotice = kind;
     if (wasShowing) island.RedrawLayer();     // the notice's plain pill and the offered case differ
-    island.Update(tick: true);
+    island.Update(open: true);
     UpdateVisibility();
     // The end timer is created once and reused for every later notice.
-    trialNoticeEnd ??= Timer(TrialNotices.ShownFor, repeating: false, () =>
+    trialNoticeEnd ??= Timer(TrialNotices.ShownFor, repeat: false, () =>
       {
         Log.Info("trial notice: its 30 s are up");
         if (state.TrialNotice == TrialNoticeKind.Offer) OfferThrough();
@@ -297,7 +297,7 @@ internal sealed partial class App
     // The timers are stopped even when no notice is up.
     if (state.TrialNotice == TrialNoticeKind.None) return;
     state.TrialNotice = TrialNoticeKind.None;
-    island.Update(tick: false);
+    island.Update(open: false);
     UpdateVisibility();
   }
 
@@ -408,12 +408,12 @@ internal sealed partial class App
     var lockUp = needleLock.Up;
     if (lockUp || Monitors.FullScreenInFront())
     {
-      // Waits while Needle Lock is up or an app is full-screen in front; an on-time show that
+      // Waits while Needle Lock is up or an app is full-screen in front; a Ready show that
       // waits stays the one that waits.
-      if (updateWaiting is null) Log.Info($"update: {(moment == OfferMoment.OnTime ? "the update" : "the window")} waits for {(lockUp ? "Needle Lock" : "the full-screen app in front")} to go");
-      // An OnTime wait is never replaced by a lesser moment, so the install still happens after
+      if (updateWaiting is null) Log.Info($"update: {(moment == OfferMoment.Ready ? "the update" : "the window")} waits for {(lockUp ? "Needle Lock" : "the full-screen app in front")} to go");
+      // A Ready wait is never replaced by a lesser moment, so the install still happens after
       // the wait.
-      if (updateWaiting != OfferMoment.OnTime) updateWaiting = moment;
+      if (updateWaiting != OfferMoment.Ready) updateWaiting = moment;
       // A single full-screen watch is joined at a time; both of its events recheck.
       updateWait ??= FullScreenWatch.Join(
         new Action(UpdateWaitOver),      // some window full-screen
@@ -424,30 +424,30 @@ internal sealed partial class App
     StopUpdateWait();                    // nothing's waiting once the foreground turns away
     switch (moment)
     {
-      case OfferMoment.OnTime:
+      case OfferMoment.Ready:
         if (updater.Ready) { ShowUpdate("ready to go in"); Guard.RunAsync("update: going in", async () =>
         {
           // After a 2 s pause, Needle Lock and full screen are checked again. If either is up,
-          // this goes back to waiting as OnTime.
+          // this goes back to waiting as Ready.
           await Task.Delay(TimeSpan.FromSeconds(2));
-          if (needleLock.Up || Monitors.FullScreenInFront()) OfferUpdate(OfferMoment.OnTime);
+          if (needleLock.Up || Monitors.FullScreenInFront()) OfferUpdate(OfferMoment.Ready);
           else updater.GoIn();
         }); }
         break;
-      case OfferMoment.UserFlipped:
+      case OfferMoment.Asked:
         if (UpdateOffer.Offered(updater.State.Phase)) ShowUpdate("the install didn't get through");
         break;
       default:
-        if (updater.ShowsByItself(moment)) ShowUpdate(moment == OfferMoment.OnStart ? "at the start" : "the six-hour check");
+        if (updater.ShowsByItself(moment)) ShowUpdate(moment == OfferMoment.Start ? "at the start" : "the six-hour check");
         break;
     }
   }
 
-  /// <summary>Clicked off or closed — only an on-time show keeps waiting.</summary>
+  /// <summary>Clicked off or closed — only a Ready show keeps waiting.</summary>
   void UpdateLater()
   {
-    // An OnTime wait survives the window being dismissed.
-    if (updateWaiting is { } waiting && waiting != OfferMoment.OnTime) StopUpdateWait();
+    // A Ready wait survives the window being dismissed.
+    if (updateWaiting is { } waiting && waiting != OfferMoment.Ready) StopUpdateWait();
   }
 
   void ShowUpdate(string why)
@@ -543,17 +543,17 @@ internal sealed partial class App
     // Automatic applies skip an unchanged wish; applies by hand always go through.
     if (want == spanApplied && !byHand) return;
     var outcome = span.Apply(want, byHand);
-    // Held leaves the state unknown (null), so the next automatic apply or an explorer restart
+    // NotYet leaves the state unknown (null), so the next automatic apply or an explorer restart
     // retries.
-    spanApplied = outcome is SpanOutcome.Held ? null : want;
+    spanApplied = outcome is SpanOutcome.NotYet ? null : want;
     // A fused outcome turns the switch off only if it is still on. The balloon shows only for
-    // Fused, not for FusedThorough.
-    if (outcome is SpanOutcome.Fused or SpanOutcome.FusedThorough && settings.WallpaperSpan)
+    // Tripped, not for ChangedOutside.
+    if (outcome is SpanOutcome.Tripped or SpanOutcome.ChangedOutside && settings.WallpaperSpan)
     {
       MarkSpanOff(span.Problem ?? "set");
       spanApplied = false;
       ui?.Publish();
-      if (outcome is SpanOutcome.Fused)
+      if (outcome is SpanOutcome.Tripped)
         tray?.Notify(Strings.Get("Wallpapers.SpanFuseTitle"), Strings.Get("Wallpapers.SpanFuseText"), true);
     }
   }
@@ -578,8 +578,8 @@ internal sealed partial class App
     if (span is null) return;
     try
     {
-      // Changed is a pick, not a failure — the file's truth moves with it.
-      if (span.PutBack() == SpanRestore.Changed && settings.WallpaperSpan) MarkSpanOff("changed");
+      // LeftAsIs is a pick, not a failure — the file's truth moves with it.
+      if (span.PutBack() == SpanRestore.LeftAsIs && settings.WallpaperSpan) MarkSpanOff("changed");
     }
     catch (Exception error) { Log.Error("wallpaper span: Windows' position not put back at quit", error); }
   }

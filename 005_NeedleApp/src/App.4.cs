@@ -9,7 +9,6 @@ using Needle.App.Desktop;
 using Needle.Audio;
 using Needle.Desktop;
 using Needle.Diagnostics;
-using Needle.Gaps;
 using Needle.Ipc;
 using Needle.Island;
 using Needle.Keys;
@@ -108,7 +107,7 @@ internal sealed partial class App
 		};
 		island = new Islands(graphics, fonts, state)
 		{
-			Shape = settings.IslandShape == "floating" ? IslandShapeChoice.Floating : IslandShapeChoice.Google,
+			Shape = settings.IslandShape == "floating" ? IslandShapeChoice.Floating : IslandShapeChoice.Classic,
 			MonitorChoice = settings.IslandMonitor,
 			HideInFullScreen = settings.HideInFullScreen,
 			PositionAt = _ => model.PositionAt(DateTimeOffset.Now),
@@ -171,12 +170,12 @@ internal sealed partial class App
 		boot.Lap("levels");
 
 		needleLock = new Needle.App.Lock.LockController(
-			graphics, fonts, queue, () => settings, NeedleParts.All ^ NeedleParts.List)
+			graphics, fonts, queue, () => settings, NeedleRun.App)
 		{
 			Position = () => model.PositionAt(DateTimeOffset.Now),
 			PlayPause = PlayPause,
-			Next = () => Skip(next: true),
-			Previous = () => Skip(next: false),
+			Next = () => Skip(forward: true),
+			Previous = () => Skip(forward: false),
 			Seek = Seek,
 			ToggleShuffle = () =>
 			{
@@ -233,7 +232,7 @@ internal sealed partial class App
 		saveSoon = queue.CreateTimer();
 		saveSoon.IsRepeating = false;
 		saveSoon.Interval = TimeSpan.FromSeconds(0.4);
-		saveSoon.Tick += (_, _) => { saveSoon.Stop(); Guard.Run("settings: saving", store.Save); };
+		saveSoon.Tick += (_, _) => { saveSoon.Stop(); Guard.Run("settings: saving", () => store.Save()); };
 
 		WireSeams();
 		boot.Lap("lyrics");
@@ -442,7 +441,7 @@ internal sealed partial class App
 		IReadOnlyList<Licensing.IKeptNumbers> places, DeviceIds ids, IGrantVault vault)
 	{
 		bool dev = Needle.Platform.CodeSigning.Policy.DevBuild;
-		var serverText = readOnly ? null : s.Other?.Text("licenseServer");
+		var serverText = readOnly ? null : OtherString("licenseServer", s);
 		// Reported when set somewhere a release ignores.
 		var trimmed = string.IsNullOrWhiteSpace(serverText) ? null : Needle.Platform.CodeSigning.Policy.DevOnly(serverText!);
 		if (trimmed == null && !string.IsNullOrWhiteSpace(serverText)) { Log.Warn("licence: licenseServer is ignored in a release"); }
@@ -453,19 +452,19 @@ internal sealed partial class App
 		if (!dev) { options = new LicenceOptions(true, false, null, false, false); }
 		else
 		{
-			var selling = s.Other?.Switch("licenseSelling") == true;
-			var tryDays = s.Other?.WholeNumber("licenseTrialDays", 0, 365);
-			var tryOver = s.Other?.Switch("licenseTestTrialOver") == true;
-			options = new LicenceOptions(true, selling, tryDays, tryOver,
-				s.Other?.Switch("licenseTestTrial") == true);
+			var selling = OtherFlag("licenseSelling", s);
+			var tryDays = OtherInt("licenseTrialDays", s) is int days and >= 0 and <= 365 ? days : (int?)null;
+			var tryOver = OtherFlag("licenseTestTrialOver", s);
+			options = new LicenceOptions(selling, true, tryDays, tryOver,
+				OtherFlag("licenseTestTrial", s));
 		}
 		if (!dev)
 		{
-			if (s.Other?.Switch("licenseSelling") == true || s.Other?.WholeNumber("licenseTrialDays", 0, 365) != null
-				|| s.Other?.Switch("licenseTestTrialOver") == true || s.Other?.Switch("licenseTestTrial") == true)
+			if (OtherFlag("licenseSelling", s) || OtherInt("licenseTrialDays", s) is >= 0 and <= 365
+				|| OtherFlag("licenseTestTrialOver", s) || OtherFlag("licenseTestTrial", s))
 			{ Log.Warn("licence: the licenseSelling/licenseTrialDays/licenseTestTrialOver/licenseTestTrial switches are ignored in a release"); }
 		}
-		if (dev && s.Other?.Switch("licenseTestTrial") == true)
+		if (dev && OtherFlag("licenseTestTrial", s))
 		{ Log.Info("licence: licenseTestTrial — the free days as someone new has them, the code kept aside"); }
 		if (!readOnly)
 		{
@@ -506,7 +505,7 @@ internal sealed partial class App
 
 	private void CheckForUpdates()
 	{
-		updater.Check(force: true);
+		updater.Check(asked: true);
 		ShowUpdate("Check for Updates");
 	}
 	private void SetFlag(string key, bool on)

@@ -1,20 +1,17 @@
 using System.Drawing;
 using System.Text.Json;
 using Needle.Audio;
-using Needle.Campaign;
 using Needle.Diagnostics;
 using Needle.Displays;
-using Needle.Environment;
 using Needle.Ipc;
 using Needle.Island;
 using Needle.Launch;
 using Needle.Licensing;
 using Needle.Localization;
 using Needle.Media;
-using Needle.Native;
+using static Needle.Platform.Native;
 using Needle.Platform;
 using Needle.Platform.Lock;
-using Needle.Playback;
 using Needle.Rendering;
 using Needle.Settings;
 using Needle.Taskbar;
@@ -80,14 +77,14 @@ internal sealed partial class App
             StartScreenSaver(tray);
             licence.Refresh();
             taskbar = new TaskbarController(queue, settings.Taskbar, new TaskbarHideMemory(this),
-                fuse: () =>
+                fuseTripped: () =>
                 {
                     settings.Taskbar.Enabled = false;
                     SetFlag("taskbarFuse", true);
                     WantBeat();
                     tray.Notify(Strings.Get("Taskbar.FuseTitle"), Strings.Get("Taskbar.FuseText"), true);
                 },
-                reset: () =>
+                hideSwitchedOff: () =>
                 {
                     settings.Taskbar.Hide = false;
                     store.Replace(settings, true);
@@ -192,7 +189,7 @@ internal sealed partial class App
             }
             // What's new needs an earlier welcome (`stored`). A first run gets the welcome
             // instead, and the opening sheet shows only when neither of them is due.
-            bool whatsNew = stored && !demo && EffectiveAllowed && NeedleRelease.ShowsWhatsNew(last, version, stored, NeedleRelease.Bundled());
+            bool whatsNew = stored && !demo && EffectiveAllowed && Needle.Updates.NeedleRelease.ShowsWhatsNew(last, version, stored, Needle.Updates.NeedleRelease.Bundled());
             if (whatsNew)
                 After(TimeSpan.FromSeconds(1.5), "what's new", () =>
                 {
@@ -302,7 +299,7 @@ internal sealed partial class App
             Mixer = MixerNow(),
             GlowDeaf = desktop.Glow.Deaf,
             Notifications = notificationProbed ? notificationAccess.ToString().ToLowerInvariant() : null,
-            NotificationsBanners = notificationBannersOnly && notificationAccess == NotificationListener.Access.Banners ? true : null,
+            NotificationsBanners = notificationBannersOnly && notificationAccess == NotificationListener.Access.Allowed ? true : null,
             HotkeysTaken = HotkeysTaken(),
             HotkeysTyping = HotkeysTyping(),
             Weather = WeatherNow(),
@@ -385,7 +382,7 @@ internal sealed partial class App
                 needleLock.Apply();
                 if (place)
                 {
-                    island.Shape = settings.IslandShape == "floating" ? IslandShapeChoice.Floating : IslandShapeChoice.Notch;
+                    island.Shape = settings.IslandShape == "floating" ? IslandShapeChoice.Floating : IslandShapeChoice.Classic;
                     island.MonitorChoice = settings.IslandMonitor;
                     island.Place();
                 }
@@ -597,12 +594,17 @@ internal sealed partial class App
             Guard.Run("island: the music came or went", () => island.HasMusic = music);
             Guard.Run("ui: the island's music", () => ui?.Publish());
         }
-        // The thirty-second timer runs only while a track is playing and the setting is on.
-        Guard.Run("island: the long pause's timer", () => thirty.Armed = music && model.Track?.Playing == true && settings.Island.HideAfterThirty);
+        // The long pause's end is timed while a track is paused, so the island goes when the pause
+        // grows long.
+        Guard.Run("island: the long pause's timer", () =>
+        {
+            pauseEnd.Stop();
+            if (model.LongPauseIn(DateTimeOffset.Now) is { } wait) { pauseEnd.Interval = wait; pauseEnd.Start(); }
+        });
         Guard.Run("island: shown or hidden", () => island.SetVisible(EffectiveAllowed && island.Shown));
-        Guard.Run("desktop: the music", () => desktop.MusicPresent = music);
-        Guard.Run("taskbar: the scene under it", () => taskbar?.MusicPresent = music);
-        Guard.Run("needle lock: the music", () => needleLock.MusicPresent = music);
+        Guard.Run("desktop: the music", () => desktop.Update(settings, model.Track, model.PositionAt, music, EffectiveAllowed, source?.Current?.Aumid, LicenceStatusNow()));
+        Guard.Run("taskbar: the scene under it", () => taskbar?.SetScene(desktop.MainSceneLuma));
+        Guard.Run("needle lock: the music", () => needleLock.SetTrack(model.Track, music));
     }
 
     private void PlayPause()

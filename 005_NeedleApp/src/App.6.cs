@@ -34,11 +34,11 @@ internal sealed partial class App
 
 	internal static readonly byte[] HelperPublicKey = Convert.FromBase64String("OIOX0Kpx6mNkrGVxr6K/ZWerRZW/QK43LtNyjWn9x8g=");
 
-	private static readonly (double x, KeyKind k)[] PreviewKeys =
+	private static readonly (double Seconds, KeyKind Kind)[] PreviewKeys =
 	{
-		(0.00, KeyKind.Left), (0.13, KeyKind.Left), (0.24, KeyKind.Left),
-		(0.42, KeyKind.Right),
-		(0.58, KeyKind.Left), (0.69, KeyKind.Left),
+		(0.00, KeyKind.Letter), (0.13, KeyKind.Letter), (0.24, KeyKind.Letter),
+		(0.42, KeyKind.Letter),
+		(0.58, KeyKind.Letter), (0.69, KeyKind.Letter),
 		(0.95, KeyKind.Space),
 	};
 
@@ -111,14 +111,14 @@ internal sealed partial class App
 	internal static string HeadphoneSymbol(Needle.Audio.OutputDevice d)
 	{
 		// Speaker-named devices are excluded even when reported as headphones or a headset.
-		if (d.Kind is not (Needle.Audio.OutputKind.Headphones or Needle.Audio.OutputKind.Headset) || d.Name.Contains("speaker", StringComparison.OrdinalIgnoreCase))
+		if (d.Kind is not (Needle.Audio.OutputKind.Headphones or Needle.Audio.OutputKind.Bluetooth) || d.Name.Contains("speaker", StringComparison.OrdinalIgnoreCase))
 			return null;
 		var b = AppleProximity.SymbolForName(d.Name);
 		if (b != null)
 			return b;
 		// Headsets without a name-based symbol fall back to the generic symbol; plain headphones
 		// without one get none.
-		if (d.Kind == Needle.Audio.OutputKind.Headset)
+		if (d.Kind == Needle.Audio.OutputKind.Bluetooth)
 			return "headphones";
 		return null;
 	}
@@ -157,8 +157,8 @@ internal sealed partial class App
 
 	private void ScreenSaverMaybeChanged()
 	{
-		// Only a Changed result marks the screen saver off; other restore results leave it as is.
-		if (saver?.Restore(false) == ScreenSaverRestore.Changed)
+		// Only a Replaced result marks the screen saver off; other restore results leave it as is.
+		if (saver?.Restore(false) == ScreenSaverRestore.Replaced)
 			MarkScreenSaverOff("changed");
 	}
 

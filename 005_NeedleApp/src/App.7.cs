@@ -3,7 +3,7 @@ using Needle.Taskbar;
 
 namespace Needle.App;
 
-internal sealed class App
+internal sealed partial class App
 {
     /// <summary>
     /// Reads the remembered auto-hide state from settings; writes are ignored, so it is only read.

@@ -2,6 +2,7 @@ using Needle.Animation;
 using Needle.Audio;
 using Needle.Diagnostics;
 using Needle.Island;
+using Needle.Platform;
 
 namespace Needle.App;
 
@@ -182,7 +183,7 @@ partial class App
     {
         state.Shelf?.Refresh();                        // thumbnails cost CPU: only when looked at
         // With calendar access, the day's events are fetched whenever the Calendar is shown.
-        if (state.Widget == BigWidget.Calendar && state.CalendarAccess == CalendarAccess.Word) LoadCalendar();
+        if (state.Widget == BigWidget.Calendar && state.CalendarAccess == CalendarAccess.Granted) LoadCalendar();
         else island.Redraw();
     }
 
@@ -191,10 +192,10 @@ partial class App
     async Task LoadCalendar(bool ask = false)
     {
         // Without access, only the button's request ("ask") calls the calendar source.
-        if (state.CalendarAccess != CalendarAccess.Word && !ask) { island.Redraw(); return; }
+        if (state.CalendarAccess != CalendarAccess.Granted && !ask) { island.Redraw(); return; }
         var (access, events) = await Needle.Platform.M9.CalendarSource.DayAsync(state.CalendarDay);
         state.CalendarAccess = access == Needle.Platform.M9.CalendarSource.Access.Physical
-            ? CalendarAccess.Word : CalendarAccess.Wordless;
+            ? CalendarAccess.Granted : CalendarAccess.Denied;
         state.CalendarEvents = events;
         // When the request still gets no access, the calendar is opened so access can be granted
         // there.
@@ -307,7 +308,7 @@ partial class App
     {
         var outputsNow = outputs.Outputs.ToList();
         // The first headphones with a known symbol count. Other outputs are ignored.
-        var pair = outputsNow.FirstOrDefault(d => d.Kind == OutputKind.Headphones && HeadphonesSymbol(d) != null);
+        var pair = outputsNow.FirstOrDefault(d => d.Kind == OutputKind.Headphones && HeadphoneSymbol(d) != null);
         var ids = outputsNow.Select(d => d.Id).ToHashSet();
         // The previous set is kept to spot new ids. On the first call it is null, so headphones
         // present at start get no moment.
@@ -327,7 +328,7 @@ partial class App
             }
             return;
         }
-        var symbol = HeadphonesSymbol(pair)!;
+        var symbol = HeadphoneSymbol(pair)!;
         // Only a different pair restarts the battery reads: one read now, then every 120 seconds.
         if (state.IdleHeadphones?.Name != pair.Name)
         {
@@ -404,7 +405,7 @@ partial class App
     {
         // Works only when headphones are connected and no lock is shown.
         if (state.IdleHeadphones is null || state.Lock != LockIndicator.None) return;
-        if ((state.PinnedHeadphones && state.HasMusic) || state.Mode == IslandMode.Set)
+        if ((state.PinnedHeadphones && state.HasMusic) || state.Mode == IslandMode.HeadphonesOpen)
         {
             state.PinnedHeadphones = false;
             state.ForceHeadphones = false;
@@ -419,7 +420,7 @@ partial class App
         state.PinnedHeadphones = state.HasMusic;         // pinned only while music plays
         state.ForceHeadphones = true;
         state.ShowDevices = false;
-        state.Page = IslandPage.Main;
+        state.Page = IslandPage.Home;
         state.Hovered = true;
         state.Open = true;
         UpdateVisibility();

@@ -25,7 +25,7 @@ sealed partial class App
         notificationShown = DateTimeOffset.Now;
         island.SetNotificationIcon(notificationIcons.GetValueOrDefault(n.AppId));
         if (changed) island.RedrawLayer();                // icon in hand, before the band widens onto it
-        island.Update(showing: true);                    // reshape…
+        island.Update(open: true);                    // reshape…
         UpdateVisibility();
         // The timer is made once and reused, so each arrival only resets it.
         notificationEnd ??= Timer(NotificationQueue.ShownFor, false, NotificationTimeUp);
@@ -72,7 +72,7 @@ sealed partial class App
         notificationEnd?.Stop();
         if (state.Notification == null) return;
         state.Notification = null;
-        island.Update(showing: false);
+        island.Update(open: false);
         UpdateVisibility();
     }
 
@@ -108,7 +108,7 @@ sealed partial class App
             {
                 island.SetNotificationIcon(art);
                 island.RedrawLayer();
-                island.Update(showing: state.Notification != null);
+                island.Update(open: state.Notification != null);
             }
         }));
     }
@@ -123,8 +123,8 @@ sealed partial class App
             IslandNotification n = demo[i];
             // The first one plays at once; the rest follow at 1.5 s, 3 s, 4.5 s and so on, each
             // timer counting from now.
-            if (i == 0) Offer(n, lift: true);
-            else Timer(TimeSpan.FromSeconds(1.5 * i), false, () => Offer(n, lift: true)).Start();
+            if (i == 0) Offer(n, demoToo: true);
+            else Timer(TimeSpan.FromSeconds(1.5 * i), false, () => Offer(n, demoToo: true)).Start();
         }
     }
 

@@ -18,7 +18,7 @@ partial class App
             Log.Info($"notifications: {notificationAccess} on this PC" + (notificationBannersOnly ? " (banners only)" : ""));
         }
         var want = !demo && settings.Island && settings.IslandNotifications
-                   && EffectiveAllowed && notificationAccess != NotificationListener.Access.None;
+                   && EffectiveAllowed && notificationAccess != NotificationListener.Access.Unavailable;
         if (want && notifications == null)
         {
             notifications = new NotificationListener();
@@ -45,7 +45,7 @@ partial class App
     void NotificationBellBlown(NotificationListener listener)
     {
         if (!ReferenceEquals(listener, notifications)) return;
-        notificationAccess = NotificationListener.Access.None;
+        notificationAccess = NotificationListener.Access.Unavailable;
         ApplyNotifications();
         ui?.Publish();
     }

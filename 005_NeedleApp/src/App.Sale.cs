@@ -22,13 +22,18 @@ sealed partial class App
         DateTimeOffset now = DateTimeOffset.UtcNow;
         if (saleDemoUntil is { } demo && now < demo)
             return saleDemoEnds is { } at && at > now ? saleDemoEnds : null;          // the demo's end, if it didn't just pass
-        if (!saleSwitchedOn || licence.Status == LicenceStatus.Bought) return null;
+        if (!saleSwitchedOn || licence.Status == LicenceStatus.Activated) return null;
         TimeSpan? left = sale.Left(now, SaleZone);
         return left is { } t ? now + t : null;
     }
 
     /// <summary>The demo is still running.</summary>
     bool SaleDemoRuns => saleDemoUntil is { } demo && DateTimeOffset.UtcNow < demo;
+
+    /// <summary>Whether a sale runs for this app now: the demo's, or the real one while its switch
+    /// is on and no code is in.</summary>
+    bool SaleRuns() => SaleDemoRuns
+        || saleSwitchedOn && licence.Status != LicenceStatus.Activated && sale.Runs(DateTimeOffset.UtcNow, SaleZone);
 
     /// <summary>
     /// The slot the app shows the sale in now, or -1. It is -1 during the demo, while no sale runs,
@@ -60,7 +65,7 @@ sealed partial class App
         AskSaleSwitch();                                               // once now, on launch
         // The periodic ask stops itself once the sale is over, so it can't poll for the rest of
         // the run.
-        saleSwitchTimer = Timer(Sale.SwitchEvery, periodic: true, () =>
+        saleSwitchTimer = Timer(Sale.SwitchEvery, repeat: true, () =>
         {
             if (SaleOver()) { saleSwitchTimer?.Stop(); return; }
             AskSaleSwitch();
@@ -250,7 +255,7 @@ sealed partial class App
             Persist();                                                                                    // the next sale brings its own path
         }
         saleShowing = -1;
-        if (licence.Status == LicenceStatus.Grace) trialNotices.Done(TrialNoticeKind.Grace, -1);
+        if (licence.Status == LicenceStatus.TrialOver) trialNotices.Done(TrialNoticeKind.Over, -1);
     }
 
     /// <summary>
@@ -311,8 +316,8 @@ sealed partial class App
             // by it.
             saleHeldForSheet = -1;                                     // the slot's owed no more: none's held for it either
             Persist();
-            if (licence.Status == LicenceStatus.Grace)
-                trialNotices.Done(TrialNoticeKind.Grace, -1);
+            if (licence.Status == LicenceStatus.TrialOver)
+                trialNotices.Done(TrialNoticeKind.Over, -1);
         }
         try
         {

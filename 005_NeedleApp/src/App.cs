@@ -20,6 +20,7 @@ using Needle.Platform.Display;
 using Needle.Platform.Input;
 using Needle.Platform.M9;
 using static Needle.Platform.Native;
+using Needle.Rendering;
 using Needle.Rendering.M9;
 using Needle.ScreenSaver;
 using Needle.Settings;
@@ -286,9 +287,9 @@ sealed partial class App
 
     void RecomputeHostEntitlement()
     {
-        // Outside Licensed there is no host grant to check. The entitlement isn't what holds those
+        // Outside Activated there is no host grant to check. The entitlement isn't what holds those
         // statuses back, because licence.Allowed in EffectiveAllowed still applies.
-        if (licence.Status != LicenceStatus.Licensed)
+        if (licence.Status != LicenceStatus.Activated)
         {
             hostEntitled = true;
             grantForUi = null;
@@ -347,7 +348,7 @@ sealed partial class App
         bool shown = music
             || (state.Hud != null && !hudLeaving)
             || state.TimerNotice.HasValue
-            || state.Lock == LockIndicator.Shown;
+            || state.Lock != LockIndicator.None;
         if (shown || headphones || state.HeadphonesFirst || state.WeatherFirst || state.Notification != null) { return true; }
         if (state.BigStyle && settings.IslandBig) { return true; }
         if (lookPreview) { return true; }
@@ -363,9 +364,9 @@ sealed partial class App
         // is off or not allowed.
         if (!settings.Island || !EffectiveAllowed || state.Lock != LockIndicator.None || needleLock.Up) { return; }
         TimeSpan hold = TimeSpan.FromSeconds(2.5);
-        IslandPage page = state.HasMusic || state.BigShown ? IslandPage.Music
+        IslandPage page = state.HasMusic || state.BigShown ? IslandPage.Home
             : state.Weather != null ? IslandPage.Weather
-            : IslandPage.Clock;
+            : IslandPage.Home;
         lookPreview = true;
         UpdateVisibility();
         island.HoldOpenOn(page, hold);
@@ -406,7 +407,7 @@ sealed partial class App
             ];
         }
         Track track = model.Track;
-        bool askCode = licence.Status is LicenceStatus.Trial or LicenceStatus.Expired;
+        bool askCode = licence.Status is LicenceStatus.Trial or LicenceStatus.TrialOver;
         return
         [
             .. UpdateMenu(),
@@ -586,7 +587,7 @@ sealed partial class App
         state.NotesPageOn = settings.NotesPage;
         state.IdleWeather = settings.IdleWeather;
         state.Widget = BigWidgets.Parse(settings.IslandWidget);
-        state.Face = CircleFace.Dedicated;
+        state.Face = CircleFace.Hardware;
         state.Readout = Readouts.Parse(settings.IslandReadout);
         bool big = settings.IslandBig;
         bool styleChanged = state.BigStyle != big;
