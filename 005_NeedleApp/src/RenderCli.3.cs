@@ -1,8 +1,4 @@
 using Needle.Audio;
-using Needle.Blur;
-using Needle.Cast;
-using Needle.Core;
-using Needle.Display;
 using Needle.Island;
 using Needle.Media;
 using Needle.Rendering;

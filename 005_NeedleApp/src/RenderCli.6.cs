@@ -17,18 +17,12 @@ using Needle.Platform.Shell;
 using Needle.Rendering;
 using Needle.Rendering.Glow;
 using Needle.Settings;
-using Needle.Webcam;
 using Needle.Rendering.M9;
 using Needle.Rendering.Lyrics;
-using Needle.Widgets;
 using Vortice.Mathematics;
 using Vortice.Direct2D1;
 using Vortice.Direct3D11;
-using static Needle.Desktop.NativeScreen;
 using static Needle.Platform.Native;
-using static Needle.Rendering.Direct2D;
-using static Needle.Rendering.Numerics;
-using static Needle.Rendering.Renderers;
 
 namespace Needle.App;
 

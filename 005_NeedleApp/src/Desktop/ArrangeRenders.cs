@@ -111,7 +111,7 @@ internal static class ArrangeRenders
                 {
                     Look = ClockLook.Default, Width = W, Height = H, Work = work, Now = now,
                     Region = System.Globalization.CultureInfo.GetCultureInfo("en-GB"), Art = cover,
-                    Place = ClockPositions.Place(ClockPosition.LowerLeft)
+                    Place = ClockPositions.Place(ClockPosition.Bottom)
                 }, painter);
                 // This replaces the plain wallpaper brush, so in player poses the clock is drawn
                 // still under the player.

@@ -33,7 +33,7 @@ public static async Task Run(Graphics g, string folder)
         var now = new DateTime(2026, 7, 31, 22, 10, 0);
 
         // The flag value's poses; each name is the filename suffix.
-        DesktopPlayerPlace L = DesktopPlayerPlace.Left;
+        DesktopPlayerPlace L = DesktopPlayerPlace.UnderClock;
         DesktopPlayerPlace C = DesktopPlayerPlace.Center;
         var poses = new[]
         {
@@ -43,7 +43,7 @@ public static async Task Run(Graphics g, string folder)
             new Pose("size60", 0, L, 0.6, ClockSize: 1, Close: false),
             new Pose("size160", 0, L, 1.6, ClockSize: 1, Close: false),
             new Pose("size160-clock160", 1, L, 1.6, ClockSize: 1.6, Close: false),
-            new Pose("above-clock-bottom", 0, Clock: true, ClockAt: ClockPosition.BottomLeft, Close: false),
+            new Pose("above-clock-bottom", 0, Clock: true, ClockAt: ClockPosition.Bottom, Close: false),
             new Pose("top", 0, DesktopPlayerPlace.Top, 1, false, Close: false),
             new Pose("center", 1, C, 1, false, Close: false),
             new Pose("bottom", 0, DesktopPlayerPlace.Bottom, 1, false, Close: false),
@@ -183,8 +183,8 @@ public static async Task Run(Graphics g, string folder)
 
 /// <summary>One still pose for --render.</summary>
 sealed record Pose(string Name, double Opacity,
-    DesktopPlayerPlace Place = DesktopPlayerPlace.Left, double Size = 1,
-    bool Clock = true, ClockPosition ClockAt = ClockPosition.TopLeft,
+    DesktopPlayerPlace Place = DesktopPlayerPlace.UnderClock, double Size = 1,
+    bool Clock = true, ClockPosition ClockAt = ClockPosition.Top,
     double ClockSize = 1, bool Playing = true, bool Whole = true,
     bool Close = true,
     ClockPlace? Own = null, ClockPlace? ClockPlace = null);

@@ -55,7 +55,7 @@ internal static class WallpaperFxRender
                 new Vortice.Direct2D1.GradientStop(0.55f, new(0.62f, 0.38f, 0.52f, 1)),
                 new Vortice.Direct2D1.GradientStop(0.8f, new(0.98f, 0.66f, 0.42f, 1)),
             }))
-            using (var brush = ctx.CreateLinearGradientBrush(new(0, 0), new(0, PictureH), sky))
+            using (var brush = ctx.CreateLinearGradientBrush(new(new(0, 0), new(0, PictureH)), sky))
                 ctx.FillRectangle(new System.Drawing.RectangleF(0, 0, PictureW, PictureH), brush);
             using var sun = ctx.CreateSolidColorBrush(new(1.0f, 0.88f, 0.62f, 1));
             ctx.FillEllipse(new(new(PictureW * 0.68f, PictureH * 0.55f), 110, 110), sun);
@@ -68,7 +68,7 @@ internal static class WallpaperFxRender
                 new Vortice.Direct2D1.GradientStop(0, new(0.55f, 0.36f, 0.45f, 1)),
                 new Vortice.Direct2D1.GradientStop(1, new(0.06f, 0.07f, 0.14f, 1)),
             }))
-            using (var night = ctx.CreateLinearGradientBrush(new(0, PictureH * 0.74f), new(0, PictureH), nightStops))
+            using (var night = ctx.CreateLinearGradientBrush(new(new(0, PictureH * 0.74f), new(0, PictureH)), nightStops))
                 ctx.FillRectangle(new System.Drawing.RectangleF(0, PictureH * 0.74f, PictureW, PictureH - PictureH * 0.74f), night);
             using (var light = ctx.CreateSolidColorBrush(new(1, 0.85f, 0.6f, 0.35f)))
                 for (int i = 0; i < 9; i++)
@@ -165,7 +165,7 @@ internal static class WallpaperFxRender
                 await Save(Needle.Rendering.Desktop.SceneStill.Draw(g, ScreenW, ScreenH, 1, ctx =>
                 {
                     Needle.App.Lock.LockPainter.DrawBackdrop(ctx, backdrop, ScreenW, ScreenH, 0.12);
-                    painter.LockFace(ctx, ScreenW, now, Needle.Lock.LockClockFont.Lato, false, false, 0, 1);
+                    painter.LockFace(ctx, ScreenW, now, Needle.Lock.LockClockFont.Rounded, false, false, 0, 1);
                     Needle.Rendering.WallpaperFx.WeatherPaint.Draw(ctx, new Needle.Weather.Precip(Needle.Weather.PrecipKind.Rain, 0.7, false),
                         ScreenW, ScreenH, 7.5, 1);
                 }), ScreenW, ScreenH, folder, "lock-rain.png");

@@ -10,4 +10,4 @@ namespace Needle.App.Preview;
 internal sealed record FxMonitor(FxRect Bounds, double Scale, bool Main, Artwork? Picture, bool Covered = true);
 
 /// <summary>One frame of the desktop wallpaper as the Effects tab sees it.</summary>
-internal sealed record FxLook(IReadOnlyList<FxMonitor> Monitors, Artwork? SpanPicture, bool Span, bool Parallax, double Amount, Precip Weather);
+internal sealed record FxLook(IReadOnlyList<FxMonitor> Monitors, Artwork? SpanPicture, bool Span, bool Parallax, double Amount, Precip? Weather = null);

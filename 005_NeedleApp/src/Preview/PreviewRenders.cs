@@ -79,7 +79,7 @@ internal static class PreviewRenders
 		}
 
 		// Every bundled face in its own hand, each at the largest size.
-		foreach (var font in LockClockFonts.All.Where(f => f != LockClockFont.Bundle && f != LockClockFont.System))
+		foreach (var font in LockClockFonts.All)
 			await RenderLock($"lock-clock-size150-{LockClockFonts.Key(font)}.png", Clock(LockClockFonts.Key(font), 1.5), part: "clock");
 		// Widest face at the largest size on a 3440x1440 screen.
 		await RenderLock("lock-clock-size150-weekday-ultrawide.png", Clock("mond", 1.5),
@@ -96,30 +96,30 @@ internal static class PreviewRenders
 		// --- THE DESKTOP SCREEN ------------------------------------------------------------
 		var monitor = new PreviewMonitor(1920, 1080, new SceneRect(0, 0, 1920, 1032));
 		var desk = new DeskLook(
-			image: landscape,
-			clock: ClockLook.Default,
-			clockAt: ClockPositions.Place(ClockPosition.Middle),
-			playerShown: true, playerOpaque: false, playerRecord: true, playerBlurred: false,
-			playerLifted: true, playerAt: DesktopPlaces.OfPosition(DesktopPlayerPlace.Left),
-			playerOpacity: 1, playerSize: 0,
-			track: song, cover: cover,
-			now: new DateTime(2026, 7, 31, 22, 10, 0), culture: CultureInfo.GetCultureInfo("en-GB"));
+			Wallpaper: landscape,
+			Clock: ClockLook.Default,
+			ClockAt: ClockPositions.Place(ClockPosition.Center), ClockShown: true, ClockFaint: false,
+			PlayerShown: true, PlayerFaint: false,
+			PlayerUnderClock: true, PlayerAt: DesktopPlaces.OfPosition(DesktopPlayerPlace.UnderClock),
+			PlayerOpacity: 1, PlayerSize: 0,
+			Track: song, Art: cover,
+			Now: new DateTime(2026, 7, 31, 22, 10, 0), Region: CultureInfo.GetCultureInfo("en-GB"));
 
 		await Still("desktop-clock.png", Wide, wideH, () => PreviewPainter.DesktopScreen(g, painter, desk, monitor, null, Wide, wideH));
 		await Still("desktop-player.png", GroupWide, groupH,
 			() => PreviewPainter.DesktopScreen(g, painter, desk, monitor, part: "player", GroupWide, groupH));
 		await Still("desktop-player-card.png", GroupWide, groupH,
 			() => PreviewPainter.DesktopScreen(g, painter,
-				desk with { PlayerOpacity = 1, PlayerSize = 1.4, PlayerUnderClock = false, PlayerAt = DesktopPlaces.OfPosition(DesktopPlayerPlace.Right) },
+				desk with { PlayerOpacity = 1, PlayerSize = 1.4, PlayerUnderClock = false, PlayerAt = DesktopPlaces.OfPosition(DesktopPlayerPlace.Center) },
 				monitor, part: "player", GroupWide, groupH));
 		await Still("desktop-clock-off.png", Wide, wideH, () => PreviewPainter.DesktopScreen(g, painter,
 			desk with { ClockFaint = true, PlayerShown = false }, monitor, null, Wide, wideH));
 
 		// --- THE WALLPAPER EFFECTS, applied to the landscape, as the app paints them -------
-		var rain = new Precip(PrecipKind.Rain, 0.7);
+		var rain = new Precip(PrecipKind.Rain, 0.7, false);
 		var one = new FxLook(
 			new[] { new FxMonitor(new FxRect(0, 0, 1920, 1080), 1, true, landscape, Covered: true) },
-			null, CursorAlign: false, Move: true, Saturation: 1, rain);
+			null, Span: false, Parallax: true, Amount: 1, rain);
 		await Still("wallpaperFx.png", Wide, wideH, () => PreviewPainter.WallpaperFx(g, one, Wide, wideH));
 
 		var owners = new[]
@@ -131,7 +131,7 @@ internal static class PreviewRenders
 		// proportions at the fixed width.
 		int spanH = (int)Math.Round(Wide / DeskLayout.Aspect(owners.Select(m => new SceneRect(m.Bounds.X, m.Bounds.Y, m.Bounds.Width, m.Bounds.Height)).ToList()));
 		await Still("wallpaperFx-span.png", Wide, spanH, () => PreviewPainter.WallpaperFx(g,
-			new FxLook(owners, landscape, CursorAlign: true, Move: true, Saturation: 0.5), Wide, spanH));
+			new FxLook(owners, landscape, Span: true, Parallax: true, Amount: 0.5), Wide, spanH));
 
 		// Three screens: one scaled up, one primary, one upright and raised.
 		var three = new[]
@@ -144,13 +144,13 @@ internal static class PreviewRenders
 		// primary's top edge.
 		int threeH = (int)Math.Round(Wide / DeskLayout.Aspect(three.Select(m => new SceneRect(m.Bounds.X, m.Bounds.Y, m.Bounds.Width, m.Bounds.Height)).ToList()));
 		await Still("wallpaperFx-span3.png", Wide, threeH, () => PreviewPainter.WallpaperFx(g,
-			new FxLook(three, landscape, CursorAlign: true, Move: false, Saturation: 0.5,
-				new Precip(PrecipKind.Snow, 0.7)), Wide, threeH));
+			new FxLook(three, landscape, Span: true, Parallax: false, Amount: 0.5,
+				new Precip(PrecipKind.Snow, 0.7, false)), Wide, threeH));
 
 		// The rain on a two-screen span where only one screen is covered.
 		var left = new[] { owners[0], owners[1] with { Covered = false } };
 		await Still("wallpaperFx-span-one.png", Wide, spanH, () => PreviewPainter.WallpaperFx(g,
-			new FxLook(left, landscape, CursorAlign: true, Move: true, Saturation: 0.5, rain), Wide, spanH));
+			new FxLook(left, landscape, Span: true, Parallax: true, Amount: 0.5, rain), Wide, spanH));
 
 		// Draws once — throwaway, loading fonts and filling device buffers — then again on the clock.
 		async Task Still(string name, int w, int h, Func<byte[]> draw)
@@ -173,7 +173,7 @@ internal static class PreviewRenders
 
 		// The lock look for default settings, changed by set, over the given backdrop.
 		LockLook Card(Action<NeedleSettings>? set,
-			LockBackdropKind kind = LockBackdropKind.Landscape, Artwork? picture = null)
+			LockBackdropKind kind = LockBackdropKind.Picture, Artwork? picture = null)
 		{
 			var settings = new NeedleSettings();
 			// Each card starts from fresh default settings, so one capture's changes never leak
