@@ -113,12 +113,12 @@ public static partial class RenderCli
                     case GlassFlag: pictureScale = NotchScale(); await GlassPictures(g, folder); break;
                     case "--render-type": await Type(g, folder); break;
                     case CoverDragFlag: await CoverDragPictures(g, folder); break;
-                    case PerfFlag: await Perf(g, folder); break;
+                    case PerfFlag: await Run(g, folder); break;
                     case SmoothFlag: await Smooth(g, folder); break;
                     case TrayFlag: await TrayIcons(g, folder); break;
                     case HardwareFlag: await HardwareProbe(g, folder, demo); break;
                     case TrialNoticeFlag: await TrialNoticePictures(g, folder); break;
-                    case LiveFlag: await LivePictures(folder); break;
+                    case LiveFlag: await Live(folder); break;
                     case "--render-lock":
                     case "--render-bare-card": await Needle.App.Lock.LockRender.Run(g, flag, folder, demo); break;
                     case "--render-wallpaper-fx": await Needle.App.Desktop.WallpaperFxRender.Run(g, folder); break;

@@ -116,7 +116,7 @@ public static partial class RenderCli
                 // The notch geometry is computed from the picture width and the chosen shape.
                 // Floating shapes get a corner radius of 24; notch shapes get none.
                 var scene = Scene(g, fonts, w, h, NotchGeometry.For(w, choice, 0), state, track, art,
-                    radius: fl ? 24 : 0, glass: pose.Glass, setup: v => HoverOn(v, pose.Hover));
+                    bar: fl ? 24 : 0, glass: pose.Glass, made: v => HoverOn(v, pose.Hover));
                 // The width and height are truncated to int for the bitmap size. Names come out as
                 // "notch-<pose>.png" or "floating-<pose>.png".
                 await Save(g, scene, (int)w, (int)h, Path.Combine(folder, (fl ? "floating" : "notch") + "-" + pose.Name + ".png"));

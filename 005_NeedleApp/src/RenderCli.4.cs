@@ -356,18 +356,18 @@ public static partial class RenderCli
         var vm = DemoHardware with { Gpu = null, GpuTemperature = null };
         foreach (var (name, prepare, made, glass) in new (string Name, System.Action<IslandState> Prepare, System.Action<IslandView> Made, bool Glass)[]
         {
-            ("big-hw-waiting", s => SetHardware(s, HardwareReadout.Cpu, null), (System.Action<IslandView>)null!, false),
-            ("big-hw-cpu", s => SetHardware(s, HardwareReadout.Cpu, DemoHardware), PinPod, false),
-            ("big-hw-gpu", s => SetHardware(s, HardwareReadout.Gpu, DemoHardware), PinPod, false),
-            ("big-hw-ram", s => SetHardware(s, HardwareReadout.Memory, DemoHardware), PinPod, false),
-            ("big-hw-disk", s => SetHardware(s, HardwareReadout.Disk, DemoHardware), PinPod, false),
-            ("big-hw-network", s => SetHardware(s, HardwareReadout.Network, DemoHardware), PinPod, false),
-            ("big-hw-cpu-glass", s => SetHardware(s, HardwareReadout.Cpu, DemoHardware), PinPod, true),
-            ("big-hw-network-glass", s => SetHardware(s, HardwareReadout.Network, DemoHardware), PinPod, true),
-            ("big-hw-vm", s => SetHardware(s, HardwareReadout.Gpu, vm), PinPod, false),
-            ("big-hw-flip-60", s => SetHardware(s, HardwareReadout.Cpu, DemoHardware), (System.Action<IslandView>)(v => FlippedNetwork(v, 60)), false),
-            ("big-hw-flip-120", s => SetHardware(s, HardwareReadout.Cpu, DemoHardware), (System.Action<IslandView>)(v => FlippedNetwork(v, 120)), false),
-            ("big-hw-flip-120-glass", s => SetHardware(s, HardwareReadout.Cpu, DemoHardware), (System.Action<IslandView>)(v => FlippedNetwork(v, 120)), true),
+            ("big-hw-waiting", s => PoseHardware(s, HardwareReadout.Cpu, null), (System.Action<IslandView>)null!, false),
+            ("big-hw-cpu", s => PoseHardware(s, HardwareReadout.Cpu, DemoHardware), SampleCircle, false),
+            ("big-hw-gpu", s => PoseHardware(s, HardwareReadout.Gpu, DemoHardware), SampleCircle, false),
+            ("big-hw-ram", s => PoseHardware(s, HardwareReadout.Ram, DemoHardware), SampleCircle, false),
+            ("big-hw-disk", s => PoseHardware(s, HardwareReadout.Disk, DemoHardware), SampleCircle, false),
+            ("big-hw-network", s => PoseHardware(s, HardwareReadout.Network, DemoHardware), SampleCircle, false),
+            ("big-hw-cpu-glass", s => PoseHardware(s, HardwareReadout.Cpu, DemoHardware), SampleCircle, true),
+            ("big-hw-network-glass", s => PoseHardware(s, HardwareReadout.Network, DemoHardware), SampleCircle, true),
+            ("big-hw-vm", s => PoseHardware(s, HardwareReadout.Gpu, vm), SampleCircle, false),
+            ("big-hw-flip-60", s => PoseHardware(s, HardwareReadout.Cpu, DemoHardware), (System.Action<IslandView>)(v => TurnCircle(v, 60)), false),
+            ("big-hw-flip-120", s => PoseHardware(s, HardwareReadout.Cpu, DemoHardware), (System.Action<IslandView>)(v => TurnCircle(v, 120)), false),
+            ("big-hw-flip-120-glass", s => PoseHardware(s, HardwareReadout.Cpu, DemoHardware), (System.Action<IslandView>)(v => TurnCircle(v, 120)), true),
         })
         {
             var state = NewState();

@@ -150,7 +150,7 @@ public static partial class RenderCli
 		switch (flag)
 		{
 			case "--render-speed": await Speed(g, folder); break;
-			case "--render-michael": await Michael(g, folder); break;
+			case "--render-michael": await Garnono(g, folder); break;
 			default: break;
 		}
 	}
@@ -171,8 +171,8 @@ public static partial class RenderCli
 			("player-weather", s => { s.Weather = forecast; s.Hovered = true; s.Open = true; }, false, 560, 220),
 			("player-forecast", s => { s.Weather = forecast; s.Hovered = true; s.Open = true; s.Page = IslandPage.Forecast; }, false, 560, 220),
 			("player-timer", s => { s.Hovered = true; s.Open = true; s.Page = IslandPage.Timer; }, false, 560, 220),
-			("player-timer-alarm", s => { s.Hovered = true; s.Open = true; s.Page = IslandPage.Timer; TimerAlarm(s); }, false, 560, 220),
-			("player-timer-gear", s => { s.Hovered = true; s.Open = true; s.Page = IslandPage.Timer; TimerGear(s); }, false, 560, 220),
+			("player-timer-alarm", s => { s.Hovered = true; s.Open = true; s.Page = IslandPage.Timer; OpenAlarm(s); }, false, 560, 220),
+			("player-timer-gear", s => { s.Hovered = true; s.Open = true; s.Page = IslandPage.Timer; ReadyAlarmSounds(s); }, false, 560, 220),
 			("player-notes", s => { s.Hovered = true; s.Open = true; s.Page = IslandPage.Notes; }, false, 560, 220),
 			("player-forecast-scale-085", s => { s.Weather = forecast; s.Hovered = true; s.Open = true; s.Page = IslandPage.Forecast; s.Scale = 0.85; }, false, 560, 220),
 			("player-forecast-scale-120", s => { s.Weather = forecast; s.Hovered = true; s.Open = true; s.Page = IslandPage.Forecast; s.Scale = 1.2; }, false, 560, 240),
@@ -221,17 +221,17 @@ public static partial class RenderCli
 			("headphones-idle-weather-open", s => { s.HasMusic = false; s.IdleHeadphones = airpods; s.ForceHeadphones = true; s.Weather = forecast; s.Hovered = true; s.Open = true; }, false, 560, 220),
 			("headphones-idle-forecast-open", s => { s.HasMusic = false; s.IdleHeadphones = airpods; s.ForceHeadphones = true; s.Weather = forecast; s.Hovered = true; s.Open = true; s.Page = IslandPage.Forecast; }, false, 560, 220),
 			("hud-charging", s => { s.Hud = new LevelHud(LevelKind.Battery, 0.84, false, "bolt.fill", false); }, false, 560, 120),
-			("big-calendar", s => { ShowBig(s, BigWidget.Calendar); }, false, 780, 250),
-			("big-weather", s => { ShowBig(s, BigWidget.Weather); s.Weather = forecast; }, false, 780, 250),
-			("big-weather-nolocation", s => { ShowBig(s, BigWidget.Weather); s.WeatherState = WeatherStatus.NoLocation; }, false, 780, 250),
-			("big-weather-off", s => { ShowBig(s, BigWidget.Weather); }, false, 780, 250),
-			("big-notes", s => { ShowBig(s, BigWidget.Notes); }, false, 780, 250),
-			("big-timer", s => { ShowBig(s, BigWidget.Timer); }, false, 780, 250),
-			("big-timer-settings", s => { ShowBig(s, BigWidget.Timer); TimerAlarm(s); }, false, 780, 250),
-			("big-timer-gear", s => { ShowBig(s, BigWidget.Timer); TimerGear(s); }, false, 780, 250),
+			("big-calendar", s => { ShowWidget(s, BigWidget.Calendar); }, false, 780, 250),
+			("big-weather", s => { ShowWidget(s, BigWidget.Weather); s.Weather = forecast; }, false, 780, 250),
+			("big-weather-nolocation", s => { ShowWidget(s, BigWidget.Weather); s.WeatherState = WeatherStatus.NoLocation; }, false, 780, 250),
+			("big-weather-off", s => { ShowWidget(s, BigWidget.Weather); }, false, 780, 250),
+			("big-notes", s => { ShowWidget(s, BigWidget.Notes); }, false, 780, 250),
+			("big-timer", s => { ShowWidget(s, BigWidget.Timer); }, false, 780, 250),
+			("big-timer-settings", s => { ShowWidget(s, BigWidget.Timer); OpenAlarm(s); }, false, 780, 250),
+			("big-timer-gear", s => { ShowWidget(s, BigWidget.Timer); ReadyAlarmSounds(s); }, false, 780, 250),
 			("big-tasks", s =>
 			{
-				ShowBig(s, BigWidget.Tasks);
+				ShowWidget(s, BigWidget.Tasks);
 				s.Tasks =
 				[
 					new IslandTaskItem { Id = "1", Title = "Call Mum" },
@@ -239,17 +239,17 @@ public static partial class RenderCli
 					new IslandTaskItem { Id = "3", Title = "Water the plants" },
 				];
 			}, false, 780, 250),
-			("big-ley", s => { LeyFiles(s, [AppFile(["Assets", "M9", "airpods-spin.png"]), AppFile(["Assets", "WhatsNew.json"]), AppFile(["Needle.exe"])]); }, false, 780, 250),
+			("big-ley", s => { ShowShelf(s, [FromBase(["Assets", "M9", "airpods-spin.png"]), FromBase(["Assets", "WhatsNew.json"]), FromBase(["Needle.exe"])]); }, false, 780, 250),
 			("big-ley-many", s =>
 			{
-				LeyFiles(s, ["Screenshot_2026-11-14-19-30-12-845_com.android.chrome.png", AppFile(["Needle.exe"]), "Needle-source-1.0.8",
+				ShowShelf(s, ["Screenshot_2026-11-14-19-30-12-845_com.android.chrome.png", FromBase(["Needle.exe"]), "Needle-source-1.0.8",
 					"U0123456789abcdef0123456789abcdef.jpg", ".env", "Set list.docx", "Invoice 0412.pdf"]);
 			}, false, 780, 250),
-			("big-ley-empty", s => { LeyFiles(s, []); }, false, 780, 250),
-			("big-ley-drop", s => { LeyFiles(s, [AppFile(["Needle.exe"]), AppFile(["Assets", "WhatsNew.json"])]); s.FileDrag = true; }, false, 780, 250),
-			("big-ley-drop-keep", s => { LeyFiles(s, [AppFile(["Needle.exe"]), AppFile(["Assets", "WhatsNew.json"])]); s.FileDrag = true; s.DropTarget = LeyZone.Keep; }, false, 780, 250),
-			("big-ley-drop-glass", s => { LeyFiles(s, [AppFile(["Needle.exe"]), AppFile(["Assets", "WhatsNew.json"])]); s.FileDrag = true; s.DropTarget = LeyZone.Keep; }, false, 780, 250),
-			("big-ley-hover", s => { LeyFiles(s, [AppFile(["Assets", "M9", "airpods-spin.png"]), AppFile(["Assets", "WhatsNew.json"]), AppFile(["Needle.exe"])]); }, false, 780, 250),
+			("big-ley-empty", s => { ShowShelf(s, []); }, false, 780, 250),
+			("big-ley-drop", s => { ShowShelf(s, [FromBase(["Needle.exe"]), FromBase(["Assets", "WhatsNew.json"])]); s.FileDrag = true; }, false, 780, 250),
+			("big-ley-drop-keep", s => { ShowShelf(s, [FromBase(["Needle.exe"]), FromBase(["Assets", "WhatsNew.json"])]); s.FileDrag = true; s.DropTarget = LeyZone.Keep; }, false, 780, 250),
+			("big-ley-drop-glass", s => { ShowShelf(s, [FromBase(["Needle.exe"]), FromBase(["Assets", "WhatsNew.json"])]); s.FileDrag = true; s.DropTarget = LeyZone.Keep; }, false, 780, 250),
+			("big-ley-hover", s => { ShowShelf(s, [FromBase(["Assets", "M9", "airpods-spin.png"]), FromBase(["Assets", "WhatsNew.json"]), FromBase(["Needle.exe"])]); }, false, 780, 250),
 		];
 
 		foreach ((string name, Action<IslandState> set, bool floats, float w0, float h0) in poses)
@@ -267,8 +267,8 @@ public static partial class RenderCli
 				float width = w0;
 				float height = floating ? 240 : h0;
 				Action<IslandView>? hover = name == "big-ley-hover" ? v => v.LeyPointer(53, 90)
-					: name.EndsWith("-gear", StringComparison.Ordinal) ? v => HoverGear(v, state)
-					: name == "player-weather" ? v => HoverWeather(v, state)
+					: name.EndsWith("-gear", StringComparison.Ordinal) ? v => CheckGearHits(v, state)
+					: name == "player-weather" ? v => CheckCoverHits(v, state)
 					: null;
 				ContainerVisual visual = Scene(g, fonts, width, height, NotchGeometry.For(width, shape, 0), state, song, cover,
 					floating ? 24 : 0, name.EndsWith("-glass"), hover, 0.3, false, null);

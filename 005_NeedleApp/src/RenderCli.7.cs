@@ -23,23 +23,23 @@ public static partial class RenderCli
         public required CheckSong Song;
         public (CoverCandidate Candidate, CoverFinder.Picture Picture)? Reference;
         public double Flatness;
-        public (CoverSource Source, int Width, int Height)? Big;
+        public (CoverSource source, int width, int height)? Big;
         public bool Confirmed => Reference.HasValue;
         /// <summary>
         /// Big enough means the longer side is at least 1000 pixels; with no big picture it is
         /// false.
         /// </summary>
-        public bool BigEnough => Big is { } big && Math.Max(big.Width, big.Height) >= 1000;
+        public bool BigEnough => Big is { } big && Math.Max(big.width, big.height) >= 1000;
         public readonly Dictionary<CoverSource, int> Nominated = new();
         public readonly HashSet<CoverSource> Silent = new();
         public readonly Dictionary<CoverSource, List<(CoverCandidate Candidate, CoverFinder.Picture Picture)>> Tops = new();
-        public readonly List<(CoverSource A, CoverSource B, double Distance)> Shared = new();
-        public readonly List<(CoverSource A, CoverSource B, double Distance)> Firsts = new();
+        public readonly List<(CoverSource left, CoverSource right, double difference)> Shared = new();
+        public readonly List<(CoverSource left, CoverSource right, double difference)> Firsts = new();
         /// <summary>
         /// Starts at 1, so any real distance found replaces it.
         /// </summary>
         public double Closest = 1;
-        public readonly List<(CoverCandidate Candidate, double Distance)> Others = new();
+        public readonly List<(CoverCandidate cover, double difference)> Others = new();
     }
 
     private static async Task TrialNoticePictures(Graphics g, string folder)
@@ -155,7 +155,7 @@ public static partial class RenderCli
     internal static void ReadyAlarmSounds(IslandState s)
     {
         // Only sounds whose file exists next to the app are offered.
-        s.AlarmSoundsHere = AlarmSounds.Available(n => File.Exists(TimerAlarm.FileOf(n)));
+        s.AlarmSoundsHere = AlarmSounds.Available(n => File.Exists(Needle.Platform.TimerAlarm.FileOf(n)));
         s.AlarmSound = "Alarm03";
         s.AlarmVolume = 0.6;
     }
