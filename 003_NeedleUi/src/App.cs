@@ -100,12 +100,19 @@ public partial class App : Microsoft.UI.Xaml.Application
    {
       queue = DispatcherQueue.GetForCurrentThread();
       var env = Environment.GetCommandLineArgs().Skip(1).ToArray();
+      // A render run draws its pictures and leaves; it has no Needle and no pipe.
+      if (RenderCli.Job(env) is { } job)
+      {
+         await RenderCli.Run(job.Flag, job.Folder);
+         Exit();
+         return;
+      }
       prestarted = env.Contains("--prestart");
       if (prestarted)
          // A pre-started Interface has no window until clicked; its time to live counts from here.
          prestartedAt = Environment.TickCount64;
 
-      var window = prestarted ? null : Arg(env, "--window");
+      var window = prestarted ? null : Arg(env, "--show");
       Log.Info($"ui: {string.Join(' ', env)}");
 
       // No window is still an Interface: hide on demand, leave at idle.
@@ -115,7 +122,7 @@ public partial class App : Microsoft.UI.Xaml.Application
 
       // Build the window before the pipe: it is needed whether or not Needle is there to talk to, and a failed
       // connection must not be the reason someone clicking the icon gets nothing.
-      if (!prestarted) Show(window ?? "mini", ParseAnchor(env));
+      if (!prestarted) Show(window ?? "mini", ParseAnchor(env), Arg(env, "--text"));
 
       var server = int.Parse(Arg(env, "--pipe") ?? throw new InvalidOperationException("needle had no pipe to give the interface"));
       var pipeName = MiniWindow.Pipe(server);

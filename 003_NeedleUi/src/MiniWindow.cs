@@ -21,7 +21,7 @@ namespace Needle.Ui;
 /// The mini player's window: a small resizable window with the player drawn
 /// into its title bar, hidden rather than closed.
 /// </summary>
-public sealed unsafe partial class MiniWindow : Window
+public sealed partial class MiniWindow : Window
 {
     public const int Width = 620;
     public const int Height = 540;
@@ -41,7 +41,24 @@ public sealed unsafe partial class MiniWindow : Window
     const uint KeepPlace = Native.SWP_NOMOVE | Native.SWP_NOSIZE | Native.SWP_NOACTIVATE;
 
     [LibraryImport("user32.dll", EntryPoint = "GetClassNameW")]
-    private static partial int GetClassName(nint hwnd, char* name, int max);
+    private static unsafe partial int GetClassName(nint hwnd, char* name, int max);
+
+    [LibraryImport("comctl32.dll")]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static unsafe partial bool SetWindowSubclass(nint hwnd, delegate* unmanaged<nint, uint, nint, nint, nuint, nuint, nint> proc, nuint id, nuint data);
+
+    /// <summary>The name of the pipe Needle.exe of that process id serves the Interface on.</summary>
+    public static string Pipe(int pid) => "Needle.Ui." + pid;
+
+    /// <summary>How long a start waits for Needle's first state before it goes on without it.</summary>
+    public static readonly TimeSpan AskWhilePrestarting = TimeSpan.FromSeconds(5);
+
+    /// <summary>Hooks the window so that Windows asks MinimumSizeHook for its least size.</summary>
+    unsafe void HoldMinimumSize()
+    {
+        if (!SetWindowSubclass(Hwnd, &MinimumSizeHook, 1, 0))
+            Log.Warn("mini: no minimum size (Windows' error " + Marshal.GetLastSystemError() + ")");
+    }
 
     bool shown;
     public bool Shown => shown;
@@ -317,7 +334,7 @@ public sealed unsafe partial class MiniWindow : Window
     /// its monitor, plus the frame.
     /// </summary>
     [UnmanagedCallersOnly]
-    static nint MinimumSizeHook(nint hwnd, uint msg, nint wParam, nint lParam, nuint id, nuint data)
+    static unsafe nint MinimumSizeHook(nint hwnd, uint msg, nint wParam, nint lParam, nuint id, nuint data)
     {
         var result = Native.DefSubclassProc(hwnd, msg, wParam, lParam);
         // The default result is taken first and only the minimum track size is raised afterwards,
@@ -338,7 +355,7 @@ public sealed unsafe partial class MiniWindow : Window
         return result;
     }
 
-    static void LeastSize(nint hwnd, Native.MINMAXINFO* info)
+    static unsafe void LeastSize(nint hwnd, Native.MINMAXINFO* info)
     {
         var monitor = new Native.MONITORINFOEX { cbSize = sizeof(Native.MONITORINFOEX) };
         if (!Native.GetMonitorInfo(Native.MonitorFromWindow(hwnd, 2u), ref monitor))   // the nearest monitor
@@ -396,7 +413,7 @@ public sealed unsafe partial class MiniWindow : Window
     /// <summary>
     /// The child window that holds the content, found by its class name.
     /// </summary>
-    internal static nint? ContentWindow(nint hwnd)
+    internal static unsafe nint? ContentWindow(nint hwnd)
     {
         char* name = stackalloc char[64];
         for (var w = Native.GetWindow(hwnd, Native.GW_CHILD); w != 0; w = Native.GetWindow(w, Native.GW_HWNDNEXT))
@@ -431,19 +448,19 @@ public sealed unsafe partial class MiniWindow : Window
         var pause = MiniAppWindow.StateOf(shown, minimised, active, Environment.TickCount64 - deactivatedAt);
         switch (MiniAppWindow.Decide(pause, toggle, code))
         {
-        case MiniOpenStep.Hide:
+        case MiniOpenStep.Close:
             Hide();
             break;
-        case MiniOpenStep.Unpause:
+        case MiniOpenStep.Restore:
             if (AppWindow.Presenter is OverlappedPresenter presenter)
                 presenter.Restore(activateWindow: true);
             FollowMinimised();
             Front(drawn);
             break;
-        case MiniOpenStep.Focus:
+        case MiniOpenStep.Front:
             Front(drawn);
             break;
-        case MiniOpenStep.ToCode:
+        case MiniOpenStep.Code:
             CodeInstead();
             break;
         default:
