@@ -560,7 +560,7 @@ public partial class App : Microsoft.UI.Xaml.Application
       var care = UiTrims.For(trimFrom, now);
       // A trim already running, or a quit under way, skips this one instead of stacking a second
       // on top.
-      if (care is UiTrim.Nothing || trimming || quitting) return;
+      if (care is UiTrim.Skip || trimming || quitting) return;
 
       trimming = true;
       try
@@ -568,7 +568,7 @@ public partial class App : Microsoft.UI.Xaml.Application
          long before = PrivateMegabytes();
          // The check passes only while no more windows are shown than when the trim started, so a
          // window reopened during the frame wait stops the heavier steps.
-         await TrimMemory(() => ShownCount <= now && !quitting, care is UiTrim.Everything);
+         await TrimMemory(() => ShownCount <= now && !quitting, care is UiTrim.Full);
          Log.Info($"ui: memory given back{(now > 0 ? $" with {now} window(s) open" : "")}: private {before} → {PrivateMegabytes()} MB");
       }
       catch (Exception e) { Log.Warn("ui: memory not trimmed (" + e.Message + ")"); }

@@ -2,7 +2,6 @@ using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
-using MiniShell = Needle.Ui.MiniPlayerShell;
 using Needle.Displays;
 using Needle.Ipc;
 using Needle.Media;
@@ -28,7 +27,7 @@ internal static partial class RenderCli
         "--render-timing-ahead",
         "--render-taskbar-preview",
         "--render-soft-edge",
-        "--render-caption", "--render-frame", "--render-sale",
+        "--render-caption", "--render-frame", "--render-sale", "--render-now",
     };
 
     /// Peak level per player style, so the poses that read a moving field all agree.

@@ -15,7 +15,7 @@ namespace Needle.Ui;
 /// </summary>
 internal static partial class RenderCli
 {
-    public static async Task RunAsync(Stage stage, string folder, bool saleOnly)
+    private static async Task RunAsync(Stage stage, string folder, bool saleOnly)
     {
         // a cover the mini-app can paint — a diagonal gradient stands in for real artwork
         var cover = await PosedCover(640);

@@ -6,10 +6,8 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Needle.Audio;
-using Needle.EmbyKit;
 using Needle.Ipc;
-using Needle.Navigation;
-using Needle.Platform.Native;
+using static Needle.Platform.Native;
 using Needle.Rendering;
 using Needle.Settings;
 using Needle.Taskbar;
@@ -234,6 +232,36 @@ internal static partial class RenderCli {
         }
         Write(ok ? "ok" : "FAILED");
         return ok;
+
+        void Write(string line) {
+            Console.WriteLine(line);
+            File.AppendAllText(file, line + Environment.NewLine);
+        }
+
+        void Mark(string what) => Write($"— {what}: {mini.AppWindow.ClientSize.Width}x{mini.AppWindow.ClientSize.Height} px");
+
+        // What the window answers at a point of the client area, in layout units, against what it should.
+        bool CheckHit(string what, double x, double y, int want) {
+            var at = new POINT { X = (int)Math.Round(x * scale), Y = (int)Math.Round(y * scale) };
+            ClientToScreen(hwnd, ref at);
+            var (hit, path) = HitTest(hwnd, at);
+            Write($"{what}: {HitName(hit)}{(hit == want ? "" : $" — should be {HitName(want)} ({path})")}");
+            return hit == want;
+        }
+
+        // The title row is the caption, and its buttons are the window's own.
+        bool CheckRow(string what) =>
+            CheckHit(what + ", the title row", 264, mid, HTCAPTION)
+            & CheckHit(what + ", Close", mini.Shell.ActualWidth - 0.5 * button, mid, HTCLOSE)
+            & CheckHit(what + ", Minimize", mini.Shell.ActualWidth - 2.5 * button, mid, HTMINBUTTON);
+
+        // The click-through regions leave the caption buttons alone, so the window can still be closed and moved.
+        bool CheckDrag(string what) {
+            var free = bar.RightInset <= 0 || nonClient.GetRegionRects(NonClientRegionKind.Passthrough)
+                .All(r => r.X + r.Width <= mini.AppWindow.ClientSize.Width - bar.RightInset);
+            Write($"{what}: {(free ? "the caption buttons stay the window's" : "a click-through region covers the caption buttons")}");
+            return free;
+        }
     }
 
     /// <summary>
@@ -303,26 +331,11 @@ internal static partial class RenderCli {
 
     public static async Task Run(string flag, string folder) {
         switch (flag) {
-            case "--render-enqueue": await EnqueueSnapshots(folder); break;
             case "--render-caption": await Caption(folder); break;
-            case "--render-taskbar": await TaskbarPreviews(new Stage(normal: true), folder); break;
+            case "--render-now": await NowPlaying(folder, false); break;
+            case "--render-sale": await NowPlaying(folder, true); break;
             // Any recognised flag without its own case falls through to the general snapshot run.
             default: await RenderSnapshots(folder); break;
-        }
-    }
-
-    /// <summary>Every taskbar mode in the preview, one shot each.</summary>
-    static async Task TaskbarPreviews(Stage stage, string folder) {
-        foreach (var mode in new[] { TaskbarMode.Weather, TaskbarMode.MiniPlayer, TaskbarMode.Clock, TaskbarMode.Date }) {
-            // A new preview is built for each mode so that no state from the previous shot carries
-            // over.
-            var preview = new TaskbarPreview(96, downLane: true, flipped: true) { Width = 330 };
-            preview.Show(mode, 0x66000000);
-            await stage.Show(preview, 330, 96);
-            await Task.Delay(400);
-            // The lowered mode name becomes the file name, for example
-            // taskbar-preview-miniplayer.png.
-            await stage.Save(Path.Combine(folder, $"taskbar-preview-{mode.ToString().ToLowerInvariant()}.png"), 0.8);
         }
     }
 
