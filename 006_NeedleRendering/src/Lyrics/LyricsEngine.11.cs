@@ -302,26 +302,26 @@ public sealed partial class LyricsEngine : IDisposable
     static readonly float[] WallBuckets = { 24, 32, 48, 64, 96, 128, 192, 256, 384 };
     static readonly Vector3 WaveK = new(1.31f, 2.63f, 6.10f);
 
-    static Vector2 MakeLyricsNodeCoordinate((int, int) c, int salt, ref NodeScope a)
+    static Vector2 CellPoint((int, int) c, int salt, int i)
     {
         // The same node index and salt always give the same jitter, so the map layout is
         // repeatable between frames.
-        Vector2 d = new(Seeded(a.i, salt), Seeded(a.i, salt + 1));
+        Vector2 d = new(Seeded(i, salt), Seeded(i, salt + 1));
         Vector2 off = d - new Vector2(0.5f);
         // Cell (c1, c2) maps to its centre on an 8 by 3 grid, jittered by up to ±0.31 cell, then
         // normalised to 0..1; cell (3, 1) with no jitter gives (0.4375, 0.5).
         return (new Vector2(c.Item1, c.Item2) + new Vector2(0.5f) + off * 0.62f) / new Vector2(8f, 3f);
     }
     /// <summary>Node distance on the 8×3 map, a row counting 1.4 times a column.</summary>
-    internal static float MetroPerceptualDistance((int, int) a, (int, int) b)
+    internal static float CellDistance((int, int) a, (int, int) b)
     {
         Vector2 d = new((float)(a.Item1 - b.Item1), (a.Item2 - b.Item2) * 1.4f);
         return MathF.Sqrt(d.X * d.X + d.Y * d.Y);
     }
-    Vector2 NodeOnScreen(int i, ref MetroMapScope a)
-        => new(a.width / 2f + (a.map.Point[i].X - 0.5f) * a.areaW,
-            a.height * (float)a.scene.Centre + (a.map.Point[i].Y - 0.5f) * a.areaH);
-    void AddLine(Vector2 from, Vector2 to, Vector3 ink, float alpha, float half, float glow, bool taper, ref MetroMapScope a)
+    static Vector2 StarAt(StarMap map, int i, float width, float height, float areaW, float areaH)
+        => new(width / 2f + (map.Point[i].X - 0.5f) * areaW,
+            height / 2f + (map.Point[i].Y - 0.5f) * areaH);
+    void Segment(List<Draw> output, Vector2 from, Vector2 to, Vector3 ink, float alpha, float half, float glow, bool taper)
     {
         Vector2 d = to - from;
         float length = d.Length();
@@ -329,7 +329,7 @@ public sealed partial class LyricsEngine : IDisposable
         // zero-length segment would be meaningless.
         if (length > 0.5f && alpha > 0.003f)
         {
-            a.output.Add(new Draw
+            output.Add(new Draw
             {
                 Glyph = lineGlyph,
                 Center = (from + to) / 2f,
@@ -347,42 +347,43 @@ public sealed partial class LyricsEngine : IDisposable
             });
         }
     }
-    void AddLink(Vector2 from, Vector2 to, ref MetroMapScope a, ref LinkScope b)
-        => AddLine(from, from + (to - from) * b.reach, b.ink, b.bright * a.fading, a.unit, a.unit * WallGape, false, ref a);
-    void AddWord(bool italicFace, float amount, ref CaptionScope a, ref CaptionWordScope b)
+    void Link(List<Draw> output, Vector2 from, Vector2 to, float reach, float bright, Vector3 ink, float unit, float fading)
+        => Segment(output, from, from + (to - from) * reach, ink, bright * fading, unit, unit * WallGape, false);
+    void AddWord(List<Draw> output, LyricWord word, float textX, float y, float size, float tilt, float swing, float bar,
+        Vector3 ink, Vector3 barInk, Vector3 barText, float alpha, float shadow, bool italicFace, float amount)
     {
         if (amount > 0.002f)
         {
-            Glyph g = TextGlyph(b.word.Text, italicFace ? Face.Italic : Face.Regular, b.size);
+            Glyph g = TextGlyph(word.Text, italicFace ? Face.Italic : Face.Regular, size);
             if (g != null)
-                a.output.Add(new Draw
+                output.Add(new Draw
                 {
                     Glyph = g,
-                    Center = new Vector2(b.textX, b.y),
-                    Size = b.size,
-                    Ink = b.ink,
-                    BarInk = b.barInk,
-                    BarText = b.barText,
-                    Bar = b.bar,
-                    Shadow = a.shadow,
-                    Alpha = b.alpha * amount,
-                    Angle = b.tilt + b.swing,
+                    Center = new Vector2(textX, y),
+                    Size = size,
+                    Ink = ink,
+                    BarInk = barInk,
+                    BarText = barText,
+                    Bar = bar,
+                    Shadow = shadow,
+                    Alpha = alpha * amount,
+                    Angle = tilt + swing,
                 });
         }
     }
-    void DrawBack(CoverTexture cover, float alpha, ref BackScope a)
+    void DrawCover(CoverTexture cover, float alpha, LyricsScene scene, float w, float h, int backMode, bool plainBack)
     {
         // With no cover, mode 4 becomes 5, a plain background keeps its mode and anything else
         // falls back to mode 2; with a cover the mode is used as is.
-        int mode = cover == null ? a.mode == 4 ? 5 : a.plainBack ? a.mode : 2 : a.mode;
+        int mode = cover == null ? backMode == 4 ? 5 : plainBack ? backMode : 2 : backMode;
         var uniforms = new BackUniforms
         {
-            Aspect = a.w / a.h,
-            Time = (float)a.scene.Time,
+            Aspect = w / h,
+            Time = (float)scene.Time,
             Mode = mode,
             Alpha = alpha,
-            Width = a.w,
-            Height = a.h,
+            Width = w,
+            Height = h,
         };
         Set(backBuffer, in uniforms);
         context.PSSetShaderResource(0, cover?.Picture ?? blank);
@@ -584,7 +585,7 @@ public sealed partial class LyricsEngine : IDisposable
             }
         }
     }
-    static Vector2 PosterSpot(ref PosterScope a, ref PosterWordScope b, ref PosterGlyphScope c, ref PosterHomeScope d)
+    static Vector2 CloudSpot(ref PrimitiveArgs a, ref WordArgs b, ref GoldenArgs c, ref CloudArgs d)
     {
         // Distance lies between 0.2 and 1.2 spreads, pushed toward the rim by PosterRim; half the
         // glyphs turn one way and half the other.
@@ -593,5 +594,58 @@ public sealed partial class LyricsEngine : IDisposable
         float scale = 1f + 0.14f * MathF.Sin(a.time.Breath * (1 + (int)(PtRandom(b.word.Id, c.i, 7) * 2f)) + PtRandom(b.word.Id, c.i, 8) * MathF.PI * 2f);
         // The vertical offset is flattened by 0.7 relative to the horizontal SlotPitch scale.
         return d.home + new Vector2(MathF.Cos(angle) * distance * SlotPitch, MathF.Sin(angle) * distance * 0.7f) * scale;
+    }
+
+    // What the map, caption, wave, lines, metro and poster helpers above read of their layout.
+    struct WaveScope
+    {
+        public IReadOnlyList<LyricWord> words;
+        public double pos;
+        public Vector2 camera;
+        public List<((int, int) Line, float Slot, float Presence, int Start, int End)> lines;
+    }
+
+    struct LinesScope
+    {
+        public LinesKaraoke song;
+        public float room, font, bucket;
+        public bool column;
+    }
+
+    struct MetroRouteScope
+    {
+        public MetroRoute route;
+        public List<MetroTry> tries;
+        public Vector2 start;
+        public float before, tangent45;
+        public int line, n, prevSide;
+    }
+
+    struct BoundsScope { public Vector2 min, max; }
+
+    struct FitScope { public float fw, fh; }
+
+    struct MetroViewScope
+    {
+        public IReadOnlyList<LyricWord> words;
+        public MetroPlan plan;
+        public List<Draw> output;
+        public Vector2 cam, middle, flip;
+        public float w, h, unit, shadow;
+        public int count;
+    }
+
+    struct MetroStopScope
+    {
+        public int i;
+        public float named;
+    }
+
+    struct MetroNameScope
+    {
+        public MetroRoute route;
+        public Vector3 ink;
+        public Vector2 slide;
+        public float px, alpha;
     }
 }

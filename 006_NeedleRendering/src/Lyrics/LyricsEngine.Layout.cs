@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Numerics;
-using Needle.Core;
 using Needle.Lyrics;
 using Vortice.Direct3D11;
 
@@ -12,10 +11,10 @@ public sealed partial class LyricsEngine : IDisposable
 {
     private List<Draw> Layout(LyricsScene scene, float w, float h, int samples)
     {
-        if (scene.Status != LyricsStatus.Lyrics) return Message(scene, w, h);
+        if (scene.Status != LyricsStatus.Synced) return Message(scene, w, h);
         var styled = StyleLayout(scene, w, h, samples);
         if (styled != null) return styled;
-        if (scene.Style == LyricsStyle.Constellation) return Constellation(scene, w, h);
+        if (scene.Style == LyricsStyle.Stars) return Constellation(scene, w, h);
         if (scene.Style == LyricsStyle.Terminal) return Terminal(scene, w, h);
         if (scene.Style == LyricsStyle.Lines) return Lines(scene, w, h);
         var list = new List<Draw>();
@@ -28,11 +27,51 @@ public sealed partial class LyricsEngine : IDisposable
         return list;
     }
 
+    /// <summary>
+    /// The layout of a style that lays itself out; null for the styles Layout draws itself (Stars,
+    /// Terminal, Lines) and for the moving words (BigWords, Lens), which go through Draws.
+    /// </summary>
+    private List<Draw>? StyleLayout(LyricsScene scene, float w, float h, int samples) => scene.Style switch
+    {
+        LyricsStyle.Breath => LayoutBreath(scene, w, h, samples),
+        LyricsStyle.Chrome => LayoutChrome(scene, w, h, samples),
+        LyricsStyle.Collage => LayoutCollage(scene, w, h, samples),
+        LyricsStyle.Glow => LayoutGlow(scene, w, h, samples),
+        LyricsStyle.Hologram => LayoutHologram(scene, w, h, samples),
+        LyricsStyle.Particles => LayoutParticles(scene, w, h, samples),
+        LyricsStyle.Poster => LayoutPoster(scene, w, h, samples),
+        LyricsStyle.Slot => LayoutSlot(scene, w, h, samples),
+        LyricsStyle.Split => LayoutSplit(scene, w, h, samples),
+        LyricsStyle.Tunnel => LayoutTunnel(scene, w, h, samples),
+        LyricsStyle.Wall => LayoutWall(scene, w, h, samples),
+        LyricsStyle.Waveform => LayoutWaveform(scene, w, h, samples),
+        LyricsStyle.Zoom => LayoutZoom(scene, w, h, samples),
+        _ => null,
+    };
+
+    /// <summary>
+    /// Whether the style's words are still on the move after the live word has landed, so the
+    /// stage keeps the words' frame rate.
+    /// </summary>
+    internal bool StillMoving(LyricsScene scene, WordClock clock, int width, int height) => scene.Style switch
+    {
+        LyricsStyle.Lines => LinesMoving(scene),
+        LyricsStyle.Globe => GlobeMoving(clock),
+        LyricsStyle.Tunnel => TunnelMoving(clock),
+        LyricsStyle.Wall => WallMoving(clock),
+        LyricsStyle.Waveform => WaveformMoving(clock),
+        LyricsStyle.Zoom => ZoomMoving(clock),
+        _ => false,
+    };
+
+    /// <summary>The styles that glide slowly between words: a one-refresh step of theirs may be held.</summary>
+    internal static bool MovesSlowly(LyricsStyle style) => style is LyricsStyle.Lines or LyricsStyle.Wall or LyricsStyle.Globe;
+
     // Lays out the moments around the next words so their glyphs are made before they are needed, until the deadline.
     public bool Prepare(LyricsScene scene, WordClock clock, int width, int height, long until, bool force, bool dearestFirst = false)
     {
         HeldWord = -1;
-        if (scene.Status != LyricsStatus.Lyrics || scene.Words.Count == 0) return false;
+        if (scene.Status != LyricsStatus.Synced || scene.Words.Count == 0) return false;
         var key = new PrepareKey(scene.Words, clock.Index, scene.Style, scene.Backdrop, scene.Pictures, width, height);
         if (key != prepareFor)
         {
@@ -196,7 +235,7 @@ public sealed partial class LyricsEngine : IDisposable
         var pastInk = Rgb(scene.Inks.Past);
         var nextInk = Rgb(scene.Inks.Next);
         float centre = h * (float)scene.Centre;
-        float waiting = scene.Backdrop is LyricsBackdrop.Cover or LyricsBackdrop.Blur ? WallGive : 0.30f;
+        float waiting = scene.Backdrop is LyricsBackdrop.Cover ? WallGive : 0.30f;
         int shown = clock.Index;
         BreathPlan plan = null, before = null, after = null;
         if (shown >= 0)
