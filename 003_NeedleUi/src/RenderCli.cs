@@ -80,8 +80,8 @@ internal static partial class RenderCli {
     [return: MarshalAs(UnmanagedType.Bool)]
     private static partial bool DeleteDC(nint dc);
 
-    [LibraryImport("gdi32.dll")]
-    private static partial nint CreateDIBSection(nint dc, ref BITMAPINFOHEADER info, uint usage, out nint bits, nint section, uint offset);
+    [DllImport("gdi32.dll")]
+    private static extern nint CreateDIBSection(nint dc, ref BITMAPINFOHEADER info, uint usage, out nint bits, nint section, uint offset);
 
     [LibraryImport("user32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]
@@ -91,9 +91,8 @@ internal static partial class RenderCli {
     [return: MarshalAs(UnmanagedType.Bool)]
     private static partial bool PtInRegion(nint region, int x, int y);
 
-    [LibraryImport("user32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static partial bool ClientToScreen(nint hwnd, ref POINT point);
+    [DllImport("user32.dll")]
+    private static extern bool ClientToScreen(nint hwnd, ref POINT point);
 
     /// <summary>
     /// Poses the mini window off the screen and checks what its title row answers to hit tests: at
@@ -366,19 +365,19 @@ internal static partial class RenderCli {
         [
             new OutputDevice("spk", "Speakers (Realtek(R) Audio)", OutputKind.Speakers),
             new OutputDevice("bt", "WH-1000XM4", OutputKind.Headphones),
-            new OutputDevice("hdmi", "LG ULTRAGEAR", OutputKind.Monitor),
+            new OutputDevice("hdmi", "LG ULTRAGEAR", OutputKind.Hdmi),
         ],
-        activeDefaultId: "spk", volume: 0.62, muted: false,
-        sessions: [
-            new AppAudio("spotify", "Spotify", null, 0.80, false, null, Idle: true),
+        DefaultId: "spk", Volume: 0.62, Muted: false,
+        Apps: [
+            new AppAudio("spotify", "Spotify", null, 0.80, false, null, Active: false),
             new AppAudio("edge", "Microsoft Edge", System.IO.File.Exists(
                 Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + @"\Microsoft\Edge\Application\msedge.exe")
                 ? Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + @"\Microsoft\Edge\Application\msedge.exe" : null,
-                0.45, false, null, Idle: true),
+                0.45, false, null, Active: false),
             new AppAudio("discord", "Discord", null, 1.0, false, "bt"),
             new AppAudio("system", "System Sounds", System.IO.File.Exists(
                 Environment.GetFolderPath(Environment.SpecialFolder.System) + @"\SndVol.exe")
                 ? Environment.GetFolderPath(Environment.SpecialFolder.System) + @"\SndVol.exe" : null,
                 0.5, true),
-        ], gain: true, gamma: 0.7);
+        ], PerAppOutput: true, Brightness: 0.7);
 }

@@ -11,6 +11,7 @@ using Needle.Ui.Mini;
 using Needle.Wallpapers;
 using Windows.Foundation;
 using Windows.UI;
+using BuddyMood = Needle.Ui.Mini.BuddyMood;
 
 namespace Needle.Ui.Sheets;
 
@@ -644,11 +645,11 @@ public sealed class WelcomeSheet
         // flipping the switch changes the keycap's face.
         var buddyBrush = KeycapColor.Find(s.SpeedColor);
         var colours = new Keycap.Colors(Hex(buddyBrush.Shine), Hex(buddyBrush.Top), Hex(buddyBrush.Side), Hex(buddyBrush.Legend));
-        var cap = new Border { Child = Keycap.Make(colours, 30, s.SpeedShown ? BuddyMood.Cheer : BuddyMood.Sleep, default) };
+        var cap = new Border { Child = Keycap.Make(colours, 30, s.SpeedShown ? BuddyMood.Celebrating : BuddyMood.Sleepy, default) };
         var buddySwitch = SettingSwitch(look, s.SpeedShown, (x, v) => x.SpeedShown = v);
         // Only the keycap's face follows the switch; its colours stay as they were when the page
         // was built.
-        buddySwitch.Toggled += on => cap.Child = Keycap.Make(colours, 30, on ? BuddyMood.Cheer : BuddyMood.Sleep, default);
+        buddySwitch.Toggled += on => cap.Child = Keycap.Make(colours, 30, on ? BuddyMood.Celebrating : BuddyMood.Sleepy, default);
         opts.Children.Add(Feature(cap, buddyBrush.Buddy, L("BuddyLine"), buddySwitch, wrapAt: 176));
         stack.Children.Add(Card(opts));
 
