@@ -125,7 +125,7 @@ public partial class App : Microsoft.UI.Xaml.Application
       if (!prestarted) Show(window ?? "mini", ParseAnchor(env), Arg(env, "--text"));
 
       var server = int.Parse(Arg(env, "--pipe") ?? throw new InvalidOperationException("needle had no pipe to give the interface"));
-      var pipeName = MiniWindow.Pipe(server);
+      var pipeName = UiPipe.Named(server);
 
       // Needle ending without a word ends the Interface too.
       try

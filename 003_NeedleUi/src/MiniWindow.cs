@@ -47,9 +47,6 @@ public sealed partial class MiniWindow : Window
     [return: MarshalAs(UnmanagedType.Bool)]
     private static unsafe partial bool SetWindowSubclass(nint hwnd, delegate* unmanaged<nint, uint, nint, nint, nuint, nuint, nint> proc, nuint id, nuint data);
 
-    /// <summary>The name of the pipe Needle.exe of that process id serves the Interface on.</summary>
-    public static string Pipe(int pid) => "Needle.Ui." + pid;
-
     /// <summary>How long a start waits for Needle's first state before it goes on without it.</summary>
     public static readonly TimeSpan AskWhilePrestarting = TimeSpan.FromSeconds(5);
 
