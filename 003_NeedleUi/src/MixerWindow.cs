@@ -11,6 +11,7 @@ public sealed class MixerWindow
     readonly NotchSheetWindow window = new(new Size(340, 420)) { ByTray = true };
     readonly MixerView view;
     readonly Action follow;
+    long putAwayAt = -10000;
 
     public bool Shown => window.Shown;
 
@@ -21,7 +22,12 @@ public sealed class MixerWindow
         follow = ShapedWindow.Guarded("mixer: state", () => { if (window.Shown) view.Update(App.State.Mixer); });
         App.StateChanged += follow;
         // A popover: a click elsewhere puts it away.
-        window.Activated += (_, e) => { if (e.WindowActivationState == WindowActivationState.Deactivated) window.Close_(); };
+        window.Activated += (_, e) =>
+        {
+            if (e.WindowActivationState != WindowActivationState.Deactivated || !window.Shown) return;
+            putAwayAt = Environment.TickCount64;
+            window.Close_();
+        };
         window.Closed_ += () =>
         {
             ((App)Application.Current).WatchPeaks(this, false);
@@ -38,6 +44,9 @@ public sealed class MixerWindow
             window.Close_();
             return;
         }
+        // The tray click that took the focus away already put it away: that click is the toggle.
+        if (Environment.TickCount64 - putAwayAt < 400)
+            return;
         view.Update(App.State.Mixer);
         window.Open(anchor);
         ((App)Application.Current).WatchPeaks(this, true);
