@@ -13,7 +13,7 @@ namespace Needle.Ui.Sheets;
 /// <summary>The licence code sheet: where a code is typed in and handed to Needle, which checks it ("activate").</summary>
 public sealed class CodeSheet
 {
-    readonly NotchSheetWindow window = new(new Size(380, 230));
+    readonly NotchSheetWindow window = new(new Size(380, 230)) { HidesIsland = true };
     readonly TextBox code = new() { PlaceholderText = Strings.Get("Code.Enter") };
     readonly TextBlock status = new() { FontSize = 12, TextWrapping = TextWrapping.Wrap, Foreground = new SolidColorBrush(Colors.White) { Opacity = 0.6 } };
 
