@@ -22,7 +22,7 @@ public sealed class TourCardWindow
         var page = new StackPanel { Spacing = 12, Padding = new Thickness(20) };
         page.Children.Add(step);
         var buttons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right };
-        buttons.Children.Add(CodeSheet.SheetButton(Strings.Get("Tour.SkipAll"), false, ShapedWindow.Guarded("tour card: skip all", sheet.CloseAll)));
+        buttons.Children.Add(CodeSheet.SheetButton(Strings.Get("Tour.SkipTour"), false, ShapedWindow.Guarded("tour card: skip all", sheet.CloseAll)));
         buttons.Children.Add(CodeSheet.SheetButton(Strings.Get("Tour.SkipStep"), true, ShapedWindow.Guarded("tour card: skip", sheet.SkipStep)));
         page.Children.Add(buttons);
         window.SetContent(page);
