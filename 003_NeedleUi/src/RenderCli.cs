@@ -6,9 +6,7 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Needle.Audio;
-using Needle.EmbyKit;
 using Needle.Ipc;
-using Needle.Navigation;
 using static Needle.Platform.Native;
 using Needle.Rendering;
 using Needle.Settings;
@@ -82,8 +80,8 @@ internal static partial class RenderCli {
     [return: MarshalAs(UnmanagedType.Bool)]
     private static partial bool DeleteDC(nint dc);
 
-    [LibraryImport("gdi32.dll")]
-    private static partial nint CreateDIBSection(nint dc, ref BITMAPINFOHEADER info, uint usage, out nint bits, nint section, uint offset);
+    [DllImport("gdi32.dll")]
+    private static extern nint CreateDIBSection(nint dc, ref BITMAPINFOHEADER info, uint usage, out nint bits, nint section, uint offset);
 
     [LibraryImport("user32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]
@@ -93,9 +91,8 @@ internal static partial class RenderCli {
     [return: MarshalAs(UnmanagedType.Bool)]
     private static partial bool PtInRegion(nint region, int x, int y);
 
-    [LibraryImport("user32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static partial bool ClientToScreen(nint hwnd, ref POINT point);
+    [DllImport("user32.dll")]
+    private static extern bool ClientToScreen(nint hwnd, ref POINT point);
 
     /// <summary>
     /// Poses the mini window off the screen and checks what its title row answers to hit tests: at
@@ -234,6 +231,36 @@ internal static partial class RenderCli {
         }
         Write(ok ? "ok" : "FAILED");
         return ok;
+
+        void Write(string line) {
+            Console.WriteLine(line);
+            File.AppendAllText(file, line + Environment.NewLine);
+        }
+
+        void Mark(string what) => Write($"— {what}: {mini.AppWindow.ClientSize.Width}x{mini.AppWindow.ClientSize.Height} px");
+
+        // What the window answers at a point of the client area, in layout units, against what it should.
+        bool CheckHit(string what, double x, double y, int want) {
+            var at = new POINT { X = (int)Math.Round(x * scale), Y = (int)Math.Round(y * scale) };
+            ClientToScreen(hwnd, ref at);
+            var (hit, path) = HitTest(hwnd, at);
+            Write($"{what}: {HitName(hit)}{(hit == want ? "" : $" — should be {HitName(want)} ({path})")}");
+            return hit == want;
+        }
+
+        // The title row is the caption, and its buttons are the window's own.
+        bool CheckRow(string what) =>
+            CheckHit(what + ", the title row", 264, mid, HTCAPTION)
+            & CheckHit(what + ", Close", mini.Shell.ActualWidth - 0.5 * button, mid, HTCLOSE)
+            & CheckHit(what + ", Minimize", mini.Shell.ActualWidth - 2.5 * button, mid, HTMINBUTTON);
+
+        // The click-through regions leave the caption buttons alone, so the window can still be closed and moved.
+        bool CheckDrag(string what) {
+            var free = bar.RightInset <= 0 || nonClient.GetRegionRects(NonClientRegionKind.Passthrough)
+                .All(r => r.X + r.Width <= mini.AppWindow.ClientSize.Width - bar.RightInset);
+            Write($"{what}: {(free ? "the caption buttons stay the window's" : "a click-through region covers the caption buttons")}");
+            return free;
+        }
     }
 
     /// <summary>
@@ -303,26 +330,11 @@ internal static partial class RenderCli {
 
     public static async Task Run(string flag, string folder) {
         switch (flag) {
-            case "--render-enqueue": await EnqueueSnapshots(folder); break;
             case "--render-caption": await Caption(folder); break;
-            case "--render-taskbar": await TaskbarPreviews(new Stage(normal: true), folder); break;
+            case "--render-now": await NowPlaying(folder, false); break;
+            case "--render-sale": await NowPlaying(folder, true); break;
             // Any recognised flag without its own case falls through to the general snapshot run.
             default: await RenderSnapshots(folder); break;
-        }
-    }
-
-    /// <summary>Every taskbar mode in the preview, one shot each.</summary>
-    static async Task TaskbarPreviews(Stage stage, string folder) {
-        foreach (var mode in new[] { TaskbarMode.Weather, TaskbarMode.MiniPlayer, TaskbarMode.Clock, TaskbarMode.Date }) {
-            // A new preview is built for each mode so that no state from the previous shot carries
-            // over.
-            var preview = new TaskbarPreview(96, downLane: true, flipped: true) { Width = 330 };
-            preview.Show(mode, 0x66000000);
-            await stage.Show(preview, 330, 96);
-            await Task.Delay(400);
-            // The lowered mode name becomes the file name, for example
-            // taskbar-preview-miniplayer.png.
-            await stage.Save(Path.Combine(folder, $"taskbar-preview-{mode.ToString().ToLowerInvariant()}.png"), 0.8);
         }
     }
 
@@ -353,19 +365,19 @@ internal static partial class RenderCli {
         [
             new OutputDevice("spk", "Speakers (Realtek(R) Audio)", OutputKind.Speakers),
             new OutputDevice("bt", "WH-1000XM4", OutputKind.Headphones),
-            new OutputDevice("hdmi", "LG ULTRAGEAR", OutputKind.Monitor),
+            new OutputDevice("hdmi", "LG ULTRAGEAR", OutputKind.Hdmi),
         ],
-        activeDefaultId: "spk", volume: 0.62, muted: false,
-        sessions: [
-            new AppAudio("spotify", "Spotify", null, 0.80, false, null, Idle: true),
+        DefaultId: "spk", Volume: 0.62, Muted: false,
+        Apps: [
+            new AppAudio("spotify", "Spotify", null, 0.80, false, null, Active: false),
             new AppAudio("edge", "Microsoft Edge", System.IO.File.Exists(
                 Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + @"\Microsoft\Edge\Application\msedge.exe")
                 ? Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + @"\Microsoft\Edge\Application\msedge.exe" : null,
-                0.45, false, null, Idle: true),
+                0.45, false, null, Active: false),
             new AppAudio("discord", "Discord", null, 1.0, false, "bt"),
             new AppAudio("system", "System Sounds", System.IO.File.Exists(
                 Environment.GetFolderPath(Environment.SpecialFolder.System) + @"\SndVol.exe")
                 ? Environment.GetFolderPath(Environment.SpecialFolder.System) + @"\SndVol.exe" : null,
                 0.5, true),
-        ], gain: true, gamma: 0.7);
+        ], PerAppOutput: true, Brightness: 0.7);
 }
