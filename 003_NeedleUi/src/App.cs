@@ -100,12 +100,19 @@ public partial class App : Microsoft.UI.Xaml.Application
    {
       queue = DispatcherQueue.GetForCurrentThread();
       var env = Environment.GetCommandLineArgs().Skip(1).ToArray();
+      // A render run draws its pictures and leaves; it has no Needle and no pipe.
+      if (RenderCli.Job(env) is { } job)
+      {
+         await RenderCli.Run(job.Flag, job.Folder);
+         Exit();
+         return;
+      }
       prestarted = env.Contains("--prestart");
       if (prestarted)
          // A pre-started Interface has no window until clicked; its time to live counts from here.
          prestartedAt = Environment.TickCount64;
 
-      var window = prestarted ? null : Arg(env, "--window");
+      var window = prestarted ? null : Arg(env, "--show");
       Log.Info($"ui: {string.Join(' ', env)}");
 
       // No window is still an Interface: hide on demand, leave at idle.
@@ -115,10 +122,10 @@ public partial class App : Microsoft.UI.Xaml.Application
 
       // Build the window before the pipe: it is needed whether or not Needle is there to talk to, and a failed
       // connection must not be the reason someone clicking the icon gets nothing.
-      if (!prestarted) Show(window ?? "mini", ParseAnchor(env));
+      if (!prestarted) Show(window ?? "mini", ParseAnchor(env), Arg(env, "--text"));
 
       var server = int.Parse(Arg(env, "--pipe") ?? throw new InvalidOperationException("needle had no pipe to give the interface"));
-      var pipeName = MiniWindow.Pipe(server);
+      var pipeName = UiPipe.Named(server);
 
       // Needle ending without a word ends the Interface too.
       try
@@ -553,7 +560,7 @@ public partial class App : Microsoft.UI.Xaml.Application
       var care = UiTrims.For(trimFrom, now);
       // A trim already running, or a quit under way, skips this one instead of stacking a second
       // on top.
-      if (care is UiTrim.Nothing || trimming || quitting) return;
+      if (care is UiTrim.Skip || trimming || quitting) return;
 
       trimming = true;
       try
@@ -561,7 +568,7 @@ public partial class App : Microsoft.UI.Xaml.Application
          long before = PrivateMegabytes();
          // The check passes only while no more windows are shown than when the trim started, so a
          // window reopened during the frame wait stops the heavier steps.
-         await TrimMemory(() => ShownCount <= now && !quitting, care is UiTrim.Everything);
+         await TrimMemory(() => ShownCount <= now && !quitting, care is UiTrim.Full);
          Log.Info($"ui: memory given back{(now > 0 ? $" with {now} window(s) open" : "")}: private {before} → {PrivateMegabytes()} MB");
       }
       catch (Exception e) { Log.Warn("ui: memory not trimmed (" + e.Message + ")"); }
