@@ -207,7 +207,7 @@ public sealed partial class IslandView
         var gap = 10f;
         // Two equal zones share the width, minus one 10 gap between them.
         var each = (bw - gap) / 2;
-        Zone(l, x0, y0, each, bh, Strings.Get("M9.Ley.Keep"), "tray.and.arrow.down", state.DropTarget == LeyZone.Shelf);
+        Zone(l, x0, y0, each, bh, Strings.Get("M9.Ley.Keep"), "tray.and.arrow.down", state.DropTarget == LeyZone.Keep);
         Zone(l, x0 + each + gap, y0, each, bh, Strings.Get("M9.Ley.Share"), "square.and.arrow.up", state.DropTarget == LeyZone.Share);
     }
 

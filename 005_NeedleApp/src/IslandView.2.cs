@@ -1,6 +1,5 @@
 using System.Numerics;
 using Needle.Animation;
-using Needle.Core;
 using Needle.Hardware;
 using Needle.Island;
 using Needle.Localization;
@@ -80,7 +79,7 @@ public sealed partial class IslandView
             return;
         }
         var (value, unit, note) = CircleText.Centre(shown, hw, null);
-        var ringed = shown is HardwareReadout.Cpu or HardwareReadout.Gpu or HardwareReadout.Memory;
+        var ringed = shown is HardwareReadout.Cpu or HardwareReadout.Gpu or HardwareReadout.Ram;
         // Only CPU, GPU and memory readouts whose ring is built take the ring's colour; any other
         // unit is drawn grey at 0.55.
         Color4 tone = ringed && ringsBuilt.Contains(shown) ? RingColor(shown) : W(0.55f);
@@ -481,5 +480,5 @@ public sealed partial class IslandView
         if (playerLayer is not null || BigMusicShows) RebuildLayer();
     }
 
-    bool BigMusicShows => layerMode == IslandMode.Big && state.BigTab == BigTab.Music;
+    bool BigMusicShows => layerMode == IslandMode.Big && state.BigTab == BigTab.Need;
 }

@@ -125,7 +125,7 @@ public sealed partial class IslandView
 		// opacity outside the valid range.
 		for (int i = 0; i <= segments; i++)
 			animation.InsertKeyFrame((float)i / segments,
-				Math.Clamp(to + (float)spring.At(duration * i / segments, from - to).position, 0, 1),
+				Math.Clamp(to + (float)spring.At(duration * i / segments, from - to).Position, 0, 1),
 				c.CreateLinearEasingFunction());
 		animation.Duration = TimeSpan.FromSeconds(duration);
 		v.Opacity = from; // the value rests at the end; the keyframes play the way there
@@ -210,7 +210,7 @@ public sealed partial class IslandView
 		int segments = Math.Clamp((int)(duration * 120), 2, 200);
 		for (int i = 0; i <= segments; i++)
 		{
-			float v = to + (float)spring.At(duration * i / segments, from - to).position;
+			float v = to + (float)spring.At(duration * i / segments, from - to).Position;
 			animation.InsertKeyFrame((float)i / segments, new(v, v, 1),
 				c.CreateLinearEasingFunction());
 		}
@@ -261,7 +261,7 @@ public sealed partial class IslandView
 		double position = Math.Min(PositionAt(now()), duration);
 		double shown = scrubFraction is { } f ? f * duration : position;
 		var time = paint.Text(Media.Formats.Time(shown),
-			8 * lineU, Weight.Semibold, Painter.White(scrubFraction is null ? 0.85 : 1), width, mono: true);
+			8 * lineU, Weight.Semibold, Painter.White(scrubFraction is null ? 0.85 : 1), width, tabular: true);
 		// The previous time label is removed before the new one is placed, so labels never stack.
 		if (timeLeft is not null) Detach(timeLeft);
 		timeLeft = time;

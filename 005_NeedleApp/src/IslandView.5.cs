@@ -70,7 +70,7 @@ public sealed partial class IslandView
 		Needle.Weather.ForecastHour? cur = f.Now(now);
 		string symbol = Needle.Weather.WeatherSymbol.Of(cur?.Symbol ?? "");
 		string temp = cur is not null ? Needle.Weather.Temperature.Text(cur.Temp) : "–";
-		Vector2 tempSize = Sk.Measure(temp, 22, Weight.SemiBold, FontDesign.Rounded);
+		Vector2 tempSize = Sk.Measure(temp, 22, Weight.Semibold, FontDesign.Rounded);
 		string summary = f.Summary(now, Hour24);
 		Vector2 summarySize = Sk.Measure(summary, 12, Weight.Medium);
 		(double High, double Low)? range = f.Range(now);
@@ -78,16 +78,16 @@ public sealed partial class IslandView
 			? "↑" + Needle.Weather.Temperature.Text(r.High) + "  ↓" + Needle.Weather.Temperature.Text(r.Low)
 			: "";
 		string line = hi + (f.Place is { Length: > 0 } place ? "  · " + place : "");
-		Vector2 lineSize = Sk.Measure(line.Length > 0 ? line : " ", 10.5f, Weight.Normal);
+		Vector2 lineSize = Sk.Measure(line.Length > 0 ? line : " ", 10.5f, Weight.Regular);
 		float top = 26.18f;
 		float textBottom = top + 1f + lineSize.Y;
 		Sk.Glyph(ctx, symbol, 35.100002f, new(17, textBottom / 2), M9Art.WeatherColor(symbol));
 		float tempX = 44;
-		Sk.Text(ctx, temp, 22, Weight.SemiBold, new Vector2(tempX, 0), W(1), FontDesign.Rounded);
+		Sk.Text(ctx, temp, 22, Weight.Semibold, new Vector2(tempX, 0), W(1), FontDesign.Rounded);
 		float summaryY = 21.34f - 11.64f;
 		Sk.Text(ctx, summary, 12, Weight.Medium, new Vector2(tempX + tempSize.X + 6, summaryY), W(.85f));
 		if (line.Length > 0)
-			Sk.Text(ctx, line.TrimStart(), 10.5f, Weight.Normal, new Vector2(tempX, top + 1f), W(.55f));
+			Sk.Text(ctx, line.TrimStart(), 10.5f, Weight.Regular, new Vector2(tempX, top + 1f), W(.55f));
 		float iconTop = textBottom + 10;
 		float cell = width / 6;
 		IReadOnlyList<Needle.Weather.ForecastHour> next = f.Upcoming(6, now);
@@ -101,14 +101,14 @@ public sealed partial class IslandView
 			string sym = Needle.Weather.WeatherSymbol.Of(w.Symbol);
 			Sk.Glyph(ctx, sym, 17.550001f, new(cx, iconY), M9Art.WeatherColor(sym));
 			string t = Needle.Weather.Temperature.Text(w.Temp);
-			Vector2 ts = Sk.Measure(t, 11, Weight.SemiBold, FontDesign.Rounded);
+			Vector2 ts = Sk.Measure(t, 11, Weight.Semibold, FontDesign.Rounded);
 			float tempY = iconTop + whenSize.Y + 4 + 16 + 4;
-			Sk.Text(ctx, t, 11, Weight.SemiBold, new Vector2(cx - ts.X / 2, tempY), W(1), FontDesign.Rounded);
+			Sk.Text(ctx, t, 11, Weight.Semibold, new Vector2(cx - ts.X / 2, tempY), W(1), FontDesign.Rounded);
 		}
 		float minutesTop = 48.805004f;
 		string credit = Strings.Get("M9.Weather.Credit");
-		Vector2 creditSize = Sk.Measure(credit, 8, Weight.Normal);
-		Sk.Text(ctx, credit, 8, Weight.Normal, new Vector2(width - creditSize.X, iconTop + minutesTop + 10), W(.3f));
+		Vector2 creditSize = Sk.Measure(credit, 8, Weight.Regular);
+		Sk.Text(ctx, credit, 8, Weight.Regular, new Vector2(width - creditSize.X, iconTop + minutesTop + 10), W(.3f));
 	}
 
 	private void TimerPage(ContainerVisual l, float x0, float y0, float pw, float ph, float u = 1)
@@ -124,8 +124,8 @@ public sealed partial class IslandView
 		bool running = timer?.Running ?? false, started = timer?.Started ?? false, finished = timer?.Finished ?? false;
 		float lw = (float)TimerLayout.BandWidth(pw),
 		mid = ph / 2,
-		cross = TimerLayout.Reset,
-		gear = TimerLayout.Gear(pw);
+		cross = (float)TimerLayout.Badge,
+		gear = (float)TimerLayout.Gear(pw).X;
 		Vector2 colon = Sk.Measure(":", 16, Weight.Bold, FontDesign.Rounded);
 		float colonW = colon.X + 2;
 		// Three 47-wide wheels (141) plus two colon gaps, centred in the band by gx. The same step
@@ -191,14 +191,14 @@ public sealed partial class IslandView
 
 		Picture(l, x0, y0, new Vector2(pw, ph) * u, ctx => { GraphicsPainter p = new(ctx, l);
 
-			Sk.Glyph(ctx, "alarm", 13 * u, new Vector2(pw / 2, top + AlarmLayout.Header / 2 + .5f) * u, W(.6f));
-			p.Button(lay.DoneFrame, AlarmLayout.DoneWidth, AlarmLayout.Header, "checkmark", u);
+			Sk.Glyph(ctx, "alarm", 13 * u, new Vector2(pw / 2, top + (float)AlarmLayout.TitleHeight / 2 + .5f) * u, W(.6f));
+			p.Button(lay.Done, AlarmLayout.TitleHeight, AlarmLayout.TitleHeight, "checkmark", u);
 
-			Sk.Text(ctx, "Sound", 11 * u, Weight.Normal, new Vector2(lx, rowVol), W(.6f));
-			Sk.Text(ctx, "Volume", 11 * u, Weight.Normal, new Vector2(lx, rowVol + AlarmLayout.Row), W(.6f));
+			Sk.Text(ctx, "Sound", 11 * u, Weight.Regular, new Vector2(lx, rowVol), W(.6f));
+			Sk.Text(ctx, "Volume", 11 * u, Weight.Regular, new Vector2(lx, rowVol + (float)AlarmLayout.RowHeight), W(.6f));
 
 			for (int family = 0; family < 2; family++)
-				p.Button(lay.Family(family), AlarmLayout.Button, AlarmLayout.Button, families[family]);
+				p.Button(lay.Family(family), AlarmLayout.RowHeight, AlarmLayout.RowHeight, families[family]);
 			// Sounds are numbered 1 to 10 within the picked family. Ones not present are still
 			// drawn and hit-registered but have no action, so taps on them are swallowed.
 			for (int i = 1; i <= 10; i++) {
@@ -221,7 +221,7 @@ public sealed partial class IslandView
 		SetAlarmLine(state.AlarmVolume);
 
 		Rect Scale(Rect area) => new(x0 + area.X * u, y0 + area.Y * u, area.Width * u, area.Height * u);
-		hits.Add(new Hit("alarm.done", Scale(lay.DoneHit), () => { state.AlarmOpen = false; state.IslandEvent("alarm done"); }));
+		hits.Add(new Hit("alarm.done", Scale(lay.DoneHit), () => Ask("alarm.done")));
 		for (int family = 0; family < 2; family++) {
 			string f = families[family];
 			// The closure copies f per iteration, so each button selects its own family's first
@@ -231,7 +231,7 @@ public sealed partial class IslandView
 		for (int i = 1; i <= 10; i++) {
 			string name = AlarmSounds.Name(picked, i);
 			if (here.Contains(name))
-				hits.Add(new Hit("alarm.sound." + name, Scale(lay.Number(i)), () => state.IslandEvent($"alarm sound {name}")));
+				hits.Add(new Hit("alarm.sound." + name, Scale(lay.Number(i)), () => Ask("alarm.sound." + name)));
 			else
 				hits.Add(new Hit("alarm.missing." + name, Scale(lay.Number(i)), () => { }));
 		}
@@ -271,7 +271,7 @@ public sealed partial class IslandView
 				Put(l, sheet, cx - sheet.Size.X / 2, cy - sheet.Size.Y / 2, "left");
 				return;
 			}
-		SpriteVisual glyph = paint.Glyph("headphones", MathF.Min(box.X, box.Y) * .72f, Painter.White(), MathF.Max(box.X, box.Y));
+		SpriteVisual glyph = paint.Glyph("headphones", MathF.Min(box.X, box.Y) * .72f, Painter.White(1), MathF.Max(box.X, box.Y));
 		Put(l, glyph, cx - glyph.Size.X / 2, cy - glyph.Size.Y / 2, "left");
 	}
 
@@ -287,8 +287,8 @@ public sealed partial class IslandView
 			if (!number)
 				return;
 			string text = level?.ToString() ?? "–";
-			Vector2 size = Sk.Measure(text, numberSize, Weight.SemiBold);
-			Sk.Text(ctx, text, numberSize, Weight.SemiBold, new Vector2(side / 2 - size.X / 2, side / 2 - size.Y / 2), W(1), FontDesign.Default, true);
+			Vector2 size = Sk.Measure(text, numberSize, Weight.Semibold);
+			Sk.Text(ctx, text, numberSize, Weight.Semibold, new Vector2(side / 2 - size.X / 2, side / 2 - size.Y / 2), W(1), FontDesign.Default, true);
 		});
 	}
 
@@ -314,8 +314,8 @@ public sealed partial class IslandView
 		HeadphonesArt(l, hp, x0 + 24 * u, top + 19 * u, new Vector2(48, 38) * u);
 		string status = Strings.Get(state.HeadphonesPlaying ? "M9.Headphones.PlayingHere" : "M9.Headphones.Connected");
 		float textX = x0 + 59 * u, textW = pw - 91 * u;
-		SpriteVisual name = paint.Text(hp.Name, 12.5f * u, Weight.SemiBold, Painter.White(), textW);
-		SpriteVisual second = paint.Text(status, 10.5f * u, Weight.Normal, Painter.White(.55), textW);
+		SpriteVisual name = paint.Text(hp.Name, 12.5f * u, Weight.Semibold, Painter.White(1), textW);
+		SpriteVisual second = paint.Text(status, 10.5f * u, Weight.Regular, Painter.White(.55), textW);
 		float stacked = name.Size.Y + 1 * u + second.Size.Y;
 		Put(l, name, textX, top + 19 * u - stacked / 2, "left");
 		Put(l, second, textX, top + 19 * u - stacked / 2 + name.Size.Y + 1 * u, "left");
@@ -331,8 +331,8 @@ public sealed partial class IslandView
 			for (int i = 0; i < earnings.Length; i++) {
 				(string key, int? battery) = earnings[i];
 				string label = Strings.Get(key), value = battery is { } b ? $"{b}%" : "–";
-				Vector2 labelSize = Sk.Measure(label, 9 * u, Weight.Normal);
-				Vector2 valueSize = Sk.Measure(value, 11 * u, Weight.SemiBold);
+				Vector2 labelSize = Sk.Measure(label, 9 * u, Weight.Regular);
+				Vector2 valueSize = Sk.Measure(value, 11 * u, Weight.Semibold);
 				// The 21-unit lead is the small ring plus gap. The content is centred in its third
 				// of the panel width.
 				float contentW = 21 * u + MathF.Max(labelSize.X, valueSize.X);
@@ -344,8 +344,8 @@ public sealed partial class IslandView
 				Picture(column, cellLeft + 21 * u, top + 11 * u - (labelSize.Y + valueSize.Y) / 2,
 					new(MathF.Max(labelSize.X, valueSize.X) + 1, labelSize.Y + valueSize.Y),
 					context => {
-						Sk.Text(context, label, 9 * u, Weight.Normal, Vector2.Zero, W(.5f));
-						Sk.Text(context, value, 11 * u, Weight.SemiBold, new Vector2(0, labelSize.Y), W(1), FontDesign.Default, true);
+						Sk.Text(context, label, 9 * u, Weight.Regular, Vector2.Zero, W(.5f));
+						Sk.Text(context, value, 11 * u, Weight.Semibold, new Vector2(0, labelSize.Y), W(1), FontDesign.Default, true);
 					});
 				l.Children.InsertAtTop(column);
 			}
@@ -399,7 +399,7 @@ public sealed partial class IslandView
 		});
 		// Uses the clamped level, so values outside 0..1 show 0% to 100%.
 		string pct = $"{(int)Math.Round(level * 100)}%";
-		Vector2 size = Sk.Measure(pct, 11.5f, Weight.SemiBold);
-		Picture(l, w - 12 - size.X, h / 2 - size.Y / 2, size, ctx => Sk.Text(ctx, pct, 11.5f, Weight.SemiBold, Vector2.Zero, M9Art.LevelGreen, FontDesign.Default, true));
+		Vector2 size = Sk.Measure(pct, 11.5f, Weight.Semibold);
+		Picture(l, w - 12 - size.X, h / 2 - size.Y / 2, size, ctx => Sk.Text(ctx, pct, 11.5f, Weight.Semibold, Vector2.Zero, M9Art.LevelGreen, FontDesign.Default, true));
 	}
 }

@@ -110,7 +110,7 @@ public sealed partial class IslandView
             var rows = top + DayTop + 8;
             switch (state.CalendarAccess)
             {
-                case CalendarAccess.Undetermined:
+                case CalendarAccess.Unknown:
                     Sk.Text(ctx, Strings.Get("M9.Calendar.Show"), 11.5f, Weight.Semibold,
                         new Vector2(0, rows), M9Art.Accent);
                     break;
@@ -226,9 +226,9 @@ public sealed partial class IslandView
         var kind = state.TrialNotice;
         // With no notice the layer is returned empty, and the sale takes its own layout.
         if (kind == TrialNoticeKind.None) return layer;
-        if (kind == TrialNoticeKind.AnnualSale) return BuildSaleNotice(layer, size);
+        if (kind == TrialNoticeKind.Sale) return BuildSaleNotice(layer, size);
 
-        bool expired = kind == TrialNoticeKind.Expired;
+        bool expired = kind == TrialNoticeKind.Over;
         float k = K, W = (float)size.Width, H = (float)size.Height;
         float Pad = Inset * k, Em = NoticePillPad * k, Row = Inset * k, Btn = 22 * k;
         // The close button is centred on the title row, inset 12 from the right edge.

@@ -3,7 +3,6 @@ using Vortice.Direct2D1;
 using Vortice.DirectWrite;
 using Windows.UI;
 using Windows.UI.Composition;
-using Needle.Core;
 using Needle.Island;
 using Needle.Licensing;
 using Needle.Localization;
@@ -35,7 +34,7 @@ public sealed partial class IslandView
         // The range starts at the placeholder's index in the template. That index is also where
         // the countdown starts in the joined string, because everything before it is unchanged.
         var time = at >= 0 ? new TextRange((uint)at, (uint)d.Length) : default;
-        if (at >= 0) layout.SetFontFamilyName(Fonts.Family(FontDesign.System), time);
+        if (at >= 0) layout.SetFontFamilyName(Fonts.Family(FontDesign.Default), time);
         var m = layout.Metrics;
         // The width is rounded up with one extra pixel so trailing glyphs are not cut, and it is
         // capped at room. MaxWidth then shrinks to this box so the ellipsis trims at the sprite's

@@ -72,14 +72,14 @@ public sealed partial class IslandView
         MusicBlock(l, x0 - 9, y0 + 4, 245);
         float x = x0 + 236 + NoticePillPad;
         Picture(l, x, y0 + 4, new(1, bh - 8), ctx =>
-            Sketch.Fill(ctx, Sketch.R(0, 0, 1, bh - 8), W(0.08f)));
+            Sketch.FillRound(ctx, Sketch.R(0, 0, 1, bh - 8), 0, W(0.08f)));
         x += 14.5f;
 
         TwoSidedCircle(l, x, y0 + bh / 2 - 52, 104);
         x += 118;
 
         Picture(l, x, y0 + 4, new(1, bh - 8), ctx =>
-            Sketch.Fill(ctx, Sketch.R(0, 0, 1, bh - 8), W(0.08f)));
+            Sketch.FillRound(ctx, Sketch.R(0, 0, 1, bh - 8), 0, W(0.08f)));
         x += 14.5f;
 
         // The widget area takes what is left between the second divider and the picker strip on
@@ -94,7 +94,7 @@ public sealed partial class IslandView
         {
             for (int i = 0; i < widgets.Length; i++)
             {
-                Sk.Glyph(ctx, BigWidgets.Symbol[widgets[i]], 12, new(14, 12 + i * 29), W(0.45f));
+                Sk.Glyph(ctx, BigWidgets.Symbol(widgets[i]), 12, new(14, 12 + i * 29), W(0.45f));
             }
         });
         for (int i = 0; i < widgets.Length; i++)
@@ -129,7 +129,7 @@ public sealed partial class IslandView
         float x = x0 + 72 + 12, w = width - 72 - 12;
         // The title is narrowed by 26 when a track exists to leave room for the wave indicator at
         // the right edge.
-        var title = paint.Text(t?.Title is { Length: > 0 } ? t.Title : Strings.Get("Player.NotPlaying"), 13.5f, Weight.Semibold, Painter.White(), w - (t != null ? 26 : 0));
+        var title = paint.Text(t?.Title is { Length: > 0 } ? t.Title : Strings.Get("Player.NotPlaying"), 13.5f, Weight.Semibold, Painter.White(1), w - (t != null ? 26 : 0));
         var artist = paint.Text(t?.Artist ?? Strings.Get("Mini.PlaySomething"), 11.5f, Weight.Regular, Painter.White(0.55), w);
         Put(l, title, x, y0);
         Put(l, artist, x, y0 + title.Size.Y + 2);
@@ -153,7 +153,7 @@ public sealed partial class IslandView
             float region = MathF.Max(size + 10, TaskPitch) + 6;
             var lift = HoverSquare(region);
             Put(l, lift, y - region / 2, bottom - region / 2);
-            var glyph = paint.Glyph(sf, size, Painter.White(), size + 12);
+            var glyph = paint.Glyph(sf, size, Painter.White(1), size + 12);
             Put(l, glyph, y - glyph.Size.X / 2, bottom - glyph.Size.Y / 2);
             // Control hit areas are added only with a track; without one the buttons are drawn but
             // inert.

@@ -97,9 +97,9 @@ public sealed partial class IslandView
     Rect leyRowArea;
     Sketch sketch;
     const float WeatherPanelHeight = 110f;
-    (float, float) alarmLine;
+    (float Left, float Width) alarmLine;
     bool alarmDragging;
-    (SpriteVisual, CompositionRoundedRectangleGeometry)? alarmTrack, alarmFill;
+    (SpriteVisual Sprite, CompositionRoundedRectangleGeometry Shape)? alarmTrack, alarmFill;
     (ContainerVisual, float, float, float, Track, SpriteVisual)? bigScrub;
     (ContainerVisual, ShapeVisual, ShapeVisual, CompositionRoundedRectangleGeometry, float)? bigLine;
     const float NoticeTitle = 13.5f, NoticeBody = 11.5f, NoticePillH = 28f, NoticePillText = 12f, NoticePillPad = 14f, NoticePillGap = 8f, NoticeClose = 22f;
@@ -107,7 +107,7 @@ public sealed partial class IslandView
     Artwork notificationIcon;
     SpriteVisual saleBody;
     ContainerVisual saleLayer;
-    (float, float, float) salePlace;
+    (float x, float y, float pw) salePlace;
     const float TaskRowH = 22f, TaskPitch = 24f, TaskRowsTop = 32f;
     const int TaskRowsShown = 4;
     List<Hit> taskRowsBuild;
@@ -130,7 +130,7 @@ public sealed partial class IslandView
 
     bool CircleOnScreen => circleLayer is not null && circleLayer == layer && circleHost is not null;
 
-    static CircleFace Other(CircleFace f) => f == CircleFace.Machine ? CircleFace.Face : CircleFace.Machine;
+    static CircleFace Other(CircleFace f) => f == CircleFace.Hardware ? CircleFace.Mirror : CircleFace.Hardware;
 
     void TwoSidedCircle(ContainerVisual l, float x, float y, float d)
     {
@@ -178,9 +178,9 @@ public sealed partial class IslandView
         else if (turn is not null) RunTurn();
     }
 
-    ContainerVisual Face(CircleFace face, float d) => face != CircleFace.Face ? HardwareFace(d) : MirrorFace(d);
+    ContainerVisual Face(CircleFace face, float d) => face != CircleFace.Mirror ? HardwareFace(d) : MirrorFace(d);
 
-    static bool CameraRunning(MirrorLook look) => look is MirrorLook.Starting or MirrorLook.Live;
+    static bool CameraRunning(MirrorLook look) => look is MirrorLook.Starting or MirrorLook.On;
 
     ContainerVisual MirrorFace(float d)
     {
@@ -204,11 +204,11 @@ public sealed partial class IslandView
     SpriteVisual MirrorLabel(float d, bool noAccess) => Sk.Sprite(new(d, d), ctx =>
     {
         var text = Strings.Get(noAccess ? "M9.Big.NoAccess" : "M9.Big.Mirror", null);
-        var size = Sk.Measure(text, NotificationApp, Weight.SemiBold, FontDesign.Default);
+        var size = Sk.Measure(text, NotificationApp, Weight.Semibold, FontDesign.Default);
         var h = NoticePillH + size.Y;
         var top = d / 2 - h / 2;
         Sk.Glyph(ctx, noAccess ? "video.slash" : "web.camera", Inset, new(d / 2, top + 12), W(0.55f));
-        Sk.Text(ctx, text, NotificationApp, Weight.SemiBold, new(d / 2 - size.X / 2, top + NoticePillH), W(0.55f), FontDesign.Default, false, 0);
+        Sk.Text(ctx, text, NotificationApp, Weight.Semibold, new(d / 2 - size.X / 2, top + NoticePillH), W(0.55f), FontDesign.Default, false, 0);
     });
 
     static void PutPicture(MirrorPicture p, ContainerVisual face, bool shown)
@@ -378,7 +378,7 @@ public sealed partial class IslandView
         if (!CircleOnScreen || s is null) return;
         // Only a machine face, or a turn that may show one, needs the rebuild; a mirror face at
         // rest has no rings, so a changed ring set is picked up the next time the card is built.
-        if (!Rings(s).SequenceEqual(ringsBuilt) && (state.Face == CircleFace.Machine || turn is not null)) { BuildCard(); return; } // the ring set changed: rebuild
+        if (!Rings(s).SequenceEqual(ringsBuilt) && (state.Face == CircleFace.Hardware || turn is not null)) { BuildCard(); return; } // the ring set changed: rebuild
         var now = this.now();
         foreach (var (k, g) in ringArcs)
             if (Reading(k, s) is { } v)

@@ -71,6 +71,9 @@ internal sealed class Islands : IDisposable
     // stands.
     private bool shown;
 
+    // Whether music is in, as the app last said.
+    private bool hasMusic;
+
     // The notification's icon, kept so a copy made later starts with the same icon
     // as the others.
     private Artwork? notificationIcon;
@@ -435,16 +438,16 @@ internal sealed class Islands : IDisposable
         var (device, bounds) = Needle.Platform.Monitors.PlaceUnderCursor();
         var step = FollowPointer.Decide(choice, monitorCount, shown, lead.Device,
             dwellOn, device, Use);
-        // dwellOn is cleared before acting, and a Wait sets it again through StartDwell.
+        // dwellOn is cleared before acting, and an Again sets it again through StartDwell.
         dwellOn = null;
         switch (step)
         {
-            case FollowStep.Wait: StartDwell(device, bounds); break;
-            case FollowStep.Later:
+            case FollowStep.Again: StartDwell(device, bounds); break;
+            case FollowStep.Wait:
                 followLater = true;
                 pointerWatch?.Disarm();
                 break;
-            case FollowStep.Leave:
+            case FollowStep.Stay:
                 // Stays where it is, watching its own monitor again.
                 if (lead.PlacedOn is { } here) pointerWatch?.Arm(here.Bounds);
                 break;
@@ -559,6 +562,22 @@ internal sealed class Islands : IDisposable
     {
         foreach (var w in windows) w.UpdateHud();
     }
+
+    /// <summary>Whether music is in: the copies step to the shape it gives.</summary>
+    public bool HasMusic
+    {
+        get => hasMusic;
+        set
+        {
+            if (hasMusic == value) return;
+            hasMusic = value;
+            foreach (var w in windows) w.Update(false);
+        }
+    }
+
+    /// <summary>Whether the island has something to show: music, or anything the state holds
+    /// that keeps it from bare.</summary>
+    public bool Shown => hasMusic || !state.Bare;
 
     /// <summary>Whether any copy is being dragged.</summary>
     public bool Dragging => windows.Exists(w => w.Dragging);

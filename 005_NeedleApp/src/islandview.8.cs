@@ -26,60 +26,6 @@ namespace Needle.App;
 
 public sealed partial class IslandView
 {
-    private sealed partial class fm
-    {
-        /// <summary>
-        /// Draws one task row: a filled check mark in the accent colour when done, otherwise an
-        /// open circle, then the title. The title dims from 90% to 40% white once done.
-        /// </summary>
-        internal void Paint(ID2D1DeviceContext ctx)
-        {
-            bjo.bjl
-               .Sk.Glyph(ctx, done
-                   ? "checkmark.circle.fill"
-                   : "circle", 13.0f, new Vector2(15.0f, NotificationApp), done
-                   ? M9Art.Accent
-                   : IslandView
-                       .W(.50f));
-            Sketch sk = bjo
-               .bjl.Sk;
-            var a = sk.Text(ctx, title, 12.0f,
-                    Needle.Rendering.Weight.Regular, new(29.0f,
-                        3.7999997f), IslandView
-                       .W(done
-                           ? .40f
-                           : .90f));
-            if (done)
-            {
-                using var rule
-                    = ctx
-                       .CreateSolidColorBrush(IslandView
-                           .W(.40f));
-                // The strike line is 1 unit tall and as wide as the measured title, so it always
-                // matches the text length. It starts at the same x (29) as the title.
-                ctx.FillRectangle(Sketch
-                   .R(29.0f,
-                        NotificationApp,
-                        a.X, 1.0f), rule);
-            }
-        }
-    }
-
-    private sealed class TaskTick
-    {
-        public string id; public fm row;
-
-        /// <summary>
-        /// Sends the request key "task.tick." followed by the id. An empty id still sends the bare
-        /// prefix.
-        /// </summary>
-        internal void Tick()
-        {
-            row.bjo.bjl.Ask($"task.tick."
-                    + id);
-        }
-    }
-
     private sealed class HaloDisc
     {
         public float d;

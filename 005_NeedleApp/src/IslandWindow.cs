@@ -1,0 +1,803 @@
+using System.Runtime.InteropServices;
+using Needle.Animation;
+using Needle.Audio;
+using Needle.Diagnostics;
+using Needle.Island;
+using Needle.Media;
+using Needle.Mirror;
+using Needle.Platform;
+using Needle.Rendering;
+using Windows.System;
+using Windows.UI.Composition;
+using Windows.UI.Composition.Desktop;
+using IslandMetrics = Needle.Island.Island;
+using Rect = Needle.Island.Rect;
+using Size = Needle.Island.Size;
+
+namespace Needle.App;
+
+/// <summary>
+/// One copy of the island: a topmost window across the top of one monitor, composed with the
+/// island's shape (<see cref="IslandVisual"/>) and what it shows (<see cref="IslandView"/>).
+/// The pointer opens and closes it, its buttons are pressed here, and its cover can be lifted
+/// off (<see cref="CoverDrag"/>). The window takes only the pointer over the island's body;
+/// elsewhere clicks fall through to what is beneath.
+/// </summary>
+internal sealed class IslandWindow : NativeWindow
+{
+    public const string ClassName = "Needle.Island";
+
+    const uint WM_CAPTURECHANGED = 0x0215, WM_MOUSEWHEEL = 0x020A, WM_DPICHANGED = 0x02E0;
+    const uint TME_LEAVE = 0x0000_0002;
+    const int SW_HIDE = 0, WheelDelta = 120;
+
+    [DllImport("gdi32.dll")]
+    static extern nint CreateRectRgn(int left, int top, int right, int bottom);
+
+    [DllImport("user32.dll")]
+    static extern int SetWindowRgn(nint hwnd, nint region, bool redraw);
+
+    /// <summary>A copy was brought to the front; the handle says which.</summary>
+    public static event Action<nint>? Raised;
+
+    readonly Graphics graphics;
+    readonly Fonts fonts;
+    readonly IslandState state;
+    readonly DispatcherQueue queue;
+    readonly Compositor c;
+    readonly ContainerVisual root;
+    readonly DesktopWindowTarget target;
+    readonly CoverDrag drag;
+    readonly DispatcherQueueTimer closeLater, fullScreenWatch, settle;
+    readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
+
+    IslandVisual island;
+    IslandView view;
+    NotchGeometry geometry;
+    double scale = 1;
+    Size shown;                 // the size the shape is heading to
+    string choice = "primary";
+    IslandShapeChoice shape;
+    bool hideInFullScreen = true, visible, tracking, tour, lifted;
+    double holdUntil;
+    Hit? pressed;
+    (int X, int Y) pressedAt;
+    Func<double, double> positionAt = _ => 0;
+    GlassLensSwitch? lens;
+    (bool glass, double tint) look;
+    Track track;
+    Artwork? artwork, appIcon, notificationIcon;
+
+    public Action? OnPlayPause, OnNext, OnPrevious, OnCaptionClicked, VisibilityChanged, DragEnded;
+    public Action<double>? OnSeek, OnSetVolume;
+    public Action<string>? OnPickOutput, Seen, OnCommand;
+    public Action<string, double>? OnSetAppVolume;
+    public Action<Native.POINT>? OnCoverDropped;
+    /// <summary>The pointer came onto this copy.</summary>
+    public Action<IslandWindow>? PointerCame;
+    /// <summary>This copy, leading, stepped its shape at a spring.</summary>
+    public Action<Spring>? Applied;
+    /// <summary>This copy was put on a monitor or moved.</summary>
+    public Action<IslandWindow>? Placed;
+
+    public IslandWindow(Graphics graphics, Fonts fonts, IslandState state)
+    {
+        this.graphics = graphics;
+        this.fonts = fonts;
+        this.state = state;
+        queue = DispatcherQueue.GetForCurrentThread();
+        c = graphics.Compositor;
+        Create(ClassName,
+            Native.WS_EX_NOACTIVATE | Native.WS_EX_NOREDIRECTIONBITMAP | Native.WS_EX_TOOLWINDOW | Native.WS_EX_TOPMOST,
+            Native.WS_POPUP, 0, 0, 1, 1, "Needle Island");
+        root = c.CreateContainerVisual();
+        target = CompositionHost.Attach(c, Handle, root);
+        drag = new CoverDrag(graphics, queue)
+        {
+            OnLift = up => { state.CoverLifted = up; view.RebuildLayer(); },
+        };
+        closeLater = Timer(IslandMetrics.CloseDelay, false, () => Guard.Run("island: closing", CloseNow));
+        fullScreenWatch = Timer(TimeSpan.FromSeconds(1), true, () => Guard.Run("island: the full-screen watch", WatchFullScreen));
+        settle = Timer(TimeSpan.FromSeconds(1), false, () => Guard.Run("island: settled", Region));
+        Build(Needle.Platform.Monitors.Primary());
+    }
+
+    DispatcherQueueTimer Timer(TimeSpan every, bool repeat, Action tick)
+    {
+        var t = queue.CreateTimer();
+        t.Interval = every;
+        t.IsRepeating = repeat;
+        t.Tick += (_, _) => tick();
+        return t;
+    }
+
+    double Now() => clock.Elapsed.TotalSeconds;
+
+    /// <summary>The glass lens switch the look follows.</summary>
+    public GlassLensSwitch? Lens
+    {
+        get => lens;
+        set { lens = value; SetLook(look.glass, look.tint); }
+    }
+
+    /// <summary>The monitor this copy stands on; empty until it is placed.</summary>
+    public string Device => PlacedOn?.Device ?? "";
+
+    public MonitorInfo? PlacedOn { get; private set; }
+
+    public IslandBody BodyNow => island.Body;
+
+    /// <summary>Whether this copy follows the lead's springs rather than its own pointer.</summary>
+    public bool Follower { get; private set; }
+
+    /// <summary>Whether the island is asked to show (a full-screen app may still hide it).</summary>
+    public bool Visible => visible;
+
+    public bool HiddenByFullScreen { get; private set; }
+
+    /// <summary>Whether something keeps it open: a hold, the tour, or a press in progress.</summary>
+    public bool Holding => tour || pressed is not null || Now() < holdUntil;
+
+    public bool Dragging => drag.Following;
+
+    public IslandShapeChoice Shape
+    {
+        get => shape;
+        set
+        {
+            if (shape == value) return;
+            shape = value;
+            if (PlacedOn is { } m) Build(m);
+        }
+    }
+
+    public bool HideInFullScreen
+    {
+        get => hideInFullScreen;
+        set { hideInFullScreen = value; WatchFullScreen(); }
+    }
+
+    public Func<double, double> PositionAt
+    {
+        get => positionAt;
+        set { positionAt = value; view.PositionAt = value; }
+    }
+
+    /// <summary>primary, cursor, or a monitor's device name; read at the next Place.</summary>
+    public string MonitorChoice
+    {
+        get => choice;
+        set => choice = string.IsNullOrEmpty(value) ? "primary" : value;
+    }
+
+    public void Follow() => Follower = true;
+
+    public void StepUp() => Follower = false;
+
+    public void StepDown() => Follower = true;
+
+    /// <summary>Puts the copy on the monitor its choice names.</summary>
+    public void Place() => PlaceOn(Needle.Platform.Monitors.Pick(choice));
+
+    /// <summary>Moves the copy to the monitor under the pointer; animated, it grows there from
+    /// closed.</summary>
+    public void Move(bool animated)
+    {
+        PlaceOn(Needle.Platform.Monitors.UnderCursor());
+        if (animated) Reshape(IslandMetrics.Open);
+    }
+
+    void PlaceOn(MonitorInfo monitor)
+    {
+        if (PlacedOn is not { } was || was.Scale != monitor.Scale || was.Bounds.Width != monitor.Bounds.Width)
+            Build(monitor);
+        PlacedOn = monitor;
+        var room = IslandMetrics.WindowRoom;
+        int w = (int)Math.Ceiling(room.Width * scale), h = (int)Math.Ceiling(room.Height * scale);
+        int x = monitor.Bounds.Left + (monitor.Bounds.Width - w) / 2;
+        Native.SetWindowPos(Handle, Native.HWND_TOPMOST, x, monitor.Bounds.Top, w, h, Native.SWP_NOACTIVATE);
+        Region();
+        Apply();
+        Placed?.Invoke(this);
+    }
+
+    /// <summary>The shape and the view, made anew for a monitor's width, scale and the shape
+    /// chosen, starting from what the copy was showing.</summary>
+    void Build(MonitorInfo monitor)
+    {
+        scale = monitor.Scale > 0 ? monitor.Scale : 1;
+        var room = IslandMetrics.WindowRoom;
+        geometry = NotchGeometry.For(room.Width, shape, monitor.TopTaskbar > 0 ? monitor.TopTaskbar : 0);
+        if (island is not null) root.Children.Remove(island.Root);
+        island = new IslandVisual(c, (float)room.Width, (float)room.Height, geometry, state.Mode, (float)scale);
+        var painter = new Painter(graphics, fonts) { Scale = (float)scale };
+        view = new IslandView(island, painter, geometry, state, Now)
+        {
+            PositionAt = positionAt,
+            LeyPicture = LeyPictures.Of,
+            OnPlayPause = () => OnPlayPause?.Invoke(),
+            OnNext = () => OnNext?.Invoke(),
+            OnPrevious = () => OnPrevious?.Invoke(),
+            OnCaption = () => OnCaptionClicked?.Invoke(),
+            OnToggleStyle = ToggleStyle,
+            OnToggleDevices = ToggleDevices,
+            OnSeek = seconds => OnSeek?.Invoke(seconds),
+            OnM9 = Asked,
+        };
+        root.Scale = new System.Numerics.Vector3((float)scale, (float)scale, 1);
+        root.Children.InsertAtTop(island.Root);
+        SetLook(look.glass, look.tint);
+        view.SetArtwork(artwork, false);
+        view.SetAppIcon(appIcon);
+        if (notificationIcon is not null) view.SetNotificationIcon(notificationIcon);
+        view.SetTrack(track);
+        shown = default;
+        Reshape(IslandMetrics.Ease, false);
+    }
+
+    // ===== content =====
+
+    public void SetLook(bool glass, double tint)
+    {
+        look = (glass, tint);
+        island.SetLook(glass, tint);
+        island.SetLens(glass && lens is { On: true } ? () => c.CreateBackdropBrush() : null);
+        view.Glass = glass;
+    }
+
+    public void SetTrack(Track t)
+    {
+        track = t;
+        view.SetTrack(t);
+        Apply();
+    }
+
+    public void SetArtwork(Artwork? art)
+    {
+        artwork = art;
+        view.SetArtwork(art);
+    }
+
+    public void SetAppIcon(Artwork? icon)
+    {
+        appIcon = icon;
+        view.SetAppIcon(icon);
+        Apply();
+    }
+
+    public void SetNotificationIcon(Artwork? icon)
+    {
+        notificationIcon = icon;
+        if (icon is not null) view.SetNotificationIcon(icon);
+    }
+
+    /// <summary>The outputs, the level and the apps for the picker; a changed list rebuilds it
+    /// and may change the island's height.</summary>
+    public void SetAudio(IReadOnlyList<OutputDevice> outputs, string? current, double volume, IReadOnlyList<AppAudio> apps)
+    {
+        var listChanged = !outputs.Select(o => o.Id).SequenceEqual(state.Outputs.Select(o => o.Id))
+            || !apps.Select(a => a.Key).SequenceEqual(state.PickerApps.Select(a => a.Key))
+            || current != state.CurrentOutput;
+        state.Outputs = outputs;
+        state.CurrentOutput = current;
+        state.OutputVolume = volume;
+        state.PickerApps = apps;
+        view.AudioChanged(listChanged);
+        if (listChanged && state.ShowDevices) Apply();
+    }
+
+    // ===== shape =====
+
+    /// <summary>Steps the shape to the state at this spring (a follower, at the lead's).</summary>
+    public void Apply(Spring spring) => Reshape(spring);
+
+    /// <summary>Steps the shape to the state; open holds it open a moment so it is seen.</summary>
+    public void Update(bool open)
+    {
+        if (open) HoldOpen(IslandMetrics.OpenCloseDelay);
+        Reshape(open ? IslandMetrics.Open : IslandMetrics.Close);
+    }
+
+    void Apply() => Reshape(IslandMetrics.Ease);
+
+    void Reshape(Spring spring, bool animated = true)
+    {
+        var mode = state.Mode;
+        var size = IslandMetrics.Size(geometry.NotchSize, mode, state.PickerRows, state.BigTab, state.Bare,
+            state.Scale, view.CaptionRow(), state.NotificationHasText);
+        var targets = view.Targets(mode, size);
+        double settles = 0;
+        if (!animated || view.Still) island.Set(targets);
+        else settles = island.Animate(targets, spring, Now());
+        view.ModeChanged(mode, animated && !view.Still);
+        // While the shape moves, the window takes the pointer over the larger of the two shapes;
+        // once it settles, over the new one.
+        var before = shown;
+        shown = size;
+        Region(new Size(Math.Max(before.Width, size.Width), Math.Max(before.Height, size.Height)));
+        settle.Stop();
+        settle.Interval = TimeSpan.FromSeconds(Math.Max(0.05, settles));
+        settle.Start();
+        if (!Follower) Applied?.Invoke(spring);
+    }
+
+    public void Redraw()
+    {
+        view.RedrawCover();
+        view.RebuildLayer();
+        Apply();
+    }
+
+    public void RedrawLayer() => view.RebuildLayer();
+
+    public void UpdateSaleClock() => view.UpdateSaleClock();
+
+    /// <summary>The island's size changed: the shape steps to it, the layer is drawn at it.</summary>
+    public void Rescaled()
+    {
+        view.RebuildLayer();
+        Apply();
+    }
+
+    /// <summary>What it shows changed outside it (a seek, the settings): drawn again.</summary>
+    public void Refresh()
+    {
+        view.RebuildLayer();
+        Apply();
+    }
+
+    public void UpdateHud()
+    {
+        if (!view.UpdateHud()) Reshape(IslandMetrics.Peek);
+    }
+
+    /// <summary>A timer second: the pages that show the timer are drawn again.</summary>
+    public void UpdateTimerTick()
+    {
+        if (state.Mode is IslandMode.TimerOpen or IslandMode.Caption
+            || state.Mode == IslandMode.Big && state.Widget == BigWidget.Timer)
+            view.RebuildLayer();
+    }
+
+    /// <summary>The shelf changed: its pictures are asked for, and the shelf drawn again.</summary>
+    public void LeyChanged()
+    {
+        LeyPictures.Want(state.LeyFiles, queue, () => view.RebuildLayer());
+        view.RebuildLayer();
+        Apply();
+    }
+
+    /// <summary>Tasks swept away: their rows leave, then the list is drawn again.</summary>
+    public void TasksGone(IReadOnlyCollection<string> ids)
+    {
+        if (!view.TasksLeave(ids, view.RebuildLayer)) view.RebuildLayer();
+    }
+
+    /// <summary>The camera's picture is let go: the mirror shows off.</summary>
+    public void MirrorOff(string why)
+    {
+        Log.Info("island: the mirror is off (" + why + ")");
+        state.Mirror = MirrorLook.Off;
+        view.MirrorShown(null);
+        view.MirrorChanged();
+    }
+
+    // ===== holding =====
+
+    public void HoldOpen(TimeSpan seconds)
+    {
+        holdUntil = Math.Max(holdUntil, Now() + seconds.TotalSeconds);
+        CloseAfter(seconds);
+    }
+
+    public void HoldOpenOn(IslandPage page, TimeSpan seconds)
+    {
+        state.Page = page;
+        state.Open = true;
+        HoldOpen(seconds);
+        Reshape(IslandMetrics.Open);
+    }
+
+    public void OpenForTour()
+    {
+        tour = true;
+        state.Open = true;
+        Reshape(IslandMetrics.Open);
+        Seen?.Invoke("open");
+    }
+
+    public void CloseForTour()
+    {
+        tour = false;
+        CloseNow();
+    }
+
+    void CloseAfter(TimeSpan wait)
+    {
+        closeLater.Stop();
+        closeLater.Interval = wait > TimeSpan.Zero ? wait : TimeSpan.FromMilliseconds(1);
+        closeLater.Start();
+    }
+
+    /// <summary>The pointer has been away long enough: the island closes, unless it is held,
+    /// in which case it looks again when the hold ends.</summary>
+    void CloseNow()
+    {
+        if (Holding)
+        {
+            if (!tour && pressed is null) CloseAfter(TimeSpan.FromSeconds(holdUntil - Now()));
+            return;
+        }
+        if (!state.Hovered && !state.Open) return;
+        state.Hovered = false;
+        state.Open = false;
+        state.ShowDevices = false;
+        Reshape(IslandMetrics.Close);
+        DragEnded?.Invoke();
+    }
+
+    // ===== visibility and placement =====
+
+    public void SetVisible(bool show, TimeSpan? duration = null)
+    {
+        var change = visible != show;
+        visible = show;
+        if (change) Fade(duration ?? IslandMetrics.FadeDuration);
+    }
+
+    void Fade(TimeSpan duration)
+    {
+        bool showing = visible && !HiddenByFullScreen;
+        if (showing)
+        {
+            Native.ShowWindow(Handle, Native.SW_SHOWNOACTIVATE);
+            BringToFront();
+            IslandVisual.Shown();
+        }
+        var fade = c.CreateScalarKeyFrameAnimation();
+        fade.InsertKeyFrame(1, showing ? 1 : 0);
+        fade.Duration = duration > TimeSpan.Zero ? duration : TimeSpan.FromMilliseconds(1);
+        var batch = c.CreateScopedBatch(CompositionBatchTypes.Animation);
+        root.StartAnimation("Opacity", fade);
+        batch.End();
+        batch.Completed += (_, _) => Guard.Run("island: shown or hidden", () =>
+        {
+            // A later change has its own fade; only the last one settles the window.
+            if (showing != (visible && !HiddenByFullScreen)) return;
+            if (!showing) Native.ShowWindow(Handle, SW_HIDE);
+            VisibilityChanged?.Invoke();
+        });
+        if (showing && hideInFullScreen) fullScreenWatch.Start();
+        else fullScreenWatch.Stop();
+    }
+
+    void WatchFullScreen()
+    {
+        var hidden = hideInFullScreen && visible && PlacedOn is { } m
+            && Needle.Platform.Monitors.FullScreenInFront(m.Handle, m.Device);
+        if (hidden == HiddenByFullScreen) return;
+        HiddenByFullScreen = hidden;
+        Fade(IslandMetrics.FadeDuration);
+        if (hidden) fullScreenWatch.Start();
+    }
+
+    public void BringToFront()
+    {
+        Native.SetWindowPos(Handle, Native.HWND_TOPMOST, 0, 0, 0, 0,
+            Native.SWP_NOMOVE | Native.SWP_NOSIZE | Native.SWP_NOACTIVATE);
+        Raised?.Invoke(Handle);
+    }
+
+    /// <summary>Where the open card's sheet hangs: the island's body on the screen, as left,
+    /// top, right, bottom in physical pixels.</summary>
+    public int[] SheetAnchor()
+    {
+        var body = Body(shown);
+        var at = new Native.RECT();
+        Native.GetWindowRect(Handle, ref at);
+        return [at.Left + (int)Math.Floor(body.X * scale), at.Top + (int)Math.Floor(body.Y * scale),
+            at.Left + (int)Math.Ceiling(body.Right * scale), at.Top + (int)Math.Ceiling(body.Bottom * scale)];
+    }
+
+    /// <summary>The body of a shape this size in the window, in dips.</summary>
+    Rect Body(Size size) => new((IslandMetrics.WindowRoom.Width - size.Width) / 2, geometry.Top, size.Width, size.Height);
+
+    void Region() => Region(shown);
+
+    /// <summary>The window takes the pointer only over the island's body (the flares too).</summary>
+    void Region(Size size)
+    {
+        if (Handle == 0) return;
+        var body = Body(size).Inflate(IslandMetrics.Flare(state.Mode, geometry.HasNotch));
+        SetWindowRgn(Handle, CreateRectRgn((int)Math.Floor(body.X * scale), 0,
+            (int)Math.Ceiling(body.Right * scale), (int)Math.Ceiling(body.Bottom * scale)), true);
+    }
+
+    // ===== the pointer =====
+
+    /// <summary>A point in the window's pixels, in the body's dips (what the view's hits use).</summary>
+    (double X, double Y) InBody(nint lParam)
+    {
+        var body = Body(shown);
+        return (Native.LoWord(lParam) / scale - body.X, Native.HiWord(lParam) / scale - body.Y);
+    }
+
+    protected override nint? OnMessage(uint msg, nint wParam, nint lParam)
+    {
+        switch (msg)
+        {
+            case Native.WM_MOUSEACTIVATE:
+                return Native.MA_NOACTIVATE;
+            case Native.WM_MOUSEMOVE:
+                Guard.Run("island: the pointer moved", () => Moved(lParam));
+                return 0;
+            case Native.WM_MOUSELEAVE:
+                tracking = false;
+                Guard.Run("island: the pointer left", Left);
+                return 0;
+            case Native.WM_LBUTTONDOWN:
+                Guard.Run("island: a press", () => Down(lParam));
+                return 0;
+            case Native.WM_LBUTTONUP:
+                Guard.Run("island: a release", () => Up(lParam, false));
+                return 0;
+            case WM_CAPTURECHANGED:
+                if (pressed is not null || drag.Following) Guard.Run("island: the capture was lost", () => Up(lParam, true));
+                return 0;
+            case WM_MOUSEWHEEL:
+                Guard.Run("island: the wheel", () => Wheel(wParam, lParam));
+                return 0;
+            case WM_DPICHANGED:
+                Guard.Run("island: the scale changed", Place);
+                return 0;
+        }
+        return null;
+    }
+
+    void Moved(nint lParam)
+    {
+        if (!tracking)
+        {
+            var track = new Native.TRACKMOUSEEVENT
+            {
+                cbSize = Marshal.SizeOf<Native.TRACKMOUSEEVENT>(), dwFlags = TME_LEAVE, hwndTrack = Handle,
+            };
+            tracking = Native.TrackMouseEvent(ref track);
+        }
+        closeLater.Stop();
+        var (x, y) = InBody(lParam);
+        if (!state.Hovered)
+        {
+            state.Hovered = true;
+            PointerCame?.Invoke(this);
+            Seen?.Invoke("hover");
+            Reshape(IslandMetrics.Peek);
+        }
+        if (drag.Following || lifted)
+        {
+            var at = Screen(lParam);
+            drag.PointerAt(at.X, at.Y);
+            return;
+        }
+        if (pressed is { } hit)
+        {
+            Held(hit, x, y, lParam);
+            return;
+        }
+        view.HoverAt(x, y);
+        view.LeyPointer(x, y);
+    }
+
+    /// <summary>A press being held and moved: the cover lifts off once it has moved far enough;
+    /// the scrub, the volume, an app's line and the alarm's volume follow the pointer.</summary>
+    void Held(Hit hit, double x, double y, nint lParam)
+    {
+        switch (hit.Name)
+        {
+            case "cover" or "bigcover" when !drag.Following
+                && CoverLift.IsDrag(Native.LoWord(lParam) - pressedAt.X, Native.HiWord(lParam) - pressedAt.Y):
+                var start = Screen(lParam);
+                var origin = Body(shown);
+                var cover = new Rect(Screen(0).X + (origin.X + hit.Area.X) * scale, Screen(0).Y + (origin.Y + hit.Area.Y) * scale,
+                    hit.Area.Width * scale, hit.Area.Height * scale);
+                lifted = true;
+                drag.Lift(artwork, cover, scale, start.X, start.Y);
+                break;
+            case "scrub":
+                view.UpdateProgress(Math.Clamp((x - hit.Area.X) / Math.Max(1, hit.Area.Width), 0, 1));
+                break;
+            case "volume" or IslandView.VolumeRow:
+                var level = view.VolumeAt(x);
+                view.DragVolume(true, level);
+                OnSetVolume?.Invoke(level);
+                break;
+            case "alarm.volume":
+                state.AlarmVolume = view.AlarmVolumeAt(x);
+                view.DragAlarm(true, state.AlarmVolume);
+                break;
+            default:
+                if (view.RowAt(x, y) is { app: true, level: { } appLevel } row)
+                {
+                    view.DragApp(row.id, appLevel);
+                    OnSetAppVolume?.Invoke(row.id, appLevel);
+                }
+                break;
+        }
+    }
+
+    void Left()
+    {
+        view.HoverAt(null, 0);
+        view.LeyPointer(null, 0);
+        if (pressed is null && !drag.Following) CloseAfter(IslandMetrics.CloseAfter(state.Open));
+    }
+
+    void Down(nint lParam)
+    {
+        var (x, y) = InBody(lParam);
+        pressedAt = (Native.LoWord(lParam), Native.HiWord(lParam));
+        pressed = view.HitTest(x, y) ?? new Hit("body", Body(shown));
+        if (pressed.Pressed is { } box) view.SetPressed(box, true);
+        Native.SetCapture(Handle);
+    }
+
+    void Up(nint lParam, bool lost)
+    {
+        var hit = pressed;
+        pressed = null;
+        if (!lost) Native.ReleaseCapture();
+        if (hit?.Pressed is { } box) view.SetPressed(box, false);
+        if (lifted)
+        {
+            lifted = false;
+            var at = Screen(lParam);
+            var origin = Body(shown);
+            var onScreen = new Rect(Screen(0).X + origin.X * scale, Screen(0).Y + origin.Y * scale,
+                origin.Width * scale, origin.Height * scale);
+            var work = Needle.Platform.Monitors.All()
+                .Select(m => new Rect(m.Work.Left, m.Work.Top, m.Work.Width, m.Work.Height));
+            if (!lost && drag.Drop(at.X, at.Y, onScreen, work))
+            {
+                OnCoverDropped?.Invoke(new Native.POINT { X = at.X, Y = at.Y });
+                Seen?.Invoke("drop");
+            }
+            DragEnded?.Invoke();
+            return;
+        }
+        if (hit is null || lost) return;
+        var (x, y) = InBody(lParam);
+        switch (hit.Name)
+        {
+            case "scrub":
+                var fraction = Math.Clamp((x - hit.Area.X) / Math.Max(1, hit.Area.Width), 0, 1);
+                OnSeek?.Invoke(fraction * (track?.Duration ?? 0));
+                view.UpdateProgress(null);
+                return;
+            case "volume" or IslandView.VolumeRow:
+                view.DragVolume(false, view.VolumeAt(x));
+                return;
+            case "list":
+                // A release on an output's row picks it; an app's row is for its slider.
+                if (view.RowAt(x, y) is { app: false } output) OnPickOutput?.Invoke(output.id);
+                return;
+            case "alarm.volume":
+                view.DragAlarm(false, state.AlarmVolume);
+                Asked("alarm.volume");
+                return;
+            case "body":
+                // A click on the island where no button is opens it, or closes it again.
+                state.Open = !state.Open;
+                if (state.Open) Seen?.Invoke("open");
+                Reshape(state.Open ? IslandMetrics.Open : IslandMetrics.Close);
+                return;
+        }
+        // The tap runs only when the release is still on the button it started on.
+        if (hit.Area.Contains(x, y)) hit.Tap?.Invoke();
+        DragEnded?.Invoke();
+    }
+
+    /// <summary>The wheel: the shelf and the picker's list scroll; elsewhere it turns the page.</summary>
+    void Wheel(nint wParam, nint lParam)
+    {
+        double notches = Native.HiWord(wParam) / (double)WheelDelta;
+        var at = new Native.POINT { X = Native.LoWord(lParam), Y = Native.HiWord(lParam) };
+        var window = new Native.RECT();
+        Native.GetWindowRect(Handle, ref window);
+        var body = Body(shown);
+        double x = (at.X - window.Left) / scale - body.X, y = (at.Y - window.Top) / scale - body.Y;
+        if (view.ScrollLey(x, y, notches)) return;
+        if (state.ShowDevices) { view.ScrollList(notches); return; }
+        if (!state.Paged || state.PageAfter(notches > 0 ? -1 : 1) is not { } page) return;
+        state.PageOnward = notches < 0;
+        state.PageSlide = true;
+        state.Page = page;
+        Reshape(IslandMetrics.Ease);
+    }
+
+    /// <summary>A point in the window's pixels on the screen.</summary>
+    (int X, int Y) Screen(nint lParam)
+    {
+        var window = new Native.RECT();
+        Native.GetWindowRect(Handle, ref window);
+        return (window.Left + Native.LoWord(lParam), window.Top + Native.HiWord(lParam));
+    }
+
+    // ===== the view's own asks =====
+
+    void ToggleDevices()
+    {
+        state.ShowDevices = !state.ShowDevices;
+        view.DevicesChanged(true);
+        Apply();
+    }
+
+    void ToggleStyle()
+    {
+        state.BigStyle = !state.BigStyle;
+        Apply();
+        OnCommand?.Invoke("style");
+    }
+
+    /// <summary>What the view asks: the pages it answers itself (the alarm's, the notes', the
+    /// big tabs), the rest passed on as island commands.</summary>
+    void Asked(string what)
+    {
+        switch (what)
+        {
+            case "timer.gear":
+                state.AlarmOpen = true;
+                view.RebuildLayer();
+                return;
+            case "alarm.done":
+                state.AlarmOpen = false;
+                view.RebuildLayer();
+                return;
+            case "notes.edit":
+                state.NotesEditing = true;
+                view.RebuildLayer();
+                return;
+            case "big.need" or "big.ley":
+                state.BigTab = what == "big.need" ? BigTab.Need : BigTab.Ley;
+                if (state.BigTab == BigTab.Ley) LeyPictures.Want(state.LeyFiles, queue, () => view.RebuildLayer());
+                Apply();
+                OnCommand?.Invoke("opened");
+                return;
+            case "circle.tap":
+                view.TurnCircle();
+                OnCommand?.Invoke("circle");
+                return;
+            case "circle.placed":
+                return;
+        }
+        if (what.StartsWith("alarm.family.", StringComparison.Ordinal))
+        {
+            state.AlarmSound = AlarmSounds.Switch(state.AlarmSound, what["alarm.family.".Length..], state.AlarmSoundsHere)
+                ?? state.AlarmSound;
+            what = "alarm.sound";
+        }
+        else if (what.StartsWith("alarm.sound.", StringComparison.Ordinal))
+        {
+            state.AlarmSound = what["alarm.sound.".Length..];
+            what = "alarm.sound";
+        }
+        if (what == "alarm.sound") view.RebuildLayer();
+        OnCommand?.Invoke(what);
+    }
+
+    public override void Dispose()
+    {
+        closeLater.Stop();
+        fullScreenWatch.Stop();
+        settle.Stop();
+        drag.Dispose();
+        try
+        {
+            target.Dispose();
+        }
+        catch (Exception)
+        {
+            // The target may already be gone with the device; the window still goes below.
+        }
+        base.Dispose();
+    }
+}
