@@ -55,6 +55,7 @@ internal sealed class IslandWindow : NativeWindow
     IslandView view;
     NotchGeometry geometry;
     double scale = 1;
+    (double Scale, int Top) builtFor;   // the monitor the shape and the view were made for
     Size shown;                 // the size the shape is heading to
     string choice = "primary";
     IslandShapeChoice shape;
@@ -147,7 +148,7 @@ internal sealed class IslandWindow : NativeWindow
         {
             if (shape == value) return;
             shape = value;
-            if (PlacedOn is { } m) Build(m);
+            Build(PlacedOn ?? Needle.Platform.Monitors.Primary());
         }
     }
 
@@ -189,8 +190,7 @@ internal sealed class IslandWindow : NativeWindow
 
     void PlaceOn(MonitorInfo monitor)
     {
-        if (PlacedOn is not { } was || was.Scale != monitor.Scale || was.Bounds.Width != monitor.Bounds.Width)
-            Build(monitor);
+        if (builtFor != (monitor.Scale, monitor.TopTaskbar)) Build(monitor);
         PlacedOn = monitor;
         var room = IslandMetrics.WindowRoom;
         int w = (int)Math.Ceiling(room.Width * scale), h = (int)Math.Ceiling(room.Height * scale);
@@ -201,13 +201,14 @@ internal sealed class IslandWindow : NativeWindow
         Placed?.Invoke(this);
     }
 
-    /// <summary>The shape and the view, made anew for a monitor's width, scale and the shape
-    /// chosen, starting from what the copy was showing.</summary>
+    /// <summary>The shape and the view, made anew for a monitor's scale, its top bar and the
+    /// shape chosen, starting from what the copy was showing.</summary>
     void Build(MonitorInfo monitor)
     {
+        builtFor = (monitor.Scale, monitor.TopTaskbar);
         scale = monitor.Scale > 0 ? monitor.Scale : 1;
         var room = IslandMetrics.WindowRoom;
-        geometry = NotchGeometry.For(room.Width, shape, monitor.TopTaskbar > 0 ? monitor.TopTaskbar : 0);
+        geometry = NotchGeometry.For(room.Width, shape, Math.Max(0, monitor.TopTaskbar));
         if (island is not null) root.Children.Remove(island.Root);
         island = new IslandVisual(c, (float)room.Width, (float)room.Height, geometry, state.Mode, (float)scale);
         var painter = new Painter(graphics, fonts) { Scale = (float)scale };
