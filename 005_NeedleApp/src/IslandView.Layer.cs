@@ -95,7 +95,7 @@ public sealed partial class IslandView
                     case IslandMode.Device when state.Headphones is { } came:
                         HeadphonesToast(l, came, w, nh);
                         break;
-                    case IslandMode.HeadphonesOpen when (state.Headphones ?? state.IdleHeadphones) is { } open:
+                    case IslandMode.HeadphonesOpen when (state.IdleHeadphones ?? state.Headphones) is { } open:
                         HeadphonesPanel(l, open, w, nh);
                         break;
                     case IslandMode.Weather or IslandMode.WeatherPeek when state.Weather is { } sky:
