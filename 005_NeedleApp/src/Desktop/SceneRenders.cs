@@ -73,7 +73,7 @@ internal static class SceneRenders
         state.Lyrics = SceneLyrics.Placeholder(state.Position);
         var styles = DesktopStyles.All.Select(s => (s, false)).ToList();
         // Only the grid-on-black style is rendered a second time with lyrics shown.
-        styles.Add((DesktopStyle.GridOnBlack, true));
+        styles.Add((DesktopStyle.Aura, true));
         foreach (var (style, lyrics) in styles)
         {
             state.Style = style;
@@ -109,7 +109,7 @@ internal static class SceneRenders
         // The lyric clock is put 0.75 s past the start of the current line, or past the position
         // when no line has begun.
         var scene = LyricsScene.From(settings, WordTiming.Words(lines), (lines.LastOrDefault(l => l.Time <= state.Position)?.Time ?? state.Position) + 0.6 + 0.15, state.Art, 10, 0.5,
-            DesktopLyricsWords.DesktopStyle(LyricsLook.Style(settings.LyricsStyle)), LyricsStatus.Found);
+            DesktopLyricsWords.DesktopStyle(LyricsLook.Style(settings.LyricsStyle)), LyricsStatus.Synced);
         using var engine = new LyricsEngine(fonts);
         using var view = new LyricsViewState();
         view.Settle();
@@ -133,12 +133,12 @@ internal static class SceneRenders
             // The glow is drawn at 2x into a 2940 x 1912 buffer, twice the screen size.
             var pixels = shader.Picture(2940, 1912, frame, 2);
             // Aura keeps the plain file name, and other styles take their raw name as a suffix.
-            var path = Path.Combine(folder, style == GlowStyle.Aura ? "glow.png" : "glow-" + GlowStyles.Raw(style) + ".png");
+            var path = Path.Combine(folder, style == GlowStyle.Rim ? "glow.png" : "glow-" + GlowStyles.Raw(style) + ".png");
             await VisualCapture.WritePngAsync(pixels, 2940, 1912, path);
             Console.WriteLine("wrote " + path);
         }
 
-        static GlowFrame Tick(GlowDynamics d, GlowStyle style, Rgb colour) => d.Tick(style, GlowMotion.Off, 0.35, 0.6, colour, Rgb.White,
+        static GlowFrame Tick(GlowDynamics d, GlowStyle style, Rgb colour) => d.Tick(style, GlowMotion.Steady, 0.35, 0.6, colour, Rgb.White,
             NotchGeometry.ClassicNotch.Width, NotchGeometry.ClassicNotch.Height, 10);
     }
 
@@ -179,15 +179,15 @@ internal static class SceneRenders
             ("peek", Needle.Island.IslandMode.Peek),
             ("player", Needle.Island.IslandMode.Player),
             ("big", Needle.Island.IslandMode.Big),
-            ("lock", Needle.Island.IslandMode.Locked)})
+            ("lock", Needle.Island.IslandMode.Lock)})
         {
-            var size = Needle.Island.Island.Size(NotchGeometry.ClassicNotch, mode, 0, BigTab.Library, false, 1, 0, small: true);
+            var size = Needle.Island.Island.Size(NotchGeometry.ClassicNotch, mode, 0, BigTab.Need, false, 1, 0, small: true);
             var flare = Needle.Island.Island.Flare(mode, true);
             var corner = Needle.Island.Island.Corner(mode, true, size.Height, 1);
 
             var rim = new GlowRimLook(first, second, 9.6, 22, 0.78, 0, 1, 0, 0, 0, 0);
             var geometry = GlowNotch.Island(size.Width, size.Height, flare, corner, 0);
-            var updated = rim.Dipping(ref geometry);
+            var updated = rim.Dipping(in geometry);
             var glow = shader.Picture(3840, 2160, new GlowFrame(GlowStyle.Rim, 0, 0, 0, updated, first, second), 2);
             int w = 1920, h = 520, left = 960;
             var pixels = new byte[w * h * 4];
