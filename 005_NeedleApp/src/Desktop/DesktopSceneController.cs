@@ -87,6 +87,9 @@ internal sealed class DesktopSceneController : IDisposable
 
     public bool Showing => shown;
 
+    /// <summary>Whether nothing is still coming in: hidden, or shown and settled.</summary>
+    public bool Settled => !shown || state.Settled;
+
     public bool ShowingOnMain => shown && (monitor?.Primary ?? false);
 
     /// <summary>How bright the bottom of the scene is, or null if it isn't shown.</summary>

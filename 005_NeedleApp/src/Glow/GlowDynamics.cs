@@ -7,7 +7,7 @@ namespace Needle.Glow;
 /// How the beat glow moves, stepped at 60 a second: a beat lifts the light, which then falls away until the next;
 /// a steady glow eases to one level and rests there. Each step gives the frame the shader draws.
 /// </summary>
-internal sealed class GlowDynamics
+public sealed class GlowDynamics
 {
     /// <summary>A step's length: the dynamics always move at 60 steps a second, whatever the pacing.</summary>
     private const double Step = 1.0 / 60;

@@ -6,7 +6,7 @@ namespace Needle.Glow;
 /// Whether a glow frame goes to the screen: a frame the same as the one showing is left out when the budget skips same
 /// frames, and once both it and the one showing are settled the glow may sleep.
 /// </summary>
-internal static class GlowSameFrame
+public static class GlowSameFrame
 {
     public static GlowFrameStep Next(bool skipSame, GlowFrame? shown, bool shownSettled, ref GlowFrame frame, bool settled)
     {
