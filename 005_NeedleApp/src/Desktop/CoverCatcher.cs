@@ -13,7 +13,6 @@ internal sealed partial class CoverCatcher : NativeWindow
     public const string ClassName = "Needle.CoverCatcher";
 
     private const uint WS_EX_LAYERED = 0x00080000, WS_CHILD = 0x40000000, TME_LEAVE = 0x2, LWA_ALPHA = 0x2;
-    private const uint SWP_NOZORDER = 0x0004;
     private const int GWL_STYLE = -16, SW_HIDE = 0;
 
     /// <summary>The cover was clicked.</summary>
@@ -42,10 +41,10 @@ internal sealed partial class CoverCatcher : NativeWindow
             SetParent(Handle, parent);
             this.parent = parent;
         }
-        // A child is placed in its parent's client coordinates.
+        // A child is placed in its parent's client coordinates, on top of its siblings (HWND_TOP).
         var origin = new RECT();
         GetWindowRect(parent, ref origin);
-        SetWindowPos(Handle, HWND_TOPMOST, bounds.Left - origin.Left, bounds.Top - origin.Top, bounds.Width, bounds.Height,
+        SetWindowPos(Handle, 0, bounds.Left - origin.Left, bounds.Top - origin.Top, bounds.Width, bounds.Height,
             SWP_NOACTIVATE | SWP_SHOWWINDOW);
     }
 
