@@ -135,6 +135,7 @@ public struct OverhangMetrics
 	public float Left;
 	public float Top;
 	public float Right;
+	public float Bottom;
 }
 
 public struct LineMetrics

@@ -33,5 +33,12 @@ public static class LyricsLook
     public static LyricsStyle Drawn(LyricsStyle picked, string? licenceStatus) =>
         picked is LyricsStyle.Lines or LyricsStyle.BigWords || LiveCatalog.AllOpen(licenceStatus) ? picked : LyricsStyle.BigWords;
 
+    /// <summary>Whether the word engine draws the style's words itself; Lines are the karaoke lines.</summary>
+    public static bool UsesEngine(LyricsStyle style) => style is not LyricsStyle.Lines;
+
+    /// <summary>The styles whose words keep moving with the clock while the song stands still.</summary>
+    public static bool Ambient(LyricsStyle style) =>
+        style is LyricsStyle.Stars or LyricsStyle.Glow or LyricsStyle.Hologram or LyricsStyle.Particles or LyricsStyle.Waveform;
+
     private static string Camel(string name) => char.ToLowerInvariant(name[0]) + name[1..];
 }

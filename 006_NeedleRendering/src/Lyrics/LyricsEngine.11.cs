@@ -648,4 +648,38 @@ public sealed partial class LyricsEngine : IDisposable
         public Vector2 slide;
         public float px, alpha;
     }
+
+    /// <summary>Where a station's name stands: beside its dot on the route's side, clear of the line.</summary>
+    static Vector2 MetroNameAt(Vector2 at, int side, float width, float size) =>
+        at + new Vector2(0f, (side < 0 ? -1f : 1f) * (MetroBelow + size / 2f));
+
+    /// <summary>The box a station's name takes, width and size in route units.</summary>
+    static (Vector2 Low, Vector2 High) MetroNameBox(Vector2 at, int side, float width, float size)
+    {
+        Vector2 centre = MetroNameAt(at, side, width, size), half = new(width * size / 2f, size / 2f);
+        return (centre - half, centre + half);
+    }
+
+    /// <summary>How long the train takes to reach word i: most of the time since the word before
+    /// started, kept between 0.12 s and 0.5 s; the first word, and one after a long pause, take 0.5 s.</summary>
+    static double MetroTravel(MetroPlan plan, int i) =>
+        i == 0 || plan.Words[i].Start - plan.Words[i - 1].End > MetroLongPause ? 0.5
+            : Math.Clamp((plan.Words[i].Start - plan.Words[i - 1].Start) * 0.6, 0.12, 0.5);
+
+    /// <summary>When the train leaves for word i, so it pulls in as the word is sung.</summary>
+    static double MetroDepart(MetroPlan plan, int i) => plan.Words[i].Start - MetroTravel(plan, i);
+
+    /// <summary>The train's run between stations: it pulls away and brakes in.</summary>
+    static float MetroEase(float x)
+    {
+        x = Math.Clamp(x, 0f, 1f);
+        return x * x * (3f - 2f * x);
+    }
+
+    /// <summary>A name's slide into place as it is named: quick at first, settling.</summary>
+    static float MetroOut(float x)
+    {
+        x = Math.Clamp(x, 0f, 1f);
+        return 1f - (1f - x) * (1f - x) * (1f - x);
+    }
 }

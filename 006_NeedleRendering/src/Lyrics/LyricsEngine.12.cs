@@ -604,4 +604,31 @@ public sealed partial class LyricsEngine : IDisposable
 		public IReadOnlyList<LyricWord> words;
 		public float heart, room;
 	}
+
+	/// <summary>One word of the spiral as it is set: its width at size 1, and whether its script is written without spaces.</summary>
+	private sealed class SpiralSet
+	{
+		public float Width;
+		public bool Unspaced;
+	}
+
+	/// <summary>Word i's set, measured once per song.</summary>
+	private SpiralSet SpiralSetOf(IReadOnlyList<LyricWord> words, int i)
+	{
+		if (!ReferenceEquals(spiralSetsFor, words)) { spiralSets.Clear(); spiralSetsFor = words; }
+		if (spiralSets.TryGetValue(i, out var set)) return set;
+		return spiralSets[i] = new SpiralSet { Width = UnitWidth(words[i].Text, SpiralFace), Unspaced = PtUnspaced(words[i].Text) };
+	}
+
+	/// <summary>The size of a glyph by its slot on the ribbon: full at the live word, SpiralNext one
+	/// slot ahead and shrinking by SpiralAhead per slot past it, by SpiralBehind per slot behind.</summary>
+	private static float SpiralScale(float slot) =>
+		slot >= 0f ? (slot <= 1f ? 1f + (SpiralNext - 1f) * slot : SpiralNext * MathF.Pow(SpiralAhead, slot - 1f))
+			: MathF.Pow(SpiralBehind, -slot);
+
+	private static float SpiralSmooth(float a, float b, float x)
+	{
+		float t = Math.Clamp((x - a) / (b - a), 0f, 1f);
+		return t * t * (3f - 2f * t);
+	}
 }

@@ -207,6 +207,12 @@ public sealed partial class LyricsEngine : IDisposable
         public float Corner;
         public int Grow, Word;
         public float Delay, In;
+        public float Angle, Out = (float)PosterExit;
+
+        /// <summary>Where the plate grows from: its inner edge on the side it opens from (Grow 1
+        /// opens to the right, 0 to the left), else its centre.</summary>
+        public Vector2 Source => Grow == 1 ? Center - new Vector2(Half.X, 0f)
+            : Grow == 0 ? Center + new Vector2(Half.X, 0f) : Center;
     }
 
     sealed class PosterPlan
@@ -215,13 +221,38 @@ public sealed partial class LyricsEngine : IDisposable
         public int First, End;
         public float W, H;
         public double Centre;
-        public readonly List<PosterPlate> Plates = [];
-        public readonly List<PosterItem> Items = [];
+        public List<PosterPlate> Plates = [];
+        public List<PosterItem> Items = [];
         /// <summary>
         /// -1 while no split is set.
         /// </summary>
         public int Split = -1;
+        // The stack before it is fitted: the box it must fit, the largest cap size, the units set
+        // in rows, the head, the tag and the sideways strip, and the cap band of each row.
+        public float BoxH, CapPx, TagPadX, TagPadY;
+        public List<PosterUnit> RowUnits = [];
+        public int M, Hero = -1, Tag = -1;
+        public bool Alone;
+        public PosterUnit? Strip;
+        public List<(float Top, float Bottom)> Bands = [];
+        // The fit: one scale for the whole stack and where its top left lands.
+        public float Fit = 1f;
+        public Vector2 Origin;
+        /// <summary>The ink width of a little word at size 1, set in the serif.</summary>
+        public Func<int, float> InkOfWord = _ => 0f;
+
+        /// <summary>The word as the heavy face sets it.</summary>
+        public string Text(int word) => PosterText(Words[word].Text, true);
+
+        /// <summary>A point of the stack on the canvas.</summary>
+        public Vector2 Act(Vector2 p) => Origin + p * Fit;
     }
+
+    /// <summary>The inks of a poster line: the text, the pop colour, the plate, the text on the pop
+    /// colour, the best plain ink on it, the key, the words' shadow, and whether the pop colour
+    /// can carry words itself.</summary>
+    readonly record struct PosterInks(Vector3 Text, Vector3 Pop, Vector3 Plate, Vector3 OnPop, Vector3 Best,
+        float Key, float Shadow, bool PopText);
 
     readonly record struct PosterMeasure(
         float Advance, float InkLeft, float InkRight, float Baseline, float Height)
@@ -246,6 +277,7 @@ public sealed partial class LyricsEngine : IDisposable
         public float PlateDelay;
         public bool Accent;
         public float InkShift;
+        public float Delay;
     }
 
     sealed partial class PosterUnit

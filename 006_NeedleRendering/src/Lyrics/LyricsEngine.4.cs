@@ -398,7 +398,7 @@ public sealed partial class LyricsEngine : IDisposable
 		static float Chroma(Vector3 c) => MathF.Max(c.X, MathF.Max(c.Y, c.Z)) - MathF.Min(c.X, MathF.Min(c.Y, c.Z));
 
 		var aurora = scene.Backdrop == LyricsBackdrop.Aura;
-		var over = scene.Backdrop is LyricsBackdrop.Studio or LyricsBackdrop.Vinyl or LyricsBackdrop.Oscilloscope;
+		var over = scene.Backdrop is LyricsBackdrop.Live;
 		var now = Rgb(scene.Inks.Now);
 		var next = Rgb(scene.Inks.Next);
 		var artwork = LyricsScene.Palette(scene.Artwork);

@@ -445,6 +445,74 @@ public sealed partial class LyricsEngine : IDisposable
 		into.Add((begin, finish));
 		if (finish < words.Count) into.Add(SlotLineOf(words, finish));
 	}
+	/// <summary>
+	/// One line of reels: each word's window on its drum, then the cells of its strip the window
+	/// shows, turned by SlotTurn; a cell is drawn while it is in front of the rim.
+	/// </summary>
+	private void SlotRow(LyricsScene scene, WordClock clock, int begin, int finish, float w, float h, List<Draw> output)
+	{
+		var words = scene.Words;
+		var set = SlotSetOf(scene, begin, finish, w, h);
+		if (set.Size <= 0) return;
+		var t = scene.Position;
+		var onWhite = scene.Backdrop == LyricsBackdrop.White;
+		var shadow = WordShadow(scene.Backdrop);
+		Vector3 now = Rgb(scene.Inks.Now), past = Rgb(scene.Inks.Past), next = Rgb(scene.Inks.Next);
+		var middle = new Vector2(w / 2f, h * (float)scene.Centre);
+		var radius = SlotRadius * set.Size;
+		var halfHigh = SlotRimY * SlotWindow * radius;
+		var setAt = SlotIn(words, begin); var outAt = SlotOutAt(words, finish);
+		var pace = SlotPace(words, begin);
+		var count = finish - begin;
+		for (var i = 0; i < count; i++)
+		{
+			var index = begin + i;
+			// The reels set and leave one after another, across SlotSweep.
+			var by = count > 1 ? SlotSweep * pace * i / (count - 1) : 0;
+			var offset = SlotTurn(words, index, setAt, by, outAt, by, SlotOut * pace, t, out var light);
+			var before = SlotTurn(words, index, setAt, by, outAt, by, SlotOut * pace, t - SlotShutter, out _);
+			if (offset > 40) continue;
+			var (_, turns) = SlotSpin(words, index, setAt, by);
+			var centre = middle + set.At[i];
+			var halfWide = set.HalfWidth[i];
+			var ink = index < clock.Index ? past : index == clock.Index ? Mix(next, now, light) : next;
+			output.Add(new Draw
+			{
+				Glyph = lineGlyph, Center = centre, Size = 1f,
+				Stretch = new Vector2(halfWide + 1f, halfHigh + 1f),
+				Ink = onWhite ? new Vector3(0.94f) : new Vector3(0.1f, 0.1f, 0.12f),
+				BarInk = new Vector3(centre, 0.08f), BarText = new Vector3(SlotCorner * set.Size, halfHigh, halfWide),
+				Alpha = 1f, Stroke = 1f, Effect = 14f,
+				Fx = new Vector4(onWhite ? 1f : 0.9f, 0.6f, radius, SlotEye),
+			});
+			for (var turn = -2; turn <= turns; turn++)
+			{
+				var strip = SlotStrip(words, begin, finish, index, turn, turns);
+				if (strip < 0) continue;
+				if (!slotGlyphs.TryGetValue(strip, out var glyph))
+				{
+					glyph = TextGlyph(words[strip].Text, SlotFace, set.Size);
+					if (glyph == null) continue;
+					slotGlyphs[strip] = glyph;
+				}
+				var hy = glyph.Half.Y * set.Size;
+				// Cells stand one line height times SlotPitch apart along the drum.
+				var step = 2f * hy * SlotPitch / radius;
+				var phi = (float)(turn + offset) * step;
+				if (MathF.Abs(phi) >= SlotRim) continue;
+				output.Add(new Draw
+				{
+					Glyph = glyph, Center = centre, Size = set.Size,
+					Stretch = new Vector2(halfWide, halfHigh),
+					Ink = turn == 0 ? ink : Mix(ink, past, 0.5f),
+					BarInk = new Vector3(centre, halfHigh), BarText = new Vector3(glyph.Half.X * set.Size, hy, halfWide),
+					Shadow = shadow, Alpha = 1f, Glow = onWhite ? 0f : 0.2f * light,
+					Effect = 14f,
+					Fx = new Vector4(phi, (float)(offset - before) * step, radius, SlotEye),
+				});
+			}
+		}
+	}
 	private List<Draw> LayoutSlot(LyricsScene scene, float w, float h, int samples)
 	{
 		var output = new List<Draw>();

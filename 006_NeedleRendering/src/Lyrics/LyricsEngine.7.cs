@@ -550,6 +550,40 @@ public sealed partial class LyricsEngine : IDisposable
 
         // Seconds since word j started.
         float SplitAge(int j) => (float)(pos - words[j].Start);
+        // Word j's card: its size fits the rail's room, its width and its cap height at that size.
+        float SplitWordSize(int j) => MathF.Min(big, room / MathF.Max(SplitBigWord(words, j).Gap, 0.01f));
+        float SplitWidth(int j) => SplitBigWord(words, j).Gap * SplitWordSize(j);
+        float SplitHeight(int j) => cap * SplitWordSize(j);
+        // The small words of the stanzas on the rail, counted against the glyph budget.
+        void SplitLiveWord(SplitRows set, int j) => StyleBudgetCount(words[j].Text, SplitSmallFace, set.Size);
+        void SplitOtherWord(SplitRows set, int j) => StyleBudgetCount(words[j].Text, SplitSmallFace, set.Size);
+        // The row of word j in the live stanza: the row the bands keep next to the card.
+        float SplitAway(int j) => rows!.Row[Math.Clamp(j - lineStart, 0, rows.Row.Length - 1)];
+        // A stanza's small word j in its row, above the card (upper) or below it, the row `away`
+        // next to the card; dy moves it off its row.
+        void SplitBand(SplitRows set, int start, int j, bool upper, float away, Vector3 ink, float alpha, float dy)
+        {
+            if (alpha <= 0.002f) return;
+            int i = j - start;
+            float y = upper
+                ? upTop - rowGap - set.RowHeight / 2f - (away - set.Row[i]) * set.RowHeight
+                : downBot + rowGap + set.RowHeight / 2f + (set.Row[i] - away) * set.RowHeight;
+            var glyph = TextGlyph(words[j].Text, SplitSmallFace, set.Size);
+            if (glyph != null) output.Add(Plain(glyph, new Vector2(cx + set.X[i], y + dy), set.Size, ink, alpha, 0f, shadow));
+        }
+        // Where card j's upper half stands off its place dt seconds ago (the lower half mirrors
+        // it): flat cards open from the eyelid, the others slide in from their side.
+        Vector2 SplitShift(int j, double dt)
+        {
+            float left = 1f - SplitEase((pos - dt - words[j].Start) * SplitPace(words, j));
+            int mode = SplitMode(words, j);
+            return mode == 0 ? new Vector2(0f, -left * (h2 / 2f + mv)) : new Vector2(mode * left * reach, 0f);
+        }
+        void SplitDirection(int j, out int dir) => dir = SplitMode(words, j);
+        // A streak along the rail at the eyelid, centred at x.
+        void SplitStreak(float x, float strength, float length)
+            => Segment(output, new Vector2(x - length / 2f, cy), new Vector2(x + length / 2f, cy), hotInk, strength,
+                unitLine * 1.5f, unitLine * 6f, true);
         // A rule across the rail at the eyelid's height.
         void SplitRule(float x0, float x1, Vector3 ink, float alpha, float half, float glow, bool taper)
             => Segment(output, new Vector2(x0, cy), new Vector2(x1, cy), ink, alpha, half, glow, taper);

@@ -135,7 +135,7 @@ public sealed unsafe partial class LyricsEngine : IDisposable
 		Vector2 centre=new Vector2(w/2f, middle-(wall-0.66f*letter));
 		float pixel=MathF.Max(h/1000f, 0.6f);
 		float shadow=WordShadow(scene.Backdrop);
-		bool cutout=scene.Backdrop==LyricsBackdrop.Blue;
+		bool cutout=scene.Backdrop==LyricsBackdrop.White;
 
 		Vector3 now_=Rgb(scene.Inks.Now), past=Rgb(scene.Inks.Past), next=Rgb(scene.Inks.Next);
 		// Positions are read at t and at t minus the shutter, and the difference between the two

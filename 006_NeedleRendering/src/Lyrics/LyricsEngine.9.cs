@@ -921,6 +921,59 @@ public sealed partial class LyricsEngine : IDisposable
         public float Y(float x) => Rest + Offset(x);
     }
 
+    /// <summary>
+    /// The words of the focus's run as the wave carries them at time t: side by side along the
+    /// wave, the focus at the middle of the width; a word grows from WaveSmall to WaveBig of the
+    /// span as it rises, lifts by WaveLift and rides the wave less the higher it rises.
+    /// </summary>
+    private void WavePlace(LyricsScene scene, in WaveCurve curve, double t, float w, float span, List<WaveWord> into)
+    {
+        into.Clear();
+        IReadOnlyList<LyricWord> words = scene.Words;
+        WaveSong song = WaveSongOf(words);
+        double focus = WaveFocus(words, t);
+        int at = Math.Clamp((int)Math.Floor(focus), 0, words.Count - 1);
+        float frac = (float)Math.Clamp(focus - at, 0d, 1d);
+        int sung = WaveLastStarted(words, t + WaveLead);
+        float small = span * WaveSmall, big = span * WaveBig, gap = small * 0.3f;
+        float baseline = WaveBaseline();
+        bool onWhite = scene.Backdrop == LyricsBackdrop.White;
+        Vector3 now = Rgb(scene.Inks.Now), past = Rgb(scene.Inks.Past), next = Rgb(scene.Inks.Next);
+        int first = song.RunFirst[at], last = song.RunLast[at];
+        WaveCurve wave = curve;
+
+        float Size(int j) => small + (big - small) * WaveRise(words, j, t);
+        float Step(int j) => (WaveNatural(song, j) * Size(j) + WaveNatural(song, j + 1) * Size(j + 1)) / 2f + gap;
+
+        void Add(int j, float x)
+        {
+            float rise = WaveRise(words, j, t);
+            float size = small + (big - small) * rise;
+            float tracked = WaveTracked(rise);
+            float slope = (wave.Offset(x + 1f) - wave.Offset(x - 1f)) / 2f;
+            float y = wave.Rest + wave.Offset(x) * tracked - baseline * size - WaveLift * span * rise;
+            float half = WaveNatural(song, j) * size / 2f;
+            // Words fade out over the last 6% of the width at either side.
+            float edge = WaveSmooth(-half, w * 0.06f, x) * WaveSmooth(-half, w * 0.06f, w - x);
+            float alpha = WavePresence(song, j, t) * edge * (j > sung ? 0.6f : 1f);
+            if (alpha <= 0.002f) return;
+            into.Add(new WaveWord
+            {
+                J = j, Center = new Vector2(x, y), Bx = x, Angle = MathF.Atan(slope) * tracked, Bend = tracked,
+                Size = size, Big = big, Natural = WaveNatural(song, j), Alpha = alpha, Rise = rise,
+                Glow = onWhite ? 0f : 0.25f * rise,
+                Ink = j <= sung ? Mix(past, now, rise) : next,
+            });
+        }
+
+        float centre = w / 2f - (at < last ? frac * Step(at) : 0f);
+        Add(at, centre);
+        float x = centre;
+        for (int j = at + 1; j <= last && x < w * 1.25f; j++) { x += Step(j - 1); Add(j, x); }
+        x = centre;
+        for (int j = at - 1; j >= first && x > -w * 0.25f; j--) { x -= Step(j); Add(j, x); }
+    }
+
     private static float WaveSmooth(float a, float b, float x)
     {
         float c = Math.Clamp((x - a) / (b - a), 0f, 1f);

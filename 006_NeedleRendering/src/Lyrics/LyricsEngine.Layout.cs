@@ -634,4 +634,60 @@ public sealed partial class LyricsEngine : IDisposable
         ChromeWords(scene, w, h, scene.Position, output);
         return output;
     }
+
+    /// <summary>
+    /// The live word in chrome at the middle, the next one waiting small below it and the last one
+    /// rising away small above it. The live word glides up from the next word's place, pops to
+    /// full size and sways to rest, each on its own spring.
+    /// </summary>
+    private void ChromeWords(LyricsScene scene, float w, float h, double t, List<Draw> output)
+    {
+        var words = scene.Words;
+        var clock = new WordClock(words, t);
+        int live = Math.Max(clock.Index, 0);
+        bool onWhite = scene.Backdrop == LyricsBackdrop.White;
+        float shadow = WordShadow(scene.Backdrop);
+        Vector3 now = Rgb(scene.Inks.Now), past = Rgb(scene.Inks.Past), next = Rgb(scene.Inks.Next);
+        var middle = new Vector2(w / 2f, h * (float)scene.Centre);
+        float room = MathF.Min(h * 0.2f, w * 0.12f);
+        float studio = (float)(scene.Time / ChromeCycle % 1.0);
+        float Fit(int j) => MathF.Min(room, w * 0.84f / MathF.Max(UnitWidth(words[j].Text, Face.W900), 0.01f));
+        float since = clock.Index < 0 ? 0f : (float)(t - words[live].Start);
+        float glide = clock.Index < 0 ? 0f : ChromeSpring(since, ChromeGlideHz, ChromeGlideDamping);
+        float pop = clock.Index < 0 ? 0f : ChromeSpring(since, ChromePopHz, ChromePopDamping);
+        float sway = clock.Index < 0 ? 0f : ChromeSpring(since, ChromeSwayHz, ChromeSwayDamping);
+
+        void Word(int j, Vector2 at, float size, Vector3 ink, float alpha, float angle)
+        {
+            if (j < 0 || j >= words.Count || alpha <= 0.003f || size <= 0.5f) return;
+            var glyph = TextGlyph(words[j].Text, Face.W900, size);
+            if (glyph == null) return;
+            output.Add(new Draw
+            {
+                Glyph = glyph, Center = at, Size = size, Ink = ink, BarInk = ink, BarText = ink,
+                Shadow = shadow, Alpha = alpha, Angle = angle, Effect = 2f,
+                Fx = new Vector4(1f, studio, 1f, onWhite ? 0f : 1f),
+            });
+        }
+
+        float big = Fit(live);
+        float below = big * 0.9f, above = big * 0.95f;
+        // The word before rises away and fades as the live one glides in.
+        if (clock.Index > 0 && words[live - 1].Line == words[live].Line)
+            Word(live - 1, middle - new Vector2(0f, above * glide), Fit(live - 1) * (1f + (ChromePastScale - 1f) * glide),
+                Mix(now, past, glide), 1f - 0.6f * glide, 0f);
+        float scale = ChromeNextScale + (1f - ChromeNextScale) * pop;
+        float tilt = (Seeded(words[live].Id, 1) - 0.5f) * 0.16f * (1f - sway);
+        Word(live, middle + new Vector2(0f, below * (1f - glide)), big * scale, clock.Index < 0 ? next : Mix(next, now, glide), 1f, tilt);
+        if (live + 1 < words.Count && clock.Index >= 0)
+            Word(live + 1, middle + new Vector2(0f, below), Fit(live + 1) * ChromeNextScale, next, 0.6f * glide, 0f);
+    }
+
+    /// <summary>A damped spring's step from 0 toward 1, t seconds after it is let go.</summary>
+    private static float ChromeSpring(float t, float hz, float damping)
+    {
+        if (t <= 0f) return 0f;
+        float w0 = 2f * MathF.PI * hz, wd = w0 * MathF.Sqrt(1f - damping * damping);
+        return 1f - MathF.Exp(-damping * w0 * t) * (MathF.Cos(wd * t) + damping * w0 / wd * MathF.Sin(wd * t));
+    }
 }

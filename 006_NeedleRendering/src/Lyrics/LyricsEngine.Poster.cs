@@ -48,6 +48,7 @@ public sealed partial class LyricsEngine
         float w, float h, double centre)
     {
         var plan = new PosterPlan { Words = words, First = first, End = end, W = w, H = h, Centre = centre };
+        plan.InkOfWord = i => PosterMeasureOf(PosterText(words[i].Text, false), PosterFace.Serif).Ink;
         int line = words[first].Line;
 
         // One of four shapes, picked per line.
@@ -384,6 +385,111 @@ public sealed partial class LyricsEngine
         }
 
         return plan;
+
+        // A unit's width at size 1: the little words before it, its ink and the little words after.
+        float UnitEm(int k) => plan.RowUnits[k].M.Ink + plan.RowUnits[k].BeforeW + plan.RowUnits[k].AfterW;
+
+        // The units set in rows across the width: the head stands alone, the others fill a row
+        // while it would still be set at 55% of the cap size.
+        List<(int R0, int R1)> PosterLoose(float width)
+        {
+            var rows = new List<(int R0, int R1)>();
+            float room = width / MathF.Max(plan.CapPx * 0.55f, 1f);
+            for (int k = 0; k < plan.M;)
+            {
+                int e = k + 1;
+                float em = UnitEm(k);
+                if (k != plan.Hero)
+                    while (e < plan.M && e != plan.Hero && em + PosterWordGap + UnitEm(e) <= room) { em += PosterWordGap + UnitEm(e); e++; }
+                rows.Add((k, e));
+                k = e;
+            }
+            return rows;
+        }
+
+        // The stack's height for these rows across the width, each row as large as fills it (the
+        // head up to the cap size, the others to three quarters of it); with place, the items and
+        // the rows' cap bands are laid out, starting at left.
+        float MeasureStack(List<(int R0, int R1)> rows, float width, float left, bool place)
+        {
+            float top = 0f, gap = 0f;
+            foreach ((int r0, int r1) in rows)
+            {
+                float em = 0f;
+                for (int k = r0; k < r1; k++) em += UnitEm(k) + (k > r0 ? PosterWordGap : 0f);
+                float size = MathF.Min(width / MathF.Max(em, 0.01f), plan.CapPx * (r0 == plan.Hero && r1 - r0 == 1 ? 1f : 0.75f));
+                float band = capShare * size;
+                if (place)
+                {
+                    plan.Bands.Add((top, top + band));
+                    float x = left + (width - em * size) / 2f;
+                    for (int k = r0; k < r1; k++) { PosterPlace(k, x, top, size); x += (UnitEm(k) + PosterWordGap) * size; }
+                }
+                gap = 0.16f * size;
+                top += band + gap;
+            }
+            return top - gap;
+        }
+
+        // Unit k set at x along its row's cap band: its little words stacked in the serif beside
+        // it, and the word itself, a tag on its plate, the head, or plain.
+        void PosterPlace(int k, float x, float top, float size)
+        {
+            PosterUnit unit = plan.RowUnits[k];
+            float band = capShare * size, mid = top + band / 2f;
+            float Delay(int word) => (float)(words[word].Start - words[first].Start) + PosterLate;
+
+            void Side(List<int> list, float from, float room)
+            {
+                if (list.Count == 0) return;
+                float s = size * PosterUnit.Scale(list.Count), pitch = s * ascent * 1.25f;
+                float y0 = mid - pitch * (list.Count - 1) / 2f;
+                for (int i = 0; i < list.Count; i++)
+                {
+                    string text = PosterText(words[list[i]].Text, false);
+                    PosterMeasure sm = PosterMeasureOf(text, PosterFace.Serif);
+                    float shift = (sm.Advance / 2f - (sm.InkLeft + sm.InkRight) / 2f) * s;
+                    plan.Items.Add(new PosterItem
+                    {
+                        Word = list[i], Text = text, Face = PosterFace.Serif, Role = PosterRole.Small, Size = s,
+                        Center = new Vector2(from + room / 2f + shift, y0 + i * pitch + (sm.Height / 2f - (sm.Baseline - ascent / 2f)) * s),
+                        Angle = tilt, MaskTop = top, MaskBottom = top + band, InkShift = shift, Delay = Delay(list[i]),
+                    });
+                }
+            }
+
+            float before = unit.BeforeW * size;
+            Side(unit.Before, x, before - PosterSmallGap * size);
+            PosterMeasure m = unit.M;
+            float ink = x + before;
+            Side(unit.After, ink + m.Ink * size + PosterSmallGap * size, unit.AfterW * size - PosterSmallGap * size);
+            float inkShift = (m.Advance / 2f - (m.InkLeft + m.InkRight) / 2f) * size;
+            var centre = new Vector2(ink + m.Ink * size / 2f, mid);
+            var box = new Vector2(inkShift, (m.Height / 2f - (m.Baseline - capShare / 2f)) * size);
+            bool head = k == plan.Hero, tag = k == plan.Tag;
+            var item = new PosterItem
+            {
+                Word = unit.Main, Text = unit.Text, Face = PosterFace.Heavy,
+                Role = tag ? PosterRole.Tag : head ? (hollow ? PosterRole.Hollow : PosterRole.Hero) : PosterRole.Plain,
+                Size = size, Angle = tilt, MaskTop = top, MaskBottom = top + band, Delay = Delay(unit.Main),
+                Accent = !head && !tag && fillers && Seeded(unit.Main, 71) < 0.25f,
+            };
+            if (tag)
+            {
+                item.Center = centre;
+                item.GlyphOffset = box;
+                item.PlateHalf = new Vector2(m.Ink * size / 2f + plan.TagPadX * size, band / 2f + plan.TagPadY * size);
+                item.Corner = pills ? item.PlateHalf.Y : 0.04f * size;
+                item.PlateWord = unit.Main;
+                item.PlateDelay = PosterLate;
+            }
+            else
+            {
+                item.Center = centre + box;
+                item.InkShift = inkShift;
+            }
+            plan.Items.Add(item);
+        }
     }
 
     // Relative luminance of a colour, and the WCAG contrast ratio (L1 + .05) / (L2 + .05)
@@ -404,8 +510,7 @@ public sealed partial class LyricsEngine
             - MathF.Min(z.X, MathF.Min(z.Y, z.Z));
 
         bool light = scene.Backdrop is LyricsBackdrop.White;
-        bool fixedBackdrop = scene.Backdrop is LyricsBackdrop.Midnight
-            or LyricsBackdrop.Monochrome or LyricsBackdrop.Syncopate;
+        bool fixedBackdrop = scene.Backdrop is LyricsBackdrop.Live;
 
         Vector3 now = Rgb(scene.Inks.Now), next = Rgb(scene.Inks.Next);
         CoverPalette palette = LyricsScene.Palette(scene.Artwork);
@@ -523,13 +628,33 @@ public sealed partial class LyricsEngine
         // give 1 − 0.05^0.25, which is about 0.53.
         float weight = samples == 1 ? 1f : 1 - MathF.Pow(0.05f, 1f / samples);
         bool Moving(float t) => t > 0 && t < 1;
+        // Seconds into the set (it comes in PosterLate before its first word) or into the line,
+        // less a delay, capped; a leaving line counts from when it started to leave.
+        double setAt = words[plan.First].Start - PosterLate;
+        float ForSet(double p, float delay, float most) => (float)Math.Min(p - (leavingFrom ?? setAt) - delay, most);
+        float ForLine(double p, float delay, float most) => (float)Math.Min(p - (leavingFrom ?? words[plan.First].Start) - delay, most);
+        // A moving piece is drawn at several moments across the shutter, each at the sample
+        // weight; a still one once.
+        void Reveal(List<Draw> into, int n, bool moving, Func<double, int, Draw?> at)
+        {
+            if (!moving || n <= 1)
+            {
+                if (at(pos, 0) is { } still) into.Add(still with { Alpha = still.Alpha * shown });
+                return;
+            }
+            for (int i = 0; i < n; i++)
+                if (at(pos - i * PosterShutter / n, i) is { } d) into.Add(d with { Alpha = d.Alpha * weight * shown });
+        }
+        // The block the words cross, where they take the ink on the pop colour.
+        PosterPlate? block = plan.Split >= 0 && plan.Split < plan.Plates.Count ? plan.Plates[plan.Split] : null;
+        Vector4 crossing = block != null ? new Vector4(block.Center, block.Half.X, block.Half.Y) : default;
 
         // The plates go in first, so the words land on top of them.
         foreach (PosterPlate plate in plan.Plates)
         {
             // An arriving plate is skipped until its delayed time has started.
             if (!leaving && ForSet(pos, plate.Delay, 3) <= 0) continue;
-            Reveal(output, samples, Moving(ForSet(pos, plate.Delay, 3)), (p, _) =>
+            Reveal(output, samples, leaving || Moving(ForSet(pos, plate.Delay, 3) / plate.In), (p, _) =>
             {
                 float t = ForSet(p, plate.Delay, 3) / plate.In, u = PosterBackOut(t);
                 if (leaving)
@@ -537,27 +662,16 @@ public sealed partial class LyricsEngine
                     float f = ForSet(p, -plate.Delay, 3) / plate.Out, e = PosterIn(f);
                     // Once the leaving plate is fully gone, nothing is drawn.
                     if (e >= 1) return null;
-                    return new Draw
-                    {
-                        Size = 1, Center = inks.Text, Key = Vector2.One * inks.Key,
-                        Source = plate.Center, Offset = plate.Center + (plate.Center - plate.Source) * e,
-                        Scale = Vector2.One * (1 + (0.55f - 1) * e), Alpha = 1 - e,
-                        Angle = plate.Angle * e, Weight = weight, Fade = 0.015f,
-                        Text = "", Piece = frame => Poster(frame, inks, plate, inks.Key, 0),
-                    };
+                    // It shrinks toward 55% as it fades, turning by its angle.
+                    return PosterPlateDraw(plate.Center, plate.Half * (1 + (0.55f - 1) * e), inks.Pop, plate.Corner,
+                        1 - e, plate.Angle * e);
                 }
+                // It grows out of its source edge, across first and then down.
                 if (Moving(t))
-                    return new Draw
-                    {
-                        Size = 1, Center = inks.Text, Key = Vector2.One * inks.Key,
-                        Source = plate.Source, Offset = plate.Source + (plate.Center - plate.Source) * u,
-                        Scale = new Vector2(MathF.Max(1e-3f, MathF.Min(1, u)), MathF.Max(1e-3f,
-                            MathF.Min(1, t))),
-                        Alpha = Moving(t) ? MathF.Max(0, MathF.Min(1, t)) : 1,
-                        Angle = plate.Angle * (1 - u), Weight = weight, Fade = MathF.Min(0.35f, 1.4f / samples),
-                        Text = "", Piece = frame => Poster(frame, inks, plate, inks.Key, 0),
-                    };
-                return Poster(output, inks, plate, inks.Key, 1, weight);
+                    return PosterPlateDraw(plate.Source + (plate.Center - plate.Source) * u,
+                        plate.Half * new Vector2(MathF.Max(1e-3f, MathF.Min(1, u)), MathF.Max(1e-3f, MathF.Min(1, t))),
+                        inks.Pop, plate.Corner, MathF.Max(0, MathF.Min(1, t)), plate.Angle * (1 - u));
+                return PosterPlateDraw(plate.Center, plate.Half, inks.Pop, plate.Corner, 1, 0);
             });
         }
 
@@ -570,76 +684,31 @@ public sealed partial class LyricsEngine
                 case PosterRole.Strip:
                 case PosterRole.Tag:
                 {
-                    bool isStrip = it.Role == PosterRole.Strip;
                     // An arriving tag or strip waits for its plate delay, as the plates do.
                     if (!leaving && ForLine(pos, it.PlateDelay, 3) <= 0) continue;
                     var glyph = age >= 0 || leaving
                         ? PosterGlyph(it.Text, it.Face, it.Size, false) : null;
                     Vector2 glyphHalf = glyph != null ? glyph.Half * it.Size : Vector2.One;
-                    bool moving = leaving || Moving(ForLine(pos, it.PlateDelay, 3)) || (age >= 0 && age < 0.3f);
+                    bool moving = leaving || Moving(ForLine(pos, it.PlateDelay, 3) / 0.3f) || (age >= 0 && age < 0.3f);
                     Reveal(output, samples, moving, (p, _) =>
                     {
-                        float q = ForLine(p, it.PlateDelay, 3), t = q / 0.16f;
-                        if (leaving)
-                        {
-                            float f = ForLine(p, -it.PlateDelay, 3) / (float)PosterExit;
-                            float e = PosterIn(f);
-                            if (e >= 1) return null;
-                            return new Draw
-                            {
-                                Size = 1, Center = inks.Text, Key = Vector2.One * inks.Key,
-                                Source = it.Center, Offset = it.Center + it.GlyphOffset,
-                                Scale = Vector2.One, Alpha = e,
-                                Angle = it.Angle * (1 - e), Weight = weight,
-                                Text = "", Glyph = glyph,
-                                GlyphCenter = it.Color(inks), GlyphKey = Vector2.One * inks.Key,
-                                GlyphAlpha = 1 - e,
-                                Piece = frame => Poster(frame, inks, new PosterPlate
-                                {
-                                    Center = it.Center + it.GlyphOffset, Half = glyphHalf,
-                                    Tint = PosterTint.Pop, Corner = it.Corner,
-                                }, inks.Key, 0, weight, it.Angle, null, it.Alt != 0 && inks.Backdrop),
-                            };
-                        }
-                        if (moving)
-                        {
-                            float f = ForLine(p, -it.PlateDelay, 3) / (float)PosterExit;
-                            float e = PosterIn(f);
-                            return new Draw
-                            {
-                                Size = 1, Center = inks.Text, Key = Vector2.One * inks.Key,
-                                Source = it.Center, Offset = it.Center + it.GlyphOffset,
-                                Scale = Vector2.One, Alpha = e,
-                                Angle = it.Angle * (1 - e), Weight = weight,
-                                Text = "", Glyph = glyph,
-                                GlyphCenter = it.Color(inks), GlyphKey = Vector2.One * inks.Key,
-                                GlyphAlpha = 1 - e,
-                                Piece = frame => Poster(frame, inks, new PosterPlate
-                                {
-                                    Center = it.Center + it.GlyphOffset, Half = glyphHalf,
-                                    Tint = PosterTint.Pop, Corner = it.Corner,
-                                }, inks.Key, 0, weight, it.Angle, null, it.Alt != 0 && inks.Backdrop),
-                            };
-                        }
-                        // The plate grows to full size over 0.3 s after the word starts, following
-                        // a cubic curve.
-                        float prog = MathF.Min(1, MathF.Max(0, (float)(pos - start) / 0.3f));
-                        // The plate grows back to full size from behind the word.
-                        Vector2 size = glyphHalf * MathF.Min(1, (float)Math.Pow(prog, 3f));
+                        // The plate grows to full size over 0.3 s after its delay, following a
+                        // cubic curve; a leaving one shrinks back the same way.
+                        float prog = leaving
+                            ? 1 - PosterIn(ForLine(p, -it.PlateDelay, 3) / (float)PosterExit)
+                            : PosterClamp(ForLine(p, it.PlateDelay, 3) / 0.3f);
+                        if (prog <= 0) return null;
+                        float grown = prog * prog * prog;
+                        // The word shows on the plate once it is sung, in the ink on the pop colour.
+                        float sung = leaving ? 1 : PosterClamp((float)(p - start) / 0.16f);
                         return new Draw
                         {
-                            Size = 1, Center = inks.Text, Key = Vector2.One * inks.Key,
-                            Source = it.Center, Offset = it.Center + it.GlyphOffset,
-                            Scale = Vector2.One, Alpha = 1,
-                            Angle = it.Angle * (1 - prog * prog * prog), Weight = weight,
-                            Text = "", Glyph = glyph,
-                            GlyphCenter = it.Color(inks), GlyphKey = Vector2.One * inks.Key,
-                            GlyphAlpha = prog,
-                            Piece = frame => Poster(frame, inks, new PosterPlate
-                            {
-                                Center = it.Center + it.GlyphOffset, Half = size,
-                                Tint = PosterTint.Pop, Corner = it.Corner,
-                            }, inks.Key, 0, weight, it.Angle, null, it.Alt != 0 && inks.Backdrop),
+                            Glyph = glyph ?? lineGlyph, Center = it.Center, Size = it.Size,
+                            Stretch = it.PlateHalf * grown + new Vector2(1.5f),
+                            Ink = inks.Pop, BarText = inks.OnPop, Bar = glyph != null ? sung : 0,
+                            Alpha = leaving ? prog : 1, Angle = it.Angle * (1 - grown),
+                            Stroke = it.Corner, Glow = glyph != null ? 1 : 2, Effect = LyricsFx.PosterFx,
+                            Fx = new Vector4(glyphHalf, it.GlyphOffset.X, it.GlyphOffset.Y),
                         };
                     });
                     continue;
@@ -658,22 +727,13 @@ public sealed partial class LyricsEngine
                     Reveal(output, samples, leaving || Moving(age / 0.24f), (p, _) =>
                     {
                         float t = ForSet(p, it.Delay, 3) / pIn, u = PosterBackOut(t);
-                        float leavingAt = ForSet(p, -it.Delay, 3) / (float)PosterExit, l = PosterIn(leavingAt);
+                        float leavingAt = ForSet(p, -it.Delay, 3) / (float)PosterExit, l = 1 - PosterIn(leavingAt);
                         if (leaving && l <= 0) return null;
-                        return new Draw
-                        {
-                            Size = 1, Center = ink, Key = Vector2.One * inks.Key,
-                            Source = it.Center, Offset = it.Center,
-                            Scale = Vector2.One * MathF.Max(1e-3f, MathF.Min(1, u)),
-                            Alpha = leaving ? l : Moving(t) ? MathF.Max(0, MathF.Min(1, t)) : 1,
-                            Angle = it.Angle * (leaving ? l : 1 - u), Weight = weight, Fade = MathF.Min(0.45f, 1.8f / samples),
-                            Text = "", Glyph = glyph,
-                            Piece = frame => Poster(frame, inks, new PosterPlate
-                            {
-                                Center = it.Center, Half = glyph.Half * it.Size,
-                                Tint = PosterTint.Pop, Corner = it.Corner,
-                            }, inks.Key, 0, weight, it.Angle, null, it.Alt != 0 && inks.Backdrop),
-                        };
+                        // The word slams in from small, overshooting a little.
+                        return PosterWordDraw(glyph, it, ink, inks, crossing,
+                            it.Size * (leaving ? 1 : MathF.Max(1e-3f, MathF.Min(1.08f, u))),
+                            leaving ? l : Moving(t) ? MathF.Max(0, MathF.Min(1, t)) : 1,
+                            it.Angle * (leaving ? 2 - l : 1 - u), hollowWord);
                     });
                     continue;
                 }
@@ -687,28 +747,44 @@ public sealed partial class LyricsEngine
                     bool moving = leaving || Moving(age / 0.26f);
                     Reveal(output, samples, moving, (p, _) =>
                     {
-                        float leavingAt = ForSet(p, -it.Delay, 3) / (float)PosterExit, l = PosterIn(leavingAt);
+                        float leavingAt = ForSet(p, -it.Delay, 3) / (float)PosterExit, l = 1 - PosterIn(leavingAt);
                         if (leaving && l <= 0) return null;
-                        return new Draw
-                        {
-                            Size = 1, Center = ink, Key = Vector2.One * inks.Key,
-                            Source = it.Center, Offset = it.Center,
-                            Scale = Vector2.One,
-                            Alpha = leaving ? l : moving ? MathF.Max(0, MathF.Min(1, (age - it.Delay) / 0.26f)) : 1,
-                            Angle = it.Angle * ForLine(p, it.Delay, 3) / 0.2f + (leaving ? it.Angle * (1 - l) : 0),
-                            Weight = weight, Fade = MathF.Min(0.45f, 1.8f / samples),
-                            Text = "", Glyph = glyph,
-                            Piece = frame => Poster(frame, inks, new PosterPlate
-                            {
-                                Center = it.Center, Half = glyph.Half * it.Size,
-                                Tint = PosterTint.Pop, Corner = it.Corner,
-                            }, inks.Key, 0, weight, it.Angle, null, it.Alt != 0 && inks.Backdrop),
-                        };
+                        float a = leaving ? l : PosterClamp((float)(p - start) / 0.26f);
+                        // The word rises into its cap band from below, cut at the band's edges.
+                        float rise = leaving ? 0 : (1 - PosterBackOut(a, 0.6f)) * it.Size * PosterRise;
+                        return PosterWordDraw(glyph, it, ink, inks, crossing, it.Size, a, it.Angle, false, rise);
                     });
                     continue;
                 }
             }
         }
+    }
+
+    // A plate of colour: a rounded box, half its size, drawn by the poster effect.
+    Draw PosterPlateDraw(Vector2 centre, Vector2 half, Vector3 ink, float corner, float alpha, float angle) => new()
+    {
+        Glyph = lineGlyph, Center = centre, Size = 1, Stretch = half + new Vector2(1.5f),
+        Ink = ink, Alpha = alpha, Angle = angle, Stroke = corner, Glow = 2, Effect = LyricsFx.PosterFx,
+    };
+
+    // A poster word: solid or hollow, taking the ink on the pop colour where it crosses the block,
+    // and cut at its cap band while it rises into it.
+    static Draw PosterWordDraw(Glyph glyph, PosterItem it, Vector3 ink, PosterInks inks, Vector4 crossing,
+        float size, float alpha, float angle, bool hollow, float rise = 0) => new()
+    {
+        Glyph = glyph, Center = it.Center + new Vector2(0, rise), Size = size, Ink = ink, BarInk = inks.OnPop,
+        Shadow = inks.Shadow, Alpha = alpha, Angle = angle, Glow = hollow ? 3 : 0, Effect = LyricsFx.PosterFx,
+        Bar = rise > 0 ? 1 : 0,
+        BarText = new Vector3(it.MaskTop - it.Center.Y - rise - PosterRim, it.MaskBottom - it.Center.Y - rise + PosterRim, 0),
+        Fx = crossing,
+    };
+
+    // Word j of a revealed line counted against the glyph budget, once it is due to show.
+    void RevealCountShown(IReadOnlyList<LyricWord> words, float size, double pos, int first, int end,
+        int j, float d, float lineAlpha)
+    {
+        if (lineAlpha > 0 && j >= first && j < end && pos >= words[j].Start - d)
+            StyleBudgetCount(words[j].Text, Face.Word, size);
     }
 
     (int, int) RevealWindow(IReadOnlyList<LyricWord> words, float size, double pos,

@@ -516,8 +516,8 @@ public sealed partial class LyricsStage : IDisposable
         // the backdrops that never stop
         bool backdropMoving = scene.Backdrop switch
         {
-            LyricsBackdrop.Motion => scene.Style is not LyricsStyle.Mood,
-            LyricsBackdrop.Aura => scene.Style is not LyricsStyle.Mood || !scene.LinesColumn,
+            LyricsBackdrop.Cover => scene.Style is not LyricsStyle.Lines,
+            LyricsBackdrop.Aura => scene.Style is not LyricsStyle.Lines || !scene.LinesColumn,
             _ => false,
         };
         if (scene.Status is not LyricsStatus.Synced)
