@@ -706,7 +706,7 @@ public sealed partial class LyricsEngine
                             Glyph = glyph ?? lineGlyph, Center = it.Center, Size = it.Size,
                             Stretch = it.PlateHalf * grown + new Vector2(1.5f),
                             Ink = inks.Pop, BarText = inks.OnPop, Bar = glyph != null ? sung : 0,
-                            Alpha = leaving ? prog : 1, Angle = it.Angle * (1 - grown),
+                            Alpha = leaving ? prog : 1, Angle = it.Angle,
                             Stroke = it.Corner, Glow = glyph != null ? 1 : 2, Effect = LyricsFx.PosterFx,
                             Fx = new Vector4(glyphHalf, it.GlyphOffset.X, it.GlyphOffset.Y),
                         };
@@ -729,11 +729,12 @@ public sealed partial class LyricsEngine
                         float t = ForSet(p, it.Delay, 3) / pIn, u = PosterBackOut(t);
                         float leavingAt = ForSet(p, -it.Delay, 3) / (float)PosterExit, l = 1 - PosterIn(leavingAt);
                         if (leaving && l <= 0) return null;
-                        // The word slams in from small, overshooting a little.
+                        // The word slams in from small, overshooting a little, and rests at its
+                        // angle.
                         return PosterWordDraw(glyph, it, ink, inks, crossing,
                             it.Size * (leaving ? 1 : MathF.Max(1e-3f, MathF.Min(1.08f, u))),
                             leaving ? l : Moving(t) ? MathF.Max(0, MathF.Min(1, t)) : 1,
-                            it.Angle * (leaving ? 2 - l : 1 - u), hollowWord);
+                            it.Angle, hollowWord);
                     });
                     continue;
                 }
