@@ -37,7 +37,7 @@ public sealed partial class LyricsEngine : IDisposable
         glyph.Pass = glyphPass; glyphs[key] = glyph; glyphOrder.Add(key); glyphBytes += glyph.Bytes; return glyph;
     }
 
-    Glyph MakeGlyph(Vector2 size, float fontSize, Action<ID2D1DeviceContext, Vector2, ID2D1Brush> draw)
+    Glyph MakeGlyph(Vector2 size, float fontSize, Action<ID2D1DeviceContext, Vector2, ID2D1Brush> draw, float round = 0f)
     {
         // The pad is kept at a whole pixel so the UV inset (pad / width) lands on a texel edge; at
         // fontSize 50 it is 12 pixels a side.
@@ -61,13 +61,26 @@ public sealed partial class LyricsEngine : IDisposable
             // √65 ≈ 8, made 9.
             int radius = Math.Max(1, (int)MathF.Round(MathF.Sqrt(12 * sigma * sigma / 3 + 1)));
             for (int pass = 0; pass < 3; pass++) BoxBlur(offset, width, height, radius | 1);
+            // A chrome word's height: its coverage blurred by `round` of the size (at least 4
+            // texels), kept in blue and alpha as 16 bits (blue + alpha / 255).
+            float[]? tube = round > 0 ? ArrayPool<float>.Shared.Rent(width * height) : null;
+            if (tube != null)
+            {
+                for (int i = 0; i < width * height; i++) tube[i] = coverage[i];
+                int box = Math.Max(4, (int)MathF.Round(fontSize * round)) | 1;
+                for (int pass = 0; pass < 3; pass++) BoxBlur(tube, width, height, box);
+            }
             for (int i = 0; i < width * height; i++)
             {
                 float c = coverage[i] / 255f, lit = offset[i] / 255f;
                 // Red holds the sharp coverage and green the halo laid under it as "over" (c +
                 // lit·(1 − c)), so green is never below red; blue and alpha stay full.
                 bytes[i * 4] = coverage[i]; bytes[i * 4 + 1] = (byte)Math.Clamp(MathF.Round((c + lit * (1 - c)) * 255), 0, 255); bytes[i * 4 + 2] = 255; bytes[i * 4 + 3] = 255;
+                if (tube == null) continue;
+                float high = Math.Clamp(tube[i], 0f, 255f);
+                bytes[i * 4 + 2] = (byte)MathF.Floor(high); bytes[i * 4 + 3] = (byte)MathF.Round((high - MathF.Floor(high)) * 255f);
             }
+            if (tube != null) ArrayPool<float>.Shared.Return(tube);
             // mipLevels 0 asks for the full chain, and GenerateMips needs the RenderTarget bind;
             // the mips are built later from `needsMips`, so a glyph stays listed there until then.
             texture = device.CreateTexture2D(new Texture2DDescription(Format.R8G8B8A8_UNorm, (uint)width, (uint)height, arraySize: 1, mipLevels: 0, bindFlags: BindFlags.ShaderResource | BindFlags.RenderTarget, miscFlags: ResourceOptionFlags.GenerateMips));
@@ -316,6 +329,18 @@ public sealed partial class LyricsEngine : IDisposable
         {
             using var layout = Layout(text, size, face);
             return MakeGlyph(Measure(layout), size, (ctx, at, brush) => ctx.DrawTextLayout(at, layout, brush));
+        });
+    }
+
+    /// <summary>A chrome word: the text glyph with its rounded height for the chrome effect.</summary>
+    Glyph ChromeGlyph(string text, float pixels)
+    {
+        var size = Bucket(TextBuckets, pixels);
+        Face face = Weighted((float)ChromeWeight);
+        return Cached($"c{(int)face}{size}|{text}", () =>
+        {
+            using var layout = Layout(text, size, face);
+            return MakeGlyph(Measure(layout), size, (ctx, at, brush) => ctx.DrawTextLayout(at, layout, brush), ChromeRound);
         });
     }
 

@@ -437,6 +437,78 @@ public sealed partial class LyricsEngine : IDisposable
     }
 
     /// <summary>
+    /// The globe style: the words inlaid along bands of a turning globe, the live word turned to
+    /// face the viewer, the words of its stretch and of the next one shown, nearest drawn last,
+    /// over the globe's rim light.
+    /// </summary>
+    List<Draw> LayoutGlobe(LyricsScene scene, float w, float h, int samples)
+    {
+        var draws = new List<Draw>();
+        var words = scene.Words;
+        if (words.Count == 0) return draws;
+        var clock = new WordClock(words, scene.Position);
+        int index = clock.Index;
+        var map = GlobeMapOf(scene, Math.Max(index, 0) + GlobeAhead);
+        var (yaw, lat) = GlobeTurn(map, words, scene.Position);
+        bool onWhite = scene.Backdrop == LyricsBackdrop.White;
+        float shadow = WordShadow(scene.Backdrop);
+        Vector3 now = Rgb(scene.Inks.Now), past = Rgb(scene.Inks.Past), next = Rgb(scene.Inks.Next);
+        var mid = new Vector2(w / 2f, h * (float)scene.Centre);
+        // The globe's outline radius on screen; the eye stands GlobeEye radii from its middle.
+        float rs = MathF.Min(w, h) * (h > w ? GlobeRadiusNarrow : GlobeRadius);
+        float focal = rs * MathF.Sqrt(GlobeEye * GlobeEye - 1f);
+        float horizon = MathF.Acos(1f / GlobeEye);
+        float pitch = lat, roll = 0f;
+        Vector3 up = GlobeTip(Vector3.UnitY, pitch, roll);
+
+        float reach = rs * 1.12f;
+        draws.Add(new Draw
+        {
+            Glyph = lineGlyph, Center = mid, Size = 1f, Stretch = new Vector2(reach),
+            Piece = new Vector4(-reach / focal, -reach / focal, reach / focal, reach / focal),
+            Ink = onWhite ? new Vector3(0.55f) : Mix(now, Vector3.One, 0.5f), Alpha = 1f, Effect = 13f,
+            BarText = new Vector3(0f, 0f, GlobeEye), Fx = new Vector4(onWhite ? 0f : 0.35f, 1f / rs, onWhite ? 1f : 0f, 1f),
+        });
+
+        globePlaced.Clear();
+        int from = Math.Max(index - GlobeMostWords, 0), to = Math.Min(Math.Max(index, 0) + GlobeMostWords, map.Built);
+        for (int i = from; i < to; i++)
+        {
+            float shown = GlobeShown(map, words, clock, map.Segment[i]);
+            if (shown <= 0.003f) continue;
+            float since = (float)(scene.Position - words[i].Start);
+            // The live word swells a little as it is sung.
+            float swell = i == index ? GlobeSwell * MathF.Sin(MathF.PI * Math.Clamp(since / GlobeSwellTime, 0f, 1f)) : 0f;
+            float em = map.Em[i] * (1f + swell);
+            Vector3 ink = i < index ? past : i == index ? now : next;
+            float alpha = shown * (i < index ? GlobePastAlpha : i == index ? 1f : GlobeNextAlpha);
+            double lon = map.Lon[i] + yaw;
+            double stretch = 1d / Math.Max(Math.Cos(map.Lat[i]), 0.2);
+            string? symbol = map.Symbols[i];
+            // A word with a picture: the text takes the start of its arc and the picture its end.
+            double textLon = symbol != null ? lon - 0.46 * em * stretch : lon;
+            float pixels = em * focal / (GlobeEye - 1f);
+            Place(TextGlyph(words[i].Text, GlobeFace, pixels), textLon);
+            if (symbol != null)
+                Place(SymbolGlyph(symbol, pixels * GlobeIcon), lon + (map.Text[i] / 2 + 0.15) * em * stretch, GlobeIcon);
+
+            void Place(Glyph? glyph, double at, float scale = 1f)
+            {
+                if (glyph == null) return;
+                if (GlobeWordDraw(glyph, map.Lat[i], at, em * scale, pitch, roll, up, mid, focal, rs, horizon) is not { } placed) return;
+                var (draw, depth) = placed;
+                draw.Ink = ink; draw.Alpha = alpha; draw.Shadow = shadow;
+                draw.Glow = onWhite ? 0f : GlobeLight * swell / GlobeSwell;
+                globePlaced.Add((depth, i, draw));
+            }
+        }
+        globePlaced.Sort((a, b) => a.sort != b.sort ? a.sort.CompareTo(b.sort) : a.id.CompareTo(b.id));
+        foreach (var (_, _, draw) in globePlaced) draws.Add(draw);
+        globePlaced.Clear();
+        return draws;
+    }
+
+    /// <summary>
     /// The glow style: the current line centred, the previous one rising away as the current arrives
     /// after a short gap, the next one waiting below, each kept to the style's budget.
     /// </summary>

@@ -29,13 +29,15 @@ public sealed partial class LyricsEngine : IDisposable
 
     /// <summary>
     /// The layout of a style that lays itself out; null for the styles Layout draws itself (Stars,
-    /// Terminal, Lines) and for the moving words (BigWords, Lens), which go through Draws.
+    /// Terminal, Lines) and for the moving words (BigWords, Lens), which go through Draws, as do
+    /// the styles no file lays out (Glass, Reveal, FlyThrough, Spiral, Metro).
     /// </summary>
     private List<Draw>? StyleLayout(LyricsScene scene, float w, float h, int samples) => scene.Style switch
     {
         LyricsStyle.Breath => LayoutBreath(scene, w, h, samples),
         LyricsStyle.Chrome => LayoutChrome(scene, w, h, samples),
         LyricsStyle.Collage => LayoutCollage(scene, w, h, samples),
+        LyricsStyle.Globe => LayoutGlobe(scene, w, h, samples),
         LyricsStyle.Glow => LayoutGlow(scene, w, h, samples),
         LyricsStyle.Hologram => LayoutHologram(scene, w, h, samples),
         LyricsStyle.Particles => LayoutParticles(scene, w, h, samples),
@@ -651,7 +653,8 @@ public sealed partial class LyricsEngine : IDisposable
         var middle = new Vector2(w / 2f, h * (float)scene.Centre);
         float room = MathF.Min(h * 0.2f, w * 0.12f);
         float studio = (float)(scene.Time / ChromeCycle % 1.0);
-        float Fit(int j) => MathF.Min(room, w * 0.84f / MathF.Max(UnitWidth(words[j].Text, Face.W900), 0.01f));
+        Face face = Weighted((float)ChromeWeight);
+        float Fit(int j) => MathF.Min(room, w * 0.84f / MathF.Max(UnitWidth(words[j].Text, face), 0.01f));
         float since = clock.Index < 0 ? 0f : (float)(t - words[live].Start);
         float glide = clock.Index < 0 ? 0f : ChromeSpring(since, ChromeGlideHz, ChromeGlideDamping);
         float pop = clock.Index < 0 ? 0f : ChromeSpring(since, ChromePopHz, ChromePopDamping);
@@ -660,7 +663,7 @@ public sealed partial class LyricsEngine : IDisposable
         void Word(int j, Vector2 at, float size, Vector3 ink, float alpha, float angle)
         {
             if (j < 0 || j >= words.Count || alpha <= 0.003f || size <= 0.5f) return;
-            var glyph = TextGlyph(words[j].Text, Face.W900, size);
+            var glyph = ChromeGlyph(words[j].Text, size);
             if (glyph == null) return;
             output.Add(new Draw
             {
