@@ -92,6 +92,7 @@ internal sealed class IslandWindow : NativeWindow
             Native.WS_EX_NOACTIVATE | Native.WS_EX_NOREDIRECTIONBITMAP | Native.WS_EX_TOOLWINDOW | Native.WS_EX_TOPMOST,
             Native.WS_POPUP, 0, 0, 1, 1, "Needle Island");
         root = c.CreateContainerVisual();
+        root.Opacity = 0;   // hidden until SetVisible shows it, fading in
         target = CompositionHost.Attach(c, Handle, root);
         drag = new CoverDrag(graphics, queue)
         {
