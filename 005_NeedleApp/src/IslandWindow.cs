@@ -27,7 +27,8 @@ internal sealed class IslandWindow : NativeWindow
 {
     public const string ClassName = "Needle.Island";
 
-    const uint WM_CAPTURECHANGED = 0x0215, WM_MOUSEWHEEL = 0x020A, WM_DPICHANGED = 0x02E0;
+    const uint WM_CAPTURECHANGED = 0x0215, WM_MOUSEWHEEL = 0x020A, WM_MOUSEHWHEEL = 0x020E, WM_DPICHANGED = 0x02E0;
+    const uint WM_ACTIVATE = 0x0006, WM_CHAR = 0x0102;
     const uint TME_LEAVE = 0x0000_0002;
     const int SW_HIDE = 0, WheelDelta = 120;
 
@@ -50,6 +51,9 @@ internal sealed class IslandWindow : NativeWindow
     readonly CoverDrag drag;
     readonly DispatcherQueueTimer closeLater, fullScreenWatch, settle;
     readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
+    readonly IslandPress press = new();
+    readonly SecondClick second = new();
+    readonly PageSwipe swipe = new();
 
     IslandVisual island;
     IslandView view;
@@ -63,6 +67,7 @@ internal sealed class IslandWindow : NativeWindow
     double holdUntil;
     Hit? pressed;
     (int X, int Y) pressedAt;
+    uint pressTime;
     Func<double, double> positionAt = _ => 0;
     GlassLensSwitch? lens;
     (bool glass, double tint) look;
@@ -430,7 +435,8 @@ internal sealed class IslandWindow : NativeWindow
             if (!tour && pressed is null) CloseAfter(TimeSpan.FromSeconds(holdUntil - Now()));
             return;
         }
-        if (!state.Hovered && !state.Open) return;
+        // While typing the island stays; a press elsewhere ends the typing and closes it.
+        if (state.NotesEditing || !state.Hovered && !state.Open) return;
         state.Hovered = false;
         state.Open = false;
         state.ShowDevices = false;
@@ -546,9 +552,15 @@ internal sealed class IslandWindow : NativeWindow
             case WM_CAPTURECHANGED:
                 if (pressed is not null || drag.Following) Guard.Run("island: the capture was lost", () => Up(lParam, true));
                 return 0;
-            case WM_MOUSEWHEEL:
-                Guard.Run("island: the wheel", () => Wheel(wParam, lParam));
+            case WM_MOUSEWHEEL or WM_MOUSEHWHEEL:
+                Guard.Run("island: the wheel", () => Wheel(wParam, lParam, msg == WM_MOUSEHWHEEL));
                 return 0;
+            case WM_CHAR:
+                Guard.Run("island: a key", () => Typed((char)wParam));
+                return 0;
+            case WM_ACTIVATE when Native.LoWord(wParam) == 0:
+                Guard.Run("island: the keys went elsewhere", Deactivated);
+                return null;
             case WM_DPICHANGED:
                 Guard.Run("island: the scale changed", Place);
                 return 0;
@@ -637,6 +649,11 @@ internal sealed class IslandWindow : NativeWindow
     void Down(nint lParam)
     {
         var (x, y) = InBody(lParam);
+        // The second click of a double click on a button that swapped what shows would land on
+        // what replaced it: it is let go.
+        if (second.Ignore((uint)Environment.TickCount, x, y) is not null) return;
+        press.Pressed();
+        pressTime = (uint)Environment.TickCount;
         pressedAt = (Native.LoWord(lParam), Native.HiWord(lParam));
         pressed = view.HitTest(x, y) ?? new Hit("body", Body(shown));
         if (pressed.Pressed is { } box) view.SetPressed(box, true);
@@ -648,6 +665,8 @@ internal sealed class IslandWindow : NativeWindow
         var hit = pressed;
         pressed = null;
         if (!lost) Native.ReleaseCapture();
+        else press.Lost();
+        var clicked = press.Released();
         if (hit?.Pressed is { } box) view.SetPressed(box, false);
         if (lifted)
         {
@@ -666,7 +685,7 @@ internal sealed class IslandWindow : NativeWindow
             DragEnded?.Invoke();
             return;
         }
-        if (hit is null || lost) return;
+        if (hit is null || !clicked) return;
         var (x, y) = InBody(lParam);
         switch (hit.Name)
         {
@@ -694,23 +713,31 @@ internal sealed class IslandWindow : NativeWindow
                 return;
         }
         // The tap runs only when the release is still on the button it started on.
-        if (hit.Area.Contains(x, y)) hit.Tap?.Invoke();
+        if (!hit.Area.Contains(x, y)) return;
+        if (SecondClick.Swaps(hit.Name)) second.Swapped(hit.Name, pressTime, hit.Area, Needle.Platform.Lock.LockNative.GetDoubleClickTime());
+        hit.Tap?.Invoke();
         DragEnded?.Invoke();
     }
 
-    /// <summary>The wheel: the shelf and the picker's list scroll; elsewhere it turns the page.</summary>
-    void Wheel(nint wParam, nint lParam)
+    /// <summary>The wheel: the shelf and the picker's list scroll; elsewhere it, or a swipe
+    /// across, turns the page once it adds up to a clear step.</summary>
+    void Wheel(nint wParam, nint lParam, bool across)
     {
-        double notches = Native.HiWord(wParam) / (double)WheelDelta;
+        int delta = Native.HiWord(wParam);
         var at = new Native.POINT { X = Native.LoWord(lParam), Y = Native.HiWord(lParam) };
         var window = new Native.RECT();
         Native.GetWindowRect(Handle, ref window);
         var body = Body(shown);
         double x = (at.X - window.Left) / scale - body.X, y = (at.Y - window.Top) / scale - body.Y;
-        if (view.ScrollLey(x, y, notches)) return;
-        if (state.ShowDevices) { view.ScrollList(notches); return; }
-        if (!state.Paged || state.PageAfter(notches > 0 ? -1 : 1) is not { } page) return;
-        state.PageOnward = notches < 0;
+        if (!across)
+        {
+            double notches = delta / (double)WheelDelta;
+            if (view.ScrollLey(x, y, notches)) return;
+            if (state.ShowDevices) { view.ScrollList(notches); return; }
+        }
+        var step = swipe.Add(across ? delta : -delta, DateTimeOffset.Now);
+        if (step == 0 || !state.Paged || state.PageAfter(step) is not { } page) return;
+        state.PageOnward = step > 0;
         state.PageSlide = true;
         state.Page = page;
         Reshape(IslandMetrics.Ease);
@@ -754,9 +781,8 @@ internal sealed class IslandWindow : NativeWindow
                 state.AlarmOpen = false;
                 view.RebuildLayer();
                 return;
-            case "notes.edit":
-                state.NotesEditing = true;
-                view.RebuildLayer();
+            case "notes.edit" or "task.new":
+                StartTyping();
                 return;
             case "big.need" or "big.ley":
                 state.BigTab = what == "big.need" ? BigTab.Need : BigTab.Ley;
@@ -784,6 +810,77 @@ internal sealed class IslandWindow : NativeWindow
         }
         if (what == "alarm.sound") view.RebuildLayer();
         OnCommand?.Invoke(what);
+    }
+
+    // ===== typing =====
+
+    /// <summary>The tasks' draft takes the keys while the big island shows the tasks; else the notes.</summary>
+    bool TasksTyping => state.Mode == IslandMode.Big && state.Widget == BigWidget.Tasks;
+
+    /// <summary>The island takes the keys: the click that asked for them lets it come to the front.</summary>
+    void StartTyping()
+    {
+        state.NotesEditing = true;
+        view.RebuildLayer();
+        Native.SetForegroundWindow(Handle);
+    }
+
+    void Typed(char key)
+    {
+        if (!state.NotesEditing) return;
+        var tasks = TasksTyping;
+        var text = tasks ? view.TaskDraft : state.Notes;
+        switch (key)
+        {
+            case '\u001b':
+                EndTyping();
+                return;
+            case '\b':
+                if (text.Length > 0) text = text[..^1];
+                break;
+            case '\r' when tasks:
+                // Enter files the draft as a new task.
+                if (text.Trim().Length > 0) OnCommand?.Invoke("task.add:" + text.Trim());
+                text = "";
+                break;
+            case '\r':
+                text += "\n";
+                break;
+            default:
+                if (char.IsControl(key)) return;
+                text += key;
+                break;
+        }
+        if (tasks) view.TaskDraft = text;
+        else state.Notes = text;
+        view.RebuildLayer();
+    }
+
+    /// <summary>Typing ends: the notes are kept, the draft let go.</summary>
+    void EndTyping()
+    {
+        if (!state.NotesEditing) return;
+        state.NotesEditing = false;
+        if (!TasksTyping) OnCommand?.Invoke("notes");
+        view.TaskDraft = "";
+        view.RebuildLayer();
+        DragEnded?.Invoke();
+    }
+
+    /// <summary>The keys went elsewhere, which a press outside the island does: it ends the
+    /// typing and closes the island, or only closes it, as the rule says.</summary>
+    void Deactivated()
+    {
+        switch (OutsideClick.Judge(state.Open, false, Dragging, state.NotesEditing, Holding))
+        {
+            case OutsidePress.EndTypingAndClose:
+                EndTyping();
+                CloseNow();
+                break;
+            case OutsidePress.Close:
+                CloseNow();
+                break;
+        }
     }
 
     public override void Dispose()
