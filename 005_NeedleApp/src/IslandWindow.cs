@@ -186,8 +186,8 @@ internal sealed class IslandWindow : NativeWindow
     /// <summary>Puts the copy on the monitor its choice names.</summary>
     public void Place() => PlaceOn(Needle.Platform.Monitors.Pick(choice));
 
-    /// <summary>Moves the copy to the monitor under the pointer; animated, it grows there from
-    /// closed.</summary>
+    /// <summary>Moves the copy to the monitor under the pointer; animated, its shape springs open
+    /// there.</summary>
     public void Move(bool animated)
     {
         PlaceOn(Needle.Platform.Monitors.UnderCursor());
