@@ -1,5 +1,6 @@
 using System; using System.Collections.Generic; using System.Globalization; using System.Linq; using System.Numerics; using System.Runtime.InteropServices; using System.Threading; using System.Threading.Tasks; using Needle.Animation; using Needle.App.Lock; using Needle.Desktop; using Needle.Diagnostics; using Needle.Platform; using Needle.Platform.Desktop; using Needle.Platform.Taskbar; using Needle.Rendering; using Vortice.Direct2D1; using Vortice.Mathematics;
 using NativeRect = Needle.Platform.Native.RECT;
+using DesktopLayer = Needle.Platform.Desktop.DesktopLayer;
 using Windows.UI.Composition; using Windows.UI.Composition.Desktop; using Windows.System;
 
 namespace Needle.App.Desktop;
@@ -156,7 +157,7 @@ sealed class DesktopClockController : IDisposable
 	int wallpaperAsk;
 	void WantWallpaper()
 	{
-		if (state.Look.Ink != ClockInk.ColourAroundTheText || !shown || monitor is null || host is not null) return;
+		if (state.Look.Ink != ClockInk.Wallpaper || !shown || monitor is null || host is not null) return;
 		// Each request takes a new number, and an answer older than the latest is dropped so slow
 		// reads cannot overwrite newer ones.
 		var mine = ++wallpaperAsk;
@@ -166,7 +167,7 @@ sealed class DesktopClockController : IDisposable
 			if (mine != wallpaperAsk) return; var sample = t.IsCompletedSuccessfully ? t.Result : null;
 			if (ReferenceEquals(sample, state.Wallpaper)) return;
 			state.Wallpaper = sample;
-			if (shown && state.Look.Ink == ClockInk.ColourAroundTheText) OnItsOwn(() => Refresh(null));
+			if (shown && state.Look.Ink == ClockInk.Wallpaper) OnItsOwn(() => Refresh(null));
 		})), TaskScheduler.Default);
 	}
 
@@ -174,7 +175,7 @@ sealed class DesktopClockController : IDisposable
 	public void SetArtwork(Artwork? art) => Safely("artwork", () =>
 	{
 		if (ReferenceEquals(art, state.Art)) return;
-		state.Art = art; if (shown && state.Look.Ink == ClockInk.FromArtwork) Refresh(null);
+		state.Art = art; if (shown && state.Look.Ink == ClockInk.Cover) Refresh(null);
 	});
 	/// The system clock or time zone moved.
 	public void TimeChanged() => Safely("time changed", () =>
