@@ -57,7 +57,7 @@ internal static class LyricsRenders
 			using var engine = new LyricsEngine(fonts);
 			using var state = new LyricsViewState();
 			var palette = LyricsScene.Palette(image);
-			async Task Shot(string name, LyricsStyle style, LyricsBackdrop backdrop, double position, bool fill = false, double time = 10.0, LyricsStatus status = LyricsStatus.Has, byte[] under = null, double film = 0.32)
+			async Task Shot(string name, LyricsStyle style, LyricsBackdrop backdrop, double position, bool fill = false, double time = 10.0, LyricsStatus status = LyricsStatus.Synced, byte[] under = null, double film = 0.32)
 			{
 				var effective = LyricsLook.Effective(style, backdrop);
 				var scene = new LyricsScene(words, position, 0.56, style, WordInks.Current(palette, Ink, effective), true, effective, image, time, 0.35f, 0.15f, 0.55f, fill) { Status = status, LiveFilm = (float)film };
@@ -86,10 +86,10 @@ internal static class LyricsRenders
 				for (int i = 0; i < moments.Length; i++)
 					await Shot($"{key}-black-{i}", style1, LyricsBackdrop.Black, moments[i], time: 10.0 + i * 0.7);
 				await Shot(key + "-white", style1, LyricsBackdrop.White, needle);
-				await Shot(key + "-cover", style1, image != null ? LyricsBackdrop.CoverImage : LyricsBackdrop.CoverGlow, song);
-				var sea = await LiveUnder(LiveSceneKind.Moon, image, PictureWidth, PictureHeight);
-				await Shot(key + "-live-moonsea", style1, LyricsBackdrop.LiveScene, song, false, 10.0, LyricsStatus.Has, sea, LiveCatalog.LyricsFilm(LiveSceneKind.Moon));
-				await Shot(key + "-live-moonsea-2", style1, LyricsBackdrop.LiveScene, needle, false, 10.0, LyricsStatus.Has, sea, LiveCatalog.LyricsFilm(LiveSceneKind.Moon));
+				await Shot(key + "-cover", style1, image != null ? LyricsBackdrop.Cover : LyricsBackdrop.Aura, song);
+				var sea = await LiveUnder(LiveSceneKind.MoonSea, image, PictureWidth, PictureHeight);
+				await Shot(key + "-live-moonsea", style1, LyricsBackdrop.Live, song, false, 10.0, LyricsStatus.Synced, sea, LiveCatalog.LyricsFilm(LiveSceneKind.MoonSea));
+				await Shot(key + "-live-moonsea-2", style1, LyricsBackdrop.Live, needle, false, 10.0, LyricsStatus.Synced, sea, LiveCatalog.LyricsFilm(LiveSceneKind.MoonSea));
 				// Three seconds around the needle word, thirty frames a second.
 				string film = System.IO.Path.Combine(folder, "film-" + key);
 				System.IO.Directory.CreateDirectory(film);
@@ -112,41 +112,41 @@ internal static class LyricsRenders
 					await LinesExtras(engine, state, folder, image, palette);
 				return;
 			}
-			await Shot("s1-stars", LyricsStyle.Letters, LyricsBackdrop.Black, words[3].Start + 0.3);
-			await Shot("s2-stars", LyricsStyle.Letters, LyricsBackdrop.Black, needle);
-			await Shot("s3-stars", LyricsStyle.Letters, LyricsBackdrop.Black, song);
-			await Shot("s4-stars", LyricsStyle.Letters, LyricsBackdrop.Black, Time("time", 0.3));
-			await Shot("s5-stars", LyricsStyle.Letters, LyricsBackdrop.Black, Time("morning", 0.3));
-			await Shot("s6-stars", LyricsStyle.Letters, LyricsBackdrop.White, song);
+			await Shot("s1-stars", LyricsStyle.Stars, LyricsBackdrop.Black, words[3].Start + 0.3);
+			await Shot("s2-stars", LyricsStyle.Stars, LyricsBackdrop.Black, needle);
+			await Shot("s3-stars", LyricsStyle.Stars, LyricsBackdrop.Black, song);
+			await Shot("s4-stars", LyricsStyle.Stars, LyricsBackdrop.Black, Time("time", 0.3));
+			await Shot("s5-stars", LyricsStyle.Stars, LyricsBackdrop.Black, Time("morning", 0.3));
+			await Shot("s6-stars", LyricsStyle.Stars, LyricsBackdrop.White, song);
 			await Shot("a-lens-black", LyricsStyle.Lens, LyricsBackdrop.Black, lights);
 			await Shot("b-lens-white", LyricsStyle.Lens, LyricsBackdrop.White, needle);
 			await Shot("c-lens-moving", LyricsStyle.Lens, LyricsBackdrop.Black, lights - 0.2);
 			// The same lyric moment at animation times 0, 7, 14 and 21 s, so only the backdrop's
 			// motion changes between these shots.
-			await Shot("d-big-cover", LyricsStyle.Big, LyricsBackdrop.CoverImage, song, time: 0.0);
-			await Shot("d2-big-cover", LyricsStyle.Big, LyricsBackdrop.CoverImage, song, time: 7.0);
-			await Shot("d3-big-cover", LyricsStyle.Big, LyricsBackdrop.CoverImage, song, time: 14.0);
-			await Shot("d4-big-cover", LyricsStyle.Big, LyricsBackdrop.CoverImage, song, time: 21.0);
-			await Shot("e-big-aura", LyricsStyle.Big, LyricsBackdrop.CoverGlow, song);
-			await Shot("f-big-inside", LyricsStyle.Big, LyricsBackdrop.Black, song, fill: true);
+			await Shot("d-big-cover", LyricsStyle.BigWords, LyricsBackdrop.Cover, song, time: 0.0);
+			await Shot("d2-big-cover", LyricsStyle.BigWords, LyricsBackdrop.Cover, song, time: 7.0);
+			await Shot("d3-big-cover", LyricsStyle.BigWords, LyricsBackdrop.Cover, song, time: 14.0);
+			await Shot("d4-big-cover", LyricsStyle.BigWords, LyricsBackdrop.Cover, song, time: 21.0);
+			await Shot("e-big-aura", LyricsStyle.BigWords, LyricsBackdrop.Aura, song);
+			await Shot("f-big-inside", LyricsStyle.BigWords, LyricsBackdrop.Black, song, fill: true);
 			await Shot("t-terminal", LyricsStyle.Terminal, LyricsBackdrop.Black, 9.0);
 			await Shot("t2-terminal-white", LyricsStyle.Terminal, LyricsBackdrop.White, Time("needle", 0.1));
 			await Shot("l-lines", LyricsStyle.Lines, LyricsBackdrop.Black, needle);
-			await Shot("m-loading", LyricsStyle.Big, LyricsBackdrop.Black, 0.0, status: LyricsStatus.Searching);
-			await Shot("m-unavailable", LyricsStyle.Big, LyricsBackdrop.Black, 0.0, status: LyricsStatus.Missing);
+			await Shot("m-loading", LyricsStyle.BigWords, LyricsBackdrop.Black, 0.0, status: LyricsStatus.Loading);
+			await Shot("m-unavailable", LyricsStyle.BigWords, LyricsBackdrop.Black, 0.0, status: LyricsStatus.Unavailable);
 			// Three styles over each live scene shown, then the stage with nothing under it.
 			foreach (var kind in LiveScenesShown)
 			{
 				string raw = LiveCatalog.Raw(kind);
 				byte[] sea = await LiveUnder(kind, image, PictureWidth, PictureHeight);
 				double film = LiveCatalog.LyricsFilm(kind);
-				await Shot($"words-{LyricsLook.Key(LyricsStyle.Big)}-live-{raw}", LyricsStyle.Big, LyricsBackdrop.LiveScene, song, false, 10.0, LyricsStatus.Has, sea, film);
-				await Shot($"words-{LyricsLook.Key(LyricsStyle.Lens)}-live-{raw}", LyricsStyle.Lens, LyricsBackdrop.LiveScene, lights, false, 10.0, LyricsStatus.Has, sea, film);
-				await Shot($"words-{LyricsLook.Key(LyricsStyle.Letters)}-live-{raw}", LyricsStyle.Letters, LyricsBackdrop.LiveScene, song, false, 10.0, LyricsStatus.Has, sea, film);
+				await Shot($"words-{LyricsLook.Key(LyricsStyle.BigWords)}-live-{raw}", LyricsStyle.BigWords, LyricsBackdrop.Live, song, false, 10.0, LyricsStatus.Synced, sea, film);
+				await Shot($"words-{LyricsLook.Key(LyricsStyle.Lens)}-live-{raw}", LyricsStyle.Lens, LyricsBackdrop.Live, lights, false, 10.0, LyricsStatus.Synced, sea, film);
+				await Shot($"words-{LyricsLook.Key(LyricsStyle.Stars)}-live-{raw}", LyricsStyle.Stars, LyricsBackdrop.Live, song, false, 10.0, LyricsStatus.Synced, sea, film);
 			}
 			// No under-picture is passed, so the live stage is saved with only what the engine
 			// draws itself.
-			await Shot($"words-{LyricsLook.Key(LyricsStyle.Big)}-live-stage", LyricsStyle.Big, LyricsBackdrop.LiveScene, song, false, 10.0, LyricsStatus.Has);
+			await Shot($"words-{LyricsLook.Key(LyricsStyle.BigWords)}-live-stage", LyricsStyle.BigWords, LyricsBackdrop.Live, song, false, 10.0, LyricsStatus.Synced);
 		}
 
 		// The lyrics screen's line mode: one song as a list of lines, the active
@@ -185,8 +185,8 @@ internal static class LyricsRenders
 				Console.WriteLine("wrote " + path);
 			}
 			await Shot("lines-long", PictureWidth, PictureHeight, LyricsBackdrop.Black, Time("know", 0.5));
-			await Shot("lines-long-cover", PictureWidth, PictureHeight, image != null ? LyricsBackdrop.CoverImage : LyricsBackdrop.CoverGlow, Time("light", 0.6));
-			await Shot("lines-aura", PictureWidth, PictureHeight, LyricsBackdrop.CoverGlow, Time("song", 0.4));
+			await Shot("lines-long-cover", PictureWidth, PictureHeight, image != null ? LyricsBackdrop.Cover : LyricsBackdrop.Aura, Time("light", 0.6));
+			await Shot("lines-aura", PictureWidth, PictureHeight, LyricsBackdrop.Aura, Time("song", 0.4));
 			// Passes ink values other than the default Ink, here −1 and then 7.
 			await Shot("lines-album-ink", PictureWidth, PictureHeight, LyricsBackdrop.Black, Time("needle", 0.55), -1);
 			await Shot("lines-white-ink", PictureWidth, PictureHeight, LyricsBackdrop.White, Time("arrives", 0.5), 7);
@@ -195,7 +195,7 @@ internal static class LyricsRenders
 			// The needle between two lines, after one ends and before the next starts.
 			await Shot("lines-gap", PictureWidth, PictureHeight, LyricsBackdrop.Black, Time("window", 1.0) + 2.4);
 			await Shot("lines-gap-2", PictureWidth, PictureHeight, LyricsBackdrop.Black, 33.5);
-			await Shot("lines-mini", 440, 220, image != null ? LyricsBackdrop.CoverImage : LyricsBackdrop.CoverGlow, Time("know", 0.5));
+			await Shot("lines-mini", 440, 220, image != null ? LyricsBackdrop.Cover : LyricsBackdrop.Aura, Time("know", 0.5));
 			// The column over a flat backdrop laid under it.
 			byte[] grey = new byte[640 * 880 * 4];
 			for (int i = 0; i < grey.Length; i += 4)
@@ -258,7 +258,7 @@ internal static class LyricsRenders
 	/// <summary>The scenes a lyrics run shows, one of each way a scene can be drawn.</summary>
 	private static readonly LiveSceneKind[] LiveScenesShown =
 	{
-		LiveSceneKind.Moon, LiveSceneKind.Starfield, LiveSceneKind.StarsWhite,
+		LiveSceneKind.MoonSea, LiveSceneKind.Starfield, LiveSceneKind.StarsWhite,
 		LiveSceneKind.StarsCore, LiveSceneKind.Picture,
 	};
 

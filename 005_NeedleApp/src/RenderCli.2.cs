@@ -34,7 +34,7 @@ public static partial class RenderCli
                 // run.
                 state.CalendarDay = new DateTime(2026, 11, 12); state.FixedToday = state.CalendarDay;
             }
-            NotchGeometry notch = NotchGeometry.For(w);
+            NotchGeometry notch = NotchGeometry.For(w, IslandShapeChoice.Classic);
             IslandView ren = null;
             // The scene builder hands back the view through this callback, so ren is only valid
             // after Scene returns.

@@ -88,7 +88,7 @@ public static partial class RenderCli
             new Pose("player-hover-next", s => { s.Hovered = true; s.Open = true; s.Scale = 1.2; }, false, false, 560, 220, false, "next", null),
             new Pose("glass-player-scale-120", s => { s.Hovered = true; s.Open = true; s.Scale = 1.2; }, false, false, 560, 240, true, null, null),
             new Pose("big-hover", s => { s.BigStyle = true; s.Hovered = true; s.Open = true; s.CalendarDay = new DateTime(2026, 11, 12); s.FixedToday = s.CalendarDay; }, false, false, 780, 250, false, "playpause", null),
-            new Pose("locked", s => { s.HasMusic = false; s.Lock = LockIndicator.Closed; }, false, true, 560, 220, false, null, null),
+            new Pose("locked", s => { s.HasMusic = false; s.Lock = LockIndicator.Locked; }, false, true, 560, 220, false, null, null),
             new Pose("hud-brightness", s => { s.BigStyle = true; s.HasMusic = false; s.Hud = Level(LevelKind.Brightness, 0.4, false); }, false, false, 560, 120, false, null, null),
             new Pose("hud-brightness-scale-120", s => { s.Hud = Level(LevelKind.Brightness, 0.8, false); s.Scale = 1.2; }, false, false, 560, 120, false, null, null),
             new Pose("glass-hud-brightness", s => s.Hud = Level(LevelKind.Brightness, 0.8, false), false, false, 560, 120, true, null, null),
@@ -105,7 +105,7 @@ public static partial class RenderCli
                 // Scale, Hud and so on) never carry over to the next pose or the next shape.
                 var state = NewState();
                 pose.Set(state);
-                var choice = fl ? IslandShapeChoice.Floating : IslandShapeChoice.Notch;
+                var choice = fl ? IslandShapeChoice.Floating : IslandShapeChoice.Classic;
                 // Floating shapes always render at height 240, ignoring the pose's own height, so
                 // a floating pose's height is set here and not in the pose list.
                 var w = pose.Width; var h = fl ? 240 : pose.Height;

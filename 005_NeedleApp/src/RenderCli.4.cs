@@ -115,14 +115,14 @@ public static partial class RenderCli
         Console.WriteLine("families: " + string.Join(", ", fonts.Families));
         var lines = new (string Text, float Size, Weight Weight, FontDesign Design)[]
         {
-            ("Golden Hour — Nova Lane  ·  0:74 / 3:34", 12, Weight.SemiBold, FontDesign.Default),
+            ("Golden Hour — Nova Lane  ·  0:74 / 3:34", 12, Weight.Semibold, FontDesign.Default),
             ("Nova Lane (.default 10.5 regular)", 10.5f, Weight.Regular, FontDesign.Default),
-            ("10:09  Thursday 12 November (.default 27.8 / 138)", 27.8f, Weight.SemiBold, FontDesign.Default),
+            ("10:09  Thursday 12 November (.default 27.8 / 138)", 27.8f, Weight.Semibold, FontDesign.Default),
             ("Rounded: Your Week in Music", 16, Weight.Bold, FontDesign.Rounded),
             ("Serif: Golden Hour", 20, Weight.Regular, FontDesign.Serif),
-            ("Mono: 64 wpm  0123456789", 14, Weight.Medium, FontDesign.Mono),
+            ("Mono: 64 wpm  0123456789", 14, Weight.Medium, FontDesign.Monospaced),
             ("COMPRESSED: NOVA LANE (Inter Tight)", 22, Weight.Bold, FontDesign.Compressed),
-            ("COMPRESSED: NOVA LANE (Barlow Condensed)", 22, Weight.Bold, FontDesign.Condensed),
+            ("COMPRESSED: NOVA LANE (Barlow Condensed)", 22, Weight.Bold, FontDesign.Compressed),
         };
         var drawn = g.Surface(new Vector2(1440, 920), (ctx) =>
         {
@@ -318,7 +318,7 @@ public static partial class RenderCli
             // rule for opening is.
             state.Hovered = true;       // open always, so artwork and picture are both drawn
             state.Open = true;
-            var scene = Scene(g, fonts, 560, 240, NotchGeometry.For(560, floating ? IslandShapeChoice.Floating : IslandShapeChoice.Notch, 0), state, Track.Demo, cover, 0, true, null, tint, lens, Stripes(g, 560, 240));
+            var scene = Scene(g, fonts, 560, 240, NotchGeometry.For(560, floating ? IslandShapeChoice.Floating : IslandShapeChoice.Classic, 0), state, Track.Demo, cover, 0, true, null, tint, lens, Stripes(g, 560, 240));
             await Save(g, scene, 560, 240, Path.Combine(folder, $"{(floating ? "floating" : "notch")}-glass-lens-{name}.png"));
         }
     }
@@ -342,7 +342,7 @@ public static partial class RenderCli
                               : t < 0.5 ? new Color4(1, Lerp(0.95, 1, (t - 0.45) / 0.05), Lerp(0.4, 1, (t - 0.45) / 0.05), 1)
                               : new Color4(1, 1, 1, 1);
                 using var paint = ctx.CreateSolidColorBrush(c);
-                ctx.FillRectangle(new Rect(x, 0, period / 2, h), paint);
+                ctx.FillRectangle(new Vortice.Mathematics.Rect(x, 0, period / 2, h), paint);
             }
         }, "other");
         var brush = g.Compositor.CreateSurfaceBrush(surface);
@@ -375,7 +375,7 @@ public static partial class RenderCli
             // The timer is only filled in when prepare left it empty, so a setup that sets its own
             // timer keeps it.
             if (state.Timer == null) state.Timer = new IslandTimer(() => DateTimeOffset.Now);
-            var scene = Scene(g, fonts, 780, 250, NotchGeometry.For(780, IslandShapeChoice.Notch, 0), state, song, cover, 0, glass, made);
+            var scene = Scene(g, fonts, 780, 250, NotchGeometry.For(780, IslandShapeChoice.Classic, 0), state, song, cover, 0, glass, made);
             await Save(g, scene, 780, 250, Path.Combine(folder, $"notch-{name}.png"));
         }
     }

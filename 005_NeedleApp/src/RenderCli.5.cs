@@ -169,13 +169,13 @@ public static partial class RenderCli
 			("weather-peek", s => { s.HasMusic = false; s.IdleWeather = true; s.Weather = forecast; s.Hovered = true; }, false, 560, 220),
 			("weather-open", s => { s.HasMusic = false; s.IdleWeather = true; s.Weather = forecast; s.Hovered = true; s.Open = true; }, true, 560, 220),
 			("player-weather", s => { s.Weather = forecast; s.Hovered = true; s.Open = true; }, false, 560, 220),
-			("player-forecast", s => { s.Weather = forecast; s.Hovered = true; s.Open = true; s.Page = IslandPage.Forecast; }, false, 560, 220),
+			("player-forecast", s => { s.Weather = forecast; s.Hovered = true; s.Open = true; s.Page = IslandPage.Weather; }, false, 560, 220),
 			("player-timer", s => { s.Hovered = true; s.Open = true; s.Page = IslandPage.Timer; }, false, 560, 220),
 			("player-timer-alarm", s => { s.Hovered = true; s.Open = true; s.Page = IslandPage.Timer; OpenAlarm(s); }, false, 560, 220),
 			("player-timer-gear", s => { s.Hovered = true; s.Open = true; s.Page = IslandPage.Timer; ReadyAlarmSounds(s); }, false, 560, 220),
 			("player-notes", s => { s.Hovered = true; s.Open = true; s.Page = IslandPage.Notes; }, false, 560, 220),
-			("player-forecast-scale-085", s => { s.Weather = forecast; s.Hovered = true; s.Open = true; s.Page = IslandPage.Forecast; s.Scale = 0.85; }, false, 560, 220),
-			("player-forecast-scale-120", s => { s.Weather = forecast; s.Hovered = true; s.Open = true; s.Page = IslandPage.Forecast; s.Scale = 1.2; }, false, 560, 240),
+			("player-forecast-scale-085", s => { s.Weather = forecast; s.Hovered = true; s.Open = true; s.Page = IslandPage.Weather; s.Scale = 0.85; }, false, 560, 220),
+			("player-forecast-scale-120", s => { s.Weather = forecast; s.Hovered = true; s.Open = true; s.Page = IslandPage.Weather; s.Scale = 1.2; }, false, 560, 240),
 			("player-timer-scale-120", s => { s.Hovered = true; s.Open = true; s.Page = IslandPage.Timer; s.Scale = 1.2; }, false, 560, 240),
 			("player-notes-scale-120", s => { s.Hovered = true; s.Open = true; s.Page = IslandPage.Notes; s.Scale = 1.2; }, false, 560, 240),
 			("headphones-pinned-open-scale-120", s => { s.IdleHeadphones = airpods; s.PinnedHeadphones = true; s.Hovered = true; s.Open = true; s.Scale = 1.2; }, false, 560, 240),
@@ -204,7 +204,7 @@ public static partial class RenderCli
 			{
 				s.Hovered = true;
 				s.Open = true;
-				s.Outputs = [new OutputDevice("ap", "AirPods Pro", OutputKind.AirPods)];
+				s.Outputs = [new OutputDevice("ap", "AirPods Pro", OutputKind.Bluetooth)];
 				s.CurrentOutput = "ap";
 			}, false, 560, 220),
 			("player-airpods-output", s =>
@@ -212,15 +212,15 @@ public static partial class RenderCli
 				s.Hovered = true;
 				s.Open = true;
 				s.ShowDevices = true;
-				s.Outputs = [new OutputDevice("ap", "AirPods Pro", OutputKind.AirPods), new OutputDevice("sp", "Speakers", OutputKind.Speakers)];
+				s.Outputs = [new OutputDevice("ap", "AirPods Pro", OutputKind.Bluetooth), new OutputDevice("sp", "Speakers", OutputKind.Speakers)];
 				s.CurrentOutput = "ap";
 			}, false, 560, 220),
 			("headphones-pinned", s => { s.IdleHeadphones = airpods; s.PinnedHeadphones = true; }, false, 560, 220),
 			("headphones-pinned-open", s => { s.IdleHeadphones = airpods; s.PinnedHeadphones = true; s.Hovered = true; s.Open = true; }, false, 560, 220),
 			("headphones-idle-open", s => { s.HasMusic = false; s.IdleHeadphones = airpods; s.ForceHeadphones = true; s.Hovered = true; s.Open = true; }, false, 560, 220),
 			("headphones-idle-weather-open", s => { s.HasMusic = false; s.IdleHeadphones = airpods; s.ForceHeadphones = true; s.Weather = forecast; s.Hovered = true; s.Open = true; }, false, 560, 220),
-			("headphones-idle-forecast-open", s => { s.HasMusic = false; s.IdleHeadphones = airpods; s.ForceHeadphones = true; s.Weather = forecast; s.Hovered = true; s.Open = true; s.Page = IslandPage.Forecast; }, false, 560, 220),
-			("hud-charging", s => { s.Hud = new LevelHud(LevelKind.Battery, 0.84, false, "bolt.fill", false); }, false, 560, 120),
+			("headphones-idle-forecast-open", s => { s.HasMusic = false; s.IdleHeadphones = airpods; s.ForceHeadphones = true; s.Weather = forecast; s.Hovered = true; s.Open = true; s.Page = IslandPage.Weather; }, false, 560, 220),
+			("hud-charging", s => { s.Hud = new LevelHud(LevelKind.Charging, 0.84, false, "bolt.fill", false); }, false, 560, 120),
 			("big-calendar", s => { ShowWidget(s, BigWidget.Calendar); }, false, 780, 250),
 			("big-weather", s => { ShowWidget(s, BigWidget.Weather); s.Weather = forecast; }, false, 780, 250),
 			("big-weather-nolocation", s => { ShowWidget(s, BigWidget.Weather); s.WeatherState = WeatherStatus.NoLocation; }, false, 780, 250),
@@ -263,7 +263,7 @@ public static partial class RenderCli
 				state.Timer ??= new IslandTimer(() => now);
 				if (name is "player-timer" or "player-timer-scale-120" or "big-timer")
 					state.Timer.Set(45);
-				IslandShapeChoice shape = floating ? IslandShapeChoice.Floating : IslandShapeChoice.Notch;
+				IslandShapeChoice shape = floating ? IslandShapeChoice.Floating : IslandShapeChoice.Classic;
 				float width = w0;
 				float height = floating ? 240 : h0;
 				Action<IslandView>? hover = name == "big-ley-hover" ? v => v.LeyPointer(53, 90)

@@ -23,6 +23,7 @@ using Vortice.Mathematics;
 using Vortice.Direct2D1;
 using Vortice.Direct3D11;
 using static Needle.Platform.Native;
+using RectangleF = System.Drawing.RectangleF;
 
 namespace Needle.App;
 
@@ -92,7 +93,7 @@ public static partial class RenderCli
             var (px, dim) = Trim(M9Art.Offscreen(g, 896, 800, ctx =>
             {
                 ctx.Transform = Matrix3x2.CreateScale(8);
-                BuddyPainter.Draw(ctx, sketch, model, StillClock, default(BuddyPainter.Frame), BuddyPainter.Layers.Movable, false);
+                BuddyPainter.Draw(ctx, sketch, model, StillClock, default(BuddyPainter.Frame), BuddyPainter.Layers.All, false);
             }), 896, 800, 48);
             var path = Path.Combine(folder, $"garnono-{names[i]}.png");
             await VisualCapture.WritePngAsync(px, dim, dim, path);
@@ -130,8 +131,8 @@ public static partial class RenderCli
     {
         (string name, MirrorLook look, bool focused)[] cases =
         {
-            ("big-mirror-off", MirrorLook.Off, false), ("big-mirror-on", MirrorLook.Mirroring, false), ("big-mirror-noaccess", MirrorLook.Settings, false),
-            ("big-mirror-off-glass", MirrorLook.Off, true), ("big-mirror-on-glass", MirrorLook.Mirroring, true), ("big-mirror-noaccess-glass", MirrorLook.Settings, true),
+            ("big-mirror-off", MirrorLook.Off, false), ("big-mirror-on", MirrorLook.On, false), ("big-mirror-noaccess", MirrorLook.NoAccess, false),
+            ("big-mirror-off-glass", MirrorLook.Off, true), ("big-mirror-on-glass", MirrorLook.On, true), ("big-mirror-noaccess-glass", MirrorLook.NoAccess, true),
         };
         // The pictures made for the mirroring cases, kept until every shot is saved.
         var pictures = new List<MirrorPicture>();
@@ -139,17 +140,17 @@ public static partial class RenderCli
         {
             var state = NewState();
             state.BigStyle = true; state.Hovered = true;
-            state.Open = true; state.Widget = BigWidget.Details;
+            state.Open = true; state.Widget = BigWidget.Calendar;
             state.CalendarDay = new DateTime(2026, 11, 12); state.FixedToday = state.CalendarDay;
-            state.Face = CircleFace.Analogue;
-            state.Mirror = look; if (look == MirrorLook.Settings) state.MirrorTrouble = MirrorTrouble.NoTile;
+            state.Face = CircleFace.Mirror;
+            state.Mirror = look; if (look == MirrorLook.NoAccess) state.MirrorTrouble = MirrorTrouble.Denied;
             state.Timer ??= new IslandTimer(() => DateTimeOffset.Now);
-            var v = Scene(g, fonts, 780, 250, NotchGeometry.For(780, IslandShapeChoice.Automatic), state, song, cover, 0, glass,
+            var v = Scene(g, fonts, 780, 250, NotchGeometry.For(780, IslandShapeChoice.Classic), state, song, cover, 0, glass,
                 v =>
                 {
                     // Only the mirroring case gets a picture, and only once the panel has reported
                     // the size it wants.
-                    if (look != MirrorLook.Mirroring || v.MirrorSize is not var (w, h)) return;
+                    if (look != MirrorLook.On || v.MirrorSize is not var (w, h)) return;
                     var p = new MirrorPicture(g);
                     pictures.Add(p);
                     p.Resize(w, h); TestFrame(p);                    // the size the panel asks for
@@ -280,7 +281,7 @@ public static partial class RenderCli
         {
             var rect = new RECT { Left = 0, Top = 0, Right = w, Bottom = h };
             var monitor = new MonitorInfo(IntPtr.Zero, "perf", rect, rect, scale, true, 0);
-            foreach (var style in new[] { DesktopStyle.Cover, DesktopStyle.Lyrics, DesktopStyle.Glow })
+            foreach (var style in new[] { DesktopStyle.Sleeve, DesktopStyle.Words, DesktopStyle.Aura })
             {
                 var root = g.Compositor.CreateContainerVisual();
                 var scene = new DesktopSceneController(g, fonts, queue, root, monitor, false, null) { HostStyle = style, HostOn = true };
@@ -385,16 +386,16 @@ public static partial class RenderCli
     {
         foreach (var (name, style, motion) in new[]
         {
-            ("glow: rim, following the music (a beat each 0.5 s)", GlowStyle.Rim, GlowMotion.Following),
+            ("glow: rim, following the music (a beat each 0.5 s)", GlowStyle.Rim, GlowMotion.Music),
             ("glow: edges, steady", GlowStyle.Edges, GlowMotion.Steady),
         })
             try { say(Line(name, GlowRun(budget, style, motion, run))); }
             catch (Exception ex) { say(name + ": " + ex.Message); }
         foreach (var (name, style, backdrop) in new[]
         {
-            ("lyrics: Big Words on black (desktop / Needle Lock)", LyricsStyle.Words, LyricsBackdrop.Black),
-            ("lyrics: Big Words on Aura", LyricsStyle.Words, LyricsBackdrop.Aura),
-            ("lyrics: Lines (the cover, soft)", LyricsStyle.Lines, LyricsBackdrop.Artwork),
+            ("lyrics: Big Words on black (desktop / Needle Lock)", LyricsStyle.BigWords, LyricsBackdrop.Black),
+            ("lyrics: Big Words on Aura", LyricsStyle.BigWords, LyricsBackdrop.Aura),
+            ("lyrics: Lines (the cover, soft)", LyricsStyle.Lines, LyricsBackdrop.Cover),
         })
             try { say(Line(name, LyricsRun(budget, style, backdrop, run))); }
             catch (Exception ex) { say(name + ": " + ex.Message); }
@@ -439,10 +440,10 @@ public static partial class RenderCli
             if (gap > 0.0005) pace.Sleep(gap);
             lastFrame = clock.Elapsed.TotalSeconds;
             double now = clock.Elapsed.TotalSeconds;
-            if (motion == GlowMotion.Following && now >= nextBeat) { dynamics.Beat(0.8); nextBeat = now + 0.5; }
+            if (motion == GlowMotion.Music && now >= nextBeat) { dynamics.Beat(0.8); nextBeat = now + 0.5; }
             // A dark following glow paints nothing, but last still moves on, so the next lit frame
             // does not take a large catch-up.
-            if (dynamics.Dark(style) && motion == GlowMotion.Following) { last = now; continue; }
+            if (dynamics.Dark(style) && motion == GlowMotion.Music) { last = now; continue; }
             // Steps are counted at 60 a second from the elapsed time and clamped to 1 through 6.
             // For example, 0.05 s since the last tick gives 3 steps, and a long stall gives no
             // more than 6.
@@ -452,11 +453,11 @@ public static partial class RenderCli
                 frame = dynamics.Tick(style, motion, 0.35, 0.6, primary, neighbour, 0, 0, 0);
             bool settled = dynamics.Settled(motion);
             var skip = GlowSameFrame.Next(budget.SkipSameFrames, prior, priorRest, ref frame, settled);
-            if (skip != GlowFrameStep.Presented) saved++;
+            if (skip != GlowFrameStep.Present) saved++;
             // Once the glow asks to stop, the run ends there, and asleep records the moment for
             // the report.
-            if (skip == GlowFrameStep.Stop) { asleep = now; break; }
-            if (skip == GlowFrameStep.Skip) continue;   // the clock has advanced; the next frame catches up
+            if (skip == GlowFrameStep.Sleep) { asleep = now; break; }
+            if (skip == GlowFrameStep.LeaveOut) continue;   // the clock has advanced; the next frame catches up
             surface.Present(frame, 1);
             // The previous frame and its rest state are what GlowSameFrame compares the next frame
             // with.

@@ -97,7 +97,7 @@ public static partial class RenderCli
                 if (kind == TrialNoticeKind.Sale) s.SaleLeft = left;
                 else s.TrialNoticeLeft = left;
                 s.Scale = scale;
-                var shape = floating ? IslandShapeChoice.Floating : IslandShapeChoice.Notch;
+                var shape = floating ? IslandShapeChoice.Floating : IslandShapeChoice.Classic;
                 float w = 560, h = floating ? 240 : 220;
                 var root = Scene(g, fonts, w, h, NotchGeometry.For(w, shape, 0), s, music ? Needle.Media.Track.Demo : null, null,
                     floating ? 24 : 0, glass, v => HoverOn(v, hover), 0.3, false, null);
@@ -132,7 +132,7 @@ public static partial class RenderCli
         // date.
         s.CalendarDay = new DateTime(2026, 11, 12);               // a Thursday, mid-month
         s.FixedToday = s.CalendarDay;
-        s.Face = Needle.Hardware.CircleFace.Cpu;
+        s.Face = Needle.Hardware.CircleFace.Hardware;
         s.Readout = readout;
         s.Hardware = snapshot;
     }
@@ -141,7 +141,7 @@ public static partial class RenderCli
 
     internal static void TurnCircle(IslandView v, double angle)
     {
-        v.HoldTurn(Needle.Hardware.CircleFace.Temperature, angle);
+        v.HoldTurn(Needle.Hardware.CircleFace.Hardware, angle);
         // The layer is rebuilt after the turn so the sample reads the circle at the held angle.
         v.RebuildLayer();
         v.CircleSample();
@@ -238,7 +238,7 @@ public static partial class RenderCli
     internal static void ShowShelf(IslandState s, params string[] files)
     {
         ShowWidget(s, BigWidget.Calendar);
-        s.BigTab = BigTab.Shelf;
+        s.BigTab = BigTab.Ley;
         // Accepts every file, so the shelf shows whatever paths are given.
         s.Shelf = new LeyShelf(null, _ => true);
         s.Shelf.Add(files);

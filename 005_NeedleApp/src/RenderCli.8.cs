@@ -118,7 +118,7 @@ public static partial class RenderCli
                 var samples = scene.UsesMultisampling ? film.Supported(budget.LiveSamples) : 1;
                 var invariant = CultureInfo.InvariantCulture;
                 var line = string.Create(invariant,
-                    $"{raw,-7} {Performance.Raw(stop),-9} {gpuTime,6:F2} ms  cpu {cpu,6:F3} ms  drawn {dw}x{dh}, {samples}x, {budget.LiveFrameRate()} fps{(LiveScenes.IsPorted(kind) ? "" : "  (backdrop: not ported)")}");
+                    $"{raw,-7} {Performance.Raw(stop),-9} {gpuTime,6:F2} ms  cpu {cpu,6:F3} ms  drawn {dw}x{dh}, {samples}x, {budget.LiveFrameRate(false)} fps{(LiveScenes.IsPorted(kind) ? "" : "  (backdrop: not ported)")}");
                 lines.Add(line);
                 Console.WriteLine(line);
             }

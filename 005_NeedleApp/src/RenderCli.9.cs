@@ -61,23 +61,23 @@ public static partial class RenderCli
             return;
         }
         var compositor = g.Compositor;
-        var notchCold = NotchGeometry.For(560, IslandShapeChoice.Normal, 0);
+        var notchCold = NotchGeometry.For(560, IslandShapeChoice.Classic, 0);
         var stateCold = NewState();
         stateCold.Hovered = true; stateCold.Open = true;
-        stateCold.Outputs = [new("a", "Speakers", OutputKind.Speaker), new("b", "Headphones", OutputKind.Headphones), new("c", "Monitor", OutputKind.Monitor)];
+        stateCold.Outputs = [new("a", "Speakers", OutputKind.Speakers), new("b", "Headphones", OutputKind.Headphones), new("c", "Monitor", OutputKind.Hdmi)];
         stateCold.CurrentOutput = "a";
         stateCold.PickerApps = [new("spotify", "Spotify", null, 0.8, false, null, true), new("chrome", "Chrome", null, 0.5, false, null, true)];
         // Building, the first song and the opening are timed together as one cold figure with no
         // warm-up; running this pass again in the same process would no longer measure a cold
         // start.
         var coldT = System.Diagnostics.Stopwatch.GetTimestamp();
-        var coldVisual = new IslandVisual(compositor, 560, 220, notchCold, IslandMode.VolumePicker, 2);
+        var coldVisual = new IslandVisual(compositor, 560, 220, notchCold, IslandMode.Device, 2);
         var coldPainter = new Painter(g, fonts) { Scale = 2 };
         var cold = new IslandView(coldVisual, coldPainter, notchCold, stateCold, () => 0) { PositionAt = (_ => 42.0), Still = true };
         var song = Track.Demo;
         cold.SetTrack(song);
-        cold.ModeChanged(IslandMode.VolumePicker, false);
-        coldVisual.Set(cold.Targets(IslandMode.VolumePicker, Needle.Island.Island.Size(notchCold.NotchSize, IslandMode.VolumePicker, stateCold.PickerRows, stateCold.BigTab, false, 1, 0, true)));
+        cold.ModeChanged(IslandMode.Device, false);
+        coldVisual.Set(cold.Targets(IslandMode.Device, Needle.Island.Island.Size(notchCold.NotchSize, IslandMode.Device, stateCold.PickerRows, stateCold.BigTab, false, 1, 0, true)));
         Other("island: made, a song set and opened, the first time (cold)", System.Diagnostics.Stopwatch.GetElapsedTime(coldT).TotalMilliseconds);
         foreach (var side in new[] { 300, 640, 1280 })
         {
@@ -90,15 +90,15 @@ public static partial class RenderCli
         // n is read after the increment in the artist and duration, so the first call gives title
         // 0, "Artist 1" and 4 minutes; the durations cycle through 3 to 7 minutes, so every call
         // is a different song.
-        void NewSong() => cold.SetTrack(new Track($"{Title(n++)}", $"Artist {n}", "Album", TimeSpan.FromMinutes(3 + n % 5)));
+        void NewSong() => cold.SetTrack(new Track("Demo", $"{Title(n++)}", $"Artist {n}", true, 0, TimeSpan.FromMinutes(3 + n % 5).TotalSeconds, "", "Album"));
         Step("island: a new song (SetTrack, open player: the layer drawn again)", NewSong, 10);
         Step("island: the second's tick (UpdateProgress)", cold.UpdateProgress, 50);
-        Step("island: play/pause (SetTrack, same song)", () => cold.SetTrack(new Track(song.Title, song.Artist, song.Album, song.Duration, !song.Playing)), 10);
+        Step("island: play/pause (SetTrack, same song)", () => cold.SetTrack(new Track(song.App, song.Title, song.Artist, !song.Playing, song.Position, song.Duration, song.ArtworkKey, song.Album)), 10);
         Step("island: closed -> open (ModeChanged, the player's layer built)", () => cold.ModeChanged(IslandMode.Player, false), 10);
         Step("island: closed -> peek", () => cold.ModeChanged(IslandMode.Peek, false), 10);
         // The picker is opened again before the audio steps, since the mode steps above leave the
         // island in peek.
-        cold.ModeChanged(IslandMode.VolumePicker, false);
+        cold.ModeChanged(IslandMode.Device, false);
         Step("island: an output or app came or went (AudioChanged)", () => cold.AudioChanged(stateCold.Outputs, "a", false, stateCold.PickerApps, false), 10);
         // The same lists as the step above are passed, so this measures the path for a call that
         // changes nothing in the list.
@@ -115,7 +115,7 @@ public static partial class RenderCli
             Other($"cover: decoded {side}x{side} ({png.Length / 1024} KB PNG), in all", first);
             Other($"cover: decoded {side}x{side}, of it on the UI thread", second);
         }
-        var settingsStore = new Needle.Settings.SettingsStore(Path.Combine(folder, "settings.json"), watch: false);
+        var settingsStore = new Needle.Settings.SettingsStore(Path.Combine(folder, "settings.json"));
         settingsStore.Replace(new Needle.Settings.NeedleSettings(), save: false);
         Other("settings: Save() (settings.json)", Ms(() => settingsStore.Save(), 10));
         var logFile = Path.Combine(folder, "log.txt");

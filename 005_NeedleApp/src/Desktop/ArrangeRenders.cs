@@ -124,8 +124,8 @@ internal static class ArrangeRenders
                 });
                 var block = new ClockBlock(frame.Left, frame.Top, frame.Right, frame.Bottom, frame.Cap);
                 // Where the player sits beside the clock's block in the preview.
-                var (px, pyy, deal) = DesktopPlayerLayout.Place(W, H, work, preview: true,
-                    ClockPlace.Default, block);
+                var (px, pyy, deal) = DesktopPlayerLayout.Place(W, H, work, underClock: true,
+                    ClockPlace.Default, block, 1);
                 var track = Track.Demo;
                 player = new PlayerView(painter) { Still = true, Position = () => track.Position };
                 player.SetTrack(track);

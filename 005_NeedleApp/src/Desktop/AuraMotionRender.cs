@@ -123,7 +123,7 @@ internal static class AuraMotionRender
                 Vector2 size = new(
                     (float)Math.Ceiling((block.Width + 2 * margin) * scale),
                     (float)Math.Ceiling((block.Height + 2 * margin) * scale));
-                using SurfaceImage full = g.Surface(size, (ID2D1DeviceContext ctx) =>
+                using CompositionDrawingSurface full = g.Surface(size, (ID2D1DeviceContext ctx) =>
                 {
                     // The incoming translation is in pixels; dividing by scale keeps the offset
                     // right once the DPI below makes Direct2D units scale-sized.

@@ -181,7 +181,7 @@ internal static class SceneRenders
             ("big", Needle.Island.IslandMode.Big),
             ("lock", Needle.Island.IslandMode.Lock)})
         {
-            var size = Needle.Island.Island.Size(NotchGeometry.ClassicNotch, mode, 0, BigTab.Need, false, 1, 0, small: true);
+            var size = Needle.Island.Island.Size(NotchGeometry.ClassicNotch, mode, 0, BigTab.Need, false, 1, 0, notificationText: true);
             var flare = Needle.Island.Island.Flare(mode, true);
             var corner = Needle.Island.Island.Corner(mode, true, size.Height, 1);
 

@@ -108,7 +108,7 @@ internal static class PreviewPainter
     private static void LockPlayer(ID2D1DeviceContext ctx, Matrix3x2 at, LockPainter p, CardPainter cards,
         LockLook look, float W, float u, float top)
     {
-        var place = LockLayout.Place(LockMode.Spin, look.Record, false, false);
+        var place = LockLayout.Place(LockMode.Normal, look.Record, false, false);
         float left = (W - (float)LockLayout.Window.Width * u) / 2;
         float t = top;
         float cx = left + (float)place.CardCenterX * u, cy = t + (float)place.CardTop * u;
@@ -263,7 +263,7 @@ internal static class PreviewPainter
         double fx = home.X + home.Width / 2 * (1 + FxPreview.Pointer.X), fy = home.Y + home.Height / 2 * (1 + FxPreview.Pointer.Y);
         // Spanned, every screen slides its slice of the one picture; alone, one.
         var slices = FxMonitors.Desk(homes, [.. monitors.Select(m => m.Covered)], look.Span && many,
-            look.Parallax, look.Amount, fx, fy).Select(d => d.Slice).ToList();
+            look.Parallax, look.Amount, fx, fy).Select(d => d.Bounds).ToList();
         return Draw(g, pw, ph, new SceneRect(0, 0, pw, ph), (ctx, at) =>
         {
             float k = (float)fit.Scale;
