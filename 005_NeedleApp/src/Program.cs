@@ -258,8 +258,8 @@ internal static class LyricsRenders
 	/// <summary>The scenes a lyrics run shows, one of each way a scene can be drawn.</summary>
 	private static readonly LiveSceneKind[] LiveScenesShown =
 	{
-		LiveSceneKind.MoonSea, LiveSceneKind.Starfield, LiveSceneKind.StarsWhite,
-		LiveSceneKind.StarsCore, LiveSceneKind.Picture,
+		LiveSceneKind.MoonSea, LiveSceneKind.Lane, LiveSceneKind.Fireflies,
+		LiveSceneKind.BlackHole, LiveSceneKind.Kaleidoscope,
 	};
 
 	// One live scene rendered here, or its preview still, or a dark gradient.

@@ -70,7 +70,10 @@ public static partial class RenderCli
                             ColorBrush(ctx, Easings.OKLerp(from, to, r / span)));
                         var model = new TypingSpeedModel { ColorId = KeycapColor.All[r].Id };
                         Moods[c](model);
-                        sketch.Model(ctx, model, cx, cy, 11, 0, size);
+                        var keep = ctx.Transform;
+                        ctx.Transform = Matrix3x2.CreateTranslation(cx - size.X / 2, cy - size.Y / 2) * keep;
+                        BuddyPainter.Draw(ctx, sketch, model, StillClock, default, BuddyPainter.Layers.All, false);
+                        ctx.Transform = keep;
                     }
             });
             var path = Path.Combine(folder, $"speed-{so}.png");
@@ -487,7 +490,7 @@ public static partial class RenderCli
         // The stage reads the stop from the settings; the run's numbers are that stop's.
         Performance.Use(new NeedleSettings { Performance = Performance.Raw(budget.Stop) });
         using var stage = LyricsStage.TryCreate(
-            () => new LyricsFrame(new LyricsScene(words, from + clock.Elapsed.TotalSeconds, 0.56, style, ink, true, effective, art), true),
+            () => new LyricsFrame(new LyricsScene(words, from + clock.Elapsed.TotalSeconds, 0.56, style, ink, true, effective, art, clock.Elapsed.TotalSeconds, 0.35f, 0.15f, 0.55f, false), true),
             PerfW, PerfH) ?? throw new InvalidOperationException("no lyrics engine");
         // Frame counts and processor time start only after this warm-up, so start-up cost stays
         // out of the rates.

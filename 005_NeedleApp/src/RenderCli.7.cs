@@ -197,10 +197,10 @@ public static partial class RenderCli
         // closing it rebuilds the hits and could leave them shifted.
         CheckAt("drawn");
         s.ShowDevices = true;
-        v.DevicesChanged(init: false);
+        v.DevicesChanged(animated: true);
         CheckAt("the output picker open");
         s.ShowDevices = false;
-        v.DevicesChanged(init: false);
+        v.DevicesChanged(animated: true);
         CheckAt("the output picker closed");
 
         // Checks all four corners plus the middle, so the cover's hit must cover its whole drawn

@@ -92,17 +92,17 @@ public static partial class RenderCli
         // is a different song.
         void NewSong() => cold.SetTrack(new Track("Demo", $"{Title(n++)}", $"Artist {n}", true, 0, TimeSpan.FromMinutes(3 + n % 5).TotalSeconds, "", "Album"));
         Step("island: a new song (SetTrack, open player: the layer drawn again)", NewSong, 10);
-        Step("island: the second's tick (UpdateProgress)", cold.UpdateProgress, 50);
+        Step("island: the second's tick (UpdateProgress)", () => cold.UpdateProgress(), 50);
         Step("island: play/pause (SetTrack, same song)", () => cold.SetTrack(new Track(song.App, song.Title, song.Artist, !song.Playing, song.Position, song.Duration, song.ArtworkKey, song.Album)), 10);
         Step("island: closed -> open (ModeChanged, the player's layer built)", () => cold.ModeChanged(IslandMode.Player, false), 10);
         Step("island: closed -> peek", () => cold.ModeChanged(IslandMode.Peek, false), 10);
         // The picker is opened again before the audio steps, since the mode steps above leave the
         // island in peek.
         cold.ModeChanged(IslandMode.Device, false);
-        Step("island: an output or app came or went (AudioChanged)", () => cold.AudioChanged(stateCold.Outputs, "a", false, stateCold.PickerApps, false), 10);
+        Step("island: an output or app came or went (AudioChanged)", () => cold.AudioChanged(true), 10);
         // The same lists as the step above are passed, so this measures the path for a call that
         // changes nothing in the list.
-        Step("island: a volume step (AudioChanged, same list)", () => cold.AudioChanged(stateCold.Outputs, "a", false, stateCold.PickerApps, false), 50);
+        Step("island: a volume step (AudioChanged, same list)", () => cold.AudioChanged(false), 50);
         PerfCovers(g, fonts, Other);
         // decoding a cover: once to warm up, then the timed one
         foreach (var side in new[] { 640, 1280 })
