@@ -9,11 +9,10 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Windows.UI;
-using Needle.Core;
 using Needle.Ipc;
 using Needle.Ui.Mini;
 using static Needle.Ui.Mini.Kit;
-using FontWeight = Microsoft.UI.Text.FontWeight;
+using FontWeight = Windows.UI.Text.FontWeight;
 
 namespace Needle.Ui;
 
@@ -64,7 +63,7 @@ public sealed partial class MiniShell
             string city = field.Text.Trim();
             if (city == City)
                 return;
-            Change(x => x.IslandCity = city);
+            Change(x => x.WeatherCity = city);
         };
         field.Unloaded += (_, _) => commitCity();
         // The value can change behind our back.
@@ -299,7 +298,7 @@ public sealed partial class MiniShell
         UpdateState u() => App.State.Update ?? new UpdateState("idle", "1.0.0", null, 0, 0, null, null, true);
         Border slot = new();
         Grid row = Row(look, string.Format(L("Updates.Needle"), u().Current), " ", "arrow.down.circle.fill", slot, out TextBlock status);
-        FontIcon check = Icon("checkmark.circle.fill", 9.5, Look.Brush(Look.Green));
+        FrameworkElement check = Icon("checkmark.circle.fill", 9.5, Look.Brush(Look.Green));
         check.Margin = new Thickness(0, 0, 4, 0);
         Panel labels = row.Children.OfType<Panel>().FirstOrDefault(p => p.Children.Contains(status));
         if (labels is not null)
@@ -317,30 +316,48 @@ public sealed partial class MiniShell
         string shown = "";
         binds.Add(() =>
         {
-            string key = $"{u().Status}|{u().Current}|{u().Whats}|{u().Problem}|{u().Outside}";
+            UpdateState x = u();
+            // This key holds everything the card shows, progress in whole percent.
+            string key = $"{x.Phase}|{x.Release?.Version}|{x.Received * 100 / Math.Max(1L, x.Total)}|{x.Problem}|{x.LastCheckedMs}";
             if (key == shown)
                 return;
             shown = key;
-            Grid next = slot.Child is Grid
-                ? UpdateCell(u(), Command)
-                : Kit.Pill(look, L("Updates.Download"), () => Command("update"));
-            next.Tag = shown;
-            slot.Child = next;
-            status.Text = UpdateProbe.Describe(u());
-            status.Foreground = UpdateProbe.Problem(u().Status)
-                ? Look.Brush(Look.Red)
-                : u().Status is "installing" or "checking"
-                    ? Look.Brush(Look.Blue)
-                    : look.SecondaryBrush(.65);
+            status.Foreground = look.Secondary; status.FontWeight = Kit.Regular;
+            check.Visibility = x.Phase is "upToDate" or "idle" && x.LastCheckedMs is not null ? Visibility.Visible : Visibility.Collapsed;
+            switch (x.Phase)
+            {
+                case "checking": status.Text = L("Updates.Checking"); break;
+                case "available":
+                    status.Text = string.Format(L("Updates.Ready"), x.Release?.Version); status.Foreground = Look.Brush(Look.Blue);
+                    status.FontWeight = Kit.Medium; break;
+                case "downloading":
+                    status.Text = x.Total > 0 ? string.Format(L("Updates.Downloading"), x.Received * 100 / x.Total) : L("Updates.DownloadingPlain"); break;
+                case "installing": status.Text = L("Updates.Installing"); break;
+                case "failed": status.Text = x.Problem ?? ""; status.Foreground = Look.Brush(Look.Red); break;
+                default:
+                    if (x.LastCheckedMs is not { } ms) { status.Text = L("Updates.NotYet"); break; }
+                    var d = DateTimeOffset.FromUnixTimeMilliseconds(ms).ToLocalTime();
+                    status.Text = string.Format(L(x.Phase == "upToDate" && x.Problem is not null ? "Updates.NoFeed" : "Updates.Newest"),
+                        d.Date == DateTime.Today ? d.ToString("t", CultureInfo.CurrentCulture) : d.ToString(AbbreviatedDate, CultureInfo.CurrentCulture));
+                    break;
+            }
+            bool busy = x.Phase is "checking" or "downloading" or "installing";
+            // A spinner already shown is kept, so it does not restart on every busy refresh.
+            if (busy && slot.Child is Grid spin && spin.Tag as string == "spinner")
+                return;
+            // The Update button needs a known release; a failure without one falls back to Check.
+            slot.Child = x.Phase is "available" or "failed" && x.Release is not null
+                ? Kit.Button(look, L("Updates.Update"), () => Command("open", null, "update"), true)
+                : busy ? Spinner() : Kit.Button(look, L("Updates.Check"), () => Command("update.check"), true);
         });
         return Group(look, L("Updates.Title"), null,
             row,
             Divider(look),
             SwitchRow(L("Updates.Auto"), L("Updates.AutoDetail"), "clock.arrow.circlepath",
-                () => s.AutoUpdate, v => s.AutoUpdate = v, null, true),
+                () => u().AutoCheck, v => Command("update.auto", v ? 1 : 0), null, true),
             Divider(look),
             LinkRow(look, L("Updates.WhatsNew"), string.Format(L("Updates.WhatsNewDetail"), u().Current),
-                "sparkles", () => Command("open", null, "changelog")));
+                "sparkles", () => Command("open", null, "whatsnew")));
     }
 
     Grid Spinner()

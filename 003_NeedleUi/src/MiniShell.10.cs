@@ -10,7 +10,6 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Xaml.Media.Imaging;
-using Needle.Core;
 using Needle.Displays;
 using Needle.Ipc;
 using Needle.Platform;
@@ -210,7 +209,7 @@ public sealed partial class MiniShell : UserControl
         // Minus one is no step, so the next check runs again for the posed step.
         checkedStep = -1;
         // A figure posed mid-step is mid-scene.
-        garnonoHopped = true;
+        michaelHopped = true;
         ShowTourStep();
     }
 

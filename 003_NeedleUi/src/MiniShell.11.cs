@@ -2,7 +2,6 @@ using System.Numerics;
 using System.Text.Json;
 using Microsoft.UI;
 using Microsoft.UI.Composition;
-using Microsoft.UI.Hosting;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
@@ -425,7 +424,7 @@ public sealed partial class MiniShell : UserControl
             cards.ViewChanged += (_, __) =>
             {
                 // Only while scrolled AND the preview has left the viewport.
-                bool want = cards.VerticalOffset > 0 && !InView(lyricsPreview, cards);
+                bool want = cards.VerticalOffset > 0 && (lyricsPreviewView == null || !InView(lyricsPreviewView, cards));
                 // Nothing changes when the wanted state is already shown, so each scroll step only
                 // reads offsets.
                 if (broken || want == sprite.IsVisible) return;

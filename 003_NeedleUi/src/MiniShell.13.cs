@@ -32,7 +32,7 @@ public sealed partial class MiniShell
       // gate would disagree.
       var posed = PosedConflicts != null || PosedDark != null;
       return TaskbarSupport.Reason(b) == null &&
-        !(TaskbarSupport.EngineFor(b) == TaskbarEngine.Under25314 &&
+        !(TaskbarSupport.EngineFor(b) == TaskbarEngine.Xaml &&
           !Needle.Platform.Taskbar.XamlTaskbar.DllPresent && !posed);
     }
   }
@@ -45,9 +45,9 @@ public sealed partial class MiniShell
     var engine = TaskbarSupport.EngineFor(build);
     var posed = PosedConflicts != null || PosedDark != null;
     // A build reason wins over the missing-part message. The missing part counts only on the
-    // Under25314 engine, and never while a notice is posed.
+    // Xaml engine, and never while a notice is posed.
     var reason = TaskbarSupport.Reason(build) is { } reasonKey ? Strings.Get(reasonKey)!
-      : engine == TaskbarEngine.Under25314 && !XamlTaskbar.DllPresent && !posed
+      : engine == TaskbarEngine.Xaml && !XamlTaskbar.DllPresent && !posed
         ? TB("MissingPart") : null;
     // A posed list takes priority. Otherwise no scan is run while the feature can't be offered or
     // a notice is posed, and the list is empty.
@@ -68,7 +68,7 @@ public sealed partial class MiniShell
     }
     page.Children.Add(ShownWhen(Notice("checkmark.shield.fill", TB("FuseNote"), Orange),
       () => FuseTripped && !s.Taskbar.Enabled));
-    if (engine == TaskbarEngine.Under25314)
+    if (engine == TaskbarEngine.Xaml)
       page.Children.Add(ShownWhen(Notice("exclamationmark.circle.fill", TB("DarkOnLight11"), null),
         () => s.Taskbar.Enabled && DarkLookOnLightWindows()));
     else
@@ -89,16 +89,16 @@ public sealed partial class MiniShell
       page.Children.Add(Group(look, null, null,
         head, Divider(look),
         SwitchRow(TB("UseAnyway"), TB("UseAnywayDetail"), "checkmark.seal", () => s.Taskbar.AllowWithMods,
-          v => s.Taskbar.AllowWithMods = v, needsApply: false)));
+          v => s.Taskbar.AllowWithMods = v)));
     }
     var rest = new StackPanel { Spacing = 14 };
     // Hide drops the swatch's bottom line the way the bar draws it.
     var preview = new TaskbarPreview(96, hides, !posed);
     rest.Children.Add(Card(look, preview, new Thickness(6)));
-    // While hidden, the swatch shows Glass with colour 0 and no bottom line, whatever mode and
+    // While hidden, the swatch shows Clear with colour 0 and no bottom line, whatever mode and
     // colour are saved.
     binds.Add(() => preview.Show(
-      s.Taskbar.Hide ? TaskbarMode.Glass : TaskbarModes.Parse(s.Taskbar.Mode),
+      s.Taskbar.Hide ? TaskbarMode.Clear : TaskbarModes.Parse(s.Taskbar.Mode),
       s.Taskbar.Hide ? 0u : TaskbarColor.Parse(s.Taskbar.Color, 0),
       CoverColor, s.Taskbar.HideLine || s.Taskbar.Hide));
     var wallpaperSeen = App.State.Wallpaper;
@@ -116,7 +116,7 @@ public sealed partial class MiniShell
     {
       looks.Add(Divider(look));
       looks.Add(SwitchRow(TB("HideLine"), TB("HideLineDetail"), "minus", () => s.Taskbar.HideLine,
-        v => s.Taskbar.HideLine = v, needsApply: false));
+        v => s.Taskbar.HideLine = v));
     }
     rest.Children.Add(Group(look, TB("Look"), TB("LookCaption"), looks.ToArray()));
     // Starts with the base look rows. Hide overrides mode and colour, so these are greyed along
@@ -124,7 +124,7 @@ public sealed partial class MiniShell
     var clearedWhileHidden = new List<UIElement>(looks);
     rest.Children.Add(spots["taskbarHide"] = Group(look, null, TB("HideCaption"),
       SwitchRow(TB("Hide"), TB("HideDetail"), "arrow.down.to.line", () => s.Taskbar.Hide,
-        v => s.Taskbar.Hide = v, needsApply: false)));
+        v => s.Taskbar.Hide = v)));
     var rows = new (TaskbarState S, string Icon, Func<NeedleSettings, TaskbarLookSetting> Pick)[] {
       (TaskbarState.VisibleWindow, "macwindow.on.rectangle", x => x.Taskbar.VisibleWindow),
       (TaskbarState.MaximisedWindow, "rectangle.inset.filled", x => x.Taskbar.MaximisedWindow),
@@ -144,7 +144,7 @@ public sealed partial class MiniShell
       // VisibleWindow becomes "State.visibleWindow".
       var key = "State." + state.ToString()[0].ToString().ToLowerInvariant() + state.ToString()[1..];
       when.Add(SwitchRow(TB(key), TB(key + "Detail"), icon,
-        () => pick(s).Enabled, v => pick(s).Enabled = v, needsApply: false));
+        () => pick(s).Enabled, v => pick(s).Enabled = v));
       var keys = StateSlot(pick);
       System.Func<bool> on = () => pick(s).Enabled;
       when.Add(ShownWhen(StateModes(keys), on));
@@ -155,7 +155,7 @@ public sealed partial class MiniShell
         clearedWhileHidden.AddRange(when.Skip(first));
     }
     rest.Children.Add(spots["taskbarWhen"] = Group(look, TB("When"),
-      engine == TaskbarEngine.Under25314 ? TB("WhenCaptionOne") : TB("WhenCaption"), when.ToArray()));
+      engine == TaskbarEngine.Xaml ? TB("WhenCaptionOne") : TB("WhenCaption"), when.ToArray()));
     rest.Children.Add(Group(look, TB("Safety"), null,
       Row(look, TB("Fuse"), TB("FuseDetail"), "checkmark.shield.fill", Icon("checkmark", 11, look.Secondary))));
     binds.Add(() =>
@@ -186,8 +186,8 @@ public sealed partial class MiniShell
   {
     if (!TaskbarPreview.LightTaskbar()) return false;
     var look = TaskbarModes.Parse(s.Taskbar.Mode);
-    // None, Mica and MicaAlt paint no picked colour, so they can't make the bar dark.
-    if (look is TaskbarMode.None or TaskbarMode.Mica or TaskbarMode.MicaAlt) return false;
+    // Normal and the music modes paint no picked colour, so they can't make the bar dark.
+    if (look is TaskbarMode.Normal or TaskbarMode.Album or TaskbarMode.Beat) return false;
     var picked = TaskbarColor.Parse(s.Taskbar.Color, 0);
     // Blur is judged on its hue whatever the alpha. Other modes count as dark only when the colour
     // is at least half opaque, at alpha 128 or more.
@@ -261,9 +261,9 @@ public sealed partial class MiniShell
       var on = TaskbarModes.Parse(s.Taskbar.Mode) == mode;
       // On a near-empty colour the mode still needs something to show.
       var picked = TaskbarColor.Parse(s.Taskbar.Color, 0);
-      // Below alpha 64 the tile would look blank, so it is drawn at alpha 0x66 instead. Glass is
+      // Below alpha 64 the tile would look blank, so it is drawn at alpha 0x66 instead. Clear is
       // left as is because it is meant to be clear. This changes only the tile, not the setting.
-      if (TaskbarColor.A(picked) < 64 && mode != TaskbarMode.Glass)
+      if (TaskbarColor.A(picked) < 64 && mode != TaskbarMode.Clear)
         picked = TaskbarColor.WithAlpha(picked, 0x66);
       // The cover's tint when there is cover art, else a fixed warm tone.
       var (paint, vista, _) = TaskbarPreview.Paint(mode, picked, CoverColor ?? Rgba(0.85, 0.45, 0.4, 1));
@@ -282,9 +282,9 @@ public sealed partial class MiniShell
         x.Taskbar.Mode = TaskbarModes.Name(mode);
         // The modes that paint over need some colour; a fully transparent one gets a visible alpha.
         var got = TaskbarColor.Parse(x.Taskbar.Color, 0);
-        // Relies on the enum order placing Fluent through MicaAlt contiguously. Only alpha exactly
-        // 0 is raised, to 0x66; the RGB is kept.
-        if (mode is >= TaskbarMode.Fluent and <= TaskbarMode.MicaAlt && TaskbarColor.A(got) == 0)
+        // Opaque and Acrylic paint the picked colour. Only alpha exactly 0 is raised, to 0x66; the
+        // RGB is kept.
+        if (mode is TaskbarMode.Opaque or TaskbarMode.Acrylic && TaskbarColor.A(got) == 0)
           x.Taskbar.Color = TaskbarColor.Format(TaskbarColor.WithAlpha(got, 0x66));
       });
     });
@@ -294,12 +294,12 @@ public sealed partial class MiniShell
   private Border StateModes(Slot slot)
   {
     // This is the subset of modes a state can take. A saved mode outside it gives index -1.
-    var modes = new[] { TaskbarMode.None, TaskbarMode.Blur, TaskbarMode.Glass, TaskbarMode.Fluent, TaskbarMode.Acrylic };
+    var modes = new[] { TaskbarMode.Normal, TaskbarMode.Blur, TaskbarMode.Clear, TaskbarMode.Opaque, TaskbarMode.Acrylic };
     var pick = new Needle.Ui.Mini.Segmented(look, 292, Array.IndexOf(modes, TaskbarModes.Parse(slot.Mode(s))),
       modes.Select(m => TB("Mode." + TaskbarModes.Name(m))).ToArray()) { HorizontalAlignment = HorizontalAlignment.Left };
     pick.Changed += i => Change(x => slot.SetMode(x, TaskbarModes.Name(modes[i])));
     // Re-syncs the selection from settings on each bind pass, so outside changes show here too.
-    binds.Add(() => pick.Index = Array.IndexOf(modes, TaskbarModes.Parse(slot.Mode(s))));
+    binds.Add(() => pick.Set(Array.IndexOf(modes, TaskbarModes.Parse(slot.Mode(s)))));
     return new Border { Padding = new Thickness(44, 0, 12, 8), Child = pick };
   }
 }

@@ -18,7 +18,7 @@ public sealed partial class MiniShell : UserControl
 		Needle.Desktop.ClockInk.Black => Needle.Ui.Mini.Look.Rgba(
 			Needle.Desktop.ClockInks.Black.R, Needle.Desktop.ClockInks.Black.G, Needle.Desktop.ClockInks.Black.B),
 		//the player accent, which is what surprises you: the digits already match the buttons
-		Needle.Desktop.ClockInk.Accent => Windows.UI.Color.FromArgb(255, tint.R, tint.G, tint.B),
+		Needle.Desktop.ClockInk.Cover => Windows.UI.Color.FromArgb(255, tint.R, tint.G, tint.B),
 		Needle.Desktop.ClockInk.Custom => Needle.Desktop.ClockInks.Hex(s.DesktopClockCustomColor) is { } custom
 			? Needle.Ui.Mini.Look.Rgba(custom.R, custom.G, custom.B)
 			: Needle.Ui.Mini.Look.Rgba(
@@ -37,7 +37,7 @@ public sealed partial class MiniShell : UserControl
 			dot.StrokeThickness = 0.5;
 			dot.Stroke = look.PrimaryBrush(0.3);
 			FrameworkElement inside = dot;
-			if (ink == Needle.Desktop.ClockInk.Artwork) {
+			if (ink == Needle.Desktop.ClockInk.Wallpaper) {
 				var photo = Needle.Ui.Mini.Kit.Icon(
 					"photo.fill", 9,
 					Needle.Ui.Mini.Look.Brush(Needle.Ui.Mini.Look.White(0.95)));
@@ -72,7 +72,7 @@ public sealed partial class MiniShell : UserControl
 			// the primary border; the rest stay transparent.
 			binds.Add(() => ring.BorderBrush = s.DesktopClockColor == Needle.Desktop.ClockInks.Key(ink)
 				? look.PrimaryBrush()
-				: Needle.Ui.Mini.Look.Transparent);
+				: Needle.Ui.Mini.Look.Brush(Microsoft.UI.Colors.Transparent));
 			Needle.Ui.Mini.Kit.Tap(ring, () => {
 				//the custom dot opens the wheel instead of switching: a second tap on it edits the
 				//colour already chosen, which is what built-in dots can do by being switched with
@@ -81,11 +81,9 @@ public sealed partial class MiniShell : UserControl
 				} else {
 					Change(x => x.DesktopClockColor = Needle.Desktop.ClockInks.Key(ink));
 					//a colour choice implies wanting one, and the overlay only repaints while on
-					if (!s.DesktopClockOverlay) {
-						// Overlay is switched on only when it was off, and the desktop style is
-						// re-applied only then, so an ordinary colour change costs no restyle.
-						Change(x => x.DesktopClockOverlay = true);
-						ApplyDesktopStyle();
+					if (!s.DesktopClock) {
+						// The clock is switched on only when it was off.
+						Change(x => x.DesktopClock = true);
 					}
 				}
 			});
@@ -183,34 +181,10 @@ public sealed partial class MiniShell : UserControl
 
 	/// <summary>Next to Position, where it found its place: the display its turntable and its clock follow</summary>
 	private Microsoft.UI.Xaml.Controls.Grid ClockShowOnRow()
-	{
-		var label = Needle.Ui.Mini.Kit.Text("", 11.5, Needle.Ui.Mini.Kit.Regular, look.Label, false);
-		label.MaxWidth = 150;
-		label.TextTrimming = TextTrimming.CharacterEllipsis;
-		var pill = PopUp(label);
-		void Showing()
-		{
-			// An empty or missing setting is read as "" so the parse always gets a string; no
-			// picks means showing on every display.
-			var picks = Needle.Core.Spot.ClockShowsOn(s.DesktopClockShowOn ?? "");
-			// More than one pick shows a count, a single one that still resolves shows that
-			// display, and anything else falls back to the all-displays label.
-			label.Text = picks.Count > 1
-				? FormatThe("Clock.ShowOnSpots", picks.Count)
-				: picks.Count > 0 && Needle.Core.Spot.NameByIndex(picks[0]) is { } one
-					? Spot(Needle.Core.Spot.IndexByName(one)) : L("Clock.ShowOnAll");
-			// Writing the parsed picks back stores them in a normal form; an empty list is saved
-			// as null rather than "[]".
-			Change(x => x.DesktopClockShowOn = picks.Count > 0
-				? System.Text.Json.JsonSerializer.Serialize(picks.Select(i => Needle.Core.Spot.NameByIndex(i)))
-				: null);
-		}
-		void Dismiss(UIElement panel) => Needle.Core.Spot.HidePopover(App.State);
-		var row = Needle.Ui.Mini.Kit.Row(look, L("Clock.ShowOn"), null, "display", pill);
-		Needle.Ui.Mini.Kit.Tap(pill, () => Browse(Needle.Ui.Centre.PopPaths.ClockPicker, pill, Showing, Dismiss));
-		binds.Add(Showing);
-		return row;
-	}
+		// The clock's display is a plain choice: the pick is written once, when made, and the
+		// label follows DesktopClockMonitor on every refresh.
+		=> ChoiceRow(L("Clock.ShowOn"), "display", () => s.DesktopClockMonitor ?? "primary", v => s.DesktopClockMonitor = v,
+			["primary"], false, v => Where(v, "Displays.DesktopMain", "Displays.DesktopOne"));
 
 	// ──────────────────────── Desktop · on the desktop ────────────────────────
 
@@ -228,14 +202,7 @@ public sealed partial class MiniShell : UserControl
 			// of DesktopStyles.
 			Microsoft.UI.Xaml.Controls.Grid.SetColumn(choice, per.ColumnDefinitions.Count - 1);
 			per.Children.Add(choice);
-			if (style == "live") {
-				spots["liveStyle"] = choice;
-				// The live probe is stopped when its card unloads and refreshed on every bind
-				// pass, so it runs only while the page is shown.
-				choice.Unloaded += (_, _) => StopLiveProbe();
-				RefreshLiveProbe();
-				binds.Add(RefreshLiveProbe);
-			}
+			if (style == "live") spots["liveStyle"] = choice;
 		}
 		p.Children.Add(Needle.Ui.Mini.Kit.Group(look, L("Desktop.Style"), null, per));
 		p.Children.Add(LiveGroup());
@@ -279,26 +246,15 @@ public sealed partial class MiniShell : UserControl
 			// dark tint on light ones.
 			tile.Background = s.DesktopStyle == style
 				? look.PrimaryBrush()
-				: Needle.Ui.Mini.Look.Brush(Mix(color, look.Scheme == Microsoft.UI.Xaml.ElementTheme.Dark
+				: Needle.Ui.Mini.Look.Brush(Mix(color, look.Dark
 					? Needle.Ui.Mini.Look.White(0.45)
 					: Needle.Ui.Mini.Look.Rgba(0, 0, 0, 0.25), 0.55));
 			tile.Child = Needle.Ui.Mini.Kit.Icon(sf, 18, Needle.Ui.Mini.Look.Brush(
-				s.DesktopStyle == style ? look.SelectedText : Needle.Ui.Mini.Look.White()));
+				s.DesktopStyle == style ? (look.Dark ? Needle.Ui.Mini.Look.Black() : Needle.Ui.Mini.Look.White()) : Needle.Ui.Mini.Look.White()));
 		});
-		return Needle.Ui.Mini.Kit.Tap(stack, () => {
-			// Snapshot what the old style needed, album art and own-player look, before the
-			// change, so the tab layout is rebuilt only when one of them actually flips.
-			var before = (UsesAlbumArt(s.DesktopStyle), LooksOwnPlayer(s.DesktopStyle));
-			Change(x => x.DesktopStyle = style);
-			UpdateChrome();   // the page appears, goes, or stands alone
-			// Comparing tuples checks both flags at once; a move between two styles with the same
-			// pair keeps the current layout and only re-applies the style.
-			if ((UsesAlbumArt(style), LooksOwnPlayer(style)) != before) {
-				//keep this page: the layout is about to change and tabs cannot move underneath
-				ApplyPage("desktop");
-			}
-			ApplyDesktopStyle();
-		});
+		// The page follows the style through its binds (the live group shows only for "live"),
+		// so a pick is one settings change.
+		return Needle.Ui.Mini.Kit.Tap(stack, () => Change(x => x.DesktopStyle = style));
 	}
 
 	/// <summary>
@@ -361,18 +317,18 @@ public sealed partial class MiniShell : UserControl
 		about.TextTrimming = TextTrimming.CharacterEllipsis;
 		stack.Children.Add(about);
 		binds.Add(() => {
-			label.FontWeight = s.GlowStyle == style ? Needle.Ui.Mini.Kit.SemiBold : Needle.Ui.Mini.Kit.Regular;
-			edge.BorderBrush = s.GlowStyle == style ? look.PrimaryBrush() : null;
+			label.FontWeight = s.BeatGlowStyle == style ? Needle.Ui.Mini.Kit.Semibold : Needle.Ui.Mini.Kit.Regular;
+			edge.BorderBrush = s.BeatGlowStyle == style ? look.PrimaryBrush() : null;
 			edge.BorderThickness = new Thickness(2);
 			// The selected card's 2-pixel border reaches the edge; unselected cards keep a 2-pixel
 			// margin so they take the same space.
-			edge.Margin = s.GlowStyle == style ? new Thickness(0) : new Thickness(2);
+			edge.Margin = s.BeatGlowStyle == style ? new Thickness(0) : new Thickness(2);
 			// The "wall" card never changes its padlock's visibility here, so it keeps whatever it
 			// was built with.
 			if (style != "wall") {
 				padlock.Visibility = s.BeatGlow ? Visibility.Collapsed : Visibility.Visible;
 			}
 		});
-		return Needle.Ui.Mini.Kit.Tap(stack, () => Change(x => x.GlowStyle = style));
+		return Needle.Ui.Mini.Kit.Tap(stack, () => Change(x => x.BeatGlowStyle = style));
 	}
 }

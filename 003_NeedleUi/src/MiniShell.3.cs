@@ -13,6 +13,7 @@ using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Xaml.Shapes;
 using Microsoft.UI.Windowing;
 using Needle.Glow;
+using Needle.Ui.Glow;
 using Needle.Ui.Mini;
 using AppWindow = Microsoft.UI.Windowing.AppWindow;
 using UiColor = Windows.UI.Color;
@@ -167,34 +168,33 @@ public sealed partial class MiniShell : UserControl
             () => s.GlowMotion == "steady" ? 1 : 0,
             i => Change(x => x.GlowMotion = i == 0 ? "music" : "steady"),
             [L("GlowMotion.music"), L("GlowMotion.steady")]);
-        // Only "custom" selects "my own". Any other value shows as album colours, and the swatch
-        // block and its divider stay hidden.
+        // "My own" stands for GlowOwnColors; off shows album colours, and the swatch block and its
+        // divider stay hidden.
         var colors = PickRow(L("BeatGlow.Colors"), null, "paintpalette.fill", 206,
-            () => s.GlowColors == "custom" ? 1 : 0,
-            i => Change(x => x.GlowColors = i == 0 ? "album" : "custom"),
+            () => s.GlowOwnColors ? 1 : 0,
+            i => Change(x => x.GlowOwnColors = i == 1),
             [L("BeatGlow.FromAlbum"), L("BeatGlow.MyOwn")]);
         var swatchBlock = new StackPanel { Spacing = 8, Padding = new Thickness(12, 10, 12, 10) };
         swatchBlock.Children.Add(Swatches(L("BeatGlow.First"),
-            () => s.GlowInk1, v => Change(x => x.GlowInk1 = v)));
+            () => s.GlowFirst, v => Change(x => x.GlowFirst = v)));
         swatchBlock.Children.Add(Swatches(L("BeatGlow.Second"),
-            () => s.GlowInk2, v => Change(x => x.GlowInk2 = v)));
+            () => s.GlowSecond, v => Change(x => x.GlowSecond = v)));
 
         var g = Kit.Group(look, L("BeatGlow.Light"), MotionAbout(),
             GlowSlider(L("BeatGlow.Thickness"), () => s.GlowThickness,
                 v => Change(x => x.GlowThickness = v)),
             Kit.Divider(look),
-            GlowSlider(L("BeatGlow.Brightness"), () => s.GlowStrength,
-                v => Change(x => x.GlowStrength = v)),
+            GlowSlider(L("BeatGlow.Brightness"), () => s.GlowBrightness,
+                v => Change(x => x.GlowBrightness = v)),
             Kit.Divider(look),
             motion,
             Kit.Divider(look),
             colors,
-            ShownWhen(Kit.Divider(look), () => s.GlowColors == "custom"),
-            ShownWhen(swatchBlock, () => s.GlowColors == "custom"),
+            ShownWhen(Kit.Divider(look), () => s.GlowOwnColors),
+            ShownWhen(swatchBlock, () => s.GlowOwnColors),
             Kit.Divider(look),
             SwitchRow(L("BeatGlow.OnLock"), L("BeatGlow.OnLockDetail"), "lock.fill",
-                () => s.GlowOnLock, v => Change(x => x.GlowOnLock = v),
-                ctl: null, chevron: false, onChanged: null));
+                () => s.GlowOnLock, v => Change(x => x.GlowOnLock = v)));
         var gd = g.Children;
         // The caption is rebound only when the group's last child is a TextBlock. Otherwise it
         // keeps the text it was built with and does not follow the motion setting.
@@ -295,7 +295,7 @@ public sealed partial class MiniShell : UserControl
         Grid.SetColumn(text, 1);
         row.Children.Add(text);
         // The hint is a warm card, set apart from the plain setting rows.
-        return Kit.Card(look, row, new Thickness(10), warm: true);
+        return Kit.Card(look, row, new Thickness(10), alert: Look.Orange);
     }
 
     // A waveform-with-slash symbol in an explicit ink: Segoe Fluent has no

@@ -26,7 +26,7 @@ public sealed partial class MiniShell : UserControl
     {
         // A card counts as picked only while the desktop style is the live desktop and its scene
         // matches. The same scene under another style shows unpicked.
-        var cards = LiveCards(kind => Desktop.DesktopStyles.Parse(s.DesktopStyle) == Desktop.DesktopStyle.LiveDesktop
+        var cards = LiveCards(kind => Desktop.DesktopStyles.Parse(s.DesktopStyle) == Desktop.DesktopStyle.Live
             && Live.LiveCatalog.Parse(s.LiveScene) == kind,
             kind =>
             {
@@ -35,7 +35,7 @@ public sealed partial class MiniShell : UserControl
                 Change(x =>
                 {
                     x.LiveScene = Live.LiveCatalog.Raw(kind);
-                    x.DesktopStyle = Desktop.DesktopStyles.Raw(Desktop.DesktopStyle.LiveDesktop);
+                    x.DesktopStyle = Desktop.DesktopStyles.Raw(Desktop.DesktopStyle.Live);
                     x.DesktopTurntable = true;
                 });
             });
@@ -62,7 +62,7 @@ public sealed partial class MiniShell : UserControl
         // The entry is removed only if it still points at this group, so a newer group stored
         // under the same key is not dropped when this one unloads.
         group.Unloaded += (_, _) => { if (spots.TryGetValue("livePicker", out var held) && held == group) spots.Remove("livePicker"); };
-        return ShownWhen(group, () => Desktop.DesktopStyles.Parse(s.DesktopStyle) == Desktop.DesktopStyle.LiveDesktop);
+        return ShownWhen(group, () => Desktop.DesktopStyles.Parse(s.DesktopStyle) == Desktop.DesktopStyle.Live);
     }
 
     // Every scene as a card, three to a row, the picked one marked.
@@ -86,10 +86,6 @@ public sealed partial class MiniShell : UserControl
             Grid.SetRow(card, i / 3);
             grid.Children.Add(card);
         }
-        var watching = false;
-        void Airing() { if (grid.ActualHeight > 0 && IsWindowVisible() && IsActive) watching = true; }
-        grid.Loaded += (_, _) => Airing();
-        grid.Unloaded += (_, _) => watching = false;
         return grid;
     }
 
@@ -117,7 +113,7 @@ public sealed partial class MiniShell : UserControl
     }
 
     // A scene's preview in the app's assets, by extension.
-    private static string LivePreview(Live.LiveSceneKind kind, string ext) => Path.Combine(AppContext.BaseDirectory,
+    private static string LivePreview(Live.LiveSceneKind kind, string ext) => System.IO.Path.Combine(AppContext.BaseDirectory,
         "Assets", "Live", "Previews", Live.LiveCatalog.Raw(kind) + "." + ext);
 
     // Layered shadow borders under a card, each grown by its drop and darkened by its alpha.
@@ -198,98 +194,106 @@ public sealed partial class MiniShell : UserControl
         label.MaxLines = 1;
         label.TextTrimming = TextTrimming.CharacterEllipsis;
         stack.Children.Add(label);
-        var hovered = false; var playing = false; var coming = true;
-        LoopPool.Loop? loop = null; Timer? fadeOut = null;
+        var hovered = false; var playing = false; var coming = true; var watching = false;
+        LoopPlayer? loop = null; DispatcherQueueTimer? fadeOut = null;
         var mp4 = LivePreview(kind, "mp4");
-        // The hint on a tooltip, set only when it would not fit on the card.
         string? tipShown = null;
-        stack.SizeChanged += (_, _) =>
+        bool Locked() => Live.LiveCatalog.Locked(kind, App.EntitledStatus());
+        // Keeps the picture at a width-to-height ratio of 1.54; a zero width is skipped so a
+        // collapsed card never sets its height to zero.
+        card.SizeChanged += (_, e) => { if (e.NewSize.Width > 0) card.Height = Math.Round(e.NewSize.Width / 1.54, 1); };
+        void GiveBack()
         {
-            var wanted = Live.LiveCatalog.HintFitsCard(hint, ActualWidth) ? null : hint;
-            // Skips the tooltip calls when the wanted tip has not changed, since size changes fire
-            // often.
-            if (wanted == tipShown) return;
-            ToolTipService.SetToolTip(stack, tipShown = wanted);
-            ToolTipService.SetPlacement(stack, PlacementMode.Top);
-        };
-        // Scale changes animate.
-        stack.ScaleTransition = new Vector3Transition { Duration = TimeSpan.FromSeconds(0.18) };
-        // The check on the picked card, the lock on the others; the picked shadow shows only then.
+            fadeOut?.Stop();
+            if (loop == null) return;
+            // The field is cleared before the player goes back, so a re-entrant call cannot
+            // return the same player twice.
+            var gave = loop; loop = null; loops.GiveBack(gave);
+        }
+        // Plays or stops the looping preview, acting only on a real change.
+        void Play(bool play)
+        {
+            // Playback is off while a theme is posed or before the shell has been shown.
+            if (PosedDark != null || !wasShown) play = false;
+            if (play == playing) return;
+            playing = play;
+            if (!play)
+            {
+                arrives.Opacity = 0;
+                if (loop == null) return;
+                // A player that never attached has nothing on screen to fade.
+                if (!loop.Attached) { GiveBack(); return; }
+                if (fadeOut == null)
+                {
+                    // The loop goes back a quarter second later unless the card plays again, so a
+                    // quick re-hover keeps the same player.
+                    fadeOut = DispatcherQueue.CreateTimer();
+                    fadeOut.IsRepeating = false;
+                    fadeOut.Interval = TimeSpan.FromSeconds(0.25);
+                    fadeOut.Tick += (_, _) => { fadeOut.Stop(); if (!playing) GiveBack(); };
+                }
+                fadeOut.Stop();
+                fadeOut.Start();
+            }
+            else
+            {
+                fadeOut?.Stop();
+                if (!File.Exists(mp4)) return;
+                loop ??= loops.Take();
+                // Hover settles fastest, then a card just seen, then a plain pick.
+                var settle = hovered ? LoopPlayer.HoverSettle : coming ? LoopPlayer.Soon : LoopPlayer.PickSettle;
+                loop.Show(arrives, mp4, settle, () => { if (playing) arrives.Opacity = 1; });
+            }
+        }
+        // A hard reset: no fade, the loop goes back at once.
+        void Reset() { hovered = false; playing = false; arrives.Opacity = 0; GiveBack(); }
+        // The check on a picked card that is not locked, the lock badge on a locked one.
         void Marked()
         {
-            var on = picked();
-            check.Visibility = on ? Visibility.Visible : Visibility.Collapsed;
-            locked.Visibility = on ? Visibility.Collapsed : Visibility.Visible;
-            // The Paper scene gets a darker picked shadow, 0.55 against 0.32 for the others.
-            shadowPicked.Opacity = !on ? 0 : kind == Live.LiveSceneKind.Paper ? 0.55 : 0.32;
-        }
-        binds.Add(Marked);
-        // Plays the looping preview while the card is hovered in an active window.
-        void Start()
-        {
-            // An existing loop means one is already playing. The hover, visibility and active
-            // checks keep a preview from starting in a hidden or inactive window.
-            if (loop != null || !hovered || !IsWindowVisible() || !IsActive) return;
-            playing = true;
-            // Runs when the loop ends. It releases the loop back to the pool, then fades the
-            // overlay 200 ms later.
-            loop = loops.Start(mp4, () =>
+            bool on = picked(), shut = Locked();
+            glow.BorderBrush = Look.Brush(Look.White(on ? .9 : .1));
+            glow.BorderThickness = new Thickness(on ? 2 : .5);
+            check.Visibility = on && !shut ? Visibility.Visible : Visibility.Collapsed;
+            locked.Visibility = shut ? Visibility.Visible : Visibility.Collapsed;
+            shadowPicked.Visibility = on ? Visibility.Visible : Visibility.Collapsed;
+            shadowPlain.Visibility = on ? Visibility.Collapsed : Visibility.Visible;
+            label.FontWeight = on ? Kit.Semibold : Kit.Medium;
+            label.Foreground = on ? look.Label : look.PrimaryBrush(.7);
+            stack.Scale = hovered && !on ? new System.Numerics.Vector3(1.025f, 1.025f, 1) : System.Numerics.Vector3.One;
+            // A locked picked card names the scene drawn in its place.
+            var wantTip = on ? string.Format(L(lockedPicked), R.Get(Live.LiveCatalog.NameKey(Live.LiveSceneKind.Wall))) : L("Live.Locked");
+            var tip = shut ? hint + "\n" + wantTip : hint;
+            if (tip != tipShown)
             {
-                if (loop != null) { loops.Stop(loop); loop = null; }
-                playing = false;
-                // The timer fires off the UI thread, so the opacity change is queued back onto the
-                // dispatcher.
-                fadeOut = new Timer(_ => DispatcherQueue.TryEnqueue(() => arrives.Opacity = 0), null, 200, Timeout.Infinite);
-            });
-            ToolTipService.SetToolTip(stack, tipShown = Live.LiveCatalog.HintFitsCard(hint, ActualWidth) ? hint : null);
+                tipShown = tip;
+                ToolTipService.SetToolTip(stack, tip);
+                Microsoft.UI.Xaml.Automation.AutomationProperties.SetName(stack, shut ? name + ", " + L("Live.Locked") : name);
+            }
+            // Picked cards keep playing; hovered ones play while the pointer stays.
+            Play(on || hovered);
+            coming = false;
         }
-        bool Coming() => IsWindowVisible() && IsActive && hovered;
-        void Stop()
+        void Seen(bool seen) { if (!seen) Reset(); else coming = true; Marked(); }
+        binds.Add(Marked);
+        stack.SizeChanged += (_, e) => stack.CenterPoint = new System.Numerics.Vector3((float)e.NewSize.Width / 2, (float)e.NewSize.Height / 2, 0);
+        stack.PointerEntered += (_, _) => { hovered = true; SeenIfShown(); Marked(); };
+        stack.PointerExited += (_, _) => { hovered = false; Marked(); };
+        stack.PointerCanceled += (_, _) => { hovered = false; Marked(); };
+        stack.Loaded += (_, _) =>
         {
-            // Nothing to undo while the card still counts as coming and has no loop.
-            if (coming && loop == null) return;
-            if (loop != null) { loops.Stop(loop); loop = null; }
-            // Cancels a pending fade so it cannot hide a preview that starts again.
-            fadeOut?.Dispose(); fadeOut = null;
-            arrives.Opacity = 0; playing = false;
-        }
-        // Starts or stops the loop when that changes.
-        void Reach()
-        {
-            var now = Coming();
-            // Acts only when the hover-and-active state flips, so repeated pointer events do not
-            // restart or stop the loop.
-            if (now == coming) return;
-            coming = now;
-            if (now) Start(); else Stop();
-        }
-        // Shows the loop overlay while the card is hovered.
-        void Arrive()
-        {
-            // Shows the overlay only while the card counts as coming. A pending fade is cancelled
-            // first so it cannot hide it again.
-            if (!coming) return;
-            fadeOut?.Dispose(); fadeOut = null;
-            arrives.Opacity = 1;
-        }
-        stack.PointerEntered += (_, _) => { hovered = true; Reach(); Arrive(); Airing(); };
-        stack.PointerExited += (_, _) => { hovered = false; Reach(); };
-        stack.PointerCanceled += (_, _) => { hovered = false; Reach(); };
-        var watching = false;
-        void Airing() { if (stack.ActualHeight > 0 && IsWindowVisible() && IsActive) watching = true; }
-        stack.Loaded += (_, _) => Airing();
-        stack.Unloaded += (_, _) => watching = false;
+            // The flag keeps repeated Loaded events from subscribing more than once.
+            if (!watching) { WindowSeen += Seen; watching = true; }
+            SeenIfShown();
+            coming = true;
+            Marked();
+        };
+        stack.Unloaded += (_, _) => { if (watching) { WindowSeen -= Seen; watching = false; } Reset(); };
         return Kit.Tap(stack, () =>
         {
-            // Tapping the card that is already picked does nothing.
-            if (picked()) return;
-            // With the default key the pick goes straight through; any other key goes through
-            // Lock.WarnIf first.
-            if (lockedPicked == "Live.LockedPicked") pick();
-            else Lock.WarnIf(lockedPicked, pick);
-            // Re-checks the playing state after the pick, since settings and the bound marks may
-            // have changed.
-            Reach(); Arrive();
+            // A locked card opens the code page instead of picking; a picked card does nothing.
+            if (Locked()) Command("open", null, "code");
+            else if (picked()) return;
+            else pick();
         });
     }
 
@@ -351,37 +355,29 @@ public sealed partial class MiniShell : UserControl
         var row = Kit.Row(look, L("DesktopPlayer.ShowOn"), null, "display", pill);
         Kit.Tap(pill, () =>
         {
-            // The screens and names are captured when the menu opens, so the picked index maps
-            // onto the same list the menu was built from.
             var screens = Screens;
             var names = ScreenNames(screens);
-            var rows = new List<Tile>
+            var all = DesktopPlayerRules.Choice(s) == "all";
+            // When "all" is chosen no single screen is ticked.
+            var pick = all ? null : DesktopPlayerRules.Shown(s, screens);
+            var menu = new MenuFlyout();
+            void Item(string value, string text, bool ticked)
             {
-                Tile.Choice(L("Displays.BuiltIn"), "", SymbolText.MacOS, null, _ => s.DesktopPlayerDisplay == ""),
-            };
-            for (var i = 0; i < screens.Count; i++)
-            {
-                var id = screens[i].Id;
-                rows.Add(Tile.Choice(names[i], "", SymbolText.MacOS, null, _ => s.DesktopPlayerDisplay == id));
+                var item = new ToggleMenuFlyoutItem { Text = text, IsChecked = ticked };
+                // Clicking the ticked entry writes nothing, so choosing the current monitor again
+                // does not change the settings.
+                item.Click += (_, _) => { if (!ticked) Change(x => x.DesktopPlayerMonitor = value); };
+                menu.Items.Add(item);
             }
-            // Marks a change in progress while the menu is open. Closing the menu clears it,
-            // whether or not a row was picked.
-            Changing = true;
-            var menu = Drops.Popup(pill, rows, picked =>
-                {
-                    // Only rows picked from the native menu count.
-                    if (!picked.FromNative) return;
-                    // Row 0 is the built-in entry and stores an empty id. Row n maps to screens[n
-                    // - 1].
-                    Change(x => x.DesktopPlayerDisplay = picked.Index == 0 ? "" : screens[picked.Index - 1].Id);
-                    // Sets the label at once rather than waiting for the binds to refresh.
-                    label.Text = picked.Index == 0 ? L("Displays.Main") : names[picked.Index - 1];
-                }, placement: PopupPlacement.Left, design: true);
-            menu.Closed += (_, _) => Changing = false;
+            for (var i = 0; i < screens.Count; i++)
+                Item(Displays.DisplayChoice.ValueOf(screens[i]), names[i], ReferenceEquals(screens[i], pick));
+            menu.Items.Add(new MenuFlyoutSeparator());
+            Item("all", L("Displays.All"), all);
+            menu.Closed += (_, _) => MenuClosed?.Invoke();
+            menu.ShowAt(pill);
         });
-        // A display id that no longer matches a connected screen, or an empty one, reads as the
-        // main display.
-        binds.Add(() => label.Text = ScreenName(s.DesktopPlayerDisplay) ?? L("Displays.Main"));
+        binds.Add(() => label.Text = DesktopPlayerRules.Choice(s) == "all" ? L("Displays.All")
+            : DesktopPlayerRules.Shown(s, Screens) is { } d ? ScreenName(d.Id) ?? "" : L("Island.MonitorMain"));
         return row;
     }
 
@@ -416,23 +412,23 @@ public sealed partial class MiniShell : UserControl
         panel.Children.Add(Kit.Group(look, L("Displays.Connected"), null, Arrangement()));
         panel.Children.Add(Kit.Group(look, L("Displays.ShowOn"), L("Displays.ShowOnCaption"),
             ChoiceRow(L("Page.Island"), "capsule.fill", () => s.IslandMonitor, v => s.IslandMonitor = v, ["primary", "cursor"],
-                annotate: v => v switch
+                detail: v => v switch
                 {
                     "cursor" => L("Displays.IslandMouse"),
                     "all" => L("Displays.IslandAll"),
                     _ => Where(v, "Displays.IslandMain", "Displays.IslandOne"),
-                }, drawn: true),
+                }, all: true),
             Kit.Divider(look),
             ChoiceRow(L("Desktop.Switch"), "opticaldisc.fill", () => s.DesktopMonitor, v => s.DesktopMonitor = v, ["primary"],
-                annotate: v => v == "all" ? L("Displays.DesktopAll") : Where(v, "Displays.DesktopMain", "Displays.DesktopOne"), drawn: true),
+                detail: v => v == "all" ? L("Displays.DesktopAll") : Where(v, "Displays.DesktopMain", "Displays.DesktopOne"), all: true),
             Kit.Divider(look),
             ChoiceRow(L("Page.BeatGlow"), "waveform", () => s.GlowMonitor, v => s.GlowMonitor = v, ["island"],
-                annotate: v => v switch
+                detail: v => v switch
                 {
                     "island" => L("Displays.GlowIsland"),
                     "all" => L("Displays.GlowAll"),
                     _ => Where(v, "Displays.GlowMain", "Displays.GlowOne"),
-                }, drawn: true)));
+                }, all: true)));
         var meta = Kit.Text(L("Displays.All"), 11.5, Kit.Regular, look.Secondary);
         panel.Children.Add(spots["displaysLock"] = Kit.Group(look, null, L("Displays.LockCaption"),
             Kit.Row(look, L("Lock.NeedleLock"), L("Displays.LockDetail"), "lock.fill", meta)));

@@ -179,14 +179,12 @@ private Grid SwitchRow(string title, string detail, string sf, Func<bool> get, A
   var toggle = new MacSwitch(look, get(), true);
   toggle.Toggled += on =>
   {
-    // A locked row snaps back to off and writes nothing.
-    if (locked?.Invoke() == true) { toggle.Set(false); return; }
-    // In command mode the toggle sends a live or libre command instead of writing a setting. It
-    // then goes back to the current value, and the bind moves it once App.State.LiveFormat
-    // changes.
-    if (command) { Command(on ? "live" : "libre"); toggle.Set(get(), true); return; }
+    // A tap on a locked row snaps the switch back off and opens the code page instead; nothing is
+    // stored.
+    if (locked?.Invoke() == true) { toggle.Set(false, true); Command("open", null, "code"); return; }
+    // Command rows send the value straight away rather than through a settings change.
+    if (command) { set(on); return; }
     Change(_ => set(on));
-    RecolorVisibleText();
     TourSaw("toggle");
   };
   FrameworkElement trailing = toggle;
@@ -199,20 +197,10 @@ private Grid SwitchRow(string title, string detail, string sf, Func<bool> get, A
   var row = Kit.Row(look, title, detail, sf, trailing, out detailText);
   binds.Add(() =>
   {
-    var value = get();
-    if (command)
-    {
-      // In command mode the shown state comes from the live format reported in shared state, not
-      // from get().
-      var routed = App.State.LiveFormat == "LIVE";
-      // Set returns true only when the state actually changed, so text is recoloured once per real
-      // flip.
-      if (toggle.Set(routed, true)) RecolorVisibleText();
-      toggle.Lock(false);
-    }
-    else toggle.Set(value);
+    // A locked row always reads as off, whatever value is stored.
+    toggle.Set(locked?.Invoke() != true && get(), true);
     if (padlock != null) padlock.Visibility = locked?.Invoke() == true ? Visibility.Visible : Visibility.Collapsed;
-    if (liveDetail != null) detailText.Text = liveDetail();
+    if (liveDetail != null) detailText.Text = liveDetail() ?? "";
   });
   return row;
 }

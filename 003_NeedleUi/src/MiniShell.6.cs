@@ -7,6 +7,8 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Documents;
 using Microsoft.UI.Xaml.Media;
+using Microsoft.UI.Xaml.Input;
+using Microsoft.UI.Xaml.Media.Animation;
 
 namespace Needle.Ui;
 
@@ -28,15 +30,22 @@ public sealed partial class MiniShell : UserControl
         tiles.ColumnDefinitions.Add(new());
         tiles.RowDefinitions.Add(new());
         tiles.RowDefinitions.Add(new());
-        Tile(ControlTile(L("Tile.LockScreen"), () => L("Tile.LockScreenDetail"), "lock.fill", () => s.LyricsLockScreen, v => s.LyricsLockScreen = v), 0, 0);
+        void Tile(UIElement e, int row, int column)
+        {
+            Grid.SetRow((FrameworkElement)e, row);
+            Grid.SetColumn((FrameworkElement)e, column);
+            tiles.Children.Add(e);
+        }
+        Tile(ControlTile(L("Tile.LockScreen"), () => L("Tile.LockScreenDetail"), "lock.fill", () => s.LockScreen, v => s.LockScreen = v), 0, 0);
         Tile(ControlTile(L("Tile.BeatGlow"), () => L("Tile.BeatGlowDetail"), "waveform", () => s.BeatGlow, v => s.BeatGlow = v), 0, 1);
-        Tile(ControlTile(L("Tile.Island"), IslandTileDetail, "capsule.fill", () => s.Island, IslandToggle), 1, 0);
-        Tile(ControlTile(L("Tile.Desktop"), DesktopTileDetail, "opticaldisc.fill", () => s.DesktopVinyl, DesktopToggle), 1, 1);
+        Tile(ControlTile(L("Tile.Island"), () => s.IslandBig ? L("Big") : L("Compact"), "capsule.fill", () => s.Island, v => s.Island = v), 1, 0);
+        Tile(ControlTile(L("Tile.Desktop"), () => L("DesktopStyle." + s.DesktopStyle), "opticaldisc.fill", () => s.DesktopTurntable, v => s.DesktopTurntable = v), 1, 1);
         spots["tiles"] = tiles;
         body.Children.Add(tiles);
         body.Children.Add(SaleCardSlot());
-        // Compared with false so the hint stays hidden while listening is still unknown.
-        body.Children.Add(ShownWhen(DeafHint(), () => App.State.Listening == false));
+        // The glow counts as deaf only while it is on and the state reports it deaf; an unknown
+        // state keeps the hint hidden.
+        body.Children.Add(ShownWhen(DeafHint(), () => s.BeatGlow && App.State.GlowDeaf == true));
         body.Children.Add(TrialBannerSlot());
         return body;
     }
@@ -199,43 +208,76 @@ public sealed partial class MiniShell : UserControl
         times.Children.Add(left);
         stack.Children.Add(times);
 
-        // Shared by the pointer handlers; capture loss clears it so a cancelled drag leaves no
-        // scrub behind.
+        // Shared by the pointer handlers: the fraction under the pointer while dragging.
         double? scrub = null;
-        bar.PointerPressed += (_, e) => StartScrub(e);
-        bar.PointerMoved += (_, e) => ScrubTo(e);
-        bar.PointerReleased += (_, e) => EndScrub(e);
-        bar.PointerCaptureLost += (_, _) => scrub = null;
-        void Tick()
+        void Paint()
         {
-            var dur = t.Track.Duration;
-            // Position is a snapshot; it is advanced by its age unless playback is known to be
-            // paused, so a null Playing still counts as playing.
-            var pos = t.Position + t.PositionAge.TotalSeconds * (t.Playing == false ? 0 : 1);
-            // Extrapolation can run past the end before the next update arrives; holding at a
-            // tenth of a second short keeps the remaining time at 0:00 rather than negative.
-            if (dur is > 0 && pos >= dur) pos = dur.Value - .1;
-            var width = bar.ActualWidth;
-            // Before layout the width is zero, and with no known duration there is no fraction, so
-            // the fill keeps its last width.
-            if (width > 0 && dur is > 0)
-            {
-                var f = Math.Clamp(pos / dur.Value, 0, 1);
-                fill.Width = width * f;
-            }
-            // A negative position is shown as 0:00 rather than a minus time.
-            var spoken = pos < 0 ? 0 : pos;
-            gone.Text = Formats(spoken);
-            // The remaining time is left blank for streams with no duration.
-            left.Text = dur is > 0 ? $"-{Formats(dur.Value - spoken)}" : "";
+            var now = track ?? t;
+            // At least one second, so a zero duration never divides by zero.
+            double length = Math.Max(now.Track.Duration, 1);
+            // While playing, the time since the last report is added on.
+            double at = now.Position + (now.Track.Playing ? (DateTimeOffset.Now.ToUnixTimeMilliseconds() - now.AtUnixMs) / 1000d : 0);
+            // While dragging, the fraction under the pointer decides the time; otherwise the
+            // estimate is clamped to the track.
+            double shown = scrub is { } part ? part * length : Math.Clamp(at, 0, length);
+            // The fill is never narrower than the bar is thick: 4 at rest, 6 while dragging.
+            fill.Width = Math.Max(scrub is null ? 4 : 6, bar.ActualWidth * shown / length);
+            gone.Text = Formats(shown);
+            left.Text = "−" + Formats(length - shown);
         }
+        // Clamped to 0..1, because a captured pointer can report positions outside the bar; a
+        // NaN or zero width gives 0.
+        double Fraction(PointerRoutedEventArgs e) => !(bar.ActualWidth > 0) ? 0 : Math.Clamp(e.GetCurrentPoint(bar).Position.X / bar.ActualWidth, 0, 1);
+        void Hold(bool held)
+        {
+            // The track line and the fill grow together.
+            foreach (var strip in new[] { line, fill })
+            {
+                var grow = new DoubleAnimation
+                {
+                    To = held ? 6 : 4, Duration = new Duration(TimeSpan.FromSeconds(.15)), EnableDependentAnimation = true,
+                    EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseOut },
+                };
+                Storyboard.SetTarget(grow, strip);
+                Storyboard.SetTargetProperty(grow, "Height");
+                var board = new Storyboard();
+                board.Children.Add(grow);
+                board.Begin();
+            }
+            gone.Foreground = left.Foreground = held ? look.Label : look.Secondary;
+        }
+        bar.PointerPressed += (_, e) =>
+        {
+            // Left unhandled when the source allows no control, the bar has no width yet, or
+            // capture fails.
+            if (!(track ?? t).Track.Controls || bar.ActualWidth <= 0 || !bar.CapturePointer(e.Pointer)) return;
+            scrub = Fraction(e);
+            Hold(true);
+            Paint();
+            e.Handled = true;
+        };
+        bar.PointerMoved += (_, e) => { if (scrub is null) return; scrub = Fraction(e); Paint(); };
+        bar.PointerReleased += (_, e) =>
+        {
+            if (scrub is null) return;
+            var to = Fraction(e) * Math.Max((track ?? t).Track.Duration, 1);
+            scrub = null;
+            bar.ReleasePointerCaptures();
+            // The local state moves to the target at once, so the next Paint does not jump back
+            // until new state arrives.
+            if (track is not null) track = track with { Position = to, AtUnixMs = DateTimeOffset.Now.ToUnixTimeMilliseconds() };
+            Command("seek", to);
+            Hold(false);
+            Paint();
+            e.Handled = true;
+        };
+        // A cancelled drag ends without a seek; the bar returns to the playing position.
+        bar.PointerCaptureLost += (_, _) => { if (scrub is null) return; scrub = null; Hold(false); Paint(); };
         // Kept so the periodic clock can refresh this card; only the most recently built bar is
         // ticked.
-        tick = Tick;
-        // Layout gives the bar its real width after creation, so the fill is redrawn once it is
-        // measured.
-        bar.SizeChanged += (_, _) => Tick();
-        Tick();
+        tick = Paint;
+        bar.SizeChanged += (_, _) => Paint();
+        Paint();
         return stack;
     }
 

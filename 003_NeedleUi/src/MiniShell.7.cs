@@ -131,7 +131,7 @@ public sealed partial class MiniShell: global::Microsoft.UI.Xaml.Controls.UserCo
 
     private MixerView SoundPage()
     {
-        var view = new MixerView(look);
+        var view = new MixerView(look, false, null);
         view.Update(App.State.Mixer);
         binds.Add(() => view.Update(App.State.Mixer));
         view.MenuClosed += () => MenuClosed?.Invoke();
@@ -240,15 +240,15 @@ public sealed partial class MiniShell: global::Microsoft.UI.Xaml.Controls.UserCo
             // least one set to exist.
             var set = Needle.Keys.KeySet.Find(s.KeyProfile, sets) ?? sets[0];
             var c = CapColors(set.Preview);
-            // Custom sets take their accent from the user's KeyColor; the rest use the preview
-            // keycap's top color.
-            icon.Background = AccentGradient(set.Custom ? Hex(s.KeyColor) : c.Top);
+            // Custom sets take their accent from the user's own keycap color; the rest use the
+            // preview keycap's top color.
+            icon.Background = AccentGradient(set.Custom ? Hex(Needle.Keys.KeycapColor.Find(s.SpeedColor).Top) : c.Top);
             icon.Child = new Border
             {
                 Width = 19, Height = 19, CornerRadius = new(5), BorderThickness = new(1),
                 Background = Look.Brush(c.Top),
                 BorderBrush = Look.Brush(c.Side),
-                Child = Kit.Text(set.Preview.Legend, 9, Kit.Semibold, Look.Brush(c.Legend), true),
+                Child = Kit.Text(set.Name[..1], 9, Kit.Semibold, Look.Brush(c.Legend), true),
             };
             detail.Text = Kit.NoLoneWord(s.KeySounds ? L("Keys.Switch") : L("Keys.Off"));
             detail.Foreground = look.Secondary;

@@ -5,6 +5,7 @@ using Microsoft.UI.Xaml.Media;
 using Needle.Keys;
 using Needle.Settings;
 using Needle.Ui.Mini;
+using BuddyMood = Needle.Ui.Mini.BuddyMood;
 
 namespace Needle.Ui;
 
@@ -21,20 +22,17 @@ public sealed partial class MiniShell : UserControl
         column.Children.Add(circle);
         column.Children.Add(name);
         var card = new Border { CornerRadius = new(12), BorderThickness = new(1), Child = column };
-        ToolTipService.SetToolTip(card, set.Detail);
+        ToolTipService.SetToolTip(card, KeySetPreview.For(set));
 
         void Paint()
         {
             // Selection compares ids, so exactly one card in the set list is active as long as the
             // ids are unique.
-            var active = this.s.KeySet == set.Id;
+            var active = this.s.KeyProfile == set.Id;
             card.BorderBrush = Look.Brush(this.look.Dark ? Look.Rgba(0.4, 0.8, 1, 0.9) : Look.Rgba(0, 0.54, 0.95, 0.9));
             card.Background = Look.Brush(active ? (this.look.Dark ? Look.White(0.16) : Look.Rgba(0, 0, 0, 0.11))
                 : (this.look.Dark ? Look.White(0.06) : Look.Rgba(0, 0, 0, 0.028)));
-            var state = this.app.Cap.State;
-            circle.Child = Keycap.Orb(
-                new Color(state.TopColor, 0.08 + state.SideColor, 0.07 + state.TextColor, 0.07 + state.ShadowColor),
-                30, new(0, set.Path));
+            circle.Child = Keycap.Make(CapColors(set.Preview), 30, BuddyMood.Resting);
             name.FontWeight = active ? Kit.Semibold : Kit.Regular;
             name.Foreground = active ? this.look.Label : this.look.Secondary;
         }
@@ -45,7 +43,7 @@ public sealed partial class MiniShell : UserControl
 
         // The tap picks this set and closes the controller preview on every set in the list,
         // including the one just picked.
-        Kit.Tap(card, () => Change(x => { x.KeySet = set.Id; foreach (var other in sets) other.CloseControllerPreview(); }));
+        Kit.Tap(card, () => Change(x => { x.KeyProfile = set.Id; foreach (var other in sets) other.CloseControllerPreview(); }));
         return card;
     }
 
@@ -131,7 +129,7 @@ public sealed partial class MiniShell : UserControl
         this.binds.Add(() =>
         {
             var c = KeycapColor.Find(this.s.SpeedColor);
-            iconHolder.Child = Keycap.Make(CapColors(c), 34, this.s.SpeedShown ? BuddyMood.Comfortable : BuddyMood.Resting);
+            iconHolder.Child = Keycap.Make(CapColors(c), 34, this.s.SpeedShown ? BuddyMood.Celebrating : BuddyMood.Resting);
             title.Text = c.Buddy;
             subtitle.Text = !this.s.SpeedShown ? L("Keys.MichaelDetail")
                 : this.s.SpeedBest > 0 ? string.Format(L("Keys.Record"), this.s.SpeedBest) : L("Keys.NoRecord");
@@ -156,14 +154,15 @@ public sealed partial class MiniShell : UserControl
         var slider = new MacSlider(this.look, 168, Performance.Position(Performance.Parse(this.s.Performance)));
         // Each slider move saves the nearest named stop, not the raw position, and skips the
         // immediate refresh so the slider is not reset under the pointer while dragging.
-        slider.Changed += _ => Change(x => x.Performance = Performance.Nearest(slider.Current).Name, refreshNow: false);
+        slider.Changed += _ => Change(x => x.Performance = Performance.Raw(Performance.Nearest(slider.Value)), refreshNow: false);
         // The pointer-released handler is added with handledEventsToo set to true, because the
         // slider may mark the release as handled. The 0.1 s delay lets the last Changed save
         // before Snap runs.
-        slider.AddHandler(UIElement.PointerReleasedEvent, new Microsoft.UI.Xaml.Input.PointerEventHandler((_, _) => After(0.1, slider.Snap)), true);
+        void Snap() => slider.Set(Performance.Position(Performance.Parse(this.s.Performance)));
+        slider.AddHandler(UIElement.PointerReleasedEvent, new Microsoft.UI.Xaml.Input.PointerEventHandler((_, _) => After(0.1, Snap)), true);
         // A capture lost without a release, such as a drag leaving the window, still snaps to a
         // stop.
-        slider.PointerCaptureLost += (_, _) => After(0.1, slider.Snap);
+        slider.PointerCaptureLost += (_, _) => After(0.1, Snap);
         column.Children.Add(slider);
         var ends = new Grid();
         ends.Children.Add(Kit.Text(L("Performance.best"), 9.5, Kit.Regular, this.look.Secondary));
@@ -174,15 +173,15 @@ public sealed partial class MiniShell : UserControl
         right.HorizontalAlignment = HorizontalAlignment.Right;
         ends.Children.Add(right);
         column.Children.Add(ends);
-        var detail = Kit.Row(this.look, L("General.Effects"), L("Performance." + Performance.Nearest(slider.Current).Name), "bolt.fill", column,
+        var detail = Kit.Row(this.look, L("General.Effects"), L("Performance." + Performance.Raw(Performance.Nearest(slider.Value))), "bolt.fill", column,
             out var detailLabel);
-        var group = Kit.Group(this.look, L("General.Performance"), L("Performance." + Performance.Nearest(slider.Current).Name + "Caption"), [detail]);
+        var group = Kit.Group(this.look, L("General.Performance"), L("Performance." + Performance.Raw(Performance.Nearest(slider.Value)) + "Caption"), [detail]);
         // The caption is taken as the group's last child, so this depends on Kit.Group adding the
         // caption after the rows.
         var caption = (TextBlock)group.Children[group.Children.Count - 1];
         // The bind writes the slider's own position back to it and relabels from that, so the
         // labels always name the stop nearest the thumb.
-        this.binds.Add(() => { var position = slider.Current; slider.Set(position); detailLabel.Text = L("Performance." + Performance.Nearest(position).Name); caption.Text = L("Performance." + Performance.Nearest(position).Name + "Caption"); });
+        this.binds.Add(() => { var position = slider.Value; slider.Set(position); detailLabel.Text = L("Performance." + Performance.Raw(Performance.Nearest(position))); caption.Text = L("Performance." + Performance.Raw(Performance.Nearest(position)) + "Caption"); });
         return group;
     }
 

@@ -87,7 +87,7 @@ public sealed partial class MiniShell : UserControl
 		}
 		TrialSeen(shown);
 		SaleSeen(shown);
-		lyricsPreview?.Seen(shown);
+		LyricsPreviewSeen(shown);
 		if (opened || closed) WindowSeen?.Invoke(shown);
 		tick?.Invoke();
 		var animated = shown && mixer != null;
@@ -176,18 +176,18 @@ public sealed partial class MiniShell : UserControl
 	}
 
 	/// <summary>Edit a setting, send it, and rebuild when the theme changed, else refresh.</summary>
-	private void Change(Action<NeedleSettings> edit)
+	private void Change(Action<NeedleSettings> edit, bool refreshNow = true)
 	{
 		edit(s);
 		((App)Application.Current).SendSettings(s);
 		// An edit that switched the theme needs a full rebuild, because the binds were created
 		// under the old look.
 		if (s.MiniTheme != theme) Build();
-		else Refresh();
+		else if (refreshNow) Refresh();
 	}
 
 	/// <summary>The window's buttons, asked of the audio host.</summary>
-	private void Command(string name, double? arg = null) => ((App)Application.Current).Send(new UiMessage { Type = "command", Name = name, Arg = arg });
+	private void Command(string name, double? arg = null, string? text = null) => ((App)Application.Current).Send(new UiMessage { Type = "command", Name = name, Arg = arg, Text = text });
 
 	/// <summary>Rerun every bind against the current state.</summary>
 	private void Refresh()
@@ -287,7 +287,7 @@ public sealed partial class MiniShell : UserControl
 		var row = Kit.Row(look, L("General.ScreenSaver"), L("General.ScreenSaverDetail"), "display", toggle, out var detail);
 		binds.Add(() =>
 		{
-			toggle.IsOn = On();
+			toggle.Set(On(), true);
 			detail.Text = SaverBlocked ?? L("General.ScreenSaverDetail");
 		});
 		var options = new StackPanel();
@@ -336,13 +336,10 @@ public sealed partial class MiniShell : UserControl
 		TextBlock? caption = null, countdown = null;
 		binds.Add(() =>
 		{
-			// The Over flag picks the notice. The trial card is collapsed when the trial banner
-			// does not apply to the entitlement, or once the latest state has been taken
-			// successfully. The over notice always stays visible.
-			var onScreen = s.Over ? TrialBannerKind.Over : TrialBannerKind.Trial;
-			slot.Visibility = onScreen == TrialBannerKind.Trial
-				&& (!TrialBanner.Applies(App.State.Entitlement) || Taking.IsCompletedSuccessfully)
-					? Visibility.Collapsed : Visibility.Visible;
+			// The licence picks the notice: the trial card while a trial runs, the over notice once
+			// it has ended, and nothing for any other status.
+			var onScreen = TrialBanner.Which(App.State.Licence, DateTimeOffset.UtcNow);
+			slot.Visibility = onScreen == TrialBannerKind.None ? Visibility.Collapsed : Visibility.Visible;
 			// The card is rebuilt only when the kind of notice changes. Other redraws just update
 			// its visibility.
 			if (onScreen == shown) return;
@@ -364,10 +361,11 @@ public sealed partial class MiniShell : UserControl
 				trialClock?.Stop();
 				return;
 			}
-			if (countdown != null) countdown.Text = TrialBanner.Clock(TrialBanner.TimeLeft(TrialBanner.ExpiryOf(App.State.Entitlement), DateTime.Now));
-			// Each tick schedules the next one after the delay TrialBanner gives for the current
-			// time, rather than at a fixed rate.
-			After(TrialBanner.Every(DateTime.Now), trialTick);
+			// Each tick schedules the next one for when the countdown shows its next value, rather
+			// than at a fixed rate; with no known end there is nothing to count.
+			if (countdown == null || TrialBanner.Left(App.State.Licence, DateTimeOffset.UtcNow) is not { } left) return;
+			countdown.Text = TrialBanner.Countdown(left);
+			After(TrialBanner.UntilNextTick(left).TotalSeconds, trialTick);
 		};
 		trialTick();
 		return slot;

@@ -36,13 +36,40 @@ public sealed partial class MiniShell : UserControl
         // The sublabel is the only place the exact pick shows, so it names it.
         var row = Kit.Row(look, title, detail(get()), sf, pill, out var detailText);
 
-        Kit.Tap(pill, () => page.ChooseDisplay(
-            words, get(), all, value =>
+        // The picker is a menu: the word choices, then each connected screen, then "all" where
+        // the effect can show everywhere. The current value is ticked.
+        Kit.Tap(pill, () =>
+        {
+            var now = get();
+            var menu = new MenuFlyout();
+            var picked = false;
+            void Item(string value, string text, bool? isOn)
             {
-                set(value);
-                // Every pick is saved straight away, so there is no separate apply step.
-                page.Persist();
-            }));
+                // A null isOn ticks by a case-insensitive match against the current value.
+                var ticked = isOn ?? string.Equals(value, now, StringComparison.OrdinalIgnoreCase);
+                picked |= ticked;
+                var item = new ToggleMenuFlyoutItem { Text = text, IsChecked = ticked };
+                // Every pick is saved straight away; picking the current value changes nothing.
+                item.Click += (_, _) => { if (!string.Equals(value, get(), StringComparison.OrdinalIgnoreCase)) Change(_ => set(value)); };
+                menu.Items.Add(item);
+            }
+            foreach (var w in words) Item(w, ChoiceTitle(w), null);
+            menu.Items.Add(new MenuFlyoutSeparator());
+            var screens = Screens;
+            var names = ScreenNames(screens);
+            var pick = DisplayChoice.IsMonitor(now) ? DisplayChoice.Find(now, screens) : null;
+            for (var i = 0; i < screens.Count; i++) Item(DisplayChoice.ValueOf(screens[i]), names[i], ReferenceEquals(screens[i], pick));
+            // A saved monitor that matches none of the screens shows as a disabled ticked "away" entry.
+            if (!picked && DisplayChoice.IsMonitor(now))
+                menu.Items.Add(new ToggleMenuFlyoutItem { Text = L("Displays.Away"), IsChecked = true, IsEnabled = false });
+            if (all)
+            {
+                menu.Items.Add(new MenuFlyoutSeparator());
+                Item("all", L("Displays.All"), null);
+            }
+            menu.Closed += (_, _) => MenuClosed?.Invoke();
+            menu.ShowAt(pill);
+        });
 
         // Both texts read get() again on each refresh, so a change made elsewhere also shows here.
         binds.Add(() =>
@@ -410,7 +437,7 @@ public sealed partial class MiniShell : UserControl
 
             // The lock note names the default motion, and it collapses entirely when the motion is
             // unlocked.
-            detail.Text = locked ? Kit.NoLoneWord(string.Format(LyricsText("LiveLocked"), Needle.Localization.Strings.Get(LiveCatalog.NameKey(LiveSceneKind.Default)))) : "";
+            detail.Text = locked ? Kit.NoLoneWord(string.Format(LyricsText("LiveLocked"), Needle.Localization.Strings.Get(LiveCatalog.NameKey(LiveSceneKind.Wall)))) : "";
             detail.Visibility = locked ? Visibility.Visible : Visibility.Collapsed;
         });
 

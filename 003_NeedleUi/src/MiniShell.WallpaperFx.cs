@@ -58,7 +58,7 @@ public sealed partial class MiniShell
 			// Weather is set on the Island page, so the link opens that page and reveals the
 			// weather row there.
 			ShowPage(Page.Island, true);
-			RevealRow(Page.Island, "Mini.Island.Weather");
+			RevealRow(Page.Island, "Mini.Island.Weather", 0);
 		});
 		page.Children.Add(Group(look, L("WallpaperFx.WeatherGroup"), null,
 			weather,
@@ -72,7 +72,7 @@ public sealed partial class MiniShell
 		// monitor has nothing to pick. The group itself appears with more than one display, or
 		// while Span is on and the effects are not locked.
 		var span = SwitchRow(L("WallpaperFx.Span"), L("WallpaperFx.SpanDetail"), "display", () => s.WallpaperSpan, v => s.WallpaperSpan = v,
-			detail: () => Kit.NoLoneWord(!s.WallpaperSpan ? SpanFuse switch
+			liveDetail: () => Kit.NoLoneWord(!s.WallpaperSpan ? SpanFuse switch
 			{
 				"set" => L("WallpaperFx.SpanFuse"),
 				"changed" => L("WallpaperFx.SpanChanged"),
@@ -117,14 +117,14 @@ public sealed partial class MiniShell
 		{
 			// One display shows its name, several show a count, and null or an empty list shows
 			// all displays.
-			label.Text = FxLocked ? Audio.Order.Paused : GetDisplays()?.Length switch
+			label.Text = FxLocked ? L("Live.Locked") : GetDisplays()?.Length switch
 			{
 				1 => GetDisplays()[0],
 				> 1 => Format(L("WallpaperFx.Count"), GetDisplays().Length),
 				_ => L("WallpaperFx.AllDisplays"),
 			};
 			pill.Opacity = FxLocked ? 0.5 : 1;
-			padlock.IsOpen = FxLocked;
+			padlock.Visibility = FxLocked ? Visibility.Visible : Visibility.Collapsed;
 		}
 		return row;
 	}

@@ -29,11 +29,10 @@ public sealed partial class MiniShell : UserControl
     Microsoft.UI.Xaml.Controls.StackPanel liveSheetPage;
     Microsoft.UI.Xaml.Controls.StackPanel lyricsPageNow;
     Microsoft.UI.Xaml.Controls.ScrollViewer liveSheetScroll;
-    Mini.LoopPool liveSheetLoops = new();
+    Mini.LoopPool liveSheetLoops = new(DispatcherQueue.GetForCurrentThread(), "live sheet");
     bool liveSheetHooked;
     const double LyricsWidth = 375;
 
-    Mini.LyricsPreview lyricsPreview;
     Border aboutRecord;
     const double SongCover = 68, SongRecord = 62, SongSleeve = 104;
     const double RecordOutPlaying = 38;
@@ -61,7 +60,7 @@ public sealed partial class MiniShell : UserControl
     Microsoft.UI.Xaml.Controls.Border homeCard;
     readonly DispatcherQueueTimer clock;
     System.Action tick;
-    TrackState track = new(false);
+    TrackState? track;
     BitmapImage? art, wash;
     bool wasShown;
 
@@ -88,7 +87,7 @@ public sealed partial class MiniShell : UserControl
     bool tourDone;
     DispatcherQueueTimer typing = null!;
     Microsoft.UI.Xaml.Media.Animation.Storyboard bob = null!;
-    (int Step, bool Title)? typedFor;
+    (int Step, bool Done)? typedFor;
     int typedCount;
     bool tourClosedPending, michaelHopped;
     DispatcherQueueTimer? tourSettle;
@@ -99,46 +98,46 @@ public sealed partial class MiniShell : UserControl
     {
         var kinds = new LockBackgroundKind[]
         {
-            LockBackgroundKind.Blur,
-            LockBackgroundKind.Wallpaper,
+            LockBackgroundKind.Cover,
+            LockBackgroundKind.Desktop,
             LockBackgroundKind.Picture,
             LockBackgroundKind.Live,
         };
 
         static string SourceSymbol(LockBackgroundKind kind) => kind switch
         {
-            LockBackgroundKind.Wallpaper => "display",
+            LockBackgroundKind.Desktop => "display",
             LockBackgroundKind.Picture => "photo.fill",
             LockBackgroundKind.Live => "sparkles",
             _ => "music.note",
         };
 
         var backgrounds = ChoiceRow(L("Lock.Source"), "photo.on.rectangle.angled",
-            () => Array.IndexOf(kinds, Needle.Settings.Looks.LockBackgroundKind(s)),
-            index => s.LockBackgroundKind = Needle.Settings.Looks.Key(kinds[index]),
+            () => Array.IndexOf(kinds, Needle.Settings.Looks.Background(s)),
+            index => s.LockBackground = Needle.Settings.Looks.Key(kinds[index]),
             kinds.Select(kind => new ChoiceTiles.Choice(L("Lock.Source." + Needle.Settings.Looks.Key(kind)), L("Lock.Source." + Needle.Settings.Looks.Key(kind) + "About"), Mini.ChoicePictures.Symbol(SourceSymbol(kind)))).ToArray());
 
         var blur = SliderRow(L("Lock.Blur"), "drop.fill",
-            () => Needle.Settings.Looks.LockBlurAmount(s) * 100,
-            () => $"{Math.Round(Needle.Settings.Looks.LockBlurAmount(s) * 100)}%",
-            value => Change(item => item.LockBlurAmount = System.Math.Round(value) / 100d),
+            () => Needle.Settings.Looks.LockBlur(s) * 100,
+            () => $"{Math.Round(Needle.Settings.Looks.LockBlur(s) * 100)}%",
+            value => Change(item => item.LockBlur = System.Math.Round(value) / 100d),
             L("Lock.BlurSharp"), L("Lock.BlurSoft"));
 
-        var choose = Needle.Ui.Mini.Kit.Button(look, L("Lock.ChooseInGallery"), () => Say(new { type = "lockBackground", action = "choose" }), primary: true);
+        var choose = Needle.Ui.Mini.Kit.Button(look, L("Lock.ChooseInGallery"), () => Command("open", null, "wallpapers"), true);
         var picture = Needle.Ui.Mini.Kit.Row(look, L("Lock.Picture"), PictureWords(), "photo.fill", choose, out var pictureWords);
         binds.Add(() => pictureWords.Text = PictureWords());
 
-        var liveCards = LiveCards(kind => Needle.Settings.Looks.LockLivePicked(s, kind), kind => Say(new { type = "lockLive", scene = Needle.Settings.Looks.Key(kind) }), "Live.LockedPicked");
+        var liveCards = LiveCards(kind => Needle.Live.LiveCatalog.Parse(s.LockLiveScene) == kind, kind => Change(x => x.LockLiveScene = Needle.Live.LiveCatalog.Raw(kind)), "Live.LockedPicked");
         StackPanel wall = new();
         wall.Children.Add(LiveTroubleLine());
         wall.Children.Add(liveCards);
 
         var group = Needle.Ui.Mini.Kit.Group(look, L("Lock.Background"), L("Lock.BackgroundCaption"),
             GroupExample("lock", "background", "lockBackgroundPreview"), backgrounds, Needle.Ui.Mini.Kit.Divider(look), blur,
-            this.ShownWhen(Needle.Ui.Mini.Kit.Divider(look), () => Needle.Settings.Looks.LockBackgroundKind(s) == LockBackgroundKind.Wallpaper),
-            this.ShownWhen(picture, () => Needle.Settings.Looks.LockBackgroundKind(s) == LockBackgroundKind.Picture),
-            this.ShownWhen(Needle.Ui.Mini.Kit.Divider(look), () => Needle.Settings.Looks.LockBackgroundKind(s) == LockBackgroundKind.Live),
-            this.ShownWhen(wall, () => Needle.Settings.Looks.LockBackgroundKind(s) == LockBackgroundKind.Live));
+            this.ShownWhen(Needle.Ui.Mini.Kit.Divider(look), () => Needle.Settings.Looks.Background(s) == LockBackgroundKind.Desktop),
+            this.ShownWhen(picture, () => Needle.Settings.Looks.Background(s) == LockBackgroundKind.Picture),
+            this.ShownWhen(Needle.Ui.Mini.Kit.Divider(look), () => Needle.Settings.Looks.Background(s) == LockBackgroundKind.Live),
+            this.ShownWhen(wall, () => Needle.Settings.Looks.Background(s) == LockBackgroundKind.Live));
         // This registers the group under a fixed key so it can be found and scrolled to. Each
         // rebuild replaces the entry.
         spots["lockBackground"] = group;
@@ -174,27 +173,21 @@ public sealed partial class MiniShell : UserControl
         var tiles = new Mini.ClockFaceTiles(look, LockClockFace(),
             Needle.Lock.LockText.Time(ClockSample), Needle.Desktop.ClockText.Day(ClockSample));
         tiles.Margin = new Microsoft.UI.Xaml.Thickness(12, 2, 12, 12);
-        tiles.Changed += (_) =>
-        {
-            // Picking a face writes the resolved sizes back into the settings, so whatever Looks
-            // currently derives for portrait and landscape is stored. The mirrors are updated only
-            // after both sizes are set.
-            s.DesktopClockSize = Needle.Settings.Looks.DesktopClockSize(s);
-            s.DesktopClockSizeLandscape = Needle.Settings.Looks.DesktopClockSizeLandscape(s);
-            ApplyClockMirrors();
-        };
-        binds.Add(() => tiles.Refresh(Needle.Settings.Looks.DesktopClockSize(s), Needle.Settings.Looks.DesktopClockSizeLandscape(s)));
+        // Picking a face writes its font.
+        tiles.Changed += i => Change(x => x.LockClockFont = Needle.Lock.LockClockFonts.Key(Needle.Lock.LockClockFonts.All[i]));
+        binds.Add(() => tiles.Set(LockClockFace(), true));
 
         var clockStyle = new Microsoft.UI.Xaml.Controls.StackPanel();
         clockStyle.Children.Add(Needle.Ui.Mini.Kit.Row(look, L("Lock.ClockStyle"), null, "textformat"));
         clockStyle.Children.Add(tiles);
 
         var glass = SwitchRow(L("Lock.ClockGlass"), L("Lock.ClockGlassDetail"), "drop.halffull",
-            () => s.DesktopClockTransparent, v => s.DesktopClockTransparent = v);
+            () => s.LockClockGlass, v => s.LockClockGlass = v);
 
+        // A clock size of 0.5 to 1.5 maps onto a slider position of 0 to 1; a size of 1.0 gives 0.5.
         var size = SliderRow(L("Lock.ClockSize"), "arrow.up.left.and.arrow.down.right",
-            () => Needle.Settings.Looks.DesktopClockSize(s), () => $"{Math.Round(Needle.Settings.Looks.DesktopClockSize(s) * 100)}%",
-            v => { s.DesktopClockSize = v; s.DesktopClockSizeLandscape = v; ApplyClockMirrors(); }, L("Clock.Smaller"), L("Clock.Larger"));
+            () => (Needle.Settings.LockClockLook.ClockSize(s) - 0.5) / 1.0, () => $"{Math.Round(Needle.Settings.LockClockLook.ClockSize(s) * 100)}%",
+            t => Change(x => x.LockClockSize = Math.Round(0.5 + Math.Clamp(t, 0, 1) * 1.0, 2)), L("Clock.Smaller"), L("Clock.Larger"));
 
         var group = Needle.Ui.Mini.Kit.Group(look, L("Lock.Clock"), L("Lock.ClockCaption"),
             slot, clockStyle, Needle.Ui.Mini.Kit.Divider(look), glass,
@@ -208,6 +201,9 @@ public sealed partial class MiniShell : UserControl
     /// A fixed sample time of 09:41 is used for the previews. While a posed theme is set the date
     /// is pinned too, so the previews come out the same on every run. Otherwise the date is today.
     /// </summary>
+    // The picked lock clock face: -1 when the stored font is not one of the faces.
+    int LockClockFace() => Array.IndexOf(Needle.Lock.LockClockFonts.All, Needle.Lock.LockClockFonts.Parse(s.LockClockFont));
+
     static DateTime ClockSample => (PosedDark is not null ? new DateTime(2026, 11, 18) : DateTime.Today).AddHours(9).AddMinutes(41);
 
     StackPanel LockScreenPage()
@@ -228,7 +224,7 @@ public sealed partial class MiniShell : UserControl
             Needle.Ui.Mini.Kit.Divider(look),
             Needle.Ui.Mini.Kit.Row(look, L("Lock.TipAgain"), L("Lock.TipAgainDetail"), "quote.bubble.fill")));
         page.Children.Add(NeedleLockGroup());
-        page.Children.Add(this.ShownWhen(Notice("exclamationmark.circle.fill", L("Lock.WindowsPictureRefused")), () => LockPictureRefused));
+        page.Children.Add(this.ShownWhen(Notice("exclamationmark.circle.fill", L("Lock.WindowsPictureRefused"), null), () => LockPictureRefused));
         return page;
     }
 
@@ -238,14 +234,26 @@ public sealed partial class MiniShell : UserControl
 
     Microsoft.UI.Xaml.Controls.Grid WindowsPictureRow()
     {
+        // A refused picture always reads as off, whatever is stored.
         var row = SwitchRow(L("Lock.WindowsPicture"), WindowsPictureWords(), "photo.fill",
-            () => s.LockWindowsPicture, v => s.LockWindowsPicture = v, WindowsPictureWords, false);
+            () => s.LockScreenCover && !LockPictureRefused, v => s.LockScreenCover = v, WindowsPictureWords, false);
+        // While the picture is refused, the row takes no input and is dimmed to 45 percent.
+        void ApplyLockWindowsPicture()
+        {
+            var refused = LockPictureRefused;
+            row.IsHitTestVisible = !refused;
+            row.Opacity = refused ? .45 : 1;
+        }
         // This is applied once now and again on every rebind, so the row's state follows settings
         // changes made elsewhere.
         ApplyLockWindowsPicture();
         binds.Add(ApplyLockWindowsPicture);
         return row;
     }
+
+    // Any background other than the default counts as the user's own picture.
+    string WindowsPictureWords() => Needle.Settings.Looks.Background(s) != default
+        ? L("Lock.WindowsPictureOwnDetail") : L("Lock.WindowsPictureDetail");
 
     string Glass()
     {
@@ -259,7 +267,7 @@ public sealed partial class MiniShell : UserControl
 
     Microsoft.UI.Xaml.Controls.Grid SoundRow(string title, string detail, string sf, bool locked, Func<bool> get, Action<bool> set)
     {
-        var toggle = new Needle.Ui.Mini.MacSwitch(look, get(), accent: true);
+        var toggle = new Needle.Ui.Mini.MacSwitch(look, get(), mini: true);
         // Turning a sound on also plays it once as a preview. Turning it off plays nothing. The
         // locked flag picks the lock sound (1) or the unlock sound (0).
         toggle.Toggled += (on) => { Change(_ => set(on)); if (on) Command("lock.sound", locked ? 1 : 0); };
@@ -271,7 +279,7 @@ public sealed partial class MiniShell : UserControl
         right.Children.Add(play); right.Children.Add(toggle);
         // Rebinding animates the switch to the saved value. This keeps it in step when the setting
         // changes outside this row.
-        binds.Add(() => toggle.Set(get(), animated: true));
+        binds.Add(() => toggle.Set(get(), animate: true));
         return Needle.Ui.Mini.Kit.Row(look, title, detail, sf, right);
     }
 

@@ -65,7 +65,7 @@ public sealed class MixerView : StackPanel
         OutputKind.Bluetooth => new Glyph(0xF708, true),
         OutputKind.Hdmi => new Glyph(0xEDC3, true),
         OutputKind.Usb => new Glyph(0xF35A, true),
-        OutputKind.Built => new Glyph(0xEB5D, true),
+        OutputKind.Speakers => new Glyph(0xEB5D, true),
         _ => new Glyph(0xEB4C, true),
     };
 

@@ -632,7 +632,7 @@ internal sealed class WallpaperView : Grid
 		barHost = new Border();
 		barHost.Child = Bar();
 		stackPanel.Children.Add(barHost);
-		if (store.State == WallpaperGallery.Phase.Gallery)
+		if (store.State == WallpaperGallery.Phase.Ready)
 		{
 			FrameworkElement strip = Strip();
 			strip.Margin = new Thickness(0.0, 8.0, 0.0, 0.0);
@@ -818,7 +818,7 @@ internal sealed class WallpaperView : Grid
 		{
 			Width = GridLength.Auto
 		});
-		bool gallery = store.State == WallpaperGallery.Phase.Gallery;
+		bool gallery = store.State == WallpaperGallery.Phase.Ready;
 		if (gallery && store.LockedCount == 0)
 		{
 			grid.Children.Add(Tabs());
@@ -1755,7 +1755,7 @@ internal sealed class WallpaperView : Grid
 	private void SetPanel(bool hidden)
 	{
 		// Hiding is only allowed in the gallery phase. Showing is always allowed.
-		if (!(store.State != WallpaperGallery.Phase.Gallery) || !hidden)
+		if (!(store.State != WallpaperGallery.Phase.Ready) || !hidden)
 		{
 			if (hidden)
 			{

@@ -116,13 +116,13 @@ sealed class ChoiceTiles : Grid
       AllowFocusOnInteraction = false;
       IsTabStop = false;
 
-      word = Kit.Text(choice.Label, size: 13, weight: Kit.Medium, brush: ink, wrap: false);
+      word = Kit.Text(choice.Label, size: 13, weight: Kit.Medium, color: ink, wrap: false);
       word.HorizontalAlignment = HorizontalAlignment.Center;
       word.TextTrimming = TextTrimming.CharacterEllipsis;
 
       // The chosen word is bolder, so wider, than the word it replaces: an invisible bold twin
       // under it holds the width, so picking never reflows the tile.
-      var semibold = Kit.Text(choice.Label, size: 13, weight: Kit.Semibold, brush: ink, wrap: false);
+      var semibold = Kit.Text(choice.Label, size: 13, weight: Kit.Semibold, color: ink, wrap: false);
       semibold.Opacity = 0;                                            // draws nothing — the bold twin, for its width
       semibold.HorizontalAlignment = HorizontalAlignment.Center;
       var stack = new Grid { Margin = new(6, 0, 6, 0), HorizontalAlignment = HorizontalAlignment.Center, Children = { semibold, word } };
@@ -144,7 +144,7 @@ sealed class ChoiceTiles : Grid
         Opacity = 0
       };
 
-      tick = Kit.Icon("checkmark.circle.fill", pt: Corner, brush: new SolidColorBrush(look.Accent));
+      tick = Kit.Icon("checkmark.circle.fill", size: Corner, color: new SolidColorBrush(look.Accent));
       tick.HorizontalAlignment = HorizontalAlignment.Right;
       tick.VerticalAlignment = VerticalAlignment.Top;
       tick.Margin = new(0, 5, 6, 0);
@@ -159,7 +159,7 @@ sealed class ChoiceTiles : Grid
         HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top,
         Background = new SolidColorBrush(Look.Rgba(0, 0, 0, .6)),
         IsHitTestVisible = false, Visibility = Visibility.Collapsed,
-        Child = Kit.Icon("lock.fill", pt: 10, brush: new SolidColorBrush(Look.White(.95))),
+        Child = Kit.Icon("lock.fill", size: 10, color: new SolidColorBrush(Look.White(.95))),
       };
 
       var content = new Grid { Children = { wash, ring, tick, padlock } };

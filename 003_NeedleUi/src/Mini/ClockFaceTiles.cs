@@ -191,7 +191,7 @@ public sealed class ClockFaceTiles : Grid
 			Microsoft.UI.Xaml.Automation.AutomationProperties.SetPositionInSet(this, index + 1);
 			Microsoft.UI.Xaml.Automation.AutomationProperties.SetSizeOfSet(this, count);
 			// A tap picks without keyboard focus; focus visuals appear only for key input.
-			face.Tap(() => owner.Pick(Index, false));
+			Kit.Tap(face, () => owner.Pick(Index, false));
 			KeyDown += Keys;
 		}
 

@@ -7,6 +7,8 @@ public interface ISlide
 {
     double Value { get; }
     bool Dragging { get; }
+    /// <summary>The slider's own opacity, dimmed while what it sets is muted.</summary>
+    double Opacity { get; set; }
     /// <summary>
     /// Changes Value from code; whether Changed fires here is up to the implementer.
     /// </summary>

@@ -11,6 +11,7 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Xaml.Shapes;
+using Path = Microsoft.UI.Xaml.Shapes.Path;
 
 namespace Needle.Ui.Mini
 {
@@ -478,7 +479,7 @@ public static class Kit
 		return grid;
 	}
 
-	public static Grid Row(Look look, string title, string detail, string sf, UIElement control)
+	public static Grid Row(Look look, string title, string detail, string sf, UIElement control = null)
 		=> Row(look, title, detail, sf, control, out _);
 
 	/// <summary>A link row: the chevron trails; for navigating away (an acknowledgement, for instance).</summary>

@@ -23,15 +23,15 @@ public sealed class Look
     public static Color Rgba(double r, double g, double b, double a = 1) =>
         Windows.UI.Color.FromArgb((byte)Math.Round(a * 255), (byte)Math.Round(r * 255), (byte)Math.Round(g * 255), (byte)Math.Round(b * 255));
 
-    public static Color White(double a) => Rgba(1, 1, 1, a);
-    public static Color Black(double a) => Rgba(0, 0, 0, a);
+    public static Color White(double a = 1) => Rgba(1, 1, 1, a);
+    public static Color Black(double a = 1) => Rgba(0, 0, 0, a);
     public static Color Gray(double w, double a = 1) => Rgba(w, w, w, a);
     public static SolidColorBrush Brush(Color c) => new(c);
 
     // ---- Primary (black in light, white in dark) ----
 
     public Color Primary(double a) => Dark ? White(a) : Black(a);
-    public SolidColorBrush PrimaryBrush(double a) => Brush(Primary(a));
+    public SolidColorBrush PrimaryBrush(double a = 1) => Brush(Primary(a));
 
     // ---- System label levels ----
 

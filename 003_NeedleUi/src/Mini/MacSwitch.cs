@@ -51,7 +51,7 @@ public sealed class MacSwitch : Grid
 		// IsOn starts false, so Set(false, ...) here is not a flip and takes the instant path.
 		Set(on, false);
 		// Toggled is raised after Set, so handlers see the new IsOn.
-		this.Tap(() => { Set(!IsOn, true); Toggled?.Invoke(IsOn); });
+		Kit.Tap(this, () => { Set(!IsOn, true); Toggled?.Invoke(IsOn); });
 	}
 
 	/// <summary>Paints the track in the colour of its state and slides the knob over.</summary>

@@ -22,7 +22,7 @@ internal sealed class PlayerButton
     private readonly Brush ink;
     private List<Grid> layers;
     /// <summary>
-    /// Stagger, OutTime, InDelay and GrowSpring are not read by any code in this class.
+    /// Stagger, OutTime and InDelay time the glyph swap in Show; GrowSpring is not read by any code in this class.
     /// </summary>
     private const double Stagger = 0.06, OutTime = 0.16, InDelay = 0.08;
     private readonly Border hover; // a dim fill fading in behind the glyph
@@ -69,6 +69,23 @@ internal sealed class PlayerButton
         // A cancelled pointer fades the highlight out like an exit, so it never stays lit after a
         // lost capture.
         View.PointerCanceled += (_, _) => Kit.Fade(hover, 0, HoverEase);
+    }
+
+    // swaps the glyph: the old layers shrink and fade out one after another, the new ones grow in
+    // after a short delay; the same symbol again changes nothing.
+    public void Show(string sf)
+    {
+        if (sf == Symbol) return;
+        Symbol = sf;
+        var old = layers;
+        for (int i = 0; i < old.Count; i++)
+        {
+            var gone = old[i];
+            Run(gone, i * Stagger, OutTime, t => 1 - 0.4 * t, t => 1 - t).Completed += (_, _) => frame.Children.Remove(gone);
+        }
+        layers = Layers(sf);
+        for (int i = 0; i < layers.Count; i++)
+            Run(layers[i], InDelay + i * Stagger, OutTime, t => 0.6 + 0.4 * t, t => t);
     }
 
     // clears the highlight at once, for when the pointer leaves the whole player

@@ -48,7 +48,7 @@ public sealed class Segmented : Grid
 			var part = new Border { CornerRadius = new(4.5), BorderThickness = new(0.5), Child = new Grid { Children = { fit, label } } };
 			var index = i;
 			// Changed fires only when the pick changes.
-			part.Tap(() => { if (index != Picked) { Set(index); Changed?.Invoke(index); } });
+			Kit.Tap(part, () => { if (index != Picked) { Set(index); Changed?.Invoke(index); } });
 			row.Children.Add(part);
 			parts.Add((part, label));
 		}

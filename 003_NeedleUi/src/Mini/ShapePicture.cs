@@ -17,7 +17,9 @@ using Needle.Diagnostics;
 using Needle.Island;
 using Needle.Localization;
 using Needle.Platform;
-using Kit = Needle.Ui.Mini.Ui;
+using Kit = Needle.Ui.Mini.Kit;
+using Path = Microsoft.UI.Xaml.Shapes.Path;
+using Rect = Windows.Foundation.Rect;
 
 namespace Needle.Ui.Mini;
 
@@ -91,11 +93,11 @@ public sealed class ShapePicture : Grid
 			HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Top,
 		});
 
-		var geo = NotchGeometry.For(screenW, floating ? IslandShapeChoice.GlowFloating : IslandShapeChoice.GlowDocked, monitor.TopTaskbar / monitor.Scale);
+		var geo = NotchGeometry.For(screenW, floating ? IslandShapeChoice.Floating : IslandShapeChoice.Classic, monitor.TopTaskbar / monitor.Scale);
 		bool notch = geo.HasNotch;
-		var size = Needle.Island.Island.Size(geo.NotchSize, IslandMode.Idle, 0, BigTab.Off);
-		double radius = Needle.Island.Island.Corner(IslandMode.Idle, notch, size.Height, companions: 1.0);
-		double flare = Needle.Island.Island.Flare(IslandMode.Idle, notch);
+		var size = Needle.Island.Island.Size(geo.NotchSize, IslandMode.Closed, 0, BigTab.Need);
+		double radius = Needle.Island.Island.Corner(IslandMode.Closed, notch, size.Height, scale: 1.0);
+		double flare = Needle.Island.Island.Flare(IslandMode.Closed, notch);
 		// The outline extends by the flare on both sides, so the pill is wider than the island's
 		// own size by 2 × flare.
 		double iw = (size.Width + 2 * flare) * scale, ih = size.Height * scale;
@@ -109,7 +111,7 @@ public sealed class ShapePicture : Grid
 		// height.
 		if (notch) IslandOutline.Classic(sink, iw, ih, flare * scale, radius * scale);
 		else IslandOutline.Rounded(sink, iw, ih, radius * scale);
-		pill.Children.Add(new Path { Data = sink.Geometry, Fill = Look.Brush(Look.Black()) });
+		pill.Children.Add(new Path { Data = sink.Geometry, Fill = Look.Brush(Look.Black(1)) });
 		double w = 15 * scale;
 		// The dot and the bars sit 12 units inside the flare on each side, keeping them off the
 		// curved edges.
