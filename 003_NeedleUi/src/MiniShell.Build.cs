@@ -86,7 +86,7 @@ public sealed partial class MiniShell
 		logo = Kit.SettingIcon(look, "music.note", 20);
 		var name = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 7, VerticalAlignment = VerticalAlignment.Center, Padding = new Thickness(8, 0, 0, 0) };
 		name.Children.Add(logo);
-		name.Children.Add(Kit.Text(Needle.Localization.Strings.Get("App.Name") ?? "Needle", 13, Kit.Semibold, look.Label));
+		name.Children.Add(Kit.Text(Needle.Localization.Strings.Get("App.Name"), 13, Kit.Semibold, look.Label));
 		sideName = new Grid { Height = rowHeight, Children = { name } };
 		column.Children.Add(sideName);
 
@@ -112,6 +112,8 @@ public sealed partial class MiniShell
 		spots["links"] = listBottom;
 		column.Children.Add(listBottom);
 		sidebar.Children.Add(column);
+		// The rows have no place until the first layout, so the highlight finds its row then.
+		sidebar.Loaded += (_, _) => DispatcherQueue.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Low, SnapHighlight);
 		return sidebar;
 	}
 
