@@ -261,11 +261,14 @@ public sealed partial class MiniShell
 
 	private static string Format(string format, object arg) => string.Format(format, arg);
 
+	/// <summary>The "Show on" pill the effects' display menu opens from.</summary>
+	private FrameworkElement? fxShowOn;
+
 	/// <summary>The effects' display menu: every screen, then all of them; a locked effect opens the code page.</summary>
 	private void FxDisplay()
 	{
 		if (Desktop.WallpaperFxLock.Locked(App.EntitledStatus())) { Command("open", null, "code"); return; }
-		if (spots.GetValueOrDefault("wallpaperFxDisplays") is not { } anchor) return;
+		if (fxShowOn is not { } anchor) return;
 		var screens = Screens;
 		var names = ScreenNames(screens);
 		var now = FxMonitors.Choice(s);

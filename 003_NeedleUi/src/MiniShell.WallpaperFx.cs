@@ -110,6 +110,7 @@ public sealed partial class MiniShell
 				Children = { padlock, pill }
 			});
 		binds.Add(Refresh);
+		fxShowOn = pill;
 		Tap(pill, () => FxDisplay());
 
 		// MARK: Refreshes the pill's value; while FxLocked the pill dims and the padlock shows.
