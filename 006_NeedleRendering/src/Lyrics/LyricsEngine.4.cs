@@ -570,6 +570,70 @@ public sealed partial class LyricsEngine : IDisposable
 		};
 	}
 
+	/// <summary>
+	/// flying: the camera flies on through the words set one behind another, gliding onto each
+	/// word as it starts so it stands at distance 1 0.3 s in, creeping on between; the words ahead
+	/// grow out of the distance, defocused far off and near, and fade as they pass the camera.
+	/// </summary>
+	private List<Draw> LayoutFlyThrough(LyricsScene scene, float w, float h, int samples)
+	{
+		var output = new List<Draw>();
+		var words = scene.Words;
+		if (words.Count == 0) return output;
+		var t = scene.Position;
+		var clock = new WordClock(words, t);
+		var onWhite = scene.Backdrop == LyricsBackdrop.White;
+		var shadow = WordShadow(scene.Backdrop);
+		Vector3 now = Rgb(scene.Inks.Now), past = Rgb(scene.Inks.Past), next = Rgb(scene.Inks.Next);
+		var camera = FlyCameraAt(scene, t, w, h);
+		var middle = new Vector2(w / 2f, h * (float)scene.Centre);
+		var (cos, sin) = (MathF.Cos(camera.Roll), MathF.Sin(camera.Roll));
+		var k = Math.Max(clock.Index, 0);
+		flyPlaced.Clear();
+		for (var j = Math.Max(k - 2, 0); j < Math.Min(k + 8, words.Count); j++)
+		{
+			var distance = FlyDistance(words, j, camera.Z);
+			if (distance <= FlyNear || distance >= FlyFar) continue;
+			var (size, _, _) = FlyFocus(scene, words[j], w, h);
+			var alpha = FlySmooth(FlyFar, FlyFar * 0.6f, distance) * FlySmooth(FlyNear, 0.6f, distance);
+			if (j <= clock.Index) alpha *= (float)clock.Shown(j);
+			if (alpha <= 0.003f) continue;
+			var glyph = TextGlyph(words[j].Text, Face.Word, size);
+			if (glyph == null) continue;
+			var off = (FlySpot(scene, j, w, h) - camera.At) / distance;
+			var at = middle + new Vector2(cos * off.X - sin * off.Y, sin * off.X + cos * off.Y);
+			// Out of focus away from distance 1, the far words more slowly than the near ones.
+			var blur = MathF.Max(FlySmooth(1.3f, 3f, distance), FlySmooth(0.8f, 0.35f, distance));
+			var ink = j < clock.Index ? past : j == clock.Index ? now : Mix(now, next, FlySmooth(1f, 1.6f, distance));
+			flyPlaced.Add((distance, j, new Draw
+			{
+				Glyph = glyph, Center = at, Size = size / distance, Ink = ink, BarInk = ink, BarText = ink,
+				Shadow = shadow, Alpha = alpha, Angle = camera.Roll, Glow = onWhite ? 0f : 0.2f * (1f - blur),
+				Effect = 6f, Fx = new Vector4(blur, blur * size / distance * 0.08f, 0f, 0f),
+			}));
+		}
+		// The farthest words are drawn first.
+		flyPlaced.Sort((a, b) => a.sort != b.sort ? b.sort.CompareTo(a.sort) : a.id.CompareTo(b.id));
+		foreach (var (_, _, draw) in flyPlaced) output.Add(draw);
+		flyPlaced.Clear();
+		return output;
+	}
+
+	/// <summary>flying: the camera at a time: its depth, eased onto the word that starts next and creeping on, its sideways place following that word's spot, and a slow roll.</summary>
+	private FlyCamera FlyCameraAt(LyricsScene scene, double t, float w, float h)
+	{
+		var words = scene.Words;
+		// The glide onto a word starts 0.16 s before it, so it ends 0.3 s after.
+		var m = WaveLastStarted(words, t + 0.16);
+		var u = m >= 0 ? t - (words[m].Start - 0.16) : 0;
+		var eased = m >= 0 ? FlyEase(u) : 0;
+		var z = FlyDepth(words, m - 1) + (FlyDepth(words, m) - FlyDepth(words, m - 1)) * eased + FlyCreep * t;
+		var at = FlySpot(scene, m - 1, w, h) + (FlySpot(scene, m, w, h) - FlySpot(scene, m - 1, w, h)) * (float)eased * FlyFollow;
+		var roll = 0.02f * MathF.Sin(FlyPhase(t, 11));
+		var speed = m >= 0 ? (float)(FlyEaseSpeed(u) * (FlyDepth(words, m) - FlyDepth(words, m - 1)) + FlyCreep) : (float)FlyCreep;
+		return new FlyCamera(z, at, roll, speed, 1f);
+	}
+
 	/// <summary>flying: how deep word <paramref name="j"/> sits, summed up over the gaps before it; a new line adds a step of its own.</summary>
 	private double FlyDepth(IReadOnlyList<LyricWord> words, int j)
 	{

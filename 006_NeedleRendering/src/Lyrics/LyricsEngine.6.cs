@@ -4,6 +4,46 @@ using Needle.Platform;
 namespace Needle.Rendering.Lyrics;
 public sealed partial class LyricsEngine : IDisposable
 {
+	/// <summary>
+	/// The shatter style: the live word alone in the middle. When the next word follows, the old one
+	/// bursts and the new one gathers from its shards; a word left alone by a long pause crumbles
+	/// gently away from 0.6 s after it ends.
+	/// </summary>
+	private List<Draw> LayoutShatter(LyricsScene scene, float w, float h, int samples)
+	{
+		var output = new List<Draw>();
+		var words = scene.Words;
+		if (words.Count == 0) return output;
+		var clock = new WordClock(words, scene.Position);
+		var k = clock.Index;
+		if (k < 0) return output;
+		var onWhite = scene.Backdrop == LyricsBackdrop.White;
+		var shadow = WordShadow(scene.Backdrop);
+		ShatterPose Pose(int j, Vector3 ink)
+		{
+			var size = MathF.Min(h * 0.16f, w * 0.8f / MathF.Max(UnitWidth(words[j].Text, Face.Word), 0.01f));
+			return new ShatterPose { Center = new Vector2(w / 2f, h * (float)scene.Centre), Size = size, Full = size, Angle = (Seeded(words[j].Id, 1) - 0.5f) * 2f * scene.Tilt * 0.1f, Alpha = 1f, Ink = ink };
+		}
+		var home = Pose(k, Rgb(scene.Inks.Now));
+		var since = (float)(scene.Position - words[k].Start);
+		var joined = k > 0 && words[k].Start - words[k - 1].End <= ShatterSilence;
+		if (joined && since < 1.2f) ShatterBody(output, scene, Pose(k - 1, Rgb(scene.Inks.Past)), words[k - 1], since, shadow, onWhite, false);
+		if (joined && since < ShatterGathered)
+		{
+			ShatterGatherWord(output, Pose(k - 1, Rgb(scene.Inks.Past)), home, words[k], since, shadow, onWhite);
+			return output;
+		}
+		var alone = k + 1 >= words.Count || words[k + 1].Start - words[k].End > ShatterSilence;
+		var gone = (float)(scene.Position - words[k].End - 0.6);
+		if (alone && gone > 0)
+		{
+			if (gone < 2f) ShatterBody(output, scene, home, words[k], gone, shadow, onWhite, true);
+			return output;
+		}
+		var glyph = TextGlyph(words[k].Text, Face.Word, home.Full);
+		if (glyph is not null) output.Add(Plain(glyph, home.Center, home.Size, home.Ink, joined ? 1f : MathF.Min(since / 0.12f, 1f), home.Angle, shadow));
+		return output;
+	}
 	private void ShatterBody(List<Draw> output, LyricsScene scene, in ShatterPose was, LyricWord word, float t, float shadow, bool onWhite, bool gentle)
 	{
 		var glyph = TextGlyph(word.Text, Face.Word, was.Size);

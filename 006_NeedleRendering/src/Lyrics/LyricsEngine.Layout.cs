@@ -30,18 +30,20 @@ public sealed partial class LyricsEngine : IDisposable
     /// <summary>
     /// The layout of a style that lays itself out; null for the styles Layout draws itself (Stars,
     /// Terminal, Lines) and for the moving words (BigWords, Lens), which go through Draws, as do
-    /// the styles no file lays out (Glass, Reveal, FlyThrough, Spiral, Metro).
+    /// the styles no file lays out (Glass, Reveal, Spiral, Metro).
     /// </summary>
     private List<Draw>? StyleLayout(LyricsScene scene, float w, float h, int samples) => scene.Style switch
     {
         LyricsStyle.Breath => LayoutBreath(scene, w, h, samples),
         LyricsStyle.Chrome => LayoutChrome(scene, w, h, samples),
         LyricsStyle.Collage => LayoutCollage(scene, w, h, samples),
+        LyricsStyle.FlyThrough => LayoutFlyThrough(scene, w, h, samples),
         LyricsStyle.Globe => LayoutGlobe(scene, w, h, samples),
         LyricsStyle.Glow => LayoutGlow(scene, w, h, samples),
         LyricsStyle.Hologram => LayoutHologram(scene, w, h, samples),
         LyricsStyle.Particles => LayoutParticles(scene, w, h, samples),
         LyricsStyle.Poster => LayoutPoster(scene, w, h, samples),
+        LyricsStyle.Shatter => LayoutShatter(scene, w, h, samples),
         LyricsStyle.Slot => LayoutSlot(scene, w, h, samples),
         LyricsStyle.Split => LayoutSplit(scene, w, h, samples),
         LyricsStyle.Tunnel => LayoutTunnel(scene, w, h, samples),
