@@ -59,6 +59,7 @@ public class LyricsCheckTests : IDisposable
 	public void TheFlagLooksTheSongUpAndTellsWhatCame()
 	{
 		var title = "Song " + Guid.NewGuid().ToString("N")[..8];
+		var kept = Path.Combine(LyricsCache.DefaultFolder, LyricsCache.FileName(title, "Artist"));
 		var output = new StringWriter();
 		var was = Console.Out;
 		Console.SetOut(output);
@@ -67,7 +68,7 @@ public class LyricsCheckTests : IDisposable
 		finally
 		{
 			Console.SetOut(was);
-			File.Delete(Path.Combine(LyricsCache.DefaultFolder, LyricsCache.FileName(title, "Artist")));
+			if (File.Exists(kept)) File.Delete(kept);
 		}
 		Assert.Equal(0, code);
 		Assert.Contains("| Synced | 2 lines |", output.ToString());
