@@ -174,7 +174,7 @@ internal static class PreviewPainter
         // kept within 0 and that length.
         double dur = content.Track?.Duration ?? 0, pos = Math.Clamp(content.Track?.Position ?? 0, 0, Math.Max(dur, 1));
         ctx.Transform = At(cardLeft + sx - inner, cardTop + sy - inner, at);
-        cards.Scrub(ctx, sw, sh, inner, cu, shape, pos, Math.Max(dur, 1), live: false, content.Opacity);
+        cards.Scrub(ctx, sw, sh, inner, cu, shape, pos, Math.Max(dur, 1), held: false, content.Opacity);
     }
 
     private static void Cover(ID2D1DeviceContext ctx, Matrix3x2 at, LockPainter p, CardPainter cards,
@@ -307,7 +307,7 @@ internal static class PreviewPainter
                         // cell's aspect.
                         float sw = MathF.Min((float)(m.Bounds.Width / m.Scale), r.Width * 1.6f), sh = sw * r.Height / r.Width;
                         ctx.Transform = Matrix3x2.CreateScale(r.Width / sw, r.Height / sh) * At(r.X, r.Y, at);
-                        WeatherPaint.Draw(ctx, precip, sw, sh, 3.2, telltale: i + 1);
+                        WeatherPaint.Draw(ctx, precip, sw, sh, 3.2, seed: i + 1);
                         ctx.Transform = at;
                     }
                 });
