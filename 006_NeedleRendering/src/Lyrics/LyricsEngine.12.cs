@@ -151,6 +151,99 @@ public sealed partial class LyricsEngine : IDisposable
 		public float Height, Size;
 	}
 
+	/// <summary>
+	/// The reveal style: the live line in the middle, each word swept clear from the left across
+	/// its own time out of a faint haze; the next line waits small and hazy below and glides up
+	/// into place as it starts, pushing the line before up and away.
+	/// </summary>
+	private List<Draw> LayoutReveal(LyricsScene scene, float w, float h, int samples)
+	{
+		var output = new List<Draw>();
+		var words = scene.Words;
+		if (words.Count == 0) return output;
+		var pos = scene.Position;
+		var clock = new WordClock(words, pos);
+		var k = clock.Index;
+		var (first, end) = clock.LineOf(Math.Max(k, 0));
+		var face = Weighted(RevealBold);
+		var size = MathF.Min(h * RevealSizeOfHeight, w * RevealSizeOfWidth);
+		var onWhite = scene.Backdrop == LyricsBackdrop.White;
+		var shadow = WordShadow(scene.Backdrop);
+		Vector3 now = Rgb(scene.Inks.Now), past = Rgb(scene.Inks.Past), next = Rgb(scene.Inks.Next);
+		var middle = h * (float)scene.Centre;
+		// The line glides in over RevealGlide from the preview's place, starting RevealHold early.
+		var glide = k < 0 ? 0f : SplitOut((float)((pos - words[first].Start + RevealHold) / RevealGlide));
+		var lineHeight = RevealRowPitch * size;
+		var below = lineHeight * (1f + RevealLineGap);
+		StyleBudgetStart();
+		var (from, to) = k < 0 ? (first, first) : RevealWindow(words, size, pos, first, end, k, (float)RevealHold, 1f);
+		RevealSet(from, to, middle + below * (1f - glide), RevealPreview + (1f - RevealPreview) * glide, 1f, false);
+		// The line before leaves upward as this one arrives, unless a long pause came between.
+		if (first > 0 && glide < 1f && words[first].Start - words[first - 1].End <= 1.8)
+		{
+			var (a, b) = clock.LineOf(first - 1);
+			RevealSet(a, b, middle - below * RevealAway * 2f * glide, 1f, RevealPastAlpha * (1f - glide), true);
+		}
+		// The next line waits below, in the haze, once this one has begun.
+		if (end < words.Count && words[end].Start - words[end - 1].End <= 1.8 && (k >= 0 || first > 0))
+		{
+			var (a, b) = clock.LineOf(end);
+			var (c, d) = RevealFit(words, size * RevealPreview, pos, a, b, (float)RevealHold, glide, false);
+			RevealSet(c, d, middle + below, RevealPreview, glide, false);
+		}
+		if (k < 0)
+		{
+			var (c, d) = clock.LineOf(0);
+			RevealSet(c, d, middle + below, RevealPreview, (float)clock.Shown(0), false);
+		}
+		return output;
+
+		// Words from to end of a line at a scale, wrapped into rows of RevealRoom of the width and
+		// centred on y; gone draws them as sung lines leaving.
+		void RevealSet(int start, int stop, float y, float scale, float alpha, bool gone)
+		{
+			if (stop <= start || alpha <= 0.003f) return;
+			var px = size * scale;
+			var room = w * RevealRoom;
+			var rowsOf = new List<(int From, int To, float Width)>();
+			for (int j = start, rowFrom = start; j < stop; j++)
+			{
+				var width = 0f;
+				for (var i = rowFrom; i <= j; i++) width += UnitWidth(words[i].Text, face) * px + (i > rowFrom ? RevealSpace * px : 0f);
+				var last = j + 1 == stop || width + (RevealSpace + UnitWidth(words[j + 1].Text, face)) * px > room;
+				if (last) { rowsOf.Add((rowFrom, j + 1, width)); rowFrom = j + 1; }
+			}
+			var top = y - (rowsOf.Count - 1) * RevealRowPitch * px / 2f;
+			for (var r = 0; r < rowsOf.Count; r++)
+			{
+				var (rowFrom, rowTo, width) = rowsOf[r];
+				var x = w / 2f - width / 2f;
+				for (var j = rowFrom; j < rowTo; j++)
+				{
+					var unit = UnitWidth(words[j].Text, face) * px;
+					var glyph = TextGlyph(words[j].Text, face, px);
+					if (glyph != null)
+					{
+						var textPx = glyph.TextRect.Z * glyph.Half.X * 2f * px;
+						// The sweep runs across the word's own time, at least 0.12 s.
+						var swept = gone ? 1f : Math.Clamp((float)((pos - words[j].Start) / Math.Max(words[j].End - words[j].Start, 0.12)), 0f, 1f);
+						var sweeping = swept > 0f && swept < 1f;
+						output.Add(new Draw
+						{
+							Glyph = glyph, Center = new Vector2(x + unit / 2f, top + r * RevealRowPitch * px), Size = px,
+							Ink = gone ? past : now, BarInk = next, BarText = Vector3.Zero,
+							Shadow = shadow, Alpha = alpha, Glow = onWhite || !sweeping ? 0f : RevealGlow,
+							Stroke = (sweeping ? RevealEdgeSweeping : RevealEdgeResting) * px,
+							Effect = 4f,
+							Fx = new Vector4(RevealHaze * px, swept * textPx, RevealSettleBlur * px * (1f - swept), RevealHazeAlpha),
+						});
+					}
+					x += unit + RevealSpace * px;
+				}
+			}
+		}
+	}
+
 	private static int FirstOf(PosterUnit unit) => unit.Before.Count > 0 ? unit.Before[0] : unit.Main;
 
 	/// <summary>

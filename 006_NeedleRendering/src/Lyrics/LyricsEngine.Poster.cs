@@ -785,7 +785,7 @@ public sealed partial class LyricsEngine
         int j, float d, float lineAlpha)
     {
         if (lineAlpha > 0 && j >= first && j < end && pos >= words[j].Start - d)
-            StyleBudgetCount(words[j].Text, Face.Word, size);
+            StyleBudgetCount(words[j].Text, Weighted(RevealBold), size);
     }
 
     (int, int) RevealWindow(IReadOnlyList<LyricWord> words, float size, double pos,
