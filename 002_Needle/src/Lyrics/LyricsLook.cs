@@ -38,7 +38,8 @@ public static class LyricsLook
 
     /// <summary>The styles whose words keep moving with the clock while the song stands still.</summary>
     public static bool Ambient(LyricsStyle style) =>
-        style is LyricsStyle.Stars or LyricsStyle.Glow or LyricsStyle.Hologram or LyricsStyle.Particles or LyricsStyle.Waveform;
+        style is LyricsStyle.Stars or LyricsStyle.Chrome or LyricsStyle.Glow or LyricsStyle.Hologram or LyricsStyle.Particles
+            or LyricsStyle.Waveform;
 
     private static string Camel(string name) => char.ToLowerInvariant(name[0]) + name[1..];
 }
