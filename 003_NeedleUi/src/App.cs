@@ -193,14 +193,14 @@ public partial class App : Microsoft.UI.Xaml.Application
       return firstState.Task.IsCompleted;
    }
 
-   static string? Arg(string[] argv, string name)
+   internal static string? Arg(string[] argv, string name)
    {
       int i = Array.IndexOf(argv, name);
       // A value that starts with "--" is the next flag, so the argument counts as missing.
       return i < 0 || i + 1 >= argv.Length || argv[i + 1].StartsWith("--", StringComparison.Ordinal) ? null : argv[i + 1];
    }
 
-   static int[]? ParseAnchor(string[] argv)
+   internal static int[]? ParseAnchor(string[] argv)
    {
       int i = Array.IndexOf(argv, "--anchor");
       if (i < 0 || i + 1 >= argv.Length) return null;
