@@ -15,6 +15,72 @@ namespace Needle.Rendering.Lyrics;
 public sealed partial class LyricsEngine : IDisposable
 {
     /// <summary>
+    /// Glass: the live line as slabs of glass in one row at the middle, a sung word's glass lit. The
+    /// next line comes up GlassLead before its first word, the old one rising away over GlassTurn.
+    /// The first quad fills the layer's pixels (0..3, 0) with what the glass front pass reads there:
+    /// the two inks, the backdrop's code and the Glass slider, and the light's sweep in two bytes.
+    /// </summary>
+    List<Draw> LayoutGlass(LyricsScene scene, float w, float h, int samples)
+    {
+        var words = scene.Words;
+        double round = scene.Time / GlassSweepPeriod;
+        float phase = (float)(round - Math.Floor(round)), high = MathF.Floor(phase * 255f) / 255f;
+        Vector3 now = Rgb(scene.Inks.Now), next = Rgb(scene.Inks.Next);
+        var output = new List<Draw>
+        {
+            // The front pass reads the backdrop's code in LyricsBackdrop's order (Black 0 … Live 4).
+            new()
+            {
+                Glyph = lineGlyph, Center = new Vector2(2f, 0.5f), Size = 1f, Stretch = new Vector2(2f, 0.5f),
+                Ink = now, BarInk = next, BarText = new Vector3((int)scene.Backdrop / 4f, scene.Bulge, 0f),
+                Alpha = 1f, Stroke = 1f, Effect = LyricsFx.GlassFx,
+                Fx = new Vector4(high, (phase - high) * 255f, 0.5f, 1f),
+            },
+        };
+        if (words.Count == 0) return output;
+        var clock = new WordClock(words, scene.Position);
+        var ahead = new WordClock(words, scene.Position + GlassLead);
+        var (from, to) = ahead.LineOf(Math.Max(ahead.Index, 0));
+        float turn = Math.Clamp((float)(scene.Position + GlassLead - words[from].Start) / GlassTurn, 0f, 1f);
+        float shadow = WordShadow(scene.Backdrop);
+        float room = MathF.Min(h * GlassSize, w * GlassSizeOfWidth);
+
+        // A line's row, lifted by lift of its size; before a long pause it fades with its live word.
+        void Row(int first, int end, float alpha, float lift)
+        {
+            if (clock.Index >= first && clock.Index < end) alpha *= (float)clock.Shown(clock.Index);
+            if (alpha <= 0.003f) return;
+            float across = -GlassSpace;
+            for (int j = first; j < end; j++) across += GlassWidth(words[j].Text) + GlassSpace;
+            float size = MathF.Min(room, w * 0.9f / MathF.Max(across, 0.01f));
+            float x = w / 2f - across * size / 2f, y = h * (float)scene.Centre - lift * size;
+            for (int j = first; j < end; j++)
+            {
+                float width = GlassWidth(words[j].Text);
+                var glyph = GlassGlyph(words[j].Text, size);
+                bool lit = j <= clock.Index;
+                if (glyph != null)
+                    output.Add(new Draw
+                    {
+                        Glyph = glyph, Center = new Vector2(x + width * size / 2f, y), Size = size,
+                        Ink = lit ? now : next, BarInk = now, BarText = now, Alpha = alpha, Effect = LyricsFx.GlassFx,
+                        // The shadow falls the dome's width below the slab.
+                        Fx = new Vector4(1f, shadow, GlassDome / (2f * glyph.Half.Y), lit ? 1f : 0f),
+                    });
+                x += (width + GlassSpace) * size;
+            }
+        }
+
+        if (from > 0 && turn < 1f)
+        {
+            var (pastFrom, pastTo) = clock.LineOf(from - 1);
+            Row(pastFrom, pastTo, 1f - turn, 0.6f * turn);
+        }
+        Row(from, to, turn, -0.6f * (1f - turn));
+        return output;
+    }
+
+    /// <summary>
     /// The width of a glass text run at size 1, measured once at 100 pixels and cached by its text.
     /// </summary>
     float GlassWidth(string text)

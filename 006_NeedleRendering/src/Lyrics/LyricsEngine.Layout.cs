@@ -30,7 +30,7 @@ public sealed partial class LyricsEngine : IDisposable
     /// <summary>
     /// The layout of a style that lays itself out; null for the styles Layout draws itself (Stars,
     /// Terminal, Lines) and for the moving words (BigWords, Lens), which go through Draws, as do
-    /// the styles no file lays out (Glass, Spiral, Metro).
+    /// the styles no file lays out (Spiral, Metro).
     /// </summary>
     private List<Draw>? StyleLayout(LyricsScene scene, float w, float h, int samples) => scene.Style switch
     {
@@ -39,6 +39,7 @@ public sealed partial class LyricsEngine : IDisposable
         LyricsStyle.Collage => LayoutCollage(scene, w, h, samples),
         LyricsStyle.FlyThrough => LayoutFlyThrough(scene, w, h, samples),
         LyricsStyle.Globe => LayoutGlobe(scene, w, h, samples),
+        LyricsStyle.Glass => LayoutGlass(scene, w, h, samples),
         LyricsStyle.Glow => LayoutGlow(scene, w, h, samples),
         LyricsStyle.Hologram => LayoutHologram(scene, w, h, samples),
         LyricsStyle.Particles => LayoutParticles(scene, w, h, samples),
