@@ -715,7 +715,7 @@ public sealed partial class LyricsEngine : IDisposable
 
 	/// <summary>The size of a glyph by its slot on the ribbon: full at the live word, SpiralNext one
 	/// slot ahead and shrinking by SpiralAhead per slot past it, by SpiralBehind per slot behind.</summary>
-	private static float SpiralScale(float slot) =>
+	internal static float SpiralScale(float slot) =>
 		slot >= 0f ? (slot <= 1f ? 1f + (SpiralNext - 1f) * slot : SpiralNext * MathF.Pow(SpiralAhead, slot - 1f))
 			: MathF.Pow(SpiralBehind, -slot);
 

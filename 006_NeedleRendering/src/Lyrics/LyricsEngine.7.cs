@@ -10,6 +10,107 @@ namespace Needle.Rendering.Lyrics;
 /// <summary>GPU lyrics pass: Direct2D lays out each scene, one quad bar draws every glyph.</summary>
 public sealed partial class LyricsEngine : IDisposable
 {
+    /// <summary>
+    /// Spiral: the words wind out of the middle along one ribbon of SpiralTurns turns, small while
+    /// they come, full size at the live word (at the bottom of the outer turn) and shrinking behind
+    /// it until SpiralGone slots on; past them the groove winds on to the ribbon's outer end.
+    /// </summary>
+    List<Draw> LayoutSpiral(LyricsScene scene, float w, float h, int samples)
+    {
+        var output = new List<Draw>();
+        var words = scene.Words;
+        if (words.Count == 0) return output;
+        var centre = new Vector2(w / 2f, h * (float)scene.Centre);
+        SpiralTable(w, h, centre);
+        // The ribbon's turns stand SpiralLineGap live words apart; a word may take SpiralReach of them.
+        float heart = MathF.Min(spiralGx, spiralGy) / SpiralLineGap;
+        var a = new SpiralArgs { words = words, heart = heart, room = heart * SpiralReach };
+        var clock = new WordClock(words, scene.Position);
+        float glide = clock.Index < 0 ? 0f : SpiralSmooth(0f, (float)SpiralGlide, (float)clock.SinceStart);
+        float scroll = clock.Index - 1 + glide;
+        int from = Math.Max(clock.Index - (int)MathF.Ceiling(SpiralGone), 0);
+        int to = Math.Min(clock.Index + 1 + (int)SpiralReach, words.Count - 1);
+        if (from > to) return output;
+
+        // Each word's middle along the text, the newer words further in: a word's half, the gap, the next one's half.
+        var along = new float[to - from + 1];
+        for (int k = from; k < to; k++)
+        {
+            float sa = k - scroll, sb = k + 1 - scroll;
+            along[k + 1 - from] = along[k - from] - SpiralHalf(k, sa, ref a) - SpiralStep(k, sa, sb, ref a) - SpiralHalf(k + 1, sb, ref a);
+        }
+        int at0 = Math.Clamp((int)MathF.Floor(scroll), from, to);
+        float live = at0 < to ? along[at0 - from] + (along[at0 + 1 - from] - along[at0 - from]) * (scroll - at0) : along[at0 - from];
+        // The live word sits at the bottom of the outermost whole turn, where the text, read inward, stands upright.
+        float bottom = (MathF.PI / 2f - SpiralInner) / (2f * MathF.PI);
+        float liveS = SpiralLengthAt(MathF.Floor(SpiralTurns - bottom) + bottom);
+
+        Vector3 now = Rgb(scene.Inks.Now), past = Rgb(scene.Inks.Past), next = Rgb(scene.Inks.Next);
+        float shadow = WordShadow(scene.Backdrop);
+        var placed = new List<(int I, float At, float Size, float Col, float Alpha)>();
+        for (int k = from; k <= to; k++)
+        {
+            float slot = k - scroll, col = liveS + along[k - from] - live;
+            float alpha = (slot >= 0f ? Math.Clamp(SpiralReach - slot, 0f, 1f) : Math.Clamp(1f + slot / SpiralGone, 0f, 1f)) * (float)clock.Shown(k);
+            if (alpha <= 0.003f || col < 0f || col > spiralLength[^1]) continue;
+            float size = SpiralSize(k, slot, ref a);
+            placed.Add((k, Math.Clamp(1f - slot, 0f, 1f), size, col, alpha));
+            var glyph = TextGlyph(words[k].Text, SpiralFace, size);
+            if (glyph == null) continue;
+            var (point, tilt) = SpiralPointAt(col);
+            var ink = slot >= 0f ? Mix(now, next, MathF.Min(slot, 1f)) : Mix(now, past, MathF.Min(-slot, 1f));
+            output.Add(Plain(glyph, point, size, ink, alpha, tilt + MathF.PI, shadow));
+        }
+        SpiralGroove(output, scene, centre, w, h, placed, words, scroll);
+        return output;
+    }
+
+    /// <summary>
+    /// The ribbon for this screen, sampled SpiralSamples times over its turns: its points, its
+    /// direction and its length so far. It reaches 0.47 of the screen at its outer end, each turn
+    /// standing as far out from the last as the inner one from the middle.
+    /// </summary>
+    void SpiralTable(float w, float h, Vector2 centre)
+    {
+        if (spiralLength != null && spiralFor == (w, h, centre.Y)) return;
+        spiralFor = (w, h, centre.Y);
+        spiralAx = spiralGx = w * 0.47f / (SpiralTurns + 1f);
+        spiralAy = spiralGy = h * 0.47f / (SpiralTurns + 1f);
+        spiralLength = new float[SpiralSamples + 1];
+        spiralX = new float[SpiralSamples + 1];
+        spiralY = new float[SpiralSamples + 1];
+        spiralTurn = new float[SpiralSamples + 1];
+        for (int i = 0; i <= SpiralSamples; i++)
+        {
+            float turn = i * SpiralTurns / SpiralSamples, th = SpiralInner + 2f * MathF.PI * turn;
+            float qx = spiralAx + spiralGx * turn, qy = spiralAy + spiralGy * turn;
+            spiralX[i] = centre.X + qx * MathF.Cos(th);
+            spiralY[i] = centre.Y + qy * MathF.Sin(th);
+            spiralTurn[i] = MathF.Atan2(spiralGy * MathF.Sin(th) + qy * 2f * MathF.PI * MathF.Cos(th),
+                spiralGx * MathF.Cos(th) - qx * 2f * MathF.PI * MathF.Sin(th));
+            if (i > 0)
+                spiralLength[i] = spiralLength[i - 1] + MathF.Sqrt(
+                    (spiralX[i] - spiralX[i - 1]) * (spiralX[i] - spiralX[i - 1]) + (spiralY[i] - spiralY[i - 1]) * (spiralY[i] - spiralY[i - 1]));
+        }
+    }
+
+    /// The ribbon's length from its inner end to the given turn.
+    float SpiralLengthAt(float turn)
+    {
+        float i = Math.Clamp(turn / SpiralTurns * SpiralSamples, 0f, SpiralSamples);
+        int lo = Math.Min((int)i, SpiralSamples - 1);
+        return spiralLength[lo] + (spiralLength[lo + 1] - spiralLength[lo]) * (i - lo);
+    }
+
+    /// The point on the ribbon at arc-length s, and the ribbon's direction there.
+    (Vector2 At, float Tilt) SpiralPointAt(float s)
+    {
+        float i = SpiralTurnsAt(s) / SpiralTurns * SpiralSamples;
+        int lo = Math.Min((int)i, SpiralSamples - 1);
+        float f = i - lo;
+        return (new Vector2(spiralX[lo] + (spiralX[lo + 1] - spiralX[lo]) * f, spiralY[lo] + (spiralY[lo + 1] - spiralY[lo]) * f), spiralTurn[lo]);
+    }
+
     // Spiral page: the older lines winding past again along the ribbon.
     void SpiralGroove(List<Draw> output, LyricsScene scene, Vector2 centre,
         float w, float h, List<(int I, float At, float Size, float Col, float Alpha)> placed,

@@ -30,7 +30,7 @@ public sealed partial class LyricsEngine : IDisposable
     /// <summary>
     /// The layout of a style that lays itself out; null for the styles Layout draws itself (Stars,
     /// Terminal, Lines) and for the moving words (BigWords, Lens), which go through Draws, as do
-    /// the styles no file lays out (Spiral, Metro).
+    /// the style no file lays out (Metro).
     /// </summary>
     private List<Draw>? StyleLayout(LyricsScene scene, float w, float h, int samples) => scene.Style switch
     {
@@ -47,6 +47,7 @@ public sealed partial class LyricsEngine : IDisposable
         LyricsStyle.Reveal => LayoutReveal(scene, w, h, samples),
         LyricsStyle.Shatter => LayoutShatter(scene, w, h, samples),
         LyricsStyle.Slot => LayoutSlot(scene, w, h, samples),
+        LyricsStyle.Spiral => LayoutSpiral(scene, w, h, samples),
         LyricsStyle.Split => LayoutSplit(scene, w, h, samples),
         LyricsStyle.Tunnel => LayoutTunnel(scene, w, h, samples),
         LyricsStyle.Wall => LayoutWall(scene, w, h, samples),
