@@ -99,7 +99,7 @@ sealed partial class App
         notificationIcons[appId] = null;                  // once
         Guard.RunAsync("notifications: an app's icon", () => desktop.Quiet(async () =>
         {
-            Artwork? art = await NotificationListener.LoadIcon(appId, appName);
+            Artwork? art = await AppIcons.TileAsync(appId, appName) is { } png ? await Artwork.DecodeAsync(png, "icon:" + appId) : null;
             if (art == null) return;
             notificationIcons[appId] = art;
             // Only the notification on screen takes the icon now; later ones pick it up in
