@@ -100,7 +100,7 @@ internal sealed partial class ScreenSaverHost
     private ScreenSaverHost(int scrPid, bool onScreenSaverDesktop)
     {
         this.scrPid = scrPid;
-        settings = new SettingsStore(path: SettingsStore.DefaultPath, needReadable: true).Load();
+        settings = new SettingsStore(path: SettingsStore.DefaultPath, readOnly: true).Load();
         parts = NeedleRun.ScreenSaverHost(settings.BeatGlow, settings.GlowOnLock);
         // Windows locks after the screen saver only on the screen saver desktop and only when the
         // system says the screen saver is secure.
@@ -113,7 +113,7 @@ internal sealed partial class ScreenSaverHost
         var licenceReadPlaces = LicenceReadOnly.Places(LicenceStores.Places());
         licenceIds = LicenceStores.Ids(licenceReadPlaces);
         licenceVault = new CredentialGrantVault();
-        licence = App.MakeLicence(settings, startDeferred: true, licenceReadPlaces, licenceIds, licenceVault);
+        licence = App.MakeLicence(settings, readOnly: true, licenceReadPlaces, licenceIds, licenceVault);
         licence.Refresh();
         // The entitlement has to be known before the Lock, the lyrics feeds and the glow first ask
         // for it.
@@ -290,7 +290,7 @@ internal sealed partial class ScreenSaverHost
         if (licence.Status != LicenceStatus.Activated) { hostEntitled = true; return; }
         try
         {
-            string? b64 = licenceVault.Load();
+            byte[]? b64 = licenceVault.Load();
             hostEntitled = GrantGate.HasValidGrant(b64, App.HelperPublicKey, licenceIds.Device, licenceIds.Old, Licence.OldDeviceUntil);
         }
         catch (Exception e)

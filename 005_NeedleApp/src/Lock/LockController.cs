@@ -220,7 +220,7 @@ internal sealed class LockController : IDisposable
         wallpaperOn[m.Device] = desktop;
         string chosen = s.LockWallpaper;
         LockBackgroundKind kind = Looks.Background(s);
-        bool chosenReads = kind == LockBackgroundKind.Image && !string.IsNullOrWhiteSpace(chosen)
+        bool chosenReads = kind == LockBackgroundKind.Picture && !string.IsNullOrWhiteSpace(chosen)
             && File.Exists(chosen) && LoadPicture(chosen) is not null;
         LiveSceneKind? liveScene = s.DesktopMonitor == "all" || Monitors.Pick(s.DesktopMonitor).Device == m.Device
             ? LockBackdrops.DesktopLive(s, !quiet, Allowed(), proLabel) : null;
@@ -234,7 +234,7 @@ internal sealed class LockController : IDisposable
         // With the Default background the main scene always draws the cover. Any wallpaper picture
         // is handed back to be used as the quiet scene's cover instead of being drawn as the
         // backdrop.
-        if (Looks.Background(settings()) == LockBackgroundKind.Default)
+        if (Looks.Background(settings()) == LockBackgroundKind.Cover)
         {
             on.SetBackdrop(LockBackdropKind.Cover, null, blur, true, draw);
             return backdrop.Kind != LockBackdropKind.Cover ? LoadPicture(backdrop.Picture, mainMonitor) : null;
@@ -275,7 +275,7 @@ internal sealed class LockController : IDisposable
         {
             controller = new Needle.App.Desktop.DesktopSceneController(graphics, painter.Fonts, queue, host, m, false, support)
             {
-                HostStyle = DesktopStyle.Eternal,
+                HostStyle = DesktopStyle.Live,
             };
             controller.SetArtwork(art, track);
             controller.BackdropChanged = () => Safely(WordLiveShown);
@@ -387,7 +387,7 @@ internal sealed class LockController : IDisposable
             {
                 wordLive = new Needle.App.Desktop.DesktopSceneController(graphics, painter.Fonts, queue, scene.WordLiveLayer, mainMonitor, false, support)
                 {
-                    HostStyle = DesktopStyle.Eternal,
+                    HostStyle = DesktopStyle.Live,
                 };
                 wordLive.SetArtwork(art, track);
                 wordLive.BackdropChanged = () => Safely(WordLiveShown);
@@ -424,8 +424,7 @@ internal sealed class LockController : IDisposable
         int under = wordLiveUnder;
         // A negative value means no live scene is under the words, so null is passed and the
         // lyrics frame gets no live backing.
-        f.Scene = LyricsSeams.Backed(f.Scene, settings(), under >= 0 ? (LiveSceneKind)under : null);
-        return f;
+        return f with { Scene = LyricsSeams.Backed(f.Scene, settings(), under >= 0 ? (LiveSceneKind)under : null) };
     }
 
     private void DropLives()
@@ -551,11 +550,11 @@ internal sealed class LockController : IDisposable
     private LockBackdrop? WindowsPictureNow(NeedleSettings s, bool coverWanted)
     {
         LockBackgroundKind background = Looks.Background(s);
-        if (background == LockBackgroundKind.Default)
-            return LockBackdrops.WindowsPicture(background, coverWanted, null, null, false, LiveSceneKind.None);
+        if (background == LockBackgroundKind.Cover)
+            return LockBackdrops.WindowsPicture(background, coverWanted, null, null, false, LockBackdrops.LockScene(s, Licence()));
         string chosen = s.LockWallpaper;
         var reads = !string.IsNullOrWhiteSpace(chosen) && File.Exists(chosen);
-        var wallpaper = background == LockBackgroundKind.Image && reads
+        var wallpaper = background == LockBackgroundKind.Picture && reads
             ? null : WindowsWallpaper();
         return LockBackdrops.WindowsPicture(background, coverWanted, wallpaper, chosen, reads,
             LockBackdrops.LockScene(s, Licence()));
@@ -1454,7 +1453,7 @@ internal sealed class LockController : IDisposable
             {
                 double blur = Looks.LockBlur(s);
                 string key = LockBackdrops.Key(wanted, null, blur, pw, ph,
-                    wanted.Kind == LockBackdropKind.Image ? Stamp(wanted.Picture) : 0);
+                    wanted.Kind == LockBackdropKind.Picture ? Stamp(wanted.Picture) : 0);
                 if (key == backgroundKey) return;
                 backgroundKey = key;
                 // Non-cover pictures wait a second, and each new pick resets that wait, so rapid
