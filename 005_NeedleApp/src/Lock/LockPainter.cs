@@ -348,6 +348,25 @@ sealed class LockPainter : IDisposable
 
     /// <summary>The weekday clock: the day's name as one centred geometry, with the
     /// date and the time small beneath it.</summary>
+    /// <summary>A lettering montage in the weekday face's letters: each text centred in its share (From to To) of the
+    /// row that runs from 'origin' across 'rect', all at the one cap height that lets every text fit its share; over
+    /// the flat backdrop when asked, in black when tinted, else in the face's white.</summary>
+    public void Paint(ID2D1DeviceContext ctx, RectangleF rect, float scale, bool tint, bool backdrop,
+        Needle.App.Desktop.MontageText[] letters, Vector2 origin)
+    {
+        if (backdrop) DrawBackdrop(ctx, null, rect.Width * scale, rect.Height * scale, 0);
+        float run = (rect.Width - 2 * (origin.X - rect.X)) * scale;
+        float cap = letters.Min(l => (float)((l.To - l.From) * run / Needle.App.Desktop.ClockPieces.Letters.Width(l.Text, Needle.App.Desktop.ClockPieces.OtherWidth)));
+        using var brush = ctx.CreateSolidColorBrush(tint ? Black(0.8) : White(0.8));
+        foreach (var l in letters)
+        {
+            float width = (float)(Needle.App.Desktop.ClockPieces.Letters.Width(l.Text, Needle.App.Desktop.ClockPieces.OtherWidth) * cap);
+            float left = origin.X * scale + (float)((l.From + l.To) / 2 * run) - width / 2;
+            using var shape = Needle.App.Desktop.ClockPieces.Shape(ctx.Factory, l.Text, new Vector2(left, origin.Y * scale - cap / 2), cap);
+            ctx.FillGeometry(shape, brush);
+        }
+    }
+
     void WeekdayFace(ID2D1DeviceContext ctx, float width, DateTime now, bool glass, bool dark, float yOffset, double clockSize)
     {
         var place = Needle.Lock.LockFace.Weekday(width, clockSize);
