@@ -16,9 +16,9 @@ public static partial class RenderCli
         bool Floating = true, float Width = 560, float Height = 220, bool Glass = false, string Hover = null,
         (Needle.Media.Track Track, Artwork Art)? Playing = null);
 
-    private sealed record CheckSong(string Group, string Artist, string Title, string Album);
+    internal sealed record CheckSong(string Group, string Artist, string Title, string Album);
 
-    private sealed class CheckRow
+    internal sealed class CheckRow
     {
         public required CheckSong Song;
         public (CoverCandidate Candidate, CoverFinder.Picture Picture)? Reference;

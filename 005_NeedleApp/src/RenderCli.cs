@@ -14,7 +14,7 @@ public static partial class RenderCli
 	/// Builds the whole cover-check report as Markdown text from one row per song; store is only
 	/// echoed in the header, and took is printed in whole minutes.
 	/// </summary>
-	static string CheckReport(List<CheckRow> rows, string store, TimeSpan took)
+	internal static string CheckReport(List<CheckRow> rows, string store, TimeSpan took)
 	{
 		var inv = CultureInfo.InvariantCulture;
 		// Rounds through float to three places with the invariant culture, so thresholds like 0.06
