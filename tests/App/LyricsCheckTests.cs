@@ -7,7 +7,7 @@ using Needle.Lyrics;
 
 namespace Needle.Tests.App;
 
-/// <summary>Needle.exe --lyrics "title" "artist" seconds, against a lyrics site on this machine.</summary>
+/// <summary>Needle.exe --lyrics "title" "artist" seconds, through its Main, against a lyrics site on this machine.</summary>
 public class LyricsCheckTests : IDisposable
 {
 	private readonly HttpListener server = new();
@@ -64,7 +64,7 @@ public class LyricsCheckTests : IDisposable
 		var was = Console.Out;
 		Console.SetOut(output);
 		int? code;
-		try { code = LyricsHost.Check(["--lyrics", title, "Artist", "200"]); }
+		try { code = (int?)typeof(LyricsHost).Assembly.EntryPoint!.Invoke(null, [new[] { "--lyrics", title, "Artist", "200" }]); }
 		finally
 		{
 			Console.SetOut(was);
