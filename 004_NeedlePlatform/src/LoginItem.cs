@@ -8,8 +8,11 @@ public static class LoginItem
 	const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
 	const string Name = "Needle";
 
-	/// <summary>The command the Run entry holds for this copy: its own exe, quoted.</summary>
-	public static string StartPath() => "\"" + (Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, "Needle.exe")) + "\"";
+	/// <summary>The flag the Run entry starts Needle with, so a start at sign-in is told from one by hand.</summary>
+	public const string LoginArg = "--login";
+
+	/// <summary>The command the Run entry holds for this copy: its own exe, quoted, with <see cref="LoginArg"/>.</summary>
+	public static string StartPath() => "\"" + (Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, "Needle.exe")) + "\" " + LoginArg;
 
 	public static bool IsOn()
 	{

@@ -55,7 +55,7 @@ internal static class Program
 			if (args.Contains("--quit")) return 0;
 			new App(demo)
 			{
-				Start = args.Contains("--updated") ? StartKind.UpdateRestart : StartKind.Manual,
+				Start = args.Contains("--updated") ? StartKind.UpdateRestart : args.Contains(LoginItem.LoginArg) ? StartKind.Login : StartKind.Manual,
 				ScreenSaverSettingsAtStart = args.Contains(ScreenSaverProtocol.SettingsArg),
 			}.Run();
 		}
