@@ -30,6 +30,8 @@ internal static class Program
 		var demo = args.Contains("--demo");
 		if (Array.FindIndex(args, a => a.StartsWith("--render-", StringComparison.Ordinal)) is var r and >= 0)
 			return RenderCli.Run(args[r], args.ElementAtOrDefault(r + 1) ?? ".", demo);
+		if (Array.IndexOf(args, RenderCli.CoverCheckFlag) is var c and >= 0)
+			return RenderCli.CoverCheck(args.ElementAtOrDefault(c + 1) ?? ".");
 		if (ScreenSaverProtocol.HostPid(args) is int scrPid)
 		{
 			Log.FileName = ScreenSaverProtocol.HostLog;
