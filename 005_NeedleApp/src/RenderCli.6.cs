@@ -424,7 +424,7 @@ public static partial class RenderCli
     {
         using var device = new GlowDevice(null);
         using var surface = new GlowSurface(perfCompositor!, device, PerfW, PerfH);   // needs a compositor: a thread with a DispatcherQueue
-        using var pace = new PerfPacer();
+        using var pace = new Glow.BeatGlowController.FramePacer();
         var dynamics = new GlowDynamics();
         var primary = GlowColors.Fallback;
         var neighbour = GlowColors.Neighbour(GlowColors.Fallback);

@@ -797,7 +797,7 @@ internal sealed class BeatGlowController : IDisposable, ILockBeatGlow
     }
 
     /// <summary>A high-resolution waitable timer pacing the frame thread, falling back to Thread.Sleep.</summary>
-    private sealed class FramePacer : IDisposable
+    internal sealed class FramePacer : IDisposable
     {
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode)] private static extern IntPtr CreateWaitableTimerExW(IntPtr attributes, string name, uint flags, uint access);
         [DllImport("kernel32.dll")] private static extern bool SetWaitableTimer(IntPtr timer, ref long due, int period, IntPtr routine, IntPtr arg, bool resume);
