@@ -126,9 +126,7 @@ public sealed partial class LiveGpu : IDisposable
 		nint defines, nint include, string entry, string target, uint flags, uint flagsTwo,
 		out nint code, out nint errors);
 
-	// ID3DBlob's GetBufferPointer and GetBufferSize, slots 3 and 4 after IUnknown's.
-	private static unsafe nint BlobPointer(nint blob) => ((delegate* unmanaged[Stdcall]<nint, nint>)(*(void***)blob)[3])(blob);
-	private static unsafe nuint BlobSize(nint blob) => ((delegate* unmanaged[Stdcall]<nint, nuint>)(*(void***)blob)[4])(blob);
+	// ID3DBlob's buffer is read through the lyrics shaders' BlobPointer and BlobSize.
 
 	/// <summary>Stopwatch ticks spent compiling HLSL and making shader objects.</summary>
 	public long ShaderTicks { get; private set; }
@@ -178,12 +176,12 @@ public sealed partial class LiveGpu : IDisposable
 				// Prefers the compiler's own text. Without an error blob, the failing HRESULT is
 				// shown as eight hex digits.
 				var message = errors != 0
-					? Marshal.PtrToStringAnsi(BlobPointer(errors), (int)BlobSize(errors)) ?? ""
+					? Marshal.PtrToStringAnsi(Lyrics.LyricsShaders.BlobPointer(errors), (int)Lyrics.LyricsShaders.BlobSize(errors)) ?? ""
 					: $"0x{result:X8}";
 				throw new InvalidOperationException($"live shader {unit}/{entry} didn't compile: {message}");
 			}
-			var output = new byte[(int)BlobSize(code)];
-			Marshal.Copy(BlobPointer(code), output, 0, output.Length);
+			var output = new byte[(int)Lyrics.LyricsShaders.BlobSize(code)];
+			Marshal.Copy(Lyrics.LyricsShaders.BlobPointer(code), output, 0, output.Length);
 			return output;
 		}
 		finally

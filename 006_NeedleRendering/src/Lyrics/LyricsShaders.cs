@@ -33,10 +33,10 @@ static partial class LyricsShaders
     static extern int D3DCompile(byte[] source, nuint length, string name, nint defines, nint include, string entry, string target, uint flags1, uint flags2, out nint code, out nint errors);
 
     /// <summary>ID3DBlob::GetBufferPointer, slot 3 of the blob's vtable (after IUnknown's three).</summary>
-    static unsafe nint BlobPointer(nint blob) => ((delegate* unmanaged[Stdcall]<nint, nint>)(*(void***)blob)[3])(blob);
+    internal static unsafe nint BlobPointer(nint blob) => ((delegate* unmanaged[Stdcall]<nint, nint>)(*(void***)blob)[3])(blob);
 
     /// <summary>ID3DBlob::GetBufferSize, slot 4.</summary>
-    static unsafe nuint BlobSize(nint blob) => ((delegate* unmanaged[Stdcall]<nint, nuint>)(*(void***)blob)[4])(blob);
+    internal static unsafe nuint BlobSize(nint blob) => ((delegate* unmanaged[Stdcall]<nint, nuint>)(*(void***)blob)[4])(blob);
 
     /// <summary>
     /// Keyed by entry, target and variant; GetOrAdd may build more than one Lazy under a race, but
