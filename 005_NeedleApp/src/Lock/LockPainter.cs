@@ -346,8 +346,6 @@ sealed class LockPainter : IDisposable
         ctx.DrawImage(under.Output, Vector2.Zero);
     }
 
-    /// <summary>The weekday clock: the day's name as one centred geometry, with the
-    /// date and the time small beneath it.</summary>
     /// <summary>A lettering montage in the weekday face's letters: each text centred in its share (From to To) of the
     /// row that runs from 'origin' across 'rect', all at the one cap height that lets every text fit its share; over
     /// the flat backdrop when asked, in black when tinted, else in the face's white.</summary>
@@ -367,6 +365,8 @@ sealed class LockPainter : IDisposable
         }
     }
 
+    /// <summary>The weekday clock: the day's name as one centred geometry, with the
+    /// date and the time small beneath it.</summary>
     void WeekdayFace(ID2D1DeviceContext ctx, float width, DateTime now, bool glass, bool dark, float yOffset, double clockSize)
     {
         var place = Needle.Lock.LockFace.Weekday(width, clockSize);
