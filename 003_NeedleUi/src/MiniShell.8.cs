@@ -223,6 +223,7 @@ public sealed partial class MiniShell : UserControl
             digits[0].Text = ((int)left.TotalHours).ToString("00");
             digits[1].Text = left.Minutes.ToString("00");
             digits[2].Text = left.Seconds.ToString("00");
+            Rearm(ref saleClock, TimeSpan.FromSeconds(1), saleTick);
         };
         // The first Sync runs with built still false, so it may build the card but does not call
         // saleTick; the digits are first written by a later tick or by SaleSeen.

@@ -365,10 +365,17 @@ public sealed partial class MiniShell : UserControl
 			// than at a fixed rate; with no known end there is nothing to count.
 			if (countdown == null || TrialBanner.Left(App.State.Licence, DateTimeOffset.UtcNow) is not { } left) return;
 			countdown.Text = TrialBanner.Countdown(left);
-			After(TrialBanner.UntilNextTick(left).TotalSeconds, trialTick);
+			Rearm(ref trialClock, TrialBanner.UntilNextTick(left), trialTick);
 		};
 		trialTick();
 		return slot;
+	}
+
+	/// <summary>Sets a card's one-shot clock, made on first use, to run <paramref name="tick"/> after <paramref name="wait"/>.</summary>
+	private void Rearm(ref DispatcherQueueTimer? clock, TimeSpan wait, Action tick)
+	{
+		if (clock is null) { clock = DispatcherQueue.CreateTimer(); clock.IsRepeating = false; clock.Tick += (_, _) => tick(); }
+		clock.Stop(); clock.Interval = wait; clock.Start();
 	}
 
 	private void TrialSeen(bool shown)
