@@ -601,6 +601,8 @@ internal sealed partial class App
             pauseEnd.Stop();
             if (model.LongPauseIn(DateTimeOffset.Now) is { } wait) { pauseEnd.Interval = wait; pauseEnd.Start(); }
         });
+        // Whether the island stays wanted without a leaving hud: EndLevel reads it.
+        lastWanted = IslandWanted(music);
         Guard.Run("island: shown or hidden", () => island.SetVisible(EffectiveAllowed && island.Shown));
         Guard.Run("desktop: the music", () => desktop.Update(settings, model.Track, model.PositionAt, music, EffectiveAllowed, source?.Current?.Aumid, LicenceStatusNow()));
         Guard.Run("taskbar: the scene under it", () => taskbar?.SetScene(desktop.MainSceneLuma));
