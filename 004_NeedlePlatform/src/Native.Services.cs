@@ -119,16 +119,6 @@ public static partial class Native
     public static unsafe partial int ToUnicodeEx(uint vk, uint scan, byte* state, char* buffer, int size, uint flags, nint layout);
 
     // --- power, session and sound
-    public struct POWER_STATUS
-    {
-        public byte ACLineStatus, BatteryFlag, BatteryLifePercent, SystemStatusFlag;
-        public int BatteryLifeTime, BatteryFullLifeTime;
-    }
-
-    [LibraryImport("kernel32.dll", EntryPoint = "GetSystemPowerStatus")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    public static partial bool GetPowerStatus(out POWER_STATUS status);
-
     public struct POWERBROADCAST_SETTING
     {
         public Guid PowerSetting;

@@ -352,7 +352,7 @@ public static partial class Native
     }
 
     [StructLayout(LayoutKind.Sequential)]
-    struct SYSTEM_POWER_STATUS
+    public struct SYSTEM_POWER_STATUS
     {
         public byte ACLineStatus;
         public byte BatteryFlag;
@@ -364,7 +364,7 @@ public static partial class Native
 
     [LibraryImport("kernel32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]
-    private static partial bool GetSystemPowerStatus(out SYSTEM_POWER_STATUS status);
+    public static partial bool GetSystemPowerStatus(out SYSTEM_POWER_STATUS status);
 
     /// <summary>Whether the machine runs on a battery: a laptop or a tablet. BatteryFlag 128 is "no system battery", 255 "unknown".</summary>
     public static bool HasBattery()

@@ -9,14 +9,14 @@ public sealed class PowerWatcher : NativeWindow
 	public PowerWatcher()
 	{
 		Create("Needle.Power", 0, 0, 0, 0, 0, 0);
-		onMains = Native.GetPowerStatus(out var s) && s.ACLineStatus == 1;
+		onMains = Native.GetSystemPowerStatus(out var s) && s.ACLineStatus == 1;
 	}
 
 	public Action<double>? Plugged { get; set; }
 
 	protected override nint? OnMessage(uint msg, nint wParam, nint lParam)
 	{
-		if (msg != WM_POWERBROADCAST || wParam != PBT_APMPOWERSTATUSCHANGE || !Native.GetPowerStatus(out var s)) return null;
+		if (msg != WM_POWERBROADCAST || wParam != PBT_APMPOWERSTATUSCHANGE || !Native.GetSystemPowerStatus(out var s)) return null;
 		bool was = onMains;
 		onMains = s.ACLineStatus == 1;
 		// 255 is an unknown level; a machine without a battery has nothing to show.
