@@ -30,9 +30,6 @@ public sealed class NotchSheetWindow : Window
     /// <summary>Raised once the sheet is put away.</summary>
     public event Action? Closed_;
 
-    [DllImport("user32.dll")]
-    static extern uint GetDpiForWindow(nint hwnd);
-
     public NotchSheetWindow(Size size)
     {
         this.size = size;
@@ -56,7 +53,7 @@ public sealed class NotchSheetWindow : Window
 
     public void SetContent(UIElement content) => host.Child = content;
 
-    double Scale => GetDpiForWindow(WindowNative.GetWindowHandle(this)) is var dpi and > 0 ? dpi / 96.0 : 1;
+    double Scale => Needle.Platform.Native.GetDpiForWindow(WindowNative.GetWindowHandle(this)) is var dpi and > 0 ? dpi / 96.0 : 1;
 
     /// <summary>A new size for the page, kept where the sheet stands.</summary>
     public void Resize(Size to)

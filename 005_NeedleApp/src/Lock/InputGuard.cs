@@ -46,8 +46,6 @@ internal sealed class InputGuard : IDisposable
     private static extern nint WindowFromPoint(POINT point);
     [DllImport("user32.dll")]
     private static extern nint GetAncestor(nint window, uint flags);
-    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
-    private static extern nint GetModuleHandle(string? name);
 
     // Kept in fields so the delegates behind the hooks are never collected while hooked.
     private readonly HookProc keyboardProc;
@@ -77,7 +75,7 @@ internal sealed class InputGuard : IDisposable
     public void Start()
     {
         Active = true;
-        nint module = GetModuleHandle(null);
+        nint module = Needle.Platform.Native.GetModuleHandle(null);
         if (keyboardHook == 0) keyboardHook = SetWindowsHookEx(WH_KEYBOARD_LL, keyboardProc, module, 0);
         if (mouseHook == 0) mouseHook = SetWindowsHookEx(WH_MOUSE_LL, mouseProc, module, 0);
         if (!Hooked) Log.Warn($"needle lock guard: a hook failed ({Marshal.GetLastPInvokeError()})");
