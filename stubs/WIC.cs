@@ -1,28 +1,69 @@
-// Stand-in for Vortice.WIC (not served here): only the types, members and values the program calls.
-// It decodes nothing: a picture comes out 0 x 0 and nothing throws.
+// Replacement for Vortice.WIC (not served here) that hands on to DirectNAot: only the types, members and values the
+// program calls, each forwarding to the real WIC object whose pointer it holds. A failed call throws.
+using System.Runtime.CompilerServices;
 using Vortice.Mathematics;
+using DW = DirectN;
 
 namespace Vortice.WIC;
 
 public class IWICImagingFactory : StandIn
 {
-	public IWICImagingFactory() : base(0) { }
+	// As Vortice does: a new WIC imaging factory, created in-process.
+	public IWICImagingFactory() : base(Create()) { }
 
 	public IWICImagingFactory(nint nativePointer) : base(nativePointer) { }
 
-	public IWICBitmapDecoder CreateDecoderFromStream(Stream stream, DecodeOptions metadataOptions) => Make<IWICBitmapDecoder>();
-	public IWICFormatConverter CreateFormatConverter() => Make<IWICFormatConverter>();
+	static nint Create()
+	{
+		DW.Functions.CoCreateInstance(DW.Constants.CLSID_WICImagingFactory, 0, DW.CLSCTX.CLSCTX_INPROC_SERVER, typeof(DW.IWICImagingFactory).GUID, out nint factory).ThrowOnError();
+		return factory;
+	}
+
+	// The stream's bytes (from its position on) go into a memory IStream of their own, which the decoder
+	// keeps alive for as long as it reads: the managed stream may be closed once this returns.
+	public unsafe IWICBitmapDecoder CreateDecoderFromStream(Stream stream, DecodeOptions metadataOptions)
+	{
+		using var bytes = new MemoryStream();
+		stream.CopyTo(bytes);
+		DW.IStream native;
+		fixed (byte* p = bytes.GetBuffer()) native = DW.Functions.SHCreateMemStream((nint)p, (uint)bytes.Length);
+		// No preferred vendor (a null GUID pointer).
+		Real<DW.IWICImagingFactory>().CreateDecoderFromStream(native, in Unsafe.NullRef<Guid>(), (DW.WICDecodeOptions)metadataOptions, out var decoder).ThrowOnError();
+		return Wrap<IWICBitmapDecoder, DW.IWICBitmapDecoder>(decoder);
+	}
+
+	public IWICFormatConverter CreateFormatConverter()
+	{
+		Real<DW.IWICImagingFactory>().CreateFormatConverter(out var converter).ThrowOnError();
+		return Wrap<IWICFormatConverter, DW.IWICFormatConverter>(converter);
+	}
 }
 
 public class IWICBitmapDecoder(nint nativePointer) : StandIn(nativePointer)
 {
-	public IWICBitmapFrameDecode GetFrame(uint index) => Make<IWICBitmapFrameDecode>();
+	public IWICBitmapFrameDecode GetFrame(uint index)
+	{
+		Real<DW.IWICBitmapDecoder>().GetFrame(index, out var frame).ThrowOnError();
+		return Wrap<IWICBitmapFrameDecode, DW.IWICBitmapFrameDecode>(frame);
+	}
 }
 
 public class IWICBitmapSource(nint nativePointer) : StandIn(nativePointer)
 {
-	public SizeI Size => default;
-	public void CopyPixels(uint stride, byte[] buffer) { }
+	public SizeI Size
+	{
+		get
+		{
+			Real<DW.IWICBitmapSource>().GetSize(out uint width, out uint height).ThrowOnError();
+			return new SizeI((int)width, (int)height);
+		}
+	}
+
+	// The whole picture (no rectangle), rows stride bytes apart.
+	public unsafe void CopyPixels(uint stride, byte[] buffer)
+	{
+		fixed (byte* p = buffer) Real<DW.IWICBitmapSource>().CopyPixels(0, stride, (uint)buffer.Length, (nint)p).ThrowOnError();
+	}
 }
 
 public class IWICBitmapFrameDecode(nint nativePointer) : IWICBitmapSource(nativePointer);
@@ -31,12 +72,14 @@ public class IWICPalette(nint nativePointer) : StandIn(nativePointer);
 
 public class IWICFormatConverter(nint nativePointer) : IWICBitmapSource(nativePointer)
 {
-	public void Initialize(IWICBitmapSource source, Guid destinationFormat, BitmapDitherType dither, IWICPalette? palette, double alphaThresholdPercent, BitmapPaletteType paletteTranslate) { }
+	public void Initialize(IWICBitmapSource source, Guid destinationFormat, BitmapDitherType dither, IWICPalette? palette, double alphaThresholdPercent, BitmapPaletteType paletteTranslate) =>
+		Real<DW.IWICFormatConverter>().Initialize(source.Real<DW.IWICBitmapSource>(), destinationFormat, (DW.WICBitmapDitherType)dither,
+			palette?.Real<DW.IWICPalette>(), alphaThresholdPercent, (DW.WICBitmapPaletteType)paletteTranslate).ThrowOnError();
 }
 
 public static class PixelFormat
 {
-	public static readonly Guid Format32bppRGBA = new("f5c7ad2d-6a8d-43dd-a7a8-a29935261ae9");
+	public static readonly Guid Format32bppRGBA = DW.Constants.GUID_WICPixelFormat32bppRGBA;
 }
 
 public enum DecodeOptions { CacheOnDemand = 0 }
