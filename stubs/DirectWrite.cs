@@ -206,12 +206,16 @@ public class IDWriteTextLayout(nint nativePointer) : IDWriteTextFormat(nativePoi
 		}
 	}
 
-	// Fills as many of lineMetrics as there are lines; fewer slots than lines is a failure, as in DirectWrite.
+	// Fills as many of lineMetrics as there are lines; with fewer slots than lines DirectWrite answers
+	// "not sufficient buffer" and tells the count, which the callers (who read the first line) take as it is.
 	public unsafe void GetLineMetrics(LineMetrics[] lineMetrics, out uint actualLineCount)
 	{
 		var lines = new DW.DWRITE_LINE_METRICS[lineMetrics.Length];
 		fixed (DW.DWRITE_LINE_METRICS* p = lines)
-			Real<DW.IDWriteTextLayout>().GetLineMetrics((nint)p, (uint)lines.Length, out actualLineCount).ThrowOnError();
+		{
+			var hr = Real<DW.IDWriteTextLayout>().GetLineMetrics((nint)p, (uint)lines.Length, out actualLineCount);
+			if (hr != unchecked((int)0x8007007A)) hr.ThrowOnError();
+		}
 		for (int i = 0; i < Math.Min(lines.Length, (int)actualLineCount); i++) lineMetrics[i].Baseline = lines[i].baseline;
 	}
 
