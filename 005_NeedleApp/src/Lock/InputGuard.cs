@@ -1,5 +1,6 @@
 using System.Runtime.InteropServices;
 using Needle.Diagnostics;
+using static Needle.Platform.Native;
 
 namespace Needle.App.Lock;
 
@@ -26,22 +27,8 @@ internal sealed class InputGuard : IDisposable
     private const long TouchSignature = 0xFF515700;
 
     [StructLayout(LayoutKind.Sequential)]
-    private struct KBDLLHOOKSTRUCT { public uint vkCode, scanCode, flags, time; public nint dwExtraInfo; }
-
-    [StructLayout(LayoutKind.Sequential)]
     private struct MSLLHOOKSTRUCT { public int x, y; public uint mouseData, flags, time; public nint dwExtraInfo; }
 
-    [StructLayout(LayoutKind.Sequential)]
-    private struct POINT { public int X, Y; }
-
-    private delegate nint HookProc(int code, nint wParam, nint lParam);
-
-    [DllImport("user32.dll", SetLastError = true)]
-    private static extern nint SetWindowsHookEx(int idHook, HookProc proc, nint module, uint threadId);
-    [DllImport("user32.dll")]
-    private static extern bool UnhookWindowsHookEx(nint hook);
-    [DllImport("user32.dll")]
-    private static extern nint CallNextHookEx(nint hook, int code, nint wParam, nint lParam);
     [DllImport("user32.dll")]
     private static extern nint WindowFromPoint(POINT point);
     [DllImport("user32.dll")]
