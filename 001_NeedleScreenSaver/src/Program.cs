@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.Text;
 using Needle.Diagnostics;
-using Needle.Platform.Lock;
+using Needle.Platform;
 using Microsoft.Win32;
 
 namespace Needle.ScreenSaver;
@@ -197,7 +197,7 @@ static class Program
     /// </summary>
     static void TellFailed(int pid)
     {
-        var delivered = ScreenSaverLink.Tell(ScreenSaverProtocol.HostFailed, pid, $"screen saver ({ExeName})");
+        var delivered = SingleInstance.AskScreenSaver(ScreenSaverProtocol.TrayWindowClass, ScreenSaverProtocol.HostFailed, pid);
         Log.Info($"screen saver ({ExeName}): {BrandName} failed — " +
                  (delivered ? "the running Needle counts it toward the switch's fuse" : "no running Needle to tell"));
     }

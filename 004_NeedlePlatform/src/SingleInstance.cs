@@ -56,6 +56,8 @@ public sealed class SingleInstance : IDisposable
 	public static bool AskScreenSaver(string windowClass, int what, int pid)
 	{
 		var other = Native.FindWindow(windowClass, null);
+		// From the screen saver's own desktop the window is found on the default one.
+		if (other == 0) other = Lock.ScreenSaverLink.OnDefaultDesktop(windowClass);
 		// Only the request with the value 2 hands over the foreground.
 		if (other != 0 && what == 2) HandForegroundTo(other);
 		return other != 0 && Native.PostMessage(other, ScreenSaverMessage, what, pid);

@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
 using Microsoft.Win32;
-using Needle.Diagnostics;
 using Needle.ScreenSaver;
 
 namespace Needle.Platform.Lock;
@@ -46,21 +45,9 @@ public static partial class ScreenSaverLink
     [DllImport("user32.dll", EntryPoint = "GetUserObjectInformationW", CharSet = CharSet.Unicode)]
     static extern bool GetUserObjectInformation(nint handle, int index, [Out] char[] info, int length, out int needed);
 
-    /// <summary>Posts a code with a pid to the running Needle; false when there is no running Needle to tell.</summary>
-    public static bool Tell(int what, int pid, string who)
-    {
-        var tray = Native.FindWindow(ScreenSaverProtocol.TrayWindowClass, null);
-        if (tray == 0) tray = OnDefaultDesktop(ScreenSaverProtocol.TrayWindowClass);
-        if (tray == 0)
-        {
-            Log.Info($"{who}: no running Needle to tell ({what})");
-            return false;
-        }
-        return Native.PostMessage(tray, SingleInstance.ScreenSaverMessage, what, pid);
-    }
-
     /// <summary>The screen saver host telling the running Needle how its Needle Lock went, under its own pid.</summary>
-    public static bool Tell(ScreenSaverMessage message) => Tell((int)message, Environment.ProcessId, "screen saver host");
+    public static bool Tell(ScreenSaverMessage message)
+        => SingleInstance.AskScreenSaver(ScreenSaverProtocol.TrayWindowClass, (int)message, Environment.ProcessId);
 
     /// <summary>The name of the desktop this thread runs on ("Default", "Screen-saver", …); null when it can't be read.</summary>
     public static string? ThisDesktop()
@@ -82,7 +69,7 @@ public static partial class ScreenSaverLink
     }
 
     /// <summary>The first top-level window of a class on the session's default desktop.</summary>
-    static nint OnDefaultDesktop(string windowClass)
+    internal static nint OnDefaultDesktop(string windowClass)
     {
         var desktop = OpenDesktop("Default", 0, false, DesktopReadObjects);
         if (desktop == 0) return 0;
