@@ -215,6 +215,7 @@ internal sealed partial class App
                     model.Apply(Track.Demo, DateTimeOffset.Now);
                     island.SetTrack(model.Track);
                     lyrics.Follow(model.Track, true);
+                    lockLyrics.Song = Needle.Lyrics.LyricsFeed.KeyOf(model.Track);
                     var cover = DemoCover.Make(graphics, fonts);
                     island.SetArtwork(cover);
                     desktop.SetArtwork(cover);
@@ -516,6 +517,8 @@ internal sealed partial class App
         else island.Refresh();
         discord?.Follow(model.Track);
         lyrics.Follow(model.Track, model.LengthKnown);
+        // The lock takes word frames only for the song it shows.
+        lockLyrics.Song = Needle.Lyrics.LyricsFeed.KeyOf(model.Track);
         string key = track?.ArtworkKey ?? "";
         // A new artwork key drops the old bytes, tint and cover at once, so nothing stale is
         // published while the new cover decodes.
