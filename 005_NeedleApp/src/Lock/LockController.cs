@@ -1189,7 +1189,6 @@ internal sealed class LockController : IDisposable
         Safely(() =>
         {
             var (hit, index) = scene.HitTest(x, y);
-            scene.Press(hit, x, y);
             // These hits keep the press held, so that moves continue to drive the scrub or the
             // volume until release.
             hold = hit is LockHit.Previous or LockHit.PlayPause or LockHit.Next or LockHit.Scrub or LockHit.Volume;
@@ -1278,7 +1277,6 @@ internal sealed class LockController : IDisposable
                     return;
                 }
             }
-            scene.Hover(x, y);
         });
     }
 
@@ -1287,7 +1285,6 @@ internal sealed class LockController : IDisposable
         if (scene is null || !window.Main) return;
         Safely(() =>
         {
-            scene.Unpress();
             if (x is { } px && y is { } py && scene.ScrubHeld) scene.HoldScrub(scene.ScrubFractionAt(px, py));
             // A release with no position means the pointer left the window. The scrub is then
             // dropped without seeking.

@@ -27,14 +27,18 @@ internal sealed class LockScene : IDisposable
     private readonly CardPainter cards;
     private readonly Compositor compositor;
     private readonly float width, height, unit, playerLeft, playerTop;
-    private readonly SpriteVisual backdrop, clock, lyricsView, card, vinyl, cover, hint, fontCorner;
+    private readonly SpriteVisual backdrop, clock, stageView, lyricsView, card, vinyl, cover, hint, fontCorner;
     private readonly CardContent content = new CardContent();
     private LockClockFont font;
     private bool clockGlass, record, coverHintSeen, lyricsHintSeen, fontsOpen;
     private ILockLyrics? lyrics;
-    private Artwork? art;
+    private Artwork? art, quietArt;
+    private LockBackdropKind backdropKind;
+    private Artwork? backdropPicture;
+    private double backdropBlur = 1;
+    private bool backdropDarken = true;
+    private LyricsStage? stage;
     private double? scrubHeld;
-    private LockHit pressed, hovered;
     private IDisposable? weather;
 
     public LockScene(LockPainter painter, float width, float height, float scale, bool preview, double playerSize,
@@ -43,6 +47,8 @@ internal sealed class LockScene : IDisposable
         this.painter = painter;
         cards = new CardPainter(painter);
         compositor = painter.Compositor;
+        // Screens past the reference size draw the same layout larger, so the root works in lock
+        // units and only its scale knows the display's pixels.
         Zoom = (float)LockLayout.Zoom(width, height);
         RootScale = scale * Zoom;
         this.width = width / Zoom;
@@ -56,17 +62,21 @@ internal sealed class LockScene : IDisposable
         playerTop = (float)top;
         Root = compositor.CreateContainerVisual();
         Root.Size = new Vector2(this.width, this.height);
+        // Each piece goes on top of the last, so this order is the stacking: the backdrop at the
+        // bottom, the live scene and the words over it, the player over them.
         backdrop = Sprite(new Vector2(this.width, this.height));
         LiveLayer = Layer();
         SceneLayer = Layer();
         clock = Sprite(new Vector2(this.width, playerTop));
         WordLiveLayer = Layer();
+        stageView = Sprite(new Vector2(this.width, this.height));
         lyricsView = Sprite(Vector2.Zero);
         card = Sprite(Vector2.Zero);
         vinyl = Sprite(Vector2.Zero);
         cover = Sprite(Vector2.Zero);
         hint = Sprite(Vector2.Zero);
         fontCorner = Sprite(Vector2.Zero);
+        // A preview is a still picture, which falling weather has no place in.
         if (!preview) weather = WeatherHook?.Invoke(Layer(), Root.Size);
     }
 
@@ -124,9 +134,11 @@ internal sealed class LockScene : IDisposable
         coverHintSeen = coverHint;
         lyricsHintSeen = lyricsHint;
         lyrics = words;
-        art = track is null ? quietCover : artwork;
+        art = artwork;
+        quietArt = quietCover;
         Quiet = track is null;
         content.Track = track;
+        DrawBackdrop();
         DrawClock();
         Place(false);
     }
@@ -140,6 +152,7 @@ internal sealed class LockScene : IDisposable
     public void SetArtwork(Artwork? picture)
     {
         art = picture;
+        if (backdropKind == LockBackdropKind.Cover && !Quiet) DrawBackdrop();
         DrawCover();
         DrawVinyl();
     }
@@ -172,19 +185,31 @@ internal sealed class LockScene : IDisposable
     {
         Quiet = quiet;
         content.Track = quiet ? null : track;
-        if (quiet) { art = quietCover; Mode = LockMode.Normal; SceneView = null; }
+        quietArt = quietCover;
+        if (quiet) { Mode = LockMode.Normal; SceneView = null; }
+        DrawBackdrop();
         Place(true);
     }
 
-    /// <summary>Paints the backdrop: the picture (or the cover) blurred and darkened; draw false only records the pick.</summary>
+    /// <summary>Keeps the backdrop's pick and paints it; draw false only keeps it, for <see cref="Set"/> or
+    /// <see cref="SetQuiet"/> to paint once the music is known.</summary>
     public void SetBackdrop(LockBackdropKind kind, Artwork? picture, double blur, bool darken, bool draw)
     {
-        if (!draw) return;
-        Artwork? under = kind == LockBackdropKind.Cover ? art : picture;
+        (backdropKind, backdropPicture, backdropBlur, backdropDarken) = (kind, picture, blur, darken);
+        if (draw) DrawBackdrop();
+    }
+
+    /// <summary>The picture (or the cover) blurred and darkened behind everything; black where there is none.</summary>
+    private void DrawBackdrop()
+    {
+        // The cover kind shows the song's cover, and with nothing playing the picture kept for the
+        // quiet scene in its place.
+        Artwork? under = backdropKind != LockBackdropKind.Cover ? backdropPicture : Quiet ? quietArt : art;
         if (under is null) { backdrop.Brush = compositor.CreateColorBrush(Windows.UI.Color.FromArgb(255, 0, 0, 0)); return; }
-        using var blurred = painter.Backdrop(under, width, height, RootScale, LockBackdrops.BlurRadius(blur));
+        using var blurred = painter.Backdrop(under, width, height, RootScale, LockBackdrops.BlurRadius(backdropBlur),
+            LockBackdrops.Saturation(backdropKind, Quiet));
         backdrop.Brush = painter.Brush(backdrop.Size, RootScale,
-            ctx => LockPainter.DrawBackdrop(ctx, blurred, width, height, LockBackdrops.Darken(darken)));
+            ctx => LockPainter.DrawBackdrop(ctx, blurred, width, height, backdropDarken ? LockBackdrops.Darken(Quiet) : 0));
     }
 
     /// <summary>A desktop scene in place of the player, or none.</summary>
@@ -209,29 +234,25 @@ internal sealed class LockScene : IDisposable
         }
     }
 
-    private LockPlacement Placement => LockLayout.Place(Mode, record && !Quiet, false, content.ShowDevices);
+    /// <summary>Lyrics in a word style show on the words' stage, which takes the screen in place of the lines.</summary>
+    private bool Staged => LyricsShowing && WordFrame is not null && lyrics is { WordStyle: true };
 
-    private CardShape Shape => Placement.Bare ? CardShape.Bare : CardShape.Normal;
+    private LockPlacement Placement => LockLayout.Place(Mode, record && !Quiet, Staged, content.ShowDevices);
 
-    private float CardUnit => (float)(unit * Shape.Zoom * Placement.CardScale);
+    /// <summary>The card's shape, place and unit in lock units.</summary>
+    private CardFrame Frame => CardFrame.Of(Placement, playerLeft, playerTop, unit);
 
-    private Vector2 CardAt
-    {
-        get
-        {
-            var p = Placement;
-            float cw = (float)Shape.Base.Width * CardUnit;
-            return new Vector2(playerLeft + (float)p.CardCenterX * unit - cw / 2, playerTop + (float)p.CardTop * unit);
-        }
-    }
+    private CardShape Shape => Frame.Shape;
 
     /// <summary>Moves every piece to where the mode puts it, eased over the layout's time when animated.</summary>
     private void Place(bool animated)
     {
         var p = Placement;
         bool player = !Quiet && SceneView is null;
-        float pad = 24 * CardUnit;
-        Move(card, new Vector3(CardAt - new Vector2(pad, pad), 0), player ? (float)p.CardOpacity : 0, animated);
+        var frame = Frame;
+        // The card's sprite reaches past the card by a pad on every side, room for its shadow.
+        float pad = 24 * (float)frame.Unit;
+        Move(card, new Vector3((float)frame.Bounds.X - pad, (float)frame.Bounds.Y - pad, 0), player ? (float)p.CardOpacity : 0, animated);
         float v = (float)p.VinylSize * unit;
         Move(vinyl, new Vector3(playerLeft + (float)p.VinylCenter.X * unit - v / 2, playerTop + (float)p.VinylCenter.Y * unit - v / 2, 0),
             player && record ? (float)p.VinylOpacity : 0, animated);
@@ -246,6 +267,7 @@ internal sealed class LockScene : IDisposable
         DrawCover();
         DrawLyrics();
         DrawHint(p, player);
+        // Anything open over the player hides the backdrop; the live scene under it can rest.
         bool covered = !Quiet && (SceneView is not null || Mode != LockMode.Normal);
         if (covered != BackgroundCovered)
         {
@@ -256,6 +278,8 @@ internal sealed class LockScene : IDisposable
 
     private void Move(Visual visual, Vector3 to, float opacity, bool animated)
     {
+        // Set at once when not animated; else eased there on the compositor, which needs no
+        // further frames from here.
         if (!animated)
         {
             visual.Offset = to;
@@ -338,15 +362,17 @@ internal sealed class LockScene : IDisposable
     {
         if (Quiet) return;
         var shape = Shape;
-        float cu = CardUnit, pad = 24 * cu;
+        float cu = (float)Frame.Unit, pad = 24 * cu;
         card.Size = new Vector2((float)shape.Base.Width * cu + 2 * pad, (float)shape.Base.Height * cu + 2 * pad
             + (content.ShowDevices ? (float)shape.ListHeight * cu : 0));
         double duration = Math.Max(content.Track?.Duration ?? 0, 1);
+        // A held scrub shows where it would drop, not where the song is.
         double shown = scrubHeld is { } f ? f * duration : Math.Clamp(Position(), 0, duration);
         card.Brush = painter.Brush(card.Size, RootScale, ctx =>
         {
             var at = ctx.Transform;
             cards.Body(ctx, pad, cu, shape, content);
+            // The scrub is drawn in its own box, moved back by the room its lifted shadow takes.
             var (sx, sy, sw, sh) = CardPainter.ScrubBox(shape, cu);
             float room = CardPainter.ScrubRoom(cu, content.Opacity);
             ctx.Transform = Matrix3x2.CreateTranslation(pad + sx - room, pad + sy - room) * at;
@@ -403,10 +429,24 @@ internal sealed class LockScene : IDisposable
         });
     }
 
-    /// <summary>The lines around the one sung now, the current one bright.</summary>
+    /// <summary>The lines from the one sung now, the current one bright; in a word style, the words' stage.</summary>
     private void DrawLyrics()
     {
+        bool staged = Staged;
+        stageView.Opacity = staged ? 1 : 0;
+        if (stage is not null) stage.Visible = staged;
+        lyrics?.WordsSeen(this, staged);
         if (!LyricsShowing || lyrics is null) return;
+        if (staged)
+        {
+            // The words draw on their own swap chain and paint thread, as the desktop's do, so
+            // they move between the line changes this scene redraws at.
+            stage ??= LyricsStage.TryCreate(() => WordFrame?.Invoke(Position(), content.Track?.Playing == true, art),
+                (int)(width * RootScale), (int)(height * RootScale), painter.Fonts);
+            stageView.Brush ??= stage?.Brush(compositor);
+            stage?.Poke();
+            return;
+        }
         float w = (float)LockLayout.LyricsSize.Width * unit, h = (float)LockLayout.LyricsSize.Height * unit;
         lyricsView.Size = new Vector2(w, h);
         var lines = lyrics.Lines;
@@ -425,6 +465,7 @@ internal sealed class LockScene : IDisposable
 
     private static int CurrentLine(IReadOnlyList<LockLyricLine> lines, double at)
     {
+        // -1 before the first line starts, which then shows from the top, dimmed.
         int now = -1;
         for (int i = 0; i < lines.Count && lines[i].Time <= at; i++) now = i;
         return now;
@@ -458,13 +499,12 @@ internal sealed class LockScene : IDisposable
     /// <summary>What a point in lock units hits; scrub and volume carry their fraction in thousandths.</summary>
     public (LockHit Hit, int Index) HitTest(double x, double y)
     {
+        // The font corner is there with or without music; the cover lies over the vinyl and the card.
         if (FontCornerHit(x, y) is { } corner) return corner;
         if (Quiet || SceneView is not null) return (LockHit.None, 0);
         if (Inside(cover, x, y)) return (LockHit.Cover, 0);
         if (record && Inside(vinyl, x, y)) return (LockHit.Vinyl, 0);
-        var at = CardAt;
-        float cu = CardUnit;
-        var (hit, ordinal) = Shape.HitTest((x - at.X) / cu, (y - at.Y) / cu, content.State(Shape));
+        var (hit, ordinal) = Frame.HitTest(x, y, content.State(Shape));
         return hit switch
         {
             CardHit.Previous => (LockHit.Previous, 0),
@@ -479,33 +519,15 @@ internal sealed class LockScene : IDisposable
         };
     }
 
+    /// <summary>A faded-out piece is not there to hit.</summary>
     private static bool Inside(Visual v, double x, double y)
         => v.Opacity > 0 && x >= v.Offset.X && y >= v.Offset.Y && x < v.Offset.X + v.Size.X && y < v.Offset.Y + v.Size.Y;
-
-    public void Press(LockHit hit, double x, double y)
-    {
-        pressed = hit;
-        DrawCard();
-    }
-
-    public void Unpress()
-    {
-        pressed = LockHit.None;
-        DrawCard();
-    }
-
-    public void Hover(double? x, double? y)
-    {
-        LockHit now = x is { } px && y is { } py ? HitTest(px, py).Hit : LockHit.None;
-        if (now == hovered) return;
-        hovered = now;
-        DrawCard();
-    }
 
     /// <summary>The wheel over the device list scrolls it.</summary>
     public void Wheel(double x, double y, int delta)
     {
         if (!content.ShowDevices || HitTest(x, y).Hit != LockHit.Device) return;
+        // The list scrolls a row a notch and stops where its last row shows.
         int rows = (int)(Shape.ListHeight / CardShape.Row);
         content.DeviceTop = Math.Clamp(content.DeviceTop - Math.Sign(delta), 0, Math.Max(0, content.Outputs.Count - rows));
         DrawCard();
@@ -526,12 +548,7 @@ internal sealed class LockScene : IDisposable
         return dropped;
     }
 
-    public double ScrubFractionAt(double x, double y)
-    {
-        var (left, right) = Shape.ScrubEnds(content.Track?.Duration ?? 0);
-        double kx = (x - CardAt.X) / CardUnit;
-        return Math.Clamp((kx - left) / Math.Max(1, right - left), 0, 1);
-    }
+    public double ScrubFractionAt(double x, double y) => Frame.ScrubFraction(x, content.Track?.Duration ?? 0);
 
     public void HoldVolume(bool held)
     {
@@ -543,7 +560,7 @@ internal sealed class LockScene : IDisposable
     public double VolumeFractionAt(double x, double y)
     {
         var shape = Shape;
-        double kx = (x - CardAt.X) / CardUnit;
+        double kx = Frame.ToCard(x, y).X;
         return Math.Clamp((kx - shape.Pad.Leading) / Math.Max(1, shape.Inner - 20), 0, 1);
     }
 
@@ -563,6 +580,9 @@ internal sealed class LockScene : IDisposable
 
     public void Dispose()
     {
+        lyrics?.WordsSeen(this, false);
+        // Its paint thread is let go off this one, which need not wait for it.
+        if (stage is not null) LyricsStage.Release(stage);
         weather?.Dispose();
         Root.Children.RemoveAll();
         Root.Dispose();
