@@ -455,7 +455,7 @@ internal sealed partial class App
 			var selling = OtherFlag("licenseSelling", s);
 			var tryDays = OtherInt("licenseTrialDays", s) is int days and >= 0 and <= 365 ? days : (int?)null;
 			var tryOver = OtherFlag("licenseTestTrialOver", s);
-			options = new LicenceOptions(selling, true, tryDays, tryOver,
+			options = new LicenceOptions(true, selling, tryDays, tryOver,
 				OtherFlag("licenseTestTrial", s));
 		}
 		if (!dev)

@@ -2,10 +2,11 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using Needle.App;
+using Needle.Updates;
 
 namespace Needle.Tests.App;
 
-/// <summary>An update file whose first download breaks off: the next try asks only for the rest.</summary>
+/// <summary>An update file whose first download breaks off: the clean between tries keeps the part, and the next try asks only for the rest.</summary>
 public class UpdateDownloaderTests : IDisposable
 {
 	private readonly TcpListener server = new(IPAddress.Loopback, 0);
@@ -49,9 +50,14 @@ public class UpdateDownloaderTests : IDisposable
 	[Fact]
 	public async Task ABrokenDownloadGoesOnFromWhereItStopped()
 	{
-		var target = Path.Combine(folder, "Needle-full.nupkg");
-		var port = ((IPEndPoint)server.LocalEndpoint).Port;
-		await new UpdateDownloader().DownloadFile($"http://127.0.0.1:{port}/Needle-full.nupkg", target, _ => { }, null, 30);
+		// Velopack hands the downloader "<package>.partial"; the first try is cancelled once its four bytes are down.
+		var target = Path.Combine(folder, "Needle-full.nupkg.partial");
+		var url = $"http://127.0.0.1:{((IPEndPoint)server.LocalEndpoint).Port}/Needle-full.nupkg";
+		using var cancel = new CancellationTokenSource();
+		await Assert.ThrowsAnyAsync<Exception>(() => new UpdateDownloader().DownloadFile(url, target, _ => cancel.Cancel(), null, 30, cancel.Token));
+		foreach (var name in UpdatePackages.ToDelete(Directory.GetFiles(folder).Select(Path.GetFileName).OfType<string>().ToList(), "Needle-full.nupkg", false))
+			File.Delete(Path.Combine(folder, name));
+		await new UpdateDownloader().DownloadFile(url, target, _ => { }, null, 30);
 		Assert.Equal(Whole, File.ReadAllBytes(target));
 		Assert.Equal(["", "bytes=4-"], ranges);
 	}

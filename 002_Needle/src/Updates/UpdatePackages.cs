@@ -11,7 +11,8 @@ public static class UpdatePackages
         var kept = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { keep };
         if (!had)
         {
-            kept.Add(keep + ".resume");
+            // Velopack downloads to "<package>.partial", and UpdateDownloader's part file is that name + ".resume".
+            kept.Add(keep + ".partial.resume");
             if (Base(present, keep) is { } base_) kept.Add(base_);
         }
         return present.Where(name => !kept.Contains(name)).ToList();
