@@ -11,23 +11,12 @@ namespace Needle.Platform;
 /// </summary>
 public static class LicenceStores
 {
-	const string InstallAccount = "install-id";
-
 	public static IReadOnlyList<IKeptNumbers> Places() =>
 		[new FileNumbers(NeedleData.LicenceStateFile), new RegistryNumbers(@"Software\Needle\Licence")];
 
-	/// <summary>The device ids: firmware uuid, then machine guid, then a number this install keeps in <paramref name="places"/>.</summary>
-	public static DeviceIds Ids(IReadOnlyList<IKeptNumbers> places) => LicenceDevice.Choose(SystemUuid(), MachineGuid(), () =>
-	{
-		foreach (var place in places)
-			try { if (place.Get(InstallAccount) is { } kept) return kept; }
-			catch (Exception) { }
-		double made = Random.Shared.Next(1, int.MaxValue);
-		foreach (var place in places)
-			try { place.Set(InstallAccount, made); }
-			catch (Exception) { }
-		return made;
-	});
+	/// <summary>The device ids: firmware uuid, then machine guid, then the number this install keeps in <paramref name="places"/>.</summary>
+	public static DeviceIds Ids(IReadOnlyList<IKeptNumbers> places) =>
+		LicenceDevice.Choose(SystemUuid(), MachineGuid(), () => LicenceDevice.InstallId(places));
 
 	/// <summary>HKLM\SOFTWARE\Microsoft\Cryptography MachineGuid, from the 64-bit view; null when unreadable.</summary>
 	public static string? MachineGuid()

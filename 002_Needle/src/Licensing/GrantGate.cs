@@ -29,7 +29,7 @@ public static partial class GrantGate
         // The previous device still counts, but only for a grant issued before the cut-off.
         return oldDevice is not null
             && granted == oldDevice
-            && ReleaseTimes.IssuedBefore(issued, until: oldDeviceUntil);
+            && Licence.IssuedBefore(issued, until: oldDeviceUntil);
     }
 
     /// <summary>
@@ -39,42 +39,6 @@ public static partial class GrantGate
     /// </summary>
     public static bool IsSignedGrant(byte[]? blob, byte[]? helperPublicKey)
         => Grant(blob, helperPublicKey) is not null;
-}
-
-/// <summary>
-/// Whether the instant a grant was issued falls before a given point, read as UTC.
-/// </summary>
-internal static class ReleaseTimes
-{
-    /// <summary>
-    /// Whether the instant <paramref name="issued"/> falls before <paramref name="until"/>.
-    /// Empty or unparseable input answers no.
-    /// </summary>
-    internal static bool IssuedBefore(string? issued, DateTimeOffset until)
-    {
-        // Null, empty and blank strings answer no before any parsing, so a grant with no issue
-        // time never qualifies for the previous device.
-        if (string.IsNullOrWhiteSpace(issued)) return false;
-
-        var invariant = System.Globalization.CultureInfo.InvariantCulture;
-
-        // A number is an instant: seconds since the Unix epoch, or milliseconds when it is
-        // too large to be seconds. Anything not a plausible instant answers no.
-        if (double.TryParse(issued, System.Globalization.NumberStyles.Float, invariant, out var raw))
-        {
-            // Values above 1e11 are read as milliseconds: 1700000000000 becomes 1700000000
-            // seconds, while 1700000000 is already seconds.
-            var seconds = raw > 1e11 ? raw / 1000 : raw;
-            // The upper bound is the start of the year 3000 in Unix seconds; negative or later
-            // values answer no, as does an instant equal to the cut-off.
-            return seconds >= 0 && seconds < 32_503_680_000d && seconds < until.ToUnixTimeSeconds();
-        }
-
-        // Anything else is read as calendar time; a value without an offset is taken as UTC.
-        return DateTimeOffset.TryParse(issued, invariant,
-            System.Globalization.DateTimeStyles.AssumeUniversal, out var parsed)
-            && parsed < until;
-    }
 }
 
 /// <summary>
