@@ -121,9 +121,11 @@ public static partial class RenderCli
         var logFile = Path.Combine(folder, "log.txt");
         Other("log: one line (open, append, close, as Log.Write)", Ms(() => { var w = new StreamWriter(logFile, append: true); try { w.WriteLine("30/05/2026 12:34:56 Started in the background"); } finally { w.Close(); } }, 100));
         var mixerState = new MixerState(stateCold.Outputs, "a", 0.5, false, stateCold.PickerApps, true, 0.6);
-        Other("ui: the state message as a line, no cover", Ms(() => new List<string>(), 50));
+        var stateMessage = new Needle.Ipc.UiMessage { Type = "state", Settings = new Needle.Settings.NeedleSettings(), Track = new Needle.Ipc.TrackState(song, 42, 0, song.ArtworkKey), Mixer = mixerState };
+        Other("ui: the state message as a line, no cover", Ms(() => stateMessage.ToLine(), 50));
         var coverBytes = await BigCover(640).EncodePngAsync();
-        Other($"ui: the state message as a line, with a {coverBytes.Length / 1024} KB cover", Ms(() => new List<string>(), 10));
+        stateMessage.Artwork = coverBytes;
+        Other($"ui: the state message as a line, with a {coverBytes.Length / 1024} KB cover", Ms(() => stateMessage.ToLine(), 10));
         var t = System.Diagnostics.Stopwatch.GetTimestamp();
         // A fresh compositor and graphics are built here, apart from g, so their start-up cost is
         // measured as a new one would be; they are disposed at once.
