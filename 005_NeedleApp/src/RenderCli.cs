@@ -39,8 +39,8 @@ public static partial class RenderCli
 		text.AppendLine();
 		text.AppendLine($"| group | songs | confirmed | of them ≤ {Num(0.02)} (the same file) | confirmed and big ≥ {1000} px |");
 		text.AppendLine("|---|---|---|---|---|");
-		// Each group gets its own line, then one extra "all" group over every row; with no rows,
-		// First() on the empty grouping would throw.
+		// Each group gets its own line, then one extra "all" group over every row; CoverCheck hands
+		// over at least one row, so First() has its group.
 		foreach (var part in rows.GroupBy(r => r.Song.Group).Append(rows.GroupBy(_ => "all").First()))
 		{
 			var total = part.Count();
