@@ -7,8 +7,9 @@ namespace Needle.App;
 /// <summary>
 /// STAND-IN for the cover enlarger. The real one runs a learned ×4 upscaling model over the cover
 /// in pieces, on the GPU or the processor, or in a helper process. No package here serves that
-/// model, so it is not rebuilt: this stand-in enlarges nothing (every ask answers null) and
-/// <see cref="LastRun"/> says so. <see cref="Encode"/> is the plain picture encoder and works.
+/// model, so it is not rebuilt: this stand-in enlarges the cover four times with Windows' own
+/// scaling (BitmapTransform, Fant) and hands back the JPEG, and <see cref="LastRun"/> says so; the
+/// helper process has no stand-in (it answers null). <see cref="Encode"/> is the plain picture encoder.
 /// </summary>
 public sealed class CoverEnlarger : IDisposable
 {
@@ -23,7 +24,24 @@ public sealed class CoverEnlarger : IDisposable
 	public string LastRun { get; private set; } = "no model (stand-in)";
 
 	/// <summary>The cover four times as large, as a JPEG; null when it can't be enlarged.</summary>
-	public Task<byte[]?> EnlargeAsync(byte[] cover) => Task.FromResult<byte[]?>(null);
+	public async Task<byte[]?> EnlargeAsync(byte[] cover)
+	{
+		try
+		{
+			using var stream = new MemoryStream(cover);
+			var decoder = await BitmapDecoder.CreateAsync(stream.AsRandomAccessStream());
+			var transform = new BitmapTransform { ScaledWidth = decoder.PixelWidth * 4, ScaledHeight = decoder.PixelHeight * 4, InterpolationMode = BitmapInterpolationMode.Fant };
+			var pixels = await decoder.GetPixelDataAsync(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Premultiplied, transform,
+				ExifOrientationMode.RespectExifOrientation, ColorManagementMode.DoNotColorManage);
+			LastRun = "Windows' Fant scaling (stand-in)";
+			return await Encode(pixels.DetachPixelData(), (int)transform.ScaledWidth, (int)transform.ScaledHeight, BitmapEncoder.JpegEncoderId);
+		}
+		catch (Exception e)
+		{
+			LastRun = "not enlarged: " + e.Message;
+			return null;
+		}
+	}
 
 	/// <summary>The same, run in a helper process; null when it can't be enlarged.</summary>
 	public static Task<byte[]?> EnlargeInHelperAsync(byte[] cover, CancellationToken cancel) => Task.FromResult<byte[]?>(null);
