@@ -252,7 +252,7 @@ public sealed partial class LyricsEngine
         (float)(c <= .04045 ? c / 12.92 : Math.Pow((Math.Clamp(c, 0.0, 1.0) + .055) / 1.055, 2.4));
 
     // The sRGB ink in Oklab: lightness, then the two colour axes.
-    internal static Vector3 GlowOkLab(Ink ink)
+    public static Vector3 GlowOkLab(Ink ink)
     {
         var (r, g, b) = (GlowLinear(ink.R), GlowLinear(ink.G), GlowLinear(ink.B));
         var l = MathF.Cbrt(.4122214708f * r + .5363325363f * g + .0514459929f * b);
@@ -263,7 +263,7 @@ public sealed partial class LyricsEngine
             .0259040371f * l + .7827717662f * m - .8086757660f * s);
     }
 
-    private static Vector3 GlowOkLinear(Vector3 lab)
+    public static Vector3 GlowOkLinear(Vector3 lab)
     {
         float l1 = lab.X + .3963377774f * lab.Y + .2158037573f * lab.Z,
               m1 = lab.X - .1055613458f * lab.Y - .0638541728f * lab.Z,
