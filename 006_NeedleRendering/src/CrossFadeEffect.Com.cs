@@ -67,34 +67,26 @@ public static partial class CrossFadeEffect
 		fixed (char* c = Name) return WindowsCreateString(c, (uint)Name.Length, out *name);
 	}
 
-	unsafe static void** MakeEffectVtbl()
-	{
-		var v = (void**)NativeMemory.Alloc(8, (nuint)sizeof(nint));
-		v[0] = (delegate* unmanaged[Stdcall]<nint, Guid*, nint*, int>)&EffectQueryInterface;
-		v[1] = (delegate* unmanaged[Stdcall]<nint, uint>)&EffectAddRef;
-		v[2] = (delegate* unmanaged[Stdcall]<nint, uint>)&EffectRelease;
-		v[3] = (delegate* unmanaged[Stdcall]<nint, uint*, Guid**, int>)&GetIids;
-		v[4] = (delegate* unmanaged[Stdcall]<nint, nint*, int>)&GetRuntimeClassName;
-		v[5] = (delegate* unmanaged[Stdcall]<nint, int*, int>)&GetTrustLevel;
-		v[6] = (delegate* unmanaged[Stdcall]<nint, nint*, int>)&GetName;
-		v[7] = (delegate* unmanaged[Stdcall]<nint, nint, int>)&PutName;
-		return v;
-	}
+	unsafe static void** MakeEffectVtbl() => EffectVtbl.Of(
+		(nint)(delegate* unmanaged[Stdcall]<nint, Guid*, nint*, int>)&EffectQueryInterface,
+		(nint)(delegate* unmanaged[Stdcall]<nint, uint>)&EffectAddRef,
+		(nint)(delegate* unmanaged[Stdcall]<nint, uint>)&EffectRelease,
+		(nint)(delegate* unmanaged[Stdcall]<nint, uint*, Guid**, int>)&GetIids,
+		(nint)(delegate* unmanaged[Stdcall]<nint, nint*, int>)&GetRuntimeClassName,
+		(nint)(delegate* unmanaged[Stdcall]<nint, int*, int>)&GetTrustLevel,
+		(nint)(delegate* unmanaged[Stdcall]<nint, nint*, int>)&GetName,
+		(nint)(delegate* unmanaged[Stdcall]<nint, nint, int>)&PutName);
 
-	unsafe static void** MakeInteropVtbl()
-	{
-		var v = (void**)NativeMemory.Alloc(9, (nuint)sizeof(nint));
-		v[0] = (delegate* unmanaged[Stdcall]<nint, Guid*, nint*, int>)&InteropQueryInterface;
-		v[1] = (delegate* unmanaged[Stdcall]<nint, uint>)&InteropAddRef;
-		v[2] = (delegate* unmanaged[Stdcall]<nint, uint>)&InteropRelease;
-		v[3] = (delegate* unmanaged[Stdcall]<nint, Guid*, int>)&GetEffectId;
-		v[4] = (delegate* unmanaged[Stdcall]<nint, char*, uint*, int*, int>)&GetNamedPropertyMapping;
-		v[5] = (delegate* unmanaged[Stdcall]<nint, uint*, int>)&GetPropertyCount;
-		v[6] = (delegate* unmanaged[Stdcall]<nint, uint, nint*, int>)&GetProperty;
-		v[7] = (delegate* unmanaged[Stdcall]<nint, uint, nint*, int>)&GetSource;
-		v[8] = (delegate* unmanaged[Stdcall]<nint, uint*, int>)&GetSourceCount;
-		return v;
-	}
+	unsafe static void** MakeInteropVtbl() => EffectVtbl.Of(
+		(nint)(delegate* unmanaged[Stdcall]<nint, Guid*, nint*, int>)&InteropQueryInterface,
+		(nint)(delegate* unmanaged[Stdcall]<nint, uint>)&InteropAddRef,
+		(nint)(delegate* unmanaged[Stdcall]<nint, uint>)&InteropRelease,
+		(nint)(delegate* unmanaged[Stdcall]<nint, Guid*, int>)&GetEffectId,
+		(nint)(delegate* unmanaged[Stdcall]<nint, char*, uint*, int*, int>)&GetNamedPropertyMapping,
+		(nint)(delegate* unmanaged[Stdcall]<nint, uint*, int>)&GetPropertyCount,
+		(nint)(delegate* unmanaged[Stdcall]<nint, uint, nint*, int>)&GetProperty,
+		(nint)(delegate* unmanaged[Stdcall]<nint, uint, nint*, int>)&GetSource,
+		(nint)(delegate* unmanaged[Stdcall]<nint, uint*, int>)&GetSourceCount);
 
 	/// <summary>A float as a Windows.Foundation.PropertyValue (IPropertyValueStatics.CreateSingle, slot 14).</summary>
 	unsafe static nint Box(float value)

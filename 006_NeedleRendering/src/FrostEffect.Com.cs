@@ -61,34 +61,26 @@ public static partial class FrostEffect
       catch (Exception e) { return e.HResult != 0 ? e.HResult : E_INVALIDARG; }
    }
 
-   private static unsafe void** MakeEffectVtbl()
-   {
-      var v = (void**)NativeMemory.Alloc(8, (nuint)sizeof(nint));
-      v[0] = (delegate* unmanaged[Stdcall]<nint, Guid*, nint*, int>)&EffectQueryInterface;
-      v[1] = (delegate* unmanaged[Stdcall]<nint, uint>)&EffectAddRef;
-      v[2] = (delegate* unmanaged[Stdcall]<nint, uint>)&EffectRelease;
-      v[3] = (delegate* unmanaged[Stdcall]<nint, uint*, Guid**, int>)&GetIids;
-      v[4] = (delegate* unmanaged[Stdcall]<nint, nint*, int>)&GetRuntimeClassName;
-      v[5] = (delegate* unmanaged[Stdcall]<nint, int*, int>)&GetTrustLevel;
-      v[6] = (delegate* unmanaged[Stdcall]<nint, nint*, int>)&GetName;
-      v[7] = (delegate* unmanaged[Stdcall]<nint, nint, int>)&PutName;
-      return v;
-   }
+   private static unsafe void** MakeEffectVtbl() => EffectVtbl.Of(
+      (nint)(delegate* unmanaged[Stdcall]<nint, Guid*, nint*, int>)&EffectQueryInterface,
+      (nint)(delegate* unmanaged[Stdcall]<nint, uint>)&EffectAddRef,
+      (nint)(delegate* unmanaged[Stdcall]<nint, uint>)&EffectRelease,
+      (nint)(delegate* unmanaged[Stdcall]<nint, uint*, Guid**, int>)&GetIids,
+      (nint)(delegate* unmanaged[Stdcall]<nint, nint*, int>)&GetRuntimeClassName,
+      (nint)(delegate* unmanaged[Stdcall]<nint, int*, int>)&GetTrustLevel,
+      (nint)(delegate* unmanaged[Stdcall]<nint, nint*, int>)&GetName,
+      (nint)(delegate* unmanaged[Stdcall]<nint, nint, int>)&PutName);
 
-   private static unsafe void** MakeInteropVtbl()
-   {
-      var v = (void**)NativeMemory.Alloc(9, (nuint)sizeof(nint));
-      v[0] = (delegate* unmanaged[Stdcall]<nint, Guid*, nint*, int>)&InteropQueryInterface;
-      v[1] = (delegate* unmanaged[Stdcall]<nint, uint>)&InteropAddRef;
-      v[2] = (delegate* unmanaged[Stdcall]<nint, uint>)&InteropRelease;
-      v[3] = (delegate* unmanaged[Stdcall]<nint, Guid*, int>)&GetEffectId;
-      v[4] = (delegate* unmanaged[Stdcall]<nint, char*, uint*, int*, int>)&GetNamedPropertyMapping;
-      v[5] = (delegate* unmanaged[Stdcall]<nint, uint*, int>)&GetPropertyCount;
-      v[6] = (delegate* unmanaged[Stdcall]<nint, uint, nint*, int>)&GetProperty;
-      v[7] = (delegate* unmanaged[Stdcall]<nint, uint, nint*, int>)&GetSource;
-      v[8] = (delegate* unmanaged[Stdcall]<nint, uint*, int>)&GetSourceCount;
-      return v;
-   }
+   private static unsafe void** MakeInteropVtbl() => EffectVtbl.Of(
+      (nint)(delegate* unmanaged[Stdcall]<nint, Guid*, nint*, int>)&InteropQueryInterface,
+      (nint)(delegate* unmanaged[Stdcall]<nint, uint>)&InteropAddRef,
+      (nint)(delegate* unmanaged[Stdcall]<nint, uint>)&InteropRelease,
+      (nint)(delegate* unmanaged[Stdcall]<nint, Guid*, int>)&GetEffectId,
+      (nint)(delegate* unmanaged[Stdcall]<nint, char*, uint*, int*, int>)&GetNamedPropertyMapping,
+      (nint)(delegate* unmanaged[Stdcall]<nint, uint*, int>)&GetPropertyCount,
+      (nint)(delegate* unmanaged[Stdcall]<nint, uint, nint*, int>)&GetProperty,
+      (nint)(delegate* unmanaged[Stdcall]<nint, uint, nint*, int>)&GetSource,
+      (nint)(delegate* unmanaged[Stdcall]<nint, uint*, int>)&GetSourceCount);
 
    /// <summary>
    /// A value as a Windows.Foundation.PropertyValue; the type code is also the slot of its Create method on
