@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using Needle.Diagnostics;
 using Needle.Launch;
 using Needle.Platform;
 using Needle.Platform.Taskbar;
@@ -34,7 +33,6 @@ internal static class Program
 			return RenderCli.CoverCheck(args.ElementAtOrDefault(c + 1) ?? ".");
 		if (ScreenSaverProtocol.HostPid(args) is int scrPid)
 		{
-			Log.FileName = ScreenSaverProtocol.HostLog;
 			ScreenSaverHost.Run(scrPid);
 			return 0;
 		}
