@@ -152,7 +152,7 @@ public static partial class RenderCli
     }
 
     /// <summary>Whether a pose picture name passes the pose filter; no filter lets every pose through.</summary>
-    internal static bool PoseWanted(string name) => PoseFilter == null || PoseFilter.Any(p => name.StartsWith(p, StringComparison.Ordinal));
+    private static bool PoseWanted(string name) => PoseFilter == null || PoseFilter.Any(p => name.StartsWith(p, StringComparison.Ordinal));
 
     /// <summary>The pictures are taken at 2x so labels stay readable; --scale 1..4 overrides.</summary>
     private static float NotchScale()

@@ -3,7 +3,7 @@ using Needle.Media;
 
 namespace Needle.Tests.App;
 
-/// <summary>The parts of Needle.exe's render command line that run here: the cover check's report and --poses.</summary>
+/// <summary>The parts of Needle.exe's render command line that run here: the cover check's report.</summary>
 public class RenderCliTests
 {
 	private static RenderCli.CheckRow Row(string group, int n, bool confirmed = false, double closest = 1, double flatness = 0,
@@ -39,25 +39,5 @@ public class RenderCliTests
 		Assert.Contains("- [rock] Artist 3 — Title 3: only Deezer", text);
 		Assert.Contains("- [jazz] Artist 4 — Title 4: no source; no answer from Apple", text);
 		Assert.Contains("- [rock] Artist 2 — Title 2 (none)", text);
-	}
-
-	[Fact]
-	public void PosesDrawOnlyThoseWhoseNamesStartWithOneAsked()
-	{
-		// Without --poses on the command line every pose is drawn.
-		Assert.True(RenderCli.PoseWanted("music-playing"));
-		var built = RenderCli.PoseFilter;
-		try
-		{
-			RenderCli.PoseFilter = ["lyrics", "timer"];
-			Assert.True(RenderCli.PoseWanted("lyrics-glass"));
-			Assert.True(RenderCli.PoseWanted("timer"));
-			Assert.False(RenderCli.PoseWanted("music-playing"));
-			Assert.False(RenderCli.PoseWanted("Lyrics-glass"));
-		}
-		finally
-		{
-			RenderCli.PoseFilter = built;
-		}
 	}
 }

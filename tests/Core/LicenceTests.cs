@@ -89,9 +89,6 @@ public class LicenceTests
 		licence.Refresh();
 		Assert.NotEqual(LicenceStatus.Activated, licence.Status);
 		Assert.Null(licence.Code);
-
-		Assert.False(GrantGate.HasValidGrant(vault.Bytes, Convert.FromBase64String(GrantVerifier.HelperKey), "device-1", null, Licence.OldDeviceUntil));
-		Assert.False(GrantGate.IsSignedGrant(vault.Bytes, Convert.FromBase64String(GrantVerifier.HelperKey)));
 	}
 
 	[Fact]

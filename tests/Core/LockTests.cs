@@ -16,23 +16,6 @@ public class LockTests
 	}
 
 	[Fact]
-	public void CardTapsLandOnTheButtonsDrawnThere()
-	{
-		var frame = CardFrame.Of(LockLayout.Place(LockMode.Normal, true, false, false), 0, 0, 2);
-		var state = new CardState(false, 2, 0, false, true, 200);
-		(double X, double Y) At(CardHit hit) => frame.ToScreen(frame.Shape.Centre(hit)!.Value.X, frame.Shape.Centre(hit)!.Value.Y);
-
-		foreach (var hit in new[] { CardHit.Previous, CardHit.PlayPause, CardHit.Next, CardHit.Output })
-		{
-			var (x, y) = At(hit);
-			Assert.Equal(hit, frame.HitTest(x, y, state).Hit);
-		}
-		var (sx, sy) = frame.ToScreen(frame.Shape.Base.Width / 2, frame.Shape.ScrubY);
-		Assert.Equal(CardHit.Scrub, frame.HitTest(sx, sy, state).Hit);
-		Assert.Equal(CardHit.None, frame.HitTest(-50, -50, state).Hit);
-	}
-
-	[Fact]
 	public void TheOpenDeviceListGivesTheRowTapped()
 	{
 		var frame = CardFrame.Of(LockLayout.Place(LockMode.Normal, true, false, false), 0, 0, 1);

@@ -16,6 +16,14 @@ public class HotkeyChordTests
 	}
 }
 
+/// <summary>Tests that point XDG_DATA_HOME (the data folder here) at a temp folder run alone: the variable is the whole run's.</summary>
+[CollectionDefinition(Name, DisableParallelization = true)]
+public class DataFolderTests
+{
+	public const string Name = "data folder";
+}
+
+[Collection(DataFolderTests.Name)]
 public class WeatherCacheTests
 {
 	[Fact]

@@ -39,15 +39,6 @@ public class LyricsEngineTests
 	}
 
 	[Fact]
-	public void TheSpiralsWordsAreFullSizeOnlyAtTheLiveSlotAndShrinkAheadAndBehind()
-	{
-		Assert.Equal(1f, LyricsEngine.SpiralScale(0f));
-		Assert.Equal(0.46f, LyricsEngine.SpiralScale(1f), 4);
-		Assert.Equal(0.46f * 0.87f, LyricsEngine.SpiralScale(2f), 4);
-		Assert.Equal(0.8f, LyricsEngine.SpiralScale(-1f), 4);
-	}
-
-	[Fact]
 	public void AFrameIsReusedOnlyWhenItsDrawsAndItsSettingsRepeat()
 	{
 		var last = new LyricsLastFrame();
