@@ -1,44 +1,94 @@
-// Stand-in for Vortice.Direct2D1.Effects (not served here): the built-in effects the program creates.
-// Each keeps the values set on it and produces nothing.
+// Replacement for Vortice.Direct2D1.Effects (not served here): the built-in effects the program creates. Each is the
+// real Direct2D effect, made by its CLSID on the given context through DirectNAot; its properties are the effect's own
+// values, read and written by index.
 using System.Numerics;
+using DirectN;
 
 namespace Vortice.Direct2D1.Effects;
 
-public sealed class GaussianBlur(ID2D1DeviceContext context) : ID2D1Effect(0)
+public sealed class GaussianBlur(ID2D1DeviceContext context) : ID2D1Effect(context.CreateEffect(Constants.CLSID_D2D1GaussianBlur))
 {
-	public float StandardDeviation { get; set; } = 3;
-	public BorderMode BorderMode { get; set; }
-	public GaussianBlurOptimization Optimization { get; set; }
+	public float StandardDeviation
+	{
+		get => GetValue<float>((uint)D2D1_GAUSSIANBLUR_PROP.D2D1_GAUSSIANBLUR_PROP_STANDARD_DEVIATION);
+		set => SetValue((uint)D2D1_GAUSSIANBLUR_PROP.D2D1_GAUSSIANBLUR_PROP_STANDARD_DEVIATION, value);
+	}
+
+	public BorderMode BorderMode
+	{
+		get => GetValue<BorderMode>((uint)D2D1_GAUSSIANBLUR_PROP.D2D1_GAUSSIANBLUR_PROP_BORDER_MODE);
+		set => SetValue((uint)D2D1_GAUSSIANBLUR_PROP.D2D1_GAUSSIANBLUR_PROP_BORDER_MODE, value);
+	}
+
+	public GaussianBlurOptimization Optimization
+	{
+		get => GetValue<GaussianBlurOptimization>((uint)D2D1_GAUSSIANBLUR_PROP.D2D1_GAUSSIANBLUR_PROP_OPTIMIZATION);
+		set => SetValue((uint)D2D1_GAUSSIANBLUR_PROP.D2D1_GAUSSIANBLUR_PROP_OPTIMIZATION, value);
+	}
 }
 
-public sealed class Shadow(ID2D1DeviceContext context) : ID2D1Effect(0)
+public sealed class Shadow(ID2D1DeviceContext context) : ID2D1Effect(context.CreateEffect(Constants.CLSID_D2D1Shadow))
 {
-	public float BlurStandardDeviation { get; set; } = 3;
-	public Vector4 Color { get; set; } = new(0, 0, 0, 1);
-	public ShadowOptimization Optimization { get; set; }
+	public float BlurStandardDeviation
+	{
+		get => GetValue<float>((uint)D2D1_SHADOW_PROP.D2D1_SHADOW_PROP_BLUR_STANDARD_DEVIATION);
+		set => SetValue((uint)D2D1_SHADOW_PROP.D2D1_SHADOW_PROP_BLUR_STANDARD_DEVIATION, value);
+	}
+
+	public Vector4 Color
+	{
+		get => GetValue<Vector4>((uint)D2D1_SHADOW_PROP.D2D1_SHADOW_PROP_COLOR);
+		set => SetValue((uint)D2D1_SHADOW_PROP.D2D1_SHADOW_PROP_COLOR, value);
+	}
+
+	public ShadowOptimization Optimization
+	{
+		get => GetValue<ShadowOptimization>((uint)D2D1_SHADOW_PROP.D2D1_SHADOW_PROP_OPTIMIZATION);
+		set => SetValue((uint)D2D1_SHADOW_PROP.D2D1_SHADOW_PROP_OPTIMIZATION, value);
+	}
 }
 
-public sealed class Saturation(ID2D1DeviceContext context) : ID2D1Effect(0)
+public sealed class Saturation(ID2D1DeviceContext context) : ID2D1Effect(context.CreateEffect(Constants.CLSID_D2D1Saturation))
 {
-	public float Value { get; set; } = 0.5f;
+	public float Value
+	{
+		get => GetValue<float>((uint)D2D1_SATURATION_PROP.D2D1_SATURATION_PROP_SATURATION);
+		set => SetValue((uint)D2D1_SATURATION_PROP.D2D1_SATURATION_PROP_SATURATION, value);
+	}
 }
 
-public sealed class Opacity(ID2D1DeviceContext context) : ID2D1Effect(0)
+public sealed class Opacity(ID2D1DeviceContext context) : ID2D1Effect(context.CreateEffect(Constants.CLSID_D2D1Opacity))
 {
-	public float Value { get; set; } = 1;
+	public float Value
+	{
+		get => GetValue<float>((uint)D2D1_OPACITY_PROP.D2D1_OPACITY_PROP_OPACITY);
+		set => SetValue((uint)D2D1_OPACITY_PROP.D2D1_OPACITY_PROP_OPACITY, value);
+	}
 }
 
-public sealed class Composite(ID2D1DeviceContext context) : ID2D1Effect(0)
+public sealed class Composite(ID2D1DeviceContext context) : ID2D1Effect(context.CreateEffect(Constants.CLSID_D2D1Composite))
 {
-	public CompositeMode Mode { get; set; }
+	public CompositeMode Mode
+	{
+		get => GetValue<CompositeMode>((uint)D2D1_COMPOSITE_PROP.D2D1_COMPOSITE_PROP_MODE);
+		set => SetValue((uint)D2D1_COMPOSITE_PROP.D2D1_COMPOSITE_PROP_MODE, value);
+	}
 }
 
-public sealed class Blend(ID2D1DeviceContext context) : ID2D1Effect(0)
+public sealed class Blend(ID2D1DeviceContext context) : ID2D1Effect(context.CreateEffect(Constants.CLSID_D2D1Blend))
 {
-	public BlendMode Mode { get; set; }
+	public BlendMode Mode
+	{
+		get => GetValue<BlendMode>((uint)D2D1_BLEND_PROP.D2D1_BLEND_PROP_MODE);
+		set => SetValue((uint)D2D1_BLEND_PROP.D2D1_BLEND_PROP_MODE, value);
+	}
 }
 
-public sealed class ArithmeticComposite(ID2D1DeviceContext context) : ID2D1Effect(0)
+public sealed class ArithmeticComposite(ID2D1DeviceContext context) : ID2D1Effect(context.CreateEffect(Constants.CLSID_D2D1ArithmeticComposite))
 {
-	public Vector4 Coefficients { get; set; }
+	public Vector4 Coefficients
+	{
+		get => GetValue<Vector4>((uint)D2D1_ARITHMETICCOMPOSITE_PROP.D2D1_ARITHMETICCOMPOSITE_PROP_COEFFICIENTS);
+		set => SetValue((uint)D2D1_ARITHMETICCOMPOSITE_PROP.D2D1_ARITHMETICCOMPOSITE_PROP_COEFFICIENTS, value);
+	}
 }

@@ -11,7 +11,15 @@ public abstract class StandIn(nint nativePointer) : ComObject(nativePointer)
 	object? real;
 
 	// DirectNAot's view of this object's pointer, made once; calls are handed on through it.
-	internal T Real<T>() where T : class => (T)(real ??= DirectN.Extensions.Com.ComObject.FromPointer(NativePointer, CreateObjectFlags.UniqueInstance)!);
+	internal T Real<T>() where T : class => (T)(real ??= View(NativePointer));
+
+	// DirectNAot's own object for a pointer. FromPointer takes over the reference it is given, so it gets one of
+	// its own: the pointer's holder keeps its reference.
+	internal static object View(nint pointer)
+	{
+		Marshal.AddRef(pointer);
+		return DirectN.Extensions.Com.ComObject.FromPointer(pointer, CreateObjectFlags.UniqueInstance)!;
+	}
 
 	// A Vortice-shaped object around a pointer that a real call handed out; it owns that reference.
 	internal static T Wrap<T>(nint pointer) where T : ComObject => pointer == 0 ? null! : (T)Activator.CreateInstance(typeof(T), pointer)!;
@@ -22,6 +30,13 @@ public abstract class StandIn(nint nativePointer) : ComObject(nativePointer)
 
 	// The pointer to hand to DirectNAot for an argument (no reference is added), or 0 for none.
 	internal static nint Ptr(ComObject? o) => o?.NativePointer ?? 0;
+
+	// DirectNAot's view holds a reference of its own: it goes when this object is disposed, not at a later collection.
+	protected override void DisposeCore(nint nativePointer, bool disposing)
+	{
+		if (disposing && Interlocked.Exchange(ref real, null) is System.Runtime.InteropServices.Marshalling.ComObject view) view.FinalRelease();
+		base.DisposeCore(nativePointer, disposing);
+	}
 
 	internal static T Make<T>() => (T)Activator.CreateInstance(typeof(T), (nint)0)!;
 }
