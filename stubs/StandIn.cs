@@ -37,6 +37,4 @@ public abstract class StandIn(nint nativePointer) : ComObject(nativePointer)
 		if (disposing && Interlocked.Exchange(ref real, null) is System.Runtime.InteropServices.Marshalling.ComObject view) view.FinalRelease();
 		base.DisposeCore(nativePointer, disposing);
 	}
-
-	internal static T Make<T>() => (T)Activator.CreateInstance(typeof(T), (nint)0)!;
 }
