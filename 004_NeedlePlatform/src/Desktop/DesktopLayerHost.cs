@@ -15,7 +15,7 @@ public static class DesktopLayerHost
 	const int GWL_STYLE = -16;
 	const long WS_CHILD = 0x40000000, WS_POPUP = 0x80000000;
 	const uint SWP_NOZORDER = 0x0004, SWP_NOMOVE = 0x0002, SWP_NOSIZE = 0x0001, SWP_NOACTIVATE = 0x0010, SWP_SHOWWINDOW = 0x0040;
-	const uint SpawnWorkerW = 0x052C;
+	const uint SpawnWorkerW = 0x052C, GW_HWNDPREV = 3;
 	static readonly TimeSpan Healthy = TimeSpan.FromSeconds(10);
 	static (HackFuse Fuse, DateTime At)? armed;
 
@@ -31,15 +31,17 @@ public static class DesktopLayerHost
 			Native.SetWindowPos(window, 1 /* HWND_BOTTOM */, bounds.Left, bounds.Top, bounds.Width, bounds.Height, SWP_NOACTIVATE | SWP_SHOWWINDOW);
 			return DesktopLayer.Below;
 		}
-		fuse.Arm();
-		armed = (fuse, DateTime.UtcNow);
+		// Windows attaching together are one try: counted once, and settled once it has lasted.
+		if (armed is null) { fuse.Arm(); armed = (fuse, DateTime.UtcNow); Lasted(window, armed.Value.At); }
 		var style = (long)Native.GetWindowLongPtr(window, GWL_STYLE);
 		Native.SetWindowLongPtr(window, GWL_STYLE, (nint)((style & ~WS_POPUP) | WS_CHILD));
 		if (Native.SetParent(window, (nint)parent) == 0 && Native.GetParent(window) != (nint)parent) return DesktopLayer.None;
 		// A child is placed in its parent's client coordinates.
 		var origin = new Native.RECT();
 		Native.GetWindowRect((nint)parent, ref origin);
-		Native.SetWindowPos(window, 0, bounds.Left - origin.Left, bounds.Top - origin.Top, bounds.Width, bounds.Height, SWP_NOZORDER | SWP_NOACTIVATE | SWP_SHOWWINDOW);
+		// In Progman the icons' DefView is a sibling: the window goes just below it, not over the icons where SetParent puts it.
+		var icons = layer == Needle.Desktop.DesktopLayer.Raised ? Native.FindWindowEx((nint)parent, 0, "SHELLDLL_DefView", null) : 0;
+		Native.SetWindowPos(window, icons, bounds.Left - origin.Left, bounds.Top - origin.Top, bounds.Width, bounds.Height, (icons == 0 ? SWP_NOZORDER : 0) | SWP_NOACTIVATE | SWP_SHOWWINDOW);
 		return layer == Needle.Desktop.DesktopLayer.Raised ? DesktopLayer.Progman : DesktopLayer.Icon;
 	}
 
@@ -58,8 +60,13 @@ public static class DesktopLayerHost
 	}
 
 	/// <summary>The window to the bottom of its siblings, under whatever else shares its layer.</summary>
-	public static void Lowest(nint window, DesktopLayer layer) =>
-		Native.SetWindowPos(window, 1 /* HWND_BOTTOM */, 0, 0, 0, 0, SWP_NOMOVE | SWP_NOSIZE | SWP_NOACTIVATE);
+	public static void Lowest(nint window, DesktopLayer layer)
+	{
+		// In Progman the bottom sibling is the wallpaper's WorkerW, which would hide it: the lowest goes just above that.
+		var wallpaper = layer == DesktopLayer.Progman ? Native.FindWindowEx(Native.GetParent(window), 0, "WorkerW", null) : 0;
+		var after = wallpaper == 0 ? 1 /* HWND_BOTTOM */ : Native.GetWindow(wallpaper, GW_HWNDPREV);
+		if (after != window) Native.SetWindowPos(window, after, 0, 0, 0, 0, SWP_NOMOVE | SWP_NOSIZE | SWP_NOACTIVATE);
+	}
 
 	/// <summary>Whether the desktop window it was parented to has gone (Explorer restarted).</summary>
 	public static bool Orphaned(nint window, DesktopLayer layer)
@@ -99,6 +106,16 @@ public static class DesktopLayerHost
 	{
 		if (armed is not var (fuse, at) || parent == 0 || !Native.IsWindow(parent) || DateTime.UtcNow - at < Healthy) return;
 		fuse.Held();
+		armed = null;
+	}
+
+	/// <summary>The try ends once it has lasted <see cref="Healthy"/>: still under a living parent it clears the fuse, and either way the next attach counts anew.</summary>
+	static async void Lasted(nint window, DateTime at)
+	{
+		// A second over, so Settle's own clock sees it lasted; resumes on the attaching thread's context, where the fuse is written.
+		await Task.Delay(Healthy + TimeSpan.FromSeconds(1));
+		if (armed?.At != at) return; // settled already on a detach, or another try's
+		Settle(Native.GetParent(window));
 		armed = null;
 	}
 }
