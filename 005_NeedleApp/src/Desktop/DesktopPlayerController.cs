@@ -32,6 +32,7 @@ public sealed partial class DesktopPlayerController : IDisposable
     private readonly LockPainter paint;
     private readonly PlayerView view;
     private readonly DispatcherQueueTimer tick, hideDone, reattach;
+    private readonly DesktopCovered covered;
     private PlayerWindow? window;
     private DesktopWindowTarget? target;
     private ContainerVisual? root;
@@ -60,6 +61,7 @@ public sealed partial class DesktopPlayerController : IDisposable
         hideDone = Timer(DesktopLayout.FadeOut, Park);
         // A reattach starts over: off the layer, then shown again.
         reattach = Timer(TimeSpan.FromSeconds(2), () => { if (shown) { Detach(); shown = false; Apply(); } });
+        covered = new(queue) { Changed = _ => Safely("covered", Apply) };
     }
 
     /// <summary>The monitor the setting picked ("primary", "all" is split by the owner, or a device).</summary>
@@ -140,7 +142,9 @@ public sealed partial class DesktopPlayerController : IDisposable
     private void Apply()
     {
         if (settings is not { } s) return;
-        bool show = DesktopPlayerRules.Shows(s.DesktopPlayer, allowed, hasMusic, track is not null, underLock, false, withScene);
+        // Something over the monitor's desktop (a maximised app, a covered taskbar) stands in for the card as well.
+        covered.Watch(s.DesktopPlayer ? (monitor ??= Monitors.Pick(MonitorChoice)).Handle : 0);
+        bool show = DesktopPlayerRules.Shows(s.DesktopPlayer, allowed, hasMusic, track is not null, underLock, covered.Covered, withScene);
         if (show)
         {
             hideDone.Stop();
@@ -329,6 +333,7 @@ public sealed partial class DesktopPlayerController : IDisposable
     public void Dispose()
     {
         foreach (var t in new[] { tick, hideDone, reattach }) t.Stop();
+        covered.Dispose();
         Detach();
         view.Dispose();
         try { target?.Dispose(); } catch (ObjectDisposedException) { }

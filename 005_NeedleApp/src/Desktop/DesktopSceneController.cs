@@ -100,7 +100,7 @@ internal sealed class DesktopSceneController : IDisposable
             if (!shown) return null;
             if (state.Style == DesktopStyle.Words && LivePicture is { } kind)
                 return LiveCatalog.BottomLuma(kind) * (1 - LiveCatalog.LyricsFilmBottom(kind));
-            return TaskbarBackdrop.Scene(state.Style, live?.Drawing);
+            return TaskbarBackdrop.Scene(state.Style, live?.Drawing, LyricsLook.Backdrop(settingsNow?.LyricsBackdrop));
         }
     }
 

@@ -1,5 +1,6 @@
 using Needle.Desktop;
 using Needle.Live;
+using Needle.Lyrics;
 
 namespace Needle.App.Desktop;
 
@@ -11,11 +12,13 @@ internal static class TaskbarBackdrop
     /// base without one.</summary>
     private const double StillLuma = 0.1;
 
-    /// <summary>The bottom's brightness for the style and the live picture being drawn; null while a live style draws
-    /// nothing yet, so the wallpaper's own reading stands.</summary>
-    public static double? Scene(DesktopStyle style, LiveSceneKind? drawing) => style switch
+    /// <summary>The bottom's brightness for the style, the live picture being drawn and the words' backdrop; null while a
+    /// live style draws nothing yet, or the words have no backdrop, so the wallpaper's own reading stands.</summary>
+    public static double? Scene(DesktopStyle style, LiveSceneKind? drawing, LyricsBackdrop words) => style switch
     {
         DesktopStyle.Live => drawing is { } kind ? LiveCatalog.BottomLuma(kind) : null,
+        // The words stand on their own backdrop: plain white or black, the cover's and the aura's under the veil.
+        DesktopStyle.Words => words switch { LyricsBackdrop.White => 1, LyricsBackdrop.Black => 0, LyricsBackdrop.Live => null, _ => StillLuma },
         _ => StillLuma,
     };
 }
