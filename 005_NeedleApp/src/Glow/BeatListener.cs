@@ -2,13 +2,14 @@ using System.Runtime.InteropServices;
 using Needle.Diagnostics;
 using Needle.Glow;
 using Needle.Live;
+using Needle.Platform.Audio;
 
 namespace Needle.App.Glow;
 
 /// <summary>
 /// The loopback beat: what the default output plays, captured through WASAPI's loopback on a thread of its own and fed
 /// to a <see cref="BeatDetector"/>. Beats and the "deaf" change (ten seconds of pure silence, either way) are raised on
-/// that thread. A lost device (another output picked, a driver restart) is opened again a second later.
+/// that thread. Another output picked is followed at once; a lost device (a driver restart) is opened again a second later.
 /// </summary>
 internal sealed class BeatListener : IDisposable
 {
@@ -65,15 +66,16 @@ internal sealed class BeatListener : IDisposable
     private void Listen()
     {
         var enumerator = (IMMDeviceEnumerator)new MMDeviceEnumerator();
+        var moved = new DefaultMoved();
         IMMDevice device = null;
         IAudioClient client = null;
         IAudioCaptureClient capture = null;
         nint format = 0;
         try
         {
-            Check(enumerator.GetDefaultAudioEndpoint(0 /*eRender*/, 0 /*eConsole*/, out device));
-            Guid iid = typeof(IAudioClient).GUID;
-            Check(device.Activate(ref iid, 0x17 /*CLSCTX_ALL*/, 0, out object made));
+            Check(enumerator.RegisterEndpointNotificationCallback(moved));
+            Check(enumerator.GetDefaultAudioEndpoint(EDataFlow.eRender, ERole.eConsole, out device));
+            Check(device.Activate(typeof(IAudioClient).GUID, 0x17 /*CLSCTX_ALL*/, 0, out object made));
             client = (IAudioClient)made;
             Check(client.GetMixFormat(out format));
             var wave = Marshal.PtrToStructure<WaveFormat>(format);
@@ -88,7 +90,8 @@ internal sealed class BeatListener : IDisposable
             float[] buffer = Array.Empty<float>();
             var clock = System.Diagnostics.Stopwatch.StartNew();
             Check(client.Start());
-            while (running)
+            // A new default output ends this capture; Run opens the new one.
+            while (running && !moved.Changed)
             {
                 Thread.Sleep(10);
                 double now = clock.Elapsed.TotalSeconds;
@@ -114,9 +117,11 @@ internal sealed class BeatListener : IDisposable
                 }
             }
             client.Stop();
+            if (moved.Changed) Log.Info("beat listener: the default output changed; listening to the new one");
         }
         finally
         {
+            enumerator.UnregisterEndpointNotificationCallback(moved);
             if (format != 0) Marshal.FreeCoTaskMem(format);
             foreach (object o in new object[] { capture, client, device, enumerator })
                 if (o is not null) Marshal.ReleaseComObject(o);
@@ -136,20 +141,21 @@ internal sealed class BeatListener : IDisposable
         public ushort BlockAlign, BitsPerSample, Size;
     }
 
-    [ComImport, Guid("BCDE0395-E52F-467C-8E3D-C4579291692E")]
-    private class MMDeviceEnumerator { }
-
-    [ComImport, Guid("A95664D2-9614-4F35-A746-DE8DB63617E6"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    private interface IMMDeviceEnumerator
+    /// <summary>Tells when the default output (render, console) moves elsewhere.</summary>
+    private sealed class DefaultMoved : IMMNotificationClient
     {
-        [PreserveSig] int EnumAudioEndpoints(int flow, int mask, out nint devices);
-        [PreserveSig] int GetDefaultAudioEndpoint(int flow, int role, out IMMDevice device);
-    }
+        public volatile bool Changed;
 
-    [ComImport, Guid("D666063F-1587-4E43-81F1-B948E807363F"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    private interface IMMDevice
-    {
-        [PreserveSig] int Activate(ref Guid iid, int context, nint parameters, [MarshalAs(UnmanagedType.IUnknown)] out object made);
+        public int OnDefaultDeviceChanged(EDataFlow flow, ERole role, string defaultDeviceId)
+        {
+            if (flow == EDataFlow.eRender && role == ERole.eConsole) Changed = true;
+            return 0;
+        }
+
+        public int OnDeviceStateChanged(string deviceId, uint newState) => 0;
+        public int OnDeviceAdded(string deviceId) => 0;
+        public int OnDeviceRemoved(string deviceId) => 0;
+        public int OnPropertyValueChanged(string deviceId, PropertyKey key) => 0;
     }
 
     [ComImport, Guid("1CB9AD4C-DBFA-4C32-B178-C2F568A703B2"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
