@@ -72,7 +72,7 @@ internal static class SceneRenders
         // position.
         state.Lyrics = SceneLyrics.Placeholder(state.Position);
         var styles = DesktopStyles.All.Select(s => (s, false)).ToList();
-        // Only the grid-on-black style is rendered a second time with lyrics shown.
+        // Only the aura style is rendered a second time with lyrics shown.
         styles.Add((DesktopStyle.Aura, true));
         foreach (var (style, lyrics) in styles)
         {

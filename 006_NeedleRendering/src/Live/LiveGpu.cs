@@ -126,8 +126,6 @@ public sealed partial class LiveGpu : IDisposable
 		nint defines, nint include, string entry, string target, uint flags, uint flagsTwo,
 		out nint code, out nint errors);
 
-	// ID3DBlob's buffer is read through the lyrics shaders' BlobPointer and BlobSize.
-
 	/// <summary>Stopwatch ticks spent compiling HLSL and making shader objects.</summary>
 	public long ShaderTicks { get; private set; }
 	

@@ -896,11 +896,6 @@ public sealed partial class InkBloom : LiveScene
     }
 
     /// <summary>
-    /// The A/B fields are plain fields, not readonly, because Substep swaps them after each pass.
-    /// All is rebuilt on every call, so it always lists the current objects, and Dispose frees each
-    /// texture once.
-    /// </summary>
-    /// <summary>
     /// The constants for one pass over <paramref name="water"/>: a step of <paramref name="dt"/> seconds (0 for
     /// the passes that only read), the screen's aspect, the current, the inks and the newest blooms.
     /// </summary>
@@ -930,6 +925,11 @@ public sealed partial class InkBloom : LiveScene
         return u;
     }
 
+    /// <summary>
+    /// The A/B fields are plain fields, not readonly, because Substep swaps them after each pass.
+    /// All is rebuilt on every call, so it always lists the current objects, and Dispose frees each
+    /// texture once.
+    /// </summary>
     sealed class Water(ID3D11Device device, int gridWidth, int dyeWidth, int dyeHeight) : IDisposable
     {
         public Field VelocityA = new(device, Format.R16G16_Float, gridWidth, GridHeight, false);

@@ -427,8 +427,6 @@ float4 veil_blur(FilmOut i) : SV_Target {
             }
         }
 
-        // The picture the cloth reads: the skull's front made its height, and that height made soft at two
-        // sigmas (a horizontal way and then a vertical one, so three render targets, none of them reused).
         public override unsafe void Draw(in LiveDraw d) {
             // The camera stands over the near edge of the cloth and looks down along it.
             var eye = new Vector3(0f, 7f, 7f);
@@ -493,6 +491,8 @@ float4 veil_blur(FilmOut i) : SV_Target {
             context.OMSetDepthStencilState(gpu.DepthOff);
         }
 
+        // The picture the cloth reads: the skull's front made its height, and that height made soft at two
+        // sigmas (a horizontal way and then a vertical one, so three render targets, none of them reused).
         private static (Vortice.Direct3D11.ID3D11Texture2D, Vortice.Direct3D11.ID3D11ShaderResourceView) BakeFace(LiveGpu gpu, LiveModel model) {
             var device = gpu.Device;
             var context = gpu.Context;
