@@ -278,6 +278,10 @@ public static partial class Native
     public static partial bool ShowWindow(nint hwnd, int cmd);
 
     [LibraryImport("user32.dll")]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    public static partial bool SetLayeredWindowAttributes(nint hwnd, uint key, byte alpha, uint flags);
+
+    [LibraryImport("user32.dll")]
     public static partial uint GetDpiForWindow(nint hwnd);
 
     [LibraryImport("user32.dll")]

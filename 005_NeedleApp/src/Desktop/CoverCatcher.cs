@@ -91,8 +91,4 @@ internal sealed partial class CoverCatcher : NativeWindow
                 return null;
         }
     }
-
-    [LibraryImport("user32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static partial bool SetLayeredWindowAttributes(nint hwnd, uint key, byte alpha, uint flags);
 }

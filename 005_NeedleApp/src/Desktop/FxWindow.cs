@@ -6,7 +6,7 @@ namespace Needle.App.Desktop;
 /// <summary>
 /// A hidden, non-activating popup window that carries the wallpaper effects.
 /// </summary>
-internal sealed class FxWindow : NativeWindow
+internal class FxWindow : NativeWindow
 {
     public const string ClassName = "Needle.WallpaperFx";
 

@@ -1,4 +1,3 @@
-using System.Runtime.InteropServices;
 using Needle.Platform;
 using static Needle.Platform.Native;
 
@@ -24,10 +23,6 @@ internal sealed partial class GlowWindow : NativeWindow
         // A layered window shows only once its attributes are set; fully opaque, the visual's own alpha does the rest.
         SetLayeredWindowAttributes(Handle, 0, 255, LWA_ALPHA);
     }
-
-    [LibraryImport("user32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static partial bool SetLayeredWindowAttributes(nint hwnd, uint key, byte alpha, uint flags);
 
     /// <summary>Whether the window is on screen: visible and not minimised.</summary>
     public static bool Showing(nint hwnd) => hwnd != 0 && IsWindowVisible(hwnd) && !IsIconic(hwnd);
