@@ -318,10 +318,10 @@ public sealed partial class LyricsEngine : IDisposable
         Vector2 d = new((float)(a.Item1 - b.Item1), (a.Item2 - b.Item2) * 1.4f);
         return MathF.Sqrt(d.X * d.X + d.Y * d.Y);
     }
-    static Vector2 StarAt(StarMap map, int i, float width, float height, float areaW, float areaH)
-        => new(width / 2f + (map.Point[i].X - 0.5f) * areaW,
-            height / 2f + (map.Point[i].Y - 0.5f) * areaH);
-    void Segment(List<Draw> output, Vector2 from, Vector2 to, Vector3 ink, float alpha, float half, float glow, bool taper)
+    Vector2 NodeOnScreen(int i, ref MetroMapScope a)
+        => new(a.width / 2f + (a.map.Point[i].X - 0.5f) * a.areaW,
+            a.height * (float)a.scene.Centre + (a.map.Point[i].Y - 0.5f) * a.areaH);
+    void AddLine(Vector2 from, Vector2 to, Vector3 ink, float alpha, float half, float glow, bool taper, ref MetroMapScope a)
     {
         Vector2 d = to - from;
         float length = d.Length();
@@ -329,7 +329,7 @@ public sealed partial class LyricsEngine : IDisposable
         // zero-length segment would be meaningless.
         if (length > 0.5f && alpha > 0.003f)
         {
-            output.Add(new Draw
+            a.output.Add(new Draw
             {
                 Glyph = lineGlyph,
                 Center = (from + to) / 2f,
@@ -347,8 +347,8 @@ public sealed partial class LyricsEngine : IDisposable
             });
         }
     }
-    void Link(List<Draw> output, Vector2 from, Vector2 to, float reach, float bright, Vector3 ink, float unit, float fading)
-        => Segment(output, from, from + (to - from) * reach, ink, bright * fading, unit, unit * WallGape, false);
+    void AddLink(Vector2 from, Vector2 to, ref MetroMapScope a, ref LinkScope b)
+        => AddLine(from, from + (to - from) * b.reach, b.ink, b.bright * a.fading, a.unit, a.unit * WallGape, false, ref a);
     void AddWord(List<Draw> output, LyricWord word, float textX, float y, float size, float tilt, float swing, float bar,
         Vector3 ink, Vector3 barInk, Vector3 barText, float alpha, float shadow, bool italicFace, float amount)
     {
@@ -610,6 +610,20 @@ public sealed partial class LyricsEngine : IDisposable
         public LinesKaraoke song;
         public float room, font, bucket;
         public bool column;
+    }
+
+    struct MetroMapScope
+    {
+        public LyricsScene scene;
+        public StarMap map;
+        public List<Draw> output;
+        public float width, height, areaW, areaH, unit, fading;
+    }
+
+    struct LinkScope
+    {
+        public Vector3 ink;
+        public float bright, reach;
     }
 
     struct MetroRouteScope

@@ -33,6 +33,7 @@ public sealed partial class LyricsEngine : IDisposable
         float areaW = width * (0.55f + 0.5f * scene.Scatter);
         float areaH = height * WallGive;
         float unit = MathF.Max(height * 0.00055f, 0.7f);
+        var m = new MetroMapScope { scene = scene, map = map, output = output, width = width, height = height, areaW = areaW, areaH = areaH, unit = unit, fading = fading };
 
         if (first < current)
         {
@@ -43,16 +44,11 @@ public sealed partial class LyricsEngine : IDisposable
                 float flash = newest ? MathF.Max(1f - since / 0.45f, 0f) : 0f;
                 float bright = 0.62f + 0.38f * flash;
                 Vector3 linkInk = Mix(past, now, flash);
-                Link(output,
-                    StarAt(map, index - 1, width, height, areaW, areaH),
-                    StarAt(map, index, width, height, areaW, areaH),
-                    reach, bright, linkInk, unit, fading);
+                var link = new LinkScope { ink = linkInk, bright = bright, reach = reach };
+                AddLink(NodeOnScreen(index - 1, ref m), NodeOnScreen(index, ref m), ref m, ref link);
                 if (map.Extra[index] is int extra)
                 {
-                    Link(output,
-                        StarAt(map, extra, width, height, areaW, areaH),
-                        StarAt(map, index, width, height, areaW, areaH),
-                        reach, bright, linkInk, unit, fading);
+                    AddLink(NodeOnScreen(extra, ref m), NodeOnScreen(index, ref m), ref m, ref link);
                 }
             }
 
@@ -61,8 +57,8 @@ public sealed partial class LyricsEngine : IDisposable
                 Glyph spark = SymbolGlyph("sparkle", height * CollageExitSpread);
                 if (spark != null)
                 {
-                    Vector2 from = StarAt(map, current - 1, width, height, areaW, areaH);
-                    Vector2 to = StarAt(map, current, width, height, areaW, areaH);
+                    Vector2 from = NodeOnScreen(current - 1, ref m);
+                    Vector2 to = NodeOnScreen(current, ref m);
                     Vector2 at = from + (to - from) * MathF.Min(since / 0.13f, 1f);
                     output.Add(Plain(spark, at, height * 0.028f, now,
                         (1f - MathF.Max(since - 0.13f, 0f) / 0.07f) * fading, since * 9f, 0f, 1f));
@@ -75,7 +71,7 @@ public sealed partial class LyricsEngine : IDisposable
         {
             LyricWord word = words[index];
             bool big = map.Big[index];
-            Vector2 star = StarAt(map, index, width, height, areaW, areaH);
+            Vector2 star = NodeOnScreen(index, ref m);
             bool isCurrent = index == current;
             float settle = isCurrent ? 0f : index == current - 1 ? MathF.Min(since / 0.1f, 1f) : 1f;
             float startSize = height * (big ? 0.125f : 0.05f);
@@ -94,8 +90,8 @@ public sealed partial class LyricsEngine : IDisposable
             float starSize = height * share * (1f + 0.5f * burst);
             float ray = starSize * ((isCurrent ? 1.9f : ShatterCrumble) + (isCurrent ? 0.5f : 0.75f) * twinkle + 2.2f * burst);
             float rayAlpha = ((isCurrent ? 0.85f : 0.3f) + (isCurrent ? 0.15f : 0.42f) * twinkle) * alpha;
-            Segment(output, star - new Vector2(ray, 0f), star + new Vector2(ray, 0f), ink, rayAlpha, unit * 0.9f, unit * 3.4f, true);
-            Segment(output, star - new Vector2(0f, ray), star + new Vector2(0f, ray), ink, rayAlpha, unit * 0.9f, unit * 3.4f, true);
+            AddLine(star - new Vector2(ray, 0f), star + new Vector2(ray, 0f), ink, rayAlpha, unit * 0.9f, unit * 3.4f, true, ref m);
+            AddLine(star - new Vector2(0f, ray), star + new Vector2(0f, ray), ink, rayAlpha, unit * 0.9f, unit * 3.4f, true, ref m);
 
             if (isCurrent)
             {

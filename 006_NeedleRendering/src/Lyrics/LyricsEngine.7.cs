@@ -426,6 +426,7 @@ public sealed partial class LyricsEngine : IDisposable
     List<Draw> LayoutSplit(LyricsScene scene, float w, float h, int samples)
     {
         var output = new List<Draw>();
+        var rail = new MetroMapScope { output = output };
         var words = scene.Words;
         if (words.Count == 0) return output;
         double pos = scene.Position;
@@ -683,11 +684,11 @@ public sealed partial class LyricsEngine : IDisposable
         void SplitDirection(int j, out int dir) => dir = SplitMode(words, j);
         // A streak along the rail at the eyelid, centred at x.
         void SplitStreak(float x, float strength, float length)
-            => Segment(output, new Vector2(x - length / 2f, cy), new Vector2(x + length / 2f, cy), hotInk, strength,
-                unitLine * 1.5f, unitLine * 6f, true);
+            => AddLine(new Vector2(x - length / 2f, cy), new Vector2(x + length / 2f, cy), hotInk, strength,
+                unitLine * 1.5f, unitLine * 6f, true, ref rail);
         // A rule across the rail at the eyelid's height.
         void SplitRule(float x0, float x1, Vector3 ink, float alpha, float half, float glow, bool taper)
-            => Segment(output, new Vector2(x0, cy), new Vector2(x1, cy), ink, alpha, half, glow, taper);
+            => AddLine(new Vector2(x0, cy), new Vector2(x1, cy), ink, alpha, half, glow, taper, ref rail);
     }
     /// <summary>
     /// Word j's settled scroll depth: each step a share of the tunnel step by its gap,
