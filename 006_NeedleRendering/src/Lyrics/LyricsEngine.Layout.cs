@@ -29,8 +29,7 @@ public sealed partial class LyricsEngine : IDisposable
 
     /// <summary>
     /// The layout of a style that lays itself out; null for the styles Layout draws itself (Stars,
-    /// Terminal, Lines) and for the moving words (BigWords, Lens), which go through Draws, as do
-    /// the style no file lays out (Metro).
+    /// Terminal, Lines) and for the moving words (BigWords, Lens), which go through Draws.
     /// </summary>
     private List<Draw>? StyleLayout(LyricsScene scene, float w, float h, int samples) => scene.Style switch
     {
@@ -42,6 +41,7 @@ public sealed partial class LyricsEngine : IDisposable
         LyricsStyle.Glass => LayoutGlass(scene, w, h, samples),
         LyricsStyle.Glow => LayoutGlow(scene, w, h, samples),
         LyricsStyle.Hologram => LayoutHologram(scene, w, h, samples),
+        LyricsStyle.Metro => LayoutMetro(scene, w, h, samples),
         LyricsStyle.Particles => LayoutParticles(scene, w, h, samples),
         LyricsStyle.Poster => LayoutPoster(scene, w, h, samples),
         LyricsStyle.Reveal => LayoutReveal(scene, w, h, samples),
