@@ -601,9 +601,10 @@ internal sealed partial class App
             pauseEnd.Stop();
             if (model.LongPauseIn(DateTimeOffset.Now) is { } wait) { pauseEnd.Interval = wait; pauseEnd.Start(); }
         });
-        // Whether the island stays wanted without a leaving hud: EndLevel reads it.
+        // Whether the island stays wanted without a leaving hud: EndLevel reads it. The island
+        // shows by the same rule (a trial notice shows even when not allowed).
         lastWanted = IslandWanted(music);
-        Guard.Run("island: shown or hidden", () => island.SetVisible(EffectiveAllowed && island.Shown));
+        Guard.Run("island: shown or hidden", () => island.SetVisible(lastWanted));
         Guard.Run("desktop: the music", () => desktop.Update(settings, model.Track, model.PositionAt, music, EffectiveAllowed, source?.Current?.Aumid, LicenceStatusNow()));
         Guard.Run("taskbar: the scene under it", () => taskbar?.SetScene(desktop.MainSceneLuma));
         Guard.Run("needle lock: the music", () => needleLock.SetTrack(model.Track, music));

@@ -575,10 +575,6 @@ internal sealed class Islands : IDisposable
         }
     }
 
-    /// <summary>Whether the island has something to show: music, or anything the state holds
-    /// that keeps it from bare.</summary>
-    public bool Shown => hasMusic || !state.Bare;
-
     /// <summary>Whether any copy is being dragged.</summary>
     public bool Dragging => windows.Exists(w => w.Dragging);
 
