@@ -26,6 +26,7 @@ public sealed class MediaSessionSource : IDisposable
 	GlobalSystemMediaTransportControlsSessionManager? manager;
 	Session? current;
 	string artworkKey = "";
+	Task? coverRead;    // the cover being read; its track is announced once it is done
 
 	/// <param name="artwork">Read the chosen session's cover into <see cref="Artwork"/>.</param>
 	/// <param name="scrub">Seek Apple Music through its own scrubber, which answers where the system's seek doesn't.</param>
@@ -154,10 +155,13 @@ public sealed class MediaSessionSource : IDisposable
 	void Choose()
 	{
 		var picked = Choose(sessions.Values.Select(s => s.Read).OfType<MediaSession>(), hold, DateTimeOffset.Now);
+		if (artwork && picked is not null && picked.Track.ArtworkKey != artworkKey) coverRead = CoverAsync(picked);
+		// The callers read Artwork when a key first shows, so a track waits for its cover: the
+		// read chooses again once it is done.
+		if (coverRead is { IsCompleted: false }) return;
 		current = picked is not null && sessions.TryGetValue(picked.Aumid, out var s) ? s.Session : null;
 		Current = picked;
 		Changed?.Invoke();
-		if (artwork && picked is not null && picked.Track.ArtworkKey != artworkKey) _ = CoverAsync(picked);
 	}
 
 	async Task CoverAsync(MediaSession picked)
@@ -175,9 +179,10 @@ public sealed class MediaSessionSource : IDisposable
 			if (SpotifyThumbnail.From(picked.Aumid) && await SpotifyThumbnail.CoverAsync(bytes) is { } square) bytes = square;
 			if (artworkKey != picked.Track.ArtworkKey) return;
 			Artwork = bytes;
-			Changed?.Invoke();
 		}
 		catch (Exception e) { Log.Warn("music: the cover not read (" + e.Message + ")"); }
+		// Queued, so this read counts as done when the track it held back is announced.
+		finally { queue.TryEnqueue(Choose); }
 	}
 
 	public void PlayPause() => _ = current?.TryTogglePlayPauseAsync();
