@@ -290,7 +290,7 @@ partial class App
         hudLeaving = false;
         hudClear.Stop();
         // The level is clamped to 0..1 for the bar.
-        state.Hud = new LevelHud(LevelKind.Volume, Math.Clamp(level, 0, 1), false, "bolt.fill", false);
+        state.Hud = new LevelHud(LevelKind.Charging, Math.Clamp(level, 0, 1), false, "bolt.fill", false);
         // A fresh HUD opens with the full spring. A HUD already showing only springs softly and
         // redraws its layer.
         island.Apply(opening ? Needle.Island.Island.Open : new Spring(0.25, 0.9));

@@ -353,9 +353,11 @@ internal sealed class IslandWindow : NativeWindow
         Apply();
     }
 
+    /// <summary>A new step of the level: animated in place where the view can, else the layer
+    /// is drawn again at it (the shape has already stepped).</summary>
     public void UpdateHud()
     {
-        if (!view.UpdateHud()) Reshape(IslandMetrics.Peek);
+        if (!view.UpdateHud()) view.RebuildLayer();
     }
 
     /// <summary>A timer second: the pages that show the timer are drawn again.</summary>
