@@ -209,8 +209,10 @@ partial class App
         // Both timers are needed: before either exists, there is nothing to aim.
         if (timerEnd == null || islandTimer == null) return;
         timerEnd.Stop();
+        timerTick.Stop();   // restarted with each start, so its seconds fall with a new countdown's
         if (islandTimer.EndsAt is { } end)
         {
+            timerTick.Start();
             var wait = end - DateTimeOffset.Now;
             // The wait has a floor of 50 ms: an end that is close or already past still fires
             // shortly after instead of never.

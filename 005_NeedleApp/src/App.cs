@@ -44,6 +44,7 @@ sealed partial class App
     WeatherModel weather;
     DispatcherQueueTimer weatherTimer;
     DispatcherQueueTimer timerEnd;
+    DispatcherQueueTimer timerTick;
     DispatcherQueueTimer headphonesEnd;
     DispatcherQueueTimer burstEnd;
     DispatcherQueueTimer dozeOff;
@@ -518,6 +519,9 @@ sealed partial class App
         {
             if (islandTimer.CheckFinished()) { TimerFinished(); } else { ArmTimer(); }
         });
+        // Runs beside timerEnd while the timer counts down: the pages that show it are drawn
+        // again each second.
+        timerTick = Timer(TimeSpan.FromSeconds(1), true, island.UpdateTimerTick);
         state.Shelf = new LeyShelf(LeyShelf.DefaultFile, null);
         state.Shelf.Changed += () =>
         {
@@ -564,7 +568,7 @@ sealed partial class App
     {
         // StopM9 does the reverse of StartM9's work. The ticked tasks are swept again, the same
         // way as at start.
-        foreach (var t in new[] { weatherTimer, timerEnd, headphonesEnd, batteryTimer, burstEnd, dozeOff, celebrateEnd, pressUp, duckStep })
+        foreach (var t in new[] { weatherTimer, timerEnd, timerTick, headphonesEnd, batteryTimer, burstEnd, dozeOff, celebrateEnd, pressUp, duckStep })
         { t?.Stop(); }
         TimerAlarm.Stop();    // a sound still ringing does not outlive the process
         ducker?.PutBackNow(); // the music put back to its own level — never left ducked

@@ -735,6 +735,14 @@ internal sealed class IslandWindow : NativeWindow
         {
             double notches = delta / (double)WheelDelta;
             if (view.ScrollLey(x, y, notches)) return;
+            // Over a timer wheel, a notch turns that unit of the duration; the "timer." command
+            // saves it.
+            if (view.TimerUnitAt(x, y) is { } unit)
+            {
+                state.Timer?.Turn(unit.Seconds, unit.Modulo, Math.Sign(delta));
+                OnCommand?.Invoke("timer.turn");
+                return;
+            }
             if (state.ShowDevices) { view.ScrollList(notches); return; }
         }
         var step = swipe.Add(across ? delta : -delta, DateTimeOffset.Now);
