@@ -108,12 +108,13 @@ partial class App
             Persist();
             island.Redraw();
         }
-        else if (what.StartsWith("task.tick.", StringComparison.Ordinal))
+        else if (what.StartsWith("task.open.", StringComparison.Ordinal) || what.StartsWith("task.acted.", StringComparison.Ordinal))
         {
+            // A row's tap: an open task is ticked, a ticked one (acted) has its tick taken back.
             // The rest of the command names the task. The current time is passed along, presumably
             // so the mark can carry when it was made, which drives the sweep below.
             settings.IslandTasks = Needle.Island.TaskTicks.Toggle(settings.IslandTasks,
-                what["task.tick.".Length..], DateTimeOffset.Now);
+                what[(what.IndexOf('.', "task.".Length) + 1)..], DateTimeOffset.Now);
             state.Tasks = settings.IslandTasks;
             Persist();
             island.Redraw();
