@@ -49,7 +49,7 @@ internal sealed class IslandWindow : NativeWindow
     readonly ContainerVisual root;
     readonly DesktopWindowTarget target;
     readonly CoverDrag drag;
-    readonly DispatcherQueueTimer closeLater, fullScreenWatch, settle;
+    readonly DispatcherQueueTimer closeLater, fullScreenWatch, settle, tick;
     readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
     readonly IslandPress press = new();
     readonly SecondClick second = new();
@@ -106,6 +106,13 @@ internal sealed class IslandWindow : NativeWindow
         closeLater = Timer(IslandMetrics.CloseDelay, false, () => Guard.Run("island: closing", CloseNow));
         fullScreenWatch = Timer(TimeSpan.FromSeconds(1), true, () => Guard.Run("island: the full-screen watch", WatchFullScreen));
         settle = Timer(TimeSpan.FromSeconds(1), false, () => Guard.Run("island: settled", Region));
+        // The second's tick: the elapsed time and the progress line move on between the
+        // player's own events.
+        tick = Timer(TimeSpan.FromSeconds(1), true, () => Guard.Run("island: the second's tick", () =>
+        {
+            if (visible && track is { Playing: true }) view.UpdateProgress();
+        }));
+        tick.Start();
         Build(Needle.Platform.Monitors.Primary());
     }
 
@@ -236,7 +243,7 @@ internal sealed class IslandWindow : NativeWindow
         SetLook(look.glass, look.tint);
         view.SetArtwork(artwork, false);
         view.SetAppIcon(appIcon);
-        if (notificationIcon is not null) view.SetNotificationIcon(notificationIcon);
+        view.SetNotificationIcon(notificationIcon);
         view.SetTrack(track);
         shown = default;
         Reshape(IslandMetrics.Ease, false);
@@ -275,7 +282,7 @@ internal sealed class IslandWindow : NativeWindow
     public void SetNotificationIcon(Artwork? icon)
     {
         notificationIcon = icon;
-        if (icon is not null) view.SetNotificationIcon(icon);
+        view.SetNotificationIcon(icon);     // a null icon too: the view draws a bell for it
     }
 
     /// <summary>The outputs, the level and the apps for the picker; a changed list rebuilds it
@@ -302,6 +309,9 @@ internal sealed class IslandWindow : NativeWindow
     public void Update(bool open)
     {
         if (open) HoldOpen(IslandMetrics.OpenCloseDelay);
+        // What the mode shows may have changed (a new forecast): its layer is drawn again; a new
+        // mode builds its own as the shape steps.
+        view.RebuildLayer();
         Reshape(open ? IslandMetrics.Open : IslandMetrics.Close);
     }
 
@@ -898,6 +908,7 @@ internal sealed class IslandWindow : NativeWindow
         closeLater.Stop();
         fullScreenWatch.Stop();
         settle.Stop();
+        tick.Stop();
         drag.Dispose();
         try
         {
