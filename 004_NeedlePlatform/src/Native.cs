@@ -17,6 +17,14 @@ public static partial class Native
     public const uint WM_LBUTTONUP = 0x0202;
     public const uint WM_NCMOUSELEAVE = 0x02A2;
     public const uint WM_MOUSELEAVE = 0x02A3;
+    public const uint WM_ACTIVATE = 0x0006;
+    public const uint WM_CHAR = 0x0102;
+    public const uint WM_MOUSEWHEEL = 0x020A;
+    public const uint WM_MOUSEHWHEEL = 0x020E;
+    public const uint WM_CAPTURECHANGED = 0x0215;
+    public const uint WM_DPICHANGED = 0x02E0;
+    /// <summary>TrackMouseEvent's flag: a WM_MOUSELEAVE when the pointer leaves.</summary>
+    public const uint TME_LEAVE = 0x0000_0002;
     /// <summary>The answer to WM_MOUSEACTIVATE that keeps a click from activating the window.</summary>
     public const int MA_NOACTIVATE = 3;
 
@@ -36,6 +44,7 @@ public static partial class Native
     public const uint SWP_NOMOVE = 0x0002;
     public const uint SWP_NOACTIVATE = 0x0010;
     public const uint SWP_SHOWWINDOW = 0x0040;
+    public const int SW_HIDE = 0;
     public const int SW_SHOWNOACTIVATE = 4;
 
     public const uint MONITOR_DEFAULTTONULL = 0;
@@ -276,6 +285,13 @@ public static partial class Native
     [LibraryImport("user32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]
     public static partial bool ShowWindow(nint hwnd, int cmd);
+
+    /// <summary>The part of the window that takes the pointer; the system owns the region after.</summary>
+    [LibraryImport("user32.dll")]
+    public static partial int SetWindowRgn(nint hwnd, nint region, [MarshalAs(UnmanagedType.Bool)] bool redraw);
+
+    [LibraryImport("gdi32.dll")]
+    public static partial nint CreateRectRgn(int left, int top, int right, int bottom);
 
     [LibraryImport("user32.dll")]
     public static partial uint GetDpiForWindow(nint hwnd);

@@ -27,16 +27,7 @@ internal sealed class IslandWindow : NativeWindow
 {
     public const string ClassName = "Needle.Island";
 
-    const uint WM_CAPTURECHANGED = 0x0215, WM_MOUSEWHEEL = 0x020A, WM_MOUSEHWHEEL = 0x020E, WM_DPICHANGED = 0x02E0;
-    const uint WM_ACTIVATE = 0x0006, WM_CHAR = 0x0102;
-    const uint TME_LEAVE = 0x0000_0002;
-    const int SW_HIDE = 0, WheelDelta = 120;
-
-    [DllImport("gdi32.dll")]
-    static extern nint CreateRectRgn(int left, int top, int right, int bottom);
-
-    [DllImport("user32.dll")]
-    static extern int SetWindowRgn(nint hwnd, nint region, bool redraw);
+    const int WheelDelta = 120;
 
     /// <summary>A copy was brought to the front; the handle says which.</summary>
     public static event Action<nint>? Raised;
@@ -484,7 +475,7 @@ internal sealed class IslandWindow : NativeWindow
         {
             // A later change has its own fade; only the last one settles the window.
             if (showing != (visible && !HiddenByFullScreen)) return;
-            if (!showing) Native.ShowWindow(Handle, SW_HIDE);
+            if (!showing) Native.ShowWindow(Handle, Native.SW_HIDE);
             VisibilityChanged?.Invoke();
         });
         if (showing && hideInFullScreen) fullScreenWatch.Start();
@@ -529,7 +520,7 @@ internal sealed class IslandWindow : NativeWindow
     {
         if (Handle == 0) return;
         var body = Body(size).Inflate(IslandMetrics.Flare(state.Mode, geometry.HasNotch));
-        SetWindowRgn(Handle, CreateRectRgn((int)Math.Floor(body.X * scale), 0,
+        Native.SetWindowRgn(Handle, Native.CreateRectRgn((int)Math.Floor(body.X * scale), 0,
             (int)Math.Ceiling(body.Right * scale), (int)Math.Ceiling(body.Bottom * scale)), true);
     }
 
@@ -561,19 +552,19 @@ internal sealed class IslandWindow : NativeWindow
             case Native.WM_LBUTTONUP:
                 Guard.Run("island: a release", () => Up(lParam, false));
                 return 0;
-            case WM_CAPTURECHANGED:
+            case Native.WM_CAPTURECHANGED:
                 if (pressed is not null || drag.Following) Guard.Run("island: the capture was lost", () => Up(lParam, true));
                 return 0;
-            case WM_MOUSEWHEEL or WM_MOUSEHWHEEL:
-                Guard.Run("island: the wheel", () => Wheel(wParam, lParam, msg == WM_MOUSEHWHEEL));
+            case Native.WM_MOUSEWHEEL or Native.WM_MOUSEHWHEEL:
+                Guard.Run("island: the wheel", () => Wheel(wParam, lParam, msg == Native.WM_MOUSEHWHEEL));
                 return 0;
-            case WM_CHAR:
+            case Native.WM_CHAR:
                 Guard.Run("island: a key", () => Typed((char)wParam));
                 return 0;
-            case WM_ACTIVATE when Native.LoWord(wParam) == 0:
+            case Native.WM_ACTIVATE when Native.LoWord(wParam) == 0:
                 Guard.Run("island: the keys went elsewhere", Deactivated);
                 return null;
-            case WM_DPICHANGED:
+            case Native.WM_DPICHANGED:
                 Guard.Run("island: the scale changed", Place);
                 return 0;
         }
@@ -586,7 +577,7 @@ internal sealed class IslandWindow : NativeWindow
         {
             var track = new Native.TRACKMOUSEEVENT
             {
-                cbSize = Marshal.SizeOf<Native.TRACKMOUSEEVENT>(), dwFlags = TME_LEAVE, hwndTrack = Handle,
+                cbSize = Marshal.SizeOf<Native.TRACKMOUSEEVENT>(), dwFlags = Native.TME_LEAVE, hwndTrack = Handle,
             };
             tracking = Native.TrackMouseEvent(ref track);
         }
