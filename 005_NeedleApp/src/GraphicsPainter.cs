@@ -8,7 +8,6 @@ using Needle.Symbols;
 using Vortice.Direct2D1;
 using Vortice.DirectWrite;
 using Vortice.Mathematics;
-using Windows.UI.Composition;
 using Rect = Needle.Island.Rect;
 
 namespace Needle.App;
@@ -18,13 +17,10 @@ public sealed partial class IslandView
     /// <summary>
     /// Draws the timer's and the alarm's pieces into one picture's context: the wheels, the
     /// reset and gear badges, the alarm's buttons and numbers, and the notes. The pieces are
-    /// drawn in the picture's own units; the fonts are the program's, loaded once.
+    /// drawn in the picture's own units; the fonts are the view's (<paramref name="paint"/>).
     /// </summary>
-    sealed class GraphicsPainter(ID2D1DeviceContext ctx, ContainerVisual layer)
+    sealed class GraphicsPainter(ID2D1DeviceContext ctx, Painter paint)
     {
-        static readonly IDWriteFactory dwrite = DWrite.DWriteCreateFactory<IDWriteFactory>();
-        static readonly Fonts fonts = new(dwrite);
-
         // The wheels drawn so far: where the first starts and the last ends, which is the band
         // the badges stand at either end of.
         float first = float.NaN, last;
@@ -116,10 +112,10 @@ public sealed partial class IslandView
         {
             float w = (float)frame.Width, h = (float)frame.Height;
             Sketch.FillRound(ctx, Sketch.R((float)frame.X, (float)frame.Y, w, h), 12, W(0.07f));
-            using var format = fonts.Format(12.5f, Weight.Regular, FontDesign.Default, false);
+            using var format = paint.Fonts.Format(12.5f, Weight.Regular, FontDesign.Default, false);
             format.WordWrapping = WordWrapping.Wrap;
             var shown = placeholder ? Strings.Get("M9.Notes.Placeholder", null) : text;
-            using var laid = fonts.Layout(shown, format, w - Inset, h - 16);
+            using var laid = paint.Fonts.Layout(shown, format, w - Inset, h - 16);
             ctx.PushAxisAlignedClip(new Vortice.RawRectF((float)frame.X, (float)frame.Y, (float)frame.X + w, (float)frame.Y + h - 6), AntialiasMode.Aliased);
             float scrolled = MathF.Max(0, laid.Metrics.Height - (h - Inset));
             var origin = new Vector2((float)frame.X + 10, (float)frame.Y + 10 - scrolled);
@@ -137,29 +133,29 @@ public sealed partial class IslandView
         void Icon(string symbol, float size, Vector2 centre, Color4 color)
         {
             if (Icons.For(symbol) is not { } glyph) return;
-            using var format = fonts.IconFormat(size * 1.15f, glyph.Filled);
+            using var format = paint.Fonts.IconFormat(size * 1.15f, glyph.Filled);
             format.TextAlignment = TextAlignment.Center;
             format.ParagraphAlignment = ParagraphAlignment.Center;
             float box = size * 3;
-            using var laid = fonts.Layout(glyph.Text, format, box, box);
+            using var laid = paint.Fonts.Layout(glyph.Text, format, box, box);
             using var ink = ctx.CreateSolidColorBrush(color);
             ctx.DrawTextLayout(centre - new Vector2(box / 2, box / 2), laid, ink);
         }
 
-        static Vector2 Measure(string text, float size, Weight weight, FontDesign design)
+        Vector2 Measure(string text, float size, Weight weight, FontDesign design)
         {
-            using var format = fonts.Format(size, weight, design);
-            using var laid = fonts.Layout(text, format);
+            using var format = paint.Fonts.Format(size, weight, design);
+            using var laid = paint.Fonts.Layout(text, format);
             return new(laid.Metrics.WidthIncludingTrailingWhitespace, laid.Metrics.Height);
         }
 
         void Text(string text, float size, Weight weight, Vector2 at, Color4 color, FontDesign design, bool tabular)
         {
-            using var format = fonts.Format(size, weight, design);
-            using var laid = fonts.Layout(text, format);
+            using var format = paint.Fonts.Format(size, weight, design);
+            using var laid = paint.Fonts.Layout(text, format);
             if (tabular)
             {
-                using var typography = dwrite.CreateTypography();
+                using var typography = paint.Graphics.DWrite.CreateTypography();
                 typography.AddFontFeature(new FontFeature { NameTag = FontFeatureTag.TabularFigures, Parameter = 1 });
                 laid.SetTypography(typography, new TextRange(0, (uint)text.Length));
             }

@@ -135,7 +135,7 @@ public sealed partial class IslandView
 		float gx = (lw - wheelsW) / 2;
 		var tint = started && !running ? W(.8f) : M9Art.Accent;
 		Picture(l, x0 - 6 * u, y0, new Vector2(lw + 12, ph) * u, ctx => {
-			GraphicsPainter paint = new(ctx, l);
+			GraphicsPainter paint = new(ctx, this.paint);
 			float x = gx;
 			foreach ((string name, int per, int mod, string _) in Units) {
 				paint.Wheel(left, per, mod, x, 0, 47, ph, tint);
@@ -189,7 +189,7 @@ public sealed partial class IslandView
 		// Stored in absolute pixels so AlarmVolumeAt can map pointer x without the layout.
 		alarmLine = (x0 + lx * u, lw * u);
 
-		Picture(l, x0, y0, new Vector2(pw, ph) * u, ctx => { GraphicsPainter p = new(ctx, l);
+		Picture(l, x0, y0, new Vector2(pw, ph) * u, ctx => { GraphicsPainter p = new(ctx, paint);
 
 			Sk.Glyph(ctx, "alarm", 13 * u, new Vector2(pw / 2, top + (float)AlarmLayout.TitleHeight / 2 + .5f) * u, W(.6f));
 			p.Button(lay.Done, AlarmLayout.TitleHeight, AlarmLayout.TitleHeight, "checkmark", u);
@@ -256,7 +256,7 @@ public sealed partial class IslandView
 		if (text.Length == 0 && Still)
 			text = Strings.Get("M9.Notes.Sample");
 		bool editing = state.NotesEditing;
-		Picture(l, x0, y0, new Vector2(pw, ph), ctx => new GraphicsPainter(ctx, l).Notes(new Rect(0, 0, pw, ph), text, placeholder && !editing, editing));
+		Picture(l, x0, y0, new Vector2(pw, ph), ctx => new GraphicsPainter(ctx, paint).Notes(new Rect(0, 0, pw, ph), text, placeholder && !editing, editing));
 		hits.Add(new Hit("notes", new Rect(x0, y0, pw, ph), () => {
 			if (fill is not null) Place(fill, ph);
 		}));
