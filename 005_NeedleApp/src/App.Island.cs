@@ -108,12 +108,13 @@ partial class App
             Persist();
             island.Redraw();
         }
-        else if (what.StartsWith("task.tick.", StringComparison.Ordinal))
+        else if (what.StartsWith("task.open.", StringComparison.Ordinal) || what.StartsWith("task.acted.", StringComparison.Ordinal))
         {
+            // A row's tap: an open task is ticked, a ticked one (acted) has its tick taken back.
             // The rest of the command names the task. The current time is passed along, presumably
             // so the mark can carry when it was made, which drives the sweep below.
             settings.IslandTasks = Needle.Island.TaskTicks.Toggle(settings.IslandTasks,
-                what["task.tick.".Length..], DateTimeOffset.Now);
+                what[(what.IndexOf('.', "task.".Length) + 1)..], DateTimeOffset.Now);
             state.Tasks = settings.IslandTasks;
             Persist();
             island.Redraw();
@@ -209,8 +210,10 @@ partial class App
         // Both timers are needed: before either exists, there is nothing to aim.
         if (timerEnd == null || islandTimer == null) return;
         timerEnd.Stop();
+        timerTick.Stop();   // restarted with each start, so its seconds fall with a new countdown's
         if (islandTimer.EndsAt is { } end)
         {
+            timerTick.Start();
             var wait = end - DateTimeOffset.Now;
             // The wait has a floor of 50 ms: an end that is close or already past still fires
             // shortly after instead of never.
@@ -290,7 +293,7 @@ partial class App
         hudLeaving = false;
         hudClear.Stop();
         // The level is clamped to 0..1 for the bar.
-        state.Hud = new LevelHud(LevelKind.Volume, Math.Clamp(level, 0, 1), false, "bolt.fill", false);
+        state.Hud = new LevelHud(LevelKind.Charging, Math.Clamp(level, 0, 1), false, "bolt.fill", false);
         // A fresh HUD opens with the full spring. A HUD already showing only springs softly and
         // redraws its layer.
         island.Apply(opening ? Needle.Island.Island.Open : new Spring(0.25, 0.9));

@@ -27,16 +27,7 @@ internal sealed class IslandWindow : NativeWindow
 {
     public const string ClassName = "Needle.Island";
 
-    const uint WM_CAPTURECHANGED = 0x0215, WM_MOUSEWHEEL = 0x020A, WM_MOUSEHWHEEL = 0x020E, WM_DPICHANGED = 0x02E0;
-    const uint WM_ACTIVATE = 0x0006, WM_CHAR = 0x0102;
-    const uint TME_LEAVE = 0x0000_0002;
-    const int SW_HIDE = 0, WheelDelta = 120;
-
-    [DllImport("gdi32.dll")]
-    static extern nint CreateRectRgn(int left, int top, int right, int bottom);
-
-    [DllImport("user32.dll")]
-    static extern int SetWindowRgn(nint hwnd, nint region, bool redraw);
+    const int WheelDelta = 120;
 
     /// <summary>A copy was brought to the front; the handle says which.</summary>
     public static event Action<nint>? Raised;
@@ -49,7 +40,7 @@ internal sealed class IslandWindow : NativeWindow
     readonly ContainerVisual root;
     readonly DesktopWindowTarget target;
     readonly CoverDrag drag;
-    readonly DispatcherQueueTimer closeLater, fullScreenWatch, settle;
+    readonly DispatcherQueueTimer closeLater, fullScreenWatch, settle, tick;
     readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
     readonly IslandPress press = new();
     readonly SecondClick second = new();
@@ -106,6 +97,13 @@ internal sealed class IslandWindow : NativeWindow
         closeLater = Timer(IslandMetrics.CloseDelay, false, () => Guard.Run("island: closing", CloseNow));
         fullScreenWatch = Timer(TimeSpan.FromSeconds(1), true, () => Guard.Run("island: the full-screen watch", WatchFullScreen));
         settle = Timer(TimeSpan.FromSeconds(1), false, () => Guard.Run("island: settled", Region));
+        // The second's tick: the elapsed time and the progress line move on between the
+        // player's own events.
+        tick = Timer(TimeSpan.FromSeconds(1), true, () => Guard.Run("island: the second's tick", () =>
+        {
+            if (visible && track is { Playing: true }) view.UpdateProgress();
+        }));
+        tick.Start();
         Build(Needle.Platform.Monitors.Primary());
     }
 
@@ -236,7 +234,7 @@ internal sealed class IslandWindow : NativeWindow
         SetLook(look.glass, look.tint);
         view.SetArtwork(artwork, false);
         view.SetAppIcon(appIcon);
-        if (notificationIcon is not null) view.SetNotificationIcon(notificationIcon);
+        view.SetNotificationIcon(notificationIcon);
         view.SetTrack(track);
         shown = default;
         Reshape(IslandMetrics.Ease, false);
@@ -275,7 +273,7 @@ internal sealed class IslandWindow : NativeWindow
     public void SetNotificationIcon(Artwork? icon)
     {
         notificationIcon = icon;
-        if (icon is not null) view.SetNotificationIcon(icon);
+        view.SetNotificationIcon(icon);     // a null icon too: the view draws a bell for it
     }
 
     /// <summary>The outputs, the level and the apps for the picker; a changed list rebuilds it
@@ -302,6 +300,9 @@ internal sealed class IslandWindow : NativeWindow
     public void Update(bool open)
     {
         if (open) HoldOpen(IslandMetrics.OpenCloseDelay);
+        // What the mode shows may have changed (a new forecast): its layer is drawn again; a new
+        // mode builds its own as the shape steps.
+        view.RebuildLayer();
         Reshape(open ? IslandMetrics.Open : IslandMetrics.Close);
     }
 
@@ -353,9 +354,11 @@ internal sealed class IslandWindow : NativeWindow
         Apply();
     }
 
+    /// <summary>A new step of the level: animated in place where the view can, else the layer
+    /// is drawn again at it (the shape has already stepped).</summary>
     public void UpdateHud()
     {
-        if (!view.UpdateHud()) Reshape(IslandMetrics.Peek);
+        if (!view.UpdateHud()) view.RebuildLayer();
     }
 
     /// <summary>A timer second: the pages that show the timer are drawn again.</summary>
@@ -472,7 +475,7 @@ internal sealed class IslandWindow : NativeWindow
         {
             // A later change has its own fade; only the last one settles the window.
             if (showing != (visible && !HiddenByFullScreen)) return;
-            if (!showing) Native.ShowWindow(Handle, SW_HIDE);
+            if (!showing) Native.ShowWindow(Handle, Native.SW_HIDE);
             VisibilityChanged?.Invoke();
         });
         if (showing && hideInFullScreen) fullScreenWatch.Start();
@@ -517,7 +520,7 @@ internal sealed class IslandWindow : NativeWindow
     {
         if (Handle == 0) return;
         var body = Body(size).Inflate(IslandMetrics.Flare(state.Mode, geometry.HasNotch));
-        SetWindowRgn(Handle, CreateRectRgn((int)Math.Floor(body.X * scale), 0,
+        Native.SetWindowRgn(Handle, Native.CreateRectRgn((int)Math.Floor(body.X * scale), 0,
             (int)Math.Ceiling(body.Right * scale), (int)Math.Ceiling(body.Bottom * scale)), true);
     }
 
@@ -549,19 +552,19 @@ internal sealed class IslandWindow : NativeWindow
             case Native.WM_LBUTTONUP:
                 Guard.Run("island: a release", () => Up(lParam, false));
                 return 0;
-            case WM_CAPTURECHANGED:
+            case Native.WM_CAPTURECHANGED:
                 if (pressed is not null || drag.Following) Guard.Run("island: the capture was lost", () => Up(lParam, true));
                 return 0;
-            case WM_MOUSEWHEEL or WM_MOUSEHWHEEL:
-                Guard.Run("island: the wheel", () => Wheel(wParam, lParam, msg == WM_MOUSEHWHEEL));
+            case Native.WM_MOUSEWHEEL or Native.WM_MOUSEHWHEEL:
+                Guard.Run("island: the wheel", () => Wheel(wParam, lParam, msg == Native.WM_MOUSEHWHEEL));
                 return 0;
-            case WM_CHAR:
+            case Native.WM_CHAR:
                 Guard.Run("island: a key", () => Typed((char)wParam));
                 return 0;
-            case WM_ACTIVATE when Native.LoWord(wParam) == 0:
+            case Native.WM_ACTIVATE when Native.LoWord(wParam) == 0:
                 Guard.Run("island: the keys went elsewhere", Deactivated);
                 return null;
-            case WM_DPICHANGED:
+            case Native.WM_DPICHANGED:
                 Guard.Run("island: the scale changed", Place);
                 return 0;
         }
@@ -574,7 +577,7 @@ internal sealed class IslandWindow : NativeWindow
         {
             var track = new Native.TRACKMOUSEEVENT
             {
-                cbSize = Marshal.SizeOf<Native.TRACKMOUSEEVENT>(), dwFlags = TME_LEAVE, hwndTrack = Handle,
+                cbSize = Marshal.SizeOf<Native.TRACKMOUSEEVENT>(), dwFlags = Native.TME_LEAVE, hwndTrack = Handle,
             };
             tracking = Native.TrackMouseEvent(ref track);
         }
@@ -733,6 +736,14 @@ internal sealed class IslandWindow : NativeWindow
         {
             double notches = delta / (double)WheelDelta;
             if (view.ScrollLey(x, y, notches)) return;
+            // Over a timer wheel, a notch turns that unit of the duration; the "timer." command
+            // saves it.
+            if (view.TimerUnitAt(x, y) is { } unit)
+            {
+                state.Timer?.Turn(unit.Seconds, unit.Modulo, Math.Sign(delta));
+                OnCommand?.Invoke("timer.turn");
+                return;
+            }
             if (state.ShowDevices) { view.ScrollList(notches); return; }
         }
         var step = swipe.Add(across ? delta : -delta, DateTimeOffset.Now);
@@ -888,6 +899,7 @@ internal sealed class IslandWindow : NativeWindow
         closeLater.Stop();
         fullScreenWatch.Stop();
         settle.Stop();
+        tick.Stop();
         drag.Dispose();
         try
         {
