@@ -83,6 +83,12 @@ partial class App
             case "calendar.show":
                 LoadCalendar(ask: true);
                 return;                                  // the Calendar widget's button
+            case "ley.clear":                          // the shelf's Clear: every file laid down
+                state.Shelf?.Clear();
+                return;
+            case "ley.shareall":                       // the shelf's Share: Windows' share sheet, over the island
+                Needle.Platform.Shell.ShareSheet.Show(island.Handle, state.LeyFiles);
+                return;
             case "circle": // one click cycles the three options; the state's the truth
                 // The settings take the keys of whatever the state now holds, so the cycling
                 // itself stays in the state.
@@ -118,6 +124,12 @@ partial class App
             Persist();
             island.Redraw();
             ArmTaskSweep();
+        }
+        else if (what.StartsWith("ley.remove.", StringComparison.Ordinal) &&
+                 int.TryParse(what["ley.remove.".Length..], out var file) && file < state.LeyFiles.Count)
+        {
+            // The number is the tile's place on the shelf as it was drawn; the shelf's Changed redraws it.
+            state.Shelf.Remove(state.LeyFiles[file]);
         }
         else if (what.StartsWith("calendar.day.", StringComparison.Ordinal) &&
                  int.TryParse(what["calendar.day.".Length..], out var step))

@@ -2,11 +2,16 @@ using System.Runtime.InteropServices;
 using Needle.Animation;
 using Needle.Audio;
 using Needle.Diagnostics;
+using Needle.Hardware;
 using Needle.Island;
 using Needle.Media;
 using Needle.Mirror;
 using Needle.Platform;
+using Needle.Platform.Camera;
+using Needle.Platform.M9;
+using Needle.Platform.Shell;
 using Needle.Rendering;
+using Needle.Rendering.M9;
 using Windows.System;
 using Windows.UI.Composition;
 using Windows.UI.Composition.Desktop;
@@ -73,6 +78,12 @@ internal sealed class IslandWindow : NativeWindow
     (bool glass, double tint) look;
     Track track;
     Artwork? artwork, appIcon, notificationIcon;
+    readonly FileDrop drop;
+    readonly DispatcherQueueTimer circleTick;
+    HardwareReader? hardware;
+    MirrorCamera? camera;
+    MirrorPicture? picture;
+    CameraAway? away;
 
     public Action? OnPlayPause, OnNext, OnPrevious, OnCaptionClicked, VisibilityChanged, DragEnded;
     public Action<double>? OnSeek, OnSetVolume;
@@ -107,6 +118,16 @@ internal sealed class IslandWindow : NativeWindow
         fullScreenWatch = Timer(TimeSpan.FromSeconds(1), true, () => Guard.Run("island: the full-screen watch", WatchFullScreen));
         settle = Timer(TimeSpan.FromSeconds(1), false, () => Guard.Run("island: settled", Region));
         Build(Needle.Platform.Monitors.Primary());
+        circleTick = Timer(TimeSpan.FromSeconds(1), true, () => Guard.Run("island: the circle's second", CircleSecond));
+        // Files carried over the island open it on the shelf's two zones; let go, they are kept or shared by the
+        // zone under the pointer. Nothing is dropped onto a locked display, as the state's rule has it.
+        drop = new FileDrop(Handle)
+        {
+            Entered = at => state.Lock == LockIndicator.None && !state.ScreenLocked && Carried(true, at),
+            Moved = at => Carried(true, at),
+            Left = () => Carried(false, default),
+            Dropped = (files, at) => Guard.Run("island: files dropped", () => Dropped(files, at)),
+        };
     }
 
     DispatcherQueueTimer Timer(TimeSpan every, bool repeat, Action tick)
@@ -384,6 +405,10 @@ internal sealed class IslandWindow : NativeWindow
     public void MirrorOff(string why)
     {
         Log.Info("island: the mirror is off (" + why + ")");
+        camera?.Dispose();
+        camera = null;
+        away?.Dispose();
+        away = null;
         state.Mirror = MirrorLook.Off;
         view.MirrorShown(null);
         view.MirrorChanged();
@@ -792,9 +817,17 @@ internal sealed class IslandWindow : NativeWindow
                 return;
             case "circle.tap":
                 view.TurnCircle();
+                Mirror(true);
                 OnCommand?.Invoke("circle");
                 return;
             case "circle.placed":
+                // The circle is on the layer: its second starts (the machine read, the camera kept to its face),
+                // and the mirror's camera comes if its face shows. The first read waits the second, as the
+                // reader's first period is primed when it is made.
+                if (!Follower) hardware ??= new HardwareReader();
+                // Placed again by every redraw: a running second is left to run.
+                if (!circleTick.IsRunning) circleTick.Start();
+                Mirror(true);
                 return;
         }
         if (what.StartsWith("alarm.family.", StringComparison.Ordinal))
@@ -883,9 +916,137 @@ internal sealed class IslandWindow : NativeWindow
         }
     }
 
+    // ===== the circle and the shelf =====
+
+    /// <summary>Whether the big island's circle can be seen: on the Need tab of a shown copy.</summary>
+    bool CircleShown => visible && !HiddenByFullScreen && state.Mode == IslandMode.Big && state.BigTab == BigTab.Need;
+
+    /// <summary>Each second while the circle shows: the lead reads the machine (the copies share the state),
+    /// the rings follow, and a camera whose face has gone is let go.</summary>
+    void CircleSecond()
+    {
+        Mirror(false);
+        if (!CircleShown)
+        {
+            circleTick.Stop();
+            return;
+        }
+        if (!Follower && hardware is not null) state.Hardware = hardware.Read();
+        view.CircleSample();
+    }
+
+    /// <summary>The camera follows the circle's face: off once the mirror can't be seen; on when it shows
+    /// and <paramref name="start"/> (the circle placed or turned), unless it has no access, which waits for
+    /// the face to turn away and back. Only the lead opens it: one camera can't be opened twice.</summary>
+    void Mirror(bool start)
+    {
+        var wanted = !Follower && CircleShown && state.Face == CircleFace.Mirror;
+        if (!wanted)
+        {
+            // A follower leaves the shared look to the lead, unless it held the camera itself.
+            if (camera is not null || !Follower && state.Mirror != MirrorLook.Off) MirrorOff("the mirror can't be seen");
+            return;
+        }
+        if (start && camera is null && state.Mirror == MirrorLook.Off) _ = StartCamera();
+    }
+
+    async Task StartCamera()
+    {
+        var opening = camera = new MirrorCamera();
+        state.Mirror = MirrorLook.Starting;
+        state.MirrorTrouble = null;
+        view.MirrorChanged();
+        // Sleep, a lock or a switched session let the camera go, as Needle Lock does.
+        away ??= new CameraAway { Away = why => Guard.Run("island: the machine went away", () => MirrorOff(why)) };
+        picture ??= new MirrorPicture(graphics);
+        opening.Arrived = () => queue.TryEnqueue(() => Guard.Run("island: a camera frame", () => Frame(opening)));
+        opening.Failed = (trouble, why) => queue.TryEnqueue(() => Guard.Run("island: the camera failed", () => CameraFailed(opening, trouble, why)));
+        var failed = await opening.StartAsync(view.MirrorPixels);
+        // Let go while it opened: it is closed again now that it has.
+        if (camera != opening)
+        {
+            opening.Dispose();
+            return;
+        }
+        if (failed is not null) CameraFailed(opening, failed.Trouble, failed.Why);
+    }
+
+    /// <summary>A frame to draw: the picture takes the circle's size and the frame, and the mirror is on.</summary>
+    void Frame(MirrorCamera from)
+    {
+        if (camera != from || picture is not { } p) return;
+        var size = view.MirrorSize;
+        from.Take((pixels, width, height, stride) =>
+        {
+            // The mirror face not on screen (turning, rebuilding): the frame waits for the next.
+            if (size is not var (dips, scale)) return;
+            p.Resize(dips, scale);
+            p.Frame(pixels, width, height, stride);
+        });
+        if (size is null) return;
+        if (state.Mirror == MirrorLook.Starting)
+        {
+            state.Mirror = MirrorLook.On;
+            view.MirrorChanged();
+        }
+        view.MirrorShown(p);
+    }
+
+    /// <summary>The camera couldn't open or stopped: a lost one is just off; otherwise the face says there's
+    /// no access, and why.</summary>
+    void CameraFailed(MirrorCamera from, MirrorTrouble trouble, string why)
+    {
+        if (camera != from) return;
+        MirrorOff("the camera " + trouble + ": " + why);
+        if (trouble == MirrorTrouble.Lost) return;
+        state.Mirror = MirrorLook.NoAccess;
+        state.MirrorTrouble = trouble;
+        view.MirrorChanged();
+    }
+
+    /// <summary>Files carried over the island, or away: the big island shows the shelf's zones, the one under
+    /// the pointer lit.</summary>
+    bool Carried(bool over, (int X, int Y) at)
+    {
+        LeyZone? zone = over ? ZoneAt(at) : null;
+        if (state.FileDrag == over && state.DropTarget == zone) return true;
+        var opening = state.FileDrag != over;
+        state.FileDrag = over;
+        state.DropTarget = zone;
+        if (over) state.BigTab = BigTab.Ley;
+        view.RebuildLayer();
+        if (opening) Reshape(over ? IslandMetrics.Open : IslandMetrics.Close);
+        return true;
+    }
+
+    /// <summary>The zone under a point on the screen: Keep on the body's left half, Share on its right, as
+    /// the two are drawn.</summary>
+    LeyZone ZoneAt((int X, int Y) at)
+    {
+        var window = new Native.RECT();
+        Native.GetWindowRect(Handle, ref window);
+        var body = Body(shown);
+        return (at.X - window.Left) / scale - body.X < body.Width / 2 ? LeyZone.Keep : LeyZone.Share;
+    }
+
+    void Dropped(IReadOnlyList<string> files, (int X, int Y) at)
+    {
+        var zone = ZoneAt(at);
+        Carried(false, default);
+        // Kept, the shelf's Changed draws them on every copy.
+        if (zone == LeyZone.Keep) state.Shelf?.Add(files);
+        else ShareSheet.Show(Handle, files);
+    }
+
     public override void Dispose()
     {
         closeLater.Stop();
+        circleTick.Stop();
+        drop.Dispose();
+        camera?.Dispose();
+        away?.Dispose();
+        picture?.Dispose();
+        hardware?.Dispose();
         fullScreenWatch.Stop();
         settle.Stop();
         drag.Dispose();
