@@ -18,6 +18,9 @@ namespace Needle.App.Preview;
 /// </summary>
 internal sealed class PreviewMaker(Graphics g, Fonts fonts, Func<PreviewWorld> world, Action<UiMessage> tell)
 {
+	// The side pictures are decoded at, the lock's own.
+	const int PictureSide = 2048;
+
 	// Made on the first lock or desktop ask and let go when the window leaves.
 	LockPainter? painter;
 
@@ -30,20 +33,26 @@ internal sealed class PreviewMaker(Graphics g, Fonts fonts, Func<PreviewWorld> w
 			var main = Monitors.Displays().FirstOrDefault(d => d.Main);
 			double width = main?.Width ?? 1920, height = main?.Height ?? 1080;
 			double scale = main?.Scale is > 0 ? main.Scale : 1;
+			// Each picture is read once per ask, as the lock reads it.
+			var pictures = new Dictionary<string, Artwork?>();
+			Artwork? Picture(string? path) => string.IsNullOrEmpty(path) ? null
+				: pictures.TryGetValue(path, out var known) ? known : pictures[path] = LoadPicture(path);
+			string wallpaper = DesktopWallpaper.Path(Monitors.Primary().Bounds);
 			byte[] bgra = asked.Kind switch
 			{
 				Previews.Lock => PreviewPainter.LockScreen(g, painter ??= new LockPainter(g, fonts),
-					LockLook.From(s, LockBackdropKind.Cover, now.Art, now.Track, now.Art, DateTime.Now, now.Licence),
-					(float)width, (float)height, asked.Part, asked.Width, asked.Height),
+					LockPreview(s, now, wallpaper, Picture), (float)width, (float)height, asked.Part, asked.Width, asked.Height),
 				Previews.Desktop => PreviewPainter.DesktopScreen(g, painter ??= new LockPainter(g, fonts),
-					new DeskLook(null, ClockLook.From(s), DesktopPlaces.Clock(s), s.DesktopClock, asked.Part == Previews.Player,
+					new DeskLook(Picture(wallpaper), ClockLook.From(s), DesktopPlaces.Clock(s), s.DesktopClock, asked.Part == Previews.Player,
 						s.DesktopPlayer, asked.Part == Previews.Clock, DesktopPlaces.PlayerUnderClock(s), DesktopPlaces.Player(s),
 						Looks.DesktopPlayerSize(s), Looks.DesktopPlayerOpacity(s), now.Track, now.Art, DateTime.Now, CultureInfo.CurrentCulture),
 					new PreviewMonitor(width / scale, height / scale, new SceneRect(0, 0, width / scale, height / scale)),
 					asked.Part, asked.Width, asked.Height),
+				// A spanned wallpaper is the one at the main display's top left, as the effects take it.
 				_ => PreviewPainter.WallpaperFx(g,
-					new FxLook([.. Monitors.Displays().Select(d => new FxMonitor(new FxRect(d.Left, d.Top, d.Width, d.Height), d.Scale, d.Main, null))],
-						null, s.WallpaperSpan, s.WallpaperParallax, Looks.ParallaxAmount(s), Precipitation.Now(now.Forecast, DateTimeOffset.Now)),
+					new FxLook([.. Monitors.All().Select(m => new FxMonitor(new FxRect(m.Bounds.Left, m.Bounds.Top, m.Bounds.Width, m.Bounds.Height),
+							m.Scale, m.Primary, Picture(DesktopWallpaper.Path(m.Bounds))))],
+						s.WallpaperSpan ? Picture(wallpaper) : null, s.WallpaperSpan, s.WallpaperParallax, Looks.ParallaxAmount(s), Precipitation.Now(now.Forecast, DateTimeOffset.Now)),
 					asked.Width, asked.Height),
 			};
 			Directory.CreateDirectory(NeedleData.PreviewsFolder);
@@ -56,6 +65,40 @@ internal sealed class PreviewMaker(Graphics g, Fonts fonts, Func<PreviewWorld> w
 			Needle.Diagnostics.Log.Warn($"preview: {asked.Kind}/{asked.Part} failed", e);
 			tell(Previews.Failed(asked, e.Message));
 		}
+	}
+
+	/// <summary>
+	/// The lock's look over the backdrop the lock would choose (LockController.BackdropFor): no
+	/// moving scene is drawn here, so the desktop's live scene isn't asked for, and a live backdrop
+	/// shows the picture under it.
+	/// </summary>
+	static LockLook LockPreview(NeedleSettings s, PreviewWorld now, string wallpaper, Func<string?, Artwork?> picture)
+	{
+		string chosen = s.LockWallpaper;
+		LockBackgroundKind kind = Looks.Background(s);
+		bool chosenReads = kind == LockBackgroundKind.Picture && !string.IsNullOrWhiteSpace(chosen)
+			&& File.Exists(chosen) && picture(chosen) is not null;
+		var backdrop = LockBackdrops.For(kind, now.Track is not null, wallpaper, chosen, chosenReads, null,
+			LockBackdrops.LockScene(s, now.Licence), now.LiveCan);
+		var under = backdrop.Kind == LockBackdropKind.Cover ? now.Art : picture(backdrop.Picture);
+		return LockLook.From(s, backdrop.Kind, under, now.Track, now.Art, DateTime.Now, now.Licence);
+	}
+
+	/// <summary>
+	/// A picture's decoded artwork as LockController.LoadPicture reads it; null if the file can't
+	/// be read, isn't a picture, or doesn't decode within three seconds.
+	/// </summary>
+	static Artwork? LoadPicture(string path)
+	{
+		try
+		{
+			byte[] bytes = File.ReadAllBytes(path);
+			var decode = Task.Run(() => Artwork.DecodeAsync(bytes, "wallpaper:" + path, PictureSide));
+			if (decode.Wait(TimeSpan.FromSeconds(3)) && decode.Result is { } decoded) return decoded;
+			Needle.Diagnostics.Log.Warn("preview: a picture for the background couldn't be read in time, or isn't one");
+		}
+		catch (Exception e) { Needle.Diagnostics.Log.Warn("preview: a picture for the background (" + e.Message + ")"); }
+		return null;
 	}
 
 	/// <summary>Lets the painter's resources go while no window asks.</summary>
