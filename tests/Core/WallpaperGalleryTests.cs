@@ -63,4 +63,30 @@ public class WallpaperGalleryTests
 		Assert.False(gallery.Allowed);
 		Assert.Empty(desktop.Sets);
 	}
+
+	private sealed class NoSite(string library) : IWallpaperFiles
+	{
+		public Task<WallpaperCatalog> CatalogAsync(CancellationToken cancel = default) => throw new HttpRequestException("offline");
+		public Task<string> FileAsync(string kind, string id, CancellationToken cancel = default) => throw new HttpRequestException("offline");
+		public string Library => library;
+	}
+
+	[Fact]
+	public async Task TheShippedPaintingsAreListedCutByTheTrialAndSetWithoutTheSite()
+	{
+		var library = Directory.CreateTempSubdirectory("needle-wallpapers").FullName;
+		try
+		{
+			var desktop = new Desktop();
+			var gallery = new WallpaperGallery(new BundledWallpapers(new NoSite(library)), desktop, () => "trial");
+			await gallery.OpenAsync();
+			Assert.Equal(WallpaperGallery.Phase.Ready, gallery.State);
+			Assert.True(gallery.LockedCount > 0);
+			gallery.Select(gallery.Shown[^1]);
+			await gallery.ApplyAsync();
+			Assert.Equal([Path.Combine(library, gallery.Shown[^1].Id + ".jpg")], desktop.Sets);
+			Assert.True(File.Exists(desktop.Sets[0]));
+		}
+		finally { Directory.Delete(library, true); }
+	}
 }
