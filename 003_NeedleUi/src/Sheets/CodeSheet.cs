@@ -6,6 +6,7 @@ using Needle.Localization;
 using Windows.Foundation;
 using Windows.System;
 using Needle.Ipc;
+using Needle.Ui.Mini;
 using static Needle.Ui.Sheets.ShapedWindow;
 
 namespace Needle.Ui.Sheets;
@@ -14,16 +15,25 @@ namespace Needle.Ui.Sheets;
 public sealed class CodeSheet
 {
     readonly NotchSheetWindow window = new(new Size(380, 230)) { HidesIsland = true };
-    readonly TextBox code = new() { PlaceholderText = Strings.Get("Code.Enter") };
-    readonly TextBlock status = new() { FontSize = 12, TextWrapping = TextWrapping.Wrap, Foreground = new SolidColorBrush(Colors.White) { Opacity = 0.6 } };
+    readonly TextBox code = new()
+    {
+        PlaceholderText = Strings.Get("Code.Enter"),
+        MinWidth = 0, MinHeight = 0, Padding = new Thickness(0),
+        VerticalAlignment = VerticalAlignment.Center, FontFamily = Kit.Inter, FontSize = 13,
+        BorderThickness = new Thickness(0), Background = Look.Brush(Colors.Transparent),
+        Foreground = Look.Brush(Colors.White), PlaceholderForeground = Look.Brush(Look.White(0.35)),
+        IsSpellCheckEnabled = false, IsTextPredictionEnabled = false,
+        IsTextScaleFactorEnabled = false, UseSystemFocusVisuals = false,
+    };
+    readonly TextBlock status = Kit.Text("", 12, Kit.Regular, Look.Brush(Look.White(0.6)), true);
 
     public bool Shown => window.Shown;
 
     public CodeSheet()
     {
         var page = new StackPanel { Spacing = 12, Padding = new Thickness(24) };
-        page.Children.Add(new TextBlock { Text = Strings.Get("Code.Yours"), FontSize = 17, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold, Foreground = new SolidColorBrush(Colors.White) });
-        page.Children.Add(code);
+        page.Children.Add(Kit.Text(Strings.Get("Code.Yours"), 17, Kit.Semibold, Look.Brush(Colors.White)));
+        page.Children.Add(new Border { Height = 36, Padding = new Thickness(12, 0, 12, 0), CornerRadius = new CornerRadius(9), Background = Look.Brush(Look.White(0.1)), Child = code });
         page.Children.Add(status);
         var buttons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right };
         buttons.Children.Add(SheetButton(Strings.Get("Code.Buy"), false, () => Command("buy")));
@@ -60,26 +70,28 @@ public sealed class CodeSheet
             window.Close_();
             return;
         }
-        status.Text = licence is null ? "" : licence.Working ? Strings.Get("Code.Checking") : licence.Problem ?? "";
+        status.Text = licence is null ? "" : licence.Working ? Strings.Get("Code.Checking")
+            : licence.Problem is { } problem ? Kit.NoLoneWord(Strings.Get("Licence.Problem." + problem)) : "";
     }
 
     /// <summary>Asks Needle to do something.</summary>
     internal static void Command(string name, string? text = null) =>
         ((App)Application.Current).Send(new UiMessage { Type = "command", Name = name, Text = text });
 
-    /// <summary>A sheet's button: the primary one filled with the accent, the others plain.</summary>
+    /// <summary>A sheet's button: the primary one white with black ink, the others faint with white ink.</summary>
     public static FrameworkElement SheetButton(string text, bool primary, Action click)
     {
-        var button = new Button
+        var label = Kit.Text(text, 13, Kit.Semibold, Look.Brush(primary ? Colors.Black : Colors.White));
+        label.HorizontalAlignment = HorizontalAlignment.Center;
+        label.VerticalAlignment = VerticalAlignment.Center;
+        return Kit.Tap(new Border
         {
-            Content = text,
+            Height = 34,
             MinWidth = 96,
-            Padding = new Thickness(16, 7, 16, 7),
-            CornerRadius = new CornerRadius(8),
-            Foreground = new SolidColorBrush(Colors.White),
-            Background = new SolidColorBrush(primary ? Mini.Look.Blue : Mini.Look.White(0.12)),
-        };
-        button.Click += (_, _) => click();
-        return button;
+            Padding = new Thickness(18, 0, 18, 0),
+            CornerRadius = new CornerRadius(17),
+            Background = Look.Brush(primary ? Colors.White : Look.White(0.14)),
+            Child = label,
+        }, click);
     }
 }

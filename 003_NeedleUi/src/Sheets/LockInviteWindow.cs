@@ -3,6 +3,7 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Needle.Localization;
+using Needle.Ui.Mini;
 using Windows.Foundation;
 
 namespace Needle.Ui.Sheets;
@@ -11,15 +12,15 @@ namespace Needle.Ui.Sheets;
 public sealed class LockInviteWindow
 {
     readonly NotchSheetWindow window = new(new Size(340, 190)) { ByTray = true };
-    readonly TextBlock line = new() { FontSize = 13, TextWrapping = TextWrapping.Wrap, Foreground = new SolidColorBrush(Colors.White) { Opacity = 0.75 } };
-    readonly TextBlock keys = new() { FontSize = 13, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold, Foreground = new SolidColorBrush(Colors.White) };
+    readonly TextBlock line = Kit.Text("", 13, Kit.Regular, Look.Brush(Look.White(0.75)), true);
+    readonly TextBlock keys = Kit.Text("", 13, Kit.Semibold, Look.Brush(Colors.White));
 
     public bool Shown => window.Shown;
 
     public LockInviteWindow()
     {
         var page = new StackPanel { Spacing = 12, Padding = new Thickness(24) };
-        page.Children.Add(new TextBlock { Text = Strings.Get("Invite.Title"), FontSize = 17, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold, Foreground = new SolidColorBrush(Colors.White) });
+        page.Children.Add(Kit.Text(Strings.Get("Invite.Title"), 17, Kit.Semibold, Look.Brush(Colors.White)));
         page.Children.Add(line);
         page.Children.Add(keys);
         var ok = CodeSheet.SheetButton(Strings.Get("Invite.Ok"), true, () => window.Close_());
@@ -32,7 +33,7 @@ public sealed class LockInviteWindow
     /// <summary>Up by the tray icon (the screen's corner without one); the line says whether music is playing to be seen on the lock.</summary>
     public void Show(int[]? anchor, bool music, string? shortcut)
     {
-        line.Text = Strings.Get(music ? "Invite.Music" : "Invite.NoMusic");
+        line.Text = Kit.NoLoneWord(Strings.Get(music ? "Invite.Music" : "Invite.NoMusic"));
         keys.Text = shortcut is null ? "" : Strings.Format("Invite.Shortcut", shortcut);
         keys.Visibility = shortcut is null ? Visibility.Collapsed : Visibility.Visible;
         window.Open(anchor);

@@ -33,7 +33,7 @@ public sealed class NotchSheetWindow : Window
     public NotchSheetWindow(Size size)
     {
         this.size = size;
-        host = new Border { CornerRadius = new CornerRadius(14), Background = new SolidColorBrush(Colors.Black) };
+        host = new Border { CornerRadius = new CornerRadius(14), Background = Mini.Look.Brush(Colors.Black) };
         Content = host;
         if (AppWindow.Presenter is OverlappedPresenter panel)
         {

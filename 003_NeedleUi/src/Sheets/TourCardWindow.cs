@@ -3,6 +3,7 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Needle.Localization;
+using Needle.Ui.Mini;
 using Windows.Foundation;
 
 namespace Needle.Ui.Sheets;
@@ -12,7 +13,7 @@ public sealed class TourCardWindow
 {
     readonly WelcomeSheet sheet;
     readonly NotchSheetWindow window = new(new Size(320, 150));
-    readonly TextBlock step = new() { FontSize = 15, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap, Foreground = new SolidColorBrush(Colors.White) };
+    readonly TextBlock step = Kit.Text("", 15, Kit.Semibold, Look.Brush(Colors.White), true);
 
     public bool Shown => window.Shown;
 
@@ -40,6 +41,6 @@ public sealed class TourCardWindow
     public void Update()
     {
         var key = "Tour.Card." + sheet.CurrentStep + (sheet.CurrentStep == WelcomeSheet.Step.Drag && !sheet.HasMusic ? ".NoMusic" : "");
-        step.Text = (sheet.StepDone ? "\u2713 " : "") + Strings.Get(key);
+        step.Text = Kit.NoLoneWord((sheet.StepDone ? "\u2713 " : "") + Strings.Get(key));
     }
 }

@@ -3,6 +3,7 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Needle.Localization;
+using Needle.Ui.Mini;
 using Windows.Foundation;
 using static Needle.Ui.Sheets.CodeSheet;
 using static Needle.Ui.Sheets.ShapedWindow;
@@ -13,9 +14,12 @@ namespace Needle.Ui.Sheets;
 public sealed class UpdateWindow
 {
     readonly NotchSheetWindow window = new(new Size(380, 200));
-    readonly TextBlock title = new() { FontSize = 17, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold, Foreground = new SolidColorBrush(Colors.White) };
-    readonly TextBlock detail = new() { FontSize = 12, TextWrapping = TextWrapping.Wrap, Foreground = new SolidColorBrush(Colors.White) { Opacity = 0.6 } };
-    readonly ProgressBar progress = new() { Maximum = 1 };
+    readonly TextBlock title = Kit.Text("", 17, Kit.Semibold, Look.Brush(Colors.White));
+    readonly TextBlock detail = Kit.Text("", 12, Kit.Regular, Look.Brush(Look.White(0.6)), true);
+    // The download's bar: a faint track, and a white fill as wide as the share received.
+    readonly Border fill = new() { Height = 4, CornerRadius = new CornerRadius(2), HorizontalAlignment = HorizontalAlignment.Left, Background = Look.Brush(Colors.White) };
+    readonly Border progress;
+    double received;
     readonly FrameworkElement install, cancel;
 
     public bool Shown => window.Shown;
@@ -25,6 +29,8 @@ public sealed class UpdateWindow
 
     public UpdateWindow()
     {
+        progress = new Border { Height = 4, CornerRadius = new CornerRadius(2), Background = Look.Brush(Look.White(0.15)), Child = fill };
+        progress.SizeChanged += (_, _) => fill.Width = progress.ActualWidth * received;
         var page = new StackPanel { Spacing = 12, Padding = new Thickness(24) };
         page.Children.Add(title);
         page.Children.Add(detail);
@@ -56,9 +62,10 @@ public sealed class UpdateWindow
         var update = App.State.Update;
         var phase = update?.Phase ?? "idle";
         title.Text = update?.Release is { } release ? Strings.Format("Update.Version", release.Version) : Strings.Get("Update.Title");
-        detail.Text = phase == "failed" ? update!.Problem : Strings.Get("Update." + phase);
+        detail.Text = Kit.NoLoneWord(phase == "failed" ? update!.Problem : Strings.Get("Update." + phase));
         progress.Visibility = phase == "downloading" ? Visibility.Visible : Visibility.Collapsed;
-        progress.Value = update is { Total: > 0 } ? (double)update.Received / update.Total : 0;
+        received = update is { Total: > 0 } ? Math.Clamp((double)update.Received / update.Total, 0, 1) : 0;
+        fill.Width = progress.ActualWidth * received;
         install.Visibility = phase is "available" or "ready" ? Visibility.Visible : Visibility.Collapsed;
         cancel.Visibility = phase == "downloading" ? Visibility.Visible : Visibility.Collapsed;
     }
