@@ -38,7 +38,7 @@ public sealed partial class MiniShell : UserControl
                     {
                         CornerRadius = new CornerRadius(5),
                         BorderThickness = new Thickness(w),
-                        BorderBrush = Look.Brush(GlowColors.At(tint, d))
+                        BorderBrush = Look.Brush(GlowBrushes.At(tint, d))
                     });
                 // The crisp frame on top, in the chosen ink.
                 pic.Children.Add(new Border
@@ -70,10 +70,10 @@ public sealed partial class MiniShell : UserControl
                 // Four edge fades, all in this ink.
                 var f = new
                 {
-                    top = new Rectangle { VerticalAlignment = VerticalAlignment.Top, Fill = GlowColors.Fade(tint, .5, 0, .5, 1) },
-                    bottom = new Rectangle { VerticalAlignment = VerticalAlignment.Bottom, Fill = GlowColors.Fade(tint, .5, 1, .5, 0) },
-                    left = new Rectangle { HorizontalAlignment = HorizontalAlignment.Left, Fill = GlowColors.Fade(tint, 0, .5, 1, .5) },
-                    right = new Rectangle { HorizontalAlignment = HorizontalAlignment.Right, Fill = GlowColors.Fade(tint, 1, .5, 0, .5) }
+                    top = new Rectangle { VerticalAlignment = VerticalAlignment.Top, Fill = GlowBrushes.Fade(tint, .5, 0, .5, 1) },
+                    bottom = new Rectangle { VerticalAlignment = VerticalAlignment.Bottom, Fill = GlowBrushes.Fade(tint, .5, 1, .5, 0) },
+                    left = new Rectangle { HorizontalAlignment = HorizontalAlignment.Left, Fill = GlowBrushes.Fade(tint, 0, .5, 1, .5) },
+                    right = new Rectangle { HorizontalAlignment = HorizontalAlignment.Right, Fill = GlowBrushes.Fade(tint, 1, .5, 0, .5) }
                 };
                 pic.SizeChanged += (_, e) =>
                 {
@@ -107,7 +107,7 @@ public sealed partial class MiniShell : UserControl
                         // limits it to its corner, and the clip is rebuilt from the new size on
                         // each resize.
                         path.Width = w; path.Height = h;
-                        path.Clip = GlowColors.CornerPath(e.NewSize.Width, e.NewSize.Height, xs, ys);
+                        path.Clip = GlowBrushes.CornerPath(e.NewSize.Width, e.NewSize.Height, xs, ys);
                     }
                 };
                 return pic;
@@ -117,10 +117,10 @@ public sealed partial class MiniShell : UserControl
                 var mu = new Grid { HorizontalAlignment = HorizontalAlignment.Left };
                 // The fade runs from the tint at the outer edge toward the centre. The crisp
                 // 2.5-wide line is added after it, so it draws over the fade's outer edge.
-                mu.Children.Add(new Rectangle { Fill = GlowColors.Fade(tint, 0, .5, 1, .5) });
+                mu.Children.Add(new Rectangle { Fill = GlowBrushes.Fade(tint, 0, .5, 1, .5) });
                 mu.Children.Add(new Rectangle { Width = 2.5, HorizontalAlignment = HorizontalAlignment.Left, Fill = Look.Brush(tint) });
                 var mr = new Grid { HorizontalAlignment = HorizontalAlignment.Right };
-                mr.Children.Add(new Rectangle { Fill = GlowColors.Fade(tint, 1, .5, 0, .5) });
+                mr.Children.Add(new Rectangle { Fill = GlowBrushes.Fade(tint, 1, .5, 0, .5) });
                 mr.Children.Add(new Rectangle { Width = 2.5, HorizontalAlignment = HorizontalAlignment.Right, Fill = Look.Brush(tint) });
                 pic.SizeChanged += (_, e) =>
                 {

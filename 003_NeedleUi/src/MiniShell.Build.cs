@@ -237,9 +237,12 @@ public sealed partial class MiniShell
 	/// <summary>The displays an effect set to a choice lands on.</summary>
 	private static IReadOnlyList<string> Placed(string choice, IReadOnlyList<DisplayInfo> screens) => ResolveDisplays(choice, screens);
 
+	/// <summary>The faint mark every display wears for an effect that follows the pointer.</summary>
+	const double CursorMark = 0.35;
+
 	/// <summary>How strongly a display wears an effect's mark: faint everywhere for one that
 	/// follows the pointer, full where it is placed, none elsewhere.</summary>
-	private static double Drawn(DisplayInfo d, string choice, IReadOnlyList<string> on) => choice == "cursor" ? SaleGlowOpacity : Hosts(d, on) ? 1 : 0;
+	private static double Drawn(DisplayInfo d, string choice, IReadOnlyList<string> on) => choice == "cursor" ? CursorMark : Hosts(d, on) ? 1 : 0;
 
 	private static bool Hosts(DisplayInfo d, IReadOnlyList<string> on) => on.Any(id => string.Equals(id, d.Id, StringComparison.OrdinalIgnoreCase));
 

@@ -22,6 +22,9 @@ public sealed partial class MiniShell
 
 	private static string LyricsText(string key) => L("Lyrics." + key);
 
+	/// <summary>The scatter the settings ship with, which Reset puts back.</summary>
+	const double ShippedScatter = 0.35;
+
 	private LyricsStyle LyricsStyleNow => LyricsLook.Style(s.LyricsStyle);
 
 	private LyricsBackdrop LyricsBackdropNow => LyricsLook.Backdrop(s.LyricsBackdrop);
@@ -67,8 +70,8 @@ public sealed partial class MiniShell
 		var reset = new Border { Padding = new Thickness(0, 2, 0, 10) };
 		void ShowReset()
 		{
-			var button = Kit.Button(look, LyricsText("Reset"), () => Change(x => { x.LyricsScatter = SaleGlowOpacity; x.LyricsTilt = .15; x.LyricsBulge = .55; }),
-				Math.Abs(s.LyricsScatter - SaleGlowOpacity) > 0.001 || Math.Abs(s.LyricsTilt - .15) > 0.001 || Math.Abs(s.LyricsBulge - .55) > 0.001);
+			var button = Kit.Button(look, LyricsText("Reset"), () => Change(x => { x.LyricsScatter = ShippedScatter; x.LyricsTilt = .15; x.LyricsBulge = .55; }),
+				Math.Abs(s.LyricsScatter - ShippedScatter) > 0.001 || Math.Abs(s.LyricsTilt - .15) > 0.001 || Math.Abs(s.LyricsBulge - .55) > 0.001);
 			button.HorizontalAlignment = HorizontalAlignment.Center;
 			reset.Child = button;
 		}

@@ -293,7 +293,8 @@ public sealed partial class MiniWindow : Window
         var caption = shell.CaptionFree
             // The player's own parts of the title row, as it measures them.
             ? MiniAppWindow.KeptRects(AppWindow.ClientSize.Width, top, view, shell.TitleKept(), scale)
-            : MiniAppWindow.CaptionRects(AppWindow.ClientSize.Width, top, view, [], scale);
+            // The whole row is the caption: nothing of it is kept.
+            : MiniAppWindow.KeptRects(AppWindow.ClientSize.Width, top, view, [], scale);
 
         // A message only when the regions change: this is otherwise called on
         // every layout pass while the window's size settles.

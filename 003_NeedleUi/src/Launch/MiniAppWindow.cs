@@ -29,10 +29,6 @@ public static class MiniAppWindow
         return rects;
     }
 
-    /// <summary>Click-through regions when the whole title row is the caption: only what is named kept.</summary>
-    public static List<(int X, int Y, int Width, int Height)> CaptionRects(int clientWidth, int top, int view, IReadOnlyList<(double X, double Y, double W, double H)> kept, double scale) =>
-        KeptRects(clientWidth, top, view, kept, scale);
-
     /// <summary>The least client size in pixels, never more than the work area.</summary>
     public static (int Width, int Height) MinimumClient(int left, int top, int right, int bottom, double scale) =>
         (Math.Min(right - left, (int)Math.Round(LeastWidth * scale)), Math.Min(bottom - top, (int)Math.Round(LeastHeight * scale)));
