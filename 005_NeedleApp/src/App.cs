@@ -591,7 +591,7 @@ sealed partial class App
         state.NotesPageOn = settings.NotesPage;
         state.IdleWeather = settings.IdleWeather;
         state.Widget = BigWidgets.Parse(settings.IslandWidget);
-        state.Face = CircleFace.Hardware;
+        state.Face = Readouts.ParseFace(settings.IslandCircle);
         state.Readout = Readouts.Parse(settings.IslandReadout);
         bool big = settings.IslandBig;
         bool styleChanged = state.BigStyle != big;
