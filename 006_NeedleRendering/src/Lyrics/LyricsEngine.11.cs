@@ -663,14 +663,16 @@ public sealed partial class LyricsEngine : IDisposable
         public float px, alpha;
     }
 
-    /// <summary>Where a station's name stands: beside its dot on the route's side, clear of the line.</summary>
+    /// <summary>Where a station's name stands, its width taken at size 1: under its dot on a bar (side 0), beside it
+    /// on a slope or a drop (side 1), whose track runs on below the dot; either way clear of the line.</summary>
     static Vector2 MetroNameAt(Vector2 at, int side, float width, float size) =>
-        at + new Vector2(0f, (side < 0 ? -1f : 1f) * (MetroBelow + size / 2f));
+        at + (side == 0 ? new Vector2(0f, MetroBelow + size / 2f) : new Vector2(MetroGap + width * size / 2f, 0f));
 
-    /// <summary>The box a station's name takes, width and size in route units.</summary>
+    /// <summary>The box a station's name takes, its width as drawn and its size in route units (Reach hands in
+    /// BoldWidth, already at the size).</summary>
     static (Vector2 Low, Vector2 High) MetroNameBox(Vector2 at, int side, float width, float size)
     {
-        Vector2 centre = MetroNameAt(at, side, width, size), half = new(width * size / 2f, size / 2f);
+        Vector2 centre = MetroNameAt(at, side, width / size, size), half = new(width / 2f, size / 2f);
         return (centre - half, centre + half);
     }
 
