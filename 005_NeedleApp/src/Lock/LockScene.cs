@@ -234,8 +234,9 @@ internal sealed class LockScene : IDisposable
         }
     }
 
-    /// <summary>Lyrics in a word style show on the words' stage, which takes the screen in place of the lines.</summary>
-    private bool Staged => LyricsShowing && WordFrame is not null && lyrics is { WordStyle: true };
+    /// <summary>Synced lyrics in a word style show on the words' stage, which takes the screen in place of the lines;
+    /// the same stage the controller's WordStage counts on.</summary>
+    private bool Staged => LyricsShowing && WordFrame is not null && lyrics is { WordStyle: true, Status: LockLyricsStatus.Synced };
 
     private LockPlacement Placement => LockLayout.Place(Mode, record && !Quiet, Staged, content.ShowDevices);
 
