@@ -647,7 +647,7 @@ public enum LayerOptions1 { None = 0 }
 public enum FigureBegin { Filled = 0, Hollow = 1 }
 public enum FigureEnd { Open = 0, Closed = 1 }
 public enum FillMode { Alternate = 0, Winding = 1 }
-public enum CombineMode { Exclude = 2 }
+public enum CombineMode { Exclude = 3 }
 public enum CapStyle { Flat = 0, Round = 2 }
 public enum LineJoin { Round = 2 }
 public enum DashStyle { Dash = 1, Custom = 5 }
