@@ -469,7 +469,7 @@ public class ID2D1DeviceContext(nint nativePointer) : ID2D1RenderTarget(nativePo
 	internal nint CreateEffect(Guid effectId)
 	{
 		Context.CreateEffect(in effectId, out var effect).ThrowOnError();
-		return DirectN.Extensions.Com.ComObject.ToComInstanceOfType<DirectN.ID2D1Effect>(effect);
+		return Take(effect);
 	}
 }
 

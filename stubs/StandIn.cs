@@ -25,8 +25,16 @@ public abstract class StandIn(nint nativePointer) : ComObject(nativePointer)
 	internal static T Wrap<T>(nint pointer) where T : ComObject => pointer == 0 ? null! : (T)Activator.CreateInstance(typeof(T), pointer)!;
 
 	// The same around an object DirectNAot handed out, as its interface TReal.
-	internal static T Wrap<T, TReal>(TReal? real) where T : ComObject where TReal : class =>
-		real is null ? null! : Wrap<T>(DirectN.Extensions.Com.ComObject.ToComInstanceOfType<TReal>(real));
+	internal static T Wrap<T, TReal>(TReal? real) where T : ComObject where TReal : class => real is null ? null! : Wrap<T>(Take(real));
+
+	// The pointer, with a reference of its own, of an object DirectNAot handed out (its out-parameters are unique
+	// instances, in no cache); DirectNAot's reference goes now, so the object goes when its holder is disposed.
+	internal static nint Take<TReal>(TReal real) where TReal : class
+	{
+		var pointer = DirectN.Extensions.Com.ComObject.ToComInstanceOfType<TReal>(real);
+		(real as System.Runtime.InteropServices.Marshalling.ComObject)?.FinalRelease();
+		return pointer;
+	}
 
 	// The pointer to hand to DirectNAot for an argument (no reference is added), or 0 for none.
 	internal static nint Ptr(ComObject? o) => o?.NativePointer ?? 0;

@@ -27,8 +27,11 @@ public class IWICImagingFactory : StandIn
 		stream.CopyTo(bytes);
 		DW.IStream native;
 		fixed (byte* p = bytes.GetBuffer()) native = DW.Functions.SHCreateMemStream((nint)p, (uint)bytes.Length);
-		// No preferred vendor (a null GUID pointer).
-		Real<DW.IWICImagingFactory>().CreateDecoderFromStream(native, in Unsafe.NullRef<Guid>(), (DW.WICDecodeOptions)metadataOptions, out var decoder).ThrowOnError();
+		// No preferred vendor (a null GUID pointer). The decoder holds the stream with a reference of its own, so
+		// DirectNAot's goes now rather than at a later collection.
+		var hr = Real<DW.IWICImagingFactory>().CreateDecoderFromStream(native, in Unsafe.NullRef<Guid>(), (DW.WICDecodeOptions)metadataOptions, out var decoder);
+		((object)native as System.Runtime.InteropServices.Marshalling.ComObject)?.FinalRelease();
+		hr.ThrowOnError();
 		return Wrap<IWICBitmapDecoder, DW.IWICBitmapDecoder>(decoder);
 	}
 
