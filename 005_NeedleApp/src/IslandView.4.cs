@@ -395,7 +395,7 @@ public sealed partial class IslandView
 		// The in-place update applies only while the HUD layer on show is the one `BuildLevel`
 		// made, for the same kind. Any other state returns false, and the caller is left to
 		// rebuild.
-		if (layerMode != IslandMode.Hud || layer is null || layer != levelLayer || levelFill is null
+		if (layerMode != IslandMode.Level || layer is null || layer != levelLayer || levelFill is null
 			|| levelSymbol is null || levelWidth is null || state.Hud is not { } hud || hud.Kind != levelKind)
 			return false;
 		string symbol = Island.LevelPanel.Symbol(hud.Kind, hud.Level, hud.Muted);
