@@ -112,11 +112,13 @@ internal sealed class IslandWindow : NativeWindow
         // player's own events.
         tick = Timer(TimeSpan.FromSeconds(1), true, () => Guard.Run("island: the second's tick", () =>
         {
-            if (visible && track is { Playing: true }) view.UpdateProgress();
+            // Not while the line is held: the scrub shows where the pointer is.
+            if (visible && track is { Playing: true } && pressed?.Name != "scrub") view.UpdateProgress();
         }));
         tick.Start();
-        Build(Needle.Platform.Monitors.Primary());
+        // Made before the first build, whose circle may already ask to be placed.
         circleTick = Timer(TimeSpan.FromSeconds(1), true, () => Guard.Run("island: the circle's second", CircleSecond));
+        Build(Needle.Platform.Monitors.Primary());
         // Files carried over the island open it on the shelf's two zones; let go, they are kept or shared by the
         // zone under the pointer. Nothing is dropped onto a locked display, as the state's rule has it.
         drop = new FileDrop(Handle)
@@ -954,8 +956,9 @@ internal sealed class IslandWindow : NativeWindow
         var wanted = !Follower && CircleShown && state.Face == CircleFace.Mirror;
         if (!wanted)
         {
-            // A follower leaves the shared look to the lead, unless it held the camera itself.
-            if (camera is not null || !Follower && state.Mirror != MirrorLook.Off) MirrorOff("the mirror can't be seen");
+            // A copy without the camera leaves a running look to the copy that holds it (a copy
+            // made while it runs leads until it is told to follow); the lead clears its no-access.
+            if (camera is not null || !Follower && state.Mirror == MirrorLook.NoAccess) MirrorOff("the mirror can't be seen");
             return;
         }
         if (start && camera is null && state.Mirror == MirrorLook.Off) _ = StartCamera();
