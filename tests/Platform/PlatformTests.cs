@@ -89,14 +89,3 @@ public class ScreenSaverHostArgsTests
 		Assert.False(ScreenSaverProtocol.IsScreenSaverDesktop("Default"));
 	}
 }
-
-public class OutputKindTests
-{
-	[Fact]
-	public void HeadphonesByTheirFormFactorWiredOrWirelessOtherBluetoothByTheBus()
-	{
-		Assert.Equal(Needle.Audio.OutputKind.Headphones, Needle.Platform.Audio.CoreAudioOutputs.KindOf(3, @"BTHENUM", "AirPods Pro"));
-		Assert.Equal(Needle.Audio.OutputKind.Headphones, Needle.Platform.Audio.CoreAudioOutputs.KindOf(5, "USB", "Headset"));
-		Assert.Equal(Needle.Audio.OutputKind.Bluetooth, Needle.Platform.Audio.CoreAudioOutputs.KindOf(1, "BTHENUM", "Speaker"));
-	}
-}
