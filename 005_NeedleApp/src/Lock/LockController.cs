@@ -510,25 +510,33 @@ internal sealed class LockController : IDisposable
         string key = $"{pictureSide}|{path}";
         if (pictures.TryGetValue(key, out var cached)) return cached;
         if (unreadable.Contains(key)) return null;
-        try
+        if (Decode(path, pictureSide) is { } decoded)
         {
-            byte[] bytes = File.ReadAllBytes(path);
-            int side = pictureSide;
-            // The decode runs on the thread pool and is waited on for at most three seconds. A
-            // slow or broken file then costs at most three seconds on the UI thread, and it is
-            // marked unreadable so it is never tried again in this show.
-            var decode = Task.Run(() => Artwork.DecodeAsync(bytes, "wallpaper:" + path, side));
-            if (decode.Wait(TimeSpan.FromSeconds(3)) && decode.Result is { } decoded)
-            {
-                pictures[key] = decoded;
-                return decoded;
-            }
-            Log.Warn("needle lock: a picture for the background couldn't be read in time, or isn't one");
+            pictures[key] = decoded;
+            return decoded;
         }
-        catch (Exception e) { Log.Warn("needle lock: a picture for the background (" + e.Message + ")"); }
         // Both failure paths fall through to here, so a single bad path is attempted only once
         // until TrimPictures clears the marks.
         unreadable.Add(key);
+        return null;
+    }
+
+    /// <summary>A picture's decoded artwork at <paramref name="side"/>, read as the lock reads it;
+    /// null if the file can't be read, isn't a picture, or doesn't decode within three seconds.</summary>
+    internal static Artwork? Decode(string path, int side)
+    {
+        try
+        {
+            byte[] bytes = File.ReadAllBytes(path);
+            // The decode runs on the thread pool and is waited on for at most three seconds: a
+            // slow or broken file then costs at most three seconds on the UI thread (LoadPicture
+            // marks it unreadable so it is never tried again in this show).
+            var decode = Task.Run(() => Artwork.DecodeAsync(bytes, "wallpaper:" + path, side));
+            if (decode.Wait(TimeSpan.FromSeconds(3)) && decode.Result is { } decoded)
+                return decoded;
+            Log.Warn("needle lock: a picture for the background couldn't be read in time, or isn't one");
+        }
+        catch (Exception e) { Log.Warn("needle lock: a picture for the background (" + e.Message + ")"); }
         return null;
     }
 

@@ -36,7 +36,7 @@ internal sealed class PreviewMaker(Graphics g, Fonts fonts, Func<PreviewWorld> w
 			// Each picture is read once per ask, as the lock reads it.
 			var pictures = new Dictionary<string, Artwork?>();
 			Artwork? Picture(string? path) => string.IsNullOrEmpty(path) ? null
-				: pictures.TryGetValue(path, out var known) ? known : pictures[path] = LoadPicture(path);
+				: pictures.TryGetValue(path, out var known) ? known : pictures[path] = LockController.Decode(path, PictureSide);
 			string wallpaper = DesktopWallpaper.Path(Monitors.Primary().Bounds);
 			byte[] bgra = asked.Kind switch
 			{
@@ -82,23 +82,6 @@ internal sealed class PreviewMaker(Graphics g, Fonts fonts, Func<PreviewWorld> w
 			LockBackdrops.LockScene(s, now.Licence), now.LiveCan);
 		var under = backdrop.Kind == LockBackdropKind.Cover ? now.Art : picture(backdrop.Picture);
 		return LockLook.From(s, backdrop.Kind, under, now.Track, now.Art, DateTime.Now, now.Licence);
-	}
-
-	/// <summary>
-	/// A picture's decoded artwork as LockController.LoadPicture reads it; null if the file can't
-	/// be read, isn't a picture, or doesn't decode within three seconds.
-	/// </summary>
-	static Artwork? LoadPicture(string path)
-	{
-		try
-		{
-			byte[] bytes = File.ReadAllBytes(path);
-			var decode = Task.Run(() => Artwork.DecodeAsync(bytes, "wallpaper:" + path, PictureSide));
-			if (decode.Wait(TimeSpan.FromSeconds(3)) && decode.Result is { } decoded) return decoded;
-			Needle.Diagnostics.Log.Warn("preview: a picture for the background couldn't be read in time, or isn't one");
-		}
-		catch (Exception e) { Needle.Diagnostics.Log.Warn("preview: a picture for the background (" + e.Message + ")"); }
-		return null;
 	}
 
 	/// <summary>Lets the painter's resources go while no window asks.</summary>
