@@ -17,7 +17,7 @@ public static class DesktopLayerHost
 	const uint SWP_NOZORDER = 0x0004, SWP_NOMOVE = 0x0002, SWP_NOSIZE = 0x0001, SWP_NOACTIVATE = 0x0010, SWP_SHOWWINDOW = 0x0040;
 	const uint SpawnWorkerW = 0x052C, GW_HWNDPREV = 3;
 	static readonly TimeSpan Healthy = TimeSpan.FromSeconds(10);
-	static (HackFuse Fuse, DateTime At)? armed;
+	static (HackFuse Fuse, DateTime At, bool Blown)? armed;
 
 	/// <summary>Puts <paramref name="window"/> on the desktop over <paramref name="bounds"/> (screen pixels); <paramref name="above"/> picks the tree over the icons.</summary>
 	public static DesktopLayer Attach(nint window, Native.RECT bounds, HackFuse fuse, bool above)
@@ -25,14 +25,15 @@ public static class DesktopLayerHost
 		if (!Native.IsWindow(window)) return DesktopLayer.None;
 		var look = Look();
 		int build = Environment.OSVersion.Version.Build;
-		var (layer, parent) = above ? DesktopTreeAbove.Choose(look, build, fuse.Blown) : DesktopTreeChoice.Choose(look, build, fuse.Blown);
+		bool blown = armed?.Blown ?? fuse.Blown;
+		var (layer, parent) = above ? DesktopTreeAbove.Choose(look, build, blown) : DesktopTreeChoice.Choose(look, build, blown);
 		if (parent == 0)
 		{
 			Native.SetWindowPos(window, 1 /* HWND_BOTTOM */, bounds.Left, bounds.Top, bounds.Width, bounds.Height, SWP_NOACTIVATE | SWP_SHOWWINDOW);
 			return DesktopLayer.Below;
 		}
-		// Windows attaching together are one try: counted once, and settled once it has lasted.
-		if (armed is null) { fuse.Arm(); armed = (fuse, DateTime.UtcNow); Lasted(window, armed.Value.At); }
+		// Windows attaching together are one try: the fuse read once (above, before arming), counted once, and settled once it has lasted.
+		if (armed is null) { fuse.Arm(); armed = (fuse, DateTime.UtcNow, blown); Lasted(window, armed.Value.At); }
 		var style = (long)Native.GetWindowLongPtr(window, GWL_STYLE);
 		Native.SetWindowLongPtr(window, GWL_STYLE, (nint)((style & ~WS_POPUP) | WS_CHILD));
 		if (Native.SetParent(window, (nint)parent) == 0 && Native.GetParent(window) != (nint)parent) return DesktopLayer.None;
@@ -51,7 +52,7 @@ public static class DesktopLayerHost
 		if (!Native.IsWindow(window)) return;
 		if (layer is DesktopLayer.Icon or DesktopLayer.Progman)
 		{
-			Settle(Native.GetParent(window));
+			Settle(Native.GetParent(window), true);
 			Native.SetParent(window, 0);
 			var style = (long)Native.GetWindowLongPtr(window, GWL_STYLE);
 			Native.SetWindowLongPtr(window, GWL_STYLE, (nint)((style & ~WS_CHILD) | WS_POPUP));
@@ -101,10 +102,10 @@ public static class DesktopLayerHost
 		return new DesktopWindows(progman, iconsInProgman, progmanWorker, iconsWorker, wallpaperWorker);
 	}
 
-	/// <summary>A parenting that has held a while under a living parent counts as healthy, and clears the fuse.</summary>
-	static void Settle(nint parent)
+	/// <summary>A parenting that has held a while under a living parent counts as healthy, and clears the fuse; a detach Needle <paramref name="asked"/> for under a living parent holds at once.</summary>
+	static void Settle(nint parent, bool asked = false)
 	{
-		if (armed is not var (fuse, at) || parent == 0 || !Native.IsWindow(parent) || DateTime.UtcNow - at < Healthy) return;
+		if (armed is not var (fuse, at, _) || parent == 0 || !Native.IsWindow(parent) || !asked && DateTime.UtcNow - at < Healthy) return;
 		fuse.Held();
 		armed = null;
 	}
