@@ -2,6 +2,7 @@ using System.Runtime.InteropServices;
 using Needle.Diagnostics;
 using Needle.Glow;
 using Needle.Live;
+using Needle.Platform;
 using Needle.Platform.Audio;
 
 namespace Needle.App.Glow;
@@ -17,6 +18,7 @@ internal sealed class BeatListener : IDisposable
     private Thread thread;
     private volatile bool running;
     private LiveLevels levels;
+    private BeatDetector detector;
 
     /// <summary>A beat, its strength 0 to 1.</summary>
     public event Action<double> Beat;
@@ -78,15 +80,17 @@ internal sealed class BeatListener : IDisposable
             Check(device.Activate(typeof(IAudioClient).GUID, 0x17 /*CLSCTX_ALL*/, 0, out object made));
             client = (IAudioClient)made;
             Check(client.GetMixFormat(out format));
-            var wave = Marshal.PtrToStructure<WaveFormat>(format);
+            var wave = Marshal.PtrToStructure<Native.WAVEFORMATEX>(format);
             // The shared mix format is 32-bit float on every current Windows; anything else is not read.
-            if (wave.BitsPerSample != 32) throw new NotSupportedException($"a {wave.BitsPerSample}-bit mix format");
+            if (wave.wBitsPerSample != 32) throw new NotSupportedException($"a {wave.wBitsPerSample}-bit mix format");
             Check(client.Initialize(0 /*shared*/, 0x00020000 /*AUDCLNT_STREAMFLAGS_LOOPBACK*/, 200_000 /*20 ms*/, 0, format, 0));
             Guid captureId = typeof(IAudioCaptureClient).GUID;
             Check(client.GetService(ref captureId, out object service));
             capture = (IAudioCaptureClient)service;
-            var detector = new BeatDetector(wave.SamplesPerSec);
-            int channels = Math.Max(1, (int)wave.Channels);
+            // A capture opened again starts afresh: a deaf said before it is taken back, and a detector kept for the same rate forgets what it heard.
+            if (detector?.Deaf == true) DeafChanged?.Invoke(false);
+            if (detector?.SampleRate == wave.nSamplesPerSec) detector.Reset(); else detector = new BeatDetector(wave.nSamplesPerSec);
+            int channels = Math.Max(1, (int)wave.nChannels);
             float[] buffer = Array.Empty<float>();
             var clock = System.Diagnostics.Stopwatch.StartNew();
             Check(client.Start());
@@ -131,14 +135,6 @@ internal sealed class BeatListener : IDisposable
     private static void Check(int hr)
     {
         if (hr < 0) Marshal.ThrowExceptionForHR(hr);
-    }
-
-    [StructLayout(LayoutKind.Sequential, Pack = 2)]
-    private struct WaveFormat
-    {
-        public ushort FormatTag, Channels;
-        public uint SamplesPerSec, AvgBytesPerSec;
-        public ushort BlockAlign, BitsPerSample, Size;
     }
 
     /// <summary>Tells when the default output (render, console) moves elsewhere.</summary>
