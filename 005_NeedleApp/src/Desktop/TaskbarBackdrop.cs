@@ -13,12 +13,12 @@ internal static class TaskbarBackdrop
     private const double StillLuma = 0.1;
 
     /// <summary>The bottom's brightness for the style, the live picture being drawn and the words' backdrop; null while a
-    /// live style draws nothing yet, or the words have no backdrop, so the wallpaper's own reading stands.</summary>
+    /// live style draws nothing yet, so the wallpaper's own reading stands.</summary>
     public static double? Scene(DesktopStyle style, LiveSceneKind? drawing, LyricsBackdrop words) => style switch
     {
         DesktopStyle.Live => drawing is { } kind ? LiveCatalog.BottomLuma(kind) : null,
-        // The words stand on their own backdrop: plain white or black, the cover's and the aura's under the veil.
-        DesktopStyle.Words => words switch { LyricsBackdrop.White => 1, LyricsBackdrop.Black => 0, LyricsBackdrop.Live => null, _ => StillLuma },
+        // The words stand on their own backdrop: plain white or black (a live one with no live picture is painted black), the cover's and the aura's under the veil.
+        DesktopStyle.Words => words switch { LyricsBackdrop.White => 1, LyricsBackdrop.Black or LyricsBackdrop.Live => 0, _ => StillLuma },
         _ => StillLuma,
     };
 }
