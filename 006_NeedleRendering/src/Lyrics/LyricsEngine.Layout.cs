@@ -63,6 +63,8 @@ public sealed partial class LyricsEngine : IDisposable
     internal bool StillMoving(LyricsScene scene, WordClock clock, int width, int height) => scene.Style switch
     {
         LyricsStyle.Lines => LinesMoving(scene),
+        // The train runs, and the camera glides, from the next word's departure (MetroDepart) until it is sung.
+        LyricsStyle.Metro => clock.Index + 1 < scene.Words.Count && clock.Position >= MetroDepart(MetroPlanFor(scene.Words, width, height, scene.Centre), clock.Index + 1),
         LyricsStyle.Globe => GlobeMoving(clock),
         LyricsStyle.Tunnel => TunnelMoving(clock),
         LyricsStyle.Wall => WallMoving(clock),
