@@ -28,16 +28,24 @@ internal sealed class LockScene : IDisposable
     private readonly Compositor compositor;
     private readonly float width, height, unit, playerLeft, playerTop;
     private readonly SpriteVisual backdrop, clock, stageView, lyricsView, card, vinyl, cover, hint, fontCorner;
+    /// <summary>The frost and dark sheet over a live scene, as on the side windows; empty for any other backdrop.</summary>
+    private readonly ContainerVisual liveOver;
     private readonly CardContent content = new CardContent();
     private LockClockFont font;
     private bool clockGlass, record, coverHintSeen, lyricsHintSeen, fontsOpen;
     private ILockLyrics? lyrics;
-    private Artwork? art, quietArt;
+    /// <summary>Volatile, as the words' stage reads it from its paint thread.</summary>
+    private volatile Artwork? art;
+    private Artwork? quietArt;
     private LockBackdropKind backdropKind;
     private Artwork? backdropPicture;
     private double backdropBlur = 1;
     private bool backdropDarken = true;
     private LyricsStage? stage;
+    /// <summary>The track and its position at a time, taken on this thread for the words' stage to read from its paint
+    /// thread; replaced whole, so a reader taking it once sees a matched track, position and time.</summary>
+    private sealed record Anchor(Track? Track, double Position, DateTimeOffset At);
+    private volatile Anchor anchor = new(null, 0, DateTimeOffset.Now);
     private double? scrubHeld;
     private IDisposable? weather;
 
@@ -66,6 +74,7 @@ internal sealed class LockScene : IDisposable
         // bottom, the live scene and the words over it, the player over them.
         backdrop = Sprite(new Vector2(this.width, this.height));
         LiveLayer = Layer();
+        liveOver = Layer();
         SceneLayer = Layer();
         clock = Sprite(new Vector2(this.width, playerTop));
         WordLiveLayer = Layer();
@@ -199,17 +208,30 @@ internal sealed class LockScene : IDisposable
         if (draw) DrawBackdrop();
     }
 
-    /// <summary>The picture (or the cover) blurred and darkened behind everything; black where there is none.</summary>
+    /// <summary>The picture (or the cover) blurred and darkened behind everything; black where there is none. Over a
+    /// live scene the frost and the dark sheet go on the scene instead.</summary>
     private void DrawBackdrop()
     {
         // The cover kind shows the song's cover, and with nothing playing the picture kept for the
         // quiet scene in its place.
         Artwork? under = backdropKind != LockBackdropKind.Cover ? backdropPicture : Quiet ? quietArt : art;
+        // A live scene gets the frost and the dark sheet over it, as the side windows give theirs, in place of the picture's.
+        bool live = backdropKind == LockBackdropKind.Live;
+        double radius = LockBackdrops.BlurRadius(backdropBlur), darken = backdropDarken ? LockBackdrops.Darken(Quiet) : 0;
+        liveOver.Children.RemoveAll();
+        if (live)
+        {
+            if (painter.Frost(liveOver.Size, radius) is { } frost) liveOver.Children.InsertAtTop(frost);
+            var sheet = compositor.CreateSpriteVisual();
+            sheet.Size = liveOver.Size;
+            sheet.Brush = compositor.CreateColorBrush(Windows.UI.Color.FromArgb((byte)Math.Round(darken * 255), 0, 0, 0));
+            liveOver.Children.InsertAtTop(sheet);
+        }
         if (under is null) { backdrop.Brush = compositor.CreateColorBrush(Windows.UI.Color.FromArgb(255, 0, 0, 0)); return; }
-        using var blurred = painter.Backdrop(under, width, height, RootScale, LockBackdrops.BlurRadius(backdropBlur),
-            LockBackdrops.Saturation(backdropKind, Quiet));
+        using var blurred = painter.Backdrop(under, width, height, RootScale, radius,
+            LockBackdrops.Saturation(backdropKind, Quiet), 0.16, live && painter.Frosts(radius));
         backdrop.Brush = painter.Brush(backdrop.Size, RootScale,
-            ctx => LockPainter.DrawBackdrop(ctx, blurred, width, height, backdropDarken ? LockBackdrops.Darken(Quiet) : 0));
+            ctx => LockPainter.DrawBackdrop(ctx, blurred, width, height, live ? 0 : darken));
     }
 
     /// <summary>A desktop scene in place of the player, or none.</summary>
@@ -441,9 +463,16 @@ internal sealed class LockScene : IDisposable
         if (staged)
         {
             // The words draw on their own swap chain and paint thread, as the desktop's do, so
-            // they move between the line changes this scene redraws at.
-            stage ??= LyricsStage.TryCreate(() => WordFrame?.Invoke(Position(), content.Track?.Playing == true, art),
-                (int)(width * RootScale), (int)(height * RootScale), painter.Fonts);
+            // they move between the line changes this scene redraws at; the thread reads the anchor
+            // taken here, not the scene.
+            anchor = new(content.Track, Position(), DateTimeOffset.Now);
+            if (stage is null && (stage = LyricsStage.TryCreate(StageFrame, (int)(width * RootScale), (int)(height * RootScale),
+                painter.Fonts)) is { } made)
+            {
+                // Device loss is raised on the paint thread; the remake goes back to this one.
+                var queue = Windows.System.DispatcherQueue.GetForCurrentThread();
+                made.DeviceLost += () => queue?.TryEnqueue(() => Guard.Run("lock words: device lost", () => Remake(made)));
+            }
             stageView.Brush ??= stage?.Brush(compositor);
             stage?.Poke();
             return;
@@ -464,6 +493,25 @@ internal sealed class LockScene : IDisposable
         });
     }
 
+    /// <summary>The stage's frame, off the anchor: the clock runs on from it only while playing.</summary>
+    private LyricsFrame? StageFrame()
+    {
+        var a = anchor;
+        bool playing = a.Track?.Playing == true;
+        return WordFrame?.Invoke(a.Position + (playing ? (DateTimeOffset.Now - a.At).TotalSeconds : 0), playing, art);
+    }
+
+    /// <summary>The graphics device went away under this stage: it is let go and, while the words show, made afresh.</summary>
+    private void Remake(LyricsStage lost)
+    {
+        // A stale notice for a stage already replaced or let go is ignored.
+        if (!ReferenceEquals(stage, lost)) return;
+        stage = null;
+        stageView.Brush = null;
+        LyricsStage.Release(lost);
+        DrawLyrics();
+    }
+
     private static int CurrentLine(IReadOnlyList<LockLyricLine> lines, double at)
     {
         // -1 before the first line starts, which then shows from the top, dimmed.
@@ -472,14 +520,22 @@ internal sealed class LockScene : IDisposable
         return now;
     }
 
-    public void LyricsChanged() => DrawLyrics();
+    public void LyricsChanged() => Relyric(true);
 
     public void UpdateLyrics(bool redraw, bool animated)
     {
-        if (redraw) DrawLyrics();
+        if (redraw) Relyric(animated);
     }
 
-    public void RedrawWords() => DrawLyrics();
+    public void RedrawWords() => Relyric(true);
+
+    /// <summary>Draws the lyrics, or places every piece again where the words' stage came or went since the last
+    /// placement (shown by the stage's opacity), as the placement depends on it.</summary>
+    private void Relyric(bool animated)
+    {
+        if (Staged != stageView.Opacity > 0) Place(animated);
+        else DrawLyrics();
+    }
 
     /// <summary>The wait until the next line starts, or null when none follows.</summary>
     public TimeSpan? UntilNextLine()
@@ -505,6 +561,8 @@ internal sealed class LockScene : IDisposable
         if (Quiet || SceneView is not null) return (LockHit.None, 0);
         if (Inside(cover, x, y)) return (LockHit.Cover, 0);
         if (record && Inside(vinyl, x, y)) return (LockHit.Vinyl, 0);
+        // On the words' stage the card is hidden, and a tap where it sits is no tap on it.
+        if (Placement.CardOpacity <= 0) return (LockHit.None, 0);
         var (hit, ordinal) = Frame.HitTest(x, y, content.State(Shape));
         return hit switch
         {
@@ -584,6 +642,7 @@ internal sealed class LockScene : IDisposable
         lyrics?.WordsSeen(this, false);
         // Its paint thread is let go off this one, which need not wait for it.
         if (stage is not null) LyricsStage.Release(stage);
+        stage = null;
         weather?.Dispose();
         Root.Children.RemoveAll();
         Root.Dispose();
