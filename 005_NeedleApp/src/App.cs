@@ -658,8 +658,11 @@ sealed partial class App
         // forecast is compared by reference, so a fresh forecast with the same values still counts
         // as a change.
         if (ReferenceEquals(forecast, state.Weather) && status == state.WeatherState) { return; }
+        var mode = state.Mode;
         state.Weather = forecast;
         state.WeatherState = status;
+        // In the same mode its layer is drawn again on every copy; a new mode builds its own as the shape steps.
+        if (state.Mode == mode) { island.RedrawLayer(); }
         island.Update();
         UpdateVisibility();
     }

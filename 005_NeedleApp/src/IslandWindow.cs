@@ -323,9 +323,6 @@ internal sealed class IslandWindow : NativeWindow
     public void Update(bool open)
     {
         if (open) HoldOpen(IslandMetrics.OpenCloseDelay);
-        // What the mode shows may have changed (a new forecast): its layer is drawn again; a new
-        // mode builds its own as the shape steps.
-        view.RebuildLayer();
         Reshape(open ? IslandMetrics.Open : IslandMetrics.Close);
     }
 
