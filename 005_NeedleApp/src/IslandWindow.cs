@@ -412,8 +412,8 @@ internal sealed class IslandWindow : NativeWindow
         away?.Dispose();
         away = null;
         state.Mirror = MirrorLook.Off;
-        view.MirrorShown(null);
         view.MirrorChanged();
+        view.MirrorShown(null);
     }
 
     // ===== holding =====
