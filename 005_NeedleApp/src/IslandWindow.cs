@@ -75,6 +75,7 @@ internal sealed class IslandWindow : NativeWindow
     MirrorCamera? camera;
     MirrorPicture? picture;
     CameraAway? away;
+    readonly MirrorSwitch mirror = new();
 
     public Action? OnPlayPause, OnNext, OnPrevious, OnCaptionClicked, VisibilityChanged, DragEnded;
     public Action<double>? OnSeek, OnSetVolume;
@@ -404,16 +405,26 @@ internal sealed class IslandWindow : NativeWindow
     }
 
     /// <summary>The camera's picture is let go: the mirror shows off.</summary>
-    public void MirrorOff(string why)
+    public void MirrorOff(string why) => Do(mirror.Off(), why);
+
+    /// <summary>What the mirror's switch asks for: the state takes its look, the camera is let go or started,
+    /// and the face shows it. A switch with nothing to do leaves the look to the copy whose camera holds it.</summary>
+    void Do(MirrorDo what, string why = "")
     {
-        Log.Info("island: the mirror is off (" + why + ")");
-        camera?.Dispose();
-        camera = null;
-        away?.Dispose();
-        away = null;
-        state.Mirror = MirrorLook.Off;
-        view.MirrorChanged();
-        view.MirrorShown(null);
+        if (what == MirrorDo.None) return;
+        state.Mirror = mirror.Look;
+        state.MirrorTrouble = mirror.Trouble;
+        if (what.HasFlag(MirrorDo.Stop))
+        {
+            Log.Info("island: the mirror is off (" + why + ")");
+            camera?.Dispose();
+            camera = null;
+            away?.Dispose();
+            away = null;
+        }
+        if (what.HasFlag(MirrorDo.Redraw)) view.MirrorChanged();
+        if (what.HasFlag(MirrorDo.Stop)) view.MirrorShown(null);
+        if (what.HasFlag(MirrorDo.Start)) _ = StartCamera(mirror.Run);
     }
 
     // ===== holding =====
@@ -946,32 +957,30 @@ internal sealed class IslandWindow : NativeWindow
     }
 
     /// <summary>The camera follows the circle's face: off once the mirror can't be seen; on when it shows
-    /// and <paramref name="start"/> (the circle placed or turned), unless it has no access, which waits for
-    /// the face to turn away and back. Only the lead opens it: one camera can't be opened twice.</summary>
+    /// and <paramref name="start"/> (the circle placed or turned), unless its no-access sign is still up, which
+    /// the second's tick ends after <see cref="MirrorSwitch.NoAccessSeconds"/>. Only the lead opens it: one camera
+    /// can't be opened twice.</summary>
     void Mirror(bool start)
     {
         var wanted = !Follower && CircleShown && state.Face == CircleFace.Mirror;
         if (!wanted)
         {
-            // A copy without the camera leaves a running look to the copy that holds it (a copy
-            // made while it runs leads until it is told to follow); the lead clears its no-access.
-            if (camera is not null || !Follower && state.Mirror == MirrorLook.NoAccess) MirrorOff("the mirror can't be seen");
+            // Only a copy whose switch started the camera or shows its no-access has something to end.
+            MirrorOff("the mirror can't be seen");
             return;
         }
-        if (start && camera is null && state.Mirror == MirrorLook.Off) _ = StartCamera();
+        Do(mirror.Tick(Now()));
+        if (start && camera is null && state.Mirror == MirrorLook.Off) Do(mirror.Click());
     }
 
-    async Task StartCamera()
+    async Task StartCamera(int run)
     {
         var opening = camera = new MirrorCamera();
-        state.Mirror = MirrorLook.Starting;
-        state.MirrorTrouble = null;
-        view.MirrorChanged();
         // Sleep, a lock or a switched session let the camera go, as Needle Lock does.
         away ??= new CameraAway { Away = why => Guard.Run("island: the machine went away", () => MirrorOff(why)) };
         picture ??= new MirrorPicture(graphics);
-        opening.Arrived = () => queue.TryEnqueue(() => Guard.Run("island: a camera frame", () => Frame(opening)));
-        opening.Failed = (trouble, why) => queue.TryEnqueue(() => Guard.Run("island: the camera failed", () => CameraFailed(opening, trouble, why)));
+        opening.Arrived = () => queue.TryEnqueue(() => Guard.Run("island: a camera frame", () => Frame(opening, run)));
+        opening.Failed = (trouble, why) => queue.TryEnqueue(() => Guard.Run("island: the camera failed", () => CameraFailed(run, trouble, why)));
         var failed = await opening.StartAsync(view.MirrorPixels);
         // Let go while it opened: it is closed again now that it has.
         if (camera != opening)
@@ -979,11 +988,11 @@ internal sealed class IslandWindow : NativeWindow
             opening.Dispose();
             return;
         }
-        if (failed is not null) CameraFailed(opening, failed.Trouble, failed.Why);
+        if (failed is not null) CameraFailed(run, failed.Trouble, failed.Why);
     }
 
     /// <summary>A frame to draw: the picture takes the circle's size and the frame, and the mirror is on.</summary>
-    void Frame(MirrorCamera from)
+    void Frame(MirrorCamera from, int run)
     {
         if (camera != from || picture is not { } p) return;
         var size = view.MirrorSize;
@@ -995,25 +1004,13 @@ internal sealed class IslandWindow : NativeWindow
             p.Frame(pixels, width, height, stride);
         });
         if (size is null) return;
-        if (state.Mirror == MirrorLook.Starting)
-        {
-            state.Mirror = MirrorLook.On;
-            view.MirrorChanged();
-        }
+        Do(mirror.Started(run));
         view.MirrorShown(p);
     }
 
     /// <summary>The camera couldn't open or stopped: a lost one is just off; otherwise the face says there's
     /// no access, and why.</summary>
-    void CameraFailed(MirrorCamera from, MirrorTrouble trouble, string why)
-    {
-        if (camera != from) return;
-        MirrorOff("the camera " + trouble + ": " + why);
-        if (trouble == MirrorTrouble.Lost) return;
-        state.Mirror = MirrorLook.NoAccess;
-        state.MirrorTrouble = trouble;
-        view.MirrorChanged();
-    }
+    void CameraFailed(int run, MirrorTrouble trouble, string why) => Do(mirror.Failed(run, trouble, Now()), "the camera " + trouble + ": " + why);
 
     /// <summary>Files carried over the island, or away: the big island shows the shelf's zones, the one under
     /// the pointer lit.</summary>

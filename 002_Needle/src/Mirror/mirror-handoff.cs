@@ -2,6 +2,8 @@ using System;
 
 namespace Needle.Mirror;
 
+// Left out (README): Types.cs's MirrorLook and MirrorDo are built.
+#if false
 // What the mirror's tray mark shows.
 public enum MirrorLook
 {
@@ -33,6 +35,7 @@ public enum MirrorDo
   // The mark to say what Look says now.
   Redraw = 4,
 }
+#endif
 
 // Where the mirror is, as far as the mark can show it.
 public sealed class MirrorSwitch
