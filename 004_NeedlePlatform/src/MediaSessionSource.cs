@@ -26,7 +26,7 @@ public sealed class MediaSessionSource : IDisposable
 	GlobalSystemMediaTransportControlsSessionManager? manager;
 	Session? current;
 	string artworkKey = "";
-	Task? coverRead;    // the cover being read; its track is announced once it is done
+	Task? coverRead;    // the cover being read; its key is announced once it is done
 
 	/// <param name="artwork">Read the chosen session's cover into <see cref="Artwork"/>.</param>
 	/// <param name="scrub">Seek Apple Music through its own scrubber, which answers where the system's seek doesn't.</param>
@@ -156,9 +156,10 @@ public sealed class MediaSessionSource : IDisposable
 	{
 		var picked = Choose(sessions.Values.Select(s => s.Read).OfType<MediaSession>(), hold, DateTimeOffset.Now);
 		if (artwork && picked is not null && picked.Track.ArtworkKey != artworkKey) coverRead = CoverAsync(picked);
-		// The callers read Artwork when a key first shows, so a track waits for its cover: the
-		// read chooses again once it is done.
-		if (coverRead is { IsCompleted: false }) return;
+		// The callers read Artwork when a key first shows, so a new key waits for its cover: until the
+		// read is done (it chooses again then), the rest is announced under the key shown before.
+		if (coverRead is { IsCompleted: false } && picked is not null)
+			picked = picked with { Track = picked.Track with { ArtworkKey = Current?.Track.ArtworkKey ?? "" } };
 		current = picked is not null && sessions.TryGetValue(picked.Aumid, out var s) ? s.Session : null;
 		Current = picked;
 		Changed?.Invoke();
