@@ -499,6 +499,8 @@ internal sealed class IslandWindow : NativeWindow
             Native.ShowWindow(Handle, Native.SW_SHOWNOACTIVATE);
             BringToFront();
             IslandVisual.Shown();
+            // The circle shown again (its second stopped while hidden) takes up its second.
+            if (CircleShown && !circleTick.IsRunning) circleTick.Start();
         }
         var fade = c.CreateScalarKeyFrameAnimation();
         fade.InsertKeyFrame(1, showing ? 1 : 0);
@@ -843,9 +845,7 @@ internal sealed class IslandWindow : NativeWindow
                 return;
             case "circle.placed":
                 // The circle is on the layer: its second starts (the machine read, the camera kept to its face),
-                // and the mirror's camera comes if its face shows. The first read waits the second, as the
-                // reader's first period is primed when it is made.
-                if (!Follower) hardware ??= new HardwareReader();
+                // and the mirror's camera comes if its face shows.
                 // Placed again by every redraw: a running second is left to run.
                 if (!circleTick.IsRunning) circleTick.Start();
                 Mirror(true);
@@ -953,6 +953,9 @@ internal sealed class IslandWindow : NativeWindow
             return;
         }
         if (!Follower && hardware is not null) state.Hardware = hardware.Read();
+        // The lead's reader, made at its first second (a copy may take the lead later); its first period is
+        // primed when it is made, so its first read waits the next second.
+        if (!Follower) hardware ??= new HardwareReader();
         view.CircleSample();
     }
 
