@@ -106,7 +106,7 @@ public sealed partial class MiniShell
         return Row(look, L("Island.Place"), null, "location.fill", holder);
     }
 
-    void Plain(TextBox field, Brush hint)
+    internal static void Plain(TextBox field, Brush hint)
     {
         field.PlaceholderForeground = hint;
         SolidColorBrush quiet = new SolidColorBrush(Colors.Transparent);
@@ -122,7 +122,7 @@ public sealed partial class MiniShell
             "TextControlForeground", "TextControlForegroundPointerOver",
             "TextControlForegroundFocused"
         })
-            field.Resources[key] = look.Label;
+            field.Resources[key] = field.Foreground;
         foreach (string key in new[]
         {
             "TextControlPlaceholderForeground",

@@ -15,8 +15,8 @@ public static class Program
    [STAThread]
    static void Main()
    {
-      // The Windows App Runtime's own start, run here rather than as the assembly's module initializer.
-      Microsoft.Windows.ApplicationModel.DynamicDependency.BootstrapCS.AutoInitialize.AccessWindowsAppSDK();
+      // The Windows App Runtime's own start from NeedleUi's folder, run here rather than as the assembly's module initializer.
+      Microsoft.Windows.Foundation.UndockedRegFreeWinRTCS.AutoInitialize.AccessWindowsAppSDK();
       XamlCheckProcessRequirements();
       WinRT.ComWrappersSupport.InitializeComWrappers();
       Application.Start(_ =>

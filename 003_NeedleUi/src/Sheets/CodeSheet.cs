@@ -31,6 +31,7 @@ public sealed class CodeSheet
 
     public CodeSheet()
     {
+        MiniShell.Plain(code, code.PlaceholderForeground);
         var page = new StackPanel { Spacing = 12, Padding = new Thickness(24) };
         page.Children.Add(Kit.Text(Strings.Get("Code.Yours"), 17, Kit.Semibold, Look.Brush(Colors.White)));
         page.Children.Add(new Border { Height = 36, Padding = new Thickness(12, 0, 12, 0), CornerRadius = new CornerRadius(9), Background = Look.Brush(Look.White(0.1)), Child = code });

@@ -220,8 +220,7 @@ internal sealed class LockController : IDisposable
         wallpaperOn[m.Device] = desktop;
         string chosen = s.LockWallpaper;
         LockBackgroundKind kind = Looks.Background(s);
-        bool chosenReads = kind == LockBackgroundKind.Picture && !string.IsNullOrWhiteSpace(chosen)
-            && File.Exists(chosen) && LoadPicture(chosen) is not null;
+        bool chosenReads = ChosenReads(kind, chosen, LoadPicture);
         LiveSceneKind? liveScene = s.DesktopMonitor == "all" || Monitors.Pick(s.DesktopMonitor).Device == m.Device
             ? LockBackdrops.DesktopLive(s, !quiet, Allowed(), proLabel) : null;
         return LockBackdrops.For(kind, !quiet, desktop, chosen, chosenReads, liveScene, LockBackdrops.LockScene(s, proLabel), LiveCan);
@@ -520,6 +519,10 @@ internal sealed class LockController : IDisposable
         unreadable.Add(key);
         return null;
     }
+
+    /// <summary>Whether the lock reads its chosen picture: a Picture background whose file is there and decodes.</summary>
+    internal static bool ChosenReads(LockBackgroundKind kind, string chosen, Func<string, Artwork?> load)
+        => kind == LockBackgroundKind.Picture && !string.IsNullOrWhiteSpace(chosen) && File.Exists(chosen) && load(chosen) is not null;
 
     /// <summary>A picture's decoded artwork at <paramref name="side"/>, read as the lock reads it;
     /// null if the file can't be read, isn't a picture, or doesn't decode within three seconds.</summary>

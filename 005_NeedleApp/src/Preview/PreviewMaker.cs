@@ -45,7 +45,8 @@ internal sealed class PreviewMaker(Graphics g, Fonts fonts, Func<PreviewWorld> w
 				Previews.Desktop => PreviewPainter.DesktopScreen(g, painter ??= new LockPainter(g, fonts),
 					new DeskLook(Picture(wallpaper), ClockLook.From(s), DesktopPlaces.Clock(s), s.DesktopClock, asked.Part == Previews.Player,
 						s.DesktopPlayer, asked.Part == Previews.Clock, DesktopPlaces.PlayerUnderClock(s), DesktopPlaces.Player(s),
-						Looks.DesktopPlayerSize(s), Looks.DesktopPlayerOpacity(s), now.Track, now.Art, DateTime.Now, CultureInfo.CurrentCulture),
+						Looks.DesktopPlayerSize(s), Looks.DesktopPlayerOpacity(s), now.Track, now.Art, DateTime.Now, CultureInfo.CurrentCulture)
+						{ Sample = ClockLook.From(s).Ink == ClockInk.Wallpaper ? await Desktop.WallpaperSamples.For(Monitors.Primary().Bounds, DesktopWallpaper.OwnSet) : null },
 					new PreviewMonitor(width / scale, height / scale, new SceneRect(0, 0, width / scale, height / scale)),
 					asked.Part, asked.Width, asked.Height),
 				// A spanned wallpaper is the one at the main display's top left, as the effects take it.
@@ -76,8 +77,7 @@ internal sealed class PreviewMaker(Graphics g, Fonts fonts, Func<PreviewWorld> w
 	{
 		string chosen = s.LockWallpaper;
 		LockBackgroundKind kind = Looks.Background(s);
-		bool chosenReads = kind == LockBackgroundKind.Picture && !string.IsNullOrWhiteSpace(chosen)
-			&& File.Exists(chosen) && picture(chosen) is not null;
+		bool chosenReads = LockController.ChosenReads(kind, chosen, picture);
 		var backdrop = LockBackdrops.For(kind, now.Track is not null, wallpaper, chosen, chosenReads, null,
 			LockBackdrops.LockScene(s, now.Licence), now.LiveCan);
 		var under = backdrop.Kind == LockBackdropKind.Cover ? now.Art : picture(backdrop.Picture);
