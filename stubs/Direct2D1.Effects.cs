@@ -10,19 +10,16 @@ public sealed class GaussianBlur(ID2D1DeviceContext context) : ID2D1Effect(conte
 {
 	public float StandardDeviation
 	{
-		get => GetValue<float>((uint)D2D1_GAUSSIANBLUR_PROP.D2D1_GAUSSIANBLUR_PROP_STANDARD_DEVIATION);
 		set => SetValue((uint)D2D1_GAUSSIANBLUR_PROP.D2D1_GAUSSIANBLUR_PROP_STANDARD_DEVIATION, value);
 	}
 
 	public BorderMode BorderMode
 	{
-		get => GetValue<BorderMode>((uint)D2D1_GAUSSIANBLUR_PROP.D2D1_GAUSSIANBLUR_PROP_BORDER_MODE);
 		set => SetValue((uint)D2D1_GAUSSIANBLUR_PROP.D2D1_GAUSSIANBLUR_PROP_BORDER_MODE, value);
 	}
 
 	public GaussianBlurOptimization Optimization
 	{
-		get => GetValue<GaussianBlurOptimization>((uint)D2D1_GAUSSIANBLUR_PROP.D2D1_GAUSSIANBLUR_PROP_OPTIMIZATION);
 		set => SetValue((uint)D2D1_GAUSSIANBLUR_PROP.D2D1_GAUSSIANBLUR_PROP_OPTIMIZATION, value);
 	}
 }
@@ -31,19 +28,16 @@ public sealed class Shadow(ID2D1DeviceContext context) : ID2D1Effect(context.Cre
 {
 	public float BlurStandardDeviation
 	{
-		get => GetValue<float>((uint)D2D1_SHADOW_PROP.D2D1_SHADOW_PROP_BLUR_STANDARD_DEVIATION);
 		set => SetValue((uint)D2D1_SHADOW_PROP.D2D1_SHADOW_PROP_BLUR_STANDARD_DEVIATION, value);
 	}
 
 	public Vector4 Color
 	{
-		get => GetValue<Vector4>((uint)D2D1_SHADOW_PROP.D2D1_SHADOW_PROP_COLOR);
 		set => SetValue((uint)D2D1_SHADOW_PROP.D2D1_SHADOW_PROP_COLOR, value);
 	}
 
 	public ShadowOptimization Optimization
 	{
-		get => GetValue<ShadowOptimization>((uint)D2D1_SHADOW_PROP.D2D1_SHADOW_PROP_OPTIMIZATION);
 		set => SetValue((uint)D2D1_SHADOW_PROP.D2D1_SHADOW_PROP_OPTIMIZATION, value);
 	}
 }
@@ -52,7 +46,6 @@ public sealed class Saturation(ID2D1DeviceContext context) : ID2D1Effect(context
 {
 	public float Value
 	{
-		get => GetValue<float>((uint)D2D1_SATURATION_PROP.D2D1_SATURATION_PROP_SATURATION);
 		set => SetValue((uint)D2D1_SATURATION_PROP.D2D1_SATURATION_PROP_SATURATION, value);
 	}
 }
@@ -61,7 +54,6 @@ public sealed class Opacity(ID2D1DeviceContext context) : ID2D1Effect(context.Cr
 {
 	public float Value
 	{
-		get => GetValue<float>((uint)D2D1_OPACITY_PROP.D2D1_OPACITY_PROP_OPACITY);
 		set => SetValue((uint)D2D1_OPACITY_PROP.D2D1_OPACITY_PROP_OPACITY, value);
 	}
 }
@@ -70,7 +62,6 @@ public sealed class Composite(ID2D1DeviceContext context) : ID2D1Effect(context.
 {
 	public CompositeMode Mode
 	{
-		get => GetValue<CompositeMode>((uint)D2D1_COMPOSITE_PROP.D2D1_COMPOSITE_PROP_MODE);
 		set => SetValue((uint)D2D1_COMPOSITE_PROP.D2D1_COMPOSITE_PROP_MODE, value);
 	}
 }
@@ -79,7 +70,6 @@ public sealed class Blend(ID2D1DeviceContext context) : ID2D1Effect(context.Crea
 {
 	public BlendMode Mode
 	{
-		get => GetValue<BlendMode>((uint)D2D1_BLEND_PROP.D2D1_BLEND_PROP_MODE);
 		set => SetValue((uint)D2D1_BLEND_PROP.D2D1_BLEND_PROP_MODE, value);
 	}
 }
@@ -88,7 +78,6 @@ public sealed class ArithmeticComposite(ID2D1DeviceContext context) : ID2D1Effec
 {
 	public Vector4 Coefficients
 	{
-		get => GetValue<Vector4>((uint)D2D1_ARITHMETICCOMPOSITE_PROP.D2D1_ARITHMETICCOMPOSITE_PROP_COEFFICIENTS);
 		set => SetValue((uint)D2D1_ARITHMETICCOMPOSITE_PROP.D2D1_ARITHMETICCOMPOSITE_PROP_COEFFICIENTS, value);
 	}
 }

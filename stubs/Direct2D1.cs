@@ -38,8 +38,9 @@ public class ID2D1Resource(nint nativePointer) : StandIn(nativePointer)
 	{
 		get
 		{
+			if (kept is ID2D1Factory { NativePointer: not 0 } own) return own;
 			Real<DirectN.ID2D1Resource>().GetFactory(out var factory);
-			return Wrap<ID2D1Factory, DirectN.ID2D1Factory>(factory);
+			return (ID2D1Factory)(kept = Wrap<ID2D1Factory, DirectN.ID2D1Factory>(factory));
 		}
 	}
 }
@@ -156,17 +157,11 @@ public class ID2D1Brush(nint nativePointer) : ID2D1Resource(nativePointer)
 {
 	public float Opacity
 	{
-		get => Real<DirectN.ID2D1Brush>().GetOpacity();
 		set => Real<DirectN.ID2D1Brush>().SetOpacity(value);
 	}
 
 	public Matrix3x2 Transform
 	{
-		get
-		{
-			Real<DirectN.ID2D1Brush>().GetTransform(out var m);
-			return D2D1.As<D2D_MATRIX_3X2_F, Matrix3x2>(m);
-		}
 		set => Real<DirectN.ID2D1Brush>().SetTransform(D2D1.As<Matrix3x2, D2D_MATRIX_3X2_F>(value));
 	}
 }
@@ -176,11 +171,6 @@ public class ID2D1SolidColorBrush(nint nativePointer) : ID2D1Brush(nativePointer
 {
 	public Color4 Color
 	{
-		get
-		{
-			var c = Real<DirectN.ID2D1SolidColorBrush>().GetColor();
-			return new(c.r, c.g, c.b, c.a);
-		}
 		set => Real<DirectN.ID2D1SolidColorBrush>().SetColor(D2D1.Color(value));
 	}
 }
@@ -318,12 +308,9 @@ public class ID2D1RenderTarget(nint nativePointer) : ID2D1Resource(nativePointer
 		return Wrap<ID2D1GradientStopCollection, DirectN.ID2D1GradientStopCollection>(collection);
 	}
 
-	public ID2D1LinearGradientBrush CreateLinearGradientBrush(LinearGradientBrushProperties properties, ID2D1GradientStopCollection stops) => CreateLinearGradientBrush(properties, null, stops);
-
-	public unsafe ID2D1LinearGradientBrush CreateLinearGradientBrush(LinearGradientBrushProperties properties, BrushProperties? brushProperties, ID2D1GradientStopCollection stops)
+	public ID2D1LinearGradientBrush CreateLinearGradientBrush(LinearGradientBrushProperties properties, ID2D1GradientStopCollection stops)
 	{
-		var b = D2D1.As<BrushProperties, D2D1_BRUSH_PROPERTIES>(brushProperties.GetValueOrDefault());
-		Target2D.CreateLinearGradientBrush(D2D1.As<LinearGradientBrushProperties, D2D1_LINEAR_GRADIENT_BRUSH_PROPERTIES>(properties), brushProperties.HasValue ? (nint)(&b) : 0, stops.Real<DirectN.ID2D1GradientStopCollection>(), out var brush).ThrowOnError();
+		Target2D.CreateLinearGradientBrush(D2D1.As<LinearGradientBrushProperties, D2D1_LINEAR_GRADIENT_BRUSH_PROPERTIES>(properties), 0, stops.Real<DirectN.ID2D1GradientStopCollection>(), out var brush).ThrowOnError();
 		return Wrap<ID2D1LinearGradientBrush, DirectN.ID2D1LinearGradientBrush>(brush);
 	}
 
@@ -480,28 +467,18 @@ public class ID2D1Effect(nint nativePointer) : StandIn(nativePointer)
 	{
 		get
 		{
+			if (kept is ID2D1Image { NativePointer: not 0 } own) return own;
 			Real<DirectN.ID2D1Effect>().GetOutput(out var output);
-			return Wrap<ID2D1Image, DirectN.ID2D1Image>(output);
+			return (ID2D1Image)(kept = Wrap<ID2D1Image, DirectN.ID2D1Image>(output));
 		}
 	}
 
 	public void SetInput(int index, ID2D1Image? input, bool invalidate = true) =>
 		Real<DirectN.ID2D1Effect>().SetInput((uint)index, input?.Real<DirectN.ID2D1Image>(), invalidate);
 
-	public void SetInputEffect(int index, ID2D1Effect? effect, bool invalidate = true)
-	{
-		using var output = effect?.Output;
-		SetInput(index, output, invalidate);
-	}
+	public void SetInputEffect(int index, ID2D1Effect? effect, bool invalidate = true) => SetInput(index, effect?.Output, invalidate);
 
 	// A property by its index; the type goes unchecked (D2D1_PROPERTY_TYPE_UNKNOWN), as d2d1_1helper's templates do.
-	internal unsafe T GetValue<T>(uint index) where T : unmanaged
-	{
-		T value;
-		Real<DirectN.ID2D1Effect>().GetValue(index, D2D1_PROPERTY_TYPE.D2D1_PROPERTY_TYPE_UNKNOWN, (nint)(&value), (uint)sizeof(T)).ThrowOnError();
-		return value;
-	}
-
 	internal unsafe void SetValue<T>(uint index, T value) where T : unmanaged =>
 		Real<DirectN.ID2D1Effect>().SetValue(index, D2D1_PROPERTY_TYPE.D2D1_PROPERTY_TYPE_UNKNOWN, (nint)(&value), (uint)sizeof(T)).ThrowOnError();
 }
@@ -559,10 +536,10 @@ public struct RadialGradientBrushProperties(Vector2 center, Vector2 gradientOrig
 	public float RadiusY = radiusY;
 }
 
-public struct BrushProperties(float opacity, Matrix3x2 transform)
+public struct BrushProperties
 {
-	public float Opacity = opacity;
-	public Matrix3x2 Transform = transform;
+	public float Opacity;
+	public Matrix3x2 Transform;
 }
 
 public struct BitmapProperties1

@@ -154,19 +154,16 @@ public class IDWriteTextFormat(nint nativePointer) : StandIn(nativePointer)
 {
 	public TextAlignment TextAlignment
 	{
-		get => (TextAlignment)Real<DW.IDWriteTextFormat>().GetTextAlignment();
 		set => Real<DW.IDWriteTextFormat>().SetTextAlignment((DW.DWRITE_TEXT_ALIGNMENT)value).ThrowOnError();
 	}
 
 	public ParagraphAlignment ParagraphAlignment
 	{
-		get => (ParagraphAlignment)Real<DW.IDWriteTextFormat>().GetParagraphAlignment();
 		set => Real<DW.IDWriteTextFormat>().SetParagraphAlignment((DW.DWRITE_PARAGRAPH_ALIGNMENT)value).ThrowOnError();
 	}
 
 	public WordWrapping WordWrapping
 	{
-		get => (WordWrapping)Real<DW.IDWriteTextFormat>().GetWordWrapping();
 		set => Real<DW.IDWriteTextFormat>().SetWordWrapping((DW.DWRITE_WORD_WRAPPING)value).ThrowOnError();
 	}
 
@@ -254,7 +251,6 @@ public class IDWriteTextLayout4(nint nativePointer) : IDWriteTextLayout1(nativeP
 {
 	public AutomaticFontAxes AutomaticFontAxes
 	{
-		get => (AutomaticFontAxes)Real<DW.IDWriteTextLayout4>().GetAutomaticFontAxes();
 		set => Real<DW.IDWriteTextLayout4>().SetAutomaticFontAxes((DW.DWRITE_AUTOMATIC_FONT_AXES)value).ThrowOnError();
 	}
 }

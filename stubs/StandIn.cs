@@ -1,6 +1,7 @@
 // Replacement for the Vortice bindings that NuGet does not serve here (Vortice.Direct2D1, Vortice.DirectWrite,
 // Vortice.WIC): the base of every object. It holds the real COM pointer (NativePointer) and hands each call on to
-// DirectNAot's interop, which is served. A query for another interface is a real QueryInterface on the class's IID.
+// DirectNAot's interop, which is served. A query for another interface is a real QueryInterface on the class's IID,
+// which only the Direct2D classes and the DirectWrite classes asked for by type carry ([Guid]); the rest are never queried for.
 using System.Runtime.InteropServices;
 using SharpGen.Runtime;
 
@@ -9,6 +10,9 @@ namespace Vortice;
 public abstract class StandIn(nint nativePointer) : ComObject(nativePointer)
 {
 	object? real;
+
+	// What this object handed out and keeps (an effect's Output, a resource's Factory): it goes with this object.
+	private protected ComObject? kept;
 
 	// DirectNAot's view of this object's pointer, made once; calls are handed on through it.
 	internal T Real<T>() where T : class => (T)(real ??= View(NativePointer));
@@ -43,6 +47,7 @@ public abstract class StandIn(nint nativePointer) : ComObject(nativePointer)
 	protected override void DisposeCore(nint nativePointer, bool disposing)
 	{
 		if (disposing && Interlocked.Exchange(ref real, null) is System.Runtime.InteropServices.Marshalling.ComObject view) view.FinalRelease();
+		if (disposing) kept?.Dispose();
 		base.DisposeCore(nativePointer, disposing);
 	}
 }

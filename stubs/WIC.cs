@@ -11,8 +11,6 @@ public class IWICImagingFactory : StandIn
 	// As Vortice does: a new WIC imaging factory, created in-process.
 	public IWICImagingFactory() : base(Create()) { }
 
-	public IWICImagingFactory(nint nativePointer) : base(nativePointer) { }
-
 	static nint Create()
 	{
 		DW.Functions.CoCreateInstance(DW.Constants.CLSID_WICImagingFactory, 0, DW.CLSCTX.CLSCTX_INPROC_SERVER, typeof(DW.IWICImagingFactory).GUID, out nint factory).ThrowOnError();

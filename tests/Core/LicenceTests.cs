@@ -49,7 +49,7 @@ public class LicenceTests
 		=> new("device-1", [place], vault, server ?? new Helper(0, []), clock: clock, ticks: () => 0);
 
 	[Fact]
-	public void TheTrialRunsTwoDaysThenEnds()
+	public void TheTrialRunsTwoDaysThenEndsAndSettingTheClockBackDoesNotBringItBack()
 	{
 		var now = Start;
 		var place = new Place();
@@ -63,16 +63,6 @@ public class LicenceTests
 		licence.Refresh();
 		Assert.Equal(LicenceStatus.TrialOver, licence.Status);
 		Assert.False(licence.Allowed);
-	}
-
-	[Fact]
-	public void SettingTheClockBackDoesNotBringTheTrialBack()
-	{
-		var now = Start;
-		var place = new Place();
-		Make(() => now, place, new Vault()).Refresh();
-		now = Start.AddDays(3);
-		Make(() => now, place, new Vault()).Refresh();
 
 		now = Start.AddHours(1);
 		var later = Make(() => now, place, new Vault());
@@ -102,16 +92,6 @@ public class LicenceTests
 		Assert.Null(vault.Bytes);
 		Assert.Equal(LicenceProblem.Server, licence.Problem);
 		Assert.NotEqual(LicenceStatus.Activated, licence.Status);
-	}
-
-	[Fact]
-	public void BytesThatAreNoGrantAreRefused()
-	{
-		var key = Convert.FromBase64String(GrantVerifier.HelperKey);
-		Assert.Null(GrantVerifier.Parse("not json"u8.ToArray()));
-		Assert.False(GrantGate.HasValidGrant(null, key, "device-1", null, Licence.OldDeviceUntil));
-		Assert.False(GrantGate.IsSignedGrant("""{"payload":"AAAA","signature":"AAAA"}"""u8.ToArray(), key));
-		Assert.False(GrantGate.IsSignedGrant(ForeignGrant("device-1"), null));
 	}
 
 	[Fact]

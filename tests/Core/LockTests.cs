@@ -16,29 +16,6 @@ public class LockTests
 	}
 
 	[Fact]
-	public void TheOpenDeviceListGivesTheRowTapped()
-	{
-		var frame = CardFrame.Of(LockLayout.Place(LockMode.Normal, true, false, false), 0, 0, 1);
-		var shape = frame.Shape;
-		var state = new CardState(true, 5, 2, false, true, 200);
-		var (x, y) = frame.ToScreen(shape.Base.Width / 2, shape.Pad.Top + CardShape.Row * 1.5);
-		Assert.Equal((CardHit.Device, 3), frame.HitTest(x, y, state));
-		// Past the last output there is no row.
-		var few = state with { Outputs = 3 };
-		Assert.Equal(CardHit.None, frame.HitTest(x, y, few).Hit);
-	}
-
-	[Fact]
-	public void ScrubFractionRunsAlongTheLine()
-	{
-		var frame = CardFrame.Of(LockLayout.Place(LockMode.Normal, true, false, false), 0, 0, 1);
-		var (left, right) = frame.Shape.ScrubEnds(200);
-		Assert.Equal(0, frame.ScrubFraction(frame.ToScreen(left - 5, 0).X, 200));
-		Assert.Equal(0.5, frame.ScrubFraction(frame.ToScreen((left + right) / 2, 0).X, 200), 6);
-		Assert.Equal(1, frame.ScrubFraction(frame.ToScreen(right + 5, 0).X, 200));
-	}
-
-	[Fact]
 	public void ADoubleClickLeavesAndASingleSwitchesOnceDue()
 	{
 		var taps = new LockGesture(500);

@@ -23,32 +23,23 @@ public class StringsTests
 		Assert.Equal("No.Such.Key", Strings.Get("No.Such.Key"));
 	}
 
-	static IEnumerable<string> Each<T>(string prefix, Func<T, string> name, params string[] suffixes) where T : struct, Enum
-		=> Enum.GetValues<T>().SelectMany(v => suffixes.DefaultIfEmpty("").Select(s => prefix + name(v) + s));
+	static IEnumerable<string> Each<T>(string prefix, Func<T, string>? name = null, params string[] suffixes) where T : struct, Enum
+		=> Enum.GetValues<T>().SelectMany(v => suffixes.DefaultIfEmpty("").Select(s => prefix + (name?.Invoke(v) ?? v.ToString()) + s));
 
 	/// <summary>Every key the code puts together from an enum value or name, with the prefixes it uses.</summary>
 	[Fact]
 	public void EveryKeyBuiltFromAnEnumIsInTheTable()
 	{
-		string Camel(string s) => char.ToLowerInvariant(s[0]) + s[1..];
-		var built = Each<DesktopStyle>("Mini.DesktopStyle.", DesktopStyles.Raw)
-			.Concat(Each<GlowStyle>("Mini.GlowStyle.", GlowStyles.Raw, "", "About"))
-			.Concat(Each<LockBackgroundKind>("Mini.Lock.Source.", Looks.Key, "", "About"))
-			.Concat(LockGlasses.All.SelectMany(g => new[] { "Mini.Lock.Glass." + g, "Mini.Lock.Glass." + g + "About" }))
-			.Concat(Each<ClockInk>("Mini.Clock.Color", ClockInks.Key))
-			.Concat(Each<PerformanceStop>("Mini.Performance.", Performance.Raw, "", "Caption"))
-			.Concat(Each<LockClockFont>("Lock.Font.", LockClockFonts.Title))
-			.Concat(Each<LicenceProblem>("Licence.Problem.", p => p.ToString()))
-			.Concat(Each<LyricsStyle>("Mini.Lyrics.Style.", LyricsLook.Key))
-			.Concat(Each<LyricsBackdrop>("Mini.Lyrics.Backdrop.", LyricsLook.Key))
-			.Concat(Each<LyricsBackdrop>("Mini.Lyrics.BackdropAbout.", LyricsLook.Key))
-			.Concat(Each<LiveSceneKind>("", LiveCatalog.NameKey)).Concat(Each<LiveSceneKind>("", LiveCatalog.HintKey))
-			.Concat(Each<HardwareReadout>("Hw.", r => r.ToString())).Concat(Each<RateUnit>("Hw.", u => u.ToString()))
-			.Concat(Each<TaskbarMode>("Taskbar.Mode.", TaskbarModes.Name))
-			.Concat(Each<TaskbarState>("Taskbar.State.", s => Camel(s.ToString()), "", "Detail"))
-			.Concat(new[] { AlarmSounds.Alarm, AlarmSounds.Ring }.Select(f => "M9.Alarm.Family." + f))
-			.Concat(Each<Needle.Ui.MiniShell.Page>("Mini.Page.", p => p.ToString()))
-			.Concat(Each<Needle.Ui.Sheets.WelcomeSheet.Step>("Tour.Card.", s => s.ToString()));
+		string[] about = ["", "About"];
+		string[] built = [.. Each<DesktopStyle>("Mini.DesktopStyle.", DesktopStyles.Raw), .. Each<GlowStyle>("Mini.GlowStyle.", GlowStyles.Raw, about),
+			.. Each<LockBackgroundKind>("Mini.Lock.Source.", Looks.Key, about), .. LockGlasses.All.SelectMany(g => about.Select(a => "Mini.Lock.Glass." + g + a)),
+			.. Each<ClockInk>("Mini.Clock.Color", ClockInks.Key), .. Each<PerformanceStop>("Mini.Performance.", Performance.Raw, "", "Caption"),
+			.. Each<LockClockFont>("Lock.Font.", LockClockFonts.Title), .. Each<LicenceProblem>("Licence.Problem."), .. Each<LyricsStyle>("Mini.Lyrics.Style.", LyricsLook.Key),
+			.. Each<LyricsBackdrop>("Mini.Lyrics.Backdrop.", LyricsLook.Key), .. Each<LyricsBackdrop>("Mini.Lyrics.BackdropAbout.", LyricsLook.Key),
+			.. Each<LiveSceneKind>("", LiveCatalog.NameKey), .. Each<LiveSceneKind>("", LiveCatalog.HintKey), .. Each<HardwareReadout>("Hw."), .. Each<RateUnit>("Hw."),
+			.. Each<TaskbarMode>("Taskbar.Mode.", TaskbarModes.Name), .. Each<TaskbarState>("Taskbar.State.", t => char.ToLowerInvariant(t.ToString()[0]) + t.ToString()[1..], "", "Detail"),
+			.. new[] { AlarmSounds.Alarm, AlarmSounds.Ring }.Select(f => "M9.Alarm.Family." + f), .. Each<Needle.Ui.MiniShell.Page>("Mini.Page."),
+			.. Each<Needle.Ui.Sheets.WelcomeSheet.Step>("Tour.Card.")];
 		Assert.Empty(built.Except(Strings.Keys()));
 	}
 }

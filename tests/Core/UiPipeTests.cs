@@ -15,10 +15,8 @@ public class UiPipeTests
 		var back = UiMessage.FromLine(line)!;
 		Assert.Equal(("command", "preview", 2.5), (back.Type, back.Name, back.Arg));
 		Assert.Equal([1, 2], back.Anchor);
+		Assert.Null(UiMessage.FromLine("{\"type\":"));
 	}
-
-	[Fact]
-	public void ALineThatIsNotJsonIsNoMessage() => Assert.Null(UiMessage.FromLine("{\"type\":"));
 
 	[Fact]
 	public async Task NeedleAndTheInterfaceTalkOverTheNamedPipe()

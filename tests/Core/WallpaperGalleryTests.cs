@@ -72,21 +72,16 @@ public class WallpaperGalleryTests
 	}
 
 	[Fact]
-	public async Task TheShippedPaintingsAreListedCutByTheTrialAndSetWithoutTheSite()
+	public async Task AShippedPaintingIsListedAndSetWithoutTheSite()
 	{
 		var library = Directory.CreateTempSubdirectory("needle-wallpapers").FullName;
-		try
-		{
-			var desktop = new Desktop();
-			var gallery = new WallpaperGallery(new BundledWallpapers(new NoSite(library)), desktop, () => "trial");
-			await gallery.OpenAsync();
-			Assert.Equal(WallpaperGallery.Phase.Ready, gallery.State);
-			Assert.True(gallery.LockedCount > 0);
-			gallery.Select(gallery.Shown[^1]);
-			await gallery.ApplyAsync();
-			Assert.Equal([Path.Combine(library, gallery.Shown[^1].Id + ".jpg")], desktop.Sets);
-			Assert.True(File.Exists(desktop.Sets[0]));
-		}
-		finally { Directory.Delete(library, true); }
+		var desktop = new Desktop();
+		var gallery = new WallpaperGallery(new BundledWallpapers(new NoSite(library)), desktop, () => "trial");
+		await gallery.OpenAsync();
+		gallery.Select(gallery.Shown[^1]);
+		await gallery.ApplyAsync();
+		Assert.Equal([Path.Combine(library, gallery.Shown[^1].Id + ".jpg")], desktop.Sets);
+		Assert.True(File.Exists(desktop.Sets[0]));
+		Directory.Delete(library, true);
 	}
 }

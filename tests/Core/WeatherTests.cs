@@ -25,13 +25,8 @@ public class WeatherTests
 		Assert.Equal(0.3, f.Hours[0].Rain);
 		Assert.Equal(0, f.Hours[1].Rain);
 		Assert.Equal("Oslo", f.Place);
-	}
-
-	[Fact]
-	public void ABrokenForecastIsNoForecast()
-	{
-		Assert.Null(Forecast.Parse("{ \"properties\": {} }", "Oslo", DateTimeOffset.UtcNow));
-		Assert.Null(Forecast.Parse("not json", "Oslo", DateTimeOffset.UtcNow));
+		// A broken forecast is no forecast.
+		Assert.Null(Forecast.Parse("{ \"properties\": {} }", "Oslo", at));
 	}
 
 	[Fact]

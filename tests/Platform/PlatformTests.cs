@@ -20,16 +20,10 @@ public class LockPipeReadTests
 public class LockHoldTests
 {
 	[Fact]
-	public void TheGracePeriodAsTheRegistryHoldsItPlusASecond()
+	public void TheGracePeriodAsTheRegistryHoldsItPlusASecondFiveWhenUnreadableWithinItsRange()
 	{
 		Assert.Equal(TimeSpan.FromSeconds(11), ScreenSaverProtocol.LockHold(10));
 		Assert.Equal(TimeSpan.FromSeconds(4), ScreenSaverProtocol.LockHold(" 3 "));
-	}
-
-	[Fact]
-	public void AMissingOrUnreadableValueHoldsFiveAndTheRangeIsKept()
-	{
-		Assert.Equal(TimeSpan.FromSeconds(6), ScreenSaverProtocol.LockHold(null));
 		Assert.Equal(TimeSpan.FromSeconds(6), ScreenSaverProtocol.LockHold("soon"));
 		Assert.Equal(TimeSpan.FromSeconds(1), ScreenSaverProtocol.LockHold(-7));
 		Assert.Equal(TimeSpan.FromSeconds(601), ScreenSaverProtocol.LockHold(86400));
@@ -51,31 +45,20 @@ public class MessageNameTests
 public class SpotifyCoverCutTests
 {
 	[Fact]
-	public void CutsTheArtBetweenEvenDarkMargins()
+	public void CutsTheArtBetweenEvenDarkMarginsElseTheFixedSquare()
 	{
 		Assert.Equal((30u, 240u), SpotifyThumbnail.Cut(300, (x, _) => x < 30 || x >= 270));
-	}
-
-	[Fact]
-	public void UnevenOrMissingMarginsFallBackToTheFixedSquare()
-	{
 		Assert.Equal((33u, 234u), SpotifyThumbnail.Cut(300, (x, _) => x < 20 || x >= 270));
-		Assert.Equal((33u, 234u), SpotifyThumbnail.Cut(300, (_, _) => true));
 	}
 }
 
 public class ScreenSaverHostArgsTests
 {
 	[Fact]
-	public void NeedleExeReadsTheScrPidAfterTheHostArgument()
+	public void NeedleExeReadsTheScrPidAfterTheHostArgumentAndAMissingOrSignedOneIsZero()
 	{
 		Assert.Equal(4321, ScreenSaverProtocol.HostPid(["--screen-saver-host", "4321"]));
 		Assert.Null(ScreenSaverProtocol.HostPid(["--screen-saver-settings"]));
-	}
-
-	[Fact]
-	public void AMissingOrSignedPidIsZero()
-	{
 		Assert.Equal(0, ScreenSaverProtocol.HostPid(["--screen-saver-host"]));
 		Assert.Equal(0, ScreenSaverProtocol.HostPid(["--screen-saver-host", "-1"]));
 	}

@@ -17,11 +17,7 @@ public class ArtworkCutTests
 		var cut = ArtworkCut.Cut(Strip(), 1, 0, 2, 2)!;
 		Assert.Equal((2, 2, "strip#1,0,2x2"), (cut.Width, cut.Height, cut.Key));
 		Assert.Equal([4, 5, 6, 7, 8, 9, 10, 11, 20, 21, 22, 23, 24, 25, 26, 27], cut.Pixels.Select(b => (int)b));
-	}
-
-	[Fact]
-	public void AWindowOffTheArtIsNothingAndTheWholeArtIsItself()
-	{
+		// A window off the art is nothing and the whole art is itself.
 		var art = Strip();
 		Assert.Null(ArtworkCut.Cut(art, 5, 0, 3, 2));
 		Assert.Same(art, ArtworkCut.Cut(art, -2, -1, 10, 10));

@@ -11,11 +11,7 @@ public class ScreenSaverArgsTests
 		Assert.Equal(new ScreenSaverAsk(ScreenSaverKind.Configure, 1234), ScreenSaverArgs.Parse(["/c:1234"]));
 		Assert.Equal(new ScreenSaverAsk(ScreenSaverKind.Preview, 5678), ScreenSaverArgs.Parse(["/p", "5678"]));
 		Assert.Equal(new ScreenSaverAsk(ScreenSaverKind.Configure, 0), ScreenSaverArgs.Parse([]));
-	}
-
-	[Fact]
-	public void AHandleThatDoesNotParseIsZero()
-	{
+		// A handle that does not parse is zero.
 		Assert.Equal(new ScreenSaverAsk(ScreenSaverKind.Preview, 0), ScreenSaverArgs.Parse(["/p:-5"]));
 		Assert.Equal(ScreenSaverKind.Unknown, ScreenSaverArgs.Parse(["s"]).Kind);
 	}

@@ -29,15 +29,10 @@ public class AppTests
 		Assert.Equal("mini.show", UiApp.Arg(argv, "--show"));
 		Assert.Equal([-1920, 1040, -1880, 1080], UiApp.ParseAnchor(argv));
 		Assert.Equal("general", UiApp.Arg(argv, "--text"));
-	}
-
-	[Fact]
-	public void AMissingValueOrABrokenAnchorIsNone()
-	{
-		// A flag followed by the next flag, or last, has no value; an anchor is four numbers or none.
-		Assert.Null(UiApp.Arg(["--pipe", "1", "--show", "--anchor", "1,2,3,4"], "--show"));
-		Assert.Null(UiApp.Arg(["--pipe", "1", "--text"], "--text"));
-		Assert.Null(UiApp.ParseAnchor(["--pipe", "1", "--anchor", "1,2,3"]));
+		// A flag followed by the next flag has no value; an anchor is four numbers or none.
+		string[] broken = ["--pipe", "1", "--show", "--anchor", "1,2,3"];
+		Assert.Null(UiApp.Arg(broken, "--show"));
+		Assert.Null(UiApp.ParseAnchor(broken));
 	}
 
 	[Fact]

@@ -15,16 +15,9 @@ public class CoalescerTests
 		Assert.Empty(latest.Due(1020));
 		Assert.Equal(["s3"], latest.Due(1000 + Coalescer<string>.IntervalMs));
 		Assert.False(latest.Holding);
-	}
-
-	[Fact]
-	public void APlainSendGoesOutAfterWhatIsHeld()
-	{
-		var latest = new Coalescer<string>();
-		latest.Offer("settings", "s1", 0);
-		latest.Offer("settings", "s2", 5);
-		// App.Send flushes what is held before its own message.
-		Assert.Equal(["s2"], latest.Flush(6));
-		Assert.Empty(latest.Offer("settings", "s3", 10));
+		// App.Send flushes what is held before its own message; a flushed key counts as just sent.
+		latest.Offer("settings", "s4", 1040);
+		Assert.Equal(["s4"], latest.Flush(1041));
+		Assert.Empty(latest.Offer("settings", "s5", 1045));
 	}
 }
