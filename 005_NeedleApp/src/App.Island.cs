@@ -249,8 +249,10 @@ partial class App
             DuckNext(ducker.Ring(mixer.KeyForProcess(Environment.ProcessId), state.AlarmVolume,
                 Needle.Audio.TimerDuck.Hold(ring)));
         if (needleLock.Up) return;                      // app lock: nothing on anyone's screen
+        var again = state.Mode == IslandMode.Caption;   // a notice already up: its words are drawn again
         state.TimerNotice = TimeSpan.FromSeconds(islandTimer?.Duration ?? 0);
         CheckTrialNotice();
+        if (again) island.RedrawLayer();
         island.Update(true);                            // the island announces the finished timer
         UpdateVisibility();                             // a collapsed island needs its window revealed
         // The notice timer is created once and restarted, so a second finish within the notice
@@ -364,7 +366,9 @@ partial class App
     {
         if (state.Mode == IslandMode.Notification) return;
         Log.Info($"headphones: {symbol} connected");
+        var again = state.Mode == IslandMode.Device;    // another pair's moment up: drawn again for this one
         state.Headphones = new HeadphonesInfo(name, symbol, null, null, null, null);
+        if (again) island.RedrawLayer();
         island.Update(true);
         UpdateVisibility();
         // The moment lasts DeviceSeconds plus 6 seconds of extra display.
