@@ -42,6 +42,7 @@ internal sealed class LockScene : IDisposable
     private double backdropBlur = 1;
     private bool backdropDarken = true;
     private LyricsStage? stage;
+    private int rebuilds;
     /// <summary>The track and its position at a time, taken on this thread for the words' stage to read from its paint
     /// thread; replaced whole, so a reader taking it once sees a matched track, position and time.</summary>
     private sealed record Anchor(Track? Track, double Position, DateTimeOffset At);
@@ -466,7 +467,7 @@ internal sealed class LockScene : IDisposable
             // they move between the line changes this scene redraws at; the thread reads the anchor
             // taken here, not the scene.
             anchor = new(content.Track, Position(), DateTimeOffset.Now);
-            if (stage is null && (stage = LyricsStage.TryCreate(StageFrame, (int)(width * RootScale), (int)(height * RootScale),
+            if (stage is null && rebuilds <= 3 && (stage = LyricsStage.TryCreate(StageFrame, (int)(width * RootScale), (int)(height * RootScale),
                 painter.Fonts)) is { } made)
             {
                 // Device loss is raised on the paint thread; the remake goes back to this one.
@@ -501,7 +502,8 @@ internal sealed class LockScene : IDisposable
         return WordFrame?.Invoke(a.Position + (playing ? (DateTimeOffset.Now - a.At).TotalSeconds : 0), playing, art);
     }
 
-    /// <summary>The graphics device went away under this stage: it is let go and, while the words show, made afresh.</summary>
+    /// <summary>The graphics device went away under this stage: it is let go and, while the words show, made afresh,
+    /// giving up after three rebuilds as the desktop's words do.</summary>
     private void Remake(LyricsStage lost)
     {
         // A stale notice for a stage already replaced or let go is ignored.
@@ -509,6 +511,8 @@ internal sealed class LockScene : IDisposable
         stage = null;
         stageView.Brush = null;
         LyricsStage.Release(lost);
+        // The fourth loss stops remaking for this scene; the counter never resets.
+        if (++rebuilds > 3) { Needle.Diagnostics.Log.Warn("lock words: the graphics device keeps getting lost; no words on this lock"); return; }
         DrawLyrics();
     }
 
