@@ -339,6 +339,7 @@ public static partial class Native
 public static partial class Native
 {
     // --- key sounds (waveOut)
+    [StructLayout(LayoutKind.Sequential, Pack = 2)]
     public struct WAVEFORMATEX
     {
         public ushort wFormatTag, nChannels;

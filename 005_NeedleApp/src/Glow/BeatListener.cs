@@ -19,6 +19,8 @@ internal sealed class BeatListener : IDisposable
     private volatile bool running;
     private LiveLevels levels;
     private BeatDetector detector;
+    // One clock for every capture, so a detector kept and Reset still measures its last beat on it.
+    private readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
 
     /// <summary>A beat, its strength 0 to 1.</summary>
     public event Action<double> Beat;
@@ -92,7 +94,6 @@ internal sealed class BeatListener : IDisposable
             if (detector?.SampleRate == wave.nSamplesPerSec) detector.Reset(); else detector = new BeatDetector(wave.nSamplesPerSec);
             int channels = Math.Max(1, (int)wave.nChannels);
             float[] buffer = Array.Empty<float>();
-            var clock = System.Diagnostics.Stopwatch.StartNew();
             Check(client.Start());
             // A new default output ends this capture; Run opens the new one.
             while (running && !moved.Changed)

@@ -63,8 +63,9 @@ public sealed partial class LyricsEngine : IDisposable
     internal bool StillMoving(LyricsScene scene, WordClock clock, int width, int height) => scene.Style switch
     {
         LyricsStyle.Lines => LinesMoving(scene),
-        // The train runs, and the camera glides, from the next word's departure (MetroDepart) until it is sung.
-        LyricsStyle.Metro => clock.Index + 1 < scene.Words.Count && clock.Position >= MetroDepart(MetroPlanFor(scene.Words, width, height, scene.Centre), clock.Index + 1),
+        // The train runs, and the camera glides, from the next word's departure (MetroDepart) until it is sung; a new line's route draws in over the 0.6 s before.
+        LyricsStyle.Metro => clock.Index + 1 < scene.Words.Count && MetroPlanFor(scene.Words, width, height, scene.Centre) is var plan
+            && clock.Position >= MetroDepart(plan, clock.Index + 1) - (plan.Routes[plan.LineOf[clock.Index + 1]].First == clock.Index + 1 ? 0.6 : 0),
         LyricsStyle.Globe => GlobeMoving(clock),
         LyricsStyle.Tunnel => TunnelMoving(clock),
         LyricsStyle.Wall => WallMoving(clock),
