@@ -38,6 +38,9 @@ internal sealed class PreviewMaker(Graphics g, Fonts fonts, Func<PreviewWorld> w
 			Artwork? Picture(string? path) => string.IsNullOrEmpty(path) ? null
 				: pictures.TryGetValue(path, out var known) ? known : pictures[path] = LockController.Decode(path, PictureSide);
 			string wallpaper = DesktopWallpaper.Path(Monitors.Primary().Bounds);
+			// Read before drawing starts, so a window leaving meanwhile (Rest) can't take the painter from under it.
+			WallpaperSample? sample = asked.Kind == Previews.Desktop && ClockLook.From(s).Ink == ClockInk.Wallpaper
+				? await Desktop.WallpaperSamples.For(Monitors.Primary().Bounds, DesktopWallpaper.OwnSet) : null;
 			byte[] bgra = asked.Kind switch
 			{
 				Previews.Lock => PreviewPainter.LockScreen(g, painter ??= new LockPainter(g, fonts),
@@ -46,7 +49,7 @@ internal sealed class PreviewMaker(Graphics g, Fonts fonts, Func<PreviewWorld> w
 					new DeskLook(Picture(wallpaper), ClockLook.From(s), DesktopPlaces.Clock(s), s.DesktopClock, asked.Part == Previews.Player,
 						s.DesktopPlayer, asked.Part == Previews.Clock, DesktopPlaces.PlayerUnderClock(s), DesktopPlaces.Player(s),
 						Looks.DesktopPlayerSize(s), Looks.DesktopPlayerOpacity(s), now.Track, now.Art, DateTime.Now, CultureInfo.CurrentCulture)
-						{ Sample = ClockLook.From(s).Ink == ClockInk.Wallpaper ? await Desktop.WallpaperSamples.For(Monitors.Primary().Bounds, DesktopWallpaper.OwnSet) : null },
+						{ Sample = sample },
 					new PreviewMonitor(width / scale, height / scale, new SceneRect(0, 0, width / scale, height / scale)),
 					asked.Part, asked.Width, asked.Height),
 				// A spanned wallpaper is the one at the main display's top left, as the effects take it.
