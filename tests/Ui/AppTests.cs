@@ -29,9 +29,10 @@ public class AppTests
 		Assert.Equal("mini.show", UiApp.Arg(argv, "--show"));
 		Assert.Equal([-1920, 1040, -1880, 1080], UiApp.ParseAnchor(argv));
 		Assert.Equal("general", UiApp.Arg(argv, "--text"));
-		// A flag followed by the next flag has no value; an anchor is four numbers or none.
-		string[] broken = ["--pipe", "1", "--show", "--anchor", "1,2,3"];
+		// A flag followed by the next flag, or last, has no value; an anchor is four numbers or none.
+		string[] broken = ["--pipe", "1", "--show", "--anchor", "1,2,3", "--text"];
 		Assert.Null(UiApp.Arg(broken, "--show"));
+		Assert.Null(UiApp.Arg(broken, "--text"));
 		Assert.Null(UiApp.ParseAnchor(broken));
 	}
 

@@ -18,6 +18,6 @@ public class CoalescerTests
 		// App.Send flushes what is held before its own message; a flushed key counts as just sent.
 		latest.Offer("settings", "s4", 1040);
 		Assert.Equal(["s4"], latest.Flush(1041));
-		Assert.Empty(latest.Offer("settings", "s5", 1045));
+		Assert.Empty(latest.Offer("settings", "s5", 1070));
 	}
 }
