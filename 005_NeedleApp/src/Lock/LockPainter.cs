@@ -253,6 +253,16 @@ sealed class LockPainter : IDisposable
         return visual;
     }
 
+    /// <summary>The frost and the dark sheet a live scene gets over it, laid into 'over' at its size.</summary>
+    public void FrostOver(ContainerVisual over, double radius, double darken)
+    {
+        if (Frost(over.Size, radius) is { } frost) over.Children.InsertAtTop(frost);
+        var sheet = G.Compositor.CreateSpriteVisual();
+        sheet.Size = over.Size;
+        sheet.Brush = G.Compositor.CreateColorBrush(Windows.UI.Color.FromArgb((byte)Math.Round(darken * 255), 0, 0, 0));
+        over.Children.InsertAtTop(sheet);
+    }
+
     /// <summary>Whether the frosted faces will draw - radius and effect, without
     /// making the visual.</summary>
     public bool Frosts(double radius) => radius > 0.01 && FrostEffect.Adjustable(G.Compositor) != null;

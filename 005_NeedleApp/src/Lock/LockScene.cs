@@ -220,14 +220,7 @@ internal sealed class LockScene : IDisposable
         bool live = backdropKind == LockBackdropKind.Live;
         double radius = LockBackdrops.BlurRadius(backdropBlur), darken = backdropDarken ? LockBackdrops.Darken(Quiet) : 0;
         liveOver.Children.RemoveAll();
-        if (live)
-        {
-            if (painter.Frost(liveOver.Size, radius) is { } frost) liveOver.Children.InsertAtTop(frost);
-            var sheet = compositor.CreateSpriteVisual();
-            sheet.Size = liveOver.Size;
-            sheet.Brush = compositor.CreateColorBrush(Windows.UI.Color.FromArgb((byte)Math.Round(darken * 255), 0, 0, 0));
-            liveOver.Children.InsertAtTop(sheet);
-        }
+        if (live) painter.FrostOver(liveOver, radius, darken);
         if (under is null) { backdrop.Brush = compositor.CreateColorBrush(Windows.UI.Color.FromArgb(255, 0, 0, 0)); return; }
         using var blurred = painter.Backdrop(under, width, height, RootScale, radius,
             LockBackdrops.Saturation(backdropKind, Quiet), 0.16, live && painter.Frosts(radius));

@@ -114,13 +114,7 @@ internal sealed class LockWindow : NativeWindow
         {
             set = compositor.CreateContainerVisual();
             set.Size = new Vector2(width, height);
-            SpriteVisual? backplate = painter.Frost(new Vector2(width, height), radius);
-            if (backplate != null) set.Children.InsertAtTop(backplate);
-            SpriteVisual hr = compositor.CreateSpriteVisual();
-            hr.Size = new Vector2(width, height);
-            hr.Brush = compositor.CreateColorBrush(Color.FromArgb(
-                (byte)Math.Round(darken * 255), 0, 0, 0));
-            set.Children.InsertAtTop(hr);
+            painter.FrostOver(set, radius, darken);
             frame.Children.InsertAtTop(set);
         }
         root = frame;
