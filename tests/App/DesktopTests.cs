@@ -57,6 +57,14 @@ public class DesktopTests
 	}
 
 	[Fact]
+	public void WithBothDesktopShapesProgmanIsChosenOnlyFromBuild26100()
+	{
+		var both = new DesktopWindows(1, true, 2, 3, 4);
+		Assert.Equal((DesktopLayer.Classic, 4L), DesktopTreeChoice.Choose(both, 22631, false));
+		Assert.Equal((DesktopLayer.Raised, 1L), DesktopTreeChoice.Choose(both, 26100, false));
+	}
+
+	[Fact]
 	public void ThePlayerGoesUnderTheClockCentredOnItOrToItsOwnPlace()
 	{
 		var s = new NeedleSettings();

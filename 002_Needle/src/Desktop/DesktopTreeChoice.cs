@@ -12,7 +12,7 @@ public static class DesktopTreeChoice
         // A blown fuse or a missing Progman always falls back to the bottom layer with no parent.
         if (fuseBlown || w.Progman == 0) return (DesktopLayer.Bottom, 0);
         bool raised = w.IconsInProgman && w.ProgmanWorkerW != 0;
-        bool split = w.IconsWorkerW != 0 && w.WallpaperWorkerW != 0 && !w.IconsInProgman;
+        bool split = w.IconsWorkerW != 0 && w.WallpaperWorkerW != 0;
         // With both shapes present, Progman is chosen only on build 26100 or later.
         if (raised && (!split || build >= 26100))
             return (DesktopLayer.Raised, w.Progman);
