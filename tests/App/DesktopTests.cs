@@ -82,4 +82,13 @@ public class DesktopTests
 		Assert.True(oy > clock.Bottom);
 		Assert.True(ox + ow / 2 > 960);
 	}
+
+	[Fact]
+	public void AWidePreviewOfATallScreenIsShrunkToFitItWithoutThrowing()
+	{
+		var screen = new SceneRect(0, 0, 800, 1280);
+		var view = PreviewViews.Fit(screen, 21 / 9.0, screen);
+		Assert.Equal(0, view.X);
+		Assert.Equal(800, view.Width, 6);
+	}
 }

@@ -28,8 +28,8 @@ public static class PreviewViews
         width *= zoom;
         height *= zoom;
         // Centres on the part, then moves it back inside the display edges.
-        var x = Math.Clamp(part.MidX - width / 2, screen.X, screen.X + screen.Width - width);
-        var y = Math.Clamp(part.MidY - height / 2, screen.Y, screen.Y + screen.Height - height);
+        var x = Math.Clamp(part.MidX - width / 2, screen.X, Math.Max(screen.X, screen.X + screen.Width - width));
+        var y = Math.Clamp(part.MidY - height / 2, screen.Y, Math.Max(screen.Y, screen.Y + screen.Height - height));
         return new(x, y, width, height);
     }
 
