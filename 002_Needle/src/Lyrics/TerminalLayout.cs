@@ -143,7 +143,7 @@ public static class TerminalLayout
 
     /// Values at a (fractional) slot, interpolated between keyframes; outside them the last
     /// keyframe holds.
-    public static (double Angle, double Opacity, double Y) Look(double slot)
+    public static (double Scale, double Offset, double Opacity) Look(double slot)
     {
         var keys = new[]
         {
@@ -169,6 +169,6 @@ public static class TerminalLayout
         }
         // Outside the range, including slot above 1, the last keyframe's values apply, not the
         // nearest one.
-        return keys[^1].Item2 is var angle ? (angle, keys[^1].Item3, keys[^1].Item4) : default;
+        return keys[^1].Item2 is var scale ? (scale, keys[^1].Item3, keys[^1].Item4) : default;
     }
 }
