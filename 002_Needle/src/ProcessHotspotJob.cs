@@ -64,9 +64,9 @@ class ProcessHotspotJob : BackgroundJob
                 return false;
             if (!it.InterfaceState.HasFlag(WlanInterfaceState.Connected))
                 return false;
-            // The SSID text is serialized as a JSON string and then read back as a string array;
-            // if the shapes do not match, the exception is recorded and the result is false.
-            var json = JsonSerializer.Serialize(it.CurrentConnection.wlanAssociationAttributes.dot11Ssid.ToString());
+            // The SSID text is serialized as a one-element JSON string array and then read back as a string array;
+            // if reading fails, the exception is recorded and the result is false.
+            var json = JsonSerializer.Serialize(new[] { it.CurrentConnection.wlanAssociationAttributes.dot11Ssid.ToString() }, NeedleSourceGenerationContext.Default.StringArray);
             var list = JsonSerializer.Deserialize(json, NeedleSourceGenerationContext.Default.StringArray)!;
             return list.Any(SsidMatch.IsMatch);
         }
