@@ -5,7 +5,7 @@ namespace Needle.Settings
     using global::System.Text.Json.Serialization;
     using global::System.Text.Json.Serialization.Metadata;
     [global::System.Text.Json.Serialization.JsonSourceGenerationOptions(WriteIndented=true)]
-    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Needle.NeedleSettings))]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Needle.Settings.NeedleSettings))]
     [global::System.CodeDom.Compiler.GeneratedCode("System.Text.Json.SourceGeneration", "10.0.15.3008")]
     internal sealed partial class SettingsJson : JsonSerializerContext, IJsonTypeInfoResolver
     {
