@@ -69,7 +69,8 @@ public partial class HotspotSettingsControl : UserControl
                         Core.Log.RecordException(e);
                         _autoSaveTimer?.Stop();
                     }
-                });
+                },
+                dispatcher: Dispatcher);
 
             _autoSaveTimer.Start();
         };
