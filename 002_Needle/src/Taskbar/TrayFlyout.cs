@@ -41,7 +41,7 @@ public static class TrayFlyout
         // Clamps into the work area; a flyout wider than the area is pinned to its left edge.
         x = Math.Clamp(x, screen.WorkLeft, Math.Max(screen.WorkLeft, screen.WorkRight - w));
         y = Math.Clamp(y, screen.WorkTop, Math.Max(screen.WorkTop, screen.WorkBottom - h));
-        return (x, y, x + tx, y + ty);
+        return (x + tx, y + ty, x, y);
     }
 
     /// <summary>Cubic ease-out over the clamped progress.</summary>
