@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Runtime.CompilerServices;
 using Core;
 using Needle.Network.Hotspot;
@@ -31,10 +32,9 @@ public partial class Win32SettingsControl
         // fails to parse.
         if (point.Split(',') is not [var xStr, var yStr])
             return null;
-        // The current culture is used, so in a locale whose decimal separator is a comma, "0.50,1"
-        // may fail to parse.
-        if (!double.TryParse(xStr, out var x)) return null;
-        if (!double.TryParse(yStr, out var y)) return null;
+        // The invariant culture is used, so "0.50,1" parses the same in every locale.
+        if (!double.TryParse(xStr, NumberStyles.Float, CultureInfo.InvariantCulture, out var x)) return null;
+        if (!double.TryParse(yStr, NumberStyles.Float, CultureInfo.InvariantCulture, out var y)) return null;
         return new PopupPlacementPoint(x, y);
     }
 
@@ -44,7 +44,7 @@ public partial class Win32SettingsControl
     /// </summary>
     public static string PlacementToString(PopupPlacementPoint placement) =>
         placement.IsCustom
-            ? $"{placement.X.ToString("F2")},{placement.Y.ToString("F2")}"
+            ? $"{placement.X.ToString("F2", CultureInfo.InvariantCulture)},{placement.Y.ToString("F2", CultureInfo.InvariantCulture)}"
             : placement switch
             {
                 _ when placement.Equals(PopupPlacementPoint.Left) => "Left",
@@ -121,6 +121,7 @@ public partial class Win32SettingsControl
         {
             // Saving happens only on a real change, and only when a settings view with
             // TaskbarSettings is loaded.
+            field = DesktopClockTransparent;
             if (!SetAndRaisePropertyChanged(ref field, value))
                 return;
             var sv = NeedleSettingsView.View;
