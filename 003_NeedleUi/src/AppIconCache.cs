@@ -52,7 +52,7 @@ internal static class AppIconCache {
 		var comma = path.LastIndexOf(',');
 		// A trailing ",number" resource index is dropped so the bare file can be found; a comma
 		// with no number after it is kept.
-		if (comma > 0 && int.TryParse(path[(comma + 1)..], out _)) path = path[..comma];
+		if (comma > 0 && int.TryParse(path[(comma + 1)..], out _)) path = path[..comma].Trim().Trim('"');
 		return File.Exists(path) ? path : null;
 	}
 
