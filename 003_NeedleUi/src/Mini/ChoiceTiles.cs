@@ -76,7 +76,7 @@ sealed class ChoiceTiles : Grid
       LockedPicked?.Invoke(index);
       // Keyboard focus still follows the arrow onto a locked tile, so the user can step past it,
       // even though the pick stays put.
-      if (focus) tiles[index].Focus(FocusState.Keyboard);
+      if (focus) { tiles[index].IsTabStop = true; tiles[index].Focus(FocusState.Keyboard); }
       return;
     }
     // Changed fires only for a real move; Enter or Space on the current pick, or a tap on it, is
@@ -184,6 +184,8 @@ sealed class ChoiceTiles : Grid
       content.PointerExited += (_, _) => { hovered = false; Wash(Ease); };
 
       KeyDown += Keys;
+      // A locked tile is a tab stop only while it holds keyboard focus; once focus leaves, only the pick is one.
+      LostFocus += (_, _) => IsTabStop = Lit;
     }
 
     void Keys(object sender, KeyRoutedEventArgs e)
