@@ -94,7 +94,7 @@ public sealed partial class MiniShell : UserControl
                 var glows = new List<(Rectangle path, double xs, double ys)>();
                 foreach (var (xs, ys) in new[] { (0.0, 0.0), (1.0, 0.0), (0.0, 1.0), (1.0, 1.0) })
                 {
-                    var glow = new Rectangle();
+                    var glow = new Rectangle { Fill = GlowBrushes.Fade(tint, xs, ys, 1 - xs, 1 - ys) };
                     glows.Add((glow, xs, ys));
                     pic.Children.Add(glow);
                 }
