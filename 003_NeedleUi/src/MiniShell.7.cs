@@ -178,7 +178,7 @@ public sealed partial class MiniShell: global::Microsoft.UI.Xaml.Controls.UserCo
         var volume = new KeyVolumeLine(look, s.KeyVolume) { VerticalAlignment = VerticalAlignment.Center };
         volume.Changed += v => Change(x => x.KeyVolume = v);
         // Plays a preview at the chosen volume only when the drag ends, not on every change.
-        volume.Released += () => Command("keys.preview", null, Needle.Keys.KeySet.Find(s.KeyProfile, sets).Id);
+        volume.Released += () => Command("keys.preview", null, (Needle.Keys.KeySet.Find(s.KeyProfile, sets) ?? sets[0]).Id);
         // Skipped while dragging so the bind pass can't pull the thumb back under the pointer.
         binds.Add(() => { if (!volume.Dragging) volume.Set(s.KeyVolume); });
         var slider = new Grid { ColumnSpacing = 8 };
