@@ -29,7 +29,7 @@ public sealed partial class MiniShell : UserControl
             // Selection compares ids, so exactly one card in the set list is active as long as the
             // ids are unique.
             var active = this.s.KeyProfile == set.Id;
-            card.BorderBrush = Look.Brush(this.look.Dark ? Look.Rgba(0.4, 0.8, 1, 0.9) : Look.Rgba(0, 0.54, 0.95, 0.9));
+            card.BorderBrush = active ? Look.Brush(this.look.Dark ? Look.Rgba(0.4, 0.8, 1, 0.9) : Look.Rgba(0, 0.54, 0.95, 0.9)) : new Microsoft.UI.Xaml.Media.SolidColorBrush(Microsoft.UI.Colors.Transparent);
             card.Background = Look.Brush(active ? (this.look.Dark ? Look.White(0.16) : Look.Rgba(0, 0, 0, 0.11))
                 : (this.look.Dark ? Look.White(0.06) : Look.Rgba(0, 0, 0, 0.028)));
             circle.Child = Keycap.Make(CapColors(set.Preview), 30, BuddyMood.Resting);
