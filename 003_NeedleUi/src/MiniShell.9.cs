@@ -121,8 +121,9 @@ public sealed partial class MiniShell : UserControl
 		if (message.Artwork != null && (message.Track?.ArtworkKey ?? "") != artKey)
 		{
 			artKey = message.Track?.ArtworkKey ?? "";
-			try { (art, wash) = await Decode(message.Artwork); }
-			catch (Exception x) { Log.Warn("mini: cover not readable (" + x.GetType().Name + ")"); art = null; wash = null; }
+			var decodingKey = artKey;
+			try { var decoded = await Decode(message.Artwork); if (decodingKey != artKey) return; (art, wash) = decoded; }
+			catch (Exception x) { Log.Warn("mini: cover not readable (" + x.GetType().Name + ")"); if (decodingKey != artKey) return; art = null; wash = null; }
 		}
 		else if (message.Track == null || (message.Track.ArtworkKey != artKey && message.Artwork == null && message.Track.ArtworkKey.Length == 0))
 		{
