@@ -51,14 +51,15 @@ public sealed partial class LockPipeServer : IDisposable
         using var identity = System.Security.Principal.WindowsIdentity.GetCurrent();
         name = LockPipe.PipeName(identity.User!.Value);
 
-        // first is null when the name was already taken; Accept then builds plain instances
-        // through Make, which can still fail and end that loop.
+        // When the name was already taken, the constructor returns without starting the loops;
+        // a failing Make inside a loop is retried until the server is disposed.
         NamedPipeServerStream? first = null;
         try { first = Make(firstInstance: true); }
         catch (Exception e) when (e is UnauthorizedAccessException or IOException)
         {
-            // Someone else already holds the name. Both loops below then try plain instances.
+            // Someone else already holds the name. No loops are started, so nothing is served.
             Diagnostics.Log.Warn("lock tile pipe: the name was already taken (" + e.Message + ") — the tile won't talk to another account's");
+            return;
         }
         // Two loops each keep one instance listening, so a second tile can connect while the first
         // is being greeted. Both calls run without being awaited.
@@ -74,7 +75,13 @@ public sealed partial class LockPipeServer : IDisposable
         {
             NamedPipeServerStream pipe;
             try { pipe = ready ?? Make(); }
-            catch (Exception e) { Diagnostics.Log.Error("lock tile pipe", e); return; }
+            catch (Exception e)
+            {
+                Diagnostics.Log.Error("lock tile pipe", e);
+                try { await Task.Delay(TimeSpan.FromSeconds(1), stop.Token); }
+                catch (OperationCanceledException) { return; }
+                continue;
+            }
             ready = null;
 
             try { await pipe.WaitForConnectionAsync(stop.Token); }
