@@ -458,9 +458,9 @@ internal sealed partial class App
 
   void UpdateWaitOver()
   {
-    // This returns without acting when nothing is waiting. It also returns when both Needle Lock
-    // and full screen are clear.
-    if (updateWaiting is not { } moment || (!needleLock.Up && !Monitors.FullScreenInFront())) return;
+    // This returns without acting when nothing is waiting. It also returns while Needle Lock
+    // or full screen still blocks.
+    if (updateWaiting is not { } moment || needleLock.Up || Monitors.FullScreenInFront()) return;
     Log.Info("update: nothing full-screen in front any more");
     OfferUpdate(moment);     // re-decide: shows now or waits on a still-up window
   }
