@@ -268,7 +268,7 @@ sealed class DesktopClockController : IDisposable
 		if (host is not null)
 		{
 			if (root is null) host.Children.InsertAtTop(root = c.CreateContainerVisual());
-			root.Size = new(m.Bounds.Width, m.Bounds.Height);
+			root.Size = new(m.Bounds.Width, m.Bounds.Height); root.StopAnimation("Opacity"); root.Opacity = 1;
 			// Hosted clocks show with no fade and no minute timer; Arm returns early whenever host
 			// is set.
 			Clear(); fresh = true; Refresh(null); fresh = false; // coming back on
