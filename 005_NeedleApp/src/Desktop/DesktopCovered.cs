@@ -29,8 +29,8 @@ sealed class DesktopCovered : IDisposable
 	{
 		if (monitorHandle == monitor) return;
 		monitor = monitorHandle;
-		// Watching nothing also clears Covered without raising Changed.
-		if (monitor == 0) { settle.Stop(); scan.Watch(false, false); Covered = false; return; }
+		// Watching nothing also clears Covered, raising Changed if it was set.
+		if (monitor == 0) { settle.Stop(); scan.Watch(false, false); if (Covered) { Covered = false; Changed?.Invoke(false); } return; }
 		// The first look runs at once, so a new monitor does not wait for a change to report its
 		// state.
 		scan.Watch(true, true); Look();
