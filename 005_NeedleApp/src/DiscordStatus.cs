@@ -28,6 +28,7 @@ internal sealed class DiscordStatus
     private Track? track;
     private string coverFor = string.Empty;
     private string? coverUrl;
+    private bool coverSought;
 
     #region mutable state
 
@@ -103,9 +104,13 @@ internal sealed class DiscordStatus
                 // the last one.
                 lock (gate)
                     nextTry = DateTimeOffset.MinValue;
+                coverSought = false;
+            }
 
-                if (t is { Playing: true, Video: false, NotMusic: false })
-                    _ = LookUpCover(t.Artist, t.Title, t.Album, key);
+            if (!coverSought && t is { Playing: true, Video: false, NotMusic: false })
+            {
+                coverSought = true;
+                _ = LookUpCover(t.Artist, t.Title, t.Album, key);
             }
         }
 
