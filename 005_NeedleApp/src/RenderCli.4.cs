@@ -332,8 +332,9 @@ public static partial class RenderCli
             // The period is divided by the picture scale, so the stripes keep a 12-pixel period in
             // the saved PNG whatever the scale. Each stripe fills half of the period.
             var period = 12 / s;     // the stripes should be the same size in the picture
-            // The loop runs in logical units, but the surface is w*s by h*s. Fill stretch in the
-            // brush maps it back over the scene.
+            // The loop runs in logical units, and the surface is w*s by h*s, so the drawing is
+            // scaled by s to cover it. Fill stretch in the brush maps it back over the scene.
+            ctx.Transform = Matrix3x2.CreateScale(s) * ctx.Transform;
             for (float x = 0; x < w; x += period)
             {
                 var t = x / w;
