@@ -189,7 +189,7 @@ public sealed class UiHost : IDisposable
 		launchedFor = show;
 		string args = "--pipe " + UiPipe.OwnName + " --show " + show.Name
 			+ (show.Anchor is { } at ? " --anchor " + string.Join(',', at) : "")
-			+ (show.Text is { } text ? " --text " + text : "");
+			+ (show.Text is { } text ? " --text " + Quote(text) : "");
 		Launch(exe, args, ahead: false);
 		// Clearing going after Launch lets the new process's hello and shows go through.
 		going = false;
@@ -338,6 +338,22 @@ public sealed class UiHost : IDisposable
 	public void Publish()
 	{
 		if (pipe.Connected) pipe.Send(state());
+	}
+
+	/// <summary>Wraps one argument so the started process reads it back whole.</summary>
+	private static string Quote(string s)
+	{
+		var sb = new System.Text.StringBuilder("\"");
+		int slashes = 0;
+		foreach (char c in s)
+		{
+			if (c == '\\') { slashes++; continue; }
+			sb.Append('\\', c == '"' ? slashes * 2 + 1 : slashes);
+			slashes = 0;
+			sb.Append(c);
+		}
+		sb.Append('\\', slashes * 2).Append('"');
+		return sb.ToString();
 	}
 
 	private static string? FindUi()
