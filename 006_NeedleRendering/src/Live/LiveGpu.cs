@@ -273,12 +273,12 @@ public sealed partial class LiveGpu : IDisposable
 		// Each face as two triangles
 		foreach (var (normal, right, up) in new (System.Numerics.Vector3, System.Numerics.Vector3, System.Numerics.Vector3)[]
 			 {
-				 (System.Numerics.Vector3.UnitX, System.Numerics.Vector3.UnitZ, System.Numerics.Vector3.UnitY),
+				 (System.Numerics.Vector3.UnitX, -System.Numerics.Vector3.UnitZ, System.Numerics.Vector3.UnitY),
 				 (-System.Numerics.Vector3.UnitX, System.Numerics.Vector3.UnitZ, System.Numerics.Vector3.UnitY),
-				 (System.Numerics.Vector3.UnitY, System.Numerics.Vector3.UnitX, System.Numerics.Vector3.UnitZ),
+				 (System.Numerics.Vector3.UnitY, -System.Numerics.Vector3.UnitX, System.Numerics.Vector3.UnitZ),
 				 (-System.Numerics.Vector3.UnitY, System.Numerics.Vector3.UnitX, System.Numerics.Vector3.UnitZ),
 				 (System.Numerics.Vector3.UnitZ, System.Numerics.Vector3.UnitX, System.Numerics.Vector3.UnitY),
-				 (-System.Numerics.Vector3.UnitZ, System.Numerics.Vector3.UnitX, System.Numerics.Vector3.UnitY),
+				 (-System.Numerics.Vector3.UnitZ, -System.Numerics.Vector3.UnitX, System.Numerics.Vector3.UnitY),
 			 })
 		{
 			// Lifts the cube so it spans y 0..1 and x, z −0.5..0.5, resting on the floor plane.
