@@ -301,12 +301,12 @@ float4 lane_trail_fragment(TrailOut i) : SV_Target {
         // Each face is listed as its outward normal and two axes spanning it.
         var faces = new[]
         {
-            (new Vector3(1, 0, 0), new Vector3(0, 0, 1), new Vector3(0, 1, 0)),
+            (new Vector3(1, 0, 0), new Vector3(0, 1, 0), new Vector3(0, 0, 1)),
             (new Vector3(-1, 0, 0), new Vector3(0, 0, 1), new Vector3(0, 1, 0)),
-            (new Vector3(0, 1, 0), new Vector3(1, 0, 0), new Vector3(0, 0, 1)),
+            (new Vector3(0, 1, 0), new Vector3(0, 0, 1), new Vector3(1, 0, 0)),
             (new Vector3(0, -1, 0), new Vector3(1, 0, 0), new Vector3(0, 0, 1)),
             (new Vector3(0, 0, 1), new Vector3(1, 0, 0), new Vector3(0, 1, 0)),
-            (new Vector3(0, 0, -1), new Vector3(1, 0, 0), new Vector3(0, 1, 0)),
+            (new Vector3(0, 0, -1), new Vector3(0, 1, 0), new Vector3(1, 0, 0)),
         };
         foreach (var (n, u, v) in faces)
         {
