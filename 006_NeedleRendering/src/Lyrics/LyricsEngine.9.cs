@@ -837,7 +837,7 @@ public sealed partial class LyricsEngine : IDisposable
         return focus;
     }
 
-    private static float WaveRise(IReadOnlyList<LyricWord> words, int j, double t)
+    internal static float WaveRise(IReadOnlyList<LyricWord> words, int j, double t)
     {
         double since = t - (words[j].Start - 0.06);
         if (since <= 0)
@@ -847,7 +847,7 @@ public sealed partial class LyricsEngine : IDisposable
 
         double b = Math.Min(since / WaveRiseTime, 1d) - 1;
         // With b = u - 1 this is 3u² - 2u³, a smoothstep from 0 to 1 over WaveRiseTime.
-        float rise = (float)(1 + 2 * b * b * b + b * b);
+        float rise = (float)(1 - 2 * b * b * b - 3 * b * b);
         if (j + 1 < words.Count)
         {
             double next = t - (words[j + 1].Start - 0.06);

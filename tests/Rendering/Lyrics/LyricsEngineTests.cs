@@ -21,6 +21,13 @@ public class LyricsEngineTests
 	}
 
 	[Fact]
+	public void AWaveWordIsHalfRisenHalfwayThroughItsRise()
+	{
+		// the rise starts 0.06 s ahead of the word and takes 0.4 s: 1.14 s is its midpoint
+		Assert.Equal(0.5f, LyricsEngine.WaveRise(At(0, (1.0, 1.3)).Words, 0, 1.14), 3);
+	}
+
+	[Fact]
 	public void TheZoomGlidesForTheGapToTheNextWordAtMost065()
 	{
 		(double, double)[] song = [(1.0, 1.3), (3.0, 3.3)];
