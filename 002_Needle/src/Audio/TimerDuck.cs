@@ -29,12 +29,12 @@ public static class TimerDuck
 	{
 		// At zero the alarm is silent, so nothing is ducked.
 		if (alarmVolume <= 0) return Array.Empty<DuckedApp>();
-		var apps2 = new List<DuckedApp>();
-		apps2.AddRange(from a in apps
+		var ducked = new List<DuckedApp>();
+		ducked.AddRange(from a in apps
 			where a.Active && !a.Muted && a.Volume > 0.001 && a.Key != ownKey
 			select new DuckedApp(a.Key, a.Volume, a.Volume * Factor));
 		// Copied into a fresh array so callers get a list they cannot add to.
-		return [.. apps2];
+		return [.. ducked];
 	}
 	/// <summary>
 	/// How long applications stay down after the sound stops: the sound's own length, no shorter than

@@ -12,10 +12,10 @@ public static class GraphicsRestart
     public static bool May(DateTimeOffset now, DateTimeOffset? last)
     {
         // A missing last restart always allows one.
-        if (last is { } last1)
+        if (last is { } lastRestart)
         {
             // 時計が戻って前回が先の時刻にあるときだけは許す
-            if (now - last1 < Fuse) return last1 > now + TimeSpan.FromMinutes(5);
+            if (now - lastRestart < Fuse) return lastRestart > now + TimeSpan.FromMinutes(5);
         }
 
         return true;

@@ -163,8 +163,8 @@ public sealed partial class LyricsLookup
         var best = PickBest(candidates, cleanTitle, duration);
         if (best is JsonElement json)
         {
-            var best2 = Parse(json);
-            if (best2 is not null) return best2 with { Step = "search" };
+            var parsed = Parse(json);
+            if (parsed is not null) return parsed with { Step = "search" };
         }
         // Only a failed search makes the result Unavailable, which is what lets FindAsync go on to
         // the mirror.

@@ -113,11 +113,11 @@ public static class WordTiming
     // 0.35, clause punctuation and the end of a line.
     internal static double Weight(string word, bool last)
     {
-        string word2 = Letters(Lower(word));
-        double relStrength = Syllables(word) * (Light.Contains(word2) ? 0.6 : 1.0);
-        string? last1 = Characters(word).LastOrDefault();
+        string letters = Letters(Lower(word));
+        double relStrength = Syllables(word) * (Light.Contains(letters) ? 0.6 : 1.0);
+        string? lastElement = Characters(word).LastOrDefault();
         // Only the token's final text element counts as clause punctuation.
-        double punct = last1 != null && ",;:.!?…".Contains(last1) ? 0.5 : 0;
+        double punct = lastElement != null && ",;:.!?…".Contains(lastElement) ? 0.5 : 0;
         return relStrength + 0.35 + punct + (last ? 0.6 : 0);
     }
 

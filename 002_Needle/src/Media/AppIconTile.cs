@@ -118,17 +118,17 @@ public static class AppIconTile
       return Neutral;
     }
 
-    double w8 = 0, r8 = 0, g8 = 0, b8 = 0;
+    double weightSum = 0, red = 0, green = 0, blue = 0;
 
     foreach (var bin in new[] { (peak + Bins - 1) % Bins, peak, (peak + 1) % Bins })
     {
-      w8 += weight[bin];
-      r8 += sum[bin].r;
-      g8 += sum[bin].g;
-      b8 += sum[bin].b;
+      weightSum += weight[bin];
+      red += sum[bin].r;
+      green += sum[bin].g;
+      blue += sum[bin].b;
     }
 
-    var (h0, s0, v0) = Hsv(r8 / w8, g8 / w8, b8 / w8);
+    var (h0, s0, v0) = Hsv(red / weightSum, green / weightSum, blue / weightSum);
     // Saturation is capped at 0.62 and value fixed at 0.25, so every tile is a dark shade.
     return Rgb(h0, Math.Min(s0 * 0.8, 0.62), 0.25);
   }
@@ -286,13 +286,13 @@ public static class AppIconTile
     var fx = u - x0;
     var fy = v - y0;
 
-    double b = 0, g8 = 0, r = 0, a = 0;
+    double b = 0, g = 0, r = 0, a = 0;
 
     void Add(int x, int y, double w)
     {
       var o = ((y * iw) + x) * 4;
       b += icon[o] * w;
-      g8 += icon[o + 1] * w;
+      g += icon[o + 1] * w;
       r += icon[o + 2] * w;
       a += icon[o + 3] * w;
     }
@@ -302,7 +302,7 @@ public static class AppIconTile
     Add(x0, y1, (1 - fx) * fy);
     Add(x1, y1, fx * fy);
 
-    return (b, g8, r, a);
+    return (b, g, r, a);
   }
 
   private static byte Byte(double v) => (byte)Math.Clamp(Math.Round(v * 255), 0, 255);
