@@ -238,7 +238,7 @@ public static class AppIconTile
           continue;
         }
 
-        double cr = 0, cg = 0, cb = 0, ca = 0;
+        double cb = 0, cg = 0, cr = 0, ca = 0;
 
         for (var a = 0; a < tapsY; a++)
         {
@@ -248,32 +248,32 @@ public static class AppIconTile
             // them up with source pixel centres.
             var u = sx + (i + ((b + 0.5) / tapsX)) * stepX - 0.5;
             var v = sy + (j + ((a + 0.5) / tapsY)) * stepY - 0.5;
-            var (br, bg, bb, ba) = Sample(icon, iw, ih, sx, sy, sw, sh, u, v);
-            cr += br;
-            cg += bg;
+            var (bb, bg, br, ba) = Sample(icon, iw, ih, sx, sy, sw, sh, u, v);
             cb += bb;
+            cg += bg;
+            cr += br;
             ca += ba;
           }
         }
 
         var taps = tapsX * tapsY;
-        cr /= taps;
-        cg /= taps;
         cb /= taps;
+        cg /= taps;
+        cr /= taps;
         ca /= taps;
 
         var o = ((y * side) + x) * 4;
         // Sampled channels stay on a 0..255 scale and are taken as premultiplied, so only the tile
         // is weighted by the uncovered share.
         var keep = 1 - (ca / 255);
-        px[o] = Byte((cr + (px[o] * keep)) / 255);
+        px[o] = Byte((cb + (px[o] * keep)) / 255);
         px[o + 1] = Byte((cg + (px[o + 1] * keep)) / 255);
-        px[o + 2] = Byte((cb + (px[o + 2] * keep)) / 255);
+        px[o + 2] = Byte((cr + (px[o + 2] * keep)) / 255);
       }
     }
   }
 
-  private static (double R, double G, double B, double A) Sample(byte[] icon, int iw, int ih, int sx, int sy, int sw, int sh, double u, double v)
+  private static (double B, double G, double R, double A) Sample(byte[] icon, int iw, int ih, int sx, int sy, int sw, int sh, double u, double v)
   {
     // Clamping to the crop keeps bilinear reads from pulling in pixels outside the visible region.
     u = Math.Clamp(u, sx, sx + sw - 1);
