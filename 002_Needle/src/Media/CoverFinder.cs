@@ -200,7 +200,7 @@ public sealed class CoverFinder
                     // Null means the cache's own lifetime for a miss; NoneForNow keeps the miss
                     // only MissingWithoutLastSource, so MusicBrainz gets another chance after two
                     // hours.
-                    cache?.SaveMissing(MissKey(artist, title), now(), outcome.Ending != Ending.None ? MissingWithoutLastSource : (TimeSpan?)null);
+                    cache?.SaveMissing(MissKey(artist, title), now(), outcome.Ending != Ending.None ? MissingWithoutLastSource : null);
                     return await Enlarged(song, run, artist, title, album, local, mine);
                 default:
                     // CouldNotAsk saves no miss, so the song is searched again once

@@ -13,7 +13,7 @@ public static class ScreenSaverProtocol
   {
     var seconds = grace switch
     {
-      int value => (long)value,
+      int value => value,
       string text when long.TryParse(text.Trim(), NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out var value) => value,
       _ => 5,
     };
