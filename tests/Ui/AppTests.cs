@@ -13,7 +13,7 @@ public class AppTests
 {
 	static readonly byte[] Payload = Encoding.UTF8.GetBytes("""{"code":"ABCD-EFGH","device":"device-1","issued":"2026-02-01T00:00:00Z"}""");
 
-	/// <summary>The command line as 005 UiHost.Start builds it, split as Windows hands it to NeedleUi.</summary>
+	/// <summary>The command line as NeedleApp's UiHost.Start builds it, split as Windows hands it to NeedleUi.</summary>
 	static string[] Started(string show, int[] anchor, string text)
 		=> ("--pipe " + UiPipe.OwnName + " --show " + show + " --anchor " + string.Join(',', anchor) + " --text " + text).Split(' ');
 

@@ -1,6 +1,6 @@
 namespace Needle.Ui;
 
-/// <summary>The Lyrics page's live preview, drawn by the lyrics engine (006 LyricsStage).</summary>
+/// <summary>The Lyrics page's live preview, drawn by the lyrics engine (NeedleRendering's LyricsStage).</summary>
 public sealed partial class MiniShell
 {
 	Mini.LyricsPreview lyricsPreview;

@@ -6,7 +6,7 @@ namespace Needle.Ui.Glow;
 
 /// <summary>
 /// The glow pictures' XAML pieces on the Interface side: an ink at a strength, a linear fade of
-/// the ink to nothing, and the clip of one corner glow. 002's GlowColors keeps the inks themselves.
+/// the ink to nothing, and the clip of one corner glow. Needle.Core's GlowColors keeps the inks themselves.
 /// </summary>
 public static class GlowBrushes
 {
