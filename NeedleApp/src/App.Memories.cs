@@ -113,9 +113,9 @@ internal sealed partial class App
 		// Speaker-named devices are excluded even when reported as headphones or a headset.
 		if (d.Kind is not (Needle.Audio.OutputKind.Headphones or Needle.Audio.OutputKind.Bluetooth) || d.Name.Contains("speaker", StringComparison.OrdinalIgnoreCase))
 			return null;
-		var b = AppleProximity.SymbolForName(d.Name);
-		if (b != null)
-			return b;
+		var symbol = AppleProximity.SymbolForName(d.Name);
+		if (symbol != null)
+			return symbol;
 		// Headsets without a name-based symbol fall back to the generic symbol; plain headphones
 		// without one get none.
 		if (d.Kind == Needle.Audio.OutputKind.Bluetooth)

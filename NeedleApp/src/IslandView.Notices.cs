@@ -115,10 +115,10 @@ public sealed partial class IslandView
                         new Vector2(0, rows), M9Art.Accent);
                     break;
                 case CalendarAccess.Denied:
-                    using (var f2 = Sk.Fonts.Format(10.5f, Weight.Regular))
+                    using (var format = Sk.Fonts.Format(10.5f, Weight.Regular))
                     {
-                        f2.WordWrapping = Vortice.DirectWrite.WordWrapping.Wrap;
-                        using var layout = Sk.Fonts.Layout(Strings.Get("M9.Calendar.Denied"), f2, ww, wh - rows);
+                        format.WordWrapping = Vortice.DirectWrite.WordWrapping.Wrap;
+                        using var layout = Sk.Fonts.Layout(Strings.Get("M9.Calendar.Denied"), format, ww, wh - rows);
                         using var brush = ctx.CreateSolidColorBrush(W(.5f));
                         ctx.DrawTextLayout(new Vector2(0, rows), layout, brush);
                     }

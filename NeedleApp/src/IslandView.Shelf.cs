@@ -88,12 +88,12 @@ public sealed partial class IslandView
                 continue;
             hits.Add(new Hit("ley.file." + f, hit, null));
             leyCrosses.Add((path, hit, cross));
-            var cross2 = Clamp(new Rect(x0 + tx - LeyScroll + (TileW - Thumb) / 2 + Thumb + (TileW - Thumb) / 2 - 16, rowTop - 8, 18, 18), x0, x0 + bw);
+            var crossHit = Clamp(new Rect(x0 + tx - LeyScroll + (TileW - Thumb) / 2 + Thumb + (TileW - Thumb) / 2 - 16, rowTop - 8, 18, 18), x0, x0 + bw);
             // The index is copied so that each remove closure holds its own file number, not the
             // loop variable.
             var index = f;
-            if (cross2.Width > 0)
-                hits.Add(new Hit("ley.remove." + index, cross2, () => Ask("ley.remove." + index)));
+            if (crossHit.Width > 0)
+                hits.Add(new Hit("ley.remove." + index, crossHit, () => Ask("ley.remove." + index)));
         }
         // This is the same band as the clip, and ScrollLey uses it to decide whether the wheel
         // belongs to the row.

@@ -24,12 +24,12 @@ public sealed partial class IslandView
         var mark = WeatherSymbol.Of(now?.Symbol ?? "");
         var margin = grown ? 14f : 12f;
         var glyph = grown ? 15f : 13f;
-        var text = grown ? NoticePillPad : 12.5f;
+        var textSize = grown ? NoticePillPad : 12.5f;
         var degrees = now is not null ? Temperature.Text(now.Temp) : "–";
-        var size = Sk.Measure(degrees, text, Weight.Semibold, FontDesign.Rounded);
+        var size = Sk.Measure(degrees, textSize, Weight.Semibold, FontDesign.Rounded);
         // The sprite is two glyphs square and centred on the pill's middle, leaving room for the
         // glyph's extent around its anchor.
         Picture(l, margin, h / 2 - glyph, new Vector2(glyph * 2, glyph * 2), ctx => Sk.Glyph(ctx, mark, glyph, new Vector2(glyph * 0.8f, glyph), M9Art.WeatherColor(mark)));
-        Picture(l, w - margin - size.X, h / 2 - size.Y / 2, size, ctx => Sk.Text(ctx, degrees, text, Weight.Semibold, Vector2.Zero, W(), FontDesign.Rounded, true));
+        Picture(l, w - margin - size.X, h / 2 - size.Y / 2, size, ctx => Sk.Text(ctx, degrees, textSize, Weight.Semibold, Vector2.Zero, W(), FontDesign.Rounded, true));
     }
 }

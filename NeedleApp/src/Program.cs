@@ -80,16 +80,16 @@ internal static class LyricsRenders
 			if (StyleArgument() is string one)
 			{
 				// One style and its backdrops, repeatable while the drawing changes.
-				var style1 = LyricsLook.Style(one);
-				string key = LyricsLook.Key(style1);
+				var style = LyricsLook.Style(one);
+				string key = LyricsLook.Key(style);
 				var moments = new[] { Time("lights", 0.05), lights, Time("needle", 0.12), needle, song, Time("time", 0.3), Time("morning", 0.6) };
 				for (int i = 0; i < moments.Length; i++)
-					await Shot($"{key}-black-{i}", style1, LyricsBackdrop.Black, moments[i], time: 10.0 + i * 0.7);
-				await Shot(key + "-white", style1, LyricsBackdrop.White, needle);
-				await Shot(key + "-cover", style1, image != null ? LyricsBackdrop.Cover : LyricsBackdrop.Aura, song);
+					await Shot($"{key}-black-{i}", style, LyricsBackdrop.Black, moments[i], time: 10.0 + i * 0.7);
+				await Shot(key + "-white", style, LyricsBackdrop.White, needle);
+				await Shot(key + "-cover", style, image != null ? LyricsBackdrop.Cover : LyricsBackdrop.Aura, song);
 				var sea = await LiveUnder(LiveSceneKind.MoonSea, image, PictureWidth, PictureHeight);
-				await Shot(key + "-live-moonsea", style1, LyricsBackdrop.Live, song, false, 10.0, LyricsStatus.Synced, sea, LiveCatalog.LyricsFilm(LiveSceneKind.MoonSea));
-				await Shot(key + "-live-moonsea-2", style1, LyricsBackdrop.Live, needle, false, 10.0, LyricsStatus.Synced, sea, LiveCatalog.LyricsFilm(LiveSceneKind.MoonSea));
+				await Shot(key + "-live-moonsea", style, LyricsBackdrop.Live, song, false, 10.0, LyricsStatus.Synced, sea, LiveCatalog.LyricsFilm(LiveSceneKind.MoonSea));
+				await Shot(key + "-live-moonsea-2", style, LyricsBackdrop.Live, needle, false, 10.0, LyricsStatus.Synced, sea, LiveCatalog.LyricsFilm(LiveSceneKind.MoonSea));
 				// Three seconds around the needle word, thirty frames a second.
 				string film = System.IO.Path.Combine(folder, "film-" + key);
 				System.IO.Directory.CreateDirectory(film);
@@ -101,14 +101,14 @@ internal static class LyricsRenders
 					double position = from + frame / 30.0;
 					// The Black backdrop is asked for, but the style may turn it into another one,
 					// and the ink follows whatever comes back.
-					var backdrop = LyricsLook.Effective(style1, LyricsBackdrop.Black);
-					var alive = new LyricsScene(words, position, 0.56, style1, WordInks.Current(palette, Ink, backdrop), true, backdrop, image, 10.0 + frame / 30.0, 0.35f, 0.15f, 0.55f, false);
+					var backdrop = LyricsLook.Effective(style, LyricsBackdrop.Black);
+					var alive = new LyricsScene(words, position, 0.56, style, WordInks.Current(palette, Ink, backdrop), true, backdrop, image, 10.0 + frame / 30.0, 0.35f, 0.15f, 0.55f, false);
 					state.Settle();
 					await VisualCapture.WritePngAsync(engine.Picture(alive, state, 735, 478), 735, 478, System.IO.Path.Combine(film, $"f{frame:0000}.png"));
 				}
 				Console.WriteLine("wrote " + film + " (90 frames)");
 				// Only the Lines style gets the longer song and the other scripts.
-				if (style1 == LyricsStyle.Lines)
+				if (style == LyricsStyle.Lines)
 					await LinesExtras(engine, state, folder, image, palette);
 				return;
 			}

@@ -86,9 +86,9 @@ public static partial class RenderCli
                 // Read uses the readback texture to bring the drawn pixels from the target to the
                 // processor.
                 var pixels = Read(gpu, target, readback, W, H);
-                var target1 = Path.Combine(folder, $"live-{raw}-{name}.png");
-                await VisualCapture.WritePngAsync(pixels, W, H, target1);
-                Console.WriteLine($"wrote {target1}");
+                var file = Path.Combine(folder, $"live-{raw}-{name}.png");
+                await VisualCapture.WritePngAsync(pixels, W, H, file);
+                Console.WriteLine($"wrote {file}");
             }
             // A --film value that doesn't parse with the invariant culture skips filming without
             // an error.

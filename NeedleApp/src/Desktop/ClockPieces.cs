@@ -139,9 +139,9 @@ static class ClockPieces
 
         // Letters with no outline are drawn in a second pass, after the filled geometry, at the
         // same offsets Lay gives the outlined ones.
-        foreach (var (letter, glyph, at1, width1) in Letters.Lay(word, OtherWidth))
+        foreach (var (letter, glyph, x, width) in Letters.Lay(word, OtherWidth))
             if (glyph is null)
-                Other(ctx, p, letter, at + new Vector2((float)(at1 * cap), 0), (float)(width1 * cap), cap, colour);
+                Other(ctx, p, letter, at + new Vector2((float)(x * cap), 0), (float)(width * cap), cap, colour);
     }
 
     // The outlines of every letter the font has, closed and on the baseline given,
@@ -155,11 +155,11 @@ static class ClockPieces
             // cancelling each other into holes.
             body.SetFillMode(FillMode.Winding);
 
-            foreach (var (_, glyph, at1, _) in Letters.Lay(word, OtherWidth))
+            foreach (var (_, glyph, x, _) in Letters.Lay(word, OtherWidth))
             {
                 if (glyph is null) continue; // set in the frame's own family, nothing to draw it from
 
-                Vector2 origin = at + new Vector2((float)(at1 * cap), 0);
+                Vector2 origin = at + new Vector2((float)(x * cap), 0);
 
                 foreach (var figure in glyph.Outline)
                 {

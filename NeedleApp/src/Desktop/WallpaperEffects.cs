@@ -717,9 +717,9 @@ internal sealed class WallpaperEffects : IDisposable
             Log.Info($"wallpaper effects: the picture ({width}×{height}, decoded at {art.Width}×{art.Height}) drawn at {w}×{h} for {frame.X:0},{frame.Y:0} {frame.Width:0}×{frame.Height:0}");
             // Only monitors still on this key and still without a picture are given it, so a
             // monitor that already shows a surface keeps that one.
-            foreach (View v2 in views.Where(v2 => v2.PictureKey == key && v2.Picture is null))
+            foreach (View view in views.Where(view => view.PictureKey == key && view.Picture is null))
             {
-                ShowPicture(v2, surface);
+                ShowPicture(view, surface);
             }
             UpdateRunning();
         }))), TaskScheduler.Default);

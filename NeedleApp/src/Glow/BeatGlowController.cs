@@ -580,12 +580,12 @@ internal sealed class BeatGlowController : IDisposable, ILockBeatGlow
                     // animation in one frame.
                     int steps = Math.Clamp((int)Math.Round((now - stepped) * 60), 1, 6);
                     stepped = now;
-                    Rgb a, b2;
-                    lock (gate) { a = first; b2 = second; }
+                    Rgb firstColour, secondColour;
+                    lock (gate) { firstColour = first; secondColour = second; }
                     GlowMotion motion = GlowStyles.ParseMotion(s.GlowMotion);
                     GlowFrame frame = default;
                     for (int i = 0; i < steps; i++)
-                        frame = dynamics.Tick(style, motion, s.GlowThickness, s.GlowBrightness, a, b2, 0, 0, 0);
+                        frame = dynamics.Tick(style, motion, s.GlowThickness, s.GlowBrightness, firstColour, secondColour, 0, 0, 0);
                     GlowScreen[] on = screens;
                     // With no surface anywhere, after a drop, fuse or failed arrange, there is
                     // nothing to present; sleep until woken instead of spinning.

@@ -56,12 +56,12 @@ internal static class PreviewPainter
         var map = copy.Map(Vortice.Direct2D1.MapOptions.Read);
         try
         {
-            var px2 = new byte[pw * ph * 4];
+            var pixels = new byte[pw * ph * 4];
             // Rows are copied one at a time because the mapped pitch can be wider than pw * 4. The
             // offset is computed in long so a large pitch times the row cannot overflow int.
             for (int y = 0; y < ph; y++)
-                System.Runtime.InteropServices.Marshal.Copy(map.Bits + (nint)(y * (long)map.Pitch), px2, y * pw * 4, pw * 4);
-            return px2;
+                System.Runtime.InteropServices.Marshal.Copy(map.Bits + (nint)(y * (long)map.Pitch), pixels, y * pw * 4, pw * 4);
+            return pixels;
         }
         finally { copy.Unmap(); }
     }
