@@ -103,7 +103,7 @@ public sealed partial class IslandView
                 // Each bar is phase-shifted by i * 1.1 inside the same sine, so neighbouring bars
                 // move out of step. The height stays between 0.3 and 1.0 of full.
                 double t = length * k / 30.0;
-                a.InsertKeyFrame((float)k / 30f,
+                a.InsertKeyFrame(k / 30f,
                     new System.Numerics.Vector3(1, (float)(0.3 + 0.7 * System.Math.Abs(System.Math.Sin(t * 2.8 + i * 1.1))), 1),
                     linear);
             }

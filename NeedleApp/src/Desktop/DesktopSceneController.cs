@@ -647,8 +647,8 @@ internal sealed class DesktopSceneController : IDisposable
         // restarts.
         AfterExplorer();
 
-        frame!.Size = new Vector2(m.Bounds.Width, (float)m.Bounds.Height);
-        root!.Size = new Vector2(m.Bounds.Width, (float)m.Bounds.Height);
+        frame!.Size = new Vector2(m.Bounds.Width, m.Bounds.Height);
+        root!.Size = new Vector2(m.Bounds.Width, m.Bounds.Height);
         // The root is scaled by the monitor's scale so the pieces lay out in units, not pixels.
         root.Scale = new Vector3((float)m.Scale, (float)m.Scale, 1);
         root.Opacity = 0;
@@ -1142,8 +1142,8 @@ internal sealed class DesktopSceneController : IDisposable
     private CompositionSurfaceBrush Picture(ScenePiece piece)
     {
         var density = Density(piece);
-        var size = new Vector2((float)PixelGrid.SurfacePixels(piece.Width, density),
-            (float)PixelGrid.SurfacePixels(piece.Height, density));
+        var size = new Vector2(PixelGrid.SurfacePixels(piece.Width, density),
+            PixelGrid.SurfacePixels(piece.Height, density));
         var surface = g.Surface(size, ctx =>
         {
             // The translation arrives in pixels; dividing by density keeps it in place once the

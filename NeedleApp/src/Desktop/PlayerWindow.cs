@@ -61,7 +61,7 @@ internal sealed class PlayerWindow : NativeWindow
          case Native.WM_LBUTTONDOWN:
             // Capture is taken only when a handle exists and Down said yes; otherwise moves and
             // the release are not reported.
-            if (Down?.Invoke((int)Native.LoWord(lParam), (int)Native.HiWord(lParam)) == true && Handle != 0)
+            if (Down?.Invoke(Native.LoWord(lParam), Native.HiWord(lParam)) == true && Handle != 0)
             {
                holding = true;
                Native.SetCapture(Handle);
@@ -83,7 +83,7 @@ internal sealed class PlayerWindow : NativeWindow
             }
             // Moves are reported only while holding, with window-relative coordinates from the
             // capture.
-            if (holding) Moved?.Invoke((int)Native.LoWord(lParam), (int)Native.HiWord(lParam));
+            if (holding) Moved?.Invoke(Native.LoWord(lParam), Native.HiWord(lParam));
             return 0;
 
          case Native.WM_MOUSELEAVE:
@@ -96,7 +96,7 @@ internal sealed class PlayerWindow : NativeWindow
                // Cleared before ReleaseCapture, which sends WM_CAPTURECHANGED; so that message
                // finds holding false and does not report the drag a second time.
                holding = false;
-               Up?.Invoke((int)Native.LoWord(lParam), (int)Native.HiWord(lParam));
+               Up?.Invoke(Native.LoWord(lParam), Native.HiWord(lParam));
                Native.ReleaseCapture();
             }
             return 0;

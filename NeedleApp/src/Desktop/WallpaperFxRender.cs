@@ -72,10 +72,10 @@ internal static class WallpaperFxRender
                 ctx.FillRectangle(new System.Drawing.RectangleF(0, PictureH * 0.74f, PictureW, PictureH - PictureH * 0.74f), night);
             using (var light = ctx.CreateSolidColorBrush(new(1, 0.85f, 0.6f, 0.35f)))
                 for (int i = 0; i < 9; i++)
-                    ctx.FillRectangle(new System.Drawing.RectangleF((float)(PictureW * 0.63 + i * 7 % 60), (float)(PictureH * 0.77f + i * 28), (float)(240 - i * 22), 4), light);
+                    ctx.FillRectangle(new System.Drawing.RectangleF((float)(PictureW * 0.63 + i * 7 % 60), (float)(PictureH * 0.77f + i * 28), 240 - i * 22, 4), light);
             using (var house = ctx.CreateSolidColorBrush(new(0.05f, 0.05f, 0.09f, 1)))
                 for (int i = 0; i < 13; i++)
-                    ctx.FillRectangle(new System.Drawing.RectangleF((float)(40 + i * 190), (float)(PictureH * 0.7f), 10, (float)(90 - i % 3 * 20)), house);
+                    ctx.FillRectangle(new System.Drawing.RectangleF(40 + i * 190, (float)(PictureH * 0.7f), 10, 90 - i % 3 * 20), house);
         });
         return new WallpaperArtwork { Key = "render:landscape", Width = PictureW, Height = PictureH, Pixels = pixels };
     }
@@ -183,7 +183,7 @@ internal static class WallpaperFxRender
             field.Run(true);
             Console.WriteLine($"weather field ({key}): {field.Root.Children.Count} visuals, its animations accepted");
         }
-        ((Windows.UI.Composition.CompositionObject)measure).Dispose();
+        measure.Dispose();
     }
 
     /// <summary>One picture spanned over a monitor group, drawn at a quarter of its size with a

@@ -568,7 +568,7 @@ sealed class LockPainter : IDisposable
         {
             using var outer = Rounded(r, corner);
             using var inner = Rounded(Inset(r, d), corner - d);
-            ((ID2D1Geometry)outer).CombineWithGeometry(inner, CombineMode.Exclude, null, 0.05f, sink);
+            outer.CombineWithGeometry(inner, CombineMode.Exclude, null, 0.05f, sink);
             sink.Close();
         }
         using var glow = Record(c =>
