@@ -26,17 +26,17 @@ internal sealed class CoverDrag : IDisposable
     /// <summary>What the island slot it came from shows, in logical pixels.</summary>
     private const double Home = 80;
 
-    private readonly global::Needle.Rendering.Graphics g;
+    private readonly Needle.Rendering.Graphics g;
     private readonly Compositor c;
     private readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
     private readonly DispatcherQueueTimer frames;
     private CoverFloatWindow? window;
-    private global::Windows.UI.Composition.Desktop.DesktopWindowTarget? target;
+    private Windows.UI.Composition.Desktop.DesktopWindowTarget? target;
     private ContainerVisual? root;
     private SpriteVisual? copy;
     private (string Key, double Scale)? drawn;
     private double scale = 1;
-    private global::Needle.Island.Rect source;
+    private Needle.Island.Rect source;
     private double x;
     private double y;
     private double side;
@@ -55,7 +55,7 @@ internal sealed class CoverDrag : IDisposable
     /// </summary>
     public bool Following { get; private set; }
 
-    public CoverDrag(global::Needle.Rendering.Graphics graphics, DispatcherQueue queue)
+    public CoverDrag(Needle.Rendering.Graphics graphics, DispatcherQueue queue)
     {
         g = graphics;
         c = graphics.Compositor;
@@ -71,7 +71,7 @@ internal sealed class CoverDrag : IDisposable
     /// <summary>
     /// Shows the copy over the cover and starts it gliding toward the pointer.
     /// </summary>
-    public void Lift(global::Needle.Rendering.Artwork? art, global::Needle.Island.Rect cover,
+    public void Lift(Needle.Rendering.Artwork? art, Needle.Island.Rect cover,
         double monitorScale, double pointerX, double pointerY)
     {
         // Each lift bumps this, so a batch that completes for an older ending finds its number
@@ -159,8 +159,8 @@ internal sealed class CoverDrag : IDisposable
     /// carry it back to the island if it fell anywhere else. Says whether it was dropped
     /// on a drop spot.
     /// </summary>
-    public bool Drop(double px, double py, global::Needle.Island.Rect island,
-        IEnumerable<global::Needle.Island.Rect> workAreas)
+    public bool Drop(double px, double py, Needle.Island.Rect island,
+        IEnumerable<Needle.Island.Rect> workAreas)
     {
         if (!Following)
             return false;
@@ -247,14 +247,14 @@ internal sealed class CoverDrag : IDisposable
 
     // ===== the copy =====
 
-    private void Build(global::Needle.Rendering.Artwork? art)
+    private void Build(Needle.Rendering.Artwork? art)
     {
         // The window, root and visual are built once and reused for every later lift.
         if (window is null)
         {
             window = new CoverFloatWindow();
             root = c.CreateContainerVisual();
-            target = global::Needle.Rendering.CompositionHost.Attach(c, window.Handle, root);
+            target = Needle.Rendering.CompositionHost.Attach(c, window.Handle, root);
             copy = c.CreateSpriteVisual();
             copy.Size = new System.Numerics.Vector2((float)Box, (float)Box);
             copy.CenterPoint = new System.Numerics.Vector3((float)(Box / 2), (float)(Box / 2), 0);
@@ -279,8 +279,8 @@ internal sealed class CoverDrag : IDisposable
     /// <summary>
     /// The copy's picture: the cover with its shadow margin, on a surface of its own.
     /// </summary>
-    public static CompositionSurfaceBrush Picture(global::Needle.Rendering.Graphics g,
-        global::Needle.Rendering.Artwork? art, double scale)
+    public static CompositionSurfaceBrush Picture(Needle.Rendering.Graphics g,
+        Needle.Rendering.Artwork? art, double scale)
     {
         // The surface is drawn for the Home size with a 20 pixel margin at this scale; Fill
         // stretches it over the 120 box.

@@ -23,8 +23,8 @@ namespace Needle.App;
 internal sealed class DiscordStatus
 {
     private readonly DispatcherQueue aei;
-    private readonly global::Needle.Platform.DiscordIpc ipc = new();
-    private readonly global::Needle.Media.CoverFinder finder = global::Needle.Platform.ArtworkLookup.Finder(null);
+    private readonly Needle.Platform.DiscordIpc ipc = new();
+    private readonly Needle.Media.CoverFinder finder = Needle.Platform.ArtworkLookup.Finder(null);
     private Track? track;
     private string coverFor = string.Empty;
     private string? coverUrl;
@@ -47,8 +47,8 @@ internal sealed class DiscordStatus
     private bool enabled;
     private bool dirty;
     private bool retrying;
-    private global::Needle.Social.DiscordPresence.Status? want;
-    private global::Needle.Social.DiscordPresence.Status? sent;
+    private Needle.Social.DiscordPresence.Status? want;
+    private Needle.Social.DiscordPresence.Status? sent;
     private Task? pump;
     private DateTimeOffset lastSend = DateTimeOffset.MinValue;
     private DateTimeOffset nextTry = DateTimeOffset.MinValue;
@@ -66,7 +66,7 @@ internal sealed class DiscordStatus
     public void Enable(bool on)
     {
         // A feature the platform cannot offer is treated as off, whatever was asked.
-        on &= global::Needle.Social.DiscordPresence.Available;
+        on &= Needle.Social.DiscordPresence.Available;
         lock (gate)
         {
             if (on == enabled)
@@ -114,7 +114,7 @@ internal sealed class DiscordStatus
             }
         }
 
-        Want(on ? global::Needle.Social.DiscordPresence.For(t, DateTimeOffset.Now, coverUrl) : null);
+        Want(on ? Needle.Social.DiscordPresence.For(t, DateTimeOffset.Now, coverUrl) : null);
     }
 
     /// <summary>
@@ -141,7 +141,7 @@ internal sealed class DiscordStatus
         catch (Exception e)
         {
             // The status stays with no image: nothing about it turns on a lookup failing.
-            global::Needle.Diagnostics.Log.Info("discord: no cover address (" + e.Message + ")");
+            Needle.Diagnostics.Log.Info("discord: no cover address (" + e.Message + ")");
         }
 
         if (url is null)
@@ -166,7 +166,7 @@ internal sealed class DiscordStatus
     /// Cheap enough to ask often: the pump owns the connection, and a report that
     /// hits a dead one is kept rather than lost.
     /// </summary>
-    private void Want(global::Needle.Social.DiscordPresence.Status? status)
+    private void Want(Needle.Social.DiscordPresence.Status? status)
     {
         lock (gate)
         {
@@ -178,7 +178,7 @@ internal sealed class DiscordStatus
             var needed = enabled
                 ? status is null ? connected && sent is not null
                     : !connected ? DateTimeOffset.Now >= nextTry
-                    : global::Needle.Social.DiscordPresence.Differs(status, sent)
+                    : Needle.Social.DiscordPresence.Differs(status, sent)
                 : connected;
             if (!needed)
                 return;
@@ -207,8 +207,8 @@ internal sealed class DiscordStatus
             await Task.Delay(Settle).ConfigureAwait(false);
             while (true)
             {
-                global::Needle.Social.DiscordPresence.Status? target;
-                global::Needle.Social.DiscordPresence.Status? beforeWait;
+                Needle.Social.DiscordPresence.Status? target;
+                Needle.Social.DiscordPresence.Status? beforeWait;
                 bool on, dueToRetry;
                 TimeSpan paceWait;
                 lock (gate)
@@ -230,7 +230,7 @@ internal sealed class DiscordStatus
                         sent = null;
                     break;
                 }
-                if (ipc.Connected ? global::Needle.Social.DiscordPresence.Differs(target, beforeWait)
+                if (ipc.Connected ? Needle.Social.DiscordPresence.Differs(target, beforeWait)
                     : target is not null && dueToRetry)
                 {
                     // Sends are kept at least RateGap apart: a send 1 second after the last waits
@@ -292,7 +292,7 @@ internal sealed class DiscordStatus
     /// </summary>
     private void Retry()
     {
-        global::Needle.Social.DiscordPresence.Status? target;
+        Needle.Social.DiscordPresence.Status? target;
         lock (gate)
         {
             retrying = false;

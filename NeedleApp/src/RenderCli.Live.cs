@@ -45,8 +45,8 @@ public static partial class RenderCli
         using var gpu = new LiveGpu();
         using var target = gpu.Device.CreateTexture2D(new Texture2DDescription
         {
-            Width = (uint)W, Height = (uint)H, MipLevels = 1, ArraySize = 1, Format = global::Vortice.DXGI.Format.B8G8R8A8_UNorm,
-            BindFlags = global::Vortice.Direct3D11.BindFlags.ShaderResource | global::Vortice.Direct3D11.BindFlags.RenderTarget,
+            Width = (uint)W, Height = (uint)H, MipLevels = 1, ArraySize = 1, Format = Vortice.DXGI.Format.B8G8R8A8_UNorm,
+            BindFlags = Vortice.Direct3D11.BindFlags.ShaderResource | Vortice.Direct3D11.BindFlags.RenderTarget,
             SampleDescription = new(1, 0), Usage = ResourceUsage.Default
         });
         using var outputView = gpu.Device.CreateRenderTargetView(target);
@@ -54,8 +54,8 @@ public static partial class RenderCli
         // access.
         using var readback = gpu.Device.CreateTexture2D(new Texture2DDescription
         {
-            Width = (uint)W, Height = (uint)H, MipLevels = 1, ArraySize = 1, Format = global::Vortice.DXGI.Format.B8G8R8A8_UNorm, BindFlags = global::Vortice.Direct3D11.BindFlags.None,
-            SampleDescription = new(1, 0), Usage = ResourceUsage.Staging, CPUAccessFlags = global::Vortice.Direct3D11.CpuAccessFlags.Read
+            Width = (uint)W, Height = (uint)H, MipLevels = 1, ArraySize = 1, Format = Vortice.DXGI.Format.B8G8R8A8_UNorm, BindFlags = Vortice.Direct3D11.BindFlags.None,
+            SampleDescription = new(1, 0), Usage = ResourceUsage.Staging, CPUAccessFlags = Vortice.Direct3D11.CpuAccessFlags.Read
         });
         // A few moments either side of the level change, and later on, where the wallpaper has settled
         // on its own level.
