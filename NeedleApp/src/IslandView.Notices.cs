@@ -129,14 +129,14 @@ public sealed partial class IslandView
                     {
                         var none = Strings.Get(today ? "M9.Calendar.NothingToday"
                                                      : "M9.Calendar.NothingPlanned");
-                        var mea = Sk.Measure(none, 11.5f, Weight.Regular);
+                        var measured = Sk.Measure(none, 11.5f, Weight.Regular);
                         // The empty-day row is measured as glyph room plus text so the pair is
                         // centred together across the width.
-                        var row = Inset + mea.X;
+                        var row = Inset + measured.X;
                         var rowY = rows + (wh - rows) / 2;
                         Sk.Glyph(ctx, "calendar.badge.checkmark", 12, new Vector2(ww / 2 - row / 2 + 7, rowY), W(.45f));
                         Sk.Text(ctx, none, 11.5f, Weight.Regular,
-                            new Vector2(ww / 2 - row / 2 + Inset, rowY - mea.Y / 2), W(.45f));
+                            new Vector2(ww / 2 - row / 2 + Inset, rowY - measured.Y / 2), W(.45f));
                         break;
                     }
                     float y = rows;

@@ -28,19 +28,19 @@ public static partial class RenderCli
                      await NotMusicTile(folder, "Telegram.TelegramDesktop", "TelegramDesktop"));
         // This is a copy of the video track with a tile artwork key and NotMusic set, drawn with
         // the Chrome tile instead of the still.
-        var nf = (video with { ArtworkKey = "tile:chrome", NotMusic = true },
+        var chrome = (video with { ArtworkKey = "tile:chrome", NotMusic = true },
                   await NotMusicTile(folder, "Chrome", "Chrome"));
         var poses = new[]
         {
             new Pose("telegram-voice", _ => {}, false, false, 560, 220, false, null, voice),
             new Pose("telegram-voice-peek", s => { s.Hovered = true; }, false, false, 560, 220, false, null, voice),
             new Pose("telegram-voice-player", s => { s.Hovered = true; s.Open = true; }, false, false, 560, 220, false, null, voice),
-            new Pose("youtube-video", _ => {}, true, false, 780, 250, false, null, nf),
-            new Pose("youtube-video-player", s => { s.Hovered = true; s.Open = true; }, true, false, 780, 250, false, null, nf),
+            new Pose("youtube-video", _ => {}, true, false, 780, 250, false, null, chrome),
+            new Pose("youtube-video-player", s => { s.Hovered = true; s.Open = true; }, true, false, 780, 250, false, null, chrome),
             new Pose("youtube-video-big", s => { s.BigStyle = true; s.Hovered = true; s.Open = true; s.HasMusic = true;
                 // The calendar day and "today" are pinned to the same fixed date, so the big
                 // layout's calendar looks the same on every run and pictures can be compared.
-                s.CalendarDay = new DateTime(2026, 11, 12); s.FixedToday = s.CalendarDay; }, true, false, 780, 250, false, null, nf),
+                s.CalendarDay = new DateTime(2026, 11, 12); s.FixedToday = s.CalendarDay; }, true, false, 780, 250, false, null, chrome),
             new Pose("closed", _ => {}, false, true, 560, 220, false, null, null),
             new Pose("peek", s => { s.Hovered = true; }, false, true, 560, 220, false, null, null),
             new Pose("idle", s => { s.HasMusic = false; }, false, true, 560, 220, false, null, null),

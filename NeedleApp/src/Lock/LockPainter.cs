@@ -176,10 +176,10 @@ sealed class LockPainter : IDisposable
             // The deviation is divided by the same divisor, because the blur runs on the shrunk
             // bitmap: 35 pixels of blur at a divisor of 4 is 8.75 here. Hard borders keep the
             // edges from fading to transparent.
-            using var nat = new GaussianBlur(recorder) { StandardDeviation = (float)(gaussian / resized), BorderMode = BorderMode.Hard, Optimization = GaussianBlurOptimization.Quality };
-            nat.SetInput(0, source, true);
+            using var blur = new GaussianBlur(recorder) { StandardDeviation = (float)(gaussian / resized), BorderMode = BorderMode.Hard, Optimization = GaussianBlurOptimization.Quality };
+            blur.SetInput(0, source, true);
             using var sat = new Saturation(recorder) { Value = (float)saturation };
-            sat.SetInputEffect(0, nat);
+            sat.SetInputEffect(0, blur);
             recorder.DrawImage(sat.Output, Vector2.Zero);
         }
         else if (source != null)
