@@ -56,7 +56,7 @@ public sealed partial class MiniShell
 		var character = new Grid { VerticalAlignment = VerticalAlignment.Bottom, Children = { glow } };
 		// The hop plays once per run, when Michael FIRST arrives on a card: not while the bubble
 		// types, and not again when he switches to the transparent celebrating pose -- restarting it
-		// on those (PR #132) swapped the tiled background for a degree-scale jitter.
+		// on those swapped the tiled background for a degree-scale jitter.
 		var hopped = !michaelHopped;
 		// The flag is set before the hop runs, so any rebuild during it counts as already hopped.
 		michaelHopped = true;

@@ -9,7 +9,7 @@ using static Needle.Ui.Mini.Kit;
 
 namespace Needle.Ui;
 
-// "Wallpaper Effects" (3.0 #144): the page with the wallpaper's motion, weather and display
+// "Wallpaper Effects": the page with the wallpaper's motion, weather and display
 // settings.
 public sealed partial class MiniShell
 {
@@ -25,7 +25,7 @@ public sealed partial class MiniShell
 		var page = new StackPanel { Spacing = 14 };
 		page.Children.Add(WallpaperFxExample());
 
-		// MARK: Motion (#147). Parallax moved here off the Desktop page's wallpaper group --
+		// MARK: Motion. Parallax moved here off the Desktop page's wallpaper group --
 		// it is a motion setting, and Wallpaper Effects is where the other motion settings
 		// live.
 		var motion = SwitchRow(L("WallpaperFx.Parallax"), L("WallpaperFx.ParallaxDetail"), "cursorarrow.motionlines", () => s.WallpaperParallax, v => s.WallpaperParallax = v, locked: () => FxLocked);
@@ -47,7 +47,7 @@ public sealed partial class MiniShell
 		// have stored a newer group under the same key.
 		motionGroup.Unloaded += (_, _) => { if (spots.TryGetValue("wallpaperFx", out var h) && ReferenceEquals(h, motionGroup)) spots.Remove("wallpaperFx"); };
 
-		// MARK: Weather (#145).
+		// MARK: Weather.
 		var weather = SwitchRow(L("WallpaperFx.Weather"), L("WallpaperFx.WeatherDetail"), "cloud.rain.fill", () => s.WallpaperWeather, v => s.WallpaperWeather = v, locked: () => FxLocked);
 		var weatherNote = Text("", 11, Regular, look.Secondary, true);
 		weatherNote.Margin = new Thickness(12, 9, 12, 4);
@@ -67,7 +67,7 @@ public sealed partial class MiniShell
 				weatherNote,
 				weatherLink), () => s.WallpaperWeather && WeatherMissing && !FxLocked)));
 
-		// MARK: Displays (#145/#147). "Show on" is the effect's display LIST (the engine's
+		// MARK: Displays. "Show on" is the effect's display LIST (the engine's
 		// per-display restriction) -- shown once there is more than one display, since a single
 		// monitor has nothing to pick. The group itself appears with more than one display, or
 		// while Span is on and the effects are not locked.
@@ -130,14 +130,14 @@ public sealed partial class MiniShell
 		return row;
 	}
 
-	// What the desktop said about the arrangement (#144): "set", "changed", or nothing at all.
+	// What the desktop said about the arrangement: "set", "changed", or nothing at all.
 	private string SpanFuse => s.Other != null && s.Other.TryGetValue("wallpaperSpanFuse", out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
 
 	// Weather off, no location, or a lookup that failed.
 	private bool WeatherMissing => !s.Weather || App.State.Weather == "noLocation" || App.State.Weather == "failed";
 
 	// The Desktop page's parallax rows only say this much and hand the page over: all of motion
-	// lives on Wallpaper Effects (#147).
+	// lives on Wallpaper Effects.
 	private Grid WallpaperFxLink() => LinkRow(look, L("Desktop.WallpaperFx"), L("Desktop.WallpaperFxDetail"), "photo.fill",
 		() => ShowPage(Page.WallpaperEffects, true));
 
