@@ -159,7 +159,7 @@ public sealed partial class MiniShell : UserControl
         {
             MinHeight = 42,
             Padding = new Thickness(12, 0, 12, 0),
-            ColumnSpacing = SaleGlowDrop,
+            ColumnSpacing = 10,
         };
 
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -382,7 +382,7 @@ public sealed partial class MiniShell : UserControl
         {
             MinHeight = 44,
             Padding = new Thickness(12, 8, 12, 8),
-            ColumnSpacing = SaleGlowDrop,
+            ColumnSpacing = 10,
         };
 
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });

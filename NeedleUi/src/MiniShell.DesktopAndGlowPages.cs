@@ -33,7 +33,7 @@ public sealed partial class MiniShell : UserControl
 			Orientation = Orientation.Horizontal, Spacing = 6
 		};
 		foreach (var ink in Needle.Desktop.ClockInks.All) {
-			var dot = new Microsoft.UI.Xaml.Shapes.Ellipse { Width = SaleCorner, Height = SaleCorner };
+			var dot = new Microsoft.UI.Xaml.Shapes.Ellipse { Width = 18, Height = 18 };
 			dot.StrokeThickness = 0.5;
 			dot.Stroke = look.PrimaryBrush(0.3);
 			FrameworkElement inside = dot;
@@ -273,7 +273,7 @@ public sealed partial class MiniShell : UserControl
 		// The deaf hint shows only while the glow is on and the state reports it deaf; an unknown
 		// state counts as not deaf.
 		p.Children.Add(ShownWhen(DeafHint(), () => s.BeatGlow && App.State.GlowDeaf.GetValueOrDefault()));
-		var grid = new Microsoft.UI.Xaml.Controls.Grid { ColumnSpacing = SaleGlowDrop, Padding = new Thickness(12) };
+		var grid = new Microsoft.UI.Xaml.Controls.Grid { ColumnSpacing = 10, Padding = new Thickness(12) };
 		foreach (var style in GlowStyles) {
 			grid.ColumnDefinitions.Add(new Microsoft.UI.Xaml.Controls.ColumnDefinition());
 			var choice = GlowChoice(style);
@@ -301,18 +301,18 @@ public sealed partial class MiniShell : UserControl
 		Microsoft.UI.Xaml.Controls.Border edge = new() { CornerRadius = new CornerRadius(9) };   // set just below
 		pic.Children.Add(edge);
 		Microsoft.UI.Xaml.Controls.Border padlock = new() {
-			Height = SaleCorner, CornerRadius = new CornerRadius(9),
+			Height = 18, CornerRadius = new CornerRadius(9),
 			Padding = new Thickness(5, 0, 5, 0), Margin = new Thickness(5),
 			HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top,
 			Background = Needle.Ui.Mini.Look.Brush(Needle.Ui.Mini.Look.Rgba(0, 0, 0, 0.6)),
 			IsHitTestVisible = false,
-			Child = Needle.Ui.Mini.Kit.Icon("lock.fill", SaleGlowDrop, Needle.Ui.Mini.Look.Brush(Needle.Ui.Mini.Look.White(0.95)))
+			Child = Needle.Ui.Mini.Kit.Icon("lock.fill", 10, Needle.Ui.Mini.Look.Brush(Needle.Ui.Mini.Look.White(0.95)))
 		};
 		pic.Children.Add(padlock);
 		stack.Children.Add(pic);
 		var label = Needle.Ui.Mini.Kit.Text(L("GlowStyle." + style), 11.5, Needle.Ui.Mini.Kit.Regular, look.Label, false);
 		stack.Children.Add(label);
-		var about = Needle.Ui.Mini.Kit.Text(L("GlowStyle." + style + "About"), SaleGlowDrop, Needle.Ui.Mini.Kit.Regular, look.Secondary, true);
+		var about = Needle.Ui.Mini.Kit.Text(L("GlowStyle." + style + "About"), 10, Needle.Ui.Mini.Kit.Regular, look.Secondary, true);
 		about.MaxLines = 2;
 		about.TextTrimming = TextTrimming.CharacterEllipsis;
 		stack.Children.Add(about);

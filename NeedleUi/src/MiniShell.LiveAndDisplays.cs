@@ -123,7 +123,7 @@ public sealed partial class MiniShell : UserControl
         foreach (var (drop, alpha) in layers)
             holder.Children.Add(new Border
             {
-                CornerRadius = new CornerRadius(SaleGlowDrop + drop),
+                CornerRadius = new CornerRadius(10 + drop),
                 Margin = new Thickness(-drop, 2 - drop, -drop, -2 - drop),
                 Background = Look.Brush(Look.Black(alpha)),
             });
@@ -142,11 +142,11 @@ public sealed partial class MiniShell : UserControl
             : null;
         var card = new Grid
         {
-            Background = Look.Brush(Look.Gray(0, 1)), CornerRadius = new CornerRadius(SaleGlowDrop),
+            Background = Look.Brush(Look.Gray(0, 1)), CornerRadius = new CornerRadius(10),
         };
         card.Children.Add(new Border
         {
-            CornerRadius = new CornerRadius(SaleGlowDrop),
+            CornerRadius = new CornerRadius(10),
             Background = picture != null
                 ? new ImageBrush { ImageSource = picture, Stretch = Stretch.UniformToFill }
                 : Look.Brush(Look.Gray(0.05, 1)),
@@ -154,11 +154,11 @@ public sealed partial class MiniShell : UserControl
         // Holds the looping preview, faded in while it plays.
         var arrives = new Grid
         {
-            CornerRadius = new CornerRadius(SaleGlowDrop), IsHitTestVisible = false, Opacity = 0,
+            CornerRadius = new CornerRadius(10), IsHitTestVisible = false, Opacity = 0,
             OpacityTransition = new ScalarTransition { Duration = TimeSpan.FromSeconds(0.25) },
         };
         card.Children.Add(arrives);
-        var glow = new Border { CornerRadius = new CornerRadius(SaleGlowDrop), IsHitTestVisible = false };
+        var glow = new Border { CornerRadius = new CornerRadius(10), IsHitTestVisible = false };
         card.Children.Add(glow);
         var check = new Border
         {
@@ -170,7 +170,7 @@ public sealed partial class MiniShell : UserControl
         card.Children.Add(check);
         var locked = new Border
         {
-            Height = 20, CornerRadius = new CornerRadius(SaleGlowDrop), Margin = new Thickness(6),
+            Height = 20, CornerRadius = new CornerRadius(10), Margin = new Thickness(6),
             Padding = new Thickness(6, 0, 6, 0), HorizontalAlignment = HorizontalAlignment.Right,
             VerticalAlignment = VerticalAlignment.Top,
             Background = Look.Brush(Look.Rgba(0, 0, 0, 0.6)), IsHitTestVisible = false,

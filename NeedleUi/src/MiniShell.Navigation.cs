@@ -121,7 +121,7 @@ public sealed partial class MiniShell : UserControl
         // These refer to controls on the page being replaced; null keeps later updates from
         // reaching parts that are no longer shown.
         homeCard = null; playerControls = null; mixer = null; tick = null; aboutRecord = null;
-        pageStack = new StackPanel { Padding = new Thickness(20, SaleGlowDrop, 20, 20) };
+        pageStack = new StackPanel { Padding = new Thickness(20, 10, 20, 20) };
         pageStack.Children.Add(target switch
         {
             Page.Home => HomePage(),
@@ -251,7 +251,7 @@ public sealed partial class MiniShell : UserControl
         // like a page of its own.
         var stack = new StackPanel { Spacing = 14, Children = { DesktopPage() } };
         var head = Kit.Text(L("Page.Taskbar"), 19, Kit.Bold, look.Label);
-        head.Margin = new Thickness(2, SaleGlowDrop, 0, 0);
+        head.Margin = new Thickness(2, 10, 0, 0);
         stack.Children.Add(head);
         stack.Children.Add(TaskbarPage());
         return stack;
@@ -309,7 +309,7 @@ public sealed partial class MiniShell : UserControl
     Border GroupExample(string kind, string part, string spot)
     {
         const double w = 355;
-        return new Border { Padding = new Thickness(SaleGlowDrop, SaleGlowDrop, SaleGlowDrop, 6),
+        return new Border { Padding = new Thickness(10, 10, 10, 6),
             Child = Example(kind, part, w, Math.Round(w / GroupAspect), spot) };
     }
 

@@ -159,7 +159,7 @@ public sealed partial class MiniShell : UserControl
             // The glow is pulled out over the grid's side padding, less 4 px: with 12 px padding
             // the margin is -8 on each side, and 2 px in from top and bottom.
             if (up is Grid filled && filled.Background is SolidColorBrush)
-                return (filled, new Thickness(-filled.Padding.Left + 4, 2, -filled.Padding.Right + 4, 2), SaleGlowDrop);
+                return (filled, new Thickness(-filled.Padding.Left + 4, 2, -filled.Padding.Right + 4, 2), 10);
             // Only borders rounded 12 or more count as cards; smaller rounded borders are passed
             // over and the search goes on upward.
             if (up is Border { Child: Grid inner } rounded && rounded.CornerRadius.TopLeft >= 12)

@@ -205,7 +205,7 @@ public sealed partial class MiniShell
   /// <summary>An advisory line: a glyph and text on a card.</summary>
   private Border Notice(string sf, string text, Windows.UI.Color? alert)
   {
-    var row = new Grid { ColumnSpacing = SaleGlowDrop };
+    var row = new Grid { ColumnSpacing = 10 };
     row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
     row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
     var icon = Icon(sf, 14, alert == null ? look.Secondary : Brush(alert.Value));
@@ -215,7 +215,7 @@ public sealed partial class MiniShell
     var label = Text(text, 11.5, Regular, look.Label, wrap: true);
     Grid.SetColumn(label, 1);
     row.Children.Add(label);
-    return Card(look, row, new Thickness(12, SaleGlowDrop, 12, SaleGlowDrop), alert: alert);
+    return Card(look, row, new Thickness(12, 10, 12, 10), alert: alert);
   }
 
   /// <summary>The taskbar modes as tiles, four to a row.</summary>

@@ -194,7 +194,7 @@ public sealed partial class MiniShell: global::Microsoft.UI.Xaml.Controls.UserCo
         loud.VerticalAlignment = VerticalAlignment.Center;
         Grid.SetColumn(loud, 2);
         slider.Children.Add(loud);
-        var body = new StackPanel { Spacing = 12, Padding = new(SaleGlowDrop) };
+        var body = new StackPanel { Spacing = 12, Padding = new(10) };
         body.Children.Add(row);
         body.Children.Add(slider);
         page.Children.Add(ShownWhen(Kit.Group(look, L("Keys.Sound"), null, body,

@@ -188,7 +188,7 @@ public sealed partial class MiniShell
 				Children =
 				{
 					Icon(sf, 9, Look.Brush(color)),
-					Text(title, SaleGlowDrop, Kit.Bold, Look.Brush(color), false),
+					Text(title, 10, Kit.Bold, Look.Brush(color), false),
 				},
 			},
 		};

@@ -212,7 +212,7 @@ public sealed partial class MiniShell : UserControl
         // EvenOdd fill makes the inner rectangle a hole, so the detail shows through undimmed.
         var dim = new GeometryGroup { FillRule = FillRule.EvenOdd };
         dim.Children.Add(new RectangleGeometry { Rect = new Rect(0, 0, w, h) });
-        if (spot is { } sp) { dim.Children.Add(RoundedRect(sp, SaleCorner)); }
+        if (spot is { } sp) { dim.Children.Add(RoundedRect(sp, 18)); }
         tourLayer.Children.Add(new Microsoft.UI.Xaml.Shapes.Path { Data = dim, Fill = Look.Brush(Look.Black(0.55)), IsHitTestVisible = false });
 
         var clear = Look.Brush(Colors.Transparent);
@@ -230,7 +230,7 @@ public sealed partial class MiniShell : UserControl
         var ring = new Canvas();
         if (spot is { } s2)
         {
-            var frame = new Border { Width = s2.Width, Height = s2.Height, CornerRadius = new CornerRadius(SaleCorner), BorderBrush = Look.Brush(Look.White(tourDone ? 0.95 : 0.7)), BorderThickness = new Thickness(tourDone ? 2.5 : 1.5), IsHitTestVisible = false };
+            var frame = new Border { Width = s2.Width, Height = s2.Height, CornerRadius = new CornerRadius(18), BorderBrush = Look.Brush(Look.White(tourDone ? 0.95 : 0.7)), BorderThickness = new Thickness(tourDone ? 2.5 : 1.5), IsHitTestVisible = false };
             Canvas.SetLeft(frame, s2.X); Canvas.SetTop(frame, s2.Y);
             ring.Children.Add(frame);
         }
@@ -247,7 +247,7 @@ public sealed partial class MiniShell : UserControl
         var bubble = MichaelSays(step, spot.HasValue && below, width);
         bubble.Measure(new Size(width, h));
         var bh = bubble.DesiredSize.Height;
-        var beneath = spot is { } s5 ? (below ? s5.Y + s5.Height + SaleGlowDrop : s5.Y - SaleGlowDrop - bh) : (h - bh) / 2;
+        var beneath = spot is { } s5 ? (below ? s5.Y + s5.Height + 10 : s5.Y - 10 - bh) : (h - bh) / 2;
         // The bubble is kept 8 pixels inside the top and bottom; if it is taller than the window
         // it pins to the top.
         Canvas.SetLeft(bubble, left); Canvas.SetTop(bubble, Math.Clamp(beneath, 8, Math.Max(8, h - bh - 8)));
