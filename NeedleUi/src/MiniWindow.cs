@@ -763,8 +763,8 @@ public sealed partial class MiniWindow : Window
         {
             if (MeasureFrame(Hwnd) is { } measured)
                 frame = measured;
-            var at2 = MiniAppWindow.Framed(at, frame.Left, frame.Top, frame.Right, frame.Bottom);
-            AppWindow.MoveAndResize(new RectInt32(at2.X, at2.Y, at2.Width, at2.Height));
+            var framed = MiniAppWindow.Framed(at, frame.Left, frame.Top, frame.Right, frame.Bottom);
+            AppWindow.MoveAndResize(new RectInt32(framed.X, framed.Y, framed.Width, framed.Height));
             // If the content cannot be measured there is nothing to compare, so the loop stops
             // rather than resizing blindly.
             if (ContentRect(Hwnd) is not { } actual || (actual.Width == at.Width && actual.Height == at.Height))

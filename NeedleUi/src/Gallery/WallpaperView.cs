@@ -560,7 +560,7 @@ internal sealed class WallpaperView : Grid
 				Stretch = Stretch.UniformToFill
 			}
 		});
-		StackPanel stackPanel = new StackPanel
+		StackPanel bars = new StackPanel
 		{
 			Orientation = Orientation.Horizontal,
 			Spacing = 2.0 * u,
@@ -572,7 +572,7 @@ internal sealed class WallpaperView : Grid
 		double[] heights = new double[5] { 7.0, 13.0, 9.0, 15.0, 6.0 };
 		foreach (double h in heights)
 		{
-			stackPanel.Children.Add(new Border
+			bars.Children.Add(new Border
 			{
 				Width = 2.5 * u,
 				Height = h * u,
@@ -581,7 +581,7 @@ internal sealed class WallpaperView : Grid
 				VerticalAlignment = VerticalAlignment.Center
 			});
 		}
-		child.Children.Add(stackPanel);
+		child.Children.Add(bars);
 		island.Child = child;
 	}
 
@@ -625,30 +625,30 @@ internal sealed class WallpaperView : Grid
 		scroller = null;
 		panelW = width - 32.0 * u;
 		panel.Width = panelW;
-		StackPanel stackPanel = new StackPanel
+		StackPanel content = new StackPanel
 		{
 			Padding = new Thickness(0.0, 13.0, 0.0, 8.0)
 		};
 		barHost = new Border();
 		barHost.Child = Bar();
-		stackPanel.Children.Add(barHost);
+		content.Children.Add(barHost);
 		if (store.State == WallpaperGallery.Phase.Ready)
 		{
 			FrameworkElement strip = Strip();
 			strip.Margin = new Thickness(0.0, 8.0, 0.0, 0.0);
-			stackPanel.Children.Add(strip);
+			content.Children.Add(strip);
 		}
 		else
 		{
-			Grid grid = Status();
-			grid.Height = 118.0 * u;
-			grid.Margin = new Thickness(0.0, 8.0, 0.0, 0.0);
-			stackPanel.Children.Add(grid);
+			Grid status = Status();
+			status.Height = 118.0 * u;
+			status.Margin = new Thickness(0.0, 8.0, 0.0, 0.0);
+			content.Children.Add(status);
 		}
 		// Measuring here gives the panel height before it is laid out. The glass crop and the hide
 		// distance both need panelH.
-		stackPanel.Measure(new Windows.Foundation.Size(panelW, double.PositiveInfinity));
-		panelH = Math.Ceiling(stackPanel.DesiredSize.Height);
+		content.Measure(new Windows.Foundation.Size(panelW, double.PositiveInfinity));
+		panelH = Math.Ceiling(content.DesiredSize.Height);
 		panel.Height = panelH;
 		CornerRadius cornerRadius = new CornerRadius(24.0 * u);
 		panel.Children.Add(Pictures.Shadow(panelW, panelH, 24.0 * u, 22.0, 0.34, 12.0));
@@ -663,7 +663,7 @@ internal sealed class WallpaperView : Grid
 		glassFor = "";
 		// Added before the content so the glass sits underneath it.
 		DrawGlass();
-		panel.Children.Add(stackPanel);
+		panel.Children.Add(content);
 		panel.Children.Add(new Border
 		{
 			CornerRadius = cornerRadius,
@@ -738,9 +738,9 @@ internal sealed class WallpaperView : Grid
 		});
 		// The edge fractions line up with the strip images: the left image is 1.2% of the panel
 		// width, and the right spans 0.93–1.0, i.e. 7%.
-		WriteableBitmap left2 = Edge(glass, 0.0, 0.012, fadeIn: false);
+		WriteableBitmap leftBitmap = Edge(glass, 0.0, 0.012, fadeIn: false);
 		WriteableBitmap right = Edge(glass, 0.93, 1.0, fadeIn: true);
-		edgeLeft = left2;
+		edgeLeft = leftBitmap;
 		edgeRight = right;
 		SetEdges();
 		glassUnder = glass;
@@ -826,7 +826,7 @@ internal sealed class WallpaperView : Grid
 			// it there before reuse, because an element can have only one parent.
 			tabStripIn = grid;
 		}
-		StackPanel stackPanel = new StackPanel
+		StackPanel trailing = new StackPanel
 		{
 			Orientation = Orientation.Horizontal,
 			VerticalAlignment = VerticalAlignment.Center,
@@ -836,10 +836,10 @@ internal sealed class WallpaperView : Grid
 		TextBlock title = Kit.Text(store.Problem ?? store.Selected?.Title ?? "", 12.5, Kit.Regular, (store.Problem == null) ? W(0.78) : Look.Brush(Look.Rgba(1.0, 0.74, 0.68, 1.0)), false);
 		title.VerticalAlignment = VerticalAlignment.Center;
 		title.Margin = new Thickness(0.0, 0.0, 10.0, 0.0);
-		stackPanel.Children.Add(title);
+		trailing.Children.Add(title);
 		if (gallery)
 		{
-			stackPanel.Children.Add(Kit.Tap(new Border
+			trailing.Children.Add(Kit.Tap(new Border
 			{
 				Width = 30.0,
 				Height = 30.0,
@@ -852,11 +852,11 @@ internal sealed class WallpaperView : Grid
 				SetPanel(hidden: true);
 			}));
 			// Index 1 is the chevron button just added after the title.
-			ToolTipService.SetToolTip(stackPanel.Children[1], L("SeeWhole"));
-			stackPanel.Children.Add(SetButton());
+			ToolTipService.SetToolTip(trailing.Children[1], L("SeeWhole"));
+			trailing.Children.Add(SetButton());
 		}
-		Grid.SetColumn(stackPanel, 1);
-		grid.Children.Add(stackPanel);
+		Grid.SetColumn(trailing, 1);
+		grid.Children.Add(trailing);
 		return grid;
 	}
 
@@ -1040,7 +1040,7 @@ internal sealed class WallpaperView : Grid
 		bool busy = ownId != null && store.Applying == ownId;
 		bool done = ownId != null && store.OnDesktop == ownId && !busy;
 		bool allowed = store.Allowed;
-		StackPanel stackPanel = new StackPanel
+		StackPanel content = new StackPanel
 		{
 			Orientation = Orientation.Horizontal,
 			Spacing = 6.0,
@@ -1049,7 +1049,7 @@ internal sealed class WallpaperView : Grid
 		SolidColorBrush brush = Look.Brush(Colors.Black);
 		if (busy)
 		{
-			stackPanel.Children.Add(new ProgressRing
+			content.Children.Add(new ProgressRing
 			{
 				Width = 12.0,
 				Height = 12.0,
@@ -1060,11 +1060,11 @@ internal sealed class WallpaperView : Grid
 		}
 		else if (done && allowed)
 		{
-			stackPanel.Children.Add(Kit.Icon("checkmark", 11.0, brush));
+			content.Children.Add(Kit.Icon("checkmark", 11.0, brush));
 		}
 		TextBlock label = Kit.Text(allowed ? (busy ? L("Getting") : (done ? L("OnDesktop") : L("Set"))) : L("Buy"), 13.0, Kit.Semibold, brush, false);
 		label.VerticalAlignment = VerticalAlignment.Center;
-		stackPanel.Children.Add(label);
+		content.Children.Add(label);
 		// Without permission the whole pill buys. setPill is cleared, which keeps OpenMenu from
 		// opening.
 		if (!allowed)
@@ -1076,13 +1076,13 @@ internal sealed class WallpaperView : Grid
 				Padding = new Thickness(18.0, 0.0, 18.0, 0.0),
 				CornerRadius = new CornerRadius(16.0),
 				Background = Look.Brush(Colors.White),
-				Child = stackPanel
+				Child = content
 			}, buy);
 		}
 		Border setPart = Kit.Tap(new Border
 		{
 			Padding = new Thickness(18.0, 0.0, 11.0, 0.0),
-			Child = stackPanel
+			Child = content
 		}, delegate
 		{
 			CloseMenu();
@@ -1149,23 +1149,23 @@ internal sealed class WallpaperView : Grid
 		}
 		// Closing first resets menuRows, so row indices captured by MenuRow start at zero.
 		CloseMenu();
-		string id0 = store.Selected?.Id;
-		bool onDesktop = id0 != null && store.OnDesktop == id0;
-		bool onLock = id0 != null && store.OnLock == id0;
+		string selectedId = store.Selected?.Id;
+		bool onDesktop = selectedId != null && store.OnDesktop == selectedId;
+		bool onLock = selectedId != null && store.OnLock == selectedId;
 		bool spanOn = SpanOn();
-		StackPanel stackPanel = new StackPanel
+		StackPanel menu = new StackPanel
 		{
 			Padding = new Thickness(5.0)
 		};
-		stackPanel.Children.Add(MenuRow(L("SetDesktop"), onDesktop, delegate
+		menu.Children.Add(MenuRow(L("SetDesktop"), onDesktop, delegate
 		{
 			apply(null, WallpaperTarget.Desktop);
 		}));
-		stackPanel.Children.Add(MenuRow(L("SetLock"), onLock, delegate
+		menu.Children.Add(MenuRow(L("SetLock"), onLock, delegate
 		{
 			apply(null, WallpaperTarget.Lock);
 		}));
-		stackPanel.Children.Add(MenuRow(L("SetBoth"), onDesktop && onLock, delegate
+		menu.Children.Add(MenuRow(L("SetBoth"), onDesktop && onLock, delegate
 		{
 			apply(null, WallpaperTarget.Both);
 		}));
@@ -1185,11 +1185,11 @@ internal sealed class WallpaperView : Grid
 		// is on.
 		if (displays.Count >= 2)
 		{
-			stackPanel.Children.Add(MenuLine());
+			menu.Children.Add(MenuLine());
 			for (int i = 0; i < displays.Count; i++)
 			{
 				string id = displays[i];
-				stackPanel.Children.Add(MenuRow(string.Format(L("OneDisplay"), i + 1), ticked: false, delegate
+				menu.Children.Add(MenuRow(string.Format(L("OneDisplay"), i + 1), ticked: false, delegate
 				{
 					apply(id, WallpaperTarget.Desktop);
 				}, !spanOn));
@@ -1200,16 +1200,16 @@ internal sealed class WallpaperView : Grid
 		// reported, so it can be turned off.
 		if (setSpan != null && (displays.Count >= 2 || spanOn))
 		{
-			stackPanel.Children.Add(MenuLine());
-			stackPanel.Children.Add(MenuRow(L("Span"), spanOn, delegate
+			menu.Children.Add(MenuLine());
+			menu.Children.Add(MenuRow(L("Span"), spanOn, delegate
 			{
 				setSpan(!spanOn);
 			}, enabled: true, SpanLocked()));
 		}
-		stackPanel.Measure(new Windows.Foundation.Size(double.PositiveInfinity, double.PositiveInfinity));
-		double menuW = Math.Max(210.0, Math.Ceiling(stackPanel.DesiredSize.Width));
-		double menuH = Math.Ceiling(stackPanel.DesiredSize.Height);
-		stackPanel.Width = menuW;
+		menu.Measure(new Windows.Foundation.Size(double.PositiveInfinity, double.PositiveInfinity));
+		double menuW = Math.Max(210.0, Math.Ceiling(menu.DesiredSize.Width));
+		double menuH = Math.Ceiling(menu.DesiredSize.Height);
+		menu.Width = menuW;
 		// A freshly rebuilt pill may not be laid out yet. One forced layout pass gives its
 		// position. If it is still unmeasured, the anchor is estimated from the panel geometry.
 		if (setPill.ActualWidth <= 0.0)
@@ -1236,7 +1236,7 @@ internal sealed class WallpaperView : Grid
 			CornerRadius = cornerRadius,
 			Background = Look.Brush(Look.Gray(0.15, 0.97))
 		});
-		grid.Children.Add(stackPanel);
+		grid.Children.Add(menu);
 		grid.Children.Add(new Border
 		{
 			CornerRadius = cornerRadius,
@@ -1392,7 +1392,7 @@ internal sealed class WallpaperView : Grid
 	{
 		Windows.Foundation.Size tileSize = TileSize;
 		double gap = 11.0 * u;
-		StackPanel stackPanel = new StackPanel
+		StackPanel row = new StackPanel
 		{
 			Orientation = Orientation.Horizontal,
 			Spacing = gap,
@@ -1405,11 +1405,11 @@ internal sealed class WallpaperView : Grid
 		rowList = (PlainRow ? Array.Empty<Wallpaper>() : new List<Wallpaper>(list));
 		foreach (Wallpaper item in list)
 		{
-			stackPanel.Children.Add(Tile(item, tileSize));
+			row.Children.Add(Tile(item, tileSize));
 		}
 		if (store.LockedCount > 0)
 		{
-			stackPanel.Children.Add(LockedTile(tileSize));
+			row.Children.Add(LockedTile(tileSize));
 		}
 		// The strip's top inside the panel: 13 of top padding, plus the 32-high bar, plus the 8
 		// margin, gives 53.
@@ -1431,14 +1431,14 @@ internal sealed class WallpaperView : Grid
 				Width = panelW,
 				Height = stripH
 			};
-			canvas.Children.Add(stackPanel);
+			canvas.Children.Add(row);
 			grid.Children.Add(canvas);
 		}
 		else
 		{
 			scroller = new ScrollViewer
 			{
-				Content = stackPanel,
+				Content = row,
 				HorizontalScrollMode = ScrollMode.Enabled,
 				HorizontalScrollBarVisibility = ScrollBarVisibility.Hidden,
 				VerticalScrollMode = ScrollMode.Disabled,
@@ -1631,7 +1631,7 @@ internal sealed class WallpaperView : Grid
 			CornerRadius = cr,
 			Background = Look.Brush(Look.Black(0.35))
 		});
-		StackPanel stackPanel = new StackPanel
+		StackPanel column = new StackPanel
 		{
 			Spacing = 5.0 * u,
 			HorizontalAlignment = HorizontalAlignment.Center,
@@ -1639,13 +1639,13 @@ internal sealed class WallpaperView : Grid
 		};
 		FrameworkElement lockIcon = Kit.Icon("lock.fill", 15.0 * u, W(1.0));
 		lockIcon.HorizontalAlignment = HorizontalAlignment.Center;
-		stackPanel.Children.Add(lockIcon);
+		column.Children.Add(lockIcon);
 		TextBlock count = Kit.Text(string.Format(L("More"), store.LockedCount), 12.5 * u, Kit.Semibold, W(1.0), false);
 		count.HorizontalAlignment = HorizontalAlignment.Center;
-		stackPanel.Children.Add(count);
+		column.Children.Add(count);
 		TextBlock unlock = Kit.Text(L("Unlock"), 11.0 * u, Kit.Semibold, Look.Brush(Colors.Black), false);
 		unlock.VerticalAlignment = VerticalAlignment.Center;
-		stackPanel.Children.Add(new Border
+		column.Children.Add(new Border
 		{
 			Height = 22.0 * u,
 			Padding = new Thickness(11.0 * u, 0.0, 11.0 * u, 0.0),
@@ -1655,7 +1655,7 @@ internal sealed class WallpaperView : Grid
 			Margin = new Thickness(0.0, 2.0 * u, 0.0, 0.0),
 			Child = unlock
 		});
-		grid.Children.Add(stackPanel);
+		grid.Children.Add(column);
 		grid.Children.Add(new Border
 		{
 			CornerRadius = cr,
@@ -1675,7 +1675,7 @@ internal sealed class WallpaperView : Grid
 		};
 		if (store.State == WallpaperGallery.Phase.Failed)
 		{
-			StackPanel stackPanel = new StackPanel
+			StackPanel row = new StackPanel
 			{
 				Orientation = Orientation.Horizontal,
 				Spacing = 12.0,
@@ -1684,10 +1684,10 @@ internal sealed class WallpaperView : Grid
 			};
 			TextBlock failed = Kit.Text(L("Failed"), 13.0, Kit.Regular, W(0.85), false);
 			failed.VerticalAlignment = VerticalAlignment.Center;
-			stackPanel.Children.Add(failed);
+			row.Children.Add(failed);
 			TextBlock tryAgain = Kit.Text(L("TryAgain"), 13.0, Kit.Semibold, Look.Brush(Colors.Black), false);
 			tryAgain.VerticalAlignment = VerticalAlignment.Center;
-			stackPanel.Children.Add(Kit.Tap(new Border
+			row.Children.Add(Kit.Tap(new Border
 			{
 				Height = 30.0,
 				Padding = new Thickness(16.0, 0.0, 16.0, 0.0),
@@ -1698,7 +1698,7 @@ internal sealed class WallpaperView : Grid
 			{
 				_ = store.OpenAsync();
 			}));
-			grid.Children.Add(stackPanel);
+			grid.Children.Add(row);
 		}
 		else
 		{

@@ -255,10 +255,10 @@ public static class Kit
 			// a line to keep its outside edge at the filled disc's radius.
 			group.Children.Add(new EllipseGeometry { Center = new Point(cx, cx), RadiusX = outer - line / 2, RadiusY = outer - line / 2 });
 			group.Children.Add(new EllipseGeometry { Center = new Point(cx, cx), RadiusX = inner, RadiusY = inner });
-			var slots2 = new PathGeometry();
+			var slot = new PathGeometry();
 			foreach (var (from, to) in slots)
-				slots2.Figures.Add(Arc(from, to, bar, cx: cx));
-			group.Children.Add(slots2);
+				slot.Figures.Add(Arc(from, to, bar, cx: cx));
+			group.Children.Add(slot);
 			path.Data = group;
 			path.Stroke = color;
 			path.StrokeThickness = line;

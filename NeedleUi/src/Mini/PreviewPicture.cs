@@ -168,14 +168,14 @@ internal sealed class PreviewPicture : Grid
             minute.Start();
         }
         quiet.Stop();
-        long now2 = Environment.TickCount64;
+        long ticks = Environment.TickCount64;
         // No due time means nothing is to be sent; both timers stay stopped until the next
         // refresh.
-        if (asker.DueIn(now2) is not { } delay) return;
+        if (asker.DueIn(ticks) is not { } delay) return;
         if (delay > 0) { quiet.Interval = TimeSpan.FromMilliseconds(delay); quiet.Start(); return; }
 
         var (w, h) = Pixels();
-        var message = asker.Ask(now2, w, h);
+        var message = asker.Ask(ticks, w, h);
         if (message is not null)
             ((App)Application.Current).Send(message);
     }
