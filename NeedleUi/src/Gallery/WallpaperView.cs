@@ -698,9 +698,9 @@ internal sealed class WallpaperView : Grid
 		int glassH = (int)Math.Ceiling(height / 4.0);
 		// Cover scaling: the larger ratio fills both dimensions. The crop keeps the glass aspect
 		// centred on the source.
-		double scale = Math.Max((double)glassW / (double)pixels.Width, (double)glassH / (double)pixels.Height);
-		int cropW = (int)Math.Round((double)glassW / scale);
-		int cropH = (int)Math.Round((double)glassH / scale);
+		double scale = Math.Max((double)glassW / pixels.Width, (double)glassH / pixels.Height);
+		int cropW = (int)Math.Round(glassW / scale);
+		int cropH = (int)Math.Round(glassH / scale);
 		Pixels soft = SoftImage.Saturate(SoftImage.Blur(SoftImage.Resize(SoftImage.Crop(pixels, (pixels.Width - cropW) / 2, (pixels.Height - cropH) / 2, cropW, cropH), glassW, glassH), 4.25), 1.6);
 		byte[] bgra = soft.Bgra;
 		for (int j = 0; j < bgra.Length; j += 4)
@@ -777,7 +777,7 @@ internal sealed class WallpaperView : Grid
 			for (int j = 0; j < pixels.Width; j++)
 			{
 				// Samples at pixel centres, so the first and last columns are never fully 0 or 1.
-				double t = ((double)j + 0.5) / (double)pixels.Width;
+				double t = (j + 0.5) / pixels.Width;
 				double alpha = (fadeIn ? t : (1.0 - t));
 				int at = (i * pixels.Width + j) * 4;
 				for (int k = 0; k < 4; k++)
@@ -905,7 +905,7 @@ internal sealed class WallpaperView : Grid
 			if (!(scroller.ScrollableWidth <= 0.0))
 			{
 				int mouseWheelDelta = e.GetCurrentPoint(scroller).Properties.MouseWheelDelta;
-				scroller.ChangeView(scroller.HorizontalOffset - (double)mouseWheelDelta, null, null);
+				scroller.ChangeView(scroller.HorizontalOffset - mouseWheelDelta, null, null);
 				e.Handled = true;
 			}
 		};
@@ -1396,7 +1396,7 @@ internal sealed class WallpaperView : Grid
 		{
 			Orientation = Orientation.Horizontal,
 			Spacing = gap,
-			Padding = new Thickness(16.0 * u, 6.0, (double)((store.LockedCount > 0 && !PlainRow) ? 70 : 16) * u, 6.0)
+			Padding = new Thickness(16.0 * u, 6.0, ((store.LockedCount > 0 && !PlainRow) ? 70 : 16) * u, 6.0)
 		};
 		// The plain row shows at most nine tiles with no scrolling.
 		IEnumerable<Wallpaper> list = ((!PlainRow) ? store.Shown : store.Shown.Take(9));
@@ -1448,7 +1448,7 @@ internal sealed class WallpaperView : Grid
 			{
 				// The vertical wheel scrolls the strip horizontally and is always consumed.
 				int mouseWheelDelta = e.GetCurrentPoint(scroller).Properties.MouseWheelDelta;
-				scroller.ChangeView(scroller.HorizontalOffset - (double)mouseWheelDelta, null, null);
+				scroller.ChangeView(scroller.HorizontalOffset - mouseWheelDelta, null, null);
 				e.Handled = true;
 			};
 			scroller.ViewChanged += delegate
