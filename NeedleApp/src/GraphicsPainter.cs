@@ -48,7 +48,7 @@ public sealed partial class IslandView
                 var unitSize = Measure(unit, 10 * scale, Weight.Semibold, FontDesign.Rounded);
                 float pair = size.X + 1 + unitSize.X, top = mid + off * 25 - size.Y / 2;
                 Text(digits, 21 * scale, Weight.Semibold, new Vector2(x + width / 2 - pair / 2, top), ink, FontDesign.Rounded, true);
-                Text(unit, 10 * scale, Weight.Semibold, new Vector2(x + width / 2 - pair / 2 + size.X + 1, top + NotificationApp * scale * 0.97f),
+                Text(unit, 10 * scale, Weight.Semibold, new Vector2(x + width / 2 - pair / 2 + size.X + 1, top + 11 * scale * 0.97f),
                     ink, FontDesign.Rounded, false);
             }
             if (per > 1)
@@ -89,8 +89,8 @@ public sealed partial class IslandView
             }
             Sketch.FillRound(ctx, box, (float)Math.Min(width, height) * u / 2, W(0.1f));
             var name = Strings.Get("M9.Alarm.Family." + label, null);
-            var size = Measure(name, NotificationApp * u, Weight.Medium, FontDesign.Default);
-            Text(name, NotificationApp * u, Weight.Medium, centre - size / 2, W(0.75f), FontDesign.Default, true);
+            var size = Measure(name, 11 * u, Weight.Medium, FontDesign.Default);
+            Text(name, 11 * u, Weight.Medium, centre - size / 2, W(0.75f), FontDesign.Default, true);
         }
 
         /// <summary>The next of the numbered pills, from 1: the picked one on the accent.</summary>
@@ -101,8 +101,8 @@ public sealed partial class IslandView
             Sketch.FillRound(ctx, box, box.Height / 2, onPill ? M9Art.Accent : W(0.1f));
             var label = numbers.ToString(CultureInfo.CurrentCulture);
             var weight = onPill ? Weight.Bold : Weight.Medium;
-            var size = Measure(label, NotificationApp, weight, FontDesign.Default);
-            Text(label, NotificationApp, weight, new Vector2(box.X + box.Width / 2 - size.X / 2, box.Y + box.Height / 2 - size.Y / 2),
+            var size = Measure(label, 11, weight, FontDesign.Default);
+            Text(label, 11, weight, new Vector2(box.X + box.Width / 2 - size.X / 2, box.Y + box.Height / 2 - size.Y / 2),
                 onPill ? W(1) : W(0.75f), FontDesign.Default, true);
         }
 

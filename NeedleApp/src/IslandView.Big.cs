@@ -18,7 +18,7 @@ public sealed partial class IslandView
 
     void BigIsland(ContainerVisual l, float w, float h, float nh)
     {
-        float x = NoticePillPad;
+        float x = 14;
 
         // Tab widths come from measured title text, so each tab is laid out after the previous one
         // with a 4-point gap.
@@ -27,32 +27,32 @@ public sealed partial class IslandView
             bool selected = state.BigTab == tab;
             string title = Strings.Get(key);
             float tw = TaskPitch + Sk.Measure(title, 11.5f, Weight.Semibold).X + 8;
-            Picture(l, x, nh / 2 - NotificationApp, new(tw, 22), ctx =>
+            Picture(l, x, nh / 2 - 11, new(tw, 22), ctx =>
             {
-                if (selected) { Sketch.FillRound(ctx, Sketch.R(0, 0, tw, 22), NotificationApp, W(0.16f)); }
+                if (selected) { Sketch.FillRound(ctx, Sketch.R(0, 0, tw, 22), 11, W(0.16f)); }
                 var color = W(selected ? 1.0f : 0.5f);
-                Sk.Glyph(ctx, sf, 10, new(NoticePillPad, NotificationApp), color);
-                Sk.Text(ctx, title, 11.5f, Weight.Semibold, new(TaskPitch, NotificationApp - Sk.Measure(title, 11.5f, Weight.Semibold).Y / 2), color);
+                Sk.Glyph(ctx, sf, 10, new(14, 11), color);
+                Sk.Text(ctx, title, 11.5f, Weight.Semibold, new(TaskPitch, 11 - Sk.Measure(title, 11.5f, Weight.Semibold).Y / 2), color);
             });
-            hits.Add(new("tab." + key, new(x, nh / 2 - NotificationApp, tw, 22), () => Ask(tab == BigTab.Need ? "big.need" : "big.ley")));
+            hits.Add(new("tab." + key, new(x, nh / 2 - 11, tw, 22), () => Ask(tab == BigTab.Need ? "big.need" : "big.ley")));
             x += tw + 4;
         }
 
-        float x0 = NoticePillPad;
+        float x0 = 14;
         if (state.BigStyle)
         {
             var circle = paint.Capsule(new(22, 22), Painter.White(0.12), 11);
             var arrows = StyleArrows("arrow.down.right.and.arrow.up.left");
-            Put(l, circle, 36, nh / 2 - NotificationApp, "right");
-            Put(l, arrows, 36, nh / 2 - NotificationApp, "right");
-            hits.Add(new("style", new(w - NoticePillPad - 22, nh / 2 - NotificationApp, 22, 22), () => OnToggleStyle?.Invoke()));
+            Put(l, circle, 36, nh / 2 - 11, "right");
+            Put(l, arrows, 36, nh / 2 - 11, "right");
+            hits.Add(new("style", new(w - 14 - 22, nh / 2 - 11, 22, 22), () => OnToggleStyle?.Invoke()));
             // With the style toggle shown, the tray count shifts over to keep clear of it.
-            x0 += NoticePillH;
+            x0 += 28;
         }
         TrayCount(l, w, nh, x0);
 
         float y0 = nh + 6;
-        float bw = w - 36, bh = h - y0 - NoticePillPad;
+        float bw = w - 36, bh = h - y0 - 14;
 
         if (state.BigTab == BigTab.Need)
         {
@@ -70,7 +70,7 @@ public sealed partial class IslandView
     {
         // Music
         MusicBlock(l, x0 - 9, y0 + 4, 245);
-        float x = x0 + 236 + NoticePillPad;
+        float x = x0 + 236 + 14;
         Picture(l, x, y0 + 4, new(1, bh - 8), ctx =>
             Sketch.FillRound(ctx, Sketch.R(0, 0, 1, bh - 8), 0, W(0.08f)));
         x += 14.5f;
@@ -84,13 +84,13 @@ public sealed partial class IslandView
 
         // The widget area takes what is left between the second divider and the picker strip on
         // the right.
-        float ww = x0 + bw - NoticePillH - NoticePillPad - x;
+        float ww = x0 + bw - 28 - 14 - x;
         Widget(l, x, y0, ww, bh);
-        float strip = x0 + bw - NoticePillH;
+        float strip = x0 + bw - 28;
         var widgets = Enum.GetValues<BigWidget>();
         // The picker strip is one 29-point row per BigWidget value, in enum order, matching the
         // hit rows below.
-        Picture(l, strip, y0, new(NoticePillH, widgets.Length * 29), ctx =>
+        Picture(l, strip, y0, new(28, widgets.Length * 29), ctx =>
         {
             for (int i = 0; i < widgets.Length; i++)
             {
@@ -118,7 +118,7 @@ public sealed partial class IslandView
         cover.Brush = paint.Cover(artwork, new(72, 72), Painter.Gray(0.2));
         var clip = c.CreateRoundedRectangleGeometry();
         clip.Size = new(72, 72);
-        clip.CornerRadius = new(NoticePillPad, NoticePillPad);
+        clip.CornerRadius = new(14, 14);
         cover.Clip = c.CreateGeometricClip(clip);
         // The cover is dimmed with no track and hidden while it is lifted, so the lifted copy is
         // not drawn twice.
@@ -141,7 +141,7 @@ public sealed partial class IslandView
             Animate(playerBars, t.Playing);
         }
         // The controls are laid out horizontally along y, which starts from the text column x.
-        float bottom = y0 + 72 - 12, y = x + NotificationApp;
+        float bottom = y0 + 72 - 12, y = x + 11;
 
         foreach ((var key, var sf, var size, var action) in new (string, string, float, Action)[]
         {
@@ -230,7 +230,7 @@ public sealed partial class IslandView
         TintWave(playerBars);
         Put(l, wave, x0 + width - 18, y0 + 3 - 1.5f);
         Animate(playerBars, t.Playing);
-        var artist = paint.Text(t.Artist, NotificationApp, Weight.Regular, Painter.White(0.55), w);
+        var artist = paint.Text(t.Artist, 11, Weight.Regular, Painter.White(0.55), w);
         Put(l, artist, x, y0 + titleH + 3);
 
         float bottom = y0 + MathF.Max(ty, titleH + 3 + artist.Size.Y);

@@ -410,10 +410,10 @@ public sealed partial class IslandView
     ContainerVisual Wave(List<SpriteVisual> into)
     {
         var bars = c.CreateContainerVisual();
-        bars.Size = new Vector2(Inset, NoticePillPad);
+        bars.Size = new Vector2(Inset, 14);
         for (var i = 0; i < 5; i++)
         {
-            var bar = paint.Capsule(new Vector2(2.4f, NoticePillPad), Artwork.NoTint, 1.2f);
+            var bar = paint.Capsule(new Vector2(2.4f, 14), Artwork.NoTint, 1.2f);
             bar.Offset = new Vector3(i * 4.4f, 0, 0);
             // Centre at half the bar's width and 7 high, so the bar scales about that point rather
             // than its top.

@@ -432,7 +432,7 @@ public sealed partial class IslandView
             Put(b, total, artInset + total.Size.X, lineY - total.Size.Y / 2, "right");
 
             hits.Add(new Hit("scrub", new Rect(left, lineY - 7 * ls, lineWidth,
-                NoticePillPad * ls)));
+                14 * ls)));
         }
 
         // Play in the middle, the skips to either side.
@@ -451,8 +451,8 @@ public sealed partial class IslandView
         float o = OutputSide;
         Visual output = OutputButton(false);
         Put(b, output, artInset + 2 * k + o, belowArt - o / 2, "right");
-        hits.Add(new Hit("output", new Rect(w - artInset - 2 * k - o, belowArt - NoticePillPad * k,
-            o, NoticePillH * k), () => OnToggleDevices?.Invoke()));
+        hits.Add(new Hit("output", new Rect(w - artInset - 2 * k - o, belowArt - 14 * k,
+            o, 28 * k), () => OnToggleDevices?.Invoke()));
     }
 
     private float OutputSide => 31f * K;
@@ -463,7 +463,7 @@ public sealed partial class IslandView
         float t = K, o = OutputSide;
         // The asset path is used only when a picture comes back. Otherwise this falls through to
         // the symbol glyph.
-        if (state.CurrentIsAirPods && AirPodsSheet.Picture(paint.Graphics, new Vector2(NoticePillH, 21.33f) * t, false) is { } p)
+        if (state.CurrentIsAirPods && AirPodsSheet.Picture(paint.Graphics, new Vector2(28, 21.33f) * t, false) is { } p)
         {
             ContainerVisual cell = c.CreateContainerVisual();
             cell.Size = new Vector2(o, o);
@@ -545,7 +545,7 @@ public sealed partial class IslandView
         SpriteVisual wave = paint.Glyph("speaker.wave.3.fill", 8 * k, Painter.White(.7));
         wave.Opacity = mute;
         Put(b, wave, volumeX0 + volumeW + gap + trail / 2 - wave.Size.X / 2, rowMid - wave.Size.Y / 2);
-        float barH = NoticePillPad * volumeU;
+        float barH = 14 * volumeU;
         ContainerVisual slide = c.CreateContainerVisual();
         slide.Size = new Vector2(volumeW, barH);
         slide.Opacity = mute;
@@ -566,8 +566,8 @@ public sealed partial class IslandView
         // The output button, lit.
         Visual toggle = OutputButton(true);
         Put(b, toggle, inset + outS, rowMid - outS / 2, "right");
-        hits.Add(new Hit("output", new Rect(w - inset - outS, rowMid - NoticePillPad * k,
-            outS, NoticePillH * k), () => OnToggleDevices?.Invoke()));
+        hits.Add(new Hit("output", new Rect(w - inset - outS, rowMid - 14 * k,
+            outS, 28 * k), () => OnToggleDevices?.Invoke()));
     }
 
     /// <summary>Beneath and above the slider belong to it: the pointer wandering

@@ -313,7 +313,7 @@ public sealed partial class IslandView
 		if (state.Hud is not { } hud) return l;
 		float h = (float)size.Height;
 		var symbol = paint.Glyph(hud.Symbol, 12, Painter.White(1), 22);
-		Put(l, symbol, 12, h / 2 - NotificationApp, "left");
+		Put(l, symbol, 12, h / 2 - 11, "left");
 		// Level's bar: 30 pt capsule, the translucent track beneath, the brighter fill over it.
 		float barW = 30;
 		var track = paint.Capsule(new(barW, 4), Painter.White(0.2), null);

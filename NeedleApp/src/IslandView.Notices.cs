@@ -251,7 +251,7 @@ public sealed partial class IslandView
         string title = expired ? Strings.Get("Notice.Over.Title")
                                : OfferTitle(state.TrialNoticeLeft);
         var badge = expired ? null
-            : paint.Text(Strings.Get("Notice.Offer.Badge"), NotificationApp * k, Weight.Bold,
+            : paint.Text(Strings.Get("Notice.Offer.Badge"), 11 * k, Weight.Bold,
                          Painter.White(1), 2000);
         float pillW = badge == null ? 0 : MathF.Ceiling(badge.Size.X + 12 * k);
         float pillH = 18 * k;
@@ -365,7 +365,7 @@ public sealed partial class IslandView
         if (notificationIcon is null)
             Put(layer, paint.Glyph("bell.fill", 15 * k, Painter.White(.8), Icon), Inset, top);
 
-        float left = Inset + Icon + NotificationApp * k, right = W - left - Inset;
+        float left = Inset + Icon + 11 * k, right = W - left - Inset;
         var appName = paint.Text(n.AppName, NotificationApp * k, Weight.Medium,
                                  Painter.White(.5), right);
         var title = paint.Text(n.Sender, 13.5f * k, Weight.Semibold, Painter.White(1), right);
@@ -399,7 +399,7 @@ public sealed partial class IslandView
         var ghost = SaleGhost(k, out float ghostW);
         Put(l, ghost, W - NoticePillPad * k - ghostW, -8 * k);
 
-        var badge = paint.Text(Strings.Get("Notice.Sale.Badge"), NotificationApp * k, Weight.Bold,
+        var badge = paint.Text(Strings.Get("Notice.Sale.Badge"), 11 * k, Weight.Bold,
                                Painter.White(1), 2000);
         float pillW = MathF.Ceiling(badge.Size.X + 12 * k);
         float pillH = 18 * k;

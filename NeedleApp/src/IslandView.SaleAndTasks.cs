@@ -86,8 +86,8 @@ public sealed partial class IslandView
     {
         // The strip's bottom edge: a thin line that stops a side's width short
         // of each end, glowing in the accent.
-        float strip = NoticePillH * k, lineH = 2 * k, side = 22 * k, lineY = strip - lineH, spread = 2 * k;
-        var line = paint.Glow(new(w, strip), Color.FromArgb((byte)Math.Round(0.7 * 255), 0xFF, 0x3B, 0x6B), NoticePillPad * k,
+        float strip = 28 * k, lineH = 2 * k, side = 22 * k, lineY = strip - lineH, spread = 2 * k;
+        var line = paint.Glow(new(w, strip), Color.FromArgb((byte)Math.Round(0.7 * 255), 0xFF, 0x3B, 0x6B), 14 * k,
             ctx =>
             {
                 using var fill = ctx.CreateSolidColorBrush(new(1, 1, 1, 1));

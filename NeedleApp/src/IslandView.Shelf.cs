@@ -26,15 +26,15 @@ public sealed partial class IslandView
         // 8 to its left.
         var share = Strings.Get("M9.Ley.ShareAll");
         var clear = Strings.Get("M9.Ley.Clear");
-        var whatSize = Sk.Measure(what, NotificationApp, Weight.Semibold);
-        var shareSize = Sk.Measure(share, NotificationApp, Weight.Semibold);
-        var clearSize = Sk.Measure(clear, NotificationApp, Weight.Semibold);
+        var whatSize = Sk.Measure(what, 11, Weight.Semibold);
+        var shareSize = Sk.Measure(share, 11, Weight.Semibold);
+        var clearSize = Sk.Measure(clear, 11, Weight.Semibold);
         var middle = top + 6.75f;
-        Picture(l, x0, middle - whatSize.Y / 2, whatSize, ctx => Sk.Text(ctx, what, NotificationApp, Weight.Semibold, Vector2.Zero, W(0.5f)));
+        Picture(l, x0, middle - whatSize.Y / 2, whatSize, ctx => Sk.Text(ctx, what, 11, Weight.Semibold, Vector2.Zero, W(0.5f)));
         var clearX = x0 + bw - clearSize.X;
         var shareX = clearX - 8 - shareSize.X;
-        Picture(l, shareX, middle - shareSize.Y / 2, shareSize, ctx => Sk.Text(ctx, share, NotificationApp, Weight.Semibold, Vector2.Zero, M9Art.Accent));
-        Picture(l, clearX, middle - clearSize.Y / 2, clearSize, ctx => Sk.Text(ctx, clear, NotificationApp, Weight.Semibold, Vector2.Zero, W(0.5f)));
+        Picture(l, shareX, middle - shareSize.Y / 2, shareSize, ctx => Sk.Text(ctx, share, 11, Weight.Semibold, Vector2.Zero, M9Art.Accent));
+        Picture(l, clearX, middle - clearSize.Y / 2, clearSize, ctx => Sk.Text(ctx, clear, 11, Weight.Semibold, Vector2.Zero, W(0.5f)));
         // Each action's hit area reaches 4 past the text on either side and is 20 tall about the
         // header's middle, which makes it easier to hit than the text alone.
         hits.Add(new Hit("ley.shareall", new Rect(shareX - 4, middle - 10, shareSize.X + 8, 20), () => Ask("ley.shareall")));
@@ -133,7 +133,7 @@ public sealed partial class IslandView
             using var labels = Sk.Fonts.Format(10, Weight.Regular);
             labels.TextAlignment = TextAlignment.Center;
             labels.WordWrapping = WordWrapping.NoWrap;
-            using var layout = Sk.Fonts.Layout(name, labels, TileW, NoticePillPad);
+            using var layout = Sk.Fonts.Layout(name, labels, TileW, 14);
             using var brush = ctx.CreateSolidColorBrush(W(0.7f));
             var y = Thumb + 4;
             ctx.DrawTextLayout(new Vector2(0, y), layout, brush);
@@ -190,8 +190,8 @@ public sealed partial class IslandView
         var size = Sk.Measure(text, 11.5f, Weight.Regular);
         Picture(l, x0, y0, new Vector2(bw, bh), ctx =>
         {
-            Backing(ctx, Sketch.R(0, 0, bw, bh), NoticePillPad);
-            Dashed(ctx, Sketch.R(0, 0, bw, bh), NoticePillPad, W(0.15f), 1, 5, 4);
+            Backing(ctx, Sketch.R(0, 0, bw, bh), 14);
+            Dashed(ctx, Sketch.R(0, 0, bw, bh), 14, W(0.15f), 1, 5, 4);
             var glyph = 22f;
             // The glyph takes 1.2× its size, then a 6 gap, then the text; the block is centred
             // vertically as a whole.
@@ -261,11 +261,11 @@ public sealed partial class IslandView
         // The pill is TaskPitch for the glyph, then the digits, then 8 of right padding. The
         // digits start at TaskPitch.
         var pillW = TaskPitch + size.X + 8;
-        Picture(l, w - right - pillW, nh / 2f - NotificationApp, new Vector2(pillW, 22), ctx =>
+        Picture(l, w - right - pillW, nh / 2f - 11, new Vector2(pillW, 22), ctx =>
         {
-            Sketch.FillRound(ctx, Sketch.R(0, 0, pillW, 22), NotificationApp, M9Art.Accent);
-            Sk.Glyph(ctx, "tray.full.fill", 10, new Vector2(14, NotificationApp), W(1));
-            Sk.Text(ctx, n, 11.5f, Weight.Bold, new Vector2(TaskPitch, NotificationApp - size.Y / 2), W(1), default, true);
+            Sketch.FillRound(ctx, Sketch.R(0, 0, pillW, 22), 11, M9Art.Accent);
+            Sk.Glyph(ctx, "tray.full.fill", 10, new Vector2(14, 11), W(1));
+            Sk.Text(ctx, n, 11.5f, Weight.Bold, new Vector2(TaskPitch, 11 - size.Y / 2), W(1), default, true);
         });
         hits.Add(new Hit("ley.count", new Rect(w - right - pillW, nh / 2 - 11, pillW, 22), () => Ask("big.ley")));
     }

@@ -24,7 +24,7 @@ public sealed partial class IslandView
         var mark = WeatherSymbol.Of(now?.Symbol ?? "");
         var margin = grown ? 14f : 12f;
         var glyph = grown ? 15f : 13f;
-        var textSize = grown ? NoticePillPad : 12.5f;
+        var textSize = grown ? 14f : 12.5f;
         var degrees = now is not null ? Temperature.Text(now.Temp) : "–";
         var size = Sk.Measure(degrees, textSize, Weight.Semibold, FontDesign.Rounded);
         // The sprite is two glyphs square and centred on the pill's middle, leaving room for the

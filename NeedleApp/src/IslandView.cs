@@ -204,11 +204,11 @@ public sealed partial class IslandView
     SpriteVisual MirrorLabel(float d, bool noAccess) => Sk.Sprite(new(d, d), ctx =>
     {
         var text = Strings.Get(noAccess ? "M9.Big.NoAccess" : "M9.Big.Mirror", null);
-        var size = Sk.Measure(text, NotificationApp, Weight.Semibold, FontDesign.Default);
-        var h = NoticePillH + size.Y;
+        var size = Sk.Measure(text, 11, Weight.Semibold, FontDesign.Default);
+        var h = 28 + size.Y;
         var top = d / 2 - h / 2;
         Sk.Glyph(ctx, noAccess ? "video.slash" : "web.camera", Inset, new(d / 2, top + 12), W(0.55f));
-        Sk.Text(ctx, text, NotificationApp, Weight.Semibold, new(d / 2 - size.X / 2, top + NoticePillH), W(0.55f), FontDesign.Default, false, 0);
+        Sk.Text(ctx, text, 11, Weight.Semibold, new(d / 2 - size.X / 2, top + 28), W(0.55f), FontDesign.Default, false, 0);
     });
 
     static void PutPicture(MirrorPicture p, ContainerVisual face, bool shown)
