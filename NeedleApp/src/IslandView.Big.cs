@@ -26,13 +26,13 @@ public sealed partial class IslandView
         {
             bool selected = state.BigTab == tab;
             string title = Strings.Get(key);
-            float tw = TaskPitch + Sk.Measure(title, 11.5f, Weight.Semibold).X + 8;
+            float tw = 24 + Sk.Measure(title, 11.5f, Weight.Semibold).X + 8;
             Picture(l, x, nh / 2 - 11, new(tw, 22), ctx =>
             {
                 if (selected) { Sketch.FillRound(ctx, Sketch.R(0, 0, tw, 22), 11, W(0.16f)); }
                 var color = W(selected ? 1.0f : 0.5f);
                 Sk.Glyph(ctx, sf, 10, new(14, 11), color);
-                Sk.Text(ctx, title, 11.5f, Weight.Semibold, new(TaskPitch, 11 - Sk.Measure(title, 11.5f, Weight.Semibold).Y / 2), color);
+                Sk.Text(ctx, title, 11.5f, Weight.Semibold, new(24, 11 - Sk.Measure(title, 11.5f, Weight.Semibold).Y / 2), color);
             });
             hits.Add(new("tab." + key, new(x, nh / 2 - 11, tw, 22), () => Ask(tab == BigTab.Need ? "big.need" : "big.ley")));
             x += tw + 4;
@@ -150,7 +150,7 @@ public sealed partial class IslandView
             ("next", t?.Video == true ? "goforward.15" : "forward.fill", 13, () => OnNext?.Invoke()),
         })
         {
-            float region = MathF.Max(size + 10, TaskPitch) + 6;
+            float region = MathF.Max(size + 10, 24) + 6;
             var lift = HoverSquare(region);
             Put(l, lift, y - region / 2, bottom - region / 2);
             var glyph = paint.Glyph(sf, size, Painter.White(1), size + 12);
@@ -245,7 +245,7 @@ public sealed partial class IslandView
             ("next", "goforward.15", 15, () => OnNext?.Invoke()),
         })
         {
-            float region = MathF.Max(size + 10, TaskPitch) + 6;
+            float region = MathF.Max(size + 10, 24) + 6;
             var lift = HoverSquare(region);
             Put(l, lift, bx + (size + 10) / 2 - region / 2, oy - region / 2);
             var glyph = paint.Glyph(sf, size, Painter.White(tint ? 1 : 0.35), size + 10);

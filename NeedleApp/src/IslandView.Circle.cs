@@ -352,8 +352,8 @@ public sealed partial class IslandView
     public void SetAppIcon(Artwork? icon)
     {
         hasAppIcon = icon is not null;
-        // The icon is painted at TaskPitch square on a fully transparent backing.
-        appIcon.Brush = icon is null ? null : paint.Cover(icon, new Vector2(TaskPitch, TaskPitch),
+        // The icon is painted at 24 square on a fully transparent backing.
+        appIcon.Brush = icon is null ? null : paint.Cover(icon, new Vector2(24, 24),
             Windows.UI.Color.FromArgb(0, 0, 0, 0));
     }
 
@@ -381,7 +381,7 @@ public sealed partial class IslandView
             // The backing shows while the art is under 35 wide; the ×100 makes it switch off
             // within 0.01 of 35.
             var bg = NewCover("p.co * Clamp((35 - p.aw) * 100, 0, 1)");
-            bg.Brush = Fitted(paint.Cover(art, new Vector2(Inset, Inset), c));
+            bg.Brush = Fitted(paint.Cover(art, new Vector2(20, 20), c));
             holder.Children.InsertAtTop(bg);
         }
         // The cover's opacity rises linearly from 0 at width 20 to 1 at width 35.
@@ -410,7 +410,7 @@ public sealed partial class IslandView
     ContainerVisual Wave(List<SpriteVisual> into)
     {
         var bars = c.CreateContainerVisual();
-        bars.Size = new Vector2(Inset, 14);
+        bars.Size = new Vector2(20, 14);
         for (var i = 0; i < 5; i++)
         {
             var bar = paint.Capsule(new Vector2(2.4f, 14), Artwork.NoTint, 1.2f);
@@ -453,8 +453,8 @@ public sealed partial class IslandView
     public void SetArtwork(Artwork? art, bool animated = true)
     {
         artwork = art;
-        vinyl.Brush = paint.VinylDisc(art, Inset);
-        sheen.Brush = paint.VinylSheen(Inset);
+        vinyl.Brush = paint.VinylDisc(art, 20);
+        sheen.Brush = paint.VinylSheen(20);
         var old = coverHolder;
         var holder = c.CreateContainerVisual();
         holder.RelativeSizeAdjustment = Vector2.One;

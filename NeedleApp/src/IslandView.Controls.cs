@@ -441,11 +441,11 @@ public sealed partial class IslandView
         string next = video ? "goforward.15" : "forward.fill";
         bool canSkip = t?.Controls ?? true;
         // The skip buttons sit at the same distance on either side of the centred play button.
-        float side = 38 * k + TaskPitch * k;
-        Control(b, w, "previous", prev, Inset, -side, belowArt, canSkip, () => OnPrevious?.Invoke());
+        float side = 38 * k + 24 * k;
+        Control(b, w, "previous", prev, 20f, -side, belowArt, canSkip, () => OnPrevious?.Invoke());
         Control(b, w, "playpause", t?.Playing == true ? "pause.fill" : "play.fill",
             29f, 0, belowArt, canSkip, () => OnPlayPause?.Invoke());
-        Control(b, w, "next", next, Inset, side, belowArt, canSkip, () => OnNext?.Invoke());
+        Control(b, w, "next", next, 20f, side, belowArt, canSkip, () => OnNext?.Invoke());
 
         // The output button, anchored by its right edge.
         float o = OutputSide;

@@ -338,7 +338,7 @@ public sealed partial class IslandView
 		if (state.Hud is not { } hud) return l;
 		float enlargement = K;
 		float width = (float)size.Width, mid = (float)size.Height / 2;
-		float lead = TaskPitch * enlargement, iconBox = 16 * enlargement, inset = lead + iconBox + 19 * enlargement;
+		float lead = 24 * enlargement, iconBox = 16 * enlargement, inset = lead + iconBox + 19 * enlargement;
 		levelThick = 10 * enlargement;
 		levelBarW = width - inset - 18 * enlargement;
 		levelSymbolName = Island.LevelPanel.Symbol(hud.Kind, hud.Level, hud.Muted);

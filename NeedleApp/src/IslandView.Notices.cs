@@ -132,11 +132,11 @@ public sealed partial class IslandView
                         var measured = Sk.Measure(none, 11.5f, Weight.Regular);
                         // The empty-day row is measured as glyph room plus text so the pair is
                         // centred together across the width.
-                        var row = Inset + measured.X;
+                        var row = 20 + measured.X;
                         var rowY = rows + (wh - rows) / 2;
                         Sk.Glyph(ctx, "calendar.badge.checkmark", 12, new Vector2(ww / 2 - row / 2 + 7, rowY), W(.45f));
                         Sk.Text(ctx, none, 11.5f, Weight.Regular,
-                            new Vector2(ww / 2 - row / 2 + Inset, rowY - measured.Y / 2), W(.45f));
+                            new Vector2(ww / 2 - row / 2 + 20, rowY - measured.Y / 2), W(.45f));
                         break;
                     }
                     float y = rows;
@@ -144,7 +144,7 @@ public sealed partial class IslandView
                     // line, e.g. five events show three rows and "2 more".
                     foreach (var ev in events.Take(3))
                     {
-                        Sketch.FillRound(ctx, Sketch.R(0, y, 3, TaskPitch), 1.5f,
+                        Sketch.FillRound(ctx, Sketch.R(0, y, 3, 24), 1.5f,
                             Sketch.Hex(ev.Color));
                         Sk.Text(ctx, ev.Title, 11.5f, Weight.Medium, new Vector2(9, y - 1), W(1));
                         var time = ev.AllDay ? Strings.Get("M9.Calendar.AllDay")
@@ -166,7 +166,7 @@ public sealed partial class IslandView
                          () => Ask("calendar.today")));
 
         // The days under the title: tap one to slide the carousel to it.
-        var timeStrip = y0 + Inset + 8;
+        var timeStrip = y0 + 20 + 8;
         for (int offset = -4; offset <= 4; offset++)
         {
             // The selected day gets no hit box, as tapping it would move the carousel nowhere.
@@ -230,7 +230,7 @@ public sealed partial class IslandView
 
         bool expired = kind == TrialNoticeKind.Over;
         float k = K, W = (float)size.Width, H = (float)size.Height;
-        float Pad = Inset * k, Em = NoticePillPad * k, Row = Inset * k, Btn = 22 * k;
+        float Pad = Inset * k, Em = NoticePillPad * k, Row = 20 * k, Btn = 22 * k;
         // The close button is centred on the title row, inset 12 from the right edge.
         float bx = W - 12 * k - Btn, by = Em + Row / 2 - Btn / 2;
 
@@ -394,7 +394,7 @@ public sealed partial class IslandView
         Windows.UI.Composition.ContainerVisual l, Needle.Island.Size size)
     {
         float k = K, W = (float)size.Width, H = (float)size.Height;
-        float Pad = Inset * k, Em = NoticePillPad * k, Row = Inset * k;
+        float Pad = Inset * k, Em = NoticePillPad * k, Row = 20 * k;
 
         var ghost = SaleGhost(k, out float ghostW);
         Put(l, ghost, W - NoticePillPad * k - ghostW, -8 * k);

@@ -223,10 +223,10 @@ public sealed partial class IslandView
             var wash = on ? new Color4(M9Art.Accent.R, M9Art.Accent.G, M9Art.Accent.B, 0.15f) : W(0.04f);
             Sketch.FillRound(ctx, box, 16, wash);
             Dashed(ctx, box, 16, on ? M9Art.Accent : W(0.2f), 1.5f, 6, 5);
-            var glyph = TaskPitch;
+            var glyph = 24f;
             var content = glyph * 1.2f + 8 + size.Y;
             var topAt = h / 2 - content / 2; // both lines centred together
-            Sk.Glyph(ctx, sf, TaskPitch, new Vector2(w / 2, topAt + glyph * 0.6f), frame);
+            Sk.Glyph(ctx, sf, 24, new Vector2(w / 2, topAt + glyph * 0.6f), frame);
             Sk.Text(ctx, title, 12, Weight.Semibold, new Vector2(w / 2 - size.X / 2, topAt + glyph * 1.2f + 8), frame);
         });
         // Scaling about the centre makes the active zone grow evenly in place instead of from its
@@ -258,14 +258,14 @@ public sealed partial class IslandView
             return;
         var n = count.ToString(CultureInfo.CurrentCulture);
         var size = Sk.Measure(n, 11.5f, Weight.Bold);
-        // The pill is TaskPitch for the glyph, then the digits, then 8 of right padding. The
-        // digits start at TaskPitch.
-        var pillW = TaskPitch + size.X + 8;
+        // The pill is 24 for the glyph, then the digits, then 8 of right padding. The
+        // digits start at 24.
+        var pillW = 24 + size.X + 8;
         Picture(l, w - right - pillW, nh / 2f - 11, new Vector2(pillW, 22), ctx =>
         {
             Sketch.FillRound(ctx, Sketch.R(0, 0, pillW, 22), 11, M9Art.Accent);
             Sk.Glyph(ctx, "tray.full.fill", 10, new Vector2(14, 11), W(1));
-            Sk.Text(ctx, n, 11.5f, Weight.Bold, new Vector2(TaskPitch, 11 - size.Y / 2), W(1), default, true);
+            Sk.Text(ctx, n, 11.5f, Weight.Bold, new Vector2(24, 11 - size.Y / 2), W(1), default, true);
         });
         hits.Add(new Hit("ley.count", new Rect(w - right - pillW, nh / 2 - 11, pillW, 22), () => Ask("big.ley")));
     }

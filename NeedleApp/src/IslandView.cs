@@ -207,7 +207,7 @@ public sealed partial class IslandView
         var size = Sk.Measure(text, 11, Weight.Semibold, FontDesign.Default);
         var h = 28 + size.Y;
         var top = d / 2 - h / 2;
-        Sk.Glyph(ctx, noAccess ? "video.slash" : "web.camera", Inset, new(d / 2, top + 12), W(0.55f));
+        Sk.Glyph(ctx, noAccess ? "video.slash" : "web.camera", 20, new(d / 2, top + 12), W(0.55f));
         Sk.Text(ctx, text, 11, Weight.Semibold, new(d / 2 - size.X / 2, top + 28), W(0.55f), FontDesign.Default, false, 0);
     });
 
