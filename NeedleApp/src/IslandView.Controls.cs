@@ -417,7 +417,7 @@ public sealed partial class IslandView
             lineWidth = w - 2 * artInset - wl - wr - 8 * ls;
             float lineH = 4.5f * ls;
 
-            lineTrack = LiveCapsule(Painter.White(MirrorFade), lineH);
+            lineTrack = LiveCapsule(Painter.White(0.25), lineH);
             lineTrack.Size = new Vector2(lineWidth, lineH);
             lineTrack.AnchorPoint = new Vector2(0, 0.5f);
             Put(b, lineTrack, left, lineY);
@@ -472,7 +472,7 @@ public sealed partial class IslandView
             cell.Opacity = lit ? 1f : .85f;
             return cell;
         }
-        return paint.Glyph(state.CurrentSymbol, OutputGlyph(state.CurrentSymbol, 18 * t, LineU), Painter.White(lit ? 1 : .75), o);
+        return paint.Glyph(state.CurrentSymbol, OutputGlyph(state.CurrentSymbol, 18 * t, 1.3f), Painter.White(lit ? 1 : .75), o);
     }
 
     /// <summary><paramref name="w"/> is the player width — a device name must
@@ -549,7 +549,7 @@ public sealed partial class IslandView
         ContainerVisual slide = c.CreateContainerVisual();
         slide.Size = new Vector2(volumeW, barH);
         slide.Opacity = mute;
-        volumeTrack = LiveCapsule(Painter.White(MirrorFade), 3 * volumeU);
+        volumeTrack = LiveCapsule(Painter.White(0.25), 3 * volumeU);
         volumeFill = LiveCapsule(Painter.White(.9), 3 * volumeU);
         slide.Children.InsertAtTop(volumeTrack);
         slide.Children.InsertAtTop(volumeFill);
@@ -669,7 +669,7 @@ public sealed partial class IslandView
 
         float sliderX = listW - w;
         float sliderY = y + rowH / 2 - appThick / 2;
-        SpriteVisual back = paint.Capsule(new Vector2(w, appThick), Painter.White(MirrorFade));
+        SpriteVisual back = paint.Capsule(new Vector2(w, appThick), Painter.White(0.25));
         back.Offset = new Vector3(sliderX, sliderY, 0);
         list.Children.InsertAtTop(back);
         SpriteVisual fill = LiveCapsule(Painter.White(1), appThick);

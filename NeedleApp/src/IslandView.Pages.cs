@@ -143,7 +143,7 @@ public sealed partial class IslandView
 			}
 			if (started || finished)
 				paint.Glyph("arrow.counterclockwise", u, tint, strokeWidth: 1);
-			paint.Glyph("gearshape.fill", u, Painter.White(MirrorFade));
+			paint.Glyph("gearshape.fill", u, Painter.White(0.25));
 		});
 		// Area offsets page-local units to absolute coordinates and scales by u. Scale applies the
 		// same to TimerLayout's unscaled rects.
@@ -304,7 +304,7 @@ public sealed partial class IslandView
 	{
 		Vector2 art = new(32, 25);
 		HeadphonesArt(l, hp, 26, nh / 2, art);
-		BatteryRing(l, hp.Battery, w - 13 - 9, nh / 2, 15.5f, RingGap);
+		BatteryRing(l, hp.Battery, w - 13 - 9, nh / 2, 15.5f, 2.5f);
 	}
 
 	private void HeadphonesPanel(ContainerVisual l, HeadphonesInfo hp, float w, float nh)
@@ -371,7 +371,7 @@ public sealed partial class IslandView
 		ContainerVisual clip = c.CreateContainerVisual();
 		clip.Size = new(volumeW, height);
 		clip.Opacity = volumeOpacity;
-		volumeTrack = LiveCapsule(Painter.White(MirrorFade), 3 * volumeU);
+		volumeTrack = LiveCapsule(Painter.White(0.25), 3 * volumeU);
 		volumeFill = LiveCapsule(Painter.White(.9), 3 * volumeU);
 		clip.Children.InsertAtTop(volumeTrack);
 		clip.Children.InsertAtTop(volumeFill);
