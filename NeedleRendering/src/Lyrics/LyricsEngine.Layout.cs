@@ -245,7 +245,7 @@ public sealed partial class LyricsEngine : IDisposable
         var pastInk = Rgb(scene.Inks.Past);
         var nextInk = Rgb(scene.Inks.Next);
         float centre = h * (float)scene.Centre;
-        float waiting = scene.Backdrop is LyricsBackdrop.Cover ? WallGive : 0.30f;
+        float waiting = scene.Backdrop is LyricsBackdrop.Cover ? 0.4f : 0.30f;
         int shown = clock.Index;
         BreathPlan plan = null, before = null, after = null;
         if (shown >= 0)
@@ -432,7 +432,7 @@ public sealed partial class LyricsEngine : IDisposable
                 float thick = blue[i];
                 float held = wake[i];
                 var fill = Mix(Mix(next, past, held), now, thick);
-                float fill2 = WallGive + 0.34f * held;
+                float fill2 = 0.4f + 0.34f * held;
                 float darkness = waiting + (fill2 + (1f - fill2) * thick - waiting) * focus;
                 float mass = onWhite ? 0f : thick * (0.08f + 0.22f * glow[i]);
                 float bed = MathF.Min(shadow * (LinesColumnGap - 0.45f * thick), 0.9f);
@@ -509,7 +509,7 @@ public sealed partial class LyricsEngine : IDisposable
     private static float BreathHeavy(float seconds) => BreathSmooth(0.14f, 0.95f, seconds);
 
     // How much wider a word grows, more the longer it was given.
-    private static float BreathWide(float seconds) => RevealSizeOfHeight * BreathSmooth(WallGive, SlotPitch, seconds);
+    private static float BreathWide(float seconds) => RevealSizeOfHeight * BreathSmooth(0.4f, SlotPitch, seconds);
 
     // The weight a word peaks at, more the longer it was given.
     private static float BreathPeak(LyricWord word) => 560f + 340f * BreathHeavy((float)Math.Max(word.End - word.Start, TunnelShutter));

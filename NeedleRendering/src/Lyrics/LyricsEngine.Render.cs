@@ -31,7 +31,7 @@ public sealed partial class LyricsEngine : IDisposable
         Vector3 now = Rgb(scene.Inks.Now);
         Vector3 past = Rgb(scene.Inks.Past);
         float areaW = width * (0.55f + 0.5f * scene.Scatter);
-        float areaH = height * WallGive;
+        float areaH = height * 0.4f;
         float unit = MathF.Max(height * 0.00055f, 0.7f);
         var m = new MetroMapScope { scene = scene, map = map, output = output, width = width, height = height, areaW = areaW, areaH = areaH, unit = unit, fading = fading };
 

@@ -105,7 +105,7 @@ public sealed partial class LyricsEngine : IDisposable
 			float u = since / turn;
 			// Slides aside and up as it leaves, with a sway side to side.
 			Vector2 slide = new Vector2(
-					WallGive + 1.0f * PtRandom(w.word.Id, g.i, 12) + (PtRandom(w.word.Id, g.i, 13) - 0.5f) * 1f,
+					0.4f + 1.0f * PtRandom(w.word.Id, g.i, 12) + (PtRandom(w.word.Id, g.i, 13) - 0.5f) * 1f,
 					-(1f + 1.6f * PtRandom(w.word.Id, g.i, 14)))
 				* p.size * since * (0.6f + 0.9f * since);
 			// The sway terms subtract their values at since = 0, so the slide starts at zero

@@ -160,7 +160,7 @@ public sealed partial class LyricsEngine : IDisposable
 			// are pushed out by the bow, the second one by only 55% of it.
 			var center = inverse * inverse * inverse * oldCenter + 3 * inverse * inverse * curve * (targetCenter + bow) + 3 * inverse * curve * curve * (targetCenter + bow * 0.55f) + curve * curve * curve * targetCenter;
 			var size = from.Size + (home.Size - from.Size) * (1 - MathF.Pow(1 - flying, 3));
-			var spin = (direction < 0.5f ? -1 : 1) * (WallGive + 0.9f * fanned) * strength * (1 - curve * 0.6f);
+			var spin = (direction < 0.5f ? -1 : 1) * (0.4f + 0.9f * fanned) * strength * (1 - curve * 0.6f);
 			var angle = from.Angle + (home.Angle - from.Angle) * curve + spin;
 			var turning = (lift < 0.5f ? -1 : 1) * (0.35f + 0.6f * vein) * strength;
 			var tilt = MathF.Abs(MathF.Cos(turning));
@@ -174,10 +174,10 @@ public sealed partial class LyricsEngine : IDisposable
 			var into = t - delay - 0.22f;
 			var arrived = MathF.Min(t / 0.02f, 1);
 			var live = 1f - Smooth(0.08f, 0.16f, into);
-			var ambient = into < 0 ? arrived * (0.5f + 0.2f * MathF.Min(flying / 0.15f, 1)) + flash * WallGive
+			var ambient = into < 0 ? arrived * (0.5f + 0.2f * MathF.Min(flying / 0.15f, 1)) + flash * 0.4f
 				: MathF.Exp(-into / 0.064f) * live;
 			var shine = into < 0 ? arrived * 0.45f : -0.5f;
-			var shown_shadow = into < 0 ? 0f : shadow * WallGive;
+			var shown_shadow = into < 0 ? 0f : shadow * 0.4f;
 			var glow = into < 0 | onWhite ? 0f : MathF.Exp(-into / 0.07f) * 0.55f * live;
 			var gather = ShardDraw(glyph, cut, center, size, angle, tilt, shown, ShatterEdge(ink, onWhite), alpha, MathF.Min(ambient, 1), shine, shown_shadow);
 			gather.Glow = glow;
@@ -260,7 +260,7 @@ public sealed partial class LyricsEngine : IDisposable
 			var offset = new Vector2((Seeded(seed, random + 2) - 0.5f) * 0.3f * squash, middleY + (Seeded(seed, random + 3) - 0.5f) * 0.6f * halfHeight);
 			var cutX = offset.X * MathF.Cos(rotation) + offset.Y * MathF.Sin(rotation);
 			var vertical = along + MathF.PI / 2 + (Seeded(seed, random + 4) - 0.5f) * 0.5f; // 横切面
-			var wallAt = new Vector2((Seeded(seed, random + 5) - 0.5f) * WallGive * squash, middleY);
+			var wallAt = new Vector2((Seeded(seed, random + 5) - 0.5f) * 0.4f * squash, middleY);
 			var cutY = wallAt.X * MathF.Cos(vertical) + wallAt.Y * MathF.Sin(vertical);
 			// Keeping each side of the two cuts gives up to four quarter shards per column.
 			// Flipping a side means turning the normal by π and negating the offset.

@@ -640,7 +640,7 @@ public sealed partial class LyricsEngine : IDisposable
             float amp = SplitOut((float)(lead / SlotSetDelay));
             float strength = SplitSmooth(0f, 0.02f, (float)lead) * (1f - SplitSmooth(PtFlashFade, 0.28f, (float)lead)) * cur;
             if (strength <= 0.003f) continue;
-            float length = reach * (dir == 0 ? 0.5f : 0.6f) * (1f - WallGive * amp);
+            float length = reach * (dir == 0 ? 0.5f : 0.6f) * (1f - 0.4f * amp);
             if (dir == 0)
             {
                 SplitStreak(cx - reach * amp, strength, length);

@@ -294,7 +294,7 @@ public sealed partial class LyricsEngine : IDisposable
         /// The side text shrinks more as more words gather beside the main word; one, two and three
         /// or more words each get their own scale.
         /// </summary>
-        public static float Scale(int n) => n <= 1 ? WallGive : n == 2 ? 0.33f : CollagePerspective;
+        public static float Scale(int n) => n <= 1 ? 0.4f : n == 2 ? 0.33f : CollagePerspective;
 
         /// <summary>
         /// An empty side takes no width; otherwise the scaled ink width is padded by a fixed 0.07.

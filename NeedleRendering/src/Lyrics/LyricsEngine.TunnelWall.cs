@@ -68,7 +68,7 @@ public sealed unsafe partial class LyricsEngine : IDisposable
 		// The periods of 47, 29.3, 61, 37.7 and 43.1 share no simple ratio, so the combined motion
 		// takes a long time to repeat visibly.
 		float spin=0.36f*MathF.Sin(TunnelPhase(t, 47d))+0.17f*MathF.Sin(TunnelPhase(t, 29.3d)+2.1f);
-		float bear=TunnelPhase(t, 61d)+0.7f*MathF.Sin(TunnelPhase(t, 37.7d)+WallGive);
+		float bear=TunnelPhase(t, 61d)+0.7f*MathF.Sin(TunnelPhase(t, 37.7d)+0.4f);
 		// The bend's amplitude stays between 0.075*0.24 and 0.075*1.0, so the tunnel never sits
 		// quite straight.
 		float amp=0.075f*(0.62f+0.38f*MathF.Sin(TunnelPhase(t, 43.1d)+1f));
@@ -231,7 +231,7 @@ public sealed unsafe partial class LyricsEngine : IDisposable
 			if(rim-growth-bleed<reach&&away>0f)
 			{
 				float carries=opacity*away
-					*(cutout ? WallGive : 0.34f+0.3f*it)*(bleed+0.8f)/(bleed+growth+0.8f);
+					*(cutout ? 0.4f : 0.34f+0.3f*it)*(bleed+0.8f)/(bleed+growth+0.8f);
 				float spilt=2.2f*pixel*MathF.Min(near, 2.5f);
 				Vector3 seam=Mix(ink, past, 0.3f);
 				// The angle is brought into minus pi to pi for the effect's arc gap.

@@ -487,7 +487,7 @@ public sealed partial class LyricsEngine : IDisposable
             // Slopes bend with the 45-degree tangent, columns with MetroBendRadius, and the bend
             // sits at least half the previous name width past the start.
             float radius = shape == MetroShape.Slope ? a.tangent45 : MetroBendRadius;
-            Vector2 bend = a.start + new Vector2(MathF.Max(a.before / 2f + (shape == MetroShape.Slope ? WallGive : 0.75f), radius + 0.5f), 0f);
+            Vector2 bend = a.start + new Vector2(MathF.Max(a.before / 2f + (shape == MetroShape.Slope ? 0.4f : 0.75f), radius + 0.5f), 0f);
             attempt.Corners.Add(bend);
             first = bend + dir * (shape == MetroShape.Slope ? 0.95f : 2.05f);
         }
@@ -513,12 +513,12 @@ public sealed partial class LyricsEngine : IDisposable
     static (Vector2 min, Vector2 max) Reach(int from, int through, ref MetroRouteScope a)
     {
         Vector2 min = new(float.MaxValue), max = new(float.MinValue);
-        // The first stop also reserves WallGive around the route start so the junction stays in
+        // The first stop also reserves 0.4 around the route start so the junction stays in
         // the fit.
         if (from == 0)
         {
-            min = Vector2.Min(min, a.start - new Vector2(WallGive));
-            max = Vector2.Max(max, a.start + new Vector2(WallGive));
+            min = Vector2.Min(min, a.start - new Vector2(0.4f));
+            max = Vector2.Max(max, a.start + new Vector2(0.4f));
         }
         for (int i = from; i <= through; i++)
         {
