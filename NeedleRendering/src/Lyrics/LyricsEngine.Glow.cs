@@ -288,7 +288,7 @@ public sealed partial class LyricsEngine
         float inside = 0, outside = chroma;
         // Zero chroma is grey at the same lightness, so the search starts from a point treated as
         // inside.
-        for (var step = 0; step < CollagePage; step++)
+        for (var step = 0; step < 12; step++)
         {
             var mid = (inside + outside) / 2;
             if (Inside(GlowOkLinear(At(mid)))) inside = mid; else outside = mid;

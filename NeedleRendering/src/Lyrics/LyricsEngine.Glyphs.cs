@@ -457,9 +457,9 @@ public sealed partial class LyricsEngine : IDisposable
             var word = words[i];
             bool newLine = i == 0 || word.Line != words[i - 1].Line;
             bool pause = i > 0 && word.Start - words[i - 1].End > 1.8;
-            // A new line starts a group only once the group holds `CollagePage` words; a pause
+            // A new line starts a group only once the group holds 12 words; a pause
             // over 1.8 s or 20 words always starts one.
-            if ((i == 0 || newLine && group.Count >= CollagePage) || pause || group.Count >= 20) { map.GroupStart.Add(i); group.Clear(); }
+            if ((i == 0 || newLine && group.Count >= 12) || pause || group.Count >= 20) { map.GroupStart.Add(i); group.Clear(); }
             map.Group.Add(map.GroupStart.Count - 1);
             map.Big.Add((i + 1 == words.Count || words[i + 1].Line != word.Line) && CodeLine.Length(word.Text) >= 3);
             (int X, int Y) cell = (4, 1);

@@ -62,7 +62,7 @@ public sealed partial class LyricsEngine : IDisposable
 		var halfSize = new Vector2(inked.Z * g.Half.X, inked.W * g.Half.Y);
 		// A hard shatter puts the impact 1.25 half-heights below the inked centre, so shards burst
 		// up and outwards. A gentle one keeps the impact near the centre.
-		var impact = new Vector2((inked.X + inked.Z / 2 - 0.5f) * 2 * g.Half.X, (inked.Y + inked.W / 2 - 0.5f) * 2 * g.Half.Y) + new Vector2((Seeded(seed, 11) - 0.5f) * 0.6f * halfSize.X, gentle ? (Seeded(seed, CollagePage) - 0.5f) * 0.5f * halfSize.Y : 1.25f * halfSize.Y);
+		var impact = new Vector2((inked.X + inked.Z / 2 - 0.5f) * 2 * g.Half.X, (inked.Y + inked.W / 2 - 0.5f) * 2 * g.Half.Y) + new Vector2((Seeded(seed, 11) - 0.5f) * 0.6f * halfSize.X, gentle ? (Seeded(seed, 12) - 0.5f) * 0.5f * halfSize.Y : 1.25f * halfSize.Y);
 		var cuts = ShatterCut(g, seed, impact);
 		var settle = gentle ? PtFlashFade : 0.05f;
 		// Motion starts only once t passes the settle delay. The fade-in reaches full strength at

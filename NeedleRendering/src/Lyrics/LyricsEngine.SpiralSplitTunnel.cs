@@ -128,7 +128,7 @@ public sealed partial class LyricsEngine : IDisposable
                 float right = col + band.Width * s / 2f + s * 0.5f;
                 // The band's coverage eases from zero at its rim to full at its right edge,
                 // weighted by its alpha; bands still entering (at below 1) are left out.
-                held = MathF.Max(held, SpiralSmooth(right + s * PosterRim, right, v) * MathF.Min(1f, alpha / CollagePerspective));
+                held = MathF.Max(held, SpiralSmooth(right + s * 1.5f, right, v) * MathF.Min(1f, alpha / CollagePerspective));
             }
             return held;
         }
@@ -450,9 +450,9 @@ public sealed partial class LyricsEngine : IDisposable
 
         // The earliest card still moving.
         int oldest = k + 1;
-        // Walk back at most CollagePage words and stop at the first card that has settled; with
+        // Walk back at most 12 words and stop at the first card that has settled; with
         // none moving, oldest stays at k + 1.
-        for (int j = k; j >= 0 && j > k - CollagePage; j--) { if (pos - words[j].Start >= SplitSettle) break; oldest = j; }
+        for (int j = k; j >= 0 && j > k - 12; j--) { if (pos - words[j].Start >= SplitSettle) break; oldest = j; }
         // The card's size glides from the earliest card in motion to the newest.
         int sample = Math.Max(k, 0);
         float h1 = SplitWidth(sample), h2 = SplitHeight(sample);
@@ -565,7 +565,7 @@ public sealed partial class LyricsEngine : IDisposable
         float sworn = MathF.Max(cur, curHeld);
         if (shadow > 0f) SplitRule(cx - reach, cx + reach, Vector3.Zero, 0.45f * sworn, unitLine * SlotPitch, unitLine * 4f, false);
         SplitRule(cx - reach, cx + reach, Mix(now, hotInk, sf), (0.5f + 0.5f * sf) * sworn,
-            unitLine * (1f + (onWhite ? 0.6f : CollagePerspective) * sf), unitLine * (onWhite ? 1f : PosterRim + 5f * sf), false);
+            unitLine * (1f + (onWhite ? 0.6f : CollagePerspective) * sf), unitLine * (onWhite ? 1f : 1.5f + 5f * sf), false);
         if (k >= 0)
         {
             float halfWidth = h1 / 2f + side;
@@ -612,8 +612,8 @@ public sealed partial class LyricsEngine : IDisposable
                         from = MathF.Max(seam + MathF.Max(-offset.Y, 0f) / tallness - pixel, 0f);
                         to = 1f;
                     }
-                    // A slice thinner than PosterRim pixels is skipped.
-                    if (to - from <= pixel * PosterRim) continue;
+                    // A slice thinner than 1.5 pixels is skipped.
+                    if (to - from <= pixel * 1.5f) continue;
                     float moving = SplitClamp(MathF.Abs(offset.Y) / (size * 0.08f) + MathF.Abs(offset.X) / (size * 0.08f));
                     var clip = frame;
                     // Each half is clipped at its own eyelid edge, with half a pixel of overlap.

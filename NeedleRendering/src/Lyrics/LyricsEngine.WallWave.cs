@@ -141,7 +141,7 @@ public sealed partial class LyricsEngine : IDisposable
             float sigma = fontSize * 0.16f / 2;
             // The halo is blurred at a lower resolution. The step grows with sigma and stays
             // between 1 and 4, so wide halos cost less to blur.
-            int step = Math.Clamp((int)(sigma / PosterRim), 1, 4);
+            int step = Math.Clamp((int)(sigma / 1.5f), 1, 4);
             int blurWidth = (width + step - 1) / step;
             int blurHeight = (height + step - 1) / step;
             if (halo)

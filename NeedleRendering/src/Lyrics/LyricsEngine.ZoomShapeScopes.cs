@@ -587,9 +587,9 @@ public sealed partial class LyricsEngine : IDisposable
     }
     static Vector2 CloudSpot(ref PrimitiveArgs a, ref WordArgs b, ref GoldenArgs c, ref CloudArgs d)
     {
-        // Distance lies between 0.2 and 1.2 spreads, pushed toward the rim by PosterRim; half the
+        // Distance lies between 0.2 and 1.2 spreads, pushed toward the rim by the power 1.5; half the
         // glyphs turn one way and half the other.
-        float distance = (0.2f + 1f * MathF.Pow(PtRandom(b.word.Id, c.i, 3), PosterRim)) * a.spread;
+        float distance = (0.2f + 1f * MathF.Pow(PtRandom(b.word.Id, c.i, 3), 1.5f)) * a.spread;
         float angle = PtRandom(b.word.Id, c.i, 4) * MathF.PI * 2f + (PtRandom(b.word.Id, c.i, 6) < 0.5f ? a.time.Turn : -a.time.Turn);
         float scale = 1f + 0.14f * MathF.Sin(a.time.Breath * (1 + (int)(PtRandom(b.word.Id, c.i, 7) * 2f)) + PtRandom(b.word.Id, c.i, 8) * MathF.PI * 2f);
         // The vertical offset is flattened by 0.7 relative to the horizontal SlotPitch scale.
