@@ -173,9 +173,9 @@ public static class DesktopLayout
     public static double ArmAngle(double radius)
     {
         var t = 0d;
-        // The search stops at ArmFrameWidth, 90, used here as a bound in degrees; if the arm never
+        // The search stops at 90, used here as a bound in degrees; if the arm never
         // reaches the radius, about 90 is returned.
-        for (; t < ArmFrameWidth; t += 0.05)
+        for (; t < 90; t += 0.05)
         {
             var a = t * Math.PI / 180;
             var qx = Pivot.X - ArmLength * Math.Sin(a);
@@ -259,7 +259,7 @@ public static class DesktopLayout
         var s = Scale(width, height);
         var side = (lyrics ? 300 : 360) * s;
         var centerX = lyrics ? width / 2 - 315 * s : width / 2;
-        var centerY = lyrics ? height / 2 - 56 * s : height / 2 - LabelRadius * s;
+        var centerY = lyrics ? height / 2 - 56 * s : height / 2 - 62 * s;
         return new SceneRect(centerX - side / 2, centerY - side / 2, side, side);
     }
 

@@ -120,11 +120,11 @@ internal static class MondLetters
         }
         var (mEnd, mSeam) = Knife(P(0.9, 1), Down, Right);
         yield return ('M', 0.9, [S(P(diagonal, 0), level, mSeam, L((diagonal + join) / 2, 0.72), L(join, 0), L(mEnd))]);
-        const double height = Tracking - H;
-        var (nEnd, nSeam) = Knife(P(Tracking, 0), Up, Right);
+        const double height = 0.75 - H;
+        var (nEnd, nSeam) = Knife(P(0.75, 0), Up, Right);
         // The diagonal starts at the top where its left edge reaches x 0, so it does not overhang
         // the box.
-        yield return ('N', Tracking, [S(Edge(P(height, 1), 0, 0, -1), level, nSeam, L(height, 1),
+        yield return ('N', 0.75, [S(Edge(P(height, 1), 0, 0, -1), level, nSeam, L(height, 1),
             L(nEnd))]);
         const double arc = 0.43;
         // A closed ring of two half circles, so it has no end cuts.
