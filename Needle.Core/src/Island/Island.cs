@@ -57,7 +57,7 @@ public static class Island
 	/// <summary>The caption island's width: wide enough for its row, no
 	/// wider than the open island.</summary>
 	public static double CaptionIslandWidth(double notchWidth, double row)
-		=> Math.Max(notchWidth + NotificationHeight, Math.Min(row + 32, OpenWidth));
+		=> Math.Max(notchWidth + 76, Math.Min(row + 32, OpenWidth));
 
 	/// <summary>How long the island waits before closing, longer once open.</summary>
 	public static TimeSpan CloseAfter(bool open) => open ? OpenCloseDelay : CloseDelay;
@@ -80,13 +80,13 @@ public static class Island
 		var s = ClampScale(scale);
 		// Open modes are at least 345 wide at 100% and wider at larger scales, and never narrower
 		// than the notch plus room for the icon and wings.
-		var open = Math.Max(w + NotificationHeight + NotificationIcon, OpenWidth * s);
+		var open = Math.Max(w + 76 + NotificationIcon, OpenWidth * s);
 		return mode switch
 		{
 			IslandMode.Closed when bare => notch,
 			IslandMode.Peek when bare => new Size(w + 26, h + 3.5),
 			IslandMode.Closed or IslandMode.Lock or IslandMode.Headphones or IslandMode.Weather
-				=> new Size(w + NotificationHeight, h),
+				=> new Size(w + 76, h),
 			IslandMode.Peek or IslandMode.HeadphonesPeek or IslandMode.WeatherPeek => new Size(w + 90, h + 3.5),
 			IslandMode.Big => BigSize(notch, bigTab),
 			IslandMode.HeadphonesOpen => new Size(open, h + HeadphonesHeight * s),
@@ -160,7 +160,7 @@ public static class Island
 			IslandMode.Peek or IslandMode.HeadphonesPeek or IslandMode.WeatherPeek => 13,
 			IslandMode.Player or IslandMode.HeadphonesOpen or IslandMode.WeatherOpen or IslandMode.TimerOpen
 				or IslandMode.NotesOpen or IslandMode.Level or IslandMode.Notice or IslandMode.Notification
-				=> Math.Min(28, Math.Max(20, LevelInset * ClampScale(scale))),
+				=> Math.Min(28, Math.Max(20, 24 * ClampScale(scale))),
 			IslandMode.Big => 26,
 			IslandMode.Device or IslandMode.Hud => 12,
 			_ => throw new ArgumentOutOfRangeException(nameof(mode)),

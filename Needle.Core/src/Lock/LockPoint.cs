@@ -60,7 +60,7 @@ public static class LockLayout
   public static LockPoint SlotWhenEnlarged => new(Cx + (CoverCenter.X - Cx) * CardScale,
     CardTop + CardDrop + (CoverCenter.Y - CardTop) * CardScale);
   // The lyrics card sits right below the lyrics cover.
-  public static double LyricsCardTop => LyricsCoverCenter.Y + LyricsCover / 2 + CardCorner;
+  public static double LyricsCardTop => LyricsCoverCenter.Y + LyricsCover / 2 + 19;
   public static LockPoint SlotWhenLyrics => new(LyricsColumnX + (CoverCenter.X - Cx) * LyricsCardScale,
     LyricsCardTop + (CoverCenter.Y - CardTop) * LyricsCardScale);
   public static double LyricsTop => LyricsCoverCenter.Y - LyricsCover / 2;
@@ -73,9 +73,9 @@ public static class LockLayout
   public static readonly LockPoint LyricsCoverCenter = new(LyricsColumnX, 171.5);
   public static readonly LockPoint BigCoverCenter = new(Cx, 172);
   /// <summary>
-  /// Pinned 44 in from the right edge and ClockGap up from the bottom, at (956, 394).
+  /// Pinned 44 in from the right edge and 30 up from the bottom, at (956, 394).
   /// </summary>
-  public static LockPoint StageCoverCenter => new(Window.Width - 44, Window.Height - ClockGap);
+  public static LockPoint StageCoverCenter => new(Window.Width - 44, Window.Height - 30);
 
   public static readonly (double, double, double, double) Ease = (0.32, 0.72, 0, 1);
 
