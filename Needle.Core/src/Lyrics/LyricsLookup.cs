@@ -331,9 +331,9 @@ public sealed partial class LyricsLookup
                     return new Reply(Answer.Failed);
                 why = Describe(e);
                 told = false;
-                // After a transport error the host is quiet for 1.5 to 1.95 s (SameStart times
+                // After a transport error the host is quiet for 1.5 to 1.95 s (1.5 times
                 // Jitter), which the second attempt then sleeps through.
-                Quiet(host, TimeSpan.FromSeconds(SameStart * Jitter()));
+                Quiet(host, TimeSpan.FromSeconds(1.5 * Jitter()));
                 continue;
             }
 
@@ -408,7 +408,7 @@ public sealed partial class LyricsLookup
                 }
                 why = Describe(response);
                 told = false;
-                Quiet(host, TimeSpan.FromSeconds(SameStart * Jitter()));
+                Quiet(host, TimeSpan.FromSeconds(1.5 * Jitter()));
             }
         }
 

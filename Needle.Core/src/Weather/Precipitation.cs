@@ -194,7 +194,7 @@ public static class WeatherParticles
                 cycle,
                 size,
                 1 + 1.2 * f,
-                Slant + 0.38 * f,
+                0.20 + 0.38 * f,
                 0, 0, 0));
         }
 
