@@ -144,7 +144,7 @@ sealed class ChoiceTiles : Grid
         Opacity = 0
       };
 
-      tick = Kit.Icon("checkmark.circle.fill", size: Corner, color: new SolidColorBrush(look.Accent));
+      tick = Kit.Icon("checkmark.circle.fill", size: 12, color: new SolidColorBrush(look.Accent));
       tick.HorizontalAlignment = HorizontalAlignment.Right;
       tick.VerticalAlignment = VerticalAlignment.Top;
       tick.Margin = new(0, 5, 6, 0);

@@ -330,9 +330,9 @@ public sealed class StyleTiles : Panel
 				},
 			};
 			this.padlockShown = padlockShown;
-			this.name = Kit.Text(choice.Label, StyleTiles.Corner, Kit.Regular, nameInk, wrap: false);
+			this.name = Kit.Text(choice.Label, 11, Kit.Regular, nameInk, wrap: false);
 			name.HorizontalAlignment = HorizontalAlignment.Center;
-			var nameBold = Kit.Text(choice.Label, StyleTiles.Corner, Kit.Semibold, nameInk, wrap: false);
+			var nameBold = Kit.Text(choice.Label, 11, Kit.Semibold, nameInk, wrap: false);
 			// an invisible bold copy holds the width, so the label does not move when its weight changes
 			nameBold.Opacity = 0;
 			nameBold.HorizontalAlignment = HorizontalAlignment.Center;
