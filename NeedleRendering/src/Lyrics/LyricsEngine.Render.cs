@@ -83,7 +83,7 @@ public sealed partial class LyricsEngine : IDisposable
             float restAlpha = big ? RevealPastAlphaOverPicture : 0.7f;
             float alpha = (isCurrent ? MathF.Min(since / 0.05f, 1f) : 1f + (restAlpha - 1f) * settle) * fading;
             float phase = Seeded(index, 11) * 6.28f;
-            float speed = SlotPitch + Seeded(index, 12) * 1.4f;
+            float speed = 1.3f + Seeded(index, 12) * 1.4f;
             float twinkle = 0.5f + 0.5f * MathF.Sin((float)scene.Time * speed + phase);
             float burst = isCurrent ? MathF.Max(1f - since / 0.22f, 0f) : 0f;
             float share = isCurrent ? 0.034f : big ? 0.024f : 0.017f;
@@ -200,7 +200,7 @@ public sealed partial class LyricsEngine : IDisposable
             string symbol = scene.Pictures ? WordPictures.Symbol(word.Text) : null;
             float textWidth = UnitWidth(word.Text, Face.Word) * fontSize;
             float symbolSize = symbol == null ? 0f : fontSize * (bars ? 0.62f : TunnelIcon);
-            float symbolRoom = symbol == null ? 0f : symbolSize * (bars ? 1.22f : SlotPitch);
+            float symbolRoom = symbol == null ? 0f : symbolSize * (bars ? 1.22f : 1.3f);
             float fit = MathF.Min(1f, maxWidth / (textWidth + symbolRoom));
             float shrink = offset < 0f ? (bars ? 0.5f : 0.66f) : (bars ? 0.62f : 0.66f);
             float scale = (1f - shrink * distance) * fit;

@@ -153,7 +153,7 @@ public sealed partial class LyricsEngine : IDisposable
 			var targetCenter = home.Center + newRadial;
 			// This limits the bow for shards far from the centre, so their path does not arc
 			// wildly. The Max(…, 1) guards a centre shard against division by zero.
-			var detail = MathF.Min(1f, SlotPitch * home.Size / MathF.Max(newRadial.Length(), 1));
+			var detail = MathF.Min(1f, 1.3f * home.Size / MathF.Max(newRadial.Length(), 1));
 			var bow = newRadial * ((0.35f + 0.5f * fall) * detail) + new Vector2(vein - 0.5f, Seeded(seed, 505 + id * 7) - 0.5f) * home.Size * 0.45f;
 			var inverse = 1 - curve;
 			// This is a cubic Bézier path from the old position to home. Its two control points
@@ -199,7 +199,7 @@ public sealed partial class LyricsEngine : IDisposable
 	private static (float Glint, float Flash) ShatterFacet(float tumble, float spin, float phase)
 	{
 		var glint = 0.8f + 0.2f * MathF.Cos(2 * tumble + spin + phase * 6.283f);
-		var flash = MathF.Pow(MathF.Max(MathF.Cos(tumble * SlotPitch + spin * 0.7f + phase * 6.283f), 0), 18);
+		var flash = MathF.Pow(MathF.Max(MathF.Cos(tumble * 1.3f + spin * 0.7f + phase * 6.283f), 0), 18);
 		return (glint, flash);
 	}
 

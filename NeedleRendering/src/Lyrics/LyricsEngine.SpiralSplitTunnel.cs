@@ -563,7 +563,7 @@ public sealed partial class LyricsEngine : IDisposable
             }
         }
         float sworn = MathF.Max(cur, curHeld);
-        if (shadow > 0f) SplitRule(cx - reach, cx + reach, Vector3.Zero, 0.45f * sworn, unitLine * SlotPitch, unitLine * 4f, false);
+        if (shadow > 0f) SplitRule(cx - reach, cx + reach, Vector3.Zero, 0.45f * sworn, unitLine * 1.3f, unitLine * 4f, false);
         SplitRule(cx - reach, cx + reach, Mix(now, hotInk, sf), (0.5f + 0.5f * sf) * sworn,
             unitLine * (1f + (onWhite ? 0.6f : CollagePerspective) * sf), unitLine * (onWhite ? 1f : 1.5f + 5f * sf), false);
         if (k >= 0)

@@ -437,7 +437,7 @@ public sealed partial class LyricsEngine : IDisposable
         {
             // The rise grows by up to 3 with how far below row 3 the start lies, so lower starts
             // climb further back up.
-            float rise = 2f + SlotPitch * Seeded(a.line, 17) + MathF.Min(MathF.Max(a.start.Y - 3f, 0f), 3f);
+            float rise = 2f + 1.3f * Seeded(a.line, 17) + MathF.Min(MathF.Max(a.start.Y - 3f, 0f), 3f);
             Vector2 corner = a.start + new Vector2(rise, -rise);
             attempt.Corners.Add(corner);
             x = corner.X + MathF.Max(a.tangent45 + 0.85f, BoldWidth(0, ref a) / 2f + 0.1f);
@@ -445,7 +445,7 @@ public sealed partial class LyricsEngine : IDisposable
         }
         else if (a.prevSide == 0)
         {
-            float drop = 2f + SlotPitch * Seeded(a.line, 18);
+            float drop = 2f + 1.3f * Seeded(a.line, 18);
             Vector2 bend = a.start + new Vector2(MathF.Max(a.before / 2f + 0.45f, a.tangent45 + 0.9f), 0f);
             Vector2 corner = bend + new Vector2(drop, drop);
             attempt.Corners.Add(bend);
@@ -592,8 +592,8 @@ public sealed partial class LyricsEngine : IDisposable
         float distance = (0.2f + 1f * MathF.Pow(PtRandom(b.word.Id, c.i, 3), 1.5f)) * a.spread;
         float angle = PtRandom(b.word.Id, c.i, 4) * MathF.PI * 2f + (PtRandom(b.word.Id, c.i, 6) < 0.5f ? a.time.Turn : -a.time.Turn);
         float scale = 1f + 0.14f * MathF.Sin(a.time.Breath * (1 + (int)(PtRandom(b.word.Id, c.i, 7) * 2f)) + PtRandom(b.word.Id, c.i, 8) * MathF.PI * 2f);
-        // The vertical offset is flattened by 0.7 relative to the horizontal SlotPitch scale.
-        return d.home + new Vector2(MathF.Cos(angle) * distance * SlotPitch, MathF.Sin(angle) * distance * 0.7f) * scale;
+        // The vertical offset is flattened by 0.7 relative to the horizontal 1.3 scale.
+        return d.home + new Vector2(MathF.Cos(angle) * distance * 1.3f, MathF.Sin(angle) * distance * 0.7f) * scale;
     }
 
     // What the map, caption, wave, lines, metro and poster helpers above read of their layout.
