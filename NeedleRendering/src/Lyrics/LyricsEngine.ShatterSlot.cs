@@ -92,7 +92,7 @@ public sealed partial class LyricsEngine : IDisposable
 				scale = 1f + 0.06f * turn * slid;
 				turning = (spin < 0.5f ? -1 : 1) * (0.6f + MetroLead * turn) * settling;
 				spinning = (direction < 0.5f ? -1 : 1) * (1.2f + 2.5f * lift) * settling;
-				remain = 1 - Smooth(CollagePerspective + 0.3f * vein, 0.6f + 0.3f * vein, settling);
+				remain = 1 - Smooth(0.25f + 0.3f * vein, 0.6f + 0.3f * vein, settling);
 			}
 			else
 			{

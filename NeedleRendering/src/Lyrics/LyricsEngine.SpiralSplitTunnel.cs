@@ -128,7 +128,7 @@ public sealed partial class LyricsEngine : IDisposable
                 float right = col + band.Width * s / 2f + s * 0.5f;
                 // The band's coverage eases from zero at its rim to full at its right edge,
                 // weighted by its alpha; bands still entering (at below 1) are left out.
-                held = MathF.Max(held, SpiralSmooth(right + s * 1.5f, right, v) * MathF.Min(1f, alpha / CollagePerspective));
+                held = MathF.Max(held, SpiralSmooth(right + s * 1.5f, right, v) * MathF.Min(1f, alpha / 0.25f));
             }
             return held;
         }
@@ -565,7 +565,7 @@ public sealed partial class LyricsEngine : IDisposable
         float sworn = MathF.Max(cur, curHeld);
         if (shadow > 0f) SplitRule(cx - reach, cx + reach, Vector3.Zero, 0.45f * sworn, unitLine * 1.3f, unitLine * 4f, false);
         SplitRule(cx - reach, cx + reach, Mix(now, hotInk, sf), (0.5f + 0.5f * sf) * sworn,
-            unitLine * (1f + (onWhite ? 0.6f : CollagePerspective) * sf), unitLine * (onWhite ? 1f : 1.5f + 5f * sf), false);
+            unitLine * (1f + (onWhite ? 0.6f : 0.25f) * sf), unitLine * (onWhite ? 1f : 1.5f + 5f * sf), false);
         if (k >= 0)
         {
             float halfWidth = h1 / 2f + side;

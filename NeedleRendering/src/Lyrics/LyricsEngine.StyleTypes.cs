@@ -149,7 +149,7 @@ public sealed partial class LyricsEngine : IDisposable
         /// </summary>
         public Vector3 Passed(int r) => OnWhite
             ? Mix(Route(r), new Vector3(0.83f, 0.83f, 0.85f), 0.62f)
-            : Mix(Route(r), new Vector3(CollagePerspective, CollagePerspective, 0.27f), 0.78f);
+            : Mix(Route(r), new Vector3(0.25f, 0.25f, 0.27f), 0.78f);
     }
 
     // ---- particle wall ---------------------------------------------------------------
@@ -294,7 +294,7 @@ public sealed partial class LyricsEngine : IDisposable
         /// The side text shrinks more as more words gather beside the main word; one, two and three
         /// or more words each get their own scale.
         /// </summary>
-        public static float Scale(int n) => n <= 1 ? 0.4f : n == 2 ? 0.33f : CollagePerspective;
+        public static float Scale(int n) => n <= 1 ? 0.4f : n == 2 ? 0.33f : 0.25f;
 
         /// <summary>
         /// An empty side takes no width; otherwise the scaled ink width is padded by a fixed 0.07.

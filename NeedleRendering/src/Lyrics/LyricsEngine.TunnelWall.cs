@@ -196,7 +196,7 @@ public sealed unsafe partial class LyricsEngine : IDisposable
 			float offset=(float)(j-readings.Scroll);
 			float side=MathF.Min(MathF.Abs(offset), 1f);
 			Vector3 ink=offset<0f ? Mix(now_, past, side) : Mix(now_, next, side);
-			float squash=offset<0f ? 1f-CollagePerspective*side : 1f;
+			float squash=offset<0f ? 1f-0.25f*side : 1f;
 			float opacity=position*shade*size*squash;
 			// Draws this faint are dropped before any glyph work is done for them.
 			if(opacity<=0.003f)
@@ -251,7 +251,7 @@ public sealed unsafe partial class LyricsEngine : IDisposable
 			{
 				// The word the camera is heading for barely smears, while words far from depth 1
 				// smear most.
-				float settle=j==target ? 0.2f : CollagePerspective+0.75f*Math.Clamp(MathF.Abs(MathF.Log(depth))*3f, 0f, 1f);
+				float settle=j==target ? 0.2f : 0.25f+0.75f*Math.Clamp(MathF.Abs(MathF.Log(depth))*3f, 0f, 1f);
 				float zoom=Math.Clamp(1f-depth/MathF.Max(depthBack, 0.01f), 0f, 0.3f)*settle;
 				float swing=(angle-angleBack)*settle;
 				float glow=j<=now&&!cutout ? 0.22f*it : 0f;

@@ -507,7 +507,7 @@ public sealed partial class LyricsEngine : IDisposable
     float ZoomRest(IReadOnlyList<LyricWord> words, int j, float w, float h)
     {
         var text = words[Math.Clamp(j, 0, words.Count - 1)].Text;
-        float restAlong = MathF.Min(h * CollagePerspective, w * 0.78f / Math.Max(UnitWidth(text, Face.W700), 0.01f));
+        float restAlong = MathF.Min(h * 0.25f, w * 0.78f / Math.Max(UnitWidth(text, Face.W700), 0.01f));
         return restAlong;
     }
 
