@@ -549,7 +549,7 @@ public sealed partial class LyricsEngine
         var slot = HoloSlot(t, .06);
         var wander = Seeded(slot, 801);
         // About 0.5% of slots dip deeply and another 1.2% drop to .9; a dip lasts one 60 ms slot.
-        var level = wander < .005f ? RevealPastAlpha + .14f * Seeded(slot, 802)
+        var level = wander < .005f ? 0.72f + .14f * Seeded(slot, 802)
             : wander < .017f ? .9f : 1f;
         var breath = 1 + WallTracking * HoloWave(t, .23) * HoloWave(t, .71, .3f);
         return level * breath;

@@ -509,7 +509,7 @@ public sealed partial class LyricsEngine : IDisposable
     private static float BreathHeavy(float seconds) => BreathSmooth(0.14f, 0.95f, seconds);
 
     // How much wider a word grows, more the longer it was given.
-    private static float BreathWide(float seconds) => RevealSizeOfHeight * BreathSmooth(0.4f, 1.3f, seconds);
+    private static float BreathWide(float seconds) => 0.11f * BreathSmooth(0.4f, 1.3f, seconds);
 
     // The weight a word peaks at, more the longer it was given.
     private static float BreathPeak(LyricWord word) => 560f + 340f * BreathHeavy((float)Math.Max(word.End - word.Start, TunnelShutter));
@@ -560,7 +560,7 @@ public sealed partial class LyricsEngine : IDisposable
             extra[i] = MathF.Max(markFrom - rest[i], 0f);
         }
 
-        float maxTall = MathF.Min(h * PtFlashFade, w * RevealSizeOfHeight);
+        float maxTall = MathF.Min(h * PtFlashFade, w * 0.11f);
         float wide = w * 0.86f;
         var chosenRow = new int[n];
         float chosenSize = 0f;

@@ -169,7 +169,7 @@ public sealed partial class LyricsEngine
         // times to fit.
         int maxRows = h > w * 1.1f ? 5 : 3;
         // Size is capped so the widest word alone still fits within 86% of the width.
-        float size = MathF.Min(MathF.Min(h * 0.115f, w * (h > w ? RevealSizeOfHeight : RevealSizeOfWidth)), maxWidth / widest);
+        float size = MathF.Min(MathF.Min(h * 0.115f, w * (h > w ? 0.11f : RevealSizeOfWidth)), maxWidth / widest);
         int rows = Wrap(size, maxWidth);
         for (int tries = 0; rows > maxRows && tries < 12; tries++)
         {

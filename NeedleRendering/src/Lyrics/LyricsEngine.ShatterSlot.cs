@@ -203,7 +203,7 @@ public sealed partial class LyricsEngine : IDisposable
 		return (glint, flash);
 	}
 
-	private static Vector3 ShatterEdge(Vector3 ink, bool onWhite) => Mix(ink, Vector3.One, onWhite ? 0.85f : RevealPastAlpha);
+	private static Vector3 ShatterEdge(Vector3 ink, bool onWhite) => Mix(ink, Vector3.One, onWhite ? 0.85f : 0.72f);
 
 	/// <summary>
 	/// This is smoothstep. It requires from ≠ to, otherwise it divides by zero.

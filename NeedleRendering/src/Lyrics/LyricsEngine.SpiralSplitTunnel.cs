@@ -439,7 +439,7 @@ public sealed partial class LyricsEngine : IDisposable
         Vector3 hotInk = onWhite ? now : Mix(now, Vector3.One, 0.6f);
         float shadow = WordShadow(scene.Backdrop);
         float big = tall ? MathF.Min(h * 0.2f, w * 0.2f) : MathF.Min(h * 0.2f, w * 0.14f);
-        float room = w * (tall ? 0.84f : RevealPastAlpha);
+        float room = w * (tall ? 0.84f : 0.72f);
         float step = big * 0.42f;
         float side = big * 0.2f, mv = big * 0.14f, fe = big * 0.1f;
         float eyelid = MathF.Max(big * 0.03f, 2f);

@@ -495,7 +495,7 @@ public sealed partial class LyricsEngine : IDisposable
         {
             Vector2 bend = a.start + new Vector2(0f, 0.9f);
             attempt.Corners.Add(bend);
-            first = bend + dir * MathF.Max(0.95f, RevealPastAlpha);
+            first = bend + dir * MathF.Max(0.95f, 0.72f);
         }
         else
             first = a.start + dir * MetroStep;
