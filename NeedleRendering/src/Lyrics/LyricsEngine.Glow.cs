@@ -20,7 +20,7 @@ public sealed partial class LyricsEngine
         var space = MathF.Max(UnitWidth("a a", Face.W700) - UnitWidth("aa", Face.W700), 0.2f);
         var ceiling = MathF.Min(h * 0.108f, w * 0.078f);
         var limit = w * 0.84f;
-        var floor = MathF.Max(h * CollageExitSpread, 10f);
+        var floor = MathF.Max(h * 0.04f, 10f);
         var tallest = h > w * 1.1f ? 4 : 3;
         var most = count > 0 ? widths.Max() : 0f;
         var size = MathF.Min(ceiling, limit / MathF.Max(most, .01f));

@@ -54,7 +54,7 @@ public sealed partial class LyricsEngine : IDisposable
 
             if (since < 0.2f)
             {
-                Glyph spark = SymbolGlyph("sparkle", height * CollageExitSpread);
+                Glyph spark = SymbolGlyph("sparkle", height * 0.04f);
                 if (spark != null)
                 {
                     Vector2 from = NodeOnScreen(current - 1, ref m);
@@ -242,7 +242,7 @@ public sealed partial class LyricsEngine : IDisposable
                 if (picture != null)
                 {
                     float pop = !bars && index == clock.Index
-                        ? (float)Overshoot(Math.Min(clock.SinceStart / HoloLead, 1d))
+                        ? (float)Overshoot(Math.Min(clock.SinceStart / 0.26, 1d))
                         : 1f;
                     float gap = shownWidth / 2f + symbolRoom * scale * 0.6f;
                     float x = symbolLeft ? textX - gap : textX + gap;
@@ -429,7 +429,7 @@ public sealed partial class LyricsEngine : IDisposable
         float w = width;
         float h = height;
         var clock = new WordClock(scene.Words, scene.Position);
-        bool arriving = scene.Words.Count > 0 && clock.Index >= 0 && clock.SinceStart < HoloLead;
+        bool arriving = scene.Words.Count > 0 && clock.Index >= 0 && clock.SinceStart < 0.26;
         bool engine = LyricsLook.UsesEngine(scene.Style);
         renderPass = ++glyphPass;
         List<Draw> draws = Layout(scene, w, h, arriving ? 9 : 1);

@@ -141,7 +141,7 @@ public sealed partial class LyricsEngine : IDisposable
 			// reach is the horizontal distance from the impact in half-widths, capped at 1. Shards
 			// further out start later, which staggers the gather.
 			var reach = MathF.Min(MathF.Abs(cell.X - impact.X) / MathF.Max(halfSize.X, 0.01f), 1f);
-			var delay = 0.03f + CollageExitSpread * (0.55f * lift + 0.45f * reach);
+			var delay = 0.03f + 0.04f * (0.55f * lift + 0.45f * reach);
 			// Each shard flies for 0.22 of t after its own delay.
 			var flying = MathF.Min(MathF.Max(t - delay, 0) / 0.22f, 1);
 			// The sine term adds a wobble to the linear progress, so curve can run slightly
@@ -190,7 +190,7 @@ public sealed partial class LyricsEngine : IDisposable
 			{
 				// The icon starts to pop in 0.154 after the gather begins. The overshoot easing
 				// can push turn above 1, so alpha is capped at 1.
-				var turn = (float)Overshoot(Math.Clamp((t - 0.154f) / HoloLead, 0, 1));
+				var turn = (float)Overshoot(Math.Clamp((t - 0.154f) / 0.26, 0, 1));
 				if (turn > 0.01f) output.Add(Plain(holo, home.IconCenter, home.IconFull * turn, home.Ink, home.IconAlpha * MathF.Min(turn, 1f), home.Angle, shadow, 0));
 			}
 		}

@@ -281,9 +281,9 @@ public sealed partial class LyricsEngine : IDisposable
         // 15 = 12 and the ringing frequency is 15 * 0.6 = 9.
         double wz = Math.Sqrt(1 - 0.8 * 0.8), wc = 15 * wz;
         double settle = 1 - Math.Exp(-12 * u) * (Math.Cos(wc * u) + 0.8 / wz * Math.Sin(wc * u));
-        // A smoothstep from HoloLead over 0.1 s blends whatever overshoot is left into 1, so every
+        // A smoothstep from 0.26 over 0.1 s blends whatever overshoot is left into 1, so every
         // card lands exactly by then.
-        double v = Math.Clamp((u - HoloLead) / 0.09999999999999998, 0, 1); v = v * v * (3 - 2 * v);
+        double v = Math.Clamp((u - 0.26) / 0.09999999999999998, 0, 1); v = v * v * (3 - 2 * v);
         return (float)(settle + (1 - settle) * v);
     }
     /// Clamps a blend factor to 0..1.

@@ -628,7 +628,7 @@ public sealed partial class LyricsEngine : IDisposable
             Vector2 half = glyph.Half * size;
             float x = frame.Plan.Left + mid + (offsets is null ? 0 : offsets[row.ItemPart[item]]);
             float rise = MathF.Max(lift, 0);
-            Vector2 spot = new(x, WallRowY(rowIndex, ref frame) - CollageExitSpread * frame.Font * rise);
+            Vector2 spot = new(x, WallRowY(rowIndex, ref frame) - 0.04f * frame.Font * rise);
             WallLook look = WallLookFor(word, true, ref frame);
             float bright = MathF.Min(rise * 1.4f, 1);
             Vector3 ink = Mix(look.Ink, now, bright);
