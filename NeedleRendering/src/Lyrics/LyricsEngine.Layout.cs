@@ -560,7 +560,7 @@ public sealed partial class LyricsEngine : IDisposable
             extra[i] = MathF.Max(markFrom - rest[i], 0f);
         }
 
-        float maxTall = MathF.Min(h * PtFlashFade, w * 0.11f);
+        float maxTall = MathF.Min(h * 0.12f, w * 0.11f);
         float wide = w * 0.86f;
         var chosenRow = new int[n];
         float chosenSize = 0f;

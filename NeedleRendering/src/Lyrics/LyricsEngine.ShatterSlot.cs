@@ -64,7 +64,7 @@ public sealed partial class LyricsEngine : IDisposable
 		// up and outwards. A gentle one keeps the impact near the centre.
 		var impact = new Vector2((inked.X + inked.Z / 2 - 0.5f) * 2 * g.Half.X, (inked.Y + inked.W / 2 - 0.5f) * 2 * g.Half.Y) + new Vector2((Seeded(seed, 11) - 0.5f) * 0.6f * halfSize.X, gentle ? (Seeded(seed, 12) - 0.5f) * 0.5f * halfSize.Y : 1.25f * halfSize.Y);
 		var cuts = ShatterCut(g, seed, impact);
-		var settle = gentle ? PtFlashFade : 0.05f;
+		var settle = gentle ? 0.12f : 0.05f;
 		// Motion starts only once t passes the settle delay. The fade-in reaches full strength at
 		// half that delay.
 		var settling = MathF.Max(t - settle, 0); var fading = MathF.Min(t / (settle * 0.5f), 1f);
@@ -88,7 +88,7 @@ public sealed partial class LyricsEngine : IDisposable
 			if (gentle)
 			{
 				var slid = 1 - MathF.Exp(-2.4f * settling);
-				em = radial * ((PtFlashFade + 0.22f * lift) * slid) + new Vector2(0, (0.9f + 0.9f * fall) * settling * settling);
+				em = radial * ((0.12f + 0.22f * lift) * slid) + new Vector2(0, (0.9f + 0.9f * fall) * settling * settling);
 				scale = 1f + 0.06f * turn * slid;
 				turning = (spin < 0.5f ? -1 : 1) * (0.6f + MetroLead * turn) * settling;
 				spinning = (direction < 0.5f ? -1 : 1) * (1.2f + 2.5f * lift) * settling;
@@ -102,7 +102,7 @@ public sealed partial class LyricsEngine : IDisposable
 				scale = 1f - (0.06f + 0.16f * fall) * (1 - MathF.Exp(-3f * settling));
 				turning = (1f + 3f * turn) * (spin < 0.5f ? -1 : 1) * (1 - MathF.Exp(-2f * settling)) / 2;
 				spinning = (direction < 0.5f ? -1 : 1) * (2.5f + 5f * lift) * settling;
-				remain = (1 - Smooth(0.1f + PtFlashFade * vein, LinesGlow + 0.16f * vein, settling)) * (1f - 0.35f * MathF.Min(settling / 0.15f, 1f));
+				remain = (1 - Smooth(0.1f + 0.12f * vein, LinesGlow + 0.16f * vein, settling)) * (1f - 0.35f * MathF.Min(settling / 0.15f, 1f));
 			}
 			// Shards that are effectively invisible are skipped before any draw is built.
 			if (remain * alpha <= 0.004f) continue;
@@ -111,8 +111,8 @@ public sealed partial class LyricsEngine : IDisposable
 			var tilt = MathF.Abs(MathF.Cos(spinning));
 			(float glint, float flash) = ShatterFacet(spinning, turning, fall);
 			// The colour drifts towards the past ink and the facet glint ramps in only over the
-			// first PtFlashFade of settling. Before that, shards keep the plain ink.
-			var flashing = MathF.Min(settling / PtFlashFade, 1f);
+			// first 0.12 of settling. Before that, shards keep the plain ink.
+			var flashing = MathF.Min(settling / 0.12f, 1f);
 			glint = 1 - (1 - glint) * flashing; flash *= flashing;
 			var shone = Mix(Mix(ink, past, flashing * 0.6f) * glint, Vector3.One, flash * (onWhite ? 0.55f : 0.8f));
 			var ambient = MathF.Min(fading * (settling > 0 ? 0.55f + 0.45f * MathF.Exp(-settling / 0.18f) : 1) + flash * 0.6f, 1f);

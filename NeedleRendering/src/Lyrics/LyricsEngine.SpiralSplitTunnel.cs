@@ -638,7 +638,7 @@ public sealed partial class LyricsEngine : IDisposable
             if (lead >= SplitQuick) continue;
             SplitDirection(j, out int dir);
             float amp = SplitOut((float)(lead / SlotSetDelay));
-            float strength = SplitSmooth(0f, 0.02f, (float)lead) * (1f - SplitSmooth(PtFlashFade, 0.28f, (float)lead)) * cur;
+            float strength = SplitSmooth(0f, 0.02f, (float)lead) * (1f - SplitSmooth(0.12f, 0.28f, (float)lead)) * cur;
             if (strength <= 0.003f) continue;
             float length = reach * (dir == 0 ? 0.5f : 0.6f) * (1f - 0.4f * amp);
             if (dir == 0)
