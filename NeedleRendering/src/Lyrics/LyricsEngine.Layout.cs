@@ -375,7 +375,7 @@ public sealed partial class LyricsEngine : IDisposable
         // Faces step every 100 of weight from 100 up, and the step is capped at 7 so that step + 1
         // is never more than 8. For example, a weight of 560 gives step 4 and blend 0.6, and a
         // weight of 100 gives step 0 and blend 0.
-        float x = Math.Clamp(weight, 100f, PtBudget);
+        float x = Math.Clamp(weight, 100f, 900f);
         int step = Math.Min((int)((x - 100f) / 100f), 7);
         float blend = (x - 100f - step * 100) / 100f;
         // A blend this close to 1 is rounded onto the face above, so no near-invisible lower layer
@@ -516,7 +516,7 @@ public sealed partial class LyricsEngine : IDisposable
 
     // The face a weight sits on, rounded up or down.
     private static int BreathFaceIndex(float weight, bool up) =>
-        Math.Clamp(up ? (int)MathF.Ceiling((Math.Clamp(weight, 100f, PtBudget) - 100f) / 100f - 0.002f) : (int)MathF.Floor((Math.Clamp(weight, 100f, PtBudget) - 100f) / 100f + 0.002f), 0, 8);
+        Math.Clamp(up ? (int)MathF.Ceiling((Math.Clamp(weight, 100f, 900f) - 100f) / 100f - 0.002f) : (int)MathF.Floor((Math.Clamp(weight, 100f, 900f) - 100f) / 100f + 0.002f), 0, 8);
 
     // A word's width per unit of size on a face, measured once and kept.
     private float BreathEm(int index, int face)
@@ -536,7 +536,7 @@ public sealed partial class LyricsEngine : IDisposable
     // A word's width at a weight between two faces.
     private float BreathEmAt(int index, float weight)
     {
-        float x = Math.Clamp(weight, 100f, PtBudget);
+        float x = Math.Clamp(weight, 100f, 900f);
         int step = Math.Min((int)((x - 100f) / 100f), 7);
         float blend = (x - 100f - step * 100) / 100f;
         return BreathEm(index, step) + (BreathEm(index, step + 1) - BreathEm(index, step)) * blend;

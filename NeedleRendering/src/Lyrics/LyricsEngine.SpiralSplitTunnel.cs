@@ -168,7 +168,7 @@ public sealed partial class LyricsEngine : IDisposable
             // The screen's longest radius, not its whole quad.
             Stretch = new Vector2(MathF.Max(centre.X, w - centre.X), MathF.Max(centre.Y, h - centre.Y)),
             Ink = ink, BarInk = new Vector3(spiralAx, spiralAy, SpiralInner), BarText = new Vector3(spiralGx, spiralGy, 3.4f),
-            Alpha = al * (onWhite ? 0.26f : 0.24f), Glow = weight * ChromePopHz, Stroke = PtReach, Effect = 12f,
+            Alpha = al * (onWhite ? 0.26f : 0.24f), Glow = weight * 2.6f, Stroke = 2.4f, Effect = 12f,
             Fx = new Vector4(2f, wind, fx, weight),
         });
     }
@@ -207,7 +207,7 @@ public sealed partial class LyricsEngine : IDisposable
 
         // The floor on the segment length keeps two equal entries from dividing by zero.
         float frac = (s - spiralLength[lo]) / MathF.Max(spiralLength[hi] - spiralLength[lo], 0.0001f);
-        return (lo + frac) * 3.4f / PtBudget;
+        return (lo + frac) * 3.4f / 900f;
     }
     /// <summary>One capital's cap height as a fraction of the em, read off the font's
     /// own metrics once and held.</summary>

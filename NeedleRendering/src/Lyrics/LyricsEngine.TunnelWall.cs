@@ -221,7 +221,7 @@ public sealed unsafe partial class LyricsEngine : IDisposable
 			float rim=wall*near;
 			// Depth is floored at 0.01 so a word at or behind the camera cannot divide by zero.
 			float rimBack=wall/MathF.Max(depthBack, 0.01f);
-			float bleed=Math.Clamp(0.7f*pixel*near, 0.45f*pixel, ChromePopHz*pixel);
+			float bleed=Math.Clamp(0.7f*pixel*near, 0.45f*pixel, 2.6f*pixel);
 			float growth=MathF.Max(rim-rimBack, 0f)*0.5f;
 
 			// the ring is only drawn while some of it is still on the surface
@@ -664,7 +664,7 @@ public sealed unsafe partial class LyricsEngine : IDisposable
 			float room=WallGive*gaps+row.Free;
 			// Lift is how far a word may enlarge, limited by the spare room in its row and always
 			// between 1.2 and 2 times.
-			lift[k]=Math.Clamp(MathF.Min(1f+PtReach*font/wide, 1f+room/(wide+0.6f*font)), 1.2f, 2f);
+			lift[k]=Math.Clamp(MathF.Min(1f+2.4f*font/wide, 1f+room/(wide+0.6f*font)), 1.2f, 2f);
 			open[k]=MathF.Round(0.73f*font*(lift[k]-1f)/2f);
 		}
 
