@@ -530,7 +530,7 @@ public sealed partial class LyricsEngine
         var (hue, sat, value) = ink.Hsv;
         if (sat < .18)                              // no hue left in it
             return onWhite ? new(0, .3f, .42f) : new(.46f, .9f, 1f);
-        if (onWhite) return Rgb(ink.Lowered(GlobeWander));
+        if (onWhite) return Rgb(ink.Lowered(0.32));
         return Rgb(Ink.FromHsv(hue, Math.Min(sat, .78), Math.Max(value, .96)).Lifted(.58));
     }
 

@@ -426,7 +426,7 @@ public sealed partial class LyricsEngine : IDisposable
     /// An ease-out that overshoots its end before settling.
     static double Overshoot(double t)
     {
-        double s = SplitFastest, u = t - 1;
+        double s = 2.2, u = t - 1;
         // This is the back-out cubic: it is 0 at t = 0, 1 at t = 1, and passes above 1 for a
         // positive s.
         return 1 + (s + 1) * u * u * u + s * u * u;

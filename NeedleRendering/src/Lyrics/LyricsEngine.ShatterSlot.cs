@@ -330,20 +330,20 @@ public sealed partial class LyricsEngine : IDisposable
 		// start.
 		if (first == 0 || start - words[first - 1].End > 1.8) return start - 0.62;
 		var previous = words[first - 1].Start;
-		return Math.Max(start - 0.62, previous + Math.Min(GlobeWander, (start - previous) * SplitSettle));
+		return Math.Max(start - 0.62, previous + Math.Min(0.32, (start - previous) * 0.36));
 	}
 	private static double SlotOutAt(IReadOnlyList<LyricWord> words, int end)
 	{
 		var last = words[end - 1];
 		// For the last line, or one followed by a gap longer than 1.8 s, the exit is timed from
 		// that line's end. Otherwise it leaves when the next line comes in.
-		if (end >= words.Count || words[end].Start - last.End > 1.8) return Math.Max(last.End, last.Start + SplitQuick) + TunnelStep;
+		if (end >= words.Count || words[end].Start - last.End > 1.8) return Math.Max(last.End, last.Start + 0.3) + 0.7;
 		return SlotIn(words, end);
 	}
 	/// <summary>
-	/// A shorter lead than the full 0.62 speeds the entry up in proportion, down to SplitQuick.
+	/// A shorter lead than the full 0.62 speeds the entry up in proportion, down to 0.3.
 	/// </summary>
-	private static double SlotPace(IReadOnlyList<LyricWord> words, int first) => Math.Clamp((words[first].Start - SlotIn(words, first)) / 0.62, SplitQuick, 1.0);
+	private static double SlotPace(IReadOnlyList<LyricWord> words, int first) => Math.Clamp((words[first].Start - SlotIn(words, first)) / 0.62, 0.3, 1.0);
 	private static (double Time, int Turns) SlotSpin(IReadOnlyList<LyricWord> words, int index, double setAt, double setBy)
 	{
 		var spin = Math.Clamp(words[index].Start - (setAt + setBy), 0.12, SlotSpinMost);
@@ -361,7 +361,7 @@ public sealed partial class LyricsEngine : IDisposable
 		var start = words[index].Start;
 		var span = turns + 0.5;
 		var progress = (t - (start - spin)) / spin;
-		var land = Math.Clamp(SlotLand * spin / span / 2, 0, ZoomGlide);
+		var land = Math.Clamp(SlotLand * spin / span / 2, 0, 0.45);
 		double offset;
 		if (progress <= 0)
 		{

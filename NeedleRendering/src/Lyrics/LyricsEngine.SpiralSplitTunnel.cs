@@ -710,9 +710,9 @@ public sealed partial class LyricsEngine : IDisposable
             {
                 double gap = words[m].Start - words[m - 1].Start;
                 // Each step adds TunnelStep scaled by the gap over half a second, clamped below by
-                // GlobeBandScatter and above by 1, plus 0.6 whenever the line changes: a gap of
+                // 0.9 and above by 1, plus 0.6 whenever the line changes: a gap of
                 // 0.25 s adds half a TunnelStep, and a gap of 2 s adds a full one.
-                depth += TunnelStep * Math.Clamp(gap / 0.5, GlobeBandScatter, 1.0) + (words[m].Line != words[m - 1].Line ? 0.6 : 0.0);
+                depth += TunnelStep * Math.Clamp(gap / 0.5, 0.9, 1.0) + (words[m].Line != words[m - 1].Line ? 0.6 : 0.0);
                 table[m] = depth;
             }
             cached = (words, words[0].Start, words.Count, table);
@@ -746,7 +746,7 @@ public sealed partial class LyricsEngine : IDisposable
     }
     /// <summary>A stroke's settle: scaled by the square root of its step against the
     /// tunnel step, clamped.</summary>
-    static double TunnelGlideFor(double step) => TunnelGlide * Math.Clamp(Math.Sqrt(step / TunnelStep), GlobeBandScatter, TunnelGlideMost);
+    static double TunnelGlideFor(double step) => TunnelGlide * Math.Clamp(Math.Sqrt(step / TunnelStep), 0.9, TunnelGlideMost);
     /// <summary>One depth step's size.</summary>
     double TunnelStepOf(IReadOnlyList<LyricWord> words, int m) => TunnelDepth(words, m) - TunnelDepth(words, m - 1);
     /// <summary>The viewport's depth: the target stroke's depth, backed off by whatever

@@ -137,10 +137,10 @@ public sealed partial class LyricsEngine : IDisposable
             double hue = Hue + Turns[r % Turns.Length];
             if (!OnWhite)
             {
-                var ink = Ink.FromHsv(hue, Math.Clamp((double)Sat, 0.5, 0.8), WaveRunBass).Lowered(0.5);
-                return Rgb(ink.Lifted(SplitQuick));
+                var ink = Ink.FromHsv(hue, Math.Clamp((double)Sat, 0.5, 0.8), 0.95).Lowered(0.5);
+                return Rgb(ink.Lifted(0.3));
             }
-            return Rgb(Ink.FromHsv(hue, Math.Clamp(Sat * 1.05, 0.62, GlobeBandScatter), 0.74).Lowered(SplitSettle));
+            return Rgb(Ink.FromHsv(hue, Math.Clamp(Sat * 1.05, 0.62, 0.9), 0.74).Lowered(0.36));
         }
 
         /// <summary>

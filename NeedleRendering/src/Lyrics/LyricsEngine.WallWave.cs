@@ -327,9 +327,9 @@ public sealed partial class LyricsEngine : IDisposable
     private static double WallSettleAt(IReadOnlyList<LyricWord> words, int j, out bool resting)
     {
         LyricWord word = words[j];
-        // A word is held lifted at least SplitQuick after its start, plus 0.6 s, so very short
+        // A word is held lifted at least 0.3 s after its start, plus 0.6 s, so very short
         // words still show.
-        double done = Math.Max(word.End, word.Start + SplitQuick) + 0.6;
+        double done = Math.Max(word.End, word.Start + 0.3) + 0.6;
         // A word rests when it is the last word or a gap of more than 1.8 s follows it. Otherwise
         // its lift hands over as soon as the next word starts.
         resting = j + 1 >= words.Count || words[j + 1].Start - word.End > 1.8;
@@ -868,8 +868,8 @@ public sealed partial class LyricsEngine : IDisposable
         IReadOnlyList<LyricWord> words = song.Words;
         LyricWord first = words[song.RunFirst[j]];
         LyricWord last = words[song.RunLast[j]];
-        float enter = (float)Math.Clamp((t - (first.Start - ZoomGlide)) / SplitQuick, 0d, 1d);
-        float leave = 1 - (float)Math.Clamp((t - Math.Max(last.End, last.Start + 0.05) - TunnelStep) / 0.35, 0d, 1d);
+        float enter = (float)Math.Clamp((t - (first.Start - 0.45)) / 0.3, 0d, 1d);
+        float leave = 1 - (float)Math.Clamp((t - Math.Max(last.End, last.Start + 0.05) - 0.7) / 0.35, 0d, 1d);
         return enter * leave;
     }
 

@@ -473,8 +473,8 @@ public sealed partial class LyricsEngine : IDisposable
             // The walk stops at the first fully finished word and treats every older word as
             // finished too.
             if (local >= span && since >= 3.0) break;
-            z += WaveRunBass * ZoomEase(local / span) + 0.05 * ZoomCreepEase(since / 3);
-            glideSpeed += WaveRunBass * ZoomEaseSpeed(local / span) / span;
+            z += 0.95 * ZoomEase(local / span) + 0.05 * ZoomCreepEase(since / 3);
+            glideSpeed += 0.95 * ZoomEaseSpeed(local / span) / span;
             --m;
         }
         return z + m + 1;

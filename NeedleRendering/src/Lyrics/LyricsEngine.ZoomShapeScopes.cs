@@ -411,8 +411,8 @@ public sealed partial class LyricsEngine : IDisposable
         // must be at least 1.
         if (end < a.words.Count && !(a.words[end].Start - a.words[end - 1].End > 1.8))
             return 1f;
-        // The fall starts TunnelStep after the last word ends and lasts 0.35 seconds.
-        return 1f - HoloClamp((float)((a.pos - a.words[end - 1].End - TunnelStep) / 0.35));
+        // The fall starts 0.7 s after the last word ends and lasts 0.35 seconds.
+        return 1f - HoloClamp((float)((a.pos - a.words[end - 1].End - 0.7) / 0.35));
     }
     static void AddWaveLine((int, int) l, float slot, float presence, ref WaveScope a)
         => a.lines.Add((l, slot, presence, l.Item1, l.Item2));
