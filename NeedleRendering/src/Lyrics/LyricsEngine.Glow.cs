@@ -160,7 +160,7 @@ public sealed partial class LyricsEngine
         // The allowed lightness range depends on the backdrop: dark under a photo, lighter on pale
         // backdrops.
         var floor = tunnel ? .38f : pale ? .8f : .73f;
-        var ceiling = tunnel ? TunnelIcon : .94f;
+        var ceiling = tunnel ? .56f : .94f;
         var most = pale ? .15f : .17f;
         Vector3 Fit(float lightness, float c, float at) =>
             GlowOkFit(Math.Clamp(lightness, floor, ceiling), MathF.Min(c, most), at);
@@ -551,7 +551,7 @@ public sealed partial class LyricsEngine
         // About 0.5% of slots dip deeply and another 1.2% drop to .9; a dip lasts one 60 ms slot.
         var level = wander < .005f ? 0.72f + .14f * Seeded(slot, 802)
             : wander < .017f ? .9f : 1f;
-        var breath = 1 + WallTracking * HoloWave(t, .23) * HoloWave(t, .71, .3f);
+        var breath = 1 + .025f * HoloWave(t, .23) * HoloWave(t, .71, .3f);
         return level * breath;
     }
 
@@ -561,7 +561,7 @@ public sealed partial class LyricsEngine
     {
         var slot = HoloSlot(t, .1);
         // Most slots return the zero tuple, meaning no tear.
-        if (Seeded(slot, 811) > GlassTracking) return default;
+        if (Seeded(slot, 811) > .012f) return default;
         var band = (Seeded(slot, 812) < .5f ? -1 : 1) * (.05f + .07f * Seeded(slot, 813));
         var at = Seeded(slot, 814);
         var reach = .06f + .1f * Seeded(slot, 815);

@@ -268,7 +268,7 @@ public sealed partial class LyricsEngine : IDisposable
             + (before != null ? before.Tall * before.Size / 2f : 0f)
             + (plan != null ? plan.Size : 0f) * 0.5f + (plan != null ? plan.Tall * plan.Size * 0.44f / 2f : 0f);
         float holdAt = plan == null ? centre : centre + (plateAt - centre) * (1f - rise);
-        float holdScale = plan == null ? 1f : 0.44f + TunnelIcon * rise; // the height it stands at while it holds, and rises from
+        float holdScale = plan == null ? 1f : 0.44f + 0.56f * rise; // the height it stands at while it holds, and rises from
 
         (int, int) mainIndex = default, beforeIndex = default, afterIndex = default;
         float fade = 0f;
@@ -435,7 +435,7 @@ public sealed partial class LyricsEngine : IDisposable
                 float fill2 = 0.4f + 0.34f * held;
                 float darkness = waiting + (fill2 + (1f - fill2) * thick - waiting) * focus;
                 float mass = onWhite ? 0f : thick * (0.08f + 0.22f * glow[i]);
-                float bed = MathF.Min(shadow * (LinesColumnGap - 0.45f * thick), 0.9f);
+                float bed = MathF.Min(shadow * (1.45f - 0.45f * thick), 0.9f);
                 float areai = emWord[i] * fit;
                 var mood = new Vector4(thick, glow[i], inFade[i], 0.27f * glow[i] * thick * focus);
                 if (plan.Start + i >= from && plan.Start + i < to)
@@ -483,7 +483,7 @@ public sealed partial class LyricsEngine : IDisposable
         LyricWord word, double position)
     {
         static float Rise(float x) => 1f - (1f - x) * (1f - x) * (1f - x);
-        float seconds = (float)Math.Max(word.End - word.Start, TunnelShutter);
+        float seconds = (float)Math.Max(word.End - word.Start, 0.02);
         float punctuation = (float)(position - word.Start);
         float heavy = BreathHeavy(seconds);
         // Before the word starts, including at its exact start, it rests at its resting weight
@@ -512,7 +512,7 @@ public sealed partial class LyricsEngine : IDisposable
     private static float BreathWide(float seconds) => 0.11f * BreathSmooth(0.4f, 1.3f, seconds);
 
     // The weight a word peaks at, more the longer it was given.
-    private static float BreathPeak(LyricWord word) => 560f + 340f * BreathHeavy((float)Math.Max(word.End - word.Start, TunnelShutter));
+    private static float BreathPeak(LyricWord word) => 560f + 340f * BreathHeavy((float)Math.Max(word.End - word.Start, 0.02));
 
     // The face a weight sits on, rounded up or down.
     private static int BreathFaceIndex(float weight, bool up) =>
@@ -555,7 +555,7 @@ public sealed partial class LyricsEngine : IDisposable
         {
             var word = breathSong[start + i];
             rest[i] = BreathEm(start + i, restFace);
-            float seconds = (float)Math.Max(word.End - word.Start, TunnelShutter);
+            float seconds = (float)Math.Max(word.End - word.Start, 0.02);
             float markFrom = BreathEm(start + i, BreathFaceIndex(BreathPeak(word), true)) * (1f + BreathWide(seconds));
             extra[i] = MathF.Max(markFrom - rest[i], 0f);
         }

@@ -160,7 +160,7 @@ public sealed partial class LyricsEngine : IDisposable
         float shadow = WordShadow(scene.Backdrop);
         bool bars = scene.Style == LyricsStyle.Lens;
         float fontSize = height * (bars ? 0.18f : 0.26f);
-        float maxWidth = width * (bars ? TunnelIcon : 0.86f);
+        float maxWidth = width * (bars ? 0.56f : 0.86f);
         float since = (float)Math.Max(clock.SinceStart, 0d);
         bool colourful = MathF.Max(now.X, MathF.Max(now.Y, now.Z)) - MathF.Min(now.X, MathF.Min(now.Y, now.Z)) > 0.14f;
         bool lineStart = bars && clock.Index >= 0 &&

@@ -102,7 +102,7 @@ public sealed partial class LyricsEngine : IDisposable
 				scale = 1f - (0.06f + 0.16f * fall) * (1 - MathF.Exp(-3f * settling));
 				turning = (1f + 3f * turn) * (spin < 0.5f ? -1 : 1) * (1 - MathF.Exp(-2f * settling)) / 2;
 				spinning = (direction < 0.5f ? -1 : 1) * (2.5f + 5f * lift) * settling;
-				remain = (1 - Smooth(0.1f + 0.12f * vein, LinesGlow + 0.16f * vein, settling)) * (1f - 0.35f * MathF.Min(settling / 0.15f, 1f));
+				remain = (1 - Smooth(0.1f + 0.12f * vein, 0.32f + 0.16f * vein, settling)) * (1f - 0.35f * MathF.Min(settling / 0.15f, 1f));
 			}
 			// Shards that are effectively invisible are skipped before any draw is built.
 			if (remain * alpha <= 0.004f) continue;

@@ -510,7 +510,7 @@ public sealed partial class LyricsEngine : IDisposable
             if (!StyleBudgetTake(64)) (otherFrom, otherTo) = StyleBudgetFit(other.Start, other.End, earlier, j => SplitOtherWord(set, j));
             else (otherFrom, otherTo) = other;
         }
-        float onion = h * GlassTracking;
+        float onion = h * 0.012f;
         if (rows != null)
         {
             float warmUp = k == lineStart ? 0.26f + 0.18f * SplitOut(SplitAge(lineStart) / 0.3f) : 0.44f;
