@@ -351,7 +351,7 @@ public sealed partial class LyricsEngine : IDisposable
         {
             if (name == "sparkle") return Sparkle(size);
             if (!WordPictureGlyphs.Map.TryGetValue(name, out var wanted)) return null;
-            using var format = fonts.IconFormat(size * 0.8f * MetroBendRadius, wanted.Filled);
+            using var format = fonts.IconFormat(size * 0.8f * 1.15f, wanted.Filled);
             using var layout = fonts.Layout(wanted.Text, format, 100000, size * 4);
             return MakeGlyph(Measure(layout), size, (ctx, at, brush) => ctx.DrawTextLayout(at, layout, brush));
         });
@@ -360,7 +360,7 @@ public sealed partial class LyricsEngine : IDisposable
     Glyph Sparkle(float size)
     {
         // The lyric face's four-pointed star: one quadratic arc per side, pinched toward the centre.
-        float side = size * 0.8f * ShatterCrumble, centre = side / 2;
+        float side = size * 0.8f * 1.05f, centre = side / 2;
         return MakeGlyph(new(side, side), size, (ctx, at, brush) =>
         {
             var end = at + new Vector2(centre, centre);

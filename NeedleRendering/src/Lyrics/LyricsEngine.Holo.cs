@@ -241,7 +241,7 @@ public sealed partial class LyricsEngine
 				// The previous word's glow decays over 0.30 seconds after the current word begins.
 				var recedingT = j == cur ? 1f : j == cur - 1 ? 1f - HoloClamp( (float)clock.SinceStart / 0.30f ) : 0f;
 				var p = new Vector2( w / 2, block ) + set.At[ i ] * reach + age;
-				var stale = fade * ( revealedT > 0 ? MetroGap + 0.26f * recedingT : 1f );
+				var stale = fade * ( revealedT > 0 ? 0.74f + 0.26f * recedingT : 1f );
 				var popLift = 0.25f + 0.85f * recedingT;
 				// Uniform is the state of the whole block, not of one
 				// slot: graphics AND verse both follow.

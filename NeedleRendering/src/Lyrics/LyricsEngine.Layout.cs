@@ -583,7 +583,7 @@ public sealed partial class LyricsEngine : IDisposable
             // Once a row count reaches nearly the tallest size allowed, more rows cannot help
             // much, so the search stops. A new count is only taken when it gains more than half a
             // pixel.
-            if (size >= maxTall * MetroGap) break;
+            if (size >= maxTall * 0.74f) break;
         }
 
         var plan = new BreathPlan

@@ -88,7 +88,7 @@ public sealed partial class LyricsEngine : IDisposable
             float burst = isCurrent ? MathF.Max(1f - since / 0.22f, 0f) : 0f;
             float share = isCurrent ? 0.034f : big ? 0.024f : 0.017f;
             float starSize = height * share * (1f + 0.5f * burst);
-            float ray = starSize * ((isCurrent ? 1.9f : ShatterCrumble) + (isCurrent ? 0.5f : 0.75f) * twinkle + 2.2f * burst);
+            float ray = starSize * ((isCurrent ? 1.9f : 1.05f) + (isCurrent ? 0.5f : 0.75f) * twinkle + 2.2f * burst);
             float rayAlpha = ((isCurrent ? 0.85f : 0.3f) + (isCurrent ? 0.15f : 0.42f) * twinkle) * alpha;
             AddLine(star - new Vector2(ray, 0f), star + new Vector2(ray, 0f), ink, rayAlpha, unit * 0.9f, unit * 3.4f, true, ref m);
             AddLine(star - new Vector2(0f, ray), star + new Vector2(0f, ray), ink, rayAlpha, unit * 0.9f, unit * 3.4f, true, ref m);
@@ -595,7 +595,7 @@ public sealed partial class LyricsEngine : IDisposable
             float swell = arriving && !lineStart
                 ? MathF.Sin((float)Math.Min(clock.SinceStart / 0.24, 1d) * MathF.PI)
                 : 0f;
-            lens = scene.Bulge * (WallGape + FlyFar * swell);
+            lens = scene.Bulge * (3.2f + 4.4f * swell);
         }
 
         float fill = engine && scene.CoverInWords && plainBack ? 1f : 0f;

@@ -90,7 +90,7 @@ public sealed partial class LyricsEngine : IDisposable
 				var slid = 1 - MathF.Exp(-2.4f * settling);
 				em = radial * ((0.12f + 0.22f * lift) * slid) + new Vector2(0, (0.9f + 0.9f * fall) * settling * settling);
 				scale = 1f + 0.06f * turn * slid;
-				turning = (spin < 0.5f ? -1 : 1) * (0.6f + MetroLead * turn) * settling;
+				turning = (spin < 0.5f ? -1 : 1) * (0.6f + 1.8f * turn) * settling;
 				spinning = (direction < 0.5f ? -1 : 1) * (1.2f + 2.5f * lift) * settling;
 				remain = 1 - Smooth(0.25f + 0.3f * vein, 0.6f + 0.3f * vein, settling);
 			}

@@ -147,7 +147,7 @@ public sealed partial class LyricsEngine : IDisposable
         // A read starting mid-run (a backwards seek, the first frame) holds from 0.
         if (Held(0) < 0.5f) end = 0;
         else if (Held(top) >= 0.5f) start = top;
-        else for (int n = 0; n < ZoomShapesKept; n++)
+        else for (int n = 0; n < 24; n++)
         {
             float m = (start + end) / 2f;
             if (Held(m) >= 0.5f) start = m; else end = m;
@@ -359,7 +359,7 @@ public sealed partial class LyricsEngine : IDisposable
             special |= PosterRightToLeft(raw);
         }
         bool tall = h > w;
-        float cross = tall ? MathF.Min(h * 0.03f, w * 0.055f) : h * 0.034f, along = w * (tall ? 0.86f : MetroGap);
+        float cross = tall ? MathF.Min(h * 0.03f, w * 0.055f) : h * 0.034f, along = w * (tall ? 0.86f : 0.74f);
         int count = 1;
         float unit = 0f;
         int[] division = Array.Empty<int>();

@@ -171,7 +171,7 @@ public sealed partial class LyricsEngine : IDisposable
         {
             Twinkle = (float)(Wrap(time, 6) * GlowTau);
             Turn = (float)(Wrap(time, 48) * GlowTau);
-            Breath = (float)(Wrap(time, MetroCameraEnd) * GlowTau);
+            Breath = (float)(Wrap(time, 12) * GlowTau);
             Travel = (float)Wrap(time, 96);
 
             // C# % keeps the sign of the dividend, so adding the period and taking % again maps

@@ -159,7 +159,7 @@ public sealed unsafe partial class LyricsEngine : IDisposable
 
 		// Words are assumed to come in order of depth, so the loop stops at the first word beyond
 		// the far plane.
-		for(int j=visible; j<words.Count&&j<=Math.Max(now, 0)+ZoomShapesKept; j++)
+		for(int j=visible; j<words.Count&&j<=Math.Max(now, 0)+24; j++)
 		{
 			LyricWord word=words[j];
 			(float depth, float angle)=TunnelPlace(scene, j, current, spin);
@@ -227,7 +227,7 @@ public sealed unsafe partial class LyricsEngine : IDisposable
 			// the ring is only drawn while some of it is still on the surface
 			float reach=Vector2.Distance(nearest,
 				new Vector2(nearest.X<w/2f ? w : 0f, nearest.Y<h/2f ? h : 0f));
-			float away=TunnelSmooth(FlyFar, 2.2f, (depth-1f)/0.7f);
+			float away=TunnelSmooth(4.4f, 2.2f, (depth-1f)/0.7f);
 			if(rim-growth-bleed<reach&&away>0f)
 			{
 				float carries=opacity*away

@@ -760,7 +760,7 @@ public sealed partial class LyricsEngine : IDisposable
         IReadOnlyList<LyricWord> words = clock.Words;
         double pos = clock.Position;
         int last = WaveLastStarted(words, pos + 0.06);
-        for (int j = last; j >= 0 && j > last - ZoomShapesKept; j--)
+        for (int j = last; j >= 0 && j > last - 24; j--)
         {
             double since = pos - (words[j].Start - 0.06);
             if (since >= Math.Max(WaveRiseTime, 0.5))
@@ -821,7 +821,7 @@ public sealed partial class LyricsEngine : IDisposable
         }
 
         double focus = index;
-        for (int j = index; j >= 1 && j > index - ZoomShapesKept; j--)
+        for (int j = index; j >= 1 && j > index - 24; j--)
         {
             (double start, double length) = WaveGlideOf(words, j);
             if (t - start > 0.55)

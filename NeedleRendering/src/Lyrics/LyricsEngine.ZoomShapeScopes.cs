@@ -202,9 +202,9 @@ public sealed partial class LyricsEngine : IDisposable
                         down[cell] /= ZoomShapeSize;
                         int corner = 2 * row * width + 2 * column;
                         // A block counts as inked if any of its four pixels reaches the
-                        // SpiralGlyphs level, a different threshold from the 128 used for kind.
-                        if (cover[corner] >= SpiralGlyphs || cover[corner + 1] >= SpiralGlyphs
-                            || cover[corner + width] >= SpiralGlyphs || cover[corner + width + 1] >= SpiralGlyphs)
+                        // 48 level, a different threshold from the 128 used for kind.
+                        if (cover[corner] >= 48 || cover[corner + 1] >= 48
+                            || cover[corner + width] >= 48 || cover[corner + width + 1] >= 48)
                             run++;
                         // Inked is a summed-area table with one extra leading row and column of
                         // zeros; the ink count of any block rectangle is four lookups.
@@ -348,7 +348,7 @@ public sealed partial class LyricsEngine : IDisposable
         }
     }
     void AddLink(Vector2 from, Vector2 to, ref MetroMapScope a, ref LinkScope b)
-        => AddLine(from, from + (to - from) * b.reach, b.ink, b.bright * a.fading, a.unit, a.unit * WallGape, false, ref a);
+        => AddLine(from, from + (to - from) * b.reach, b.ink, b.bright * a.fading, a.unit, a.unit * 3.2f, false, ref a);
     void AddWord(List<Draw> output, LyricWord word, float textX, float y, float size, float tilt, float swing, float bar,
         Vector3 ink, Vector3 barInk, Vector3 barText, float alpha, float shadow, bool italicFace, float amount)
     {
@@ -416,7 +416,7 @@ public sealed partial class LyricsEngine : IDisposable
     }
     static void AddWaveLine((int, int) l, float slot, float presence, ref WaveScope a)
         => a.lines.Add((l, slot, presence, l.Item1, l.Item2));
-    static Vector2 WaveCamera(float depth, ref WaveScope a) => a.camera * (1f - MetroLead * depth);
+    static Vector2 WaveCamera(float depth, ref WaveScope a) => a.camera * (1f - 1.8f * depth);
     LinesSet LinesFor(int line, ref LinesScope a)
         => LinesLaidOut(a.song, line, a.room / a.font, a.column, a.bucket);
     static float BoldWidth(int i, ref MetroRouteScope a) => a.route.Bold[i] * 1.16f * a.route.Scale[i];
