@@ -711,7 +711,7 @@ public sealed partial class LyricsEngine : IDisposable
                 double gap = words[m].Start - words[m - 1].Start;
                 // Each step adds TunnelStep scaled by the gap over half a second, clamped below by
                 // 0.9 and above by 1, plus 0.6 whenever the line changes: a gap of
-                // 0.25 s adds half a TunnelStep, and a gap of 2 s adds a full one.
+                // 0.25 s adds 0.9 of a TunnelStep, and a gap of 2 s adds a full one.
                 depth += TunnelStep * Math.Clamp(gap / 0.5, 0.9, 1.0) + (words[m].Line != words[m - 1].Line ? 0.6 : 0.0);
                 table[m] = depth;
             }
