@@ -116,7 +116,7 @@ public sealed partial class LyricsEngine
         var picture = !PlainBackdrop(scene.Backdrop);
         return new(mass, cool, warm, Phase(41), Phase(59), Phase(4.5),
             WordShadow(scene.Backdrop), scene.Backdrop == LyricsBackdrop.Cover,
-            picture ? .5f : .38f, picture ? .9f : RevealPastAlphaOverPicture);
+            picture ? .5f : .38f, picture ? .9f : .82f);
     }
 
     // The glow's three colours, cached on what they derive from: the inks, the

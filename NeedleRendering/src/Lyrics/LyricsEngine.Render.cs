@@ -80,7 +80,7 @@ public sealed partial class LyricsEngine : IDisposable
             float unitWidth = UnitWidth(word.Text, Face.Word);
             float size = MathF.Min(wanted, width * 0.42f / MathF.Max(unitWidth, 0.01f));
             Vector3 ink = Mix(now, past, settle);
-            float restAlpha = big ? RevealPastAlphaOverPicture : 0.7f;
+            float restAlpha = big ? 0.82f : 0.7f;
             float alpha = (isCurrent ? MathF.Min(since / 0.05f, 1f) : 1f + (restAlpha - 1f) * settle) * fading;
             float phase = Seeded(index, 11) * 6.28f;
             float speed = 1.3f + Seeded(index, 12) * 1.4f;
@@ -126,7 +126,7 @@ public sealed partial class LyricsEngine : IDisposable
             float textX = MathF.Min(
                 MathF.Max(star.X + (map.Point[index].X - 0.5f) * -textWidth * 0.7f, textWidth / 2f + width * 0.03f),
                 width - textWidth / 2f - width * 0.03f);
-            float textY = star.Y + starSize * 0.6f + size * 0.62f + (isCurrent ? height * RevealSettleBlur : 0f);
+            float textY = star.Y + starSize * 0.6f + size * 0.62f + (isCurrent ? height * 0.018f : 0f);
             Glyph text = TextGlyph(word.Text, Face.Word, size);
             if (text != null)
             {
@@ -341,7 +341,7 @@ public sealed partial class LyricsEngine : IDisposable
         var output = new List<Draw>();
         if (scene.Status == LyricsStatus.Loading)
         {
-            float scale = height / RevealPast;
+            float scale = height / 500f;
             for (int dot = 0; dot < 3; dot++)
             {
                 float bounce = MathF.Sin((float)((scene.Time * 1.4 - dot * 0.18) * 2d * Math.PI));

@@ -272,7 +272,7 @@ public sealed unsafe partial class LyricsEngine : IDisposable
 		// a glow at the far end of the tunnel
 		if(!cutout&&kept>0.003f)
 		{
-			float reveal=RevealSizeOfWidth*MathF.Min(kept*1.6f, 1f);
+			float reveal=0.085f*MathF.Min(kept*1.6f, 1f);
 			// float.MaxValue sorts the glow farthest, so it is drawn first, under every word.
 			placed.Add((float.MaxValue, seq++,
 				new LyricsEngine.Draw
