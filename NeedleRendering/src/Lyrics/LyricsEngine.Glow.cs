@@ -175,7 +175,7 @@ public sealed partial class LyricsEngine
         // IEEERemainder wraps the hue difference into −π..π. Cover hues within .34 rad of the ink
         // on either side are passed over as too close.
         var others = one ? [] : covers.Where(c => MathF.Abs(MathF.IEEERemainder(c - hue, 2 * MathF.PI)) > .34f).Take(2).ToArray();
-        var most2 = one ? 22 : GlobeMostWords;
+        var most2 = one ? 22 : 40;
         var mass = others.Length > 0 ? Fit(l + .05f, b, others[0])
             : Fit(l + .07f, b * .9f, hue + Radians(most2));
         var warmth = others.Length > 1 ? Fit(l - .03f, b, others[1])
@@ -192,7 +192,7 @@ public sealed partial class LyricsEngine
         if (art is null || art.Width <= 0 || art.Height <= 0 || art.Pixels.Length < art.Width * art.Height * 4) return [];
         // Only the hues of the most recent artwork are kept.
         if (glowHues is (var key, var cached) && key == art.Key) return cached;
-        const int g = GlobeMostWords;
+        const int g = 40;
         var weight = new float[18];
         var x = new float[18];
         var y = new float[18];

@@ -221,7 +221,7 @@ public sealed partial class LyricsEngine : IDisposable
             bool quietBar = opening > rising || !colourful;
             Vector3 ink = offset < 0f ? Mix(now, past, distance) : Mix(now, bars ? now : next, distance);
             bool solid = scene.Backdrop == LyricsBackdrop.White;
-            Vector3 barInk = quietBar ? new Vector3(solid ? SpiralAhead : 0.13f) : now;
+            Vector3 barInk = quietBar ? new Vector3(solid ? 0.87f : 0.13f) : now;
             bool bright = now.X * 0.2126f + now.Y * 0.7152f + now.Z * 0.0722f > 0.5f;
             Vector3 barText = quietBar ? ink : bright ? new Vector3(0.05f, 0.05f, 0.09f) : new Vector3(1f);
             float fade = offset < 0f ? 1f - 0.2f * distance : 1f;
