@@ -305,7 +305,7 @@ public sealed partial class LyricsEngine : IDisposable
     /// has settled.</summary>
     static float SplitFlash(double u)
     {
-        if (u <= 0 || u >= WaveSettleTime) return 0f;
+        if (u <= 0 || u >= 0.34) return 0f;
         // A linear rise over the first 30 ms, then a cubic fall over the next 0.31 s.
         if (u < 0.03) return (float)(u / 0.03);
         float k = 1f - (float)((u - 0.03) / 0.31);
@@ -637,7 +637,7 @@ public sealed partial class LyricsEngine : IDisposable
             double lead = (pos - words[j].Start) * SplitPace(words, j);
             if (lead >= SplitQuick) continue;
             SplitDirection(j, out int dir);
-            float amp = SplitOut((float)(lead / SlotSetDelay));
+            float amp = SplitOut((float)(lead / 0.2));
             float strength = SplitSmooth(0f, 0.02f, (float)lead) * (1f - SplitSmooth(0.12f, 0.28f, (float)lead)) * cur;
             if (strength <= 0.003f) continue;
             float length = reach * (dir == 0 ? 0.5f : 0.6f) * (1f - 0.4f * amp);

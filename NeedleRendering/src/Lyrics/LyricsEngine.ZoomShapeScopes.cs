@@ -402,8 +402,8 @@ public sealed partial class LyricsEngine : IDisposable
     {
         if (!OpensWave(start, ref a))
             return 1f;
-        // The rise starts one second before the opening word and takes WaveRiseTime to reach full.
-        return HoloClamp((float)((a.pos - (WaveStart(start, ref a) - 1d)) / WaveRiseTime));
+        // The rise starts one second before the opening word and takes 0.4 seconds to reach full.
+        return HoloClamp((float)((a.pos - (WaveStart(start, ref a) - 1d)) / 0.4));
     }
     static float WaveFall(int end, ref WaveScope a)
     {
