@@ -151,11 +151,11 @@ public sealed class SnowNight : LivePainting
             for (int i = 0; i < Flakes; i++)
             {
                 // The middle flakes live 2.6 to 8.5 m off; the nearest live 0.8 to 2.6 m.
-                home[i] = (i < Middle ? 2.6f + 5.9f * Rand() : 0.8f + GustEvery * Rand());
+                home[i] = (i < Middle ? 2.6f + 5.9f * Rand() : 0.8f + 1.8f * Rand());
                 // Multiplying two randoms skews the size towards the small end of 4 to 14 mm.
                 var extentX = 0.004f + 0.01f * Rand() * Rand();
                 // its flutter: a whole number of 64ths of a turn a second, so it comes round with the clock
-                v4[i * 2] = new Vector4(extentX, MathF.Floor((Eye + 2.6f * Rand()) * 64) / 64f, 0.010f + 0.03f * Rand(), Rand() * 6.2831855f);
+                v4[i * 2] = new Vector4(extentX, MathF.Floor((1.6f + 2.6f * Rand()) * 64) / 64f, 0.010f + 0.03f * Rand(), Rand() * 6.2831855f);
                 v4[i * 2 + 1] = new Vector4(0.62f + 0.3f * Rand(), Rand(), Rand(), Rand());
                 // Each flake's own fall speed is kept for its whole life; Spawn reuses it.
                 fall[i] = 0.5f + 0.4f * Rand();                               // up to 0.9 m/s
@@ -196,7 +196,7 @@ public sealed class SnowNight : LivePainting
                     rateN = MathF.Max(1, MathF.Round((0.5f + 0.4f * Rand()) * 4096f / keepY)),
                     rateS = MathF.Max(1, MathF.Floor((float)FarWidth / (2f * HalfWidth(depth))));
                 far[i * 2] = new Vector4(Rand(), Rand(), depth, 0.007f + 0.009f * Rand() * Rand());
-                far[i * 2 + 1] = new Vector4(rateN, rateS, MathF.Floor((Eye + 2.6f * Rand()) * 64) / 64f, Rand());
+                far[i * 2 + 1] = new Vector4(rateN, rateS, MathF.Floor((1.6f + 2.6f * Rand()) * 64) / 64f, Rand());
             }
 
             (farKinds, farView) = gpu.StructuredBuffer(far, 16);
@@ -317,7 +317,7 @@ public sealed class SnowNight : LivePainting
 
                 // The swirl's centre starts 1.8 to 4.2 m away, near the flakes' depths, then moves
                 // 1.1 m/s along the push in FlakesStep.
-                gustCentre[g] = new Vector3(-1.4f + 2f * Rand(), 1.1f + 1.3f * Rand(), GustEvery + 2.4f * Rand());
+                gustCentre[g] = new Vector3(-1.4f + 2f * Rand(), 1.1f + 1.3f * Rand(), 1.8f + 2.4f * Rand());
                 // Slots alternate in turn, so gusts that follow each other swirl opposite ways.
                 gustTurn[g] = ((g & 1) == 0) ? 1f : -1f;
 
