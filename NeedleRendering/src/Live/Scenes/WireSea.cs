@@ -78,7 +78,7 @@ public sealed class WireSea : LiveScene
 	static ID3D11Buffer Indices(LiveGpu gpu, uint[] indices) =>
 		gpu.Device.CreateBuffer<uint>(indices, new BufferDescription((uint)(indices.Length * 4), BindFlags.IndexBuffer, ResourceUsage.Immutable));
 
-	public override FilmLook Look => new(0.9f, 0.5f, 0.55f, Spacing, 0.02f, 1f, 1f, 0f, 1f);
+	public override FilmLook Look => new(0.9f, 0.5f, 0.55f, 0.85f, 0.02f, 1f, 1f, 0f, 1f);
 	public override bool UsesDepth => true;
 	#endregion
 
@@ -675,7 +675,7 @@ float4 rig_fragment() : SV_Target {
 			(Moves(Swung(SailPoint(0, 1) + new Vector3(0, 0.06f, 0.15f))),                                     // the gaff, from the mast
 			 Moves(Swung(SailPoint(1, 1) + new Vector3(0, 0.06f, 0)))),                                        // out along the head
 			(Moves(Swung(SailPoint(1, 0))),                                                                    // the sheet, from the clew
-			 Fixed(new Vector3(MastZ, Hull.Gunwale(0.12f) + 0.3f, Hull.Z(0.12f)))),                            // to the deck near the stern
+			 Fixed(new Vector3(0.6f, Hull.Gunwale(0.12f) + 0.3f, Hull.Z(0.12f)))),                            // to the deck near the stern
 			(Fixed(new Vector3(0, Hull.Gunwale(1), Hull.Z(1))), Fixed(bar)),                                   // the bow post
 			(Fixed(new Vector3(0, Hull.Gunwale(0), Hull.Z(0))), Fixed(stern)),                                 // and the stern one
 		};
