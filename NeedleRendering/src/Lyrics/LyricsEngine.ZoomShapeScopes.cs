@@ -587,8 +587,8 @@ public sealed partial class LyricsEngine : IDisposable
     }
     static Vector2 CloudSpot(ref PrimitiveArgs a, ref WordArgs b, ref GoldenArgs c, ref CloudArgs d)
     {
-        // Distance lies between 0.2 and 1.2 spreads, pushed toward the rim by the power 1.5; half the
-        // glyphs turn one way and half the other.
+        // Distance lies between 0.2 and 1.2 spreads, drawn toward the inner 0.2 by the power 1.5
+        // (a draw of 0.5 gives about 0.55, not 0.7); half the glyphs turn one way and half the other.
         float distance = (0.2f + 1f * MathF.Pow(PtRandom(b.word.Id, c.i, 3), 1.5f)) * a.spread;
         float angle = PtRandom(b.word.Id, c.i, 4) * MathF.PI * 2f + (PtRandom(b.word.Id, c.i, 6) < 0.5f ? a.time.Turn : -a.time.Turn);
         float scale = 1f + 0.14f * MathF.Sin(a.time.Breath * (1 + (int)(PtRandom(b.word.Id, c.i, 7) * 2f)) + PtRandom(b.word.Id, c.i, 8) * MathF.PI * 2f);
