@@ -465,7 +465,7 @@ float4 lane_trail_fragment(TrailOut i) : SV_Target {
         Gpu.Set(uniforms, new Uniforms
         {
             ViewProjection = viewProjection, Eye = LiveMath.V4(eyePosition, 1), Model = shipModel,
-            A = new Vector4(Time, (float)(travel % Slabs), surge, flare * Reaction),
+            A = new Vector4(Time, (float)(travel % 1700), surge, flare * Reaction),
             B = new Vector4(middle * Reaction, top * Reaction, Reaction, Corridor),
             Ship = new Vector4(shipX, shipY, -3.9f, bank),
             Trail = new Vector4(trailX, trailY, trailEngineHalf, trailEngineHeight),
