@@ -404,6 +404,9 @@ internal sealed class WallpaperView : Grid
 
 	public void Forget()
 	{
+		// A hidden panel is shown again first: the hide's finished animations would otherwise
+		// keep holding it faded and lowered over the plain values DrawPanel sets on reopening.
+		if (store.PanelHidden) SetPanel(hidden: false);
 		CloseMenu();
 		// Bumping the generation first makes every load already in flight discard its result.
 		opening++;
@@ -498,12 +501,12 @@ internal sealed class WallpaperView : Grid
 		{
 			return;
 		}
-		shownPicture = key;
 		WriteableBitmap bitmap = previews.Get(id) ?? thumbs.GetValueOrDefault(id);
 		if (bitmap == null)
 		{
 			return;
 		}
+		shownPicture = key;
 		Image image = new Image
 		{
 			Source = bitmap,
