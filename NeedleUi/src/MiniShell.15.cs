@@ -59,7 +59,7 @@ public sealed partial class MiniShell : UserControl
         public bool ShowsBulge() { return Needle.Lyrics.LyricsLook.UsesBulge(shell.LyricsStyleNow); }
         /// <summary>Back to the shipped scatter, tilt and bulge, each through its own key so
         /// nothing else moves.</summary>
-        public void ResetMovement() { shell.Change(x => { x.LyricsScatter = SaleGlowOpacity; x.LyricsTilt = .15; x.LyricsBulge = .55; });
+        public void ResetMovement() { shell.Change(x => { x.LyricsScatter = ShippedScatter; x.LyricsTilt = .15; x.LyricsBulge = .55; });
         }
         /// <summary>The Reset button, usable only while the movement differs from the recommended one.</summary>
         public void ShowReset() { var r = Kit.Button(shell.look, LyricsText("Reset"), ResetMovement,
