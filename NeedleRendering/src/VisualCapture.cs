@@ -104,8 +104,11 @@ public static partial class VisualCapture
         };
 
         session.StartCapture();
+        var whole = await Task.WhenAny(got.Task, Task.Delay(4000)) == got.Task;
+        // The visual leaves the staged tree either way, so it can be placed elsewhere afterwards.
+        cut.Children.Remove(visual);
         // Give up when no whole frame arrives in time.
-        if (await Task.WhenAny(got.Task, Task.Delay(4000)) != got.Task) throw new TimeoutException(
+        if (!whole) throw new TimeoutException(
             "the picture never showed on screen in one piece; nothing was saved");
         // Keeps the composition target reachable until the wait ends, so the staged tree stays on
         // screen while frames are checked.
