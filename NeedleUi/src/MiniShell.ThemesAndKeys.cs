@@ -255,7 +255,7 @@ public sealed partial class MiniShell: global::Microsoft.UI.Xaml.Controls.UserCo
         }
         // State is called right away so the icon and detail update at once instead of waiting for
         // the bind pass.
-        toggle.Toggled += v => { Change(x => x.KeySounds = v); State(); };
+        toggle.Toggled += v => { Change(x => x.KeySounds = v); State(); if (v) After(0.3, () => TourSaw("keySounds")); };
         Grid.SetColumn(toggle, 2);
         head.Children.Add(toggle);
         var card = Kit.Card(look, head, new(12), s.KeySounds);
